@@ -1,0 +1,724 @@
+namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Linq;
+    using MSXML2;
+    using Zenlelio.DortaRa.InvoluteNX.Common;
+    using Zenlelio.DortaRa.InvoluteNX.Common.Kernel;
+    using Zenlelio.DortaRa.InvoluteNX.Kernel.Common;
+    using Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer;
+
+    /// <summary>
+    /// Absolute section measurement for Rotor objects. (result of touching-like measurement along the tooth surface axially)
+    /// </summary>
+    public class TRotorTransverseSection : TRotorSection, IGetFlankPoints, IGetCirclePoints, IGetCirclePointsByIndex, IOutlinePointResultsNX, IPointResultsNX, IDistancedObject, IMeasuringPointsObjectNX
+    {
+        /// <summary>
+        /// Global settings for the in the measurement
+        /// <see cref="TRotorSection.ABSOLUTE"/> for absolute measurements, like touch or straight scan <br/>
+        /// <see cref="TRotorSection.SELECT_FLANK_LEFT"/> for left flank measurements, like optical scans, axial sections <br/>
+        /// <see cref="TRotorSection.SELECT_FLANK_RIGHT"/> for right flank measurements, like optical scans, axial sections <br/>
+        /// <see cref="TRotorSection.ROTATION"/> for circular scans <br/>
+        /// <see cref="TRotorSection.Z_EQUIDISTANT"/> Under development - using z equidistant point distribution <br/>
+        /// <see cref="TRotorSection.OLD_MODEL"/> for compatibility with older versions <br/>
+        /// <see cref="TRotorSection.PREEVALUATED"/> for results of algorithmic scanning <br/>
+        /// <see cref="TRotorSection.NOMINAL_WEIGHT"/> for evaluation with individual weighting parameters for the points, taken from the nominal profile definition <br/>
+        /// <see cref="TRotorSection.NOMINAL_POINT_MASK"/> for evaluation with individual point masks for the points, taken from the nominal profile definition <br/>
+        /// <see cref="TRotorSection.SYNTHETIC_NOMINAL"/> Under development - evluate measurement at nominal points
+        /// </summary>
+        protected RotorEvaluationMask Options;
+
+        /// <summary>
+        /// Selected tooth by counting number,  values from 0 to Zz-1, -1 for none <br/>
+        /// 
+        /// </summary>
+        public int SelectedCountingNumber
+        { get; protected set; }
+
+        /// <summary>
+        /// Height of the section (mean nominal height of the valid points).
+        /// </summary>
+        public double Z00
+        { get; protected set; }
+
+        /// <summary>
+        /// Constructor
+        /// </summary>
+        /// <param name="AWorkpiece"></param>
+        /// <param name="AObjectManager"></param>
+        /// <param name="ARotorNominals"></param>
+        /// <param name="AName"></param>
+        public TRotorTransverseSection(TCommonRootWorkpiece AWorkpiece, TObjectManager<TCommonRootObject> AObjectManager, TRotorNominals ARotorNominals, string AName)
+            : base(AWorkpiece, AObjectManager, ARotorNominals, AName)
+        {
+            SelectedCountingNumber = -1;
+            Options = RotorEvaluationMask.ABSOLUTE;
+            Z00 = double.NaN;
+        }
+
+        public TRotorTransverseSection(TRotorTransverseSection ASourceObject)
+            : base(ASourceObject)
+        {
+            SelectedCountingNumber = ASourceObject.SelectedCountingNumber;
+            Options = ASourceObject.Options;
+            Z00 = ASourceObject.Z00;
+        }
+
+        protected override WorkpieceResult DoInit_ReadEvaluationInfo()
+        {
+            WorkpieceResult lResult;
+            if ((lResult = base.DoInit_ReadEvaluationInfo()).IsNotOK()) return lResult;
+
+            var lOptions = EvaluationNode.GetNode("options");
+            DeviationDirection = lOptions.GetOption("deviation_direction", "transverse")
+                .TryConvertToDeviationDirection(TDeviationDirection.TransverseSection,
+                    item => Workpiece.Logger?.Warn($"invalid value: '{item}' for options.option.deviation_direction. fallback to: 'transverse'"));
+
+            var lOption = EvaluationNode.GetNode("options");
+            var lFitMode = lOption.GetOption("condition", "gauss");
+            switch (lFitMode)
+            {
+                case "gauss":
+                    Options = RotorEvaluationMask.ABSOLUTE;
+                    break;
+
+                case "gauss_with_nominal_weight":
+                    Options = RotorEvaluationMask.NOMINAL_WEIGHT;
+                    break;
+
+                case "gauss_with_nominal_point_mask":
+                    Options = RotorEvaluationMask.NOMINAL_POINT_MASK;
+                    break;
+
+                case "gauss_with_nominal_point_mask_synthetic":
+                    Options = RotorEvaluationMask.SYNTHETIC_NOMINAL;
+                    break;
+
+                case "":
+                    break;
+                default:
+                    lResult = WorkpieceResult.TE8_InvalidParametersError;
+                    Workpiece.Logger?.Error($"invalid fitmode for transverse section id: '{ID}' : '{lFitMode}' {{62C23DCE-9C1E-4814-9708-B2ACFEB4ED29}}");
+                    break;
+            }
+
+            if (lResult.IsNotOK())
+            {
+                return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_option", "{62C23DCE-9C1E-4814-9708-B2ACFEB4ED29}", WorkpieceResult.TE8_InvalidParametersError);
+            }
+
+            lFitMode = lOption.GetOption("fitting", "");
+            if (lFitMode == "axis")
+            {
+                Options |= RotorEvaluationMask.EVAL_AXIS;
+            }
+            else if (lFitMode.Length > 0)
+            {
+                lResult = WorkpieceResult.TE8_InvalidParametersError;
+                Workpiece.Logger?.Error($"invalid fitmode for transverse_section id: '{ID}' : '{lFitMode}' {{E849D2CE-AD69-4ED7-978F-22E02CBEFC96}}");
+            }
+
+            if (lResult.IsNotOK())
+            {
+                return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_option", "{8BFA0572-A68F-4243-889E-7BBD5FD7D735}", WorkpieceResult.TE8_InvalidParametersError);
+            }
+
+            return VirtualM.E0_NO_ERROR;
+        }
+
+        protected override WorkpieceResult DoBasicEvaluation(EvaluationStage AEvaluationStage)
+        {
+            if (IsPreEvaluated) return VirtualM.E0_NO_ERROR;
+
+            TErrorInfo lError;
+            WorkpieceResult lResult;
+            if ((lResult = DoGetActiveTestRange(out var lRadiusRange, out var lMainHeightRange)) != VirtualM.E0_NO_ERROR) return lResult;
+
+            lRadiusRange.Normalize();
+            lMainHeightRange.Normalize();
+
+            _Points.ResetStatus();
+
+            // preprocessing
+            Fit_params = new TRotorFitResult();
+
+            var lRefModel = EvaluationNode.GetNode("options/option[@name='bestfit']").WhereIsEnabled().GetAttributeValue("value");
+            if (!lRefModel.IsNullOrEmpty())
+            {
+                TCommonRootObject lRefTransformObj = null;
+                var lFoundObjects = Workpiece.SelectObjects(lRefModel);
+                switch (lFoundObjects.Count)
+                {
+                    case 0:
+                        Workpiece.Logger?.Error($"can not find transformation: '{lRefModel}' {{D90F5A65-8FDF-4B1B-8B36-16692745FE01}}");
+                        return WorkpieceResult.TE8_InvalidParametersError;
+                    case 1:
+                        lRefTransformObj = lFoundObjects[0];
+                        break;
+                    default:
+                        Workpiece.Logger?.Warn($"transformation is not defined clearly: '{lRefModel}' - no transformation {{D58BDC50-5542-403A-A7CC-B2753DF2908B}}");
+                        break;
+                }
+
+                if (lRefTransformObj != null && lRefTransformObj.ID != ID)
+                {
+                    var lEvaluationSteps = default(EvaluationSteps);
+                    if (lRefTransformObj.DoEvaluation(AEvaluationStage, ref lEvaluationSteps).IsNotOK())
+                    {
+                        Workpiece.Logger?.Warn($"source of bestfit is not evaluable {{CE3D1476-5D2B-4677-AFAF-104015935748}}");
+                        return WorkpieceResult.TE7_NotEvaluatedError;
+                    }
+
+                    Fit_params.Offset = lRefTransformObj.ResultsNode.GetValue("offset", double.NaN);
+
+                    if (!Fit_params.Offset.IsNaN())
+                    {
+                        Options &= ~RotorEvaluationMask.AUTO_ROTATE;
+                        Options |= RotorEvaluationMask.ROTATE;
+                        Fit_params.Status = RotorEvaluationMask.ABSOLUTE;
+
+                        var lOffsetNode = ResultsNode.GetNode("offset");
+                        if (lOffsetNode == null) lOffsetNode = ResultsNode.AddElement("offset");
+                        lOffsetNode.SetValue(Fit_params.Offset).SetAttributeValue("based_on_id", lRefTransformObj.ID);
+                    }
+                }
+            }
+
+            if (Fit_params.Offset.IsNaN())
+            {
+                Fit_params.Offset = Nominals.Offset;
+                Fit_params.Status = RotorEvaluationMask.ABSOLUTE;
+            }
+
+            var lSortAndFilter = EvaluationNode.GetNode("options/option[@name='sort_and_filter']").WhereIsEnabled();
+            var lFilter = lSortAndFilter?.GetNode("parameter[@name='filter']").WhereIsEnabled();
+            var lOutlier = lSortAndFilter?.GetNode("parameter[@name='eliminate_outliers']").WhereIsEnabled();
+            if (lSortAndFilter != null)
+            {
+                // Calculate fit in absolute mode to build partitially corrected heights.
+                var lEvalOptions = Options & (RotorEvaluationMask.ABSOLUTE | RotorEvaluationMask.ROTATE);
+                lError = RotorMath.Rotorflaeche2013(Nominals, Nominals, lEvalOptions, _Points, Fit_params, TRotorFlankDirection.Left, lRadiusRange, lMainHeightRange, -1);
+                if (lError != null) return ResultsNode.SetErrorInfo(Workpiece?.Logger, lError.Message,lError.GUID, lError.WorkpieceResult);
+
+                // Set the ROTATE bit to calculate the fit with the previously
+                // calculated fit parameters in the following steps.
+                Options |= RotorEvaluationMask.ROTATE;
+
+                DoSetBogen();
+
+                if (lSortAndFilter != null)
+                {
+                    DoSortPoints();
+                }
+
+                // Rekonstruktion mit Softfilter
+                if (lFilter != null || lOutlier != null)
+                {
+                    var lOptimizeNode = ResultsNode.GetNodeExt("filter", true, false);
+                    lError = GalreriaCommon.DoMarkGaps(_Points, lFilter, lOptimizeNode);
+                    if (lError == null)
+                    {
+                        lError = GalreriaCommon.DoFilterAndOutlier(_Points, lFilter, lOutlier, lOptimizeNode, Nominals.Zz * Nominals.Shape.SplineParameterEnd);
+                    }
+
+                    if (lError != null)
+                    {
+                        ResultsNode.SetErrorInfo(Workpiece?.Logger, lError.Message, lError.GUID, lError.WorkpieceResult);
+                        if (lError.WorkpieceResult != WorkpieceResult.TE8_InvalidParametersError)
+                        {
+                            return lError.WorkpieceResult;
+                        }
+                    }
+
+                    if (_Points.Where(item => !item.Status.TestOneFlag(StatusMask.STATUS_MASK_MASK_FLAG | StatusMask.NOT_ON_SURFACE)).Count() < 1)
+                    {
+                        return WorkpieceResult.TE7_NotEvaluatedError;
+                    }
+
+                }
+                else
+                {
+                    _Points.MarkGaps();
+                }
+            }
+
+            // delayed fit, after the has points beens sorted
+            lError = RotorMath.Rotorflaeche2013(Nominals, Nominals, Options, _Points, Fit_params, TRotorFlankDirection.Left, lRadiusRange, lMainHeightRange, SelectedCountingNumber);
+            if (lError != null) return ResultsNode.SetErrorInfo(Workpiece?.Logger, lError.Message, lError.GUID, lError.WorkpieceResult);
+
+            DoSetBogen();
+
+            if (lSortAndFilter == null)
+            {
+                var lOptimizeNode = ResultsNode.GetNodeExt("filter", true, false);
+                GalreriaCommon.DoMarkGaps(_Points, lFilter, lOptimizeNode);
+            }
+
+
+
+            var lPointResultValid = from pt in _Points
+                                    where !pt.Status.TestOneFlag(StatusMask.STATUS_MASK_MASK_FLAG | StatusMask.NOT_ON_SURFACE | StatusMask.NOT_SORTED)
+                                    select pt;
+            Z00 = (lPointResultValid.Count() > 0) ? lPointResultValid.Sum(pt => pt.NominalXYZ.Z) / lPointResultValid.Count() : double.NaN;
+            ResultsNode.SetValue("z00", Z00);
+
+            if (((URotorEvaluationMask)Options & URotorEvaluationMask.NOMINAL_POINT_MASK_SYNTHETIC) > 0)
+            {
+                if (Nominals.Shape.DefinitionPlane != RotordefinitionPlane.RP_Y_Z)
+                {
+                    Workpiece.Logger?.Warn($"Wrong option nominal_point_mask_synthetic with axial shape nominals: {ID}' {{A21C5429-730A-4BA4-84B6-CCDDF5E395E6}}");
+
+                }
+                else
+                {
+                    // build new measurement point set
+                    List<RotorSectionNomdev> lPoints = GalreriaRotorSection.DoCalculateNominalDeviations(this);
+
+                    // copy results
+                    TRotorPointResult[] lMeanPoints = new TRotorPointResult[lPoints.Count()];
+                    for (int i = 0; i < lPoints.Count(); i++)
+                    {
+                        TRotorPointResult lNominalPoint = RotorMath.TransverseSurfacepoint(Nominals, Nominals, Nominals.Shape[lPoints[i].splineNo].SplineParameter, Z00, lPoints[i].toothIndex, Fit_params);
+                        TMeasuringPoint lTmpPnt = new TMeasuringPoint(lNominalPoint.NominalXYZ + (Nominals.InternalExternal.AsDouble()) * lNominalPoint.NominalUVW * lPoints[i].nomDeviation,
+                                                                        0.0, StatusMask.NONE);
+                        lMeanPoints[i] = new TRotorPointResult(lTmpPnt);
+                        lMeanPoints[i].OriginalXYZ = lMeanPoints[i].XYZ;
+                        lMeanPoints[i].CurveLengthPos = lPoints[i].curveParameter;
+                        lMeanPoints[i].FN = lPoints[i].nomDeviation;
+                        lMeanPoints[i].T = lNominalPoint.T;
+                        lMeanPoints[i].V = lNominalPoint.V;
+                        lMeanPoints[i].ToothIndex = lNominalPoint.ToothIndex;
+                        lMeanPoints[i].NominalXYZ = lNominalPoint.NominalXYZ;
+                        lMeanPoints[i].NominalUVW = lNominalPoint.NominalUVW;
+                        lMeanPoints[i].SplineDirection = lNominalPoint.SplineDirection;
+                        lMeanPoints[i].HelixDirection = lNominalPoint.HelixDirection;
+                        lMeanPoints[i].Segmentnumber = lNominalPoint.Segmentnumber;
+                        lMeanPoints[i].ShapePointIndex = lNominalPoint.ShapePointIndex;
+                        lMeanPoints[i].FlankDirection = lNominalPoint.FlankDirection;
+                        lMeanPoints[i].ResetStatus(lNominalPoint.Status);
+                        NominalMask lStateMask = Nominals.Shape[lMeanPoints[i].ShapePointIndex].Status & Nominals.Shape[lMeanPoints[i].ShapePointIndex + 1].Status;
+                        if (lStateMask.TestOneFlag(NominalMask.Fix)) lMeanPoints[i].SetFlags(StatusMask.NOT_ON_SHAPE);
+                        if (lStateMask.TestOneFlag(NominalMask.NotDefined)) lMeanPoints[i].SetFlags(StatusMask.NOT_DEFINED);
+                        if (lStateMask.TestOneFlag(NominalMask.Protuberance)) lMeanPoints[i].SetFlags(StatusMask.PROCESSED_PROTUBERANCE);
+
+                        // Filter
+                        if (!lRadiusRange.IsNaN)
+                        {
+                            if (!lMeanPoints[i].NominalXYZ.Radius.IsInInterval(lRadiusRange))
+                            {
+                                lMeanPoints[i].SetFlags(StatusMask.NOT_ON_SURFACE);
+                            }
+                        }
+                        if (!lMainHeightRange.IsNaN)
+                        {
+                            if (!lMeanPoints[i].NominalXYZ[2].IsInInterval(lMainHeightRange))
+                            {
+                                lMeanPoints[i].SetFlags(StatusMask.NOT_ON_SURFACE);
+                            }
+
+                        }
+                        if (SelectedCountingNumber >= 0 && SelectedCountingNumber < Nominals.Zz)
+                        {
+                            if (lMeanPoints[i].ToothIndex != SelectedCountingNumber)
+                            {
+                                lMeanPoints[i].SetFlags(StatusMask.NOT_ON_SURFACE);
+                            }
+                        }
+
+                    }
+
+                    lMeanPoints.SortAscending(pt => pt.CurveLengthPos);
+
+                    this._Points = lMeanPoints;
+
+                }
+            }
+
+            Nominals.Offset = Fit_params.Offset;
+
+            var lOffsetN = ResultsNode.GetNode("offset");
+            if (lOffsetN == null) lOffsetN = ResultsNode.AddElement("offset");
+            lOffsetN.SetValue(CommonMath.NormalizeAngle(Fit_params.Offset,true));
+
+            var lPtCount = _Points.Where(item => !item.Status.TestOneFlag(StatusMask.STATUS_MASK_MASK_FLAG | StatusMask.NOT_ON_SURFACE | StatusMask.NOT_DEFINED | StatusMask.NOT_SORTED)).Count();
+            ValidPoints = lPtCount;
+
+            if (Fit_params.FitCenter.Norm > 0)
+            {
+                TTransformationInfo lTInfo = new TTransformationInfo(Fit_params.FitCenter, TMatrix3x3.Identity, Workpiece.IDManager.GenerateID(GenerateNumberID.WORKPIECEUID));
+                lTInfo.Write(ResultsNode);
+            }
+
+            PointResultExtension.Set_F_InDeviationDirection(_Points, DeviationDirection);
+
+            return VirtualM.E0_NO_ERROR;
+        }
+
+        protected override WorkpieceResult DoAdditionalEvaluations()
+        {
+            /* calculation of rotor form deviations */
+            foreach (var lDefNode in EvaluationNode.GetNodes("tasks/task[@type='calculate form_deviations']").WhereIsEnabled())
+            {
+                GalreriaRotorSection.DoCalculateRotorFormdeviation(this, lDefNode);
+            }
+
+            /* calculation of nominal point deviations */
+            foreach (var lDefNode in EvaluationNode.GetNodes("tasks/task[@type='calculate nominal_point_deviations']").WhereIsEnabled())
+            {
+                GalreriaRotorSection.DoCalculateNominalDeviationsTask(this, lDefNode);
+            }
+
+            /* calculation of rotor tolerance overrun */
+            foreach (var lDefNode in EvaluationNode.GetNodes("tasks/task[@type='calculate tolerance-overrun']").WhereIsEnabled())
+            {
+                GalreriaRotorSection.DoCalculateRotorToleranceOverrun(this, lDefNode);
+            }
+
+            /* calculation of rotor segment radial offsets */
+            foreach (var lDefNode in EvaluationNode.GetNodes("tasks/task[@type='calculate segment_radial_offsets']").WhereIsEnabled())
+            {
+                GalreriaRotorSection.DoCalculateRotorSegmentRadialOffsets(this, lDefNode);
+            }
+
+            return VirtualM.E0_NO_ERROR;
+        }
+
+        protected override void DoStorePoints(bool AStoreAllPoints)
+        {
+            var lAmountOfPoints = _Points.Length;
+
+            var lMP = ResultsNode.AddElement("measuring_points").SetAttributeValue("pointscount", lAmountOfPoints);
+
+            if (((URotorEvaluationMask)Options & URotorEvaluationMask.NOMINAL_POINT_MASK_SYNTHETIC) > 0)
+            {
+                lMP.SetAttributeValue("mode", "synthetic");
+            }
+
+            var lAmountOfPointsUsed = _Points.Where(pt => !pt.Status.TestOneFlag(StatusMask.STATUS_MASK_MASK_FLAG | StatusMask.NOT_ON_SURFACE | StatusMask.NOT_DEFINED | StatusMask.NOT_SORTED)).Count();
+            lMP.SetAttributeValue("pointscount_on_shape", lAmountOfPointsUsed);
+
+            int lCutSplinesToothWise = CommonMath.RoundUp(Nominals.Zz);
+            if (AStoreAllPoints)
+            {
+                for (int i = 0; i < lAmountOfPoints; i++)
+                {
+                    var lLoc = lMP.AddElement("point");
+                    lLoc.SetAttributeValue("x", _Points[i].OriginalXYZ.X, false);
+                    lLoc.SetAttributeValue("y", _Points[i].OriginalXYZ.Y, false);
+                    lLoc.SetAttributeValue("z", _Points[i].OriginalXYZ.Z, false);
+                    lLoc.SetAttributeValue("rT", _Points[i].TasterRadius, false);
+                    lLoc.SetAttributeValue("d", _Points[i].NominalXYZ.Radius * 2.0);
+                    lLoc.SetAttributeValue("h", _Points[i].NominalXYZ.Z);
+
+                    lLoc.SetAttributeValue("f", _Points[i].F, false);
+                    lLoc.SetAttributeValue("u", _Points[i].NominalUVW.X);
+                    lLoc.SetAttributeValue("v", _Points[i].NominalUVW.Y);
+                    lLoc.SetAttributeValue("w", _Points[i].NominalUVW.Z);
+
+                    lLoc.SetAttributeValue("nom_index", Nominals.Shape[_Points[i].ShapePointIndex].OriginalIndex);
+                    lLoc.SetAttributeValue("tooth_no", (_Points[i].ToothIndex + Nominals.Shape[_Points[i].ShapePointIndex].OriginalToothShift + lCutSplinesToothWise) % lCutSplinesToothWise + 1);
+                    lLoc.SetAttributeValue("status", _Points[i].Status.ToString());
+                }
+            }
+        }
+
+        /// <summary>
+        /// Read configuration from XML, check if enabled, compute radius range and if needed the corresponding height range
+        /// </summary>
+        /// <param name="ARadius"> Radius range</param>
+        /// <param name="AMainHeight"> Height range</param>
+        /// <returns> WorkpieceResult.TE8 in case of wrong configuration</returns>
+        protected WorkpieceResult DoGetActiveTestRange(out TInterval ARadius, out TInterval AMainHeight)
+        {
+            AMainHeight = null;
+
+            var lUserRange = EvaluationNode.GetNode("ranges").GetNode("range[@specific='base']")
+                                              .GetNode("D").Get_DiameterInterval();
+
+            ARadius = new TInterval(lUserRange.Start / 2, lUserRange.End / 2);
+
+            if (ReferenceEquals(lUserRange, TInterval.NaN))
+            {
+                // no tooth range defined by user; fallback to nominal CYL: additional PlateSurface computation required
+                ARadius = new TInterval(Nominals.RootRadius, Nominals.TipRadius);
+                ARadius.Normalize();
+                ARadius.Spread(ARadius.Length / 2);
+            }
+
+
+            if (ARadius.Length <= 1e-13)
+            {
+                return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_main_range", "{70EB22B9-D3E0-4166-936F-2A1E3585FD46}", WorkpieceResult.TE8_InvalidParametersError);
+            }
+
+            AMainHeight = TInterval.NaN;
+
+            return VirtualM.E0_NO_ERROR;
+        }
+
+        protected virtual void DoSetBogen()
+        {
+            _Points.SetBogen(FilterMode.fmFilterProjectedShape, Nominals, Nominals);
+            for (int i = 1; i < _Points.Count(); i++)
+            {
+                if (_Points[i].CurveLengthPos < _Points[0].CurveLengthPos)
+                {
+                    _Points[i].CurveLengthPos += Nominals.Zz * Nominals.Shape.SplineParameterEnd;
+                }
+
+            }
+        }
+
+        protected WorkpieceResult DoSortPoints()
+        {
+            _Points.SortPoints(ElementMode.Spline, this.Charakteristic);
+            return VirtualM.E0_NO_ERROR;
+        }
+
+        #region IGetFlankPoints Member
+
+        /// <summary>
+        /// Returns the discrete set of measuring points intersecting with the Tooth AxSection lines.
+        /// </summary>
+        /// <param name="ACounting"></param>
+        /// <param name="AFlankDirection"></param>
+        /// <param name="ACollectPointsNX"></param>
+        /// <param name="ADiameterRange"></param>
+        /// <param name="AHeightRange"></param>
+        /// <returns></returns>
+        CommonResult IGetFlankPoints.GetFlankPoints(int ACounting, TFlankDirection AFlankDirection, out IPointResultsNX ACollectPointsNX, TInterval ADiameterRange, TInterval AHeightRange)
+        {
+            var lPointSet = new TMeasuringPointSet();
+            ACollectPointsNX = null;
+
+            if (_Points == null || _Points.Count() == 0) { return VirtualM.E13_POINTS_NOT_AVAILABLE_ERROR; }
+
+            double lTasterradiusThreshold = _Points.First().TasterRadius;
+            if (lTasterradiusThreshold < 0.1)
+            {
+                lTasterradiusThreshold = Nominals.TipRadius * Nominals.Pitch / 5.0;
+            }
+
+            var lPointResult = from item in _Points
+                               where item.FlankDirection.AsDouble() == AFlankDirection.AsDouble()
+                                     && item.ToothIndex + 1 == ACounting
+                                     && Math.Abs(item.FN) < lTasterradiusThreshold
+                               select item;
+            if (lPointResult.Count() > 0)
+            {
+                ACollectPointsNX = lPointResult.GetPoints(ADiameterRange, AHeightRange);
+            }
+
+            return VirtualM.E0_NO_ERROR;
+        }
+
+        #endregion
+
+        #region IGetCirclePoints Member
+        /// <summary>
+        /// Returns the discrete set of measuring points intersecting with the tooth root (nominal cyl) or tooth tip cylinder (nominalcyl + 2*1/2profile height).
+        /// </summary>
+        /// <param name="ACounting">Tooth number, range [1,Zz]</param>
+        /// <param name="ACirclePosition">Root or tip position </param>
+        /// <param name="AReadMeasuringPointsNX"></param>
+        /// <returns></returns>
+        CommonResult IGetCirclePoints.GetPoints(int ACounting, TCircleLocation ACirclePosition, out IReadMeasuringPointsNX AReadMeasuringPointsNX)
+        {
+            var lPointSet = new TMeasuringPointSet();
+            double lAngularDirectionMidPitch = Nominals.AngularDirection * Nominals.Pitch * 0.5;
+
+            if (ACirclePosition == TCircleLocation.Disk ^ Nominals.TeethCountingGaps == TCountingType.Gap) lAngularDirectionMidPitch = 0;
+
+            // threshold distance between nomimal cylinder and z range of the section
+            var lRadiusThreshold = new TInterval(Nominals.TipRadius, Nominals.RootRadius).Length / 2;
+
+            if (ACirclePosition == TCircleLocation.Other ^ (int)Nominals.InternalExternal == -1)
+            {
+                var lPointResult = from item in _Points
+                                   where !item.Status.TestOneFlag(StatusMask.STATUS_MASK_MASK_FLAG | StatusMask.NOT_ON_SURFACE) &&
+                                         Nominals.CalculateCountingIndex(item.XYZ.PolarAngle - lAngularDirectionMidPitch, item.XYZ.Z) == ACounting
+                                   select item;
+
+                if (lPointResult.Count() > 0)
+                {
+                    // external or left flank
+                    var lFoundPoint = lPointResult.First();
+
+                    var lDistToFitSquared = (lFoundPoint.XYZ - Fit_params.FitCenter).Radius;
+
+                    foreach (var item in lPointResult)
+                    {
+                        var lTestValueSquared = (item.XYZ - Fit_params.FitCenter).Radius;
+                        if (lTestValueSquared > lDistToFitSquared)
+                        {
+                            lFoundPoint = item;
+
+                            lDistToFitSquared = (item.XYZ - Fit_params.FitCenter).Radius;
+
+                        }
+                    }
+
+                    if (Math.Abs(lDistToFitSquared - ((ACirclePosition == TCircleLocation.Other) ? Nominals.TipRadius : Nominals.RootRadius) - Nominals.InternalExternal.AsDouble() * lFoundPoint.TasterRadius) < lRadiusThreshold)
+                    {
+                        lPointSet.AddPoint(new TMeasuringPoint(lFoundPoint.XYZ, lFoundPoint.TasterRadius));
+                    }
+                }
+            }
+            else
+            {
+                var lPointResult = from item in _Points
+                                   where !item.Status.TestOneFlag(StatusMask.STATUS_MASK_MASK_FLAG | StatusMask.NOT_ON_SURFACE) &&
+                                         Nominals.CalculateCountingIndex(item.XYZ.PolarAngle - lAngularDirectionMidPitch, item.XYZ.Z) == ACounting
+                                   select item;
+
+                if (lPointResult.Count() > 0)
+                {
+                    // internal or right flank
+                    var lFoundPoint = lPointResult.First();
+
+                    var lDistToFitSquared = (lFoundPoint.XYZ - Fit_params.FitCenter).Radius;
+
+                    foreach (var item in lPointResult)
+                    {
+                        var lTestValueSquared = (item.XYZ - Fit_params.FitCenter).Radius;
+                        if (lTestValueSquared < lDistToFitSquared)
+                        {
+                            lFoundPoint = item;
+                            lDistToFitSquared = (item.XYZ - Fit_params.FitCenter).Radius;
+                        }
+                    }
+
+                    if (Math.Abs(lDistToFitSquared - ((ACirclePosition == TCircleLocation.Other) ? Nominals.TipRadius : Nominals.RootRadius) - Nominals.InternalExternal.AsDouble() * lFoundPoint.TasterRadius) < lRadiusThreshold)
+                    {
+                        lPointSet.AddPoint(new TMeasuringPoint(lFoundPoint.XYZ, lFoundPoint.TasterRadius));
+                    }
+                }
+            }
+
+            AReadMeasuringPointsNX = lPointSet;
+
+            return VirtualM.E0_NO_ERROR;
+        }
+        #endregion
+
+        #region IGetCirclePointsByIndex Member
+        /// <summary>
+        /// Returns points of a given outline point (AOutlinePointIndex)
+        /// </summary>
+        /// <param name="ACounting">Tooth number, range [1,Zz]</param>
+        /// <param name="ACirclePosition"></param>
+        /// <param name="AOutlinePointIndex"></param>
+        /// <param name="AReadMeasuringPointsNX"></param>
+        /// <returns></returns>
+        CommonResult IGetCirclePointsByIndex.GetPoints(int ACounting, TCircleLocation ACirclePosition, int AOutlinePointIndex, out IReadMeasuringPointsNX AReadMeasuringPointsNX)
+        {
+            var lPointSet = new TMeasuringPointSet();
+
+            #region different offset and gap handling Rotor transverse
+            double lAngularDirectionMidPitch = Nominals.AngularDirection * Nominals.Pitch * 0.5;
+            if (Nominals.TeethCountingIndexMode == TCountingIndexMode.EveryNToothIndex) lAngularDirectionMidPitch *= -1.0;
+            // Ignore AngularDirection with gap
+            if (ACirclePosition == TCircleLocation.Disk ^ Nominals.TeethCountingGaps == TCountingType.Gap) lAngularDirectionMidPitch = 0;
+            #endregion
+
+            if (AOutlinePointIndex < 0 || AOutlinePointIndex >= Nominals.Shape.Count)
+            {
+                Workpiece.Logger?.Error($"Collect circle points - Cannot find outline point index: {AOutlinePointIndex} {{43053CF4-8E09-425F-B662-32C54BD7BFA0}}");
+                AReadMeasuringPointsNX = null;
+                return VirtualM.E3_CALC_ERROR;
+            }
+
+            // Get the point Parameter
+            double lLookUpParameter = double.NaN;
+            for (int i = 0; i < Nominals.Shape.Count; i++)
+            {
+                if (Nominals.Shape.Points[i].OriginalIndex == AOutlinePointIndex.ToString() ||
+                     Nominals.Shape.Points[i].OriginalIndex2 == AOutlinePointIndex.ToString())
+                {
+                    lLookUpParameter = Nominals.Shape.Parameter(i);
+
+                    if (lAngularDirectionMidPitch > 0.0 && lLookUpParameter < 0.5 * Nominals.Shape.SplineParameterEnd) lLookUpParameter += Nominals.Shape.SplineParameterEnd;
+                    if (lAngularDirectionMidPitch < 0.0 && lLookUpParameter > 0.5 * Nominals.Shape.SplineParameterEnd) lLookUpParameter -= Nominals.Shape.SplineParameterEnd;
+
+                    lLookUpParameter += ACounting * Nominals.Shape.SplineParameterEnd;
+                    break;
+                }
+            }
+
+            // used spline parameter range (one tooth)
+            var lSplineParameterEnd = Nominals.Zz * Nominals.Shape.SplineParameterEnd;
+
+            if (!lLookUpParameter.IsNaN())
+            {
+                // Get the closest point respecting the spline parameter
+
+                var lPointResult = from item in _Points
+                                   where !item.Status.TestOneFlag(StatusMask.STATUS_MASK_MASK_FLAG | StatusMask.NOT_ON_SURFACE) &&
+                                         Nominals.CalculateCountingIndex(item.XYZ.PolarAngle - lAngularDirectionMidPitch, item.XYZ.Z) == ACounting
+                                   select item;
+
+                if (lPointResult.Count() > 0)
+                {
+                    // get the point with the smallest parameter distance
+                    var lFoundPoint = lPointResult.First();
+                    var lDistSq = Math.Abs(lFoundPoint.CurveLengthPos - lLookUpParameter);
+
+                    foreach (var pt in lPointResult)
+                    {
+                        var lTestValue = pt.CurveLengthPos - lLookUpParameter;
+                        if (lTestValue > 0.5 * lSplineParameterEnd)
+                        {
+                            lTestValue -= lSplineParameterEnd;
+                        }
+                        if (lTestValue < -0.5 * lSplineParameterEnd)
+                        {
+                            lTestValue += lSplineParameterEnd;
+                        }
+
+                        if (Math.Abs(lTestValue) < lDistSq)
+                        {
+                            lFoundPoint = pt;
+                            lDistSq = Math.Abs(lTestValue);
+                        }
+                    }
+
+                    // create result point set
+                    lPointSet.AddPoint(new TMeasuringPoint(lFoundPoint.XYZ, lFoundPoint.TasterRadius));
+                }
+            }
+            else
+            {
+                Workpiece.Logger?.Error($"Collect circle points - Cannot find outline point index: {AOutlinePointIndex}  {{16B34EEC-77D0-4CA9-9DC0-9A35E4305B37}}");
+                AReadMeasuringPointsNX = null;
+                return VirtualM.E3_CALC_ERROR;
+            }
+
+            AReadMeasuringPointsNX = lPointSet;
+
+            return VirtualM.E0_NO_ERROR;
+        }
+        #endregion
+
+        #region IDistancedObject Member
+        double IDistancedObject.Dist(IDistancedObject AOtherObject)
+        {
+            if (AOtherObject is TRotorTransverseSection lDstObj)
+            {
+                return Math.Abs(Z00 - lDstObj.Z00);
+            }
+
+            return double.NaN;
+        }
+        #endregion
+
+        /// <summary>
+        /// Creates a copy of this section
+        /// </summary>
+        /// <returns></returns>
+        public IObjectNX CopyObject()
+        {
+            return new TRotorTransverseSection(this);
+        }
+    }
+}

@@ -1,0 +1,30 @@
+using Zenlelio.DortaRa.InvoluteNX.Common;
+using Zenlelio.DortaRa.InvoluteNX.Common.Kernel;
+using Zenlelio.DortaRa.InvoluteNX.Common.StatusExt;
+using Zenlelio.DortaRa.InvoluteNX.Kernel.Common;
+using MSXML2;
+
+namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
+{
+    /// <summary>
+    /// Collects some basic functionalities of concrete bevel feature evaluations
+    /// </summary>
+    public class TBevelFlank : TCommonPointResultsObject
+    {
+
+        protected override WorkpieceResult DoInit_ReadEvaluationInfo()
+        {
+            WorkpieceResult done;
+            if ((done = base.DoInit_ReadEvaluationInfo()).IsNotOK())
+                return done;
+            _Ranges.Clear();
+            DOMDocumentExtension.GetNodeExt(EvaluationNode, "ranges", false, false);
+            return WorkpieceResult.OK;
+        }
+
+        protected override WorkpieceResult DoBasicEvaluation(EvaluationStage AEvaluationStage)
+        {
+            return WorkpieceResult.OK;
+        }
+    }
+}

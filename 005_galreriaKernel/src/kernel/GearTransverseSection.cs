@@ -1,0 +1,402 @@
+using System;
+using System.Linq;
+using Zenlelio.DortaRa.InvoluteNX.Common;
+using Zenlelio.DortaRa.InvoluteNX.Common.Kernel;
+using Zenlelio.DortaRa.InvoluteNX.Kernel.Common;
+using Zenlelio.DortaRa.InvoluteNX.Kernel.Equipment;
+using Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer;
+using MSXML2;
+using Zenlelio.DortaRa.InvoluteNX.Common.Log;
+
+using static Zenlelio.DortaRa.InvoluteNX.Common.TPointStatus;
+using static Zenlelio.DortaRa.InvoluteNX.Common.CommonMath;
+using static Zenlelio.DortaRa.InvoluteNX.Common.InternalExternalExtension;
+using static Zenlelio.DortaRa.InvoluteNX.Common.CountingTypeExtension;
+using static Zenlelio.DortaRa.InvoluteNX.Common.ValueOrNaNExtension;
+using static Zenlelio.DortaRa.InvoluteNX.Kernel.Common.TMeasuringPointStatus;
+using static Zenlelio.DortaRa.InvoluteNX.Kernel.Equipment.TGaugePointStatus;
+using static System.Math;
+
+namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
+{
+    public class TGearTransverseSection : TCommonRootPointResultsObject<TGaugePointResult>, IGetFlankPoints, IGetCirclePoints
+    {
+        protected WorkpieceResult EnumeratePoints(double APhi0 = Double.NaN)
+        {
+            double LPhi0 = Nominals.Phi0;
+            if (!IsNaN(APhi0))
+            {
+                LPhi0 = APhi0;
+            }
+            if (IsNaN(LPhi0)) return WorkpieceResult.NotAssessable;
+
+            foreach (TGaugePointResult point in _Points)
+            {
+                point.ToothIndex = Nominals.CalculateCountingIndex(point.XYZ.PolarAngle, point.XYZ[2]);
+                if (NormalizeAngle(CountingAngle(point.XYZ) - (Nominals.Phi0 + point.ToothIndex * Nominals.AngularDirection * Nominals.Pitch), true) * Nominals.InternalExternal.AsDouble() * Nominals.TeethCountingGaps.AsDouble() < 0)
+                {
+                    point.FlankDirection = TFlankDirection.Left;
+                }
+                else
+                {
+                    point.FlankDirection = TFlankDirection.Right;
+                }
+            }
+            return WorkpieceResult.OK;
+        }
+        protected double CountingAngle(TVector3D point)
+        {
+            return point.PolarAngle - Tan(Nominals.Betabn) * point[2] / Nominals.Rb;
+        }
+        protected override WorkpieceResult DoCopyPoints(ITransformation ATransformation)
+        {
+            WorkpieceResult LWorkpieceResult;
+            if ((LWorkpieceResult = base.DoCopyPoints(ATransformation)).IsNotOK()) return LWorkpieceResult;
+            return WorkpieceResult.OK;
+        }
+        protected override WorkpieceResult DoBasicEvaluation(EvaluationStage AEvaluationStage)
+        {
+            double LBetabn, LBetab;
+            TInterval LSectionAngle;
+
+            if (MeasuringPoints.Count > 0)
+            {
+                _Points = MeasuringPoints.Select(item => new TGaugePointResult(new TInvolutePointResult(item), -1, TFlankDirection.Left)).ToArray();
+                FlankDiameterInterval = new TInterval(2 * Nominals.RootRadius, 2 * Nominals.TipRadius);
+                FlankDiameterInterval.Normalize();
+                // lt. ASME BS B1.19 section 9.2.3.6
+                // Identify the maximum diameter of all stored gear tooth profiles. The tip diameter DT is this value.
+                double r_tip = _Points.Max(item => item.XYZ.Radius);
+                double LTipDiameter = 2 * r_tip;
+                TGaugePointResult point_tip = _Points.Find(item => item.XYZ.Radius == r_tip);
+                // Identify the minimum diameter of all stored gear tooth profiles.
+                double LRootDiameter = 2 * _Points.Min(item => item.XYZ.Radius);
+                // Identify the minimum stored profile diameter for each pitch interval in the left-right pattern.That is the form diameter for that pitch interval.
+
+                // Identify the boundaries of each pitch interval.
+                int LDiameterArraySize = (int)Floor(Nominals.Zz);
+                double[] ArrayMin=new double[LDiameterArraySize];
+                double[] ArrayMax = new double[LDiameterArraySize];
+                foreach (var item in _Points) // calcualte all polar angles once to void lots of overhead arctan(y/x)
+                {
+                    item.F = item.XYZ.PolarAngle;
+                }
+                // Identify the maximum form diameter of all of the pitch interval form-diameter patterns. That is the form diameter at that pitch interval.
+                // Identify the minimum diameter of all of the pitch interval form-diameter patterns.
+                for (int LPitchIndex = 0; LPitchIndex < LDiameterArraySize; LPitchIndex++)
+                {
+                    var pitch_interval_lower_limit = point_tip.XYZ.PolarAngle - 0.5 * Nominals.Pitch + LPitchIndex * Nominals.Pitch;
+                    var pitch_interval_upper_limit = point_tip.XYZ.PolarAngle + 0.5 * Nominals.Pitch + LPitchIndex * Nominals.Pitch;
+                    var pitch_interval_lower_limit_shift = new TInterval(pitch_interval_lower_limit, pitch_interval_upper_limit).Shift(0.5 * Nominals.Pitch);
+                    ArrayMin[LPitchIndex] = Double.PositiveInfinity;
+                    ArrayMax[LPitchIndex] = Double.NegativeInfinity;
+                    for (int LPointIndex = 0; LPointIndex < _Points.Length; LPointIndex++)
+                    {
+                        double u_refPoint = Normalize2FirstValue(_Points[LPointIndex].F, 2 * PI, pitch_interval_upper_limit);
+                        if (u_refPoint.IsInInterval(new TInterval(pitch_interval_lower_limit, pitch_interval_upper_limit)))
+                        {
+                            if (_Points[LPointIndex].XYZ.Radius > ArrayMax[LPitchIndex])
+                            {
+                                ArrayMax[LPitchIndex] = _Points[LPointIndex].XYZ.Radius;
+                            }
+                        }
+                        if (u_refPoint.IsInInterval(pitch_interval_lower_limit_shift))
+                        {
+                            if (_Points[LPointIndex].XYZ.Radius < ArrayMin[LPitchIndex])
+                            {
+                                ArrayMin[LPitchIndex] = _Points[LPointIndex].XYZ.Radius;
+                            }
+                        }
+                    }
+                }
+                // flank interval:
+                //     Identify the minimum of the maximum form diameters. That is the tip diameter DiTip.
+                //     Identify the maximum of the minimum form diameters. That is the root diameter.
+                for (int pitch = 0; pitch < LDiameterArraySize; pitch++)
+                {
+                    if (!IsInfinityOrNaN(ArrayMax[pitch]))
+                    {
+                        LTipDiameter = Min(LTipDiameter, 2 * ArrayMax[pitch]);
+                    }
+                    if (!IsInfinityOrNaN(ArrayMin[pitch]))
+                    {
+                        LRootDiameter = Max(LRootDiameter, 2 * ArrayMin[pitch]);
+                    }
+                }
+
+                FlankDiameterInterval.Start = Max(FlankDiameterInterval.Start, LRootDiameter);
+                FlankDiameterInterval.End = Min(FlankDiameterInterval.End, LTipDiameter);
+                FlankDiameterInterval.Spread(-0.1 * FlankDiameterInterval.Length);
+
+                foreach (var point in _Points)
+                {
+                    if (point.XYZ.Radius > 0.5 * FlankDiameterInterval.End)
+                    {
+                        point.ResetStatus(TooLarge | TipOverFlow);
+                    }
+                    if (point.XYZ.Radius < 0.5 * FlankDiameterInterval.Start)
+                    {
+                        point.ResetStatus(TooSmall | MinOverFlow);
+                    }
+                }
+                if (IsNaN(Nominals.Phi0))
+                {
+                    WorkpieceResult LWorkpieceResult = DeterminePhi0();
+                    if (LWorkpieceResult != WorkpieceResult.OK)
+                    {
+                        return LWorkpieceResult;
+                    }
+                }
+
+                if (EnumeratePoints().IsNotOK())
+                {
+                    return WorkpieceResult.NotAssessable;
+                }
+                {
+                    int lcount = _Points.Where(item => ! item.Status.TestOneFlag(TGaugePointStatus.Discarded| TMeasuringPointStatus.MeasuringPointDiscarded)).Count();
+                    // adding Logging Hint
+                    Workpiece.Logger?.Info(lcount.ToString() + " Flankenpunkte zur Einpassung");
+                }
+            }
+
+            LBetabn = Nominals.Rb;
+            LBetab = Nominals.Betabn;
+            LSectionAngle = TInterval.Infinity; // open interval
+            GaugeFitMode = TGaugeFit.OrientationMode | TGaugeFit.PosTangOff;
+            GaugeFitOptions = TGaugeFitOption.IncludeTasterDiameters | TGaugeFitOption.IncludeDecenter;
+            double LPhi0;
+            double LToothAngle;
+            TVector3D LVector3D;
+            if (KernelMath2.PassVerzahnung(ref _Points, FlankDiameterInterval, LSectionAngle, GaugeFitMode, GaugeFitOptions, Nominals, out LBetabn, out LBetab, out LPhi0, out LToothAngle, out LVector3D, out _) is TErrorInfo LErrorInfo)
+            {
+                Workpiece.Logger?.Error(LErrorInfo.Message + " GUID: " + LErrorInfo.GUID);
+                return LErrorInfo.WorkpieceResult;
+            }
+            if (EnumeratePoints(LPhi0).IsNotOK())
+            {
+                return WorkpieceResult.NotAssessable;
+            }
+            for (int n = 0; n < _Points.Length; n++)
+            {
+                _Points[n].ResetStatus(TMeasuringPointStatus.MeasuringPointOK);
+            }
+
+            if (KernelMath2.PassVerzahnung(ref _Points, FlankDiameterInterval, LSectionAngle, GaugeFitMode, GaugeFitOptions, Nominals, out LBetabn, out LBetab, out LPhi0, out LToothAngle, out LVector3D, out _) is TErrorInfo LErrorInfo2)
+            {
+                return LErrorInfo2.WorkpieceResult;
+            }
+            else
+            {
+                ToothAngle = LToothAngle;
+                Phi0 = LPhi0;
+                ResultsNode.SetValue("phi0", LPhi0);
+                ResultsNode.SetValue("tooth_angle", ToothAngle);
+                return WorkpieceResult.OK;
+            }
+        }
+
+        // We determine phi0 from the estimated tip and root circle.
+        // We look for the center of the gap between root of the left and right flank
+        // and the tip of the left and right flank.
+        protected WorkpieceResult DeterminePhi0()
+        {
+            int LLastLeftFlankIndex = _Points.IndexOf(item => item.Status.TestOneFlag(MeasuringPointOnLeftFlank));
+            int LLastRightFlankIndex = _Points.IndexOf(item => item.Status.TestOneFlag(MeasuringPointOnRightFlank));
+            if (LLastLeftFlankIndex == LLastRightFlankIndex
+                || LLastLeftFlankIndex == -1 || LLastRightFlankIndex == -1) return WorkpieceResult.NotAssessable;
+
+            if (LLastLeftFlankIndex < LLastRightFlankIndex)
+            {
+                for (int i = LLastLeftFlankIndex; i < _Points.Length; i++)
+                {
+                    if (!_Points[i].Status.TestOneFlag(MeasuringPointOnLeftFlank)) break;
+                    LLastLeftFlankIndex = i;
+                }
+            }
+            else
+            {
+                for (int i = LLastRightFlankIndex; i < _Points.Length; i++)
+                {
+                    if (!_Points[i].Status.TestOneFlag(MeasuringPointOnRightFlank)) break;
+                    LLastRightFlankIndex = i;
+                }
+            }
+
+            // search for the closet neighbourness of (dLowerLevel + dUpperLevel) * 0.5
+            double LReferenceDiameter = FlankDiameterInterval.Mean * 0.5;
+            int LReferenceIndex = -1;
+            double LdeltaRofR = Double.PositiveInfinity;
+
+            for (int i = Min(LLastLeftFlankIndex, LLastRightFlankIndex) + 1; i < Max(LLastLeftFlankIndex, LLastRightFlankIndex); i++)
+            {
+                if (Abs(_Points[i].XYZ.Radius - LReferenceDiameter) < LdeltaRofR)
+                {
+                    LReferenceIndex = i;
+                    LdeltaRofR = Abs(_Points[i].XYZ.Radius - LReferenceDiameter);
+                }
+            }
+            if (LReferenceIndex == -1) return WorkpieceResult.NotAssessable;
+            double offsetangle = CountingAngle(_Points[LReferenceIndex].XYZ);
+
+            // LDiameterArraySize is the smallest integer not smaller than Nominals.Zz,
+            // so that gears with a non-integer number of teeth are indexed correctly.
+            //   e.g: Zz = 48.0 => LDiameterArraySize = 48 
+            //   e.g: Zz = 48.9 => LDiameterArraySize = 49
+
+            int LDiameterArraySize = RoundUp(Nominals.Zz);
+            double[] LMax = new double[LDiameterArraySize];
+            double[] LMin = new double[LDiameterArraySize];
+            double delta_left = 0, delta_right = 0;
+            // Identify the maximum form diameter in each pitch interval.
+            for (int LIndex = 0; LIndex < LDiameterArraySize; LIndex++)
+            {
+                double limit = offsetangle + LIndex * Nominals.Pitch;
+                var itemsLeft = _Points.Where(item => item.Status.TestOneFlag(MeasuringPointOnLeftFlank) &&
+                                       NormalizeAngle(CountingAngle(item.XYZ), limit) >= limit
+                                    && NormalizeAngle(CountingAngle(item.XYZ), limit) < limit + Nominals.Pitch);
+                if (itemsLeft.Count() == 0)
+                {
+                    LMax[LIndex] = Double.NaN;
+                }
+                else
+                {
+                    LMax[LIndex] = (NormalizeAngle(itemsLeft.Max(item => CountingAngle(item.XYZ)), limit) + NormalizeAngle(itemsLeft.Min(item => CountingAngle(item.XYZ)), limit)) * 0.5;
+                    delta_left = Abs(NormalizeAngle(itemsLeft.Max(item => CountingAngle(item.XYZ)), limit) - NormalizeAngle(itemsLeft.Min(item => CountingAngle(item.XYZ)), limit));
+                }
+
+                var itemsRight = _Points.Where(item => item.Status.TestOneFlag(MeasuringPointOnRightFlank) &&
+                                       NormalizeAngle(CountingAngle(item.XYZ), limit) >= limit
+                                    && NormalizeAngle(CountingAngle(item.XYZ), limit) < limit + Nominals.Pitch);
+                if (itemsRight.Count() == 0)
+                {
+                    LMin[LIndex] = Double.NaN;
+                }
+                else
+                {
+                    LMin[LIndex] = (NormalizeAngle(itemsRight.Max(item => CountingAngle(item.XYZ)), limit)
+                        + NormalizeAngle(itemsRight.Min(item => CountingAngle(item.XYZ)), limit)) * 0.5;
+                    delta_right = Abs(NormalizeAngle(itemsRight.Max(item => CountingAngle(item.XYZ)), limit) - NormalizeAngle(itemsRight.Min(item => CountingAngle(item.XYZ)), limit));
+                }
+            }
+
+            // determine the average left and right pitches in relation to the index where we measured
+            var LAverageLeft = LMax.Sum(item => IsDoubleFinite(item) ? Normalize2FirstValue(item, Nominals.Pitch, offsetangle) : 0) / LMax.Count(item => IsDoubleFinite(item));
+            var LAverageRight = LMin.Sum(item => IsDoubleFinite(item) ? Normalize2FirstValue(item, Nominals.Pitch, offsetangle) : 0) / LMin.Count(item => IsDoubleFinite(item));
+
+            if (delta_left > delta_right)
+            {
+                LAverageLeft = LAverageLeft > LAverageRight ? LAverageRight + Nominals.Pitch * 0.5 : LAverageRight - Nominals.Pitch * 0.5;
+            }
+            else
+            {
+                LAverageRight = LAverageLeft < LAverageRight ? LAverageLeft + Nominals.Pitch * 0.5 : LAverageLeft - Nominals.Pitch * 0.5;
+            }
+
+            if (Nominals.InternalExternal == TInternalExternal.Gear ^ Nominals.TeethCountingGaps == TCountingType.Gaps)
+            {
+                Nominals.Phi0 = LAverageLeft;
+            }
+            else
+            {
+                Nominals.Phi0 = LAverageRight;
+            }
+            return WorkpieceResult.OK;
+        }
+
+        CommonResult IGetFlankPoints.GetFlankPoints(int ACounting, TFlankDirection AFlankDirection, out IPointResultsNX ACollectPointsNX, TInterval ADiameterRange, TInterval AHeightRange)
+        {
+            TGaugePointResult[] LGaugePointResult = _Points.Where(item => item.FlankDirection == AFlankDirection && item.ToothIndex + 1 == ACounting).ToArray();
+
+            ACollectPointsNX = null;
+            if (_Points == null || _Points.Count() == 0)
+            {
+                return CommonResult.MeasuringPointsNothingRead;
+            }
+
+            double LBetabn = Nominals.Rb;
+            double LBetab = Nominals.Betabn;
+            double LSectionAngle = Double.NaN; // section angle == Null (solve at the end no not change evolution)
+            TInterval ADiameterIntervalToFit = new TInterval((Nominals.TipRadius + Nominals.RootRadius) * 0.5);
+            ADiameterIntervalToFit.Spread(0.75 * Nominals.Mn / Cos(Nominals.Beta0n));
+
+            if (LGaugePointResult.Count() > 0)
+            {
+                IInvolutePointResult[] _Points_copy = LGaugePointResult;
+                if (KernelMath2.EvolventenFlaeche2002(_Points_copy, ADiameterIntervalToFit, AHeightRange, EvalMode.UnknownRange, AFlankDirection, Nominals.InternalExternal, Nominals.NominalOrientation, ref LBetabn, ref LBetab, ref LSectionAngle).IsNotOK())
+                {
+                    Workpiece.Logger?.Error("pre-evaluation of profile points failed {AF0CE186-B227-49C1-B41E-CDB9FDCE7D08}");
+                }
+                ACollectPointsNX = LGaugePointResult.GetPoints(ADiameterRange, AHeightRange);
+            }
+            return CommonResult.OK;
+        }
+
+        CommonResult IGetCirclePoints.GetPoints(int ACounting, TCircleLocation ACirclePosition, out IReadMeasuringPointsNX AReadMeasuringPointsNX)
+        {
+            TMeasuringPointSet LReadMeasuringPointsNX = new TMeasuringPointSet();
+            double LPhi = Nominals.Phi0;
+
+            if (ACirclePosition == TCircleLocation.Tip ^ Nominals.TeethCountingGaps == TCountingType.Teeth)
+            {
+                LPhi += Nominals.AngularDirection * Nominals.Pitch * 0.5;
+            }
+            LPhi += Nominals.AngularDirection * Nominals.Pitch * ACounting;
+            double LPitchBound = Nominals.Pitch * 0.5;
+            if (ACirclePosition == TCircleLocation.Tip ^ Nominals.InternalExternal == TInternalExternal.InternalGear)
+            {
+                TGaugePointResult LReferencePoint = null;
+                double r = Double.PositiveInfinity;
+                for (int i = 0; i < _Points.Length; i++)
+                {
+                    double u_ref = NormalizeAngle(CountingAngle(_Points[i].XYZ), LPhi);
+                    if (u_ref >= LPhi - LPitchBound && u_ref < LPhi + LPitchBound)
+                    {
+                        if (LReferencePoint == null)
+                        {
+                            LReferencePoint = _Points[i];
+                            r = LReferencePoint.XYZ.Radius;
+                        }
+                        if (_Points[i].XYZ.Radius > r)
+                        {
+                            LReferencePoint = _Points[i];
+                            r = _Points[i].XYZ.Radius;
+                        }
+                    }
+                }
+                if (LReferencePoint != null)
+                {
+                    LReadMeasuringPointsNX.AddPoint(new TMeasuringPoint(LReferencePoint.XYZ, LReferencePoint.TasterRadius, TMeasuringPointStatus.MeasuringPointOK));
+                }
+            }
+            else
+            {
+                // Punkt auf kleinstem Durchmesser
+                TGaugePointResult LReferencePoint = null;
+                double r = Double.PositiveInfinity;
+                for (int i = 0; i < _Points.Length; i++)
+                {
+                    double u_ref = NormalizeAngle(CountingAngle(_Points[i].XYZ), LPhi);
+                    if (u_ref >= LPhi - LPitchBound && u_ref < LPhi + LPitchBound)
+                    {
+                        if (LReferencePoint == null)
+                        {
+                            LReferencePoint = _Points[i];
+                            r = LReferencePoint.XYZ.Radius;
+                        }
+                        if (_Points[i].XYZ.Radius < r)
+                        {
+                            LReferencePoint = _Points[i];
+                            r = _Points[i].XYZ.Radius;
+                        }
+                    }
+                }
+                if (LReferencePoint != null)
+                {
+                    LReadMeasuringPointsNX.AddPoint(new TMeasuringPoint(LReferencePoint.XYZ, LReferencePoint.TasterRadius, TMeasuringPointStatus.MeasuringPointOK));
+                }
+            }
+            AReadMeasuringPointsNX = LReadMeasuringPointsNX;
+            return CommonResult.OK;
+        }
+    }
+}

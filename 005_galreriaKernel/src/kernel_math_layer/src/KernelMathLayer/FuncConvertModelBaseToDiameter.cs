@@ -1,0 +1,4 @@
+namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
+{
+    public delegate double FuncConvertModelBaseToDiameter(double ADiameter); // with MB ~ 2*R_Kopf
+}

@@ -1,0 +1,7 @@
+namespace Zenlelio.DortaRa.InvoluteNX.Common
+{
+  public interface INamedService : IService
+  {
+    string Name { get; }
+  }
+}

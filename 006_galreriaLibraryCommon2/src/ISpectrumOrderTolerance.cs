@@ -1,0 +1,7 @@
+namespace Zenlelio.DortaRa.InvoluteNX.Common
+{
+  public interface ISpectrumOrderTolerance
+  {
+    double this[int AOrderIndex] { get; }
+  }
+}

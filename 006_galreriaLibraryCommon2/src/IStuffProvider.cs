@@ -1,0 +1,7 @@
+namespace Zenlelio.DortaRa.InvoluteNX.Common
+{
+  public interface IStuffProvider
+  {
+    T GetService<T>(string AIdentifier) where T : class;
+  }
+}

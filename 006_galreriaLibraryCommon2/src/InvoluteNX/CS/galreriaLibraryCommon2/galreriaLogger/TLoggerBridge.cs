@@ -1,0 +1,28 @@
+namespace Zenlelio.DortaRa.InvoluteNX.Common.Logger
+    {
+    public class TLoggerBridge : ILoggerNX
+        {
+        public ILoggerNX BaseLogger { get; set; }
+
+        public LoggerPriority Priority => this.BaseLogger?.Priority ?? LoggerPriority.Off;
+
+        public TLoggerBridge (ILoggerNX ABaseLogger)
+            {
+            this.BaseLogger = ABaseLogger;
+            }
+
+        public void Debug (string AText) => this.BaseLogger?.Debug (AText);
+
+        public void Error (string AText) => this.BaseLogger?.Error (AText);
+
+        public void Fatal (string AText) => this.BaseLogger?.Fatal (AText);
+
+        public void Info (string AText) => this.BaseLogger?.Info (AText);
+
+        public ILoggerNX MakeContext (string ATitle) => this.BaseLogger?.MakeContext (ATitle);
+
+        public void System (string AText) => this.BaseLogger?.System (AText);
+
+        public void Warn (string AText) => this.BaseLogger?.Warn (AText);
+        }
+    }

@@ -1,0 +1,3 @@
+namespace Zenlelio.DortaRa.InvoluteNX.Common
+{
+}

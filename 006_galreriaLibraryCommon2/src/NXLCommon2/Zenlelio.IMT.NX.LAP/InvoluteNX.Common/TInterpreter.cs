@@ -1,0 +1,8 @@
+using Zenlelio.IMT.InvoluteNX.Interfaces.Common;
+
+namespace Zenlelio.DortaRa.InvoluteNX.Common
+{
+    public sealed partial class TInterpreter : IInterpreter
+    {
+    }
+}

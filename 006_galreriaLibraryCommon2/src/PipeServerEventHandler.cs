@@ -1,0 +1,4 @@
+namespace Zenlelio.DortaRa.InvoluteNX.Common
+{
+  public delegate void PipeServerEventHandler(string AMessage);
+}

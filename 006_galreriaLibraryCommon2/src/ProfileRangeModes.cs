@@ -1,0 +1,8 @@
+namespace Zenlelio.DortaRa.InvoluteNX.Common
+{
+  public enum ProfileRangeModes
+  {
+    Diameter = 841,
+    Length = 842
+  }
+}

@@ -1,0 +1,9 @@
+namespace Zenlelio.DortaRa.InvoluteNX.Common
+{
+  public enum TDeviationDirection : uint
+  {
+    Axial = 0,
+    Normal = 1,
+    Transverse = 2
+  }
+}

@@ -1,0 +1,8 @@
+namespace Zenlelio.DortaRa.InvoluteNX.Common
+{
+  public enum TFlankDirection
+  {
+    Right = -1,
+    Left = 1
+  }
+}

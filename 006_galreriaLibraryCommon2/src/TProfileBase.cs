@@ -1,0 +1,11 @@
+namespace Zenlelio.DortaRa.InvoluteNX.Common
+{
+  public enum TProfileBase
+  {
+    None,
+    Radius,
+    Diameter,
+    AngularPosition,
+    WorkingLength
+  }
+}

@@ -1,0 +1,9 @@
+namespace Zenlelio.DortaRa.InvoluteNX.Common
+{
+  public enum TReliefMode
+  {
+    Regression,
+    SlopeAjar,
+    LastMeasuringpoint
+  }
+}

@@ -1,0 +1,13 @@
+using System;
+
+namespace Zenlelio.DortaRa.InvoluteNX.XXXCommon
+{
+	public interface IFormatter
+	{
+		event EventHandler Update;
+
+		String Format(Object AParam);
+
+		String Format(Object AParam, Boolean AEditMode);
+	}
+}

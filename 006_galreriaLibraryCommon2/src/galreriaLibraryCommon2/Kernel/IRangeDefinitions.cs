@@ -1,0 +1,7 @@
+namespace Zenlelio.DortaRa.InvoluteNX.Common.Kernel
+{
+	public interface IRangeDefinitions
+	{
+		bool ReadRanges(MSXML2.IXMLDOMNode AEvaluationNode);
+	}
+}

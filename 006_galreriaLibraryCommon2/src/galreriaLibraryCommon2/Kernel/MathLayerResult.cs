@@ -1,0 +1,9 @@
+namespace Zenlelio.DortaRa.InvoluteNX.Common.Kernel
+{
+	public enum MathLayerResultStatus
+	{
+		Info,
+		Warning,
+		Error
+	}
+}

@@ -1,0 +1,18 @@
+using System;
+using System.Globalization;
+
+namespace Zenlelio.DortaRa.InvoluteNX.Common.ZenDocument
+{
+    public static class ZenAttributeExtensions
+    {
+        public static string ContentToString(this TZenAttribute AAttribute)
+        {
+            if (AAttribute.Content is string) return $@"'{AAttribute.Content}'";
+            if (AAttribute.Content is null) return "null";
+            if (AAttribute.Content is int) return Convert.ToString(AAttribute.Content, CultureInfo.InvariantCulture);
+            if (AAttribute.Content is long) return Convert.ToString(AAttribute.Content, CultureInfo.InvariantCulture);
+            if (AAttribute.Content is double) return Convert.ToString(AAttribute.Content, CultureInfo.InvariantCulture);
+            throw new Exception("Invalid ZEN-Type {ECE0FEA7-C332-4FBB-8C58-63117B168B26}");
+        }
+    }
+}
