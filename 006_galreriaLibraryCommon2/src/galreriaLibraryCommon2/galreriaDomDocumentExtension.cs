@@ -58,11 +58,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 						break;
 					case DOMNodeType.NODE_TEXT:
 						DestNode = doc?.CreateNode(System.Xml.XmlNodeType.Text, ASourceNode.nodeName, null);
-						DestNode.Value = ASourceNode.nodeTypedValue;
+						DestNode.Value = ASourceNode.nodeTypedValue as string;
 						break;
 					case DOMNodeType.NODE_COMMENT:
 						DestNode = doc?.CreateNode(System.Xml.XmlNodeType.Comment, ASourceNode.nodeName, null);
-						DestNode.Value = ASourceNode.nodeTypedValue;
+						DestNode.Value = ASourceNode.nodeTypedValue as string;
 						break;
 					default:
 						//Schema Unknown

@@ -1,12 +1,9 @@
 using System.Collections;
-using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace MSXML2;
 
-[DefaultMember("item")]
-[TypeIdentifier]
 [Guid("2933BF83-7B36-11D2-B20E-00C04F983E60")]
 [ComImport]
 public interface IXMLDOMNamedNodeMap : IEnumerable
@@ -18,4 +15,20 @@ public interface IXMLDOMNamedNodeMap : IEnumerable
     [MethodImpl(MethodImplOptions.InternalCall)]
     [DispId(-4)]
     new IEnumerator GetEnumerator();
+
+    [DispId(0)]
+    [IndexerName("item")]
+    IXMLDOMNode this[[In] int index] { get; }
+
+    [DispId(83)]
+    IXMLDOMNode getNamedItem([In] string name);
+
+    [DispId(86)]
+    IXMLDOMNode removeNamedItem([In] string name);
+
+    [DispId(87)]
+    IXMLDOMNode getQualifiedItem([In] string baseName, [In] string namespaceURI);
+
+    [DispId(88)]
+    IXMLDOMNode removeQualifiedItem([In] string baseName, [In] string namespaceURI);
 }

@@ -99,7 +99,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         protected override IXMLDOMDocument3 DoMakeDatastore()
         {
             //create new datastore
-            DOMDocument60 lInterfaceData = (DOMDocument60)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("88D96A05-F192-11D4-A65F-0040963251E5")));
+            DOMDocument60 lInterfaceData = new DOMDocument60();
 
             IXMLDOMNode lTmpNode;
 

@@ -7,7 +7,7 @@ namespace MSXML2
 
     [ComImport()]
     [Guid("2933BF96-7B36-11D2-B20E-00C04F983E60")]
-    public interface IXMLDOMDocument3 : IXMLDOMDocument2
+    public partial interface IXMLDOMDocument3 : IXMLDOMDocument2
     {
         // Gets or sets the root element of the document.
         [DispId(40)]
@@ -143,6 +143,10 @@ namespace MSXML2
             [In()]
             [MarshalAsAttribute(UnmanagedType.BStr)]
             string name);
+
+        // Gets the attribute node of the given name.
+        [DispId(102)]
+        IXMLDOMAttribute getAttributeNode([In()] string name);
 
         // Adds a new attribute node to the attributes collection on an element.
         [return: MarshalAsAttribute(UnmanagedType.Interface)]
@@ -378,4 +382,32 @@ namespace MSXML2
         [return: System.Runtime.InteropServices.MarshalAs(UnmanagedType.CustomMarshaler, MarshalType="System.Runtime.InteropServices.CustomMarshalers.EnumeratorToEnumVariantMarshaler, CustomMarshalers, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")]
         new System.Collections.IEnumerator GetEnumerator();
     }
+
+    // Represents the top level of the XML source.
+    [ComImport()]
+    [Guid("2933BF81-7B36-11D2-B20E-00C04F983E60")]
+    public interface IXMLDOMDocument : IXMLDOMNode
+    {
+        // Gets or sets the root element of the document.
+        [DispId(38)]
+        IXMLDOMElement documentElement { get; set; }
+
+        // Creates a node of the given type, name and namespace.
+        [DispId(54)]
+        IXMLDOMNode createNode([In()] object type, [In()] string name, [In()] string namespaceURI);
+    }
+
+    [ComImport()]
+    [Guid("2933BF95-7B36-11D2-B20E-00C04F983E60")]
+    public interface IXMLDOMDocument2 : IXMLDOMDocument
+    {
+    }
+
+    // Represents a processing instruction.
+    [ComImport()]
+    [Guid("2933BF89-7B36-11D2-B20E-00C04F983E60")]
+    public interface IXMLDOMProcessingInstruction : IXMLDOMNode
+    {
+    }
+
 }

@@ -75,7 +75,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 
     protected override MSXML2.IXMLDOMDocument3 DoMakeDatastore()
     {
-      var res = (MSXML2.DOMDocument60) Activator.CreateInstance( Marshal.GetTypeFromCLSID( new Guid( "88D96A05-F192-11D4-A65F-0040963251E5" ) ) );
+      var res = new MSXML2.DOMDocument60();
       res.AddElement( "operation_interface_format", null );
       return res;
     }

@@ -26,7 +26,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
       _Logger = ALogger;
       if( _Callback == null )
         throw new ArgumentNullException( "callback should not be null {551B97F0-07F1-4110-B877-D7116DD6111E}" );
-      _CallbackDoc = (MSXML2.FreeThreadedDOMDocument60) Activator.CreateInstance( Marshal.GetTypeFromCLSID( new Guid( "88D96A06-F192-11D4-A65F-0040963251E5" ) ) );
+      _CallbackDoc = new MSXML2.FreeThreadedDOMDocument60();
       _CurrentInfoNode = _CallbackDoc.AddElement( "callback_information", null );
       _LastNotifyCode = CallbackCodeNX.Continue;
       _Progress = 0;
