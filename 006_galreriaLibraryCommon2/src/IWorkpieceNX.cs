@@ -8,29 +8,6 @@ using MSXML2;
 namespace Zenlelio.DortaRa.InvoluteNX.Common
 {
     // ========================================================================
-    // Documentation WorkpieceResult_e
-    // List of possible results of IKWorkpieceNX methods
-    // ========================================================================
-    /// <summary>
-    /// List of possible results of IKWorkpieceNX methods
-    /// </summary>
-    [Guid("15AA3E34-D8F8-4A37-A13B-DD7620B36737")]
-    [ComVisible(true)]
-    public enum WorkpieceResult : uint
-    {
-        NoError = 0x00000000,
-
-        ObjectNotFound = 9,
-        InvalidNominalParameter = 16,
-        InvalidEvaluationInformation = 32,
-        EvaluationFailed = 48,
-        EvaluationCanceled = 4096,
-        NoLicence = 82,
-        DataAccessError = 256,
-        GeneralError = 0x0FFFFFFF,
-    }
-
-    // ========================================================================
     // Docu IWorkpieceNX
     // holds workpiece and provides main access to a Module
     // ========================================================================

@@ -62,7 +62,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
       if (string.IsNullOrEmpty(pathOnly) || string.IsNullOrEmpty(filenameOnly))
         return string.Empty;
 
-      var shell = (Shell32.Shell)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("13709620-C279-11CE-A49E-444553540000")));
+      var shell = new Shell32.Shell();
       Shell32.Folder folder = shell.NameSpace(pathOnly);
       if (folder == null)
         return string.Empty;
@@ -84,7 +84,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
       if (string.IsNullOrEmpty(pathOnly) || string.IsNullOrEmpty(filenameOnly))
         return false;
 
-      var shell = (Shell32.Shell)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("13709620-C279-11CE-A49E-444553540000")));
+      var shell = new Shell32.Shell();
       Shell32.Folder folder = shell.NameSpace(pathOnly);
       if (folder == null)
         return false;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Dynamic;
-using static Zenlelio.DortaRa.Shared.TCommon;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Common
 {

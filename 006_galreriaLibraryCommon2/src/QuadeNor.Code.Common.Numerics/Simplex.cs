@@ -1,5 +1,5 @@
 using System;
-using static Zenlelio.Pg.Metrology.Stars.Math.VectorFunctions;
+using JetBrains.Annotations;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Common.Numerics
 {

@@ -1,4 +1,4 @@
-using static Zenlelio.DortaRa.InvoluteNX.Common.Kernel.DOMDatastore;
+using static Zenlelio.DortaRa.InvoluteNX.Common.DOMDatastore;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Common.Kernel
 {
@@ -20,8 +20,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common.Kernel
             _D_RegressionInterval = null;
             _Z_RegressionInterval = null;
 
-            _D_RegressionInterval = Get_DiameterInterval(ARangeNode.GetNode("regression"), _D_RegressionInterval);
-            _Z_RegressionInterval = Get_HeightInterval(ARangeNode.GetNode("regression"), _Z_RegressionInterval);
+            _D_RegressionInterval = ARangeNode.GetNode("regression").Get_DiameterInterval(_D_RegressionInterval);
+            _Z_RegressionInterval = ARangeNode.GetNode("regression").Get_HeightInterval(_Z_RegressionInterval);
         }
 
         /// <summary>

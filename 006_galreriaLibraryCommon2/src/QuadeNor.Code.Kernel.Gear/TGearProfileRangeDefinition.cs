@@ -1,5 +1,4 @@
-using static Zenlelio.DortaRa.InvoluteNX.Common.Kernel.ProfileBaseExtension;
-using static Zenlelio.Pg.Metrology.Stars.Math.VectorFunctions;
+using static Zenlelio.DortaRa.InvoluteNX.Common.ProfileBaseExtension;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Common.Kernel
 {

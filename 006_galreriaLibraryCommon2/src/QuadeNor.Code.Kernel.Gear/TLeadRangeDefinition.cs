@@ -1,4 +1,4 @@
-using static Zenlelio.DortaRa.InvoluteNX.Common.Kernel.ProfileBaseExtension;
+using static Zenlelio.DortaRa.InvoluteNX.Common.ProfileBaseExtension;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Common.Kernel
 {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using static Zenlelio.Pg.Metrology.Stars.Math.VectorFunctions;
+using JetBrains.Annotations;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Common.Kernel
 {

@@ -1,4 +1,4 @@
-using static Zenlelio.Pg.Metrology.Stars.Math.VectorFunctions;
+using JetBrains.Annotations;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Common.Kernel
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Windows.Media.Media3D;
-using static Zenlelio.DortaRa.InvoluteNX.Common.GalreriaHelper;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Common
 {

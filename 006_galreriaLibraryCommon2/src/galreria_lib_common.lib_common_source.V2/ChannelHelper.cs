@@ -31,7 +31,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 				case ChannelResult.UnknownCommand:
 					ALogger.Warn(AMessage);
 					break;
-				case ChannelResult.GeneralError:
+				case ChannelResult.UndefinedError:
 					ALogger.Error(AMessage);
 					break;
 				default:

@@ -12,7 +12,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 		/// <returns>Status.</returns>
 		static public bool IsNotOK(this LicenceResult ALicenceCode)
 		{
-			return (ALicenceCode != LicenceResult.OK);
+			return (ALicenceCode != LicenceResult.NoError);
 		}
 	}
 

@@ -20,7 +20,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 		/// Debigging depth.
 		/// </summary>
 		public LoggerPriority Priority
-		{get{return LoggerPriority.Off;}}
+		{get{return LoggerPriority.Off;} set{}}
+
+		/// <summary>
+		/// Nothing to flush.
+		/// </summary>
+		public void Flush()
+		{
+		}
 
 		/// <summary>
 		/// Open debuging window.

@@ -40,7 +40,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
             }
 
             if (source is TMsXMLProvider) {
-                nodeO = (source as TMsXMLProvider).Value;
+                nodeO = (source as TMsXMLProvider).Source;
             }
 
             if (source is List<object>)
@@ -53,7 +53,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 
             if (source is Int32) index = source ;
 
-            if (source is string) index = TryParseInt(source, Int32.MinValue);
+            if (source is string) index = Utilities.TryParseInt(source, Int32.MinValue);
 
             if (source != null && index == Int32.MinValue)
             {

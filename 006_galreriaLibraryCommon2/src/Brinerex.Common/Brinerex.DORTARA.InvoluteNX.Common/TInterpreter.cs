@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Zenlelio.DortaRa.Shared.Base;
-using Parser = Zenlelio.DortaRa.Shared.Interpreter.Parser;
 
 
 namespace Zenlelio.DortaRa.InvoluteNX.Common

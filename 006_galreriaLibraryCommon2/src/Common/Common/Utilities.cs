@@ -314,7 +314,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         /// </summary>
         /// <param name="APureBytes"></param>
         /// <returns></returns>
-        public static string BytesToHandySize(this Int64 APureBytes, IFormatProvider? AFormatInfo = null)
+        public static string BytesToHandySize(this Int64 APureBytes, System.IFormatProvider? AFormatInfo = null)
         {
             string[] suffixes = new string[] { "B", "KiB", "MiB", "GiB", "TiB", "PiB" };
 

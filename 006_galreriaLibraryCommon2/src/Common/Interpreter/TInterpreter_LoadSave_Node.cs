@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 
-using Zenlelio.IMT.Dcp.DataProvider.Classes;
-using Zenlelio.IMT.Shared.Utilities;
-using Zenlelio.DortaRa.InvoluteNX.Common.Xml;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Common
 {
@@ -17,7 +14,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
                 throw new Exception(@"expecting '('");
             }
 
-            IReadOnlyDictionary<string, object?> content = ListOfSubContent(() => $@"node-function: 'SetValue(...)' failed, can not evaluate content", AEqualIsMendatory: false);
+            IReadOnlyDictionary<string, object?> content = ListOfSubContent(() => $@"node-function: 'SetValue(...)' failed, can not evaluate content", AllowFirstUnNamed: true);
 
             object? _select = content.GetValue(@"select", @"");
             object? _content = content.GetValue(@"content", @"");
@@ -77,7 +74,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
                 throw new Exception(@"expecting '('");
             }
 
-            IReadOnlyDictionary<string, object?> content = ListOfSubContent(() => $@"dictionary-function: 'HasKey(...)' failed, can not evaluate content", AEqualIsMendatory: false);
+            IReadOnlyDictionary<string, object?> content = ListOfSubContent(() => $@"dictionary-function: 'HasKey(...)' failed, can not evaluate content", AllowFirstUnNamed: true);
 
             if (Parser.ClearNextTokenIf(@")") == false)
             {
@@ -110,7 +107,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
                 throw new Exception(@"expecting '('");
             }
 
-            IReadOnlyDictionary<string, object?> content = ListOfSubContent(() => $@"dictionary-function: 'Concate(...)' failed, can not evaluate content", AEqualIsMendatory: true);
+            IReadOnlyDictionary<string, object?> content = ListOfSubContent(() => $@"dictionary-function: 'Concate(...)' failed, can not evaluate content", AllowFirstUnNamed: false);
 
             if (Parser.ClearNextTokenIf(@")") == false)
             {

@@ -14,7 +14,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         /// <summary>
         /// Priority 1 ":function" or  "[i]" "[key]" 
         /// </summary>
-        private Object EvaluateTermPrio01()
+        private dynamic EvaluateTermPrio01()
         {
             dynamic result = EvaluateFactor();
 
@@ -49,7 +49,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 
                             if (!converted)
                             {
-                                ConvertVariantNotify(this, s, typeof(Int32)); // for TRace
+                                ConvertVariantNotify(s, typeof(Int32)); // for TRace
                             }
 
                             if (0 <= i && i < l.Count)

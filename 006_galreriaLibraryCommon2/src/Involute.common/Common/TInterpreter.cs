@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Zenlelio.DortaRa.Basic;
-using Zenlelio.DortaRa.TN;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Common
 {

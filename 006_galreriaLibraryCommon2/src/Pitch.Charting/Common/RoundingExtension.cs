@@ -10,6 +10,22 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
     public const string Up = @"up";
     public const string Down = @"down";
 
+    public static double Round(this double AValue, int ADecimals, Rounding ARounding)
+    {
+      double factor = Math.Pow(10.0, ADecimals);
+      switch (ARounding)
+      {
+        case Rounding.AwayFromZero:
+          return Math.Round(AValue, ADecimals, MidpointRounding.AwayFromZero);
+        case Rounding.Up:
+          return Math.Ceiling(AValue * factor) / factor;
+        case Rounding.Down:
+          return Math.Floor(AValue * factor) / factor;
+        default:
+          return Math.Round(AValue, ADecimals);
+      }
+    }
+
     public static string ConvertToString(this Rounding ARounding)
     {
       switch (ARounding)

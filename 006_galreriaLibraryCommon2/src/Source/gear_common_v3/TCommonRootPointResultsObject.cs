@@ -48,7 +48,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         /// <param name="AWorkpiece">the parent <see cref="TCommonRootWorkpiece"/> object</param>
         /// <param name="AObjectManager">the <see cref="TCommonRootObject.TObjectManager{TCommonRootObject}"/> object, owning all objects</param>
         /// <param name="AName">object name for debugging</param>
-        protected TCommonRootPointResultsObject(TCommonRootWorkpiece AWorkpiece, TCommonRootObject.TObjectManager<TCommonRootObject> AObjectManager, string AName)
+        protected TCommonRootPointResultsObject(TCommonRootWorkpiece AWorkpiece, TObjectManager<TCommonRootObject> AObjectManager, string AName)
             : base(AWorkpiece, AObjectManager, AName)
         {
             _Points = null;

@@ -888,7 +888,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 
     public static IXMLDOMNode
       GetEvaluationNode(
-        IXMLDOMNode AEvaluationsNode,
+        this IXMLDOMNode AEvaluationsNode,
         string AElementType,
         string ADirection,
         string ALink
@@ -948,7 +948,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
     [Obsolete("Diese Funktion ist ein Hack zur Verlinkung von Konverter und Auswertung, insbesondere Dreidrahtmaß betreffend.")]
     public static IXMLDOMNode
       GetEvaluationNode(
-        IXMLDOMNode AEvaluationsNode,
+        this IXMLDOMNode AEvaluationsNode,
         string AElementType,
         Dictionary<string, string> AAttributes
         )
@@ -1222,9 +1222,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
       {
         status = AFeatureNode.GetAttributeValue("ooT", false)
           ?
-            ToleranceStatus.Outside
+            ToleranceStatus.OutOfTolerance
           :
-            ToleranceStatus.Inside;
+            ToleranceStatus.InTolerance;
       }
       else if (AFeatureNode.HasAttribute("warning"))
       {
@@ -1383,7 +1383,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 
     public static T
       SetErrorInfo<T>(
-        IXMLDOMNode AResultsNode,
+        this IXMLDOMNode AResultsNode,
         ILoggerNX ALogger,
         string AMessage,
         string AGUID,

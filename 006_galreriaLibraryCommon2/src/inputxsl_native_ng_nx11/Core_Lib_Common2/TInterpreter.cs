@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
+using System.ComponentModel;
 
 
 namespace Zenlelio.DortaRa.InvoluteNX.Common

@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Xml;
-using Zenlelio.IMT.KGP.Base.Sys;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Common
 {
@@ -29,7 +28,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         protected TCommonRootChannel(string AChannelName)
         {
             this._Name = AChannelName;
-            this._Services = new ServicesStore()
+            this._Services = new ServicesStore(null)
                 .Add("ILoggerNX", new Func<object>(() => this._Logger))
                 .Add("TChannelCfgAccessor", new TChannelCfgAccessor())
                 .Add("UI-Language", new TLanguageContext(CultureInfo.InvariantCulture, this.Logger));
@@ -69,7 +68,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
                     this.Logger.Info(AMessage); break;
                 case ChannelResult.UnknownCommand:
                     this.Logger.Warn(AMessage); break;
-                case ChannelResult.GeneralError:
+                case ChannelResult.UndefinedError:
                     this.Logger.Error(AMessage); break;
                 default:
                     this.Logger.Fatal("invalid ChannelResult {887672D6-AB76-43BC-B01A-55CFD001ADE1}");
@@ -119,7 +118,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
                     this.Logger?.Info("set new configuration");
                     XmlDocument lChannelConfig = AConfig?.ConvertToXml();
                     this._Services.GetService<TChannelCfgAccessor>("TChannelCfgAccessor").Set(lChannelConfig, this.Name, lCommandType, lCommandName);
-                    if (this.Logger?.Priority <= TLoggerPriority.Info)
+                    if (this.Logger?.Priority <= LoggerPriority.Info)
                     {
                         try
                         {
@@ -142,7 +141,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
             catch (Exception lExc)
             {
                 this.Logger.LogException(lExc, "Channel: '" + Name + "' exception on command: '" + ACommand + "'", "{8FB2EC57-8F2B-4E85-ADCF-505BAA5F574A}", true);
-                return ChannelResult.GeneralError;
+                return ChannelResult.UndefinedError;
             }
 
         }

@@ -14,7 +14,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
             : base(ASourceObject) 
             => this.ExtTransformation = null;
 
-        private static readonly ITransformation TransformationIdentity = new TTransformationIdentity();
+        private static readonly ITransformation TransformationIdentity = new TTransformationIdentity(0);
 
         protected virtual WorkpieceResult DoCopyPoints(ITransformation ATransformation)
         {

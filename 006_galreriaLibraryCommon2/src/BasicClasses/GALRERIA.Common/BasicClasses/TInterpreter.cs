@@ -57,12 +57,6 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 
         #endregion fileds
 
-        #region parser functionality
-
-        private Parser Parser { get; }
-
-        #endregion parser functionality
-
         #region evaluation functions
 
         private object EvalFunction_DistinctValues()

@@ -60,7 +60,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
             var variableScope = new TVariable(variable, null, VariableSource.Page);
             VariableCache.Push(variableScope);
 
-            var providerParser = new Parser(accessor, _DelimitersChars, _TrimChars, _LineComment);
+            var providerParser = new Parser(accessor, _DelimitersChars, _TrimChars, _LineComment, _LineEnd);
             foreach (var item in list)
             {
                 variableScope.Value = item;

@@ -73,6 +73,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         /// Undefined error.
         /// </summary>
         UndefinedError = 1024,
+        CommandFailed = 0x30,
+        CommandFailed_InvalidInformationDoc = 0x31,
+        CommandCanceled = 0x1000,
+        UnknownCommand = 0xF000,
     }
 
     /// <summary>

@@ -74,6 +74,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         /// Describing the code for an unexpected error.
         /// </summary>
         UnexpectedError,
+
+        /// <summary>
+        /// No licence for this operation.
+        /// </summary>
+        NoLicence,
     }
 
     /// <summary>

@@ -78,6 +78,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         /// </summary>
         NoChannelParameters = -15,
         NoMeasurementFile = -16,
+        ObjectNotFound = 9,
+        InvalidEvaluationInformation = 32,
+        NoLicence = 82,
+        GeneralError = 0x0FFFFFFF,
 
         //
         //	Mapping of Engine Error Codes into feature Evaluation...

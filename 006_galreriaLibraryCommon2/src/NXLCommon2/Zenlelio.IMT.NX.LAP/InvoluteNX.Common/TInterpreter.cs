@@ -1,4 +1,3 @@
-using Zenlelio.IMT.InvoluteNX.Interfaces.Common;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Common
 {

@@ -2,7 +2,6 @@ using Microsoft.CSharp.RuntimeBinder;
 using MSXML2;
 using System;
 using System.Windows;
-using Zenlelio.IMT.InvoluteNX.Interfaces.Common;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Common
 {

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using Zenlelio.IMT.InvoluteNX.Interfaces.Common;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Common
 {
@@ -15,7 +14,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         private Object _Value;
 
         public String Identifier { get; private set; }
-        public Object Value
+        public dynamic Value
         {
             get
             {

@@ -117,7 +117,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
       return _Expression.Substring(_TokenPositions[_NextTokenPosition - 1], _TokenLength[_NextTokenPosition - 1]);
     }
 
-    public string GetNextStringToToken(char[] AExclusivTokens) {
+    public string GetNextStringToToken(params char[] AExclusivTokens) {
       if (_TokenPositions.Length <= _NextTokenPosition) return null;
       if (_TokenLength[_NextTokenPosition] == -1) {
         _TokenPositions[_NextTokenPosition] = _CurrentPosition;

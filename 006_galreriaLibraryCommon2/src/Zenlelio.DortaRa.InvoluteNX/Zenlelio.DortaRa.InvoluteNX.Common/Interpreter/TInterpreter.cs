@@ -86,7 +86,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
             return EvalExpression<T>(lFilledParser, out AVariableValue, ADefault, FullEvaluation);
         }
 
-        private bool EvalExpression<T>(Parser AFilledParser, out T AVariableValue, T ADefault, bool FullEvaluation = true)
+        private bool EvalExpression<T>(Parser AFilledParser, out T AVariableValue, T ADefault = default, bool FullEvaluation = true)
         {
             /*
              NOTE these coded expression language contains only: 
@@ -166,7 +166,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 
 
 
-        private object EvaluateTermPrio10()
+        private dynamic EvaluateTermPrio10()
         {
             object lExpressionResult = EvaluateTermPrio09();
             

@@ -34,13 +34,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
           while (length > 0);
           if (variable == null)
           {
-                    this.Logger?.Warn((object)("variable: '" + aname + "' not defined and fallback variable: '" + AName + "' not defined (expression: '" + this.Parser.Expression + "')"));
+                    this.Logger?.Warn(("variable: '" + aname + "' not defined and fallback variable: '" + AName + "' not defined (expression: '" + this.Parser.Expression + "')"));
                     return (object)AName;
                 }
         }
         if (variable == null)
         {
-                this.Logger?.Warn((object)("variable name: '" + AName + "' not defined (expression: '" + this.Parser.Expression + "')"));
+                this.Logger?.Warn(("variable name: '" + AName + "' not defined (expression: '" + this.Parser.Expression + "')"));
                 return (object)("$" + AName);
         }
       }
@@ -274,10 +274,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
           if (nextToken.Length > 0)
           {
             int result1;
-            if (int.TryParse(nextToken, NumberStyles.Integer, (IFormatProvider) CultureInfo.InvariantCulture, out result1))
+            if (int.TryParse(nextToken, NumberStyles.Integer, (System.IFormatProvider) CultureInfo.InvariantCulture, out result1))
               return (object) result1;
             double result2;
-            if (double.TryParse(nextToken, NumberStyles.Float, (IFormatProvider) CultureInfo.InvariantCulture, out result2))
+            if (double.TryParse(nextToken, NumberStyles.Float, (System.IFormatProvider) CultureInfo.InvariantCulture, out result2))
               return (object) result2;
             string lower = nextToken.ToLower();
             if (lower.Equals("true") || lower.Equals("yes"))

@@ -96,7 +96,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common.HelpProvider
                 this._HelpDefaultPage = Path.Combine (ADirectory, "index.html");
 
 
-            this.Status = (this._HelpIndex.Count () == 0) ? HelpProviderStatus.IsNotAvailable : HelpProviderStatus.Initialized;
+            this.Status = (this._HelpIndex.Count () == 0) ? HelpProviderStatus.IsNotAvailable : HelpProviderStatus.IsRunning;
             }
 
         private void LoadIndexDirectory (string ARootPath, string AHelpIndexFile, bool AFillUpByDefault)

@@ -30,14 +30,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common.Kernel
                 {
                 case TReliefRegression.Linear:
 
-                    if (CommonMath.RegressionFunc2D (points, out var regressionLinear, false, AWeight, false))
+                    if (CommonMath.RegressionFunc2D (points, out TRegression3D regressionLinear, false, AWeight, false))
                         return regressionLinear;
 
                     break;
 
                 case TReliefRegression.Quadratic:
 
-                    if (CommonMath.RegressionFunc2D (points, out var regressionParabolic, true, AWeight, false))
+                    if (CommonMath.RegressionFunc2D (points, out TRegression3D regressionParabolic, true, AWeight, false))
                         return regressionParabolic;
 
                     break;

@@ -41,7 +41,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common.Logger
 					    ADirectory: ADirectory,
 					    AName: AName,
 					    ALoggerPriority: ALoggerPriority,
-					    AFileLoggerMode: FileLoggerMode.OnlyTheLastOne);
+					    AFileLogerMode: FileLoggerMode.OnlyTheLastOne);
 
                     this._LoggerBridge = new TLoggerBridge (new TLoggerContext (this._FileLogger, LoggerStuff.StandardMakeLogString));
 

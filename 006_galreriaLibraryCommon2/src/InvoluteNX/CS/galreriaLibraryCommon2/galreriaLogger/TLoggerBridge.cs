@@ -4,7 +4,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common.Logger
         {
         public ILoggerNX BaseLogger { get; set; }
 
-        public LoggerPriority Priority => this.BaseLogger?.Priority ?? LoggerPriority.Off;
+        public LoggerPriority Priority
+            {
+            get => this.BaseLogger?.Priority ?? LoggerPriority.Off;
+            set { if (this.BaseLogger != null) this.BaseLogger.Priority = value; }
+            }
+
+        public void Flush () => this.BaseLogger?.Flush ();
 
         public TLoggerBridge (ILoggerNX ABaseLogger)
             {

@@ -64,7 +64,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
       catch( Exception ex )
       {
         LoggerStuff.LogException( Logger, ex, "IOperationNX.Execute failed", "{E21B2A17-A18E-4025-B89F-84A7BDCF1EF1}", true );
-        return OperationResult.GeneralError;
+        return OperationResult.UndefinedError;
       }
     }
 
@@ -89,7 +89,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
     public virtual OperationResult DoExecute()
     {
       if( StandardProgress.IncDones( "prepare.check_licence", 1 ).IsCancelled )
-        return OperationResult.ExecutionFailed;
+        return OperationResult.ExecutionCanceled;
       if( !DoCheckLicenceInformation() )
         return OperationResult.NoLicence;
       return OperationResult.NoError;
