@@ -137,7 +137,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         {
             var chord = CalculateLine(AP1, AP2);
             double c2 = -4.0 * ACrowning / Sqr(AP2.X - AP1.X);
-            return new TVector3D(chord[0] - c2 * AP1.X * AP2.X, chord[1] + c2 * (AP1.X + AP2.X), c2);
+            return new TVector3D(chord[0] + c2 * AP1.X * AP2.X, chord[1] - c2 * (AP1.X + AP2.X), c2);
         }
 
         /// <summary>

@@ -5,7 +5,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows;
-using System.Windows.Media;
 
 
 namespace Zenlelio.DortaRa.InvoluteNX.Common
@@ -398,20 +397,6 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
             }
 
             return ADefault;
-        }
-
-        public static Color BrightenUp(this Color AColor, double AFactor = 0.65)
-        {
-            if (AFactor < 0.0 || 1.0 < AFactor)
-            {
-                throw new ArgumentOutOfRangeException("Utilities.BrightenUp expect AFactor in range of 0..1.0 {0B6B1473-7B44-4F6D-8966-9B19FA4ADCC1}");
-            }
-
-            Color result = AColor;
-            result.R += Convert.ToByte(((double)255 - result.R) * AFactor);
-            result.G += Convert.ToByte(((double)255 - result.G) * AFactor);
-            result.B += Convert.ToByte(((double)255 - result.B) * AFactor);
-            return result;
         }
     }
 }

@@ -376,7 +376,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         {
             if (AName.StartsWith("$"))
             {
-                TVariable lVariable = VariableCache.GetVariable(AName);
+                TVariable lVariable = VariableCache.GetVariable(AName.Substring(1));
                 if (lVariable is not null)
                 {
                     if (lVariable.Value is T)
