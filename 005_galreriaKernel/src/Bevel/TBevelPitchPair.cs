@@ -17,13 +17,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                 return result;
             this.Z00 = CommonMath.MeanIgnoreNaN(new[] { this.Pitch.Left?.Z00 ?? double.NaN, this.Pitch.Right?.Z00 ?? double.NaN });
             this.ResultsNode.SetValue("z00", this.Z00);
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         protected override WorkpieceResult DoAdditionalEvaluations()
         {
             if (this.Pitch.Left == null || this.Pitch.Right == null)
-                return WorkpieceResult.OK;
+                return WorkpieceResult.NoError;
             foreach(var task in EvaluationNode.GetNodes("tasks/task[@type='calculate tooth_thickness']").WhereIsEnabled())
             {
                 GalreriaPitchPair.DoCalculateTooththickness(task, this, this.Nominals, this.Pitch.Left, this.Pitch.Right);
@@ -35,7 +35,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                 this.DoEstimateRunout(task);
             }
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         TErrorInfo DoCalculateBallPositionZ(out IList<TVector3D> APositions, double ABallDiameter, double AZ00, double ARadius = double.NaN)
@@ -44,7 +44,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 
             APositions = new List<TVector3D>(zz.GenerateElements(i => TVector3D.NaN));
             if (Pitch.Left?.PitchFitResults == null || Pitch.Right?.PitchFitResults == null)
-                return new TErrorInfo("incomplete pitch_pair", "{A6D4EB7D-A86B-4557-BD0B-1CAF3F269505}", WorkpieceResult.ESTIMATION_ERROR);
+                return new TErrorInfo("incomplete pitch_pair", "{A6D4EB7D-A86B-4557-BD0B-1CAF3F269505}", WorkpieceResult.EvaluationError);
             for(int k = 0; k < zz; k++)
             {
                 int j = k;
@@ -59,7 +59,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                     var error = BevelMath.SphereDistance(Nominals, ABallDiameter / 2, resultR.PhiBase, resultL.PhiBase, AZ00, ARadius, out var st, out var position);
                     if (error != null)
                         return error;
-                    if(Nominals.TeethCountingGaps == TCountingType.Teeth || !((int)Nominals.TeethCountingDirection== -1 ^ Nominals.InternalExternal==TInternalExternal.InternalGear))
+                    if(Nominals.TeethCountingGaps == TCountingType.Teeth || !((int)Nominals.TeethCountingDirection== -1 ^ Nominals.InternalExternal==TInternalExternal.Internal))
                         j = k;
                     APositions[j] = position;
                 }
@@ -71,7 +71,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
         {
             APositions = null;
             if (Pitch.Left == null || Pitch.Right == null)
-                return new TErrorInfo("incomplete pitch_pair", "{DA9A8096-E9B3-47D7-BFF7-65DB769FE03C}", WorkpieceResult.ESTIMATION_ERROR);
+                return new TErrorInfo("incomplete pitch_pair", "{DA9A8096-E9B3-47D7-BFF7-65DB769FE03C}", WorkpieceResult.EvaluationError);
             if (double.IsNaN(AZ00))
                 AZ00 = (this.Pitch.Left.Z00 + this.Pitch.Right.Z00) / 2;
             return DoCalculateBallPositionZ(out APositions, ABallDiameter, AZ00);
@@ -86,7 +86,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             var result_feature_Fd = DOMDatastore.CreateResultFeatureNode(ATaskNode, ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "fe"));
             var result_feature_deltaFd = DOMDatastore.CreateResultFeatureNode(ATaskNode, ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "fc"));
             if (result_feature_fr == null && result_feature_Fd == null && result_feature_deltainfr == null && result_validation_fr == null && result_feature_deltaFd == null)
-                return WorkpieceResult.OK;
+                return WorkpieceResult.NoError;
 
             var eccentricity_correction = DOMDatastore.GetOption(ATaskNode, "correct_eccentricity", false);
             var pitch_double = DOMDatastore.GetOption(ATaskNode, "pitch_double", false);
@@ -97,16 +97,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             var zz = CommonMath.RoundUp(Nominals.Zz);
             if (pitch_double)
             {
-                return DOMDatastore.SetErrorInfo(this.ResultsNode, (TCommonRootObject)this, "pitch_double for bevel not implemented", "{1F28F637-AB14-4BA7-9C3B-78D19E186851}", ATaskNode, WorkpieceResult.ESTIMATION_ERROR);
+                return DOMDatastore.SetErrorInfo(this.ResultsNode, (TCommonRootObject)this, "pitch_double for bevel not implemented", "{1F28F637-AB14-4BA7-9C3B-78D19E186851}", ATaskNode, WorkpieceResult.EvaluationError);
             }
 
             var harmonic_distance = new List<TVector2D>(zz.GenerateElements(i => TVector2D.NaN));
             if (Pitch.Left == null || Pitch.Right == null)
-                return DOMDatastore.SetErrorInfo(this.ResultsNode, Workpiece.Logger, "incomplete pitch_pair", "{016D8A49-939E-47AE-B106-D858FF999D35}", WorkpieceResult.ESTIMATION_ERROR);
+                return DOMDatastore.SetErrorInfo(this.ResultsNode, Workpiece.Logger, "incomplete pitch_pair", "{016D8A49-939E-47AE-B106-D858FF999D35}", WorkpieceResult.EvaluationError);
 
             var index = Pitch.Left.PitchFitResults.IndexOf(p => p != null && !CommonMath.IsNaN(p.PhiBase));
             if (index == -1|| Pitch.Right.PitchFitResults[index]==null)
-                return WorkpieceResult.EVALUATION_ERROR;
+                return WorkpieceResult.EvaluationError;
             var phidlr = Pitch.Left.PitchFitResults[index].PhiBase;
 
             var flank_right = Nominals.Flanks[TFlankDirection.Right];
@@ -144,7 +144,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                     var delta_pitch_R = CommonMath.NormalizeAngle(resultR.PhiBase - (i - index) * this.Nominals.AngularDirection * Nominals.Pitch - Pitch.Right.PitchFitResults[index].PhiBase, true) * (-Nominals.NominalOrientation.AsDouble() * this.Nominals.InternalExternal.AsInteger() * Nominals.ReferenceRadius);
                     var delta_pitch_L = CommonMath.NormalizeAngle(resultL.PhiBase - ((j - index) * this.Nominals.AngularDirection * Nominals.Pitch) - phidlr, true) * (Nominals.NominalOrientation.AsDouble() * this.Nominals.InternalExternal.AsInteger() * this.Nominals.ReferenceRadius) * fac_h_right;
                     var delta_pitch = fac_t_right * delta_pitch_L + fac_t_left * (delta_pitch_R * fac_h_left);
-                    if (this.Nominals.TeethCountingGaps == TCountingType.Teeth || !((int)Nominals.TeethCountingDirection == -1 ^ this.Nominals.InternalExternal == TInternalExternal.InternalGear))
+                    if (this.Nominals.TeethCountingGaps == TCountingType.Teeth || !((int)Nominals.TeethCountingDirection == -1 ^ this.Nominals.InternalExternal == TInternalExternal.Internal))
                         j = i;
 
                     var pp = new TVector2D(0.5 * (resultR.PhiBase + CommonMath.Normalize2FirstValue(resultL.PhiBase, 2 * Math.PI, resultR.PhiBase)), delta_pitch);
@@ -210,7 +210,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             if (!double.IsInfinity(delta_phi) && !double.IsNaN(delta_phi) && result_feature_deltainfr != null)
                 result_feature_deltainfr.SetAttributeValue("value", delta_phi);
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
     }
 }

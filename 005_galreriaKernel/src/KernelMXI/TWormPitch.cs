@@ -65,7 +65,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
 
         protected WorkpieceResult DoEvaluateToothIndex(TInterval ARadius, TInterval AWidth)
         {
-            var tResult = WorkpieceResult.OK;
+            var tResult = WorkpieceResult.NoError;
             //Z00-Berechnung
             if (Z00.IsNaN())
             {
@@ -130,9 +130,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                 var lRadiusInterval = new TInterval(Nominals.RootRadius, Nominals.TipRadius);
                 var lWidthInterval = TInterval.Infinity;
 
-                if (DoEvaluateToothIndex(lRadiusInterval, lWidthInterval) != WorkpieceResult.OK)
+                if (DoEvaluateToothIndex(lRadiusInterval, lWidthInterval) != WorkpieceResult.NoError)
                 {
-                    return DOMDatastore.SetErrorInfo(ResultsNode, Workpiece?.Logger, "Einpassung nicht konsistent", "{5E195FC0-EF15-4255-AAF2-5C94A6EE87A3}", WorkpieceResult.FitCalculationFailed);
+                    return DOMDatastore.SetErrorInfo(ResultsNode, Workpiece?.Logger, "Einpassung nicht konsistent", "{5E195FC0-EF15-4255-AAF2-5C94A6EE87A3}", WorkpieceResult.EvaluationError);
                 }
 
                 ResultsNode.SetValue("z00", Z00);
@@ -240,7 +240,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                     }
                     else
                     {
-                        return DOMDatastore.SetErrorInfo(ResultsNode, Workpiece?.Logger, "Einpassung nicht konsistent", "{00095158-77E6-4741-B3FA-0370D582643E}", WorkpieceResult.FitCalculationFailed);
+                        return DOMDatastore.SetErrorInfo(ResultsNode, Workpiece?.Logger, "Einpassung nicht konsistent", "{00095158-77E6-4741-B3FA-0370D582643E}", WorkpieceResult.EvaluationError);
                     }
                 }
                 for (int j = 0; j < RotorPitchResults.Length; j++)
@@ -255,7 +255,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                     }
                 }
             }
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         protected override WorkpieceResult DoAdditionalEvaluations()
@@ -264,7 +264,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
             {
                 GalreriaPitch.DoCalculate_Pitch(Workpiece, this, Nominals, PitchFitResults, 0.5 * Nominals.Dm, Nominals.HelixAngle, lTaskNode, TDeviationDirection.Normal);
             }
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         protected override void DoStorePoints(bool AStoreAllPoints)

@@ -6,7 +6,6 @@ using Zenlelio.DortaRa.InvoluteNX.Common.Kernel;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.Common;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer;
 using MSXML2;
-using Zenlelio.DortaRa.InvoluteNX.Kernel.Datastore;
 using System.Collections;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
@@ -27,7 +26,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             IXMLDOMNode maximum_feature_node = ((IXMLDOMNode)DOMDatastore.CreateResultFeatureNode(ATaskNode, APointObject.ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "Ss")!))!.AddElement("values");
 
             if (feature_node == null && feature_values_node == null && minimum_feature_node == null && maximum_feature_node == null)
-                return WorkpieceResult.OK;
+                return WorkpieceResult.NoError;
 
             string diameter_option = DOMDatastore.GetOption(ATaskNode, "diameter", "");
             double diameter = ANominals.GetDiameterFromString(diameter_option) / 2;
@@ -41,12 +40,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 height = 0.5 * (APitchRight.GetPitchPlaneParameter() + APitchLeft.GetPitchPlaneParameter());
             }
 
-            var deviation_direction = ((string)DOMDatastore.GetOption(ATaskNode, "deviation_direction", "transverse")).TryConvertToDeviationDirection(TDeviationDirection.NormalPlane, dev_string =>
+            var deviation_direction = ((string)DOMDatastore.GetOption(ATaskNode, "deviation_direction", "transverse")).TryConvertToDeviationDirection(TDeviationDirection.Normal, dev_string =>
             {
                 APointObject.Parent.Logger?.Warn($"invalid value: '{dev_string}' for deviation_direction {DOMDatastore.OnTaskMessage(ATaskNode)} / {{4E5589A7-5ABF-4FA2-8525-238DA4D98CD2}}");
             });
 
-            double conversionFactor = ANominals.GetConversionFactor(diameter, TDeviationDirection.NormalPlane, deviation_direction);
+            double conversionFactor = ANominals.GetConversionFactor(diameter, TDeviationDirection.Normal, deviation_direction);
             double nominalToothThickness = ANominals.DoCalculateNominalToothThickness(height, diameter);
             if (nominalToothThickness < 0)
             {
@@ -59,7 +58,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                     "negative nominal tooth thickness",
                     "{C7385079-65B9-4C54-A532-D05574EAE6AA}",
                     ATaskNode,
-                    WorkpieceResult.NOMINALS);
+                    WorkpieceResult.InvalidNominalParameter);
             }
 
             int count = CommonMath.RoundUp(ANominals.Zz);
@@ -212,7 +211,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 feature_values_node.SetValue("@length_type", "chord");
             }
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         #endregion
@@ -231,7 +230,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             IXMLDOMNode maximum_feature_node = ((IXMLDOMNode)DOMDatastore.CreateResultFeatureNode(ATaskNode, APointObject.ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "Es")!))!.AddElement("values");
 
             if (feature_node == null && feature_values_node == null && minimum_feature_node == null && maximum_feature_node == null)
-                return WorkpieceResult.OK;
+                return WorkpieceResult.NoError;
 
             string diameter_option = DOMDatastore.GetOption(ATaskNode, "diameter", "");
             double diameter = ANominals.GetDiameterFromString(diameter_option) / 2;
@@ -245,12 +244,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 height = 0.5 * (APitchRight.GetPitchPlaneParameter() + APitchLeft.GetPitchPlaneParameter());
             }
 
-            var deviation_direction = ((string)DOMDatastore.GetOption(ATaskNode, "deviation_direction", "transverse")).TryConvertToDeviationDirection(TDeviationDirection.NormalPlane, dev_string =>
+            var deviation_direction = ((string)DOMDatastore.GetOption(ATaskNode, "deviation_direction", "transverse")).TryConvertToDeviationDirection(TDeviationDirection.Normal, dev_string =>
             {
                 APointObject.Parent.Logger?.Warn($"invalid value: '{dev_string}' for deviation_direction {DOMDatastore.OnTaskMessage(ATaskNode)} / {{843BC318-9242-4DC1-B019-73BA2AF8E57A}}");
             });
 
-            double conversionFactor = ANominals.GetConversionFactor(diameter, TDeviationDirection.NormalPlane, deviation_direction);
+            double conversionFactor = ANominals.GetConversionFactor(diameter, TDeviationDirection.Normal, deviation_direction);
             double nominalGapThickness = ANominals.DoCalculateNominalToothThickness(height, diameter);
             double nominalToothThickness = ANominals.Pitch * diameter - nominalGapThickness;
             if (nominalToothThickness < 0)
@@ -264,7 +263,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                     "negative nominal gap width",
                     "{BD23D02F-485A-4690-B6FD-A3BB3B9EA9B3}",
                     ATaskNode,
-                    WorkpieceResult.NOMINALS);
+                    WorkpieceResult.InvalidNominalParameter);
             }
 
             int count = CommonMath.RoundUp(ANominals.Zz);
@@ -391,7 +390,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 feature_values_node.SetValue("@length_type", "chord");
             }
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         #endregion
@@ -410,7 +409,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             IXMLDOMNode minimum_feature_node = ((IXMLDOMNode)DOMDatastore.CreateResultFeatureNode(ATaskNode, APointObject.ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "MrK")!))!.AddElement("values");
             IXMLDOMNode feature_node = DOMDatastore.CreateResultFeatureNode(ATaskNode, APointObject.ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "RMrK"))!;
             if (feature_node == null && minimum_feature_node == null)
-                return WorkpieceResult.OK;
+                return WorkpieceResult.NoError;
             bool correct_eccentricity = (bool)DOMDatastore.GetOption(ATaskNode, "correct_eccentricity", false);
             bool pitch_double = (bool)DOMDatastore.GetOption(ATaskNode, "pitch_double", false);
 
@@ -428,7 +427,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 {
                     return DOMDatastore.SetErrorInfo(APointObject.ResultsNode, APointObject,
                         "invalid nominal_data(ball diameter)", "{D15E04C3-AF37-4D0A-B06D-413A4CD6C293}", ATaskNode,
-                        WorkpieceResult.CALCULATION);
+                        WorkpieceResult.EvaluationError);
                 }
             }
 
@@ -478,7 +477,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                     THarmonicResult data = THarmonicResult.NaN;
                     KernelMath2.DoCalculateHarmonics(errors, out data, 2 * Math.PI);
                     if (!data.IsValid())
-                        return WorkpieceResult.OK;
+                        return WorkpieceResult.NoError;
 
                     for (int i = 0; i < count; ++i)
                     {
@@ -525,7 +524,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 feature_node.SetAttributeValue("value", values[imax] - values[imin]);
             }
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         public static WorkpieceResult DoCalculateMeasurementOverBallDouble(IXMLDOMNode ATaskNode,
@@ -535,7 +534,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             IXMLDOMNode feature_node = ((IXMLDOMNode)DOMDatastore.CreateResultFeatureNode(ATaskNode, APointObject.ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "MdK")!))!.AddElement("values");
             IXMLDOMNode tolerance_node = DOMDatastore.CreateResultFeatureNode(ATaskNode, APointObject.ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "RMdK"))!;
             if (feature_node == null && tolerance_node == null)
-                return WorkpieceResult.OK;
+                return WorkpieceResult.NoError;
             bool pitch_double = (bool)DOMDatastore.GetOption(ATaskNode, "pitch_double", false);
 
             double ball_diameter = (double)DOMDatastore.GetOption(ATaskNode, "diameter_of_pin", double.NaN);
@@ -554,7 +553,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 {
                     return DOMDatastore.SetErrorInfo(APointObject.ResultsNode, APointObject,
                         "invalid nominal_data(ball diameter)", "{2C53F1D3-E12E-4FDA-9175-D9F18782180F}", ATaskNode,
-                        WorkpieceResult.CALCULATION);
+                        WorkpieceResult.EvaluationError);
                 }
             }
 
@@ -680,7 +679,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 tolerance_node.SetAttributeValue("value", values[imax] - values[imin]);
             }
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         #endregion
@@ -694,14 +693,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             IXMLDOMNode feature_node = ((IXMLDOMNode)DOMDatastore.CreateResultFeatureNode(ATaskNode, APointObject.ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "MdR")!))!.AddElement("values");
             IXMLDOMNode tolerance_node = DOMDatastore.CreateResultFeatureNode(ATaskNode, APointObject.ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "RMdR"))!;
             if (feature_node == null)
-                return WorkpieceResult.OK;
+                return WorkpieceResult.NoError;
             if (ANominals.InternalExternal == TInternalExternal.Internal && ANominals.HelixAngle != 0)
             {
                 DOMDatastore.SetErrorInfo(APointObject.ResultsNode, APointObject,
                     "Measurement over Pins for internal helical gear not possible, Task ID: " + ATaskNode.GetAttributeValue("ID", -1),
                     "{2AFCFEB3-490C-456D-A327-414A79D8C582}", ATaskNode,
-                    WorkpieceResult.CALCULATION);
-                return WorkpieceResult.OK;
+                    WorkpieceResult.EvaluationError);
+                return WorkpieceResult.NoError;
             }
 
             bool pitch_double = (bool)DOMDatastore.GetOption(ATaskNode, "pitch_double", false);
@@ -720,7 +719,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 {
                     return DOMDatastore.SetErrorInfo(APointObject.ResultsNode, APointObject,
                         "invalid nominal_data(ball diameter)", "{03AAE507-2795-4A6D-B586-DF44C2DBA287}", ATaskNode,
-                        WorkpieceResult.CALCULATION);
+                        WorkpieceResult.EvaluationError);
                 }
             }
 
@@ -809,7 +808,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 tolerance_node.SetAttributeValue("value", values[imax] - values[imin]);
             }
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         #endregion
@@ -831,7 +830,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
             if (minimum_feature_node == null && twice_eccentricity_node == null &&
                 eccentricity_node == null && feature_node == null && centerX_node == null)
-                return WorkpieceResult.OK;
+                return WorkpieceResult.NoError;
 
             bool correct_eccentricity = (bool)DOMDatastore.GetOption(ATaskNode, "correct_eccentricity", false);
             bool pitch_double = (bool)DOMDatastore.GetOption(ATaskNode, "pitch_double", false);
@@ -848,7 +847,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 {
                     return DOMDatastore.SetErrorInfo(APointObject.ResultsNode, APointObject,
                         "invalid nominal_data(ball diameter)", "{E99D9735-2EFD-45F6-9D03-4689AC176A9E}", ATaskNode,
-                        WorkpieceResult.CALCULATION);
+                        WorkpieceResult.EvaluationError);
                 }
             }
 
@@ -975,7 +974,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 twice_eccentricity_node.SetAttributeValue("value", Frr);
             }
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         #endregion
@@ -993,7 +992,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             IXMLDOMElement minimum_feature_node = ((IXMLDOMNode)DOMDatastore.CreateResultFeatureNode(ATaskNode, APointObject.ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "Wk")!))!.AddElement("values");
 
             if (feature_node == null && minimum_feature_node == null)
-                return WorkpieceResult.OK;
+                return WorkpieceResult.NoError;
 
             double Zz = ANominals.Zz;
             double internal_external = ANominals.InternalExternal.AsDouble();
@@ -1017,7 +1016,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             {
                 return DOMDatastore.SetErrorInfo(APointObject.ResultsNode, APointObject,
                     "invalid no_of_teeth", "{6F9E3E04-6B77-411B-A96F-2BB59E0A5791}", ATaskNode,
-                    WorkpieceResult.CALCULATION);
+                    WorkpieceResult.EvaluationError);
             }
 
             int count = CommonMath.RoundUp(Zz);
@@ -1028,7 +1027,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             {
                 return DOMDatastore.SetErrorInfo(APointObject.ResultsNode, APointObject,
                     "invalid no_of_teeth", "{0A474FF5-4A8F-4C86-BEE1-E8237243BCBF}", ATaskNode,
-                    WorkpieceResult.CALCULATION);
+                    WorkpieceResult.EvaluationError);
             }
 
             if ((force == "from_teeth"))
@@ -1136,7 +1135,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 feature_node.SetAttributeValue("value", values[imax] - values[imin]);
             }
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         #endregion

@@ -2,7 +2,6 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
 {
   using System;
   using Common;
-  using Common.Kernel;
   using Kernel.KernelMathLayer;
   using Kernel.Rotor;
   using MSXML2;

@@ -3,7 +3,6 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
   using System;
   using System.Linq;
   using Common;
-  using Common.Kernel;
   using Kernel.Gear;
   using Kernel.KernelMathLayer;
   using Kernel.Rotor;
@@ -142,7 +141,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
               return ErrorInfo.WorkpieceResult;
           }
           if (_Points.Where(item => !item.Status.TestOneFlag(StatusMask.Unknown | StatusMask.Validated)).Count() < 1)
-            return WorkpieceResult.MissingMeasurements | WorkpieceResult.AllPointsFilteredOut;
+            return WorkpieceResult.MissingMeasurements | WorkpieceResult.NotEnoughPoints;
         }
         else
           PointResultExtension.MarkGaps(_Points, 0.0);

@@ -55,7 +55,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
     for (Int32 i = 0; i < AList.MeasuringPoints.Count; ++i) {
       Points[i] = new TInvolutePointResult(AList.MeasuringPoints[i]);
     }
-    return WorkpieceResult.OK;
+    return WorkpieceResult.NoError;
   }
 
   public WorkpieceResult DoEvaluation(MSXML2.IXMLDOMNode ADatastore, TMasterGearNominals ANominals, ILoggerNX ALogger)
@@ -106,7 +106,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 
       if (!string.IsNullOrEmpty(str_error)) {
         ALogger.Error(str_error);
-        return WorkpieceResult.EXC_INVALID_MEASURING_DATA;
+        return WorkpieceResult.NotEnoughPoints;
       }
 
 
@@ -146,7 +146,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
       fl_node.GetNodeExt("measuring_points").SetAttributeValue("pointscount", Points.Count()).SetAttributeValue("validPoints", ValidPoints);
     }
 
-    return WorkpieceResult.OK;
+    return WorkpieceResult.NoError;
   }
 
   }

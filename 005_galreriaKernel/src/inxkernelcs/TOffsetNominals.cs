@@ -94,7 +94,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
       noShift = ABasicdataNode.GetValue("nomPointsCheck", "") == "false";
 
 
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
 
@@ -109,7 +109,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
       AAdditionaldataNode.SetValue("theta", Theta);
       AAdditionaldataNode.SetValue("reference_diameter", ReferenceRadius * 2.0);
 
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
 

@@ -3,18 +3,13 @@ using System.Linq;
 using Zenlelio.DortaRa.InvoluteNX.Common;
 using Zenlelio.DortaRa.InvoluteNX.Common.Kernel;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.Common;
-using Zenlelio.DortaRa.InvoluteNX.Kernel.Equipment;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer;
 using MSXML2;
-using Zenlelio.DortaRa.InvoluteNX.Common.Log;
 
 using static Zenlelio.DortaRa.InvoluteNX.Common.TPointStatus;
 using static Zenlelio.DortaRa.InvoluteNX.Common.CommonMath;
 using static Zenlelio.DortaRa.InvoluteNX.Common.InternalExternalExtension;
 using static Zenlelio.DortaRa.InvoluteNX.Common.CountingTypeExtension;
-using static Zenlelio.DortaRa.InvoluteNX.Common.ValueOrNaNExtension;
-using static Zenlelio.DortaRa.InvoluteNX.Kernel.Common.TMeasuringPointStatus;
-using static Zenlelio.DortaRa.InvoluteNX.Kernel.Equipment.TGaugePointStatus;
 using static System.Math;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
@@ -42,7 +37,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                     point.FlankDirection = TFlankDirection.Right;
                 }
             }
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
         protected double CountingAngle(TVector3D point)
         {
@@ -52,7 +47,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
         {
             WorkpieceResult LWorkpieceResult;
             if ((LWorkpieceResult = base.DoCopyPoints(ATransformation)).IsNotOK()) return LWorkpieceResult;
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
         protected override WorkpieceResult DoBasicEvaluation(EvaluationStage AEvaluationStage)
         {
@@ -142,7 +137,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 if (IsNaN(Nominals.Phi0))
                 {
                     WorkpieceResult LWorkpieceResult = DeterminePhi0();
-                    if (LWorkpieceResult != WorkpieceResult.OK)
+                    if (LWorkpieceResult != WorkpieceResult.NoError)
                     {
                         return LWorkpieceResult;
                     }
@@ -191,7 +186,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 Phi0 = LPhi0;
                 ResultsNode.SetValue("phi0", LPhi0);
                 ResultsNode.SetValue("tooth_angle", ToothAngle);
-                return WorkpieceResult.OK;
+                return WorkpieceResult.NoError;
             }
         }
 
@@ -300,7 +295,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             {
                 Nominals.Phi0 = LAverageRight;
             }
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         CommonResult IGetFlankPoints.GetFlankPoints(int ACounting, TFlankDirection AFlankDirection, out IPointResultsNX ACollectPointsNX, TInterval ADiameterRange, TInterval AHeightRange)
@@ -342,7 +337,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             }
             LPhi += Nominals.AngularDirection * Nominals.Pitch * ACounting;
             double LPitchBound = Nominals.Pitch * 0.5;
-            if (ACirclePosition == TCircleLocation.Tip ^ Nominals.InternalExternal == TInternalExternal.InternalGear)
+            if (ACirclePosition == TCircleLocation.Tip ^ Nominals.InternalExternal == TInternalExternal.Internal)
             {
                 TGaugePointResult LReferencePoint = null;
                 double r = Double.PositiveInfinity;

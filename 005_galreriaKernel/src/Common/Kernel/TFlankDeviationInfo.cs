@@ -16,7 +16,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
         public double AverageLinePosition { get; internal set; }
 
         public TFlankDeviationInfo(ICommonSection<TInvolutePointResult> AInvolutePointDeviations, string ASectionType, double ARb,
-                                                    int ACountingNo = -1, TFlankDirection ADirection = TFlankDirection.RightFlank)
+                                                    int ACountingNo = -1, TFlankDirection ADirection = TFlankDirection.Right)
         {
 
             FlankPointDeviations = new TFlankPointDeviation[AInvolutePointDeviations.Points.Count()];
@@ -56,7 +56,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
         }
 
         public TFlankDeviationInfo(int APointDeviationsCount, string ASectionType, double ARb,
-                                                    int ACountingNo = -1, TFlankDirection ADirection = TFlankDirection.RightFlank,
+                                                    int ACountingNo = -1, TFlankDirection ADirection = TFlankDirection.Right,
                                                     bool ATopo = false)
         {
 

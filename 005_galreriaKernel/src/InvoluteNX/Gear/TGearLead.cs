@@ -2,9 +2,7 @@ using System;
 using System.Linq;
 using Zenlelio.DortaRa.InvoluteNX.Common;
 using Zenlelio.DortaRa.InvoluteNX.Common.Kernel;
-using Zenlelio.DortaRa.InvoluteNX.Common.Math;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer;
-using Zenlelio.DortaRa.InvoluteNX.Common.Kernel.Plugins;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 {
@@ -40,9 +38,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
         #endregion
 
         #region Protected methods
-        protected override Common.WorkpieceResult DoInit_ReadEvaluationInfo()
+        protected override WorkpieceResult DoInit_ReadEvaluationInfo()
         {
-            Common.WorkpieceResult result;
+            WorkpieceResult result;
             if ((result = base.DoInit_ReadEvaluationInfo()).IsNotOK()) return result;
             RangeDefinitions = new TLeadRangeDefinitions(Nominals.FaceWidth);
             if (!RangeDefinitions.ReadRanges(EvaluationNode))
@@ -60,19 +58,19 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                     break;
             }
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         } //DoInit_ReadEvaluationInfo
 
-        protected override Common.WorkpieceResult DoPrepareEvaluation(EvaluationStage AEvaluationStage)
+        protected override WorkpieceResult DoPrepareEvaluation(EvaluationStage AEvaluationStage)
         {
-            Common.WorkpieceResult result;
+            WorkpieceResult result;
             if ((result = base.DoPrepareEvaluation(AEvaluationStage)).IsNotOK())
                 return result;
 
             DoStoreAveragePosition();
             ReferenceHeight = RangeDefinitions.Find(item => item.Type == RangeSpecific.main_range).Z.Mean;
             ReferenceRollAngle = R00.ConvertDiameterToProfileScale(FlankNominals.Rb, TProfileBase.pbNormal);
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         } //DoPrepareEvaluation
 
         void DoStoreAveragePosition()
@@ -111,19 +109,19 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
             var main_rangeDefinition = RangeDefinitions.Find(item => item.Type == RangeSpecific.main_range);
             if (main_rangeDefinition is null)
-                return DOMDatastore.SetErrorInfo(ResultsNode, Workpiece?.Logger, "missing evaluation_main_range", "{A6720B47-4564-47AB-97FF-6FB284062A97}", WorkpieceResult.E_Incomplete_Evaluationinfo);
+                return DOMDatastore.SetErrorInfo(ResultsNode, Workpiece?.Logger, "missing evaluation_main_range", "{A6720B47-4564-47AB-97FF-6FB284062A97}", WorkpieceResult.InvalidEvaluationInformation);
 
             ARadiusInterval = new TInterval(Nominals.RootRadius, Nominals.TipRadius);
             ARadiusInterval.Expand(Nominals.Rb); // to deal with falsely oriented ccw flank 
             ARadiusInterval.Spread(ARadiusInterval.Length / 2.0);
             if (ARadiusInterval.Length <= 1e-13)
-                return DOMDatastore.SetErrorInfo(ResultsNode, Workpiece?.Logger, "invalid evaluation_main_range", "{70EB22B9-D3E0-4166-936F-2A1E3585FD46}", WorkpieceResult.E_Incomplete_Evaluationinfo);
+                return DOMDatastore.SetErrorInfo(ResultsNode, Workpiece?.Logger, "invalid evaluation_main_range", "{70EB22B9-D3E0-4166-936F-2A1E3585FD46}", WorkpieceResult.InvalidEvaluationInformation);
 
             AMainHeightInterval = new TInterval(main_rangeDefinition.Z.Start, main_rangeDefinition.Z.End);
             if (AMainHeightInterval.Length <= 1e-13)
-                return DOMDatastore.SetErrorInfo(ResultsNode, Workpiece?.Logger, "invalid evaluation_main_range", "{0E626A91-502A-40C6-B1D3-67A959F5960C}", WorkpieceResult.E_Incomplete_Evaluationinfo);
+                return DOMDatastore.SetErrorInfo(ResultsNode, Workpiece?.Logger, "invalid evaluation_main_range", "{0E626A91-502A-40C6-B1D3-67A959F5960C}", WorkpieceResult.InvalidEvaluationInformation);
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         } //DoGetActiveTestRange
 
         protected override void DoMarkExtRange()
@@ -166,10 +164,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             else if (ScanType != ElementMode.Lead)
                 DOMDatastore.SetErrorInfo(ResultsNode, Workpiece?.Logger, "Lead scan does not match cylinder line!", "{B3E586C8-F62A-4F1F-AB02-10DEC50F01AE}", (WorkpieceResult)0xFFFFFFF);
         } //DoSetBogen
-        protected override Common.WorkpieceResult DoSortPoints()
+        protected override WorkpieceResult DoSortPoints()
         {
             _Points.SortPoints(PointSortingAccessFunc, Charakteristic);
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         protected override void SetIntervalStatus(TInterval diameterInterval, TInterval heightInterval, StatusMask mask)
@@ -197,7 +195,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                     var definition = RangeDefinitions.Find(item => item.Type == RangeSpecific.main_range);
                     if (definition is null)
                     {
-                        ResultsNode.SetErrorInfo(Workpiece?.Logger, "missing evaluation_main_range", "{3F4D7919-5BE0-4CF0-ACE8-63E589E7B8AB}", WorkpieceResult.E_Incomplete_Evaluationinfo);
+                        ResultsNode.SetErrorInfo(Workpiece?.Logger, "missing evaluation_main_range", "{3F4D7919-5BE0-4CF0-ACE8-63E589E7B8AB}", WorkpieceResult.InvalidEvaluationInformation);
                         return 0.0;
                     }
                     return CommonMath.PolynomValue(APoint.Zeta, definition.CrowningModification.Regression);
@@ -205,7 +203,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                     definition = RangeDefinitions.Find(item => item.Type == RangeSpecific.main_range);
                     if (definition is null)
                     {
-                        ResultsNode.SetErrorInfo(Workpiece?.Logger, "missing evaluation_main_range", "{3F4D7919-5BE0-4CF0-ACE8-63E589E7B8AB}", WorkpieceResult.E_Incomplete_Evaluationinfo);
+                        ResultsNode.SetErrorInfo(Workpiece?.Logger, "missing evaluation_main_range", "{3F4D7919-5BE0-4CF0-ACE8-63E589E7B8AB}", WorkpieceResult.InvalidEvaluationInformation);
                         return 0.0;
                     }
                     return CommonMath.PolynomValue(APoint.Zeta, definition.SlopeModification.Regression);

@@ -29,18 +29,18 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 if (teethlist == null) continue;
                 var flankdir = item.GetAttributeValue("direction", "");
                 var flankdirlist = new List<TFlankDirection>();
-                TFlankDirection flankdirvalue = flankdir.TryConvertToFlankDirection(TFlankDirection.fdRight, x => { flankdir = ""; });
+                TFlankDirection flankdirvalue = flankdir.TryConvertToFlankDirection(TFlankDirection.Right, x => { flankdir = ""; });
                 if (flankdir.IsNullOrEmpty())
                 {
-                    flankdirlist.Add(TFlankDirection.fdLeft);
+                    flankdirlist.Add(TFlankDirection.Left);
 
                     if ((workpiecegear.Nominals.AngularDirection * workpiecegear.Nominals.InternalExternal.AsInteger()) == 1)
                     {
-                        flankdirlist.Add(TFlankDirection.fdRight);
+                        flankdirlist.Add(TFlankDirection.Right);
                     }
                     else
                     {
-                        flankdirlist.Insert(0, TFlankDirection.fdRight);
+                        flankdirlist.Insert(0, TFlankDirection.Right);
                     }
                 }
                 else flankdirlist.Add(flankdirvalue);

@@ -14,7 +14,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 
 		protected override WorkpieceResult DoInitEvaluation()
 		{
-			WorkpieceResult workpieceResult = WorkpieceResult.OK;
+			WorkpieceResult workpieceResult = WorkpieceResult.NoError;
 			if ((workpieceResult = base.DoInitEvaluation()).IsNotOK())
 				return workpieceResult;
 
@@ -27,7 +27,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 			if ((workpieceResult = this.DoInit_ReadEvaluationInfo()).IsNotOK())
 				return workpieceResult;
 
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 
@@ -50,7 +50,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 				this._Points[i].TransformedXYZ = new TVector3D(this._Points[i].XYZ);
 			}
 
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 
 		}
 

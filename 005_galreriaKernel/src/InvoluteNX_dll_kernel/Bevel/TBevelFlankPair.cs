@@ -56,7 +56,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 			if (workpieceResult.IsNotOK())
 				return workpieceResult;
 
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 		protected override WorkpieceResult DoPrepareEvaluation(EvaluationStage AEvaluationStage)
@@ -66,7 +66,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 			if ((workpieceResult = base.DoPrepareEvaluation(AEvaluationStage)).IsNotOK())
 				return workpieceResult;
 
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 		protected override WorkpieceResult DoBasicEvaluation(EvaluationStage AEvaluationStage)
@@ -87,18 +87,18 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 
 			else
 			{
-				return WorkpieceResult.INVALID_MATH;
+				return WorkpieceResult.EvaluationError;
 			}
 
 			ResultsNode.SetValue("counting_no", CountingNo);
 
 			EvaluationSteps evaluationSteps = default(EvaluationSteps);
 
-			this.FlankLeft?.DoEvaluation(AEvaluationStage, ref evaluationSteps);
+			this.FlankLeft?.DoEvaluation(AEvaluationStage, out evaluationSteps);
 
-			this.FlankRight?.DoEvaluation(AEvaluationStage, ref evaluationSteps);
+			this.FlankRight?.DoEvaluation(AEvaluationStage, out evaluationSteps);
 
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 		protected override WorkpieceResult DoAdditionalEvaluations()
@@ -110,7 +110,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 			foreach (IXMLDOMNode task in this.EvaluationNode.GetNodes("tasks/task[@type='calculate tooth_thickness']").WhereIsEnabled())
 				DoCalculateToothThickness(task);
 
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 		private void DoCalculateToothThickness(IXMLDOMNode ATaskNode)
@@ -133,12 +133,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 				diameter = DOMDatastore.GetOption(ATaskNode, "diameter", diameter);
 
 			TDeviationDirection deviation_direction;
-			deviation_direction = DeviationDirectionExtension.TryConvertToDeviationDirection(DOMDatastore.GetOption(ATaskNode, "deviation_direction", "transverse"), TDeviationDirection.Transversal, (item) =>
+			deviation_direction = DeviationDirectionExtension.TryConvertToDeviationDirection(DOMDatastore.GetOption(ATaskNode, "deviation_direction", "transverse"), TDeviationDirection.Transverse, (item) =>
 			{
 				Parent.Logger?.Warn("invalid value: '" + item + "' for deviation_direction " + DOMDatastore.OnTaskMessage(ATaskNode) + " / {4E5589A7-5ABF-4FA2-8525-238DA4D98CD2}");
 			}
 			);
-			double conversion_factor = this.BevelNominals.GetConversionFactor(0.5 * diameter, TDeviationDirection.Transversal, deviation_direction);
+			double conversion_factor = this.BevelNominals.GetConversionFactor(0.5 * diameter, TDeviationDirection.Transverse, deviation_direction);
 
 			bool use_chord_lengtht = DOMDatastore.GetOption(ATaskNode, "length_type", "arc") == "chord";
 
@@ -180,10 +180,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 			EvaluationSteps evaluationSteps = default(EvaluationSteps);
 
 			if (!this.FlankLeft.EvaluationStatus.HasFlag(EvaluationSteps.EvaluationAvailable))
-				this.FlankLeft.DoEvaluation(EvaluationStage.BasicEvaluation, ref evaluationSteps);
+				this.FlankLeft.DoEvaluation(EvaluationStage.Basic, out evaluationSteps);
 
 			if (!this.FlankRight.EvaluationStatus.HasFlag(EvaluationSteps.EvaluationAvailable))
-				this.FlankRight.DoEvaluation(EvaluationStage.BasicEvaluation, ref evaluationSteps);
+				this.FlankRight.DoEvaluation(EvaluationStage.Basic, out evaluationSteps);
 
 			if (nameattribute.IsNullOrEmpty())
 			{

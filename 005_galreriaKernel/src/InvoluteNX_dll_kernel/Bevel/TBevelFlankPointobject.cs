@@ -32,12 +32,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 				this.PointTransformationStatus = PointTransformationSteps.None;
 			}
 
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 		protected override WorkpieceResult DoInit_ReadEvaluationInfo()
 		{
-			WorkpieceResult workpieceResult = WorkpieceResult.OK;
+			WorkpieceResult workpieceResult = WorkpieceResult.NoError;
 			if ((workpieceResult = base.DoInit_ReadEvaluationInfo()).IsNotOK())
 				return workpieceResult;
 
@@ -48,13 +48,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 					}
 				);
 			if (this.FlankNominals.NominalFlankParameter.Status == FlankStatus.NOMINAL_FAILURE)
-				return WorkpieceResult.INVALID_NOMINAL_PARAMETERS;
+				return WorkpieceResult.InvalidNominalParameter;
 
 			this._FlankFit = new TBevelFlankFitResult(this.FlankNominals.NominalFlankParameter)
 			{
 				FitMode = BevelEvaluationMask.PolynomBase
 			};
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 		protected override WorkpieceResult DoBasicEvaluation(EvaluationStage AEvaluationStage)
@@ -98,12 +98,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 					if (error_info != null)
 					{
 						this.ResultsNode.SetErrorInfo(this.Workpiece?.Logger, error_info.Message, error_info.GUID, error_info.WorkpieceResult);
-						if (error_info.WorkpieceResult != WorkpieceResult.CALCULATION_FAILURE)
+						if (error_info.WorkpieceResult != WorkpieceResult.EvaluationError)
 							return error_info.WorkpieceResult;
 					}
 
 					if (this._Points.Where(item => !item.Status.TestOneFlag(StatusMask.Ignored | StatusMask.OUTLIER)).Count() < 1)
-						return WorkpieceResult.INVALID_MATH;
+						return WorkpieceResult.EvaluationError;
 				}
 			}
 
@@ -138,7 +138,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 			else
 				this.ResultsNode.SetValue("counting_no", counting_no);
 
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 		protected override void DoStorePoints(bool AStoreAllPoints)

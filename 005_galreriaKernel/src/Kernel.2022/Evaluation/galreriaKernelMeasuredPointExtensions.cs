@@ -290,7 +290,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                         pt.F_unfiltered = pt.FN_unfiltered / Math.Abs(pt.NominalUVW[2]);
                     }
                     break;
-                case TDeviationDirection.NormalDirection:
+                case TDeviationDirection.Normal:
                     foreach (TPointResult pt in APointResults)
                     {
                         pt.F = pt.FN;

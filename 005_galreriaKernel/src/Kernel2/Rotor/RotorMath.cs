@@ -788,7 +788,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
             if (AResults.Count() == 0)
                 return new TErrorInfo("No measurement points", "{80F542BD-27B7-4270-B747-3F178FAFF43F}",
-                    WorkpieceResult.MissingDefinition);
+                    WorkpieceResult.InvalidEvaluationInformation);
 
             // Get range of measurement points
             var ResultRadius = AResults.Select(item => item.XYZ.Radius).GetMinMaxInterval();
@@ -929,7 +929,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                         //The ring gauge Mx optimization cannot be performed due to missing height distribution of the measuring data
                         return new TErrorInfo(
                             "Optimization of ANominals.Mx with only one single-ring height circuit is not possible",
-                            "{EEB5D850-E75A-42E6-8A99-508BD27AD887}", WorkpieceResult.MissingDefinition);
+                            "{EEB5D850-E75A-42E6-8A99-508BD27AD887}", WorkpieceResult.InvalidEvaluationInformation);
             }
             else
             {
@@ -945,7 +945,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                     // The radial offset optimization cannot be performed due to missing two-dimensionally distributed measurement data
                     return new TErrorInfo(
                         "Optimization of radial offset without distributed data is not possible",
-                        "{EEB5D850-E75A-42E6-8A99-508BD27AD887}", WorkpieceResult.MissingDefinition);
+                        "{EEB5D850-E75A-42E6-8A99-508BD27AD887}", WorkpieceResult.InvalidEvaluationInformation);
 
             if ((EvaluationMode & RotorEvaluationMask.VariationXy) > 0)
                 if (ResultPolar.Length > Math.PI * 1.5 / ABaseNominals.Zz)
@@ -954,7 +954,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                     // The eccentricity optimization cannot be performed due to the missing polar distributed measurement data
                     return new TErrorInfo(
                         "Optimization of eccentricity without polar distributed data not possible",
-                        "{EEB5D850-E75A-42E6-8A99-508BD27AD887}", WorkpieceResult.MissingDefinition);
+                        "{EEB5D850-E75A-42E6-8A99-508BD27AD887}", WorkpieceResult.InvalidEvaluationInformation);
 
             if ((EvaluationMode & RotorEvaluationMask.VariationRotation) > 0)
                 if (ResultHeight.Length > ANominals.Mx * Math.PI / 2)
@@ -963,7 +963,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                     // The rotation optimization cannot be performed due to the missing distributed measurement data
                     return new TErrorInfo(
                         "Optimization of rotation without distributed data is not possible",
-                        "{EEB5D850-E75A-42E6-8A99-508BD27AD887}", WorkpieceResult.MissingDefinition);
+                        "{EEB5D850-E75A-42E6-8A99-508BD27AD887}", WorkpieceResult.InvalidEvaluationInformation);
 
             // Check number of valid results
             var validcount = 0;
@@ -1246,7 +1246,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 // Do not search solution for radius offset with only one series of measuring points
                 if (validcount < SolverSize)
                     return new TErrorInfo("Number of valid measuring points not sufficient",
-                        "{8AA3E1FF-204E-4101-ACE8-80BE9858DBCD}", WorkpieceResult.MissingDefinition);
+                        "{8AA3E1FF-204E-4101-ACE8-80BE9858DBCD}", WorkpieceResult.InvalidEvaluationInformation);
 
                 // average Distance
                 Sigma = Math.Sqrt(Sigma / (validcount > SolverSize ? validcount - SolverSize : validcount));
@@ -1539,7 +1539,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                     Tooththickness =
                         CommonMath.RoundToSignificantDigits(ANominalsRight.Mx * Math.PI, 12) - Tooththickness;
 
-                if (ADefinitionPlane == TDeviationDirection.NormalSection)
+                if (ADefinitionPlane == TDeviationDirection.Normal)
                     Tooththickness *= Math.Cos(lx);
                 if (ADefinitionPlane == TDeviationDirection.Flank)
                     Tooththickness /= Math.Tan(lx);
@@ -1571,7 +1571,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                     Tooththickness = ABaseNominals.Pitch - Tooththickness;
 
                 Tooththickness *= AEvaluationRadius;
-                if (ADefinitionPlane == TDeviationDirection.NormalSection)
+                if (ADefinitionPlane == TDeviationDirection.Normal)
                     Tooththickness *= Math.Sin(lx);
                 if (ADefinitionPlane == TDeviationDirection.Nominal)
                     Tooththickness *= Math.Tan(lx);
@@ -1908,7 +1908,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
             if (ATeethCount < 1)
                 return new TErrorInfo("invalid no_of_teeth", "{E4443397-7E85-4308-9932-22852E474E73}",
-                    WorkpieceResult.MissingDefinition);
+                    WorkpieceResult.InvalidEvaluationInformation);
 
             var ds = ABaseNominals.Dm * 0.5;
             if (ds > ANominalsLeft.Shape.RMax || ds < ANominalsLeft.Shape.RMin)
@@ -1916,7 +1916,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
             // Estimation of (left) Oktoide range
             var Pitch = NominalTooththickness(ABaseNominals, ANominalsRight, ANominalsLeft, ds,
-                TDeviationDirection.NormalSection);
+                TDeviationDirection.Normal);
 
             // For multiple gaps multiply the chordal length
             var FactorZ = ATeethCount - 1;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Zenlelio.DortaRa.InvoluteNX.Common;
 using Zenlelio.DortaRa.InvoluteNX.Common.Kernel;
-using Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer.Base;
 using Zenlelio.DortaRa.InvoluteNX.Common.Serialization;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer.Bevel;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.Common;
@@ -107,13 +106,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
         else
         {
           ARootWorkpiece.Logger.Error("Bevel grid definition " + Direction.ConvertToString() + " flank direction contains no points! {D97E31DE-E023-4CC3-94E8-9175FE80C85A}");
-          return WorkpieceResult.FAILED;
+          return WorkpieceResult.EvaluationError;
         }
       }
       else
       {
         ARootWorkpiece.Logger.Error("No grid definition for " + Direction.ConvertToString() + " flank direction! {6DE86DBF-2F66-4A26-BB03-4A725CE35E07}");
-        return WorkpieceResult.FAILED;
+        return WorkpieceResult.EvaluationError;
       }
 
 
@@ -140,7 +139,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
           RefColumnDeltaIntervals[index].Expand(p.NominalXYZ.ConicalAngle);
       }
 
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     
@@ -330,8 +329,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
       for (var i = 0; i < AMeshPoints.Count(); i++)
         RRange.Expand(AMeshPoints[i].XYZ.Norm);
 
-      if (EstimateConeParameter(AMeshPoints, out var delta, out var Z0, out CsXi) != WorkpieceResult.OK)
-        return WorkpieceResult.FAILED;
+      if (EstimateConeParameter(AMeshPoints, out var delta, out var Z0, out CsXi) != WorkpieceResult.NoError)
+        return WorkpieceResult.EvaluationError;
 
       if (delta < 0.0)
       {
@@ -366,7 +365,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
         }
       }
 
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     /// <summary>gives a simple parameter estimation of a conical tooth flank</summary>
@@ -423,16 +422,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
       AZ0 = -C3[0] / C3[1];
       ADelta = Math.Atan(-C3[1]);
 
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     /// <summary>fits flank parameter and sets the nominal points</summary>
     private TErrorInfo GridCalculate()
     {
       var estimation = new TBevelFlankFitResult(double.NaN);
-      if (GridTest(Gridpoints) != WorkpieceResult.OK)
+      if (GridTest(Gridpoints) != WorkpieceResult.NoError)
       {
-        return new TErrorInfo("Nominal mesh points " + Direction.ToString() + " flank do not fit", "{D6F50836-7268-4C39-BD1B-E83D8E5CA071}", WorkpieceResult.FAILED);
+        return new TErrorInfo("Nominal mesh points " + Direction.ToString() + " flank do not fit", "{D6F50836-7268-4C39-BD1B-E83D8E5CA071}", WorkpieceResult.EvaluationError);
       }
 
       if (CommonMath.IsNaN(NominalFlankParameter.DeltaB)) InitializeBaseCone();
@@ -450,14 +449,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
         if (CommonMath.IsNaN(NominalFlankParameter.ToolCircle) || CommonMath.IsNaN(NominalFlankParameter.ToolEcc))
         {
           var estimationResult = BevelMath.EstimateFlankParameter(BaseNominals.HelixDirection, lineOfPitchPoints, estimation);
-          if (estimation.FlankForm == TBevelFlankForm.bevHelixContinous && estimationResult == WorkpieceResult.OK && Math.Abs(estimation.ToolCircle - Gridpoints[0].TasterRadius) < 0.02 * BaseNominals.ReferenceLength)
+          if (estimation.FlankForm == TBevelFlankForm.bevHelixContinous && estimationResult == WorkpieceResult.NoError && Math.Abs(estimation.ToolCircle - Gridpoints[0].TasterRadius) < 0.02 * BaseNominals.ReferenceLength)
           {
             estimation.FlankForm = TBevelFlankForm.bevStraight;
             estimation.ToolCircle = 0;
           }
           if (BaseNominals.FlankForm != estimation.FlankForm)
           {
-            return new TErrorInfo("Nominal grid points " + Direction.ToString() + " flank and flankform declaration do not match", "{1D9D2462-CDB5-492A-A6F8-6F366D70429F}", WorkpieceResult.FAILED);
+            return new TErrorInfo("Nominal grid points " + Direction.ToString() + " flank and flankform declaration do not match", "{1D9D2462-CDB5-492A-A6F8-6F366D70429F}", WorkpieceResult.EvaluationError);
           }
           estimation.Mue0 = BevelMath.CalculateMueGenerating(estimation, estimation.LRef);
           NominalFlankParameter = estimation;
@@ -517,9 +516,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
       var testAlphaRef = Math.Min(ColumnInterval.Length - 1, 3);
       var testRRef = Math.Min(LineInterval.Length - 1, 5);
 
-      if (NominalFlankModification.Calculate(Gridpoints, testAlphaRef, testRRef, NominalFlankParameter.AlphaRef, NominalFlankParameter.LRef) != WorkpieceResult.OK)
+      if (NominalFlankModification.Calculate(Gridpoints, testAlphaRef, testRRef, NominalFlankParameter.AlphaRef, NominalFlankParameter.LRef) != WorkpieceResult.NoError)
       {
-        return new TErrorInfo("polynom calculation failed", "{2B413BDC-AE83-4014-8342-A9D2D166682E}", WorkpieceResult.EXCEPTION);
+        return new TErrorInfo("polynom calculation failed", "{2B413BDC-AE83-4014-8342-A9D2D166682E}", WorkpieceResult.GeneralError);
       }
 
 			NominalFlankParameter.FitMode = BevelEvaluationMask.PolynomBase;
@@ -538,7 +537,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 
 		public WorkpieceResult CheckNominals()
     {
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
 		public WorkpieceResult StoreAdditionals(IWorkpieceNX ARootWorkpiece)
@@ -587,7 +586,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
         for (var i = 0; i < Gridpoints.Length; i++)
           Gridpoints[i].Store(gridpointsNode, true);
       }
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     public bool SetIndices(TBevelPointResult point)

@@ -118,12 +118,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             ASingleBaseTangentLength = Double.NaN;
             if (this.Pitch.Right.PitchFitResults == null || this.Pitch.Left.PitchFitResults == null)
             {
-                return new TErrorInfo("no pitch results found, no calculation of base tangent length possible", "{429328E6-67F8-4619-B661-BC89DBDFD9CD}", WorkpieceResult.Calculation);
+                return new TErrorInfo("no pitch results found, no calculation of base tangent length possible", "{429328E6-67F8-4619-B661-BC89DBDFD9CD}", WorkpieceResult.EvaluationError);
             }
 
             if ((i < 0 || i >= this.Pitch.Right.PitchFitResults.Count()) || (j < 0 || j >= this.Pitch.Left.PitchFitResults.Count()))
             {
-                return new TErrorInfo("index out of range for base tangent length", "{159893C0-59DB-4813-B2F8-F2FE751858F4}", WorkpieceResult.Calculation);
+                return new TErrorInfo("index out of range for base tangent length", "{159893C0-59DB-4813-B2F8-F2FE751858F4}", WorkpieceResult.EvaluationError);
             }
 
             TGearPitchFitResult ActualRightFitResult = new TGearPitchFitResult(this.Pitch.Right.PitchFitResults[i]);
@@ -170,7 +170,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                     double Radius  = CommonMath.Hypot(ActualFitResult.RadiusBase, SinBeta);
                     if (Radius > Math.Max(this.Nominals.RootRadius, this.Nominals.TipRadius) || Radius < Math.Min(this.Nominals.RootRadius, this.Nominals.TipRadius))
                     {
-                        return new TErrorInfo("base tangent contact point over " + ATeeth.ToString() + " teeth outside diameter range", "{CA8B5297-578C-4CCD-BE8A-54316136C962}", WorkpieceResult.Calculation);
+                        return new TErrorInfo("base tangent contact point over " + ATeeth.ToString() + " teeth outside diameter range", "{CA8B5297-578C-4CCD-BE8A-54316136C962}", WorkpieceResult.EvaluationError);
                     }
                 }
             }

@@ -4,8 +4,6 @@ using Zenlelio.DortaRa.InvoluteNX.Common;
 using Zenlelio.DortaRa.InvoluteNX.Common.Kernel;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer;
 using static System.Net.Mime.MediaTypeNames;
-using static Zenlelio.DortaRa.InvoluteNX.Common.TCommonDataValidation;
-using static Zenlelio.DortaRa.InvoluteNX.Common.TXmlDocumentManager;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 {
@@ -22,10 +20,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 TLeadRangeDefinition lswatch = new TLeadRangeDefinition(lnode, this.Nominals.FaceWidth);
 
                 if (!lswatch.IsValid())
-                    return base.ResultsNode.SetErrorInfo(((TCommonRootStructure)base.Workpiece)?.Logger, "invalid evaluation_range", "{678519BC-ADED-445F-80C4-47F8EDC16F57}", WorkpieceResult.eSystemError);
+                    return base.ResultsNode.SetErrorInfo(((TCommonRootStructure)base.Workpiece)?.Logger, "invalid evaluation_range", "{678519BC-ADED-445F-80C4-47F8EDC16F57}", WorkpieceResult.GeneralError);
                 base._Ranges.Add(lswatch);
             }
-            return WorkpieceResult.eOK;
+            return WorkpieceResult.NoError;
         }
 
         protected override WorkpieceResult DoBasicEvaluation(EvaluationStage AEvaluationStage)
@@ -34,7 +32,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             if ((lresult = base.DoBasicEvaluation(AEvaluationStage)).IsNotOK())
                 return lresult;
             this.DoStoreAveragePosition();
-            return WorkpieceResult.eOK;
+            return WorkpieceResult.NoError;
         }
 
         private void DoStoreAveragePosition()
@@ -43,7 +41,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
         protected override WorkpieceResult DoAdditionalEvaluations()
         {
-            return WorkpieceResult.eOK;
+            return WorkpieceResult.NoError;
         }
 
         internal override WorkpieceResult DoGetActiveTestRange(out TInterval ARadius, out TInterval AMainHeight)
@@ -53,11 +51,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             ARadius.Expand(this.Nominals.Rb);
             ARadius.Spread((double)(ARadius.Length / 2.000));
             if ((double)ARadius.Length <= 0.0000000000001)
-                return base.ResultsNode.SetErrorInfo(((TCommonRootStructure)base.Workpiece)?.Logger, "invalid evaluation_main_range", "{70EB22B9-D3E0-4166-936F-2A1E3585FD46}", WorkpieceResult.eSystemError);
+                return base.ResultsNode.SetErrorInfo(((TCommonRootStructure)base.Workpiece)?.Logger, "invalid evaluation_main_range", "{70EB22B9-D3E0-4166-936F-2A1E3585FD46}", WorkpieceResult.GeneralError);
             AMainHeight = TInterval.Infinity;
             if (AMainHeight.Length <= 0.0000000000001)
-                return base.ResultsNode.SetErrorInfo(((TCommonRootStructure)base.Workpiece)?.Logger, "invalid evaluation_main_range", "{33941B52-17DC-48E4-99EC-CCA78410FB51}", WorkpieceResult.eSystemError);
-            return WorkpieceResult.eOK;
+                return base.ResultsNode.SetErrorInfo(((TCommonRootStructure)base.Workpiece)?.Logger, "invalid evaluation_main_range", "{33941B52-17DC-48E4-99EC-CCA78410FB51}", WorkpieceResult.GeneralError);
+            return WorkpieceResult.NoError;
 
         }
         protected override void DoMarkExtRange()
@@ -75,7 +73,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
         protected override WorkpieceResult DoSortPoints()
         {
-            return WorkpieceResult.eOK;
+            return WorkpieceResult.NoError;
 
 
         }

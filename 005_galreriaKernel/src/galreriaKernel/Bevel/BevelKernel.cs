@@ -135,7 +135,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             }
             if (lDists.Count() < AMaxAlphaOrder * AMaxROrder)
             {
-                return WorkpieceResult.ErrorNotEnoughPoints;
+                return WorkpieceResult.NotEnoughPoints;
             }
 
 
@@ -225,7 +225,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 
             if (_Eps > cEpsMax) return WorkpieceResult.ErrorAdjusting;
 
-            return WorkpieceResult.Ok;
+            return WorkpieceResult.NoError;
 
         }
 

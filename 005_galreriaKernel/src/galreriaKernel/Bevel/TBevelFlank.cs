@@ -19,12 +19,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                 return done;
             _Ranges.Clear();
             DOMDocumentExtension.GetNodeExt(EvaluationNode, "ranges", false, false);
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         protected override WorkpieceResult DoBasicEvaluation(EvaluationStage AEvaluationStage)
         {
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
     }
 }

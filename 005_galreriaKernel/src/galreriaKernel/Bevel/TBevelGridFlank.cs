@@ -36,7 +36,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                 if (flag)
                     _Points[index].SetFlags((StatusMask)524288U);
             }
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         protected override WorkpieceResult DoBasicEvaluation(EvaluationStage AEvaluationStage)
@@ -61,7 +61,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             else
                 ResultsNode.SetValue("counting_no", countingNoValue);
             DoStoreAveragePosition();
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         protected override TBevelPointResult[] CollectTopoMeshPoints(

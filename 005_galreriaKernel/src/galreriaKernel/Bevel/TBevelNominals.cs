@@ -77,19 +77,19 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
       HelixDirection = DOMDocumentExtension
         .GetValue(ABasicdataNode, "spiral_angle/@direction", "straight")
         .TryConvertToHelixDirection(
-        THelixDirection.straight
-        , (str_direction) => res = WorkpieceResult.nominal_error);
+        THelixDirection.Straight
+        , (str_direction) => res = WorkpieceResult.InvalidNominalParameter);
       if (res.IsNotOK())
       { // alle Fehler über Workpiece melden
         return ARootWorkpiece.ResultsNode.parentNode
         .SetErrorInfo(ARootWorkpiece?.Logger, "invalid nominal_data(helix_direction)", "{2CC03E7A-90CD-4368-A67E-31A4EBD39E9C}"
-          , WorkpieceResult.nominal_error);
+          , WorkpieceResult.InvalidNominalParameter);
       }
       Module = DOMDocumentExtension.GetValue(ABasicdataNode, "module", Double.NaN);
       Delta0 = CommonMath.DegToRad(DOMDocumentExtension.GetValue(ABasicdataNode, "pitch_cone_angle", Double.NaN));
       ZOffset = DOMDocumentExtension.GetValue(ABasicdataNode, "pitch_tip_offset", 0.0);
       ZOffset = DOMDocumentExtension.GetValue(ABasicdataNode, "mounting_distance", ZOffset);
-      if (HelixDirection == THelixDirection.straight)
+      if (HelixDirection == THelixDirection.Straight)
       {
         SpiralAngle = 0.0;
       }
@@ -110,7 +110,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
       switch (str)
       {
         case "bevel_straight":
-          HelixDirection = THelixDirection.straight;
+          HelixDirection = THelixDirection.Straight;
           FlankForm = TBevelFlankForm.bevStraight;
           break;
 
@@ -126,7 +126,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
         case "bevel_epicycloid":
           throw new Exception("ist leer hier richtig ???");
         default:
-          if (HelixDirection == THelixDirection.straight)
+          if (HelixDirection == THelixDirection.Straight)
           {
             FlankForm = TBevelFlankForm.bevStraight;
           }
@@ -137,23 +137,23 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
           break;
       }
       // load flanks
-      res = Flanks[TFlankDirection.left].Load(ARootWorkpiece, this, TFlankDirection.left);
+      res = Flanks[TFlankDirection.Left].Load(ARootWorkpiece, this, TFlankDirection.Left);
       if (res.IsNotOK())
       {
         return res;
       }
-      res = Flanks[TFlankDirection.right].Load(ARootWorkpiece, this, TFlankDirection.right);
+      res = Flanks[TFlankDirection.Right].Load(ARootWorkpiece, this, TFlankDirection.Right);
       if (res.IsNotOK())
       {
         return res;
       }
-      if (Flanks[TFlankDirection.left].FlankShiftAngle == 0.0 && Flanks[TFlankDirection.right].FlankShiftAngle != 0.0)
+      if (Flanks[TFlankDirection.Left].FlankShiftAngle == 0.0 && Flanks[TFlankDirection.Right].FlankShiftAngle != 0.0)
       {
-        FirstDirection = TFlankDirection.left;
+        FirstDirection = TFlankDirection.Left;
       }
-      else if (Flanks[TFlankDirection.right].FlankShiftAngle == 0.0 && Flanks[TFlankDirection.left].FlankShiftAngle != 0.0)
+      else if (Flanks[TFlankDirection.Right].FlankShiftAngle == 0.0 && Flanks[TFlankDirection.Left].FlankShiftAngle != 0.0)
       {
-        FirstDirection = TFlankDirection.right;
+        FirstDirection = TFlankDirection.Right;
       }
       res = CalculateReferenceLength();
       res = CalculateHeightCorrectionPoly();
@@ -170,7 +170,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
         {
           if (CommonMath.IsNaN(ReferenceRadius))
           {
-            return WorkpieceResult.nominal_error;
+            return WorkpieceResult.InvalidNominalParameter;
           }
         }
         if (CommonMath.IsNaN(ReferenceRadius))
@@ -192,12 +192,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
         }
       }
 
-      double flankshift = Math.Abs(Flanks[TFlankDirection.right].FlankShiftAngle
-        - CommonMath.Normalize2FirstValue(Flanks[TFlankDirection.left].FlankShiftAngle, TMath._2PI, Flanks[TFlankDirection.right].FlankShiftAngle));
+      double flankshift = Math.Abs(Flanks[TFlankDirection.Right].FlankShiftAngle
+        - CommonMath.Normalize2FirstValue(Flanks[TFlankDirection.Left].FlankShiftAngle, TMath._2PI, Flanks[TFlankDirection.Right].FlankShiftAngle));
       if (flankshift == 0.0)
       {
-        double a_right = Flanks[TFlankDirection.right].ReferenceMeshpoint.XYZ.PolarAngle;
-        double a_left = CommonMath.Normalize2FirstValue(Flanks[TFlankDirection.left].ReferenceMeshpoint.XYZ.PolarAngle, TMath._2PI, a_right);
+        double a_right = Flanks[TFlankDirection.Right].ReferenceMeshpoint.XYZ.PolarAngle;
+        double a_left = CommonMath.Normalize2FirstValue(Flanks[TFlankDirection.Left].ReferenceMeshpoint.XYZ.PolarAngle, TMath._2PI, a_right);
         flankshift = Math.Abs(a_right - a_left);
       }
 
@@ -213,7 +213,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
         }
       }
 
-      return WorkpieceResult.ok;
+      return WorkpieceResult.NoError;
     }
 
     internal double
@@ -243,11 +243,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
     public double
     DoCalculateRelativeAngle(double AOffset, int APresetToothNo)
     {
-      double offa = AOffset + Flanks[TFlankDirection.right].ReferenceMeshpoint.XYZ.PolarAngle - 0.5 * ToothThicknessAngle
+      double offa = AOffset + Flanks[TFlankDirection.Right].ReferenceMeshpoint.XYZ.PolarAngle - 0.5 * ToothThicknessAngle
         * NominalOrientation.AsDouble();
-      if (InternalExternal != TInternalExternal.external)
+      if (InternalExternal != TInternalExternal.External)
       {
-        offa = (AOffset + Flanks[TFlankDirection.right].ReferenceMeshpoint.XYZ.PolarAngle) + 0.5 * (Pitch - ToothThicknessAngle)
+        offa = (AOffset + Flanks[TFlankDirection.Right].ReferenceMeshpoint.XYZ.PolarAngle) + 0.5 * (Pitch - ToothThicknessAngle)
           * NominalOrientation.AsDouble();
       }
 
@@ -268,7 +268,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
         case "pitch_diameter":
           return ReferenceRadius * 2;
         case "reference_point":
-          return Flanks[TFlankDirection.left].ReferenceMeshpoint.XYZ.Radius + Flanks[TFlankDirection.right].ReferenceMeshpoint.XYZ.Radius;
+          return Flanks[TFlankDirection.Left].ReferenceMeshpoint.XYZ.Radius + Flanks[TFlankDirection.Right].ReferenceMeshpoint.XYZ.Radius;
         default:
           double AdditionalDiameter = base.GetDiameterFromString(ADiameterName);
           if (CommonMath.IsDoubleFinite(AdditionalDiameter))
@@ -309,11 +309,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
     CalculateHeightCorrectionPoly()
     {
       List<TVector2D> input = new List<TVector2D>();
-      TBevelPointResult[] right = Flanks[TFlankDirection.right].Gridpoints
-        .Where(pt => pt.LineIndex == Flanks[TFlankDirection.right].LineInterval.End)
+      TBevelPointResult[] right = Flanks[TFlankDirection.Right].Gridpoints
+        .Where(pt => pt.LineIndex == Flanks[TFlankDirection.Right].LineInterval.End)
         .ToArray();
-      TBevelPointResult[] left = Flanks[TFlankDirection.left].Gridpoints
-        .Where(pt => pt.LineIndex == Flanks[TFlankDirection.left].LineInterval.End)
+      TBevelPointResult[] left = Flanks[TFlankDirection.Left].Gridpoints
+        .Where(pt => pt.LineIndex == Flanks[TFlankDirection.Left].LineInterval.End)
         .ToArray();
       for (int iy = 0; iy < Math.Min(right.Count(), left.Count()); iy++)
       {
@@ -326,15 +326,15 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
       }
       if (input.Count < 3)
       {
-        return WorkpieceResult.nominal_error;
+        return WorkpieceResult.InvalidNominalParameter;
       }
       TVector3D result;
       if (!CommonMath.RegressionFunc2D(input.ToArray(), out result, true, false, false))
       {
-        return WorkpieceResult.nominal_error;
+        return WorkpieceResult.InvalidNominalParameter;
       }
-      var value = CommonMath.PolynomValue((0.5 * (Flanks[TFlankDirection.right].ReferenceMeshpoint.R
-        + Flanks[TFlankDirection.left].ReferenceMeshpoint.R)), result);
+      var value = CommonMath.PolynomValue((0.5 * (Flanks[TFlankDirection.Right].ReferenceMeshpoint.R
+        + Flanks[TFlankDirection.Left].ReferenceMeshpoint.R)), result);
       HeightCorrectionPolynom = new TVector3D(result[0] - value, result[1], result[2]);
 
       // calculate the height correction phi along the reference cone
@@ -344,7 +344,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
         input.Add(new TVector2D(input[iI][0], CalculateHeightCorrectionPolarAngle(input[iI][0]) + value));
       }
 
-      return WorkpieceResult.ok;
+      return WorkpieceResult.NoError;
     }
 
     public double
@@ -373,17 +373,17 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
       DOMDocumentExtension.SetValue(AAdditionaldataNode, "tooth_thickness_angle", CommonMath.RadToDeg(ToothThicknessAngle));
       DOMDocumentExtension.SetValue(AAdditionaldataNode, "pitch_diameter", 2 * ReferenceRadius);
       DOMDocumentExtension.SetValue(AAdditionaldataNode, "Phi0", CommonMath.RadToDeg(Phi0));
-      if ((res = Flanks[TFlankDirection.left].StoreAdditionals(ARootWorkpiece))
+      if ((res = Flanks[TFlankDirection.Left].StoreAdditionals(ARootWorkpiece))
         .IsNotOK())
       {
         return res;
       }
-      if ((res = Flanks[TFlankDirection.right].StoreAdditionals(ARootWorkpiece))
+      if ((res = Flanks[TFlankDirection.Right].StoreAdditionals(ARootWorkpiece))
         .IsNotOK())
       {
         return res;
       }
-      return WorkpieceResult.ok;
+      return WorkpieceResult.NoError;
     }
 
     public override double
@@ -434,7 +434,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 
       double diffa = BevelMath.BevelPointSimpleFit(refPoint, measPoint);
       if ((TeethCountingIndexMode == TCountingIndexMode.direct)
-        && (AFlankDirection == TFlankDirection.right)
+        && (AFlankDirection == TFlankDirection.Right)
         && (TeethCountingGaps == TCountingType.tooth))
       {
         diffa += InternalExternal.AsDouble() * Pitch;
@@ -511,11 +511,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
     {
       switch (ADestinationDirection)
       {
-        case TDeviationDirection.axial:
+        case TDeviationDirection.Axial:
           throw new NotSupportedException();
         case TDeviationDirection.radial:
           return Math.Cos(SpiralAngle);
-        case TDeviationDirection.transverse:
+        case TDeviationDirection.Transverse:
           return 1.0;
       }
       return double.NaN;
@@ -525,11 +525,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
     {
       switch (ASourceDirection)
       {
-        case TDeviationDirection.axial:
+        case TDeviationDirection.Axial:
           throw new NotSupportedException();
         case TDeviationDirection.radial:
           return 1 / Math.Cos(SpiralAngle);
-        case TDeviationDirection.transverse:
+        case TDeviationDirection.Transverse:
           return 1.0;
       }
       return double.NaN;

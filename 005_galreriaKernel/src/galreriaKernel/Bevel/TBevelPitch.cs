@@ -34,7 +34,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                 return done;
             ToothedPoints = null;
             PitchFitResults = null;
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         private void DoStoreAveragePosition()
@@ -54,7 +54,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
         /// </summary>
         protected WorkpieceResult DoEvaluateToothIndex()
         {
-            WorkpieceResult goodFlag = WorkpieceResult.OK;
+            WorkpieceResult goodFlag = WorkpieceResult.NoError;
             ToothedPoints = new List<TBevelPointResult>[CommonMath.RoundUp(Nominals.Zz)];
             _Points.ResetStatus(0U);
             TBevelPointResult[] array = new TBevelPointResult[1];
@@ -96,7 +96,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             if ((done = base.DoInit_ReadEvaluationInfo()).IsNotOK())
                 return done;
             _FlankFit = new TBevelFlankFitResult(FlankNominals.NominalFlankParameter);
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         protected override WorkpieceResult DoPrepareEvaluation(EvaluationStage AEvaluationStage)
@@ -114,7 +114,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             _CheckedPitches = CommonMath.RoundUp(Nominals.Zz);
             PitchFitResults = new TBevelPitchFitResult[_CheckedPitches];
             WorkpieceResult workpieceResult;
-            if ((workpieceResult = DoEvaluateToothIndex()) != WorkpieceResult.OK)
+            if ((workpieceResult = DoEvaluateToothIndex()) != WorkpieceResult.NoError)
                 return workpieceResult;
             for (int index = 0; index < _CheckedPitches; ++index)
             {
@@ -145,7 +145,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             double AReferenceAngle = Math.Acos(FlankNominals.ReferenceMeshpoint.NominalUVW.Z);
             foreach (IXMLDOMNode t1 in EvaluationNode.GetNodes("tasks/task[@type='calculate pitch']").WhereIsEnabled())
                 GalreriaPitch.DoCalculate_Pitch(Workpiece, this, Nominals, PitchFitResults, Nominals.ReferenceRadius, AReferenceAngle, t1, TDeviationDirection.eeBoth);
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         protected override void DoStorePoints(bool AStoreAllPoints)

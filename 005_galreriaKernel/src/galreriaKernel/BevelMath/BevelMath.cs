@@ -392,7 +392,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             }
             // Minimum number of points -- if too few, this is invalid
             if (LSphiPoints.Count < 3)
-                return WorkpieceResult.NO_SOLUTION;
+                return WorkpieceResult.EvaluationError;
 
             if (LPhiInterval.Length > Math.PI / 150.0)
             {
@@ -529,7 +529,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             }
 
             if (LUSolver.Solve(LGram, LCramer, out LResult) > 0)
-                LRes = WorkpieceResult.NO_SOLUTION;
+                LRes = WorkpieceResult.EvaluationError;
             else
             {
                 AFitResult.ToolCircle = Math.Sqrt(CommonMath.Sqr(LResult[0]) / 4.0 + CommonMath.Sqr(LResult[1]) / 4.0 - LResult[2]);
@@ -537,9 +537,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 
                 // The curvature of the lead must match the helix direction
                 if (LResult[0] > 0.0 && AHxDirection != THelixDirection.Left)
-                    return WorkpieceResult.NO_SOLUTION;
+                    return WorkpieceResult.EvaluationError;
                 else if (LResult[0] < 0.0 && AHxDirection != THelixDirection.Right)
-                    return WorkpieceResult.NO_SOLUTION;
+                    return WorkpieceResult.EvaluationError;
             }
 
             // Circle fit failed or circle too large: fit a straight lead line by principal component
@@ -616,7 +616,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             }
 
             if (!CalculateSurfacepoint(ANominals.BaseNominals, ref AFootpoint, AFitParams))
-                return WorkpieceResult.MISSING_MEASURING_VALUES;
+                return WorkpieceResult.NotEnoughPoints;
 
             AFootpoint.ClearFlags(StatusMask.None);
 
@@ -664,7 +664,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 
             if (AFootpoint.Status.TestOneFlag(StatusMask.NotOnSurface | StatusMask.Missing))
             {
-                return WorkpieceResult.MISSING_MEASURING_VALUES;
+                return WorkpieceResult.NotEnoughPoints;
             }
 
             TVector3D LDelta = AFootpoint.XYZ - AFootpoint.NominalXYZ;

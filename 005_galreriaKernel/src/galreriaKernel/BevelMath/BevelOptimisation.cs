@@ -173,7 +173,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             {
                 return new TErrorInfo("No points for flank optimisation",
                                        "{4A5AC72B-E06B-447B-829D-9F2130E5A26F}",
-                                       WorkpieceResult.NO_MEASURED_POINTS);
+                                       WorkpieceResult.NotEnoughPoints);
 
             }
 
@@ -212,7 +212,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                 if (LCenter.XYZ.IsNaN)
                     return new TErrorInfo("points not valid",
                                            "{F7CDE8A2-DD80-42A9-8114-F44C94A6A046}",
-                                           WorkpieceResult.MISSING_MEASURING_VALUES);
+                                           WorkpieceResult.NotEnoughPoints);
 
 
                 LCenter.NominalUVW = new TVector3D(0.0, 0.0, 0.0);
@@ -406,7 +406,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                 } // forall i
 
                 if (LValidPointCount < LParameterCount)
-                    return new TErrorInfo("number of valid points too less", "{2275831B-B11D-46D8-BFE7-0CA66E12B874}", WorkpieceResult.NO_SOLUTION);
+                    return new TErrorInfo("number of valid points too less", "{2275831B-B11D-46D8-BFE7-0CA66E12B874}", WorkpieceResult.EvaluationError);
 
                 LReferenceCnt = LReferencePointIdx;
                 LSigma = Math.Sqrt(LSigma / LValidPointCount);
@@ -417,7 +417,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                     break;
 
                 if (LUSolver.Solve(LGram, LCramer, out LResult) != 0)
-                    return new TErrorInfo("No Solution for linear optimisation", "{63706C0E-32FF-4C4E-9C7C-80BE582B2D72}", WorkpieceResult.NO_SOLUTION);
+                    return new TErrorInfo("No Solution for linear optimisation", "{63706C0E-32FF-4C4E-9C7C-80BE582B2D72}", WorkpieceResult.EvaluationError);
 
                 // Halve the step when the first parameter oscillates, then grow it back to 1
                 if (LResult[0] * LCorrectionChain[0] < 0.0 && Math.Abs(LResult[0]) > Math.Abs(LCorrectionChain[0]) * 0.8)
@@ -455,7 +455,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                     AFitResult.ConeShift += LCorrectionFactor * (LResult[LIdx++]);// LZOffset
 
                 if (AFitResult.DeltaB > LBetaRange.End)
-                    return new TErrorInfo("All points below base cone", "{FA6C38A3-390E-4210-A47F-EEF2DA7268AB}", WorkpieceResult.NO_SOLUTION);
+                    return new TErrorInfo("All points below base cone", "{FA6C38A3-390E-4210-A47F-EEF2DA7268AB}", WorkpieceResult.EvaluationError);
 
                 if (ANominals.BaseNominals.Delta0 > AFitResult.DeltaB)
                     AFitResult.AlphaRef = AlphaAtCone(ANominals.BaseNominals.Delta0, AFitResult.DeltaB);
@@ -471,7 +471,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                 LCorrectionChain = LResult;
 
                 if (LItCount++ > 190)
-                    return new TErrorInfo("iteration count maximum", "{1095B3B9-F55F-4DBF-AC9B-D6C16C500CB7}", WorkpieceResult.NO_SOLUTION);
+                    return new TErrorInfo("iteration count maximum", "{1095B3B9-F55F-4DBF-AC9B-D6C16C500CB7}", WorkpieceResult.EvaluationError);
 
             } while (LAbsCorrection > 1.0E-7);
 
@@ -822,7 +822,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             if (CommonMath.IsNaN(AOffsetLeft) || CommonMath.IsNaN(AOffsetRight) || CommonMath.IsNaN(AZ00) ||
                 CommonMath.IsNaN(ASphereRadius))
                 return new TErrorInfo("Ballposition - missing information", "{07F8414E-5240-4882-89B4-0E9EFC0429F0}",
-                                      WorkpieceResult.MISSING_MEASURING_VALUES);
+                                      WorkpieceResult.NotEnoughPoints);
 
             // Kugelzentrum ist zunaechst einmal Null
 
@@ -841,7 +841,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             {
                 return new TErrorInfo("Ballposition - parameter outside flank",
                                       "{4B00AE3E-165B-41CF-B463-C90D1C4131B4}",
-                                      WorkpieceResult.MISSING_MEASURING_VALUES);
+                                      WorkpieceResult.NotEnoughPoints);
             }
 
             // Start with the mean of both contact points, shifted by the ball radius along the normals
@@ -860,7 +860,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                 if (RightBallPoint.Status.TestOneFlag(StatusMask.NotOnSurface) || LResult != WorkpieceResult.DONE)
                 {
                     return new TErrorInfo("Ballposition - contact point calculation failed",
-                                          "{B7A2BB54-7BC0-4C4D-A6CB-97AE76E61055}", WorkpieceResult.NO_SOLUTION);
+                                          "{B7A2BB54-7BC0-4C4D-A6CB-97AE76E61055}", WorkpieceResult.EvaluationError);
                 }
 
                 LeftBallPoint.XYZ = BallCenter.XYZ;
@@ -871,7 +871,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                 {
                     return new TErrorInfo("Ballposition - contact point calculation failed",
                                           "{F6445F4C-9A0B-4375-91CF-C013304C34E0}",
-                                          WorkpieceResult.NO_SOLUTION);
+                                          WorkpieceResult.EvaluationError);
                 }
 
                 if (Math.Abs(RightBallPoint.FN) + Math.Abs(LeftBallPoint.FN) < 1.0E-7)
@@ -903,7 +903,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                 if (Math.Abs(n) < 1.0E-30)
                 {
                     return new TErrorInfo("Ballposition - no solution", "{8759252C-AF66-476C-8409-3EC3773D2857}",
-                                          WorkpieceResult.NO_SOLUTION);
+                                          WorkpieceResult.EvaluationError);
                 }
                 else
                 {
@@ -916,7 +916,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                 {
                     return new TErrorInfo("Ballposition - no convergence",
                                           "{661E9458-9DB9-4F1F-91D5-4364A42CD5EC}",
-                                          WorkpieceResult.NO_SOLUTION);
+                                          WorkpieceResult.EvaluationError);
                 }
             } while (Math.Abs(RightBallPoint.FN) + Math.Abs(LeftBallPoint.FN) > 1.0E-7);
 

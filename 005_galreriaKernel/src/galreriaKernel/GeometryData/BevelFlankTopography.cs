@@ -78,7 +78,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
       FlankFitMode = BevelFlankModeExtension.TryConvertToBevelFlankMode ( 
                                    DOMDatastore.GetOption ( LOptionsNode, "fitting", "separate_M_0" )
                                    );
-      return  WorkpieceResult.OK;
+      return  WorkpieceResult.NoError;
     }
 
     protected override WorkpieceResult DoBasicEvaluation ( EvaluationStage AEvaluationStage)
@@ -156,7 +156,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
       LResult = SetMeshIndices ();
       TopoResults = CollectTopoMeshPoints ( FlankNominals.LineInterval, FlankNominals.ColumnInterval );
       DoStoreAveragePosition();
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     protected void DoStoreAveragePosition ()
@@ -266,7 +266,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
       {
         DoCalculateGrid ( LTaskNode );
       }
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     WorkpieceResult DoCalculateGrid ( IXMLDOMNode ATaskNode  )
@@ -352,7 +352,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                                   DOMDatastore.GetFeatureNode ( ATaskNode, "Rff" ) );
       if ( LFormDeviationNode == null && LFormDeviation2Node == null && LFormDeviation3Node == null )
       {
-        return WorkpieceResult.OK;
+        return WorkpieceResult.NoError;
       }
       // collect deviation values
       var LDevs = TopoResults.Where ( pt => pt.Status.IsDrawStatusOK () )
@@ -388,7 +388,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
       {
         LFormDeviation3Node.SetAttributeValue ( "value", LMaximum - LMinimum );
       }
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     #endregion
@@ -424,13 +424,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 
     protected override WorkpieceResult DoSortPoints ()
     {
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     protected WorkpieceResult SetMeshIndices ()
     {
       BevelMath.MeshIndices ( FlankNominals, _Points );
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     protected override TErrorInfo DoCheckScanType ()
@@ -547,7 +547,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 
       if ( ( LNode_fH == null ) && ( LNode_C == null ) && ( LNode_w == null ) )
       {
-        return WorkpieceResult.OK;
+        return WorkpieceResult.NoError;
       }
       TIndexInterval LInterval = null;
       IXMLDOMNode LRange = ATaskNode.GetNode ( "option[@name='range']" );
@@ -584,7 +584,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
       {
         return DOMDatastore.SetErrorInfo<WorkpieceResult> ( ResultsNode,
             Workpiece?.Logger, "missing evaluation_main_range", 
-            "{87C10970-36BA-4AC0-ACC5-403D9A56C604}", WorkpieceResult.ComputeError );
+            "{87C10970-36BA-4AC0-ACC5-403D9A56C604}", WorkpieceResult.EvaluationError );
       }
 
       bool LShowInDegree = DOMDatastore.GetOption ( ATaskNode, "format", "" ) == "degree";
@@ -742,7 +742,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
         }
         DOMDatastore.DoStoreVectorND ( LNode_C.AddElement ( "values" ), LValues, LMean, LMinIndex, LMaxIndex );
       }
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
     #endregion
 

@@ -149,7 +149,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			if (result.IsNotOK()) return result;
 
 			ResultsNode.DeleteNode("harmonics");
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 
 		}
 
@@ -175,7 +175,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 				}
 			}
 
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 
@@ -183,34 +183,34 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 		{
 			// Punktwertung mit Laufzeit-Minimierung. Wertung in nachfolgender Reihenfolge!!
 			var result = DoEvaluateObjectList(SelectObjects("profile|lead|flank|root_shape|cylinder"),
-											  EvaluationStage.Intermediate,
+											  EvaluationStage.Full,
 											  "evaluation.flank_points");
 			if (result.IsNotOK()) return result;
 
 			result = DoEvaluateObjectList(SelectObjects("pitch|axial_pitch|circle|gauge"),
-										  EvaluationStage.Intermediate,
+										  EvaluationStage.Full,
 										  "evaluation.pitch_and_circle_points");
 			if (result.IsNotOK()) return result;
 
 			result = DoEvaluateObjectList(SelectObjects("pitch_pair|axial_pitch_pair|circle_pair"),
-										  EvaluationStage.Intermediate,
+										  EvaluationStage.Full,
 										  "evaluation.pitch_and_circle_pairs");
 			if (result.IsNotOK()) return result;
 
 			// Topographie
 			result = DoEvaluateObjectList(SelectObjects("single_flank_composite"),
-										  EvaluationStage.Intermediate,
+										  EvaluationStage.Full,
 										  "evaluation.pitch_and_circle_points");
 			if (result.IsNotOK()) return result;
 
 			result = DoEvaluateObjectList(SelectObjects("section_composite_flank"),
-										  EvaluationStage.Intermediate,
+										  EvaluationStage.Full,
 										  "evaluation.pitch_and_circle_points");
 			if (result.IsNotOK()) return result;
 
 
 			result = DoEvaluateObjectList(SelectObjects("helix"),
-										  EvaluationStage.Intermediate,
+										  EvaluationStage.Full,
 										  "evaluation.helix_points");
 
 			return result;
@@ -245,7 +245,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 							.GetNode("tasks/task[@type='calculate cuttervalley_parameter']").WhereIsEnabled();
 			if (cvTask != null) DoTaskCalculateCuttervalleys(cvTask);
 
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 
@@ -321,7 +321,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 
 			if (PointObjectCollector.SplitTaskType(ATask, out _, out var type))
 			{
-				var result = WorkpieceResult.OK;
+				var result = WorkpieceResult.NoError;
 				switch (type)
 				{
 					case "average_profile":
@@ -371,10 +371,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 						break;
 				}
 
-				if (result != WorkpieceResult.OK)
+				if (result != WorkpieceResult.NoError)
 					Logger.Warn("unexpected result " + ATask.OnTaskMessage() + ": " + result + " {30C24EB0-A221-4B74-BFD0-CF00F78105E5}");
 
-				return result == WorkpieceResult.OK;
+				return result == WorkpieceResult.NoError;
 			}
 
 			Logger.Error("unexpected task type " + ATask.OnTaskMessage() + " {730C7E47-88D4-4ADC-A20C-3EEA19F1EB5F}");
@@ -396,7 +396,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			var obj = new TGearGauge(this, ObjectManager, Nominals, "gauge", ASourceObjects);
 
 			AGeneratedObjects.Add(obj);
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 		protected WorkpieceResult DoTaskCollectGearFlanks(MSXML2.IXMLDOMNode ATask,
@@ -409,7 +409,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			if (directions == null)
 			{
 				Logger?.Error($"invalid direction: '{attribute}' for direction '{ATask.OnTaskMessage()}' {{A23530DA-D6C1-4D18-B4B9-ECF50413F1C1}}");
-				return WorkpieceResult.ERROR_TO_FEW_OBJECTS_FOUND_FOR_MEASUREMENT;
+				return WorkpieceResult.NotEnoughPoints;
 			}
 			foreach (var point_object in ASourceObjects)
 			{
@@ -449,7 +449,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 				generatedObject.ResultsNode.DeleteAttribute("_counting_no");
 			}
 
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 		protected WorkpieceResult DoTaskCollectGearSingleFlankComposites(MSXML2.IXMLDOMNode ATask,
@@ -462,7 +462,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			if (directions == null)
 			{
 				Logger?.Error($"invalid direction: '{attribute}' for direction '{ATask.OnTaskMessage()}' {{A23530DA-D6C1-4D18-B4B9-ECF50413F1C1}}");
-				return WorkpieceResult.ERROR_TO_FEW_OBJECTS_FOUND_FOR_MEASUREMENT;
+				return WorkpieceResult.NotEnoughPoints;
 			}
 			foreach (var flankDirection in directions)
 			{
@@ -479,12 +479,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 
 			}
 
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 		protected override WorkpieceResult DoCalculateMeasurementParameter()
 		{
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 
@@ -493,7 +493,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 		{
 			var resultNode = DOMDatastore.CreateResultFeatureNode(ATaskNode, ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "Va"));
 			if (resultNode == null)
-				return WorkpieceResult.OK;
+				return WorkpieceResult.NoError;
 
 			var pitchOptions = DOMDatastore.GetOptionNode(ATaskNode, "pitch");
 			var profileOptions = DOMDatastore.GetOptionNode(ATaskNode, "profile");
@@ -501,17 +501,17 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 
 			var pitch_objects = SelectObjects(DOMDatastore.GetParameter(pitchOptions, "path", string.Empty));
 			if (pitch_objects.Count == 0)
-				return DOMDatastore.SetErrorInfo(resultNode, this, "no pitch objekts found", "{FAD2E9D4-F41B-4B34-B49A-7517C9B5EB5F}", ATaskNode, WorkpieceResult.ERROR_TO_FEW_OBJECTS_FOUND_FOR_MEASUREMENT);
+				return DOMDatastore.SetErrorInfo(resultNode, this, "no pitch objekts found", "{FAD2E9D4-F41B-4B34-B49A-7517C9B5EB5F}", ATaskNode, WorkpieceResult.NotEnoughPoints);
 			if (pitch_objects.Count > 1)
 				Logger?.Warn("pitch path, not unambiguous, multiple objekts found " + ATaskNode.OnTaskMessage());
 
 			var profile_objects = SelectObjects(DOMDatastore.GetParameter(profileOptions, "path", string.Empty));
 			if (profile_objects.Count == 0)
-				return DOMDatastore.SetErrorInfo(resultNode, this, "no profile objekts found", "{D371E46C-E4B7-46DB-AF06-567EB8EFEF60}", ATaskNode, WorkpieceResult.ERROR_TO_FEW_OBJECTS_FOUND_FOR_MEASUREMENT);
+				return DOMDatastore.SetErrorInfo(resultNode, this, "no profile objekts found", "{D371E46C-E4B7-46DB-AF06-567EB8EFEF60}", ATaskNode, WorkpieceResult.NotEnoughPoints);
 
 			var lead_objects = SelectObjects(DOMDatastore.GetParameter(leadOptions, "path", string.Empty));
 			if (lead_objects.Count == 0)
-				return DOMDatastore.SetErrorInfo(resultNode, this, "no lead objekts found", "{D40007C5-98CE-4372-8DEF-B2FD468F0289}", ATaskNode, WorkpieceResult.ERROR_TO_FEW_OBJECTS_FOUND_FOR_MEASUREMENT);
+				return DOMDatastore.SetErrorInfo(resultNode, this, "no lead objekts found", "{D40007C5-98CE-4372-8DEF-B2FD468F0289}", ATaskNode, WorkpieceResult.NotEnoughPoints);
 
 			//Pitch: Suche nach maximaler Teilungstoleranz
 			var fp_std = pitch_objects[0].ResultsNode.GetValue($"{DOMDatastore.GetParameter(pitchOptions, "feature", "feature[@type='Fp']")}/@value", double.NaN);
@@ -537,7 +537,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 				if (tindex < 0 || tindex >= Fp_all.Length)
 				{
 					Logger?.Error("variation allowance signedFalpha - counting index out of range {22F5DD1D-F0FC-4DE3-BF57-B3DF45E16220}");
-					return WorkpieceResult.ERROR_INTERNAL;
+					return WorkpieceResult.GeneralError;
 				}
 
 				var node = obj.ResultsNode.GetNode($"{DOMDatastore.GetParameter(profileOptions, "feature", "feature[@type='signedFalpha']")}");
@@ -557,7 +557,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 				if (tindex < 0 || tindex >= Fp_all.Length)
 				{
 					Logger?.Error("variation allowance Fbeta - counting index out of range {2A26F191-AB72-4518-9AB2-ABD9F0DC60AB}");
-					return WorkpieceResult.ERROR_INTERNAL;
+					return WorkpieceResult.GeneralError;
 				}
 
 				var node = obj.ResultsNode.GetNode($"{DOMDatastore.GetParameter(leadOptions, "feature", "feature[@type='Fbeta']")}");
@@ -574,13 +574,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			CommonMath.MinMaxIndex(Fp_all, out var min_t, out var max_t);
 
 			if (max_t == -1)
-				return DOMDatastore.SetErrorInfo(new[] { resultNode }, this, "invalid results", "{2A347AF0-A9DE-49E8-A57A-F137CCC460A3}", ATaskNode, WorkpieceResult.ERROR_TO_FEW_OBJECTS_FOUND_FOR_MEASUREMENT);
+				return DOMDatastore.SetErrorInfo(new[] { resultNode }, this, "invalid results", "{2A347AF0-A9DE-49E8-A57A-F137CCC460A3}", ATaskNode, WorkpieceResult.NotEnoughPoints);
 
 			//Store result
 			DOMDatastore.DoStoreVectorND(resultNode.AddElement("values"), Fp_all, double.NaN, min_t, max_t);
 			resultNode.SetAttributeValue("value", Fp_all[max_t]);
 
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 		private void DoTaskCalculateCuttervalleys(MSXML2.IXMLDOMNode ATaskNode)
@@ -654,7 +654,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 
 			var diameter_b = DOMDatastore.GetOption(DOMDatastore.GetFeatureNode(ATaskNode, "ball distance"), "diameter", double.NaN);
 			var height = DOMDatastore.GetOption(DOMDatastore.GetFeatureNode(ATaskNode, "ball distance"), "height", 0.0);
-			if (diameter_b.IsNaN()) return WorkpieceResult.ERROR_WRONG_MEASUREMENT_OPTIONS;
+			if (diameter_b.IsNaN()) return WorkpieceResult.InvalidEvaluationInformation;
 
 			// ermittle Nominalcenter
 			var spherePositon = Nominals.DoCalculateNominalSpherePosition(GetBaseAngle(TFlankDirection.Right) + Nominals.InternalExternal.AsDouble() * Nominals.Pitch,
@@ -683,7 +683,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 				0.5 * diameter_b,
 				B);
 
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 		private WorkpieceResult DoCalculateToothThickness(MSXML2.IXMLDOMNode ATaskNode,
@@ -694,7 +694,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			var diameter = Nominals.GetDiameterFromString(diameterStr);
 			var height = DOMDatastore.GetOption(DOMDatastore.GetFeatureNode(ATaskNode, "tooth_thickness"), "height", 0.0);
 
-			if (diameter.IsNaN()) return WorkpieceResult.ERROR_WRONG_MEASUREMENT_OPTIONS;
+			if (diameter.IsNaN()) return WorkpieceResult.InvalidEvaluationInformation;
 
 			var deviationDirection = DOMDatastore.GetOption(DOMDatastore.GetFeatureNode(ATaskNode, "tooth_thickness"), "deviation_direction", "")
 											  .TryConvertToDeviationDirection(TDeviationDirection.External);
@@ -705,7 +705,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 
 			//write result
 			resultNode.SetAttributeValue("value", unit * value);
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 
@@ -717,7 +717,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			var diameterStr = DOMDatastore.GetOption(DOMDatastore.GetFeatureNode(ATaskNode, "gap_thickness"), "diameter", "");
 			var diameter = Nominals.GetDiameterFromString(diameterStr);
 
-			if (diameter.IsNaN() || height.IsNaN()) return WorkpieceResult.ERROR_WRONG_MEASUREMENT_OPTIONS;
+			if (diameter.IsNaN() || height.IsNaN()) return WorkpieceResult.InvalidEvaluationInformation;
 
 			var deviationDirection = DOMDatastore.GetOption(DOMDatastore.GetFeatureNode(ATaskNode, "tooth_thickness"), "deviation_direction", "")
 											  .TryConvertToDeviationDirection(TDeviationDirection.External, null);
@@ -729,7 +729,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			//write result
 			resultNode.SetAttributeValue("value", value * unit);
 
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 		private WorkpieceResult DoCalculateBaseTangentLength(MSXML2.IXMLDOMNode ATaskNode,
@@ -746,7 +746,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			var height = DOMDatastore.GetOption(DOMDatastore.GetFeatureNode(ATaskNode, "base_tangent_length"), "height", 0.0);
 			var numberOfTeeth = DOMDatastore.GetOption(DOMDatastore.GetFeatureNode(ATaskNode, "base_tangent_length"), "no_of_teeth", -1);
 			if (numberOfTeeth < 1 || height.IsNaN()) return
-					WorkpieceResult.ERROR_WRONG_MEASUREMENT_OPTIONS;
+					WorkpieceResult.InvalidEvaluationInformation;
 
 			if (Nominals.InternalExternal == TInternalExternal.External)
 			{
@@ -769,7 +769,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 				out var zahnweite);
 
 			if (gear_result != null)
-				return WorkpieceResult.ERROR_WRONG_MEASUREMENT_OPTIONS;
+				return WorkpieceResult.InvalidEvaluationInformation;
 
 			// Schriftenreihe VDI-Berichte, Band 1449, 1999 Gesamte Berichtsammlung VDI-Berichte Seite 261: Abbildung 3.
 			resultNode.SetAttributeValue("value", zahnweite);
@@ -784,7 +784,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 				numberOfTeeth,
 				zahnweite);
 
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 	}
 }

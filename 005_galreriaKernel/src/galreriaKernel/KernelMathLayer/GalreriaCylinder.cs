@@ -129,7 +129,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                     if (LKernErr.IsError())
                     {
                         return LDiameterMeanDom.GetParentNode().SetErrorInfo(AWorkpiece,
-                            LKernErr.Message, LKernErr.GUID, ATaskNode, WorkpieceResult.ErrFormal);
+                            LKernErr.Message, LKernErr.GUID, ATaskNode, WorkpieceResult.InvalidEvaluationInformation);
                     }
                     
                     Calculate_DiameterWithAxis(APoints, ADirection, out LDiameters, out LDiameterDeviations);
@@ -150,7 +150,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 					if (LKernErr.IsError())
 					{
 						return LDiameterMeanDom.GetParentNode().SetErrorInfo(AWorkpiece,
-							LKernErr.Message, LKernErr.GUID, ATaskNode, WorkpieceResult.ErrFormal);
+							LKernErr.Message, LKernErr.GUID, ATaskNode, WorkpieceResult.InvalidEvaluationInformation);
 					}
                     
                     Calculate_DiameterWithAxis(APoints, ADirection, out LDiameters, out LDiameterDeviations);
@@ -184,7 +184,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 					LDiameterXDom.SetErrorInfo(ACommonCylinder,
 						"feature 'D_x' is not available for '" + AFitMode.ConvertToString() + "'",
 						"{BBA1D1C3-A8B3-400E-A2CF-3B29E22E0602}",
-						ATaskNode, WorkpieceResult.ErrFormal);
+						ATaskNode, WorkpieceResult.InvalidEvaluationInformation);
 				}
 				LDiameterXDom.SetAttributeValue("value", LDiameterVal * 2.0);
 			}

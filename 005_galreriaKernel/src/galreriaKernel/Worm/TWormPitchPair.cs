@@ -89,7 +89,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                     if (!Nominals.TestSphereContactOnFlank(vectorPosition.Radius, ABallDiameter / 2))
                     {
                         return new TErrorInfo("Sphere contact outside tip-root range", "{2106A3CC-2D11-49D4-A8EF-449346C9262E}",
-                            WorkpieceResult.eCriticalError);
+                            WorkpieceResult.GeneralError);
                     }
                 }
                 else
@@ -105,20 +105,20 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                     Double profilOffset;
                     StatusMask statusMask;
 
-                    if (CommonMath.IsNaN(RotorMath.SphereDistance(Nominals, Nominals.Flanks[TFlankDirection.eLeftFlank],
-                            Nominals.Flanks[TFlankDirection.eRightFlank], ABallDiameter/2d, pitchRight.Offset, pitchLeft.Offset, AZ00,
+                    if (CommonMath.IsNaN(RotorMath.SphereDistance(Nominals, Nominals.Flanks[TFlankDirection.Left],
+                            Nominals.Flanks[TFlankDirection.Right], ABallDiameter/2d, pitchRight.Offset, pitchLeft.Offset, AZ00,
                             out profilOffset, out statusMask, out vectorPosition)))
                     {
                         return new TErrorInfo("Sphere does not fit into gap",
                             "{2D42639B-AB45-426A-829A-5BD2879FC8CE}",
-                            WorkpieceResult.eCriticalError);
+                            WorkpieceResult.GeneralError);
                     }
 
 
                     if (!Nominals.IsInFlankRange(profilOffset))
                     {
                         return new TErrorInfo("Sphere contact outside tip-root range", "{701AA96B-03E0-4314-8951-79B41DE49B1A}",
-                            WorkpieceResult.eCriticalError);
+                            WorkpieceResult.GeneralError);
                     }
 
                     if (CommonMath.IsNaN(prevPhiBall))
@@ -269,13 +269,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
             {
                 return new TErrorInfo("no pitch results found, no calculation of base tangent length possible",
                     "{4E57381C-DB21-4DFB-A80A-004B6ABA5C33}",
-                    WorkpieceResult.eCriticalError);
+                    WorkpieceResult.GeneralError);
             }
 
             if (i < 0 || i >= Pitch.Right.PitchFitResults.Count() || j < 0 || j >= Pitch.Left.PitchFitResults.Count())
             {
                 return new TErrorInfo("index out of range for base tangent length", "{D3ADA436-058E-41AE-BDAF-C7078D47748D}",
-                                    WorkpieceResult.eCriticalError);
+                                    WorkpieceResult.GeneralError);
             }
             if (Nominals.Model == TWormModel.eGear)
             {
@@ -321,7 +321,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                             diameter < Math.Min(Nominals.RootRadius, Nominals.TipRadius))
                         {
                             return new TErrorInfo("base tangent contact point over " + ATeeth + " teeth outside diameter range",
-                                "{99518A1E-9782-43E6-B0D1-5BC314E5D53E}", WorkpieceResult.eCriticalError);
+                                "{99518A1E-9782-43E6-B0D1-5BC314E5D53E}", WorkpieceResult.GeneralError);
                         }
                     }
                 }
@@ -338,7 +338,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                     return null;
                 }
 
-                return RotorMath.BaseTangentLength(Nominals, Nominals.Flanks[TFlankDirection.eLeftFlank], Nominals.Flanks[TFlankDirection.eRightFlank], ATeeth, PitchRight, PitchLeft, out ASingleBaseTangentLength);
+                return RotorMath.BaseTangentLength(Nominals, Nominals.Flanks[TFlankDirection.Left], Nominals.Flanks[TFlankDirection.Right], ATeeth, PitchRight, PitchLeft, out ASingleBaseTangentLength);
             }
         }
     }

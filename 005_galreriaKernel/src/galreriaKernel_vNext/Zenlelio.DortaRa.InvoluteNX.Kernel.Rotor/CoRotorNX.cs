@@ -121,19 +121,19 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 		protected override WorkpieceResult EvaluateObjects()
 		{
 			if (DoEvaluateObjectList<TCommonRootObject>(SelectObjects("transverse_section|transverse_segment|profile|lead|axial_section|gauge|cylinder"), EvaluationStage.eval3, "evaluation.flank_points").IsCanceled()) {
-				return WorkpieceResult.Canceled;
+				return WorkpieceResult.EvaluationCanceled;
 			}
 			if (DoEvaluateObjectList<TCommonRootObject>(SelectObjects("(pitch|axial_pitch|circle)[not(@evaluation) or not(@evaluation='ignore')]"), EvaluationStage.eval3, "evaluation.???").IsCanceled()) {
-				return WorkpieceResult.Canceled;
+				return WorkpieceResult.EvaluationCanceled;
 			}
 			if (DoEvaluateObjectList<TCommonRootObject>(SelectObjects("(pitch_pair|circle_pair)[not(@evaluation) or not(@evaluation='ignore')]"), EvaluationStage.eval3, "evaluation.???").IsCanceled()) {
-				return WorkpieceResult.Canceled;
+				return WorkpieceResult.EvaluationCanceled;
 			}
 			if (DoEvaluateObjectList<TCommonRootObject>(SelectObjects("helix"), EvaluationStage.eval3, "evaluation.helix").IsCanceled()) {
-				return WorkpieceResult.Canceled;
+				return WorkpieceResult.EvaluationCanceled;
 			}
 
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 		#endregion
@@ -227,7 +227,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			}
 
 			// check task type and generate command to compute shape
-			var result = WorkpieceResult.OK;
+			var result = WorkpieceResult.NoError;
 
 			switch (taskType) {
 				case "transverse_section":
@@ -258,11 +258,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 					break;
 			}
 
-			if (result != WorkpieceResult.OK) {
+			if (result != WorkpieceResult.NoError) {
 				Logger.Warn($"Unexpected result {DOMDatastore.OnTaskMessage(ATask)}: {result} {{4AA96BC6-E864-4B1F-8D00-5906E49650E2}}");
 			}
 
-			return result == WorkpieceResult.OK;
+			return result == WorkpieceResult.NoError;
 		}
 
 		#endregion
@@ -286,7 +286,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 
 			if (CommonMath.IsNaN(z)) {
 				Logger?.Error($"no height definition {{146DFC51-D657-4A90-A6E8-74461ED403B7}}");
-				return WorkpieceResult.InvalidTask;
+				return WorkpieceResult.InvalidEvaluationInformation;
 			}
 
 			if (interval.IsNaN) {
@@ -318,7 +318,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 
 			AGeneratedObjects.Add(section);
 
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 		#endregion
@@ -336,7 +336,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			var markedNumbers = FluentInterface.GetAllMarkedNumbers(indexes, CommonMath.RoundUp(Nominals.Zz));
 			if (markedNumbers == null) {
 				Logger?.Error($"invalid indexes: '{indexes}' for indexes '{DOMDatastore.OnTaskMessage(ATask)}' {{0E3300DB-1570-4233-B9F8-7B6B88D0A716}}");
-				return WorkpieceResult.InvalidTask;
+				return WorkpieceResult.InvalidEvaluationInformation;
 			}
 
 			foreach (var i in markedNumbers) {
@@ -344,7 +344,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 				AGeneratedObjects.Add(segment);
 			}
 
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 		/// <summary>
@@ -530,13 +530,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 				var diamterOfContactText = DOMDatastore.GetOption(DOMDatastore.GetFeatureNode(ATaskNode, "ball measurement diameter"), "diameter_of_contact", "");
 				var diameter_of_contact = Nominals.GetDiameterFromString(diamterOfContactText);
 				if (CommonMath.IsNaN(diameter_of_contact)) {
-					return WorkpieceResult.UndefinedResult;
+					return WorkpieceResult.GeneralError;
 				}
 
 				var radius_of_contact = 0.5 * diameter_of_contact;
 				var diameter = RotorMath.SphereDiameter(Nominals, Nominals, Nominals, 0.0, ref radius_of_contact, out var lastPoint, out var status);
 				if (status.TestOneFlag(StatusMask.SystemError | StatusMask.FailureOccured | StatusMask.OutOfTolerance)) {
-					return WorkpieceResult.Failed;
+					return WorkpieceResult.EvaluationError;
 				}
 
 				diameter = Math.Round(diameter, 2);
@@ -547,12 +547,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 					.SetAttributeValue("value", diameter)
 					.SetAttributeValue("ball_distance", distance)
 					.SetAttributeValue("diameter_of_contact", 2 * radius_of_contact);
-				return WorkpieceResult.OK;
+				return WorkpieceResult.NoError;
 			}
 
 			WorkpieceResult CalculateBallDistance(IXMLDOMNode ATaskNode, IXMLDOMNode AResultNode)
 			{
-				var result = WorkpieceResult.OK;
+				var result = WorkpieceResult.NoError;
 
 				var resultNode = DOMDatastore.CreateResultFeatureNode(ATaskNode, AResultNode, DOMDatastore.GetFeatureNode(ATaskNode, "ball distance"));
 				var diameter = DOMDatastore.GetOption(DOMDatastore.GetFeatureNode(ATaskNode, "ball distance"), "diameter", double.NaN);
@@ -561,7 +561,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 
 				if (status.TestOneFlag(StatusMask.SystemError | StatusMask.FailureOccured | StatusMask.OutOfTolerance)) {
 					distance = double.NaN;
-					result = WorkpieceResult.Failed;
+					result = WorkpieceResult.EvaluationError;
 				}
 
 				resultNode
@@ -577,7 +577,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 				var diamterOfContactText = DOMDatastore.GetOption(DOMDatastore.GetFeatureNode(ATaskNode, "tooth_thickness"), "diameter", "");
 				var diameter = Nominals.GetDiameterFromString(diamterOfContactText);
 				if (CommonMath.IsNaN(diameter)) {
-					return WorkpieceResult.UndefinedResult;
+					return WorkpieceResult.GeneralError;
 				}
 
 				var deviationDirectionText = DOMDatastore.GetOption(DOMDatastore.GetFeatureNode(ATaskNode, "tooth_thickness"), "deviation_direction", "");
@@ -586,7 +586,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 
 				resultNode.SetAttributeValue("value", tooth_thickness);
 
-				return WorkpieceResult.OK;
+				return WorkpieceResult.NoError;
 			}
 
 			WorkpieceResult CalculateGapWidth(IXMLDOMNode ATaskNode, IXMLDOMNode AResultNode)
@@ -595,11 +595,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 				var diamterOfContactText = DOMDatastore.GetOption(DOMDatastore.GetFeatureNode(ATaskNode, "gap_thickness"), "diameter", "");
 				var diameter = Nominals.GetDiameterFromString(diamterOfContactText);
 				if (CommonMath.IsNaN(diameter)) {
-					return WorkpieceResult.UndefinedResult;
+					return WorkpieceResult.GeneralError;
 				}
 
 				var deviationDirectionText = DOMDatastore.GetOption(DOMDatastore.GetFeatureNode(ATaskNode, "gap_thickness"), "deviation_direction", "");
-				var deviationDirection = deviationDirectionText.TryConvertToDeviationDirection(TDeviationDirection.flank_normal);
+				var deviationDirection = deviationDirectionText.TryConvertToDeviationDirection(TDeviationDirection.Normal);
 				var gap_thickness = Nominals.Pitch * 0.5 * diameter - Nominals.DoCalculateNominalToothThickness(0.0, 0.5 * diameter);
 				var lead_angle = RotorMath.LeadAngleFromAxialmodule(Nominals, 0.5 * diameter);
 
@@ -610,7 +610,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 					case TDeviationDirection.flank_face:
 						gap_thickness *= Math.Sin(lead_angle);
 						break;
-					case TDeviationDirection.flank_normal:
+					case TDeviationDirection.Normal:
 						break;
 					default:
 						break;
@@ -618,12 +618,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 
 				resultNode.SetAttributeValue("value", gap_thickness);
 
-				return WorkpieceResult.OK;
+				return WorkpieceResult.NoError;
 			}
 
 			var task_node = EvaluationNode.GetNode("tasks/task[@type='calculate measurement_parameter']");
 			if (task_node == null) {
-				return WorkpieceResult.Failed;
+				return WorkpieceResult.EvaluationError;
 			}
 
 			var resultNode = ResultsNode.GetNodeExt("additionals/measurement_parameter");
@@ -648,7 +648,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 				}
 			}
 
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 		#endregion

@@ -93,7 +93,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             {
                 AFeed = -AFeed;
             }
-            return WorkpieceResult.IMinResultOK;
+            return WorkpieceResult.NoError;
         }
 
         /// <summary>
@@ -303,7 +303,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                     Cuttervalleys.Add(new TCuttervalley() { Z = p[1], Iz = lRegVec[0] + lRegVec[1] * p[0], Index = p[0], X = this.InvolutePointResults[n].NominalXYZ.X, Y = this.InvolutePointResults[n].NominalXYZ.Y });
                 }
             });
-            return WorkpieceResult.IMinResultOK;
+            return WorkpieceResult.NoError;
         }
 
         internal void Store(MSXML2.IXMLDOMNode ATaskNode, double main_feed, double gradient)

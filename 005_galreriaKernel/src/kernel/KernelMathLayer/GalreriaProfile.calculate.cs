@@ -46,14 +46,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       TRangeRegression<TypeRangeDefinition> range = range_name.IsNullOrEmpty() ? ARangeRegressions.Find( item => item.Definition.Type == RangeSpecific.Main ) : ARangeRegressions.Find( item => item.Definition.Name == range_name );
       if ( range == null || range.Regression.IsNaN )
       {
-        return DOMDatastore.SetErrorInfo( nominal_falpha, APointObject, "invalid evaluation_range", "{C2C9CC64-4609-43DE-9CA5-BA9085590FA6}", ATaskNode, WorkpieceResult.ErrorInput );
+        return DOMDatastore.SetErrorInfo( nominal_falpha, APointObject, "invalid evaluation_range", "{C2C9CC64-4609-43DE-9CA5-BA9085590FA6}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation );
       }
 
       TInterval material_evaluation_range = AGetInterval( range_info_node == null ? null : DOMDatastore.GetParameterNode( range_info_node, "material" ), range.Definition, false );
       TInterval non_material_evaluation_range = AGetInterval( range_info_node == null ? null : DOMDatastore.GetParameterNode( range_info_node, "non_material" ), range.Definition, true );
       if ( material_evaluation_range.IsNaN || non_material_evaluation_range.IsNaN )
       {
-        return DOMDatastore.SetErrorInfo( nominal_falpha, APointObject, "invalid evaluation_range", "{61927384-E736-457A-993D-4593C14055BE}", ATaskNode, WorkpieceResult.ErrorInput );
+        return DOMDatastore.SetErrorInfo( nominal_falpha, APointObject, "invalid evaluation_range", "{61927384-E736-457A-993D-4593C14055BE}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation );
       }
       TVector3D regression = TVector3D.Zero;
       if ( !DOMDatastore.GetParameter( range_info_node, "ignore_crowning", false ) )
@@ -72,7 +72,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
         double falpha_value = Math.Abs( falpha1 - falpha2 );
         if ( falpha_value.IsInfinityOrNaN() )
         {
-          return DOMDatastore.SetErrorInfo( nominal_falpha, APointObject, "failed calculation", "{8D5A3E59-C147-4795-9213-9F424DE9C6CC}", ATaskNode, WorkpieceResult.ExecutionError );
+          return DOMDatastore.SetErrorInfo( nominal_falpha, APointObject, "failed calculation", "{8D5A3E59-C147-4795-9213-9F424DE9C6CC}", ATaskNode, WorkpieceResult.EvaluationError );
         }
         // Speichern des Falpha Ergebnisses im Ergebnisobjekt
         nominal_falpha.SetAttributeValue( "value", falpha_value );
@@ -93,7 +93,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
         if ( falpha1.IsInfinityOrNaN() || falpha2.IsInfinityOrNaN() )
         {
-          return DOMDatastore.SetErrorInfo( nominal_falpha, APointObject, "failed calculation", "{F919CF97-C258-4AD9-A7A3-F9B6DB222570}", ATaskNode, WorkpieceResult.ExecutionError );
+          return DOMDatastore.SetErrorInfo( nominal_falpha, APointObject, "failed calculation", "{F919CF97-C258-4AD9-A7A3-F9B6DB222570}", ATaskNode, WorkpieceResult.EvaluationError );
         }
 
         var nominal_signed_falpha_values = nominal_signed_falpha.AddElement( "values", null );
@@ -129,20 +129,20 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       TRangeRegression<TypeRangeDefinition> range = range_name.IsNullOrEmpty() ? ARangeRegressions.Find( item => item.Definition.Type == RangeSpecific.Main ) : ARangeRegressions.Find( item => item.Definition.Name == range_name );
       if ( range == null || range.Regression.IsNaN )
       {
-        return DOMDatastore.SetErrorInfo( node, APointObject, "invalid evaluation_range", "{3F19E71D-15C3-4351-BB38-1C6A4EE34B9D}", ATaskNode, WorkpieceResult.ErrorInput );
+        return DOMDatastore.SetErrorInfo( node, APointObject, "invalid evaluation_range", "{3F19E71D-15C3-4351-BB38-1C6A4EE34B9D}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation );
       }
 
       // get projection range
       TInterval projection_range = AGetInterval( DOMDatastore.GetOptionNode( ATaskNode, "reference" ), range.Definition, false );
       if ( projection_range.IsNaN )
       {
-        return DOMDatastore.SetErrorInfo( node, APointObject, "invalid evaluation_range", "{57149149-30BD-4A9B-8611-882E4359D22E}", ATaskNode, WorkpieceResult.ErrorInput );
+        return DOMDatastore.SetErrorInfo( node, APointObject, "invalid evaluation_range", "{57149149-30BD-4A9B-8611-882E4359D22E}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation );
       }
 
       TInterval chord_range = AGetInterval( DOMDatastore.GetOptionNode( ATaskNode, "projection" ), default, false );
       if ( chord_range != null && chord_range.IsNaN )
       {
-        return DOMDatastore.SetErrorInfo( node, APointObject, "invalid evaluation_range", "{7740A523-A44D-4EE3-A867-44BB5E3ACF04}", ATaskNode, WorkpieceResult.ErrorInput );
+        return DOMDatastore.SetErrorInfo( node, APointObject, "invalid evaluation_range", "{7740A523-A44D-4EE3-A867-44BB5E3ACF04}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation );
       }
 
       GearProfileSlopeSign sign = ATaskNode.GetOption( "sign", "" ).TryConvertToGearProfileSlopeSign( GearProfileSlopeSign.None );
@@ -175,7 +175,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       }
       if ( Steigung.IsInfinityOrNaN() )
       {
-        return DOMDatastore.SetErrorInfo( node, APointObject, "failed calculation", "{0A6C43C0-CD58-4075-9BA6-3E61D228A7AC}", ATaskNode, WorkpieceResult.ExecutionError );
+        return DOMDatastore.SetErrorInfo( node, APointObject, "failed calculation", "{0A6C43C0-CD58-4075-9BA6-3E61D228A7AC}", ATaskNode, WorkpieceResult.EvaluationError );
       }
       node.SetAttributeValue( "value", Steigung );
       TInterval effective_range = chord_range == null ? projection_range : chord_range;
@@ -246,7 +246,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             TInterval non_material_evaluation_range = AGetInterval( range_node == null ? null : DOMDatastore.GetParameterNode( range_node, "non_material" ), range.Definition, true );
             if ( material_evaluation_range.IsNaN || non_material_evaluation_range.IsNaN )
             {
-              return DOMDatastore.SetErrorInfo( node_ffalpha, APointObject, "invalid evaluation_range", "{37C4E53A-8898-4600-8AC0-3FA1F62FFD20}", ATaskNode, WorkpieceResult.ErrorInput );
+              return DOMDatastore.SetErrorInfo( node_ffalpha, APointObject, "invalid evaluation_range", "{37C4E53A-8898-4600-8AC0-3FA1F62FFD20}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation );
             }
             var points = ARangeRegressions.Points;
 
@@ -271,7 +271,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       if ( node_ffalpha != null && ffalpha.IsInfinityOrNaN() )
       {
-        DOMDatastore.SetErrorInfo( node_ffalpha, APointObject, "failed calculation", "{079D852B-C025-45DE-9462-20565F794376}", ATaskNode, WorkpieceResult.ExecutionError );
+        DOMDatastore.SetErrorInfo( node_ffalpha, APointObject, "failed calculation", "{079D852B-C025-45DE-9462-20565F794376}", ATaskNode, WorkpieceResult.EvaluationError );
       }
       else
       {

@@ -32,18 +32,18 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       TRangeRegression<TypeRangeDefinition> range = range_name.IsNullOrEmpty() ? ARangeRegressions.Find( item => item.Definition.Type == RangeSpecific.Main ) : ARangeRegressions.Find( item => item.Definition.Name == range_name );
       if ( range == null || range.Regression.IsNaN )
       {
-        return DOMDatastore.SetErrorInfo( new[] { nominal_Calpha, nominal_fCalpha, nominal_dC }, APointObject, "invalid evaluation_main_range", "{AB152074-4024-4947-8351-44236ED1E4A2}", ATaskNode, WorkpieceResult.ErrorInput );
+        return DOMDatastore.SetErrorInfo( new[] { nominal_Calpha, nominal_fCalpha, nominal_dC }, APointObject, "invalid evaluation_main_range", "{AB152074-4024-4947-8351-44236ED1E4A2}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation );
       }
 
       TInterval reference = DoGetOptionIntervall( ATaskNode, "reference", AConvertDiameterToModelBase, AGetInterval( null, range.Definition, false ) );
       if ( reference.IsNaN )
       {
-        return DOMDatastore.SetErrorInfo( new[] { nominal_Calpha, nominal_fCalpha, nominal_dC }, APointObject, "invalid evaluation_main_range", "{3B3BA446-8C87-406F-AA0A-6A597D67A846}", ATaskNode, WorkpieceResult.ErrorInput );
+        return DOMDatastore.SetErrorInfo( new[] { nominal_Calpha, nominal_fCalpha, nominal_dC }, APointObject, "invalid evaluation_main_range", "{3B3BA446-8C87-406F-AA0A-6A597D67A846}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation );
       }
 
       if ( !range.Regression.IsTridimensional )
       {
-        return DOMDatastore.SetErrorInfo( new[] { nominal_Calpha, nominal_fCalpha, nominal_dC }, APointObject, "failed calculation", "{BA856B3C-E38D-4454-A991-398C3EB41831}", ATaskNode, WorkpieceResult.ExecutionError );
+        return DOMDatastore.SetErrorInfo( new[] { nominal_Calpha, nominal_fCalpha, nominal_dC }, APointObject, "failed calculation", "{BA856B3C-E38D-4454-A991-398C3EB41831}", ATaskNode, WorkpieceResult.EvaluationError );
       }
 
       // projected regression
@@ -80,7 +80,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       if ( Calpha.IsInfinityOrNaN() || Calphamax1.IsInfinityOrNaN() || dCd.IsInfinityOrNaN() )
       {
-        return DOMDatastore.SetErrorInfo( new[] { nominal_Calpha, nominal_fCalpha, nominal_dC }, APointObject, "failed calculation", "{B8A9FAF7-E0B1-4C78-9643-27270320E7CC}", ATaskNode, WorkpieceResult.ExecutionError );
+        return DOMDatastore.SetErrorInfo( new[] { nominal_Calpha, nominal_fCalpha, nominal_dC }, APointObject, "failed calculation", "{B8A9FAF7-E0B1-4C78-9643-27270320E7CC}", ATaskNode, WorkpieceResult.EvaluationError );
       }
 
       nominal_Calpha.SetAttributeValue( "value", Calphamax1 )
@@ -124,7 +124,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       if ( main_regression.IsNaN || relief_regression.IsNaN )
       {
-        return DOMDatastore.SetErrorInfo( new[] { nominal_relief, nominal_relief_window_size }, APointObject, "failed calculation", "{7994E9D0-C19C-4A0A-94FD-F1A7226B3D9D}", ATaskNode, WorkpieceResult.ErrorInput );
+        return DOMDatastore.SetErrorInfo( new[] { nominal_relief, nominal_relief_window_size }, APointObject, "failed calculation", "{7994E9D0-C19C-4A0A-94FD-F1A7226B3D9D}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation );
       }
 
       var main_evaluation_range = AGetInterval( null, main_range.Definition, false );
@@ -169,7 +169,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       // we need a diameter for the positon of this endpoint
       if ( amount_end <= 0.0 || double.IsNaN( amount_end ) )
       {
-        return DOMDatastore.SetErrorInfo( new[] { nominal_relief, nominal_relief_window_size }, APointObject, "invalid evaluation_range", "{8549EBA8-29B5-46E2-B558-514C834FDEEF}", ATaskNode, WorkpieceResult.ExecutionError );
+        return DOMDatastore.SetErrorInfo( new[] { nominal_relief, nominal_relief_window_size }, APointObject, "invalid evaluation_range", "{8549EBA8-29B5-46E2-B558-514C834FDEEF}", ATaskNode, WorkpieceResult.EvaluationError );
       }
 
       // find relief position within range
@@ -189,7 +189,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       // we need a diameter for the positon of this endpoint
       if ( amount_start <= 0.0 || double.IsNaN( amount_start ) )
       {
-        return DOMDatastore.SetErrorInfo( new[] { nominal_relief, nominal_relief_window_size }, APointObject, "invalid evaluation_range", "{14B9DCF3-D930-4A65-93D0-615014BEFD64}", ATaskNode, WorkpieceResult.ExecutionError );
+        return DOMDatastore.SetErrorInfo( new[] { nominal_relief, nominal_relief_window_size }, APointObject, "invalid evaluation_range", "{14B9DCF3-D930-4A65-93D0-615014BEFD64}", ATaskNode, WorkpieceResult.EvaluationError );
       }
 
       double bu = (double)CommonMath.PolynomValue( (decimal)amount_start, main_regression );
@@ -222,15 +222,15 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       if ( Farelst.IsInfinityOrNaN() )
       {
-        DOMDatastore.SetErrorInfo( nominal_relief, APointObject, "failed calculation", "{846999C8-D0F9-4895-92B3-71D8188968B4}", ATaskNode, WorkpieceResult.ExecutionError );
+        DOMDatastore.SetErrorInfo( nominal_relief, APointObject, "failed calculation", "{846999C8-D0F9-4895-92B3-71D8188968B4}", ATaskNode, WorkpieceResult.EvaluationError );
       }
       if ( double.IsNaN( dia ) )
       {
-        DOMDatastore.SetErrorInfo( nominal_relief_window_size, APointObject, "no valid regression intersection points", "{8CB6F7D0-21AF-4E03-AA67-930397025E65}", ATaskNode, WorkpieceResult.ExecutionError );
+        DOMDatastore.SetErrorInfo( nominal_relief_window_size, APointObject, "no valid regression intersection points", "{8CB6F7D0-21AF-4E03-AA67-930397025E65}", ATaskNode, WorkpieceResult.EvaluationError );
       }
       else if ( relief_amount_material.IsInfinityOrNaN() )
       {
-        DOMDatastore.SetErrorInfo( nominal_relief_window_size, APointObject, "failed calculation", "{EE56ACC5-6551-43F6-96F9-21D8D0B11546}", ATaskNode, WorkpieceResult.ExecutionError );
+        DOMDatastore.SetErrorInfo( nominal_relief_window_size, APointObject, "failed calculation", "{EE56ACC5-6551-43F6-96F9-21D8D0B11546}", ATaskNode, WorkpieceResult.EvaluationError );
       }
 
       nominal_relief.SetAttributeValue( "value", Farelst ).SetAttributeValue( "start", bu ).SetAttributeValue( "end", au );
@@ -242,7 +242,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       if ( DOMDatastore.GetParameterNode( DOMDatastore.GetParameterNode( relief_node, "relief" ), "reference" ) != null )
         relief_regression.Store( nominal_relief.AddElement( "relief_chord_regression" ) );
       if ( Farelst.IsInfinityOrNaN() || relief_amount_material.IsInfinityOrNaN() )
-        return WorkpieceResult.ExecutionError;
+        return WorkpieceResult.EvaluationError;
       return WorkpieceResult.Done;
     }
 
@@ -259,35 +259,35 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       eval_interval.Normalize();
       if ( eval_interval.IsNaN )
       {
-        return DOMDatastore.SetErrorInfo( result_node, APointObject, "invalid evaluation_range", "{002B949B-1563-4475-885B-6C0B09836798}", ATaskNode, WorkpieceResult.ErrorInput );
+        return DOMDatastore.SetErrorInfo( result_node, APointObject, "invalid evaluation_range", "{002B949B-1563-4475-885B-6C0B09836798}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation );
       }
 
       if ( ( eval_interval.Length / ARb ) < ( ( 2 * Math.PI ) / AZz ) )
       {
-        return DOMDatastore.SetErrorInfo( result_node, APointObject, "invalid evaluation_range", "{EB0338A6-8A00-4D7D-A0EB-8244B3D252FD}", ATaskNode, WorkpieceResult.ErrorInput );
+        return DOMDatastore.SetErrorInfo( result_node, APointObject, "invalid evaluation_range", "{EB0338A6-8A00-4D7D-A0EB-8244B3D252FD}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation );
       }
 
       if ( ( eval_interval.Length / ARb ) > ( ( 6 * Math.PI ) / AZz ) )
       {
-        return DOMDatastore.SetErrorInfo( result_node, APointObject, "invalid evaluation_range", "{4985990A-8646-4690-BA65-CDD60CF2E418}", ATaskNode, WorkpieceResult.ErrorInput );
+        return DOMDatastore.SetErrorInfo( result_node, APointObject, "invalid evaluation_range", "{4985990A-8646-4690-BA65-CDD60CF2E418}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation );
       }
 
       int xres = (int)( Math.Round( ( ( AZz * 5 ) * ( eval_interval.End - eval_interval.Start ) ) / ARb / Math.PI + 1 ) );
       if ( xres < 2 )
       {
-        return DOMDatastore.SetErrorInfo( result_node, APointObject, "invalid evaluation_range", "{DCCC04EE-F43C-4029-858D-E06CC13ED2D4}", ATaskNode, WorkpieceResult.ErrorInput );
+        return DOMDatastore.SetErrorInfo( result_node, APointObject, "invalid evaluation_range", "{DCCC04EE-F43C-4029-858D-E06CC13ED2D4}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation );
       }
 
       // initialize measured values
       TVector2D[] parvmv = ARangeRegressions.Points;
       if ( parvmv[0][0] > eval_interval.Start )
       {
-        return DOMDatastore.SetErrorInfo( result_node, APointObject, "invalid measuring data", "{7AEDC14D-F608-4F2E-BB3B-066210BEB638}", ATaskNode, WorkpieceResult.ErrorInput );
+        return DOMDatastore.SetErrorInfo( result_node, APointObject, "invalid measuring data", "{7AEDC14D-F608-4F2E-BB3B-066210BEB638}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation );
       }
 
       if ( parvmv[parvmv.Length - 1][0] < eval_interval.End )
       {
-        return DOMDatastore.SetErrorInfo( result_node, APointObject, "invalid measuring data", "{92103B85-1CE6-4870-A449-CC212B152927}", ATaskNode, WorkpieceResult.ErrorInput );
+        return DOMDatastore.SetErrorInfo( result_node, APointObject, "invalid measuring data", "{92103B85-1CE6-4870-A449-CC212B152927}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation );
       }
 
       double dx = ( eval_interval.End - eval_interval.Start ) / ( xres - 1 );
@@ -312,7 +312,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       var regression = new TVector3D();
       if ( !CommonMath.RegressionFunc2D( parvn, out regression, false, false, false ) )
       {
-        return DOMDatastore.SetErrorInfo( result_node, APointObject, "invalid measuring data", "{F27E8225-9E5E-4BA6-85D0-045BC855A096}", ATaskNode, WorkpieceResult.ExecutionError );
+        return DOMDatastore.SetErrorInfo( result_node, APointObject, "invalid measuring data", "{F27E8225-9E5E-4BA6-85D0-045BC855A096}", ATaskNode, WorkpieceResult.EvaluationError );
       }
 
       for ( int i = 0; i < parvn.Length; i++ )
@@ -341,7 +341,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       if ( amp.IsInfinityOrNaN() )
       {
-        return DOMDatastore.SetErrorInfo( result_node, APointObject, "failed calculation", "{635C7FD8-11AF-40D5-BF24-10ECB30FDCCA}", ATaskNode, WorkpieceResult.ExecutionError );
+        return DOMDatastore.SetErrorInfo( result_node, APointObject, "failed calculation", "{635C7FD8-11AF-40D5-BF24-10ECB30FDCCA}", ATaskNode, WorkpieceResult.EvaluationError );
       }
 
       result_node.SetAttributeValue( "value", amp );
@@ -365,7 +365,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       reference.Normalize();
       if ( reference.IsNaN || ( reference.Length == 0.0 ) )
       {
-        return DOMDatastore.SetErrorInfo( new[] { nominal_hump_h, nominal_hump_dh }, APointObject, "invalid evaluation_range", "{960E16B4-E5D2-4728-B214-014D30389FA0}", ATaskNode, WorkpieceResult.ErrorInput );
+        return DOMDatastore.SetErrorInfo( new[] { nominal_hump_h, nominal_hump_dh }, APointObject, "invalid evaluation_range", "{960E16B4-E5D2-4728-B214-014D30389FA0}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation );
       }
 
       double h = DOMDocumentExtension.GetValue( DOMDatastore.GetFeatureNode( ATaskNode, "hump_h" ), "nominal/@value", 0.0 );
@@ -390,7 +390,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       // no valid data points where found in the evaluation window
       if ( double.IsNegativeInfinity( hump_point[1] ) )
       {
-        return DOMDatastore.SetErrorInfo( new[] { nominal_hump_h, nominal_hump_dh }, APointObject, "failed calculation", "{05ACB112-69E4-4CCB-BFEB-7C2853BF361C}", ATaskNode, WorkpieceResult.ExecutionError );
+        return DOMDatastore.SetErrorInfo( new[] { nominal_hump_h, nominal_hump_dh }, APointObject, "failed calculation", "{05ACB112-69E4-4CCB-BFEB-7C2853BF361C}", ATaskNode, WorkpieceResult.EvaluationError );
       }
 
       double hue = hump_point[1] - low_end;
@@ -398,7 +398,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       if ( hue.IsInfinityOrNaN() || humpaArg.IsInfinityOrNaN() )
       {
-        return DOMDatastore.SetErrorInfo( new[] { nominal_hump_h, nominal_hump_dh }, APointObject, "failed calculation", "{0C513C6C-B4E4-4615-9D92-8996B05DFE87}", ATaskNode, WorkpieceResult.ExecutionError );
+        return DOMDatastore.SetErrorInfo( new[] { nominal_hump_h, nominal_hump_dh }, APointObject, "failed calculation", "{0C513C6C-B4E4-4615-9D92-8996B05DFE87}", ATaskNode, WorkpieceResult.EvaluationError );
       }
 
       nominal_hump_h.SetAttributeValue( "value", hue );
@@ -432,13 +432,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       TRangeRegression<TGearProfileRangeDefinition> range = ARangeRegressions.Find( item => item.Definition.Type == RangeSpecific.Main );
       if ( range == null || range.Regression.IsNaN )
       {
-        return DOMDatastore.SetErrorInfo( nominal_indentation, APointObject, "invalid evaluation_main_range", "{D93BF9F3-430B-41EE-B220-F033FBE04BAA}", ATaskNode, WorkpieceResult.ErrorInput );
+        return DOMDatastore.SetErrorInfo( nominal_indentation, APointObject, "invalid evaluation_main_range", "{D93BF9F3-430B-41EE-B220-F033FBE04BAA}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation );
       }
 
       TInterval reference = DoGetOptionIntervall( ATaskNode, "reference", AConvertDiameterToModelBase, range.Definition.L );
       if ( reference.IsNaN )
       {
-        return DOMDatastore.SetErrorInfo( nominal_indentation, APointObject, "invalid evaluation_range", "{DE3F1204-539B-439F-A75B-449AEEA24DC0}", ATaskNode, WorkpieceResult.ErrorInput );
+        return DOMDatastore.SetErrorInfo( nominal_indentation, APointObject, "invalid evaluation_range", "{DE3F1204-539B-439F-A75B-449AEEA24DC0}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation );
       }
 
 #pragma warning disable IDE0028
@@ -446,12 +446,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 #pragma warning restore IDE0028
       if ( double.IsNaN( window_size ) || window_size <= 0.0 )
       {
-        return DOMDatastore.SetErrorInfo( nominal_indentation, APointObject, "invalid evaluation_option", "{82847F85-880A-415F-B6C5-A0BA47DE79B8}", ATaskNode, WorkpieceResult.ErrorInput );
+        return DOMDatastore.SetErrorInfo( nominal_indentation, APointObject, "invalid evaluation_option", "{82847F85-880A-415F-B6C5-A0BA47DE79B8}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation );
       }
       double szRwert = GalreriaCommon.DoCalculateIndentation( AIndentation, ARangeRegressions.Points, reference, window_size, range.Regression );
       if ( double.IsNaN( szRwert ) )
       {
-        return DOMDatastore.SetErrorInfo( nominal_indentation, APointObject, "failed calculation", "{2902AFFA-416E-428F-AD5E-5792F70258EB}", ATaskNode, WorkpieceResult.ExecutionError );
+        return DOMDatastore.SetErrorInfo( nominal_indentation, APointObject, "failed calculation", "{2902AFFA-416E-428F-AD5E-5792F70258EB}", ATaskNode, WorkpieceResult.EvaluationError );
       }
 
       // Speichern des Beulenhoehenwertes R im Ergebnisobjekt
@@ -508,7 +508,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       if ( regression_points.IsNullOrEmpty() )
       {
-        return DOMDatastore.SetErrorInfo( nominal_dynamic_zone_overrun, APointObject, "not enough points in search range to determine zone A", "{{9B953ADF-39EA-4CF6-8A69-B48DCDD7FF51}", ATaskNode, WorkpieceResult.ExecutionError );
+        return DOMDatastore.SetErrorInfo( nominal_dynamic_zone_overrun, APointObject, "not enough points in search range to determine zone A", "{{9B953ADF-39EA-4CF6-8A69-B48DCDD7FF51}", ATaskNode, WorkpieceResult.EvaluationError );
       }
 
       double max_dev = regression_points.Max( p => p.Y );
@@ -520,11 +520,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       if ( !( d.IsNaN() || AufoA.IsIncluding( d, true ) ) )
       {
         // diameter tolerance not in zone A
-        return DOMDatastore.SetErrorInfo( nominal_dynamic_zone_overrun, APointObject, "optional tolerance diameter not in zone A", "{65BEF8DC-C5BF-4850-9CF9-99C2CD79428D}", ATaskNode, WorkpieceResult.ExecutionError );
+        return DOMDatastore.SetErrorInfo( nominal_dynamic_zone_overrun, APointObject, "optional tolerance diameter not in zone A", "{65BEF8DC-C5BF-4850-9CF9-99C2CD79428D}", ATaskNode, WorkpieceResult.EvaluationError );
       }
       if ( AufoA.IsNaN || AufzA.IsNaN || Abg_CF.IsNaN )
       {
-        return DOMDatastore.SetErrorInfo( nominal_dynamic_zone_overrun, APointObject, "invalid evaluation_range", "{DA701D7A-48DD-4DD7-991F-345DAA23AEBF}", ATaskNode, WorkpieceResult.ExecutionError );
+        return DOMDatastore.SetErrorInfo( nominal_dynamic_zone_overrun, APointObject, "invalid evaluation_range", "{DA701D7A-48DD-4DD7-991F-345DAA23AEBF}", ATaskNode, WorkpieceResult.EvaluationError );
       }
 
       IXMLDOMElement kchart_node = nominal_dynamic_zone_overrun.AddElement( "kchart" );
@@ -565,7 +565,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       TRangeRegression<TypeRangeDefinition> range = ARangeRegressions.Find( item => item.Definition.Type == RangeSpecific.Main );
       if ( range == null || range.Regression.IsNaN )
       {
-        DOMDatastore.SetErrorInfo( nominal_dynamic_zone_overrun, APointObject, "invalid evaluation_main_range", "{B62E02DA-CD6A-49CB-957C-FD84B37D1360}", ATaskNode, WorkpieceResult.ErrorInput );
+        DOMDatastore.SetErrorInfo( nominal_dynamic_zone_overrun, APointObject, "invalid evaluation_main_range", "{B62E02DA-CD6A-49CB-957C-FD84B37D1360}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation );
       }
       else
       {
@@ -594,7 +594,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       {
         if ( Falpha_dyn.IsInfinityOrNaN() )
         {
-          return DOMDatastore.SetErrorInfo( nominal_Falpha_dyn, APointObject, "failed calculation", "{E2663AEF-3DE3-4D18-882A-82762F92F685}", ATaskNode, WorkpieceResult.ExecutionError );
+          return DOMDatastore.SetErrorInfo( nominal_Falpha_dyn, APointObject, "failed calculation", "{E2663AEF-3DE3-4D18-882A-82762F92F685}", ATaskNode, WorkpieceResult.EvaluationError );
         }
 
         nominal_Falpha_dyn.SetAttributeValue( "value", Falpha_dyn );
@@ -604,7 +604,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       {
         if ( ffalpha_dyn.IsInfinityOrNaN() )
         {
-          DOMDatastore.SetErrorInfo( nominal_ffalpha_dyn, APointObject, "failed calculation", "{8C1152EF-2CE1-4874-8870-FB2C6B07EFDF}", ATaskNode, WorkpieceResult.ExecutionError );
+          DOMDatastore.SetErrorInfo( nominal_ffalpha_dyn, APointObject, "failed calculation", "{8C1152EF-2CE1-4874-8870-FB2C6B07EFDF}", ATaskNode, WorkpieceResult.EvaluationError );
         }
 
         nominal_ffalpha_dyn.SetAttributeValue( "value", ffalpha_dyn );
@@ -614,7 +614,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       {
         if ( fHalpha_dyn.IsInfinityOrNaN() )
         {
-          return DOMDatastore.SetErrorInfo( nominal_fHalpha_dyn, APointObject, "failed calculation", "{3EB3025B-39B5-4FD5-BB3B-5536C535698B}", ATaskNode, WorkpieceResult.ExecutionError );
+          return DOMDatastore.SetErrorInfo( nominal_fHalpha_dyn, APointObject, "failed calculation", "{3EB3025B-39B5-4FD5-BB3B-5536C535698B}", ATaskNode, WorkpieceResult.EvaluationError );
         }
 
         nominal_fHalpha_dyn.SetAttributeValue( "value", fHalpha_dyn );

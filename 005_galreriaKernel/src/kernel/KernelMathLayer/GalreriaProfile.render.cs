@@ -6,8 +6,6 @@ using MSXML2;
 
 using Zenlelio.DortaRa.InvoluteNX.Common;
 using Zenlelio.DortaRa.InvoluteNX.Common.Kernel;
-using Zenlelio.DortaRa.InvoluteNX.Kernel.KernelDimensionLayer;
-using Zenlelio.DortaRa.InvoluteNX.Kernel.KernelWorkingPlaneLayer;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 {

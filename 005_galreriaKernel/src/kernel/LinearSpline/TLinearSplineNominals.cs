@@ -51,7 +51,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
       WorkpieceResult result;
       if ((result = base.DoLoadNominals(ARootWorkpiece, ABasicdataNode)).IsNotOK())
         return result;
-      if (result != WorkpieceResult.ResultOK)
+      if (result != WorkpieceResult.NoError)
         ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger,
           EvaluationError.IsInvalidNominalData("axial_module"), "{1EED05CB-180E-4CC4-98D4-4552C39EA49E}", WorkpieceResult.ResultOKQualityNotOK);
 
@@ -206,7 +206,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
         AAdditionaldataNode.SetValue("tooththickness", ToothThicknessR0);
         AAdditionaldataNode.SetValue("gap_width", gapWidth);
       }
-      return WorkpieceResult.ResultOK;
+      return WorkpieceResult.NoError;
     }
 
     internal override double DoCalculateRadialToothThicknessDeviation(double APhiLeft, double APhiRight, double AHeight, double ARadius) =>

@@ -79,8 +79,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 {
                     if (AObjectA is TWormAxialPitch axialLeft && AObjectB is TWormAxialPitch axialRight && axialLeft.FlankDirection != axialRight.FlankDirection)
                     {
-                        return DoCreateAxialPitchPair(axialLeft.FlankDirection != TFlankDirection.right ? axialRight : axialLeft 
-                                                    , axialRight.FlankDirection == TFlankDirection.left ? axialRight : axialLeft, -1);
+                        return DoCreateAxialPitchPair(axialLeft.FlankDirection != TFlankDirection.Right ? axialRight : axialLeft 
+                                                    , axialRight.FlankDirection == TFlankDirection.Left ? axialRight : axialLeft, -1);
                     }
                     break;
                 }
@@ -98,8 +98,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 {
                     if (AObjectA is TWormPitch pitchLeft && AObjectB is TWormPitch pitchRight && pitchLeft.FlankDirection != pitchRight.FlankDirection)
                     {
-                        return DoCreatePitchPair(pitchLeft.FlankDirection == TFlankDirection.right ? pitchLeft : pitchRight
-                                               , pitchRight.FlankDirection == TFlankDirection.left ? pitchRight : pitchLeft, -1);
+                        return DoCreatePitchPair(pitchLeft.FlankDirection == TFlankDirection.Right ? pitchLeft : pitchRight
+                                               , pitchRight.FlankDirection == TFlankDirection.Left ? pitchRight : pitchLeft, -1);
                     }
                     break;
                 }
@@ -154,7 +154,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 return lResult;
             }
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         // task "makePitchPairs"
@@ -236,7 +236,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
         /// <summary>Collects generated objects.</summary>
         /// <param name="ATask">The task.</param>
         /// <param name="ASourceObjects">The source objects.</param>
-        /// <param name="AIsPostEvaluation">Can be used to indicate the creation of objects in stage <see cref="EvaluationStage.EvalFinalResults"/>.</param>
+        /// <param name="AIsPostEvaluation">Can be used to indicate the creation of objects in stage <see cref="EvaluationStage.Full"/>.</param>
         /// <param name="AGeneratedObjects">Generated objects.</param>
         /// <returns>true if OK.</returns>
         /// <remarks>
@@ -252,7 +252,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
             string lFunction;
             if (PointObjectCollector.SplitTaskType(ATask, out lFunction, out string lTaskType))
             {
-                WorkpieceResult lResult = WorkpieceResult.OK;   //to have a valid default return value
+                WorkpieceResult lResult = WorkpieceResult.NoError;   //to have a valid default return value
                 switch (lTaskType)
                 {
                     case "profiles":
@@ -275,11 +275,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                         Logger?.Warn("unknown task type" + DOMDatastore.OnTaskMessage(ATask) + "' {FB72D62C-F222-41CA-81D0-6BB34C03790C}");
                         break;
                 }
-                if (lResult != WorkpieceResult.OK)
+                if (lResult != WorkpieceResult.NoError)
                 {
                     Logger.Warn("Unexpected result " + DOMDatastore.OnTaskMessage(ATask) + ": " + lResult.ToString() + " {ACE2582A-AEB6-4931-8105-EC73CA92F55A}");
                 }
-                return lResult == WorkpieceResult.OK;
+                return lResult == WorkpieceResult.NoError;
             }
             Logger.Error("unexpected task type " + DOMDatastore.OnTaskMessage(ATask) + " {14DA0F62-C78C-4308-94BE-05504E3DEDBF}");
             return false;

@@ -100,8 +100,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                     CommonMath.IsNaN(
                         RotorMath.SphereDistance(
                             Nominals,
-                            Nominals.Flanks[TFlankDirection.left],
-                            Nominals.Flanks[TFlankDirection.right],
+                            Nominals.Flanks[TFlankDirection.Left],
+                            Nominals.Flanks[TFlankDirection.Right],
                             0.5 * ABallDiameter,
                             lFitRight.Offset,
                             lFitleft.Offset,
@@ -131,7 +131,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
         public TErrorInfo CalculateSingleBaseTangentLengthByMicrometer(int i, int j, IObjectListNX ASourceObjects, out double ASingleBaseTangentLength)
         {
             ASingleBaseTangentLength = double.NaN;
-            return new TErrorInfo("CalculateSingleBaseTangentLengthByMicrometer not implemented", "{F7E47611-78D4-4BB7-95F3-2C6EFADED461}", WorkpieceResult.Error);
+            return new TErrorInfo("CalculateSingleBaseTangentLengthByMicrometer not implemented", "{F7E47611-78D4-4BB7-95F3-2C6EFADED461}", WorkpieceResult.EvaluationError);
         }
 
         /// <summary>
@@ -218,7 +218,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                 {
                     return null;
                 }
-                return RotorMath.BaseTangentLength(Nominals, Nominals.Flanks[TFlankDirection.left], Nominals.Flanks[TFlankDirection.right], ATeeth, lOffset0, lOffset1, out ASingleBaseTangentLength);
+                return RotorMath.BaseTangentLength(Nominals, Nominals.Flanks[TFlankDirection.Left], Nominals.Flanks[TFlankDirection.Right], ATeeth, lOffset0, lOffset1, out ASingleBaseTangentLength);
             }
         }
     }

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 
 using Zenlelio.DortaRa.InvoluteNX.Common;
 using Zenlelio.DortaRa.InvoluteNX.Common.Kernel;
-using Zenlelio.DortaRa.InvoluteNX.Common.Kernel.DoubleExtension;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.Common;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
@@ -34,14 +33,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 				DOMDatastore.CreateResultFeatureNode(ATaskNode, APointObject.ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "Ss"))
 				.AddElement("values");
 			if(lVariationNode == null && lLongitudinalVariationNode == null && lValueNode == null && lProfileFormNode == null) {
-				return WorkpieceResult.wrOK;
+				return WorkpieceResult.NoError;
 			}
 
 			string diameterString = DOMDatastore.GetOption(ATaskNode, "diameter", "");
 			double lDiam = ANominals.GetDiameterFromString(diameterString) / 2;
 			double lHeight = DOMDatastore.GetOption(ATaskNode, "height", double.NaN);
 			TDeviationDirection lDevDir = DeviationDirectionExtension.TryConvertToDeviationDirection(DOMDatastore.GetOption(ATaskNode, "deviation_direction", "transverse"),
-				TDeviationDirection.transversal,
+				TDeviationDirection.Transverse,
 				(string dev_string) => APointObject.Parent.Logger?.Warn($"invalid value: '{dev_string}' for deviation_direction {ATaskNode.OnTaskMessage()} / {{C0EDED4B-1A4F-4524-8D41-186A68017878}}"));
 
 			double lConvA = ANominals.GetConversionFactor(lDiam, TagFlank.AngularTransverse, lDevDir);
@@ -54,7 +53,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
 			if(Math.Min(APitchRight.PitchParamCount(), APitchLeft.PitchParamCount()) == 0) {
 				APointObject.Parent.Logger?.Error("no pitch results for tooth thickness calculation / {CC564387-82A5-4463-A89F-02E8FA7BA2AD}");
-				return WorkpieceResult.wrErrorCalculation;
+				return WorkpieceResult.EvaluationError;
 			}
 
 			double pitch_offset = ANominals.HelixDirection.AsDouble() *
@@ -127,7 +126,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
 			lProfileFormNode.SetValue("@reference_value", ltdsb);
 
-			return WorkpieceResult.wrOK;
+			return WorkpieceResult.NoError;
 		}
 
 		public static WorkpieceResult DoCalculateGapthickness(
@@ -148,14 +147,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 				DOMDatastore.CreateResultFeatureNode(ATaskNode, APointObject.ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "Es"))
 				.AddElement("values");
 			if(lVariationNode == null && lLongitudinalVariationNode == null && lValueNode == null && lProfileFormNode == null) {
-				return WorkpieceResult.wrOK;
+				return WorkpieceResult.NoError;
 			}
 
 			string diameterString = DOMDatastore.GetOption(ATaskNode, "diameter", "");
 			double lDiam = ANominals.GetDiameterFromString(diameterString) / 2;
 			double lHeight = DOMDatastore.GetOption(ATaskNode, "height", double.NaN);
 			TDeviationDirection lDevDir = DeviationDirectionExtension.TryConvertToDeviationDirection(DOMDatastore.GetOption(ATaskNode, "deviation_direction", "transverse"),
-				TDeviationDirection.transversal,
+				TDeviationDirection.Transverse,
 				(string dev_string) => APointObject.Parent.Logger?.Warn($"invalid value: '{dev_string}' for deviation_direction {ATaskNode.OnTaskMessage()} / {{843BC318-9242-4DC1-B019-73BA2AF8E57A}}"));
 
 			double lConvA = ANominals.GetConversionFactor(lDiam, TagFlank.AngularTransverse, lDevDir);
@@ -169,7 +168,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
 			if(Math.Min(APitchRight.PitchParamCount(), APitchLeft.PitchParamCount()) == 0) {
 				APointObject.Parent.Logger?.Error("no pitch results for gap width calculation / {9F8676C0-3E72-4795-B265-02FBDED85E69}");
-				return WorkpieceResult.wrErrorCalculation;
+				return WorkpieceResult.EvaluationError;
 			}
 
 			TAxialIndexPair[] gapOffsets;
@@ -225,7 +224,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
 			lProfileFormNode.SetValue("@reference_value", ltdeb);
 
-			return WorkpieceResult.wrOK;
+			return WorkpieceResult.NoError;
 		}
 
 		/// <summary>
@@ -244,7 +243,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 			MSXML2.IXMLDOMNode lValueNode =
 			DOMDatastore.CreateResultFeatureNode(ATaskNode, APointObject.ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "RMrK"));
 			if(lProfileFormNode == null && lValueNode == null) {
-				return WorkpieceResult.wrOK;
+				return WorkpieceResult.NoError;
 			}
 
 			bool based_on_pitch_double = DOMDatastore.GetOption(ATaskNode, "pitch_double", false);
@@ -262,7 +261,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 							APointObject,
 							"invalid nominal_data(ball diameter)",
 							"{69D49B39-E341-4669-B2E1-94B76F3A213A}",
-							ATaskNode, WorkpieceResult.wrErrorDefinition);
+							ATaskNode, WorkpieceResult.InvalidEvaluationInformation);
 			}
 
 			TErrorInfo lErr;
@@ -322,7 +321,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 				lValueNode.SetAttributeValue("value", measurements[maxIndex] - measurements[minIndex], false);
 			}
 
-			return WorkpieceResult.wrOK;
+			return WorkpieceResult.NoError;
 		}
 
 		/// <summary>
@@ -374,7 +373,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 			var lProfileFormNode = (MSXML2.IXMLDOMElement)DOMDatastore.CreateResultFeatureNode(ATaskNode, APointObject.ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "Wk")).AddElement("values");
 
 			if(lVariationNode == null && lProfileFormNode == null) {
-				return WorkpieceResult.wrOK;
+				return WorkpieceResult.NoError;
 			}
 
 			double Zz = ANominals.Zz;
@@ -390,7 +389,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 					APointObject.ResultsNode, APointObject,
 					"invalid evaluation_option micrometer_based for axial pitch pair",
 					"{ 1AA62B93-4E95-4220-B180-F556059C0660}",
-					ATaskNode, WorkpieceResult.wrErrorDefinition);
+					ATaskNode, WorkpieceResult.InvalidEvaluationInformation);
 			}
 
 			// reference height
@@ -402,7 +401,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 					APointObject.ResultsNode, APointObject,
 					"invalid no_of_teeth",
 					"{EC7F9B91-44A4-4F9C-9B92-B0A41911A8FF}",
-					ATaskNode, WorkpieceResult.wrErrorDefinition);
+					ATaskNode, WorkpieceResult.InvalidEvaluationInformation);
 			}
 
 			int n = Math.Min(APitchRight.PitchParamCount(), APitchLeft.PitchParamCount());
@@ -411,7 +410,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 				APointObject.Parent.Logger?.Error("no pitch results for "
 						+ "base tangent length calculation / "
 						+ "{61F0D6E4-6D6F-4E73-BB69-B3043659B05E}");
-				return WorkpieceResult.wrErrorCalculation;
+				return WorkpieceResult.EvaluationError;
 			}
 
 			n = Math.Max(APitchLeft.PitchParamCount(), APitchRight.PitchParamCount());
@@ -446,7 +445,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 				}
 			}
 
-			if(tooth_offset == int.MaxValue) return WorkpieceResult.wrErrorCalculation;
+			if(tooth_offset == int.MaxValue) return WorkpieceResult.EvaluationError;
 
 			double angleOfTooth = 0.0;
 			angleOfTooth = KernelMath2.CheckBaseTangentLengthParameters(ANominals, no_of_teeth);
@@ -512,7 +511,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 					base_tangential_length[maxIndex] - base_tangential_length[minIndex], false);
 			}
 
-			return WorkpieceResult.wrOK;
+			return WorkpieceResult.NoError;
 		}
 		#region help functions
 
@@ -540,12 +539,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 			if(APitchLeft == null || APitchRight == null) {
 				return new TErrorInfo("at least one pitch missing",
 					"{44F03DD8-3DE1-44A8-9B4C-9E18DFB720CB}",
-					WorkpieceResult.wrErrorCalculation);
+					WorkpieceResult.EvaluationError);
 			}
 			if(Math.Min(APitchLeft.PitchParamCount(), APitchRight.PitchParamCount()) == 0) {
 				return new TErrorInfo("no corresponding pitches",
 							"{A74A2FF2-85B7-4A0B-96B4-248D34D68D72}",
-							WorkpieceResult.wrErrorCalculation);
+							WorkpieceResult.EvaluationError);
 			}
 
 			var pitch_offset = ANominals.HelixDirection.AsDouble() *

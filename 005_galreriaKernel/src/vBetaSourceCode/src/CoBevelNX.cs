@@ -57,8 +57,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                         AObjectB is TBevelPitch PitchObjectB &&
                         PitchObjectA.FlankDirection != PitchObjectB.FlankDirection)
                     {
-                        TBevelPitch PitchObjectLeft = PitchObjectA.FlankDirection == TFlankDirection.fldirLeft ? PitchObjectA : PitchObjectB;
-                        TBevelPitch PitchObjectRight = PitchObjectB.FlankDirection == TFlankDirection.fldirRight ? PitchObjectB : PitchObjectA;
+                        TBevelPitch PitchObjectLeft = PitchObjectA.FlankDirection == TFlankDirection.Left ? PitchObjectA : PitchObjectB;
+                        TBevelPitch PitchObjectRight = PitchObjectB.FlankDirection == TFlankDirection.Right ? PitchObjectB : PitchObjectA;
                         return DoCreatePitchPair(PitchObjectLeft, PitchObjectRight, AGeneratedbyTaskID: -1);
                     }
                     break;
@@ -68,8 +68,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                         AObjectB is TBevelFlankTopography FlankObjectB &&
                         FlankObjectA.FlankDirection != FlankObjectB.FlankDirection)
                     {
-                        TBevelFlankTopography FlankObjectLeft = FlankObjectA.FlankDirection == TFlankDirection.fldirLeft ? FlankObjectA : FlankObjectB;
-                        TBevelFlankTopography FlankObjectRight = FlankObjectB.FlankDirection == TFlankDirection.fldirRight ? FlankObjectB : FlankObjectA;
+                        TBevelFlankTopography FlankObjectLeft = FlankObjectA.FlankDirection == TFlankDirection.Left ? FlankObjectA : FlankObjectB;
+                        TBevelFlankTopography FlankObjectRight = FlankObjectB.FlankDirection == TFlankDirection.Right ? FlankObjectB : FlankObjectA;
                         return DoCreateFlankPair(FlankObjectLeft, FlankObjectRight, AGeneratedbyTaskID: -1);
                     }
                     break;
@@ -79,8 +79,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                         AObjectB is TBevelGridFlank GridFlankObjectB &&
                         GridFlankObjectA.FlankDirection != GridFlankObjectB.FlankDirection)
                     {
-                        TBevelGridFlank FlankObjectLeft = GridFlankObjectA.FlankDirection == TFlankDirection.fldirLeft ? GridFlankObjectA : GridFlankObjectB;
-                        TBevelGridFlank FlankObjectRight = GridFlankObjectB.FlankDirection == TFlankDirection.fldirRight ? GridFlankObjectB : GridFlankObjectA;
+                        TBevelGridFlank FlankObjectLeft = GridFlankObjectA.FlankDirection == TFlankDirection.Left ? GridFlankObjectA : GridFlankObjectB;
+                        TBevelGridFlank FlankObjectRight = GridFlankObjectB.FlankDirection == TFlankDirection.Right ? GridFlankObjectB : GridFlankObjectA;
                         return DoCreateGridFlankPair(FlankObjectLeft, FlankObjectRight, AGeneratedbyTaskID: -1);
                     }
                     break;
@@ -169,16 +169,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             if ((res = InitialIndexEvaluation(pointobject)).IsNotOK())
                 return res;
 
-            res = DoEvaluateObjectList<TCommonRootObject>(SelectObjects("profile|lead|flank|grid_flank|pitch|circle|cone"), EvaluationStage.PostEvaluation, "evaluation.flank_points");
+            res = DoEvaluateObjectList<TCommonRootObject>(SelectObjects("profile|lead|flank|grid_flank|pitch|circle|cone"), EvaluationStage.Full, "evaluation.flank_points");
             if (res.IsNotOK())
                 return res;
 
             MakePairingObjects();
 
-            res = DoEvaluateObjectList<TCommonRootObject>(SelectObjects("pitch_pair|flank_pair|grid_flank_pair|circle_pair"), EvaluationStage.PostEvaluation, "evaluation.pitch_and_circle_pairs");
+            res = DoEvaluateObjectList<TCommonRootObject>(SelectObjects("pitch_pair|flank_pair|grid_flank_pair|circle_pair"), EvaluationStage.Full, "evaluation.pitch_and_circle_pairs");
             if (res.IsNotOK())
                 return res;
-            return WorkpieceResult.wpresOK;
+            return WorkpieceResult.NoError;
         }
     }
 }

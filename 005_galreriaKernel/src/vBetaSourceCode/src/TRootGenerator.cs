@@ -9,7 +9,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
     {
         public ILoggerNX Logger { get => _Logger; set => _Logger = value ?? new TNullLoggerNX(); }
 
-        public Common.IWorkpieceNX Generate(Action<Common.IWorkpieceNX> ALoadNominals, MSXML2.DOMDocument60 AMeasuringInfoDataDoc)
+        public IWorkpieceNX Generate(Action<IWorkpieceNX> ALoadNominals, MSXML2.DOMDocument60 AMeasuringInfoDataDoc)
         {
             return DoGenerate(ALoadNominals, AMeasuringInfoDataDoc);
         }

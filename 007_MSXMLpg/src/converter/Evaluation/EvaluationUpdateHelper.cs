@@ -136,22 +136,22 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
     }
 
     internal static string ConvertDeviationDirection(
-      this IXMLDOMNode AOldTask, TDeviationDirection ADefault = TDeviationDirection.cTRANSVERSE)
+      this IXMLDOMNode AOldTask, TDeviationDirection ADefault = TDeviationDirection.Transverse)
     {
       TDeviationDirection dir = ADefault;
       if (AOldTask.HasOption("transverse direction"))
       {
-        dir = TDeviationDirection.cTRANSVERSE;
+        dir = TDeviationDirection.Transverse;
       }
 
       if (AOldTask.HasOption("normal direction"))
       {
-        dir = TDeviationDirection.cNORMAL;
+        dir = TDeviationDirection.Normal;
       }
 
       if (AOldTask.HasOption("axial direction"))
       {
-        dir = TDeviationDirection.cAXIAL;
+        dir = TDeviationDirection.Axial;
       }
 
       return dir.ConvertToString();

@@ -172,7 +172,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                     MSXML2.IXMLDOMNode range = feature.GetNode("range");
                     double D = range.GetAttributeValue("d", position == TCircleLocation.Root ? 2.0 * workpiece.Nominals.RootRadius : 2.0 * workpiece.Nominals.TipRadius);
                     bool shifty = false;
-                    if (workpiece.Nominals.InternalExternal == TInternalExternal.INTERNAL)
+                    if (workpiece.Nominals.InternalExternal == TInternalExternal.Internal)
                     {
                         shifty = ((0.5 * D > workpiece.Nominals.ReferenceRadius) ^ (position == TCircleLocation.Root));
                     }
@@ -195,7 +195,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                             }
 
                             theta += workpiece.Nominals.AngularDirection * workpiece.Nominals.Pitch * (sectorOffset - 1);
-                            if ((workpiece.Nominals.InternalExternal == TInternalExternal.INTERNAL) && shifty)
+                            if ((workpiece.Nominals.InternalExternal == TInternalExternal.Internal) && shifty)
                             {
                                 if (position == TCircleLocation.Root)
                                 {
@@ -209,7 +209,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                             TMatrix3x3 rot = TMatrix3x3.RotMatZ(-theta);
                             TVector3D point = new TVector3D(0.5 * D, 0.0, z);
                             TVector3D normal = new TVector3D(1, 0, 0);
-                            if (workpiece.Nominals.InternalExternal == TInternalExternal.INTERNAL)
+                            if (workpiece.Nominals.InternalExternal == TInternalExternal.Internal)
                                 normal *= -1;
                             helixpoints.Add(new TMeasuringPoint(rot * point, rot * normal, double.NaN, 0));
                         }
@@ -393,7 +393,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                     }
                     double D = position.GetAttributeValue("d", circleDir == TCircleLocation.Tip ? workpiece.Nominals.TipRadius * 2.0 : workpiece.Nominals.RootRadius * 2.0);
                     bool shifty = false;
-                    if (workpiece.Nominals.InternalExternal == TInternalExternal.INTERNAL)
+                    if (workpiece.Nominals.InternalExternal == TInternalExternal.Internal)
                     {
                         shifty = ((0.5 * D > workpiece.Nominals.ReferenceRadius) ^ (circleDir == TCircleLocation.Root));
                     }
@@ -415,7 +415,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                         {
                             theta += (workpiece.Nominals.TeethCountingGaps == TCountingType.GAPS ? -1 : 1) * workpiece.Nominals.AngularDirection * workpiece.Nominals.Pitch * 0.5;
                         }
-                        if ((workpiece.Nominals.InternalExternal == TInternalExternal.INTERNAL) && shifty)
+                        if ((workpiece.Nominals.InternalExternal == TInternalExternal.Internal) && shifty)
                         {
                             if (circleDir == TCircleLocation.Root)
                             {
@@ -430,7 +430,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                         TMatrix3x3 rot = TMatrix3x3.RotMatZ(-theta);
                         TVector3D point = new TVector3D(0.5 * D, 0.0, z);
                         TVector3D normal = new TVector3D(1, 0, 0);
-                        if (workpiece.Nominals.InternalExternal == TInternalExternal.INTERNAL)
+                        if (workpiece.Nominals.InternalExternal == TInternalExternal.Internal)
                             normal *= -1;
                         circlepoints.Add(new TMeasuringPoint(rot * point, rot * normal, double.NaN, 0));
                         if (circleids.Length > 0) circleids += ";";
@@ -499,7 +499,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                     phi += AFlankdir.AsDouble() * InvoluteMath.Evolvence(alpha);
                 TVector3D point, normal;
                 point = InvoluteMath.InvolutePoint(ANominals.HelixDirection.AsDouble() * ANominals.Lead / (2 * Math.PI) * phi + ANominals.Lead * AWinding, alpha, APhiB, ANominals.Flanks[AFlankdir].GearFlankNominals.Rb, ANominals.Flanks[AFlankdir].GearFlankNominals.Betabn, AFlankdir, ANominals.NominalOrientation, out normal);
-                if (ANominals.InternalExternal == TInternalExternal.INTERNAL)
+                if (ANominals.InternalExternal == TInternalExternal.Internal)
                     normal *= -1;
                 if (point.Z.IsInInterval(AHeightRange))
                 {

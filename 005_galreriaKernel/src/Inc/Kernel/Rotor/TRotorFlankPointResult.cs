@@ -1,7 +1,6 @@
 using System;
 using Zenlelio.DortaRa.InvoluteNX.Common;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer;
-using Zenlelio.DortaRa.InvoluteNX.External;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 {
@@ -35,12 +34,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             FlankDirection = LFlankDirection;
 
             if ((RFResult = DoInit_ReadEvaluationInfo()).IsNotOK()) return RFResult;
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         protected override WorkpieceResult DoInit_ReadEvaluationInfo()
         {
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
     }
 

@@ -39,20 +39,20 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       if ((result = base.DoInitEvaluation()).IsNotOK())
         return result;
 
-      WorkpieceResult function_result = WorkpieceResult.OK;
+      WorkpieceResult function_result = WorkpieceResult.NoError;
       HelixPosition = ResultsNode.GetAttributeValue("direction", "tip").TryConvertToHelixLocation(THelixLocation.hlTip, str_direction =>
       {
-        function_result = WorkpieceResult.FatalError;
+        function_result = WorkpieceResult.GeneralError;
         Workpiece.Logger?.Error("invalid direction: '" + str_direction + "' for object id: '" + this.ID + "' {9805512D-88A2-4699-80F5-6636F3373707}");
       });
 
       if (function_result.IsNotOK())
-        return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid direction", "{B247AAC8-56CE-4DA8-B48B-B613D4055465}", WorkpieceResult.FatalError);
+        return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid direction", "{B247AAC8-56CE-4DA8-B48B-B613D4055465}", WorkpieceResult.GeneralError);
 
       if ((result = DoInit_DetermineEvaluationInfo(HelixPosition.ConvertToString())).IsNotOK())
         return result;
 
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     protected override WorkpieceResult DoInit_ReadEvaluationInfo()
@@ -67,7 +67,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       Option_FitMode = HelixFitModeExtension.ConvertToHelixFitMode(DOMDatastore.GetOption(options, "fitmode", "circle"));
 
       if (Option_FitMode == HelixFitMode.None)
-        return Workpiece.ResultsNode.SetErrorInfo(Workpiece.Logger, "invalid fitmode for helix id: '" + this.ID.ToString() + "' : '" + Option_FitMode.ToString() + "'", "{ 711D6377-7D0F-443A-A9FA-7DD6ED1F7973}", WorkpieceResult.FatalError);
+        return Workpiece.ResultsNode.SetErrorInfo(Workpiece.Logger, "invalid fitmode for helix id: '" + this.ID.ToString() + "' : '" + Option_FitMode.ToString() + "'", "{ 711D6377-7D0F-443A-A9FA-7DD6ED1F7973}", WorkpieceResult.GeneralError);
 
       Option_IsCorrectEccentricity = DOMDatastore.GetOption(options, "correct_eccentricity", false);
 
@@ -86,14 +86,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       var feval = RangeDefinitions.Find(item => item.Type == RangeSpecific.ALL);
 
       if (feval == null)
-        return ResultsNode.SetErrorInfo(Workpiece?.Logger, "missing evaluation_main_range", "{DBD31C03-20D4-464A-90B7-F0D3B446BA25}", WorkpieceResult.FatalError);
+        return ResultsNode.SetErrorInfo(Workpiece?.Logger, "missing evaluation_main_range", "{DBD31C03-20D4-464A-90B7-F0D3B446BA25}", WorkpieceResult.GeneralError);
 
       AMainHeight = new TInterval(feval.Z.Start, feval.Z.End);
 
       if (AMainHeight.Length <= 1e-13)
-        return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_main_range", "{451C9E95-0405-4305-A154-FDA8C4DED0FC}", WorkpieceResult.FatalError);
+        return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_main_range", "{451C9E95-0405-4305-A154-FDA8C4DED0FC}", WorkpieceResult.GeneralError);
 
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     //---------------------------------------------------------------------
@@ -109,7 +109,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       TInterval zrange;
 
       var result = DoGetActiveTestRange(out zrange);
-      if (result != WorkpieceResult.OK)
+      if (result != WorkpieceResult.NoError)
         return result;
 
 
@@ -235,7 +235,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
           {
             ResultsNode.SetErrorInfo(Workpiece?.Logger, errorinfo.Message, errorinfo.GUID, errorinfo.WorkpieceResult);
 
-            if (errorinfo.WorkpieceResult != WorkpieceResult.FatalError)
+            if (errorinfo.WorkpieceResult != WorkpieceResult.GeneralError)
               return errorinfo.WorkpieceResult;
           }
 
@@ -268,7 +268,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 
       ResultsNode.SetValue("counting_no", Nominals.DoShiftIndex(index_counting, HelixPosition != THelixLocation.hlTip) + 1);
 
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     internal WorkpieceResult DoCalculateAxialRunout(IXMLDOMNode ATaskNode, TRangeRegressions<TLeadRangeDefinition> ARangeRegressions)
@@ -282,7 +282,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 
 
       if (node_faxrun == null && node_fe == null && node_fc == null) // hat die Clienstation diese Vorgaben nicht gefordert, wurde es auch nicht berechnet
-        return WorkpieceResult.OK;
+        return WorkpieceResult.NoError;
 
       if (node_faxrun != null)
       {
@@ -290,7 +290,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         var zrange = ARangeRegressions.RangeDefinitions.Find(r => r.Name == "main")?.Z ?? TInterval.Infinity;
 
         if (zrange.IsNaN)
-          return node_faxrun.SetErrorInfo(this, "invalid evaluation_range", "{BC449ECF-D59E-4267-8E05-A964597C58C3}", ATaskNode, WorkpieceResult.FatalError);
+          return node_faxrun.SetErrorInfo(this, "invalid evaluation_range", "{BC449ECF-D59E-4267-8E05-A964597C58C3}", ATaskNode, WorkpieceResult.GeneralError);
 
         double minValue = PositiveInfinity;
         double maxValue = NegativeInfinity;
@@ -335,7 +335,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         }
 
         if (count <= 0)
-          return node_faxrun.SetErrorInfo(this, "invalid measuring data", "{8AA56CFD-AE41-4FFF-9A34-AA506AB27713}", ATaskNode, WorkpieceResult.FatalError);
+          return node_faxrun.SetErrorInfo(this, "invalid measuring data", "{8AA56CFD-AE41-4FFF-9A34-AA506AB27713}", ATaskNode, WorkpieceResult.GeneralError);
 
 
         sum /= count;
@@ -400,7 +400,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         node_fc.SetAttributeValue("value", 2.0 * tH.Radius);
       }
 
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     //----------- TCommonPointResults Interface -----------

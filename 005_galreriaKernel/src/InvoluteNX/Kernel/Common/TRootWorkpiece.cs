@@ -18,24 +18,67 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       this.EvaluationNode = null;
     }
 
+    /// <summary>
+    /// nominal data of the workpiece, created by the module
+    /// </summary>
+    public NominalsType Nominals { get; protected set; }
+
+    /// <summary>
+    /// evaluates the objects of the workpiece after the index evaluation; modules order the evaluation by object types
+    /// </summary>
+    protected virtual WorkpieceResult EvaluateObjects()
+    {
+      return this.DoEvaluateObjectList<TCommonRootObject>(this.SelectObjects("*"), EvaluationStage.Full, "evaluation.objects");
+    }
+
+    /// <summary>
+    /// pitch pairs the module defines by its tasks ('define pitch_pairs'); none by default
+    /// </summary>
+    protected virtual IList<TCommonRootPair> DoTaskMakePitchPairs()
+    {
+      return null;
+    }
+
+    /// <summary>
+    /// axial pitch pairs the module defines by its tasks ('define axial_pitch_pairs'); none by default
+    /// </summary>
+    protected virtual IList<TCommonRootPair> DoTaskMakeAxialPitchPairs()
+    {
+      return null;
+    }
+
+    /// <summary>
+    /// generates the objects a collect or extract task asks for from its source objects; a module without such tasks generates none
+    /// </summary>
+    protected virtual bool DoCollectGeneratedObjects(
+      IXMLDOMNode ATask,
+      IEnumerable<TCommonRootObject> ASourceObjects,
+      bool AIsPostEvaluation,
+      out List<TCommonRootObject> AGeneratedObjects)
+    {
+      AGeneratedObjects = new List<TCommonRootObject>();
+      this.Logger?.Warn("module: '" + this.ModuleName + "' collects no objects" + ATask.OnTaskMessage());
+      return false;
+    }
+
     protected WorkpieceResult DoCheckIDIntegrity()
     {
       IXMLDOMNode nodeExt = this.DataStore.GetNode("gear_data_interface_format/evaluation");
       ResultMessage resultMessage;
       if ((resultMessage = IDManager.CheckAndSetIDs(nodeExt.GetNodes("*"), "rid", GenerateNumberID.When)) != null)
-        return this.ResultsNode.GetParentNode().SetErrorInfo(this.Logger, resultMessage.Message, resultMessage.GUID, WorkpieceResult.ErrorParameter);
+        return this.ResultsNode.GetParentNode().SetErrorInfo(this.Logger, resultMessage.Message, resultMessage.GUID, WorkpieceResult.InvalidEvaluationInformation);
       if ((resultMessage = IDManager.CheckAndSetIDs(nodeExt.GetNodes("*/tasks/task"), "tid", GenerateNumberID.Always)) != null)
-        return this.ResultsNode.GetParentNode().SetErrorInfo(this.Logger, resultMessage.Message, resultMessage.GUID, WorkpieceResult.ErrorParameter);
+        return this.ResultsNode.GetParentNode().SetErrorInfo(this.Logger, resultMessage.Message, resultMessage.GUID, WorkpieceResult.InvalidEvaluationInformation);
       foreach (TCommonRootObject commonRootObject in this.Objects)
       {
         if (commonRootObject.ID != commonRootObject.ResultsNode.GetAttributeValue("id", -1))
         {
           int id = commonRootObject.ID;
           int idAttributeValue = commonRootObject.ResultsNode.GetAttributeValue("id", -1);
-          return this.ResultsNode.parentNode.SetErrorInfo(this.Logger, "id setting: '" + id.ToString() + "/" + idAttributeValue.ToString() + "' invalid", "{EAFF1A0B-999B-49A3-B623-F770A167295F}", WorkpieceResult.ErrorParameter);
+          return this.ResultsNode.parentNode.SetErrorInfo(this.Logger, "id setting: '" + id.ToString() + "/" + idAttributeValue.ToString() + "' invalid", "{EAFF1A0B-999B-49A3-B623-F770A167295F}", WorkpieceResult.InvalidEvaluationInformation);
         }
       }
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     protected int GetTransformationID(TObjectList<TCommonRootObject> APointobjectList)
@@ -68,7 +111,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 
     protected virtual WorkpieceResult DoCalculateMeasurementParameter()
     {
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     protected override WorkpieceResult DoPrepareEvaluate(IObjectNX AObject)
@@ -78,7 +121,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         foreach (TCommonRootObject commonRootObject in this.Objects.Where<TCommonRootObject>((Func<TCommonRootObject, bool>) (po => po.ResultsNode.GetAttributeValue("tid", -1) > 0)).Copy<TCommonRootObject>())
           this.RemoveObject((IObjectNX) commonRootObject);
         foreach (TCommonRootObject commonRootObject in this.Objects)
-          commonRootObject.DoResetEvaluation(ResetEvaluation.TaskResults | ResetEvaluation.ObjectResult);
+          commonRootObject.DoResetEvaluation(ResetEvaluation.PointResults);
         this.DoResetEvaluation();
       }
       Callbacker callbacker = this.Callbacker;
@@ -90,7 +133,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       Callbacker callbacker2 = this.Callbacker;
       if (callbacker2 != null)
         callbacker2.IncTodos(4);
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     protected override WorkpieceResult DoEvaluate(IObjectNX AObject)
@@ -114,13 +157,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       if ((AResult = this.DoCheckIDIntegrity()).IsNotOK())
         return AResult;
       if (CallbackerExtensions.IsCancelled(this.Callbacker?.Title("prepare.check_nominals").IncDones(1).Notify()))
-        return WorkpieceResult.AnotherUserCanceled;
+        return WorkpieceResult.EvaluationCanceled;
       if ((AResult = this.DoSetAndCheckNominalParameters()).IsNotOK())
         return AResult;
       if (CallbackerExtensions.IsCancelled(this.Callbacker?.Title("prepare.check_licence").IncDones(1).Notify()))
-        return WorkpieceResult.ErrorUnexpected;
+        return WorkpieceResult.GeneralError;
       if (!this.DoCheckLicenceInformation())
-        return WorkpieceResult.ErrorUnsupportedFunction;
+        return WorkpieceResult.NoLicence;
       if ((AResult = this.DoCalculateMeasurementParameter()).IsNotOK())
       {
         ILoggerNX logger = this.Logger;
@@ -128,25 +171,25 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
           logger.Info("calculate measurement_parameter failed");
       }
       if (CallbackerExtensions.IsCancelled(this.Callbacker?.Title("evaluation.starts").Notify()))
-        return WorkpieceResult.AnotherUserCanceled;
+        return WorkpieceResult.EvaluationCanceled;
       if (AObject == null)
         AResult = this.DoEvaluateAllPointObjects();
       else
       {
         TCommonRootObject commonRootObject = this.Objects.Find<TCommonRootObject>((Func<TCommonRootObject, bool>) (obj => (object) obj == (object) AObject));
         if (commonRootObject != null)
-          commonRootObject.DoResetEvaluation(ResetEvaluation.TaskResults | ResetEvaluation.ObjectResult);
+          commonRootObject.DoResetEvaluation(ResetEvaluation.PointResults);
         AResult = this.DoEvaluatePointObject(AObject);
       }
       if (CallbackerExtensions.IsCancelled(this.Callbacker?.Title("evaluation.ends").Notify()))
-        return WorkpieceResult.AnotherUserCanceled;
+        return WorkpieceResult.EvaluationCanceled;
       return AResult;
     }
 
     protected virtual WorkpieceResult DoResetEvaluation()
     {
       this.ResultsNode.DeleteNodes("*[@tid]");
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     protected virtual WorkpieceResult DoEvaluateAllPointObjects()
@@ -155,12 +198,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       TObjectList<TCommonRootObject> AObjectList = this.GetPointObjectsForIndexEvaluation();
       if ((AResult = this.InitialIndexEvaluation(AObjectList)).IsNotOK())
         return AResult;
-      if ((AResult = this.CollectAndExtractObjects((IEnumerable<string>) TRootWorkpiece<NominalsType>.PreCollectings, EvaluationStage.FlankPoints)).IsNotOK())
+      if ((AResult = this.CollectAndExtractObjects((IEnumerable<string>) TRootWorkpiece<NominalsType>.PreCollectings, EvaluationStage.Basic)).IsNotOK())
         return AResult;
       this.MakePairingObjects();
       foreach (IXMLDOMNode aTask in this.EvaluationNode.GetNodes("tasks/task[@type='generate helix']").WhereIsEnabled())
       {
-        if (this.DoGenerateHelix(aTask, (TNominals) this.Nominals) == WorkpieceResult.OK)
+        if (this.DoGenerateHelix(aTask, (TNominals) this.Nominals) == WorkpieceResult.NoError)
         {
           Callbacker callbacker = this.Callbacker;
           if (callbacker != null)
@@ -177,9 +220,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         return AResult;
       if ((AResult = this.EvaluateSpecialFeatures()).IsNotOK())
         return AResult;
-      if ((AResult = this.CollectAndExtractObjects((IEnumerable<string>) TRootWorkpiece<NominalsType>.PostCollectings, EvaluationStage.FlankDeviation)).IsNotOK())
+      if ((AResult = this.CollectAndExtractObjects((IEnumerable<string>) TRootWorkpiece<NominalsType>.PostCollectings, EvaluationStage.Full)).IsNotOK())
         return AResult;
-      return (AResult = this.FinalizeEvaluation()).IsNotOK() ? AResult : WorkpieceResult.OK;
+      return (AResult = this.FinalizeEvaluation()).IsNotOK() ? AResult : WorkpieceResult.NoError;
     }
 
     protected virtual WorkpieceResult DoEvaluatePointObject(IObjectNX AObject)
@@ -187,11 +230,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       TCommonRootObject commonRootObject = this.DoGetPointObject(AObject.ID);
       EvaluationSteps AEvaluationSteps = new EvaluationSteps();
       if (commonRootObject != null)
-        return commonRootObject.DoEvaluation(EvaluationStage.FlankDeviation, ref AEvaluationSteps);
+        return commonRootObject.DoEvaluation(EvaluationStage.Full, out AEvaluationSteps);
       ILoggerNX logger = this.Logger;
       if (logger != null)
         logger.Error("pointobject with ID: '" + AObject.ID.ToString() + "' not found");
-      return WorkpieceResult.ErrorNotFound;
+      return WorkpieceResult.ObjectNotFound;
     }
 
     protected virtual TObjectList<TCommonRootObject> GetPointObjectsForIndexEvaluation()
@@ -210,7 +253,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       TObjectList<TCommonRootObject> APointObjectsIndexEvaluation)
     {
       this.Nominals.ResetPhi0();
-      WorkpieceResult AResult = this.DoEvaluateObjectList<TCommonRootObject>(APointObjectsIndexEvaluation, EvaluationStage.FlankPoints, "evaluation.feed_in");
+      WorkpieceResult AResult = this.DoEvaluateObjectList<TCommonRootObject>(APointObjectsIndexEvaluation, EvaluationStage.Basic, "evaluation.feed_in");
       if (AResult.IsNotOK() || AResult.IsCanceled())
       {
         ILoggerNX logger = this.Logger;
@@ -248,33 +291,33 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
     protected virtual WorkpieceResult CreateTransformationObjects()
     {
       if (CallbackerExtensions.IsCancelled(this.Callbacker?.IncDones(1).Title("evaluation.axis_information").Notify()))
-        return WorkpieceResult.AnotherUserCanceled;
+        return WorkpieceResult.EvaluationCanceled;
       foreach (IXMLDOMNode aTask in this.EvaluationNode.GetNodes("tasks/task[(@type='make axis')]"))
       {
-        if (this.DoTaskMakeRunoutAxis(aTask, (TNominals) this.Nominals) == WorkpieceResult.OK)
+        if (this.DoTaskMakeRunoutAxis(aTask, (TNominals) this.Nominals) == WorkpieceResult.NoError)
         {
           Callbacker callbacker2 = this.Callbacker;
           if (callbacker2 != null)
             callbacker2.IncTodos(1);
         }
       }
-      WorkpieceResult AResult = this.DoEvaluateObjectList<TCommonRootObject>(this.SelectObjects("axis|gauge|cylinder"), EvaluationStage.FlankPoints, "evaluation.???");
+      WorkpieceResult AResult = this.DoEvaluateObjectList<TCommonRootObject>(this.SelectObjects("axis|gauge|cylinder"), EvaluationStage.Basic, "evaluation.???");
       if (AResult.IsNotOK())
         return AResult;
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     protected virtual void ResetIndexEvaluation(TObjectList<TCommonRootObject> APointObjectsIndexEvaluation)
     {
       this.Nominals.ResetPhi0();
       foreach (TCommonRootObject commonRootObject in APointObjectsIndexEvaluation)
-        commonRootObject.DoResetEvaluation(ResetEvaluation.TaskResults | ResetEvaluation.ObjectResult);
+        commonRootObject.DoResetEvaluation(ResetEvaluation.PointResults);
     }
 
     protected virtual WorkpieceResult PrimaryIndexEvaluation(
       TObjectList<TCommonRootObject> APointObjectsIndexEvaluation)
     {
-      WorkpieceResult AResult = this.DoEvaluateObjectList<TCommonRootObject>(APointObjectsIndexEvaluation, EvaluationStage.FlankDeviation, "evaluation.feed_in");
+      WorkpieceResult AResult = this.DoEvaluateObjectList<TCommonRootObject>(APointObjectsIndexEvaluation, EvaluationStage.Full, "evaluation.feed_in");
       if (AResult.IsNotOK())
       {
         ILoggerNX logger = this.Logger;
@@ -288,7 +331,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
     protected virtual WorkpieceResult EvaluateSpecialFeatures()
     {
       if (CallbackerExtensions.IsCancelled(this.Callbacker?.IncDones(1).Title("evaluation.additionals").Notify()))
-        return WorkpieceResult.AnotherUserCanceled;
+        return WorkpieceResult.EvaluationCanceled;
       foreach (IXMLDOMNode aTask in this.EvaluationNode.GetNodes("tasks/task[@type='calculate Kona']").WhereIsEnabled())
         GalreriaWorkpiece.DoCalculate_Kona(this, this.Nominals.HelixDirection, aTask);
       foreach (IXMLDOMNode aTask in this.EvaluationNode.GetNodes("tasks/task[@type='calculate mean_plus_mean']").WhereIsEnabled())
@@ -299,7 +342,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         GalreriaIntersection.DoCalculate_ProfileTwist<NominalsType>(this, aTask);
       foreach (IXMLDOMNode aTask in this.EvaluationNode.GetNodes("tasks/task[@type='calculate lead_twist']").WhereIsEnabled())
         GalreriaIntersection.DoCalculate_LeadTwist<NominalsType>(this, aTask);
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     protected virtual WorkpieceResult FinalizeEvaluation()
@@ -434,7 +477,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         Callbacker callbacker1 = this.Callbacker;
         if (callbacker1 != null)
           callbacker1.Title("evaluation.collect_objects").Object((object) sourcePoint).IncDones(1).Notify();
-        if (sourcePoint.DoEvaluation(AEvaluationStage, ref AEvaluationSteps).IsNotOK())
+        if (sourcePoint.DoEvaluation(AEvaluationStage, out AEvaluationSteps).IsNotOK())
         {
           ILoggerNX logger = this.Logger;
           if (logger != null)
@@ -556,7 +599,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       EvaluationStage AEvaluationStage)
     {
       if (CallbackerExtensions.IsCancelled(this.Callbacker?.IncDones(1).Title("evaluation.collect_objects").Notify()))
-        return WorkpieceResult.AnotherUserCanceled;
+        return WorkpieceResult.EvaluationCanceled;
       EvaluationSteps AEvaluationSteps = new EvaluationSteps();
       foreach (IXMLDOMNode aTask in this.EvaluationNode.GetNodes("tasks/task").WhereIsEnabled().Where<IXMLDOMNode>((Func<IXMLDOMNode, bool>) (taskNode =>
       {
@@ -582,7 +625,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
               Callbacker callbacker3 = this.Callbacker;
               if (callbacker3 != null)
                 callbacker3.Title(Title).Object((object) aGeneratedObject).IncDones(1).Notify();
-              if (aGeneratedObject.DoEvaluation(AEvaluationStage, ref AEvaluationSteps).IsNotOK())
+              if (aGeneratedObject.DoEvaluation(AEvaluationStage, out AEvaluationSteps).IsNotOK())
               {
                 ILoggerNX logger = this.Logger;
                 if (logger != null)
@@ -592,7 +635,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
           }
         }
       }
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     public WorkpieceResult DoGenerateHelix(IXMLDOMNode ATask, TNominals ANominals)
@@ -600,17 +643,17 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       double rightStep;
       double leftStep;
       if (ANominals == null)
-        return WorkpieceResult.ErrorFatal;
+        return WorkpieceResult.GeneralError;
       string parameter = ATask.GetOptionNode("source").GetParameter("path", "lead");
       int gapIndex = ATask.GetOption("counting_no", 0) - 1;
       int option = ATask.GetOption("helix_points_count", 100);
       double dMMP = ATask.GetOption("diameter_of_pin", 0.0);
       if (dMMP <= 0.0)
-        return WorkpieceResult.ErrorParameter;
+        return WorkpieceResult.InvalidEvaluationInformation;
       TCommonRootObject aLeftLead = (TCommonRootObject) null;
       TCommonRootObject aRightLead = (TCommonRootObject) null;
-      if (this.DoEvaluateObjectList<TCommonRootObject>(this.SelectObjects(parameter), EvaluationStage.FlankPoints, "evaluation.???") != WorkpieceResult.OK)
-        return WorkpieceResult.ErrorUnexpected;
+      if (this.DoEvaluateObjectList<TCommonRootObject>(this.SelectObjects(parameter), EvaluationStage.Basic, "evaluation.???") != WorkpieceResult.NoError)
+        return WorkpieceResult.GeneralError;
       int teethCount = (int) Math.Ceiling(ANominals.Zz);
       for (int rightIndex = 0; rightIndex < teethCount; ++rightIndex)
       {
@@ -654,7 +697,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
           continue;
         }
         int shiftIndex = leftIndex;
-        if (ANominals.TeethCountingGaps == TCountingType.zeros || !((int) ANominals.TeethCountingDirection == -1 ^ ANominals.InternalExternal == TInternalExternal.external))
+        if (ANominals.TeethCountingGaps == TCountingType.zeros || !((int) ANominals.TeethCountingDirection == -1 ^ ANominals.InternalExternal == TInternalExternal.External))
           shiftIndex = rightIndex;
         int AIndex = ANominals.DoShiftIndex(shiftIndex, true, false);
         if (gapIndex >= 0 && AIndex != gapIndex)
@@ -672,12 +715,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       if (aRightLead == null || aLeftLead == null)
       {
         this.Logger.Warn("no lead objects found for helix generation {024DCB7E-B0C3-4D17-A188-E3AE4AD1189B}");
-        return WorkpieceResult.ErrorParameter;
+        return WorkpieceResult.InvalidEvaluationInformation;
       }
       if (!(aRightLead is IPointResultsNX aRightResultsNx) || !(aLeftLead is IPointResultsNX aLeftResultsNx))
       {
         this.Logger.Error("No valid results found for helix generation {0C521D3D-FAD0-429F-8926-A4762A00406E}");
-        return WorkpieceResult.ErrorParameter;
+        return WorkpieceResult.InvalidEvaluationInformation;
       }
       List<TPointResult> ALeftPoints;
       TInterval ALeftPointsRange;
@@ -689,7 +732,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       TInterval tinterval = new TInterval();
       switch (ANominals.HelixDirection)
       {
-        case THelixDirection.right:
+        case THelixDirection.Right:
           tinterval.Start = ALeftPointsRange.Start + rightStep;
           tinterval.End = ARightPointsRange.End + leftStep;
           break;
@@ -697,16 +740,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
           tinterval.Start = Math.Max(ALeftPointsRange.Start + rightStep, ARightPointsRange.Start + leftStep);
           tinterval.End = Math.Max(ALeftPointsRange.End + rightStep, ARightPointsRange.End + leftStep);
           break;
-        case THelixDirection.left:
+        case THelixDirection.Left:
           tinterval.Start = ARightPointsRange.Start + leftStep;
           tinterval.End = ALeftPointsRange.End + rightStep;
           break;
       }
       if (tinterval.IsNaN)
-        return this.ResultsNode.SetErrorInfo(this.Logger, "Fehlende Messdaten für 'generate helix'", "{5B322508-6DDA-497F-B4A9-AE94FCDD330A}", WorkpieceResult.ErrorParameter);
+        return this.ResultsNode.SetErrorInfo(this.Logger, "Fehlende Messdaten für 'generate helix'", "{5B322508-6DDA-497F-B4A9-AE94FCDD330A}", WorkpieceResult.InvalidEvaluationInformation);
       TCommonRootObject objectHelix = this.DoGenerateObject("helix");
       if (objectHelix == null)
-        return this.ResultsNode.SetErrorInfo(this.Logger, "Punktobjekt helix kann nicht erzeugt werden", "{7A83FC52-05E2-4030-92E6-336869D11DF6}", WorkpieceResult.ErrorParameter);
+        return this.ResultsNode.SetErrorInfo(this.Logger, "Punktobjekt helix kann nicht erzeugt werden", "{7A83FC52-05E2-4030-92E6-336869D11DF6}", WorkpieceResult.InvalidEvaluationInformation);
       objectHelix.ResultsNode.SetAttributeValue("direction", "gap", (XMLDOMNamespace) null);
       IMeasuringPointsNX measuringPointsNx = objectHelix as IMeasuringPointsNX;
       double main_step = tinterval.Span / (double) (option - 2);
@@ -715,8 +758,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         double positionZ = tinterval.Start + (double) index * main_step;
         IEnumerable<TPointResult> source1 = ALeftPoints.Where<TPointResult>((Func<TPointResult, bool>) (item => item.NominalXYZ.Z.IsInInterval(new TInterval(positionZ - rightStep, positionZ + main_step - rightStep))));
         IEnumerable<TPointResult> source2 = ARightPoints.Where<TPointResult>((Func<TPointResult, bool>) (item => item.NominalXYZ.Z.IsInInterval(new TInterval(positionZ - leftStep, positionZ + main_step - leftStep))));
-        double flankBestfitOffset1 = this.Nominals.CalculateFlankBestfitOffset(source1, TFlankDirection.left);
-        double flankBestfitOffset2 = this.Nominals.CalculateFlankBestfitOffset(source2, TFlankDirection.right);
+        double flankBestfitOffset1 = this.Nominals.CalculateFlankBestfitOffset(source1, TFlankDirection.Left);
+        double flankBestfitOffset2 = this.Nominals.CalculateFlankBestfitOffset(source2, TFlankDirection.Right);
         TVector3D ballCenter = this.Nominals.DoCalculateNominalSpherePosition(flankBestfitOffset1, flankBestfitOffset2, positionZ + 0.5 * main_step, dMMP);
         measuringPointsNx.AddPoint(ballCenter.X, ballCenter.Y, ballCenter.Z, 0.5 * dMMP, ballCenter.IsNaN ? StatusMask.StatusInvalid : StatusMask.StatusOK);
       }
@@ -728,7 +771,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       objectHelix.ResultsNode.AddElement("diameter_of_pin", (XMLDOMNamespace) null).SetValue(dMMP).SetAttributeValue("immutable", true);
       objectHelix.ResultsNode.AddElement("nominal_distance", (XMLDOMNamespace) null).SetValue(nominalSphereSteps).SetAttributeValue("immutable", true);
       objectHelix.ResultsNode.AddElement("gap_no", (XMLDOMNamespace) null).SetValue((double) (gapIndex + 1)).SetAttributeValue("immutable", true);
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     private static void CreatePointsResultsandRange(
@@ -797,8 +840,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
             TObjectList<TCommonCircle> objectList1 = new TObjectList<TCommonCircle>(this.SelectObjects(parameter1).WhereCast<TCommonRootObject, TCommonCircle>());
             if (objectList1.Count > 0)
             {
-              if (this.DoEvaluateObjectList<TCommonCircle>(objectList1, EvaluationStage.FlankPoints, "evaluation.circles").IsCanceled())
-                return WorkpieceResult.AnotherUserCanceled;
+              if (this.DoEvaluateObjectList<TCommonCircle>(objectList1, EvaluationStage.Basic, "evaluation.circles").IsCanceled())
+                return WorkpieceResult.EvaluationCanceled;
               foreach (TCommonCircle commonCircle in objectList1)
               {
                 TVector3D fitCenter = commonCircle.FitCenter;
@@ -806,7 +849,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
                   AAxisVectors.Add(new TVector3D(commonCircle.FitCenter));
               }
               foreach (TCommonRootObject commonRootObject in objectList1)
-                commonRootObject.DoResetEvaluation(ResetEvaluation.TaskResults | ResetEvaluation.ObjectResult);
+                commonRootObject.DoResetEvaluation(ResetEvaluation.PointResults);
               continue;
             }
             ILoggerNX logger2 = this.Logger;
@@ -821,8 +864,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
             TObjectList<TCommonRootObject> objectList2 = new TObjectList<TCommonRootObject>(this.SelectObjects(parameter2).WhereCast<TCommonRootObject, TCommonRootObject>());
             if (objectList2.Count > 0)
             {
-              if (this.DoEvaluateObjectList<TCommonRootObject>(this.SelectObjects("profile|lead|flank"), EvaluationStage.FlankPoints, "evaluation.flank_points").IsCanceled())
-                return WorkpieceResult.AnotherUserCanceled;
+              if (this.DoEvaluateObjectList<TCommonRootObject>(this.SelectObjects("profile|lead|flank"), EvaluationStage.Basic, "evaluation.flank_points").IsCanceled())
+                return WorkpieceResult.EvaluationCanceled;
               foreach (TCommonRootObject commonRootObject1 in objectList2)
               {
                 double backlash_ball_position = double.NaN;
@@ -832,9 +875,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
                   IList<TVector3D> ballPositions = (IList<TVector3D>) null;
                   if (CommonMath.IsNaN(diameterOfPin) && CommonMath.IsNaN(height))
                   {
-                    commonRootObject1.DoEvaluation(EvaluationStage.FlankPoints, ref AProbeEvaluationSteps);
+                    commonRootObject1.DoEvaluation(EvaluationStage.Basic, out AProbeEvaluationSteps);
                     pairBallPosition.DoCalculateBallPositionByProbe(out ballPositions, out backlash_ball_position, out backlash_distance, out double _);
-                    commonRootObject1.DoResetEvaluation(ResetEvaluation.TaskResults | ResetEvaluation.ObjectResult);
+                    commonRootObject1.DoResetEvaluation(ResetEvaluation.PointResults);
                   }
                   else
                   {
@@ -843,9 +886,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
                       this.Logger.Error("Axis calcultaion from single point pitch pair without diameter of pin! {7CF0E57D-CEB8-4DEB-A9F6-18E7F2414049}");
                       continue;
                     }
-                    commonRootObject1.DoEvaluation(EvaluationStage.FlankPoints, ref APinEvaluationSteps);
+                    commonRootObject1.DoEvaluation(EvaluationStage.Basic, out APinEvaluationSteps);
                     pairBallPosition.DoCalculateBallPosition(out ballPositions, diameterOfPin, ref height);
-                    commonRootObject1.DoResetEvaluation(ResetEvaluation.TaskResults | ResetEvaluation.ObjectResult);
+                    commonRootObject1.DoResetEvaluation(ResetEvaluation.PointResults);
                   }
                   List<TPointResult> tpointResultList = new List<TPointResult>();
                   foreach (TVector3D ballPosition in ballPositions)
@@ -861,7 +904,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
                 }
               }
               foreach (TCommonRootObject commonRootObject in this.SelectObjects("pitch|profile|lead|flank"))
-                commonRootObject.DoResetEvaluation(ResetEvaluation.TaskResults | ResetEvaluation.ObjectResult);
+                commonRootObject.DoResetEvaluation(ResetEvaluation.PointResults);
               continue;
             }
             ILoggerNX logger3 = this.Logger;
@@ -879,7 +922,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         ILoggerNX logger = this.Logger;
         if (logger != null)
           logger.Warn("no axis points available - no axis generated" + ATask.OnTaskMessage() + "  {9C433542-D97F-4E30-9045-3BA471D51167}");
-        return WorkpieceResult.ErrorUnexpected;
+        return WorkpieceResult.GeneralError;
       }
       TVector3D tvector3D1 = source.First<TVector3D>();
       TVector3D tvector3D2 = source.Last<TVector3D>();
@@ -904,13 +947,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         ILoggerNX logger = this.Logger;
         if (logger != null)
           logger.Error("axis evaluation failed (" + layerResult.Message + " / " + layerResult.GUID + ") {C4B85215-766E-4C3D-9752-8A420D31B07F}");
-        return WorkpieceResult.ErrorUnexpected;
+        return WorkpieceResult.GeneralError;
       }
       TCommonAxis objectAxis = new TCommonAxis((TCommonRootWorkpiece) this, this.ObjectManager, "axis", AVector, AMatrix);
       objectAxis.ResultsNode.SetAttributeValue("tid", ATask.GetAttributeValue("tid", -1));
       TRootWorkpiece<NominalsType>.WriteCollectAttributes(ATask, (TCommonRootObject) objectAxis);
       (objectAxis.Transformation as TTransformationInfo)?.Write(objectAxis.ResultsNode);
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     protected WorkpieceResult DoTaskCollectAverageObject(
@@ -927,7 +970,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         ILoggerNX logger = this.Logger;
         if (logger != null)
           logger.Error("invalid direction: '" + ADirection + "' for direction '" + ATask.OnTaskMessage() + "' {29C7C471-984E-4F17-9ADA-252F38420CAE}");
-        return WorkpieceResult.ErrorParameter;
+        return WorkpieceResult.InvalidEvaluationInformation;
       }
       string parameter = optionNode.GetParameter("indexes", "");
       IEnumerable<int> allMarkedNumbers = FluentInterface.GetAllMarkedNumbers(parameter, CommonMath.RoundUp(this.Nominals.Zz));
@@ -936,7 +979,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         ILoggerNX logger = this.Logger;
         if (logger != null)
           logger.Error("invalid indexes: '" + parameter + "' for indexes '" + ATask.OnTaskMessage() + "' {7CE98ABB-1543-43D5-95F9-362B4AA7F696}");
-        return WorkpieceResult.ErrorParameter;
+        return WorkpieceResult.InvalidEvaluationInformation;
       }
       string option = ATask.GetOption("counting_no", "X-AVG");
       foreach (TFlankDirection AFlankDirection in taskMakeAverageObject)
@@ -951,7 +994,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
           double aFlankAngle = double.NaN;
           foreach (TCommonRootObject ASourceObject1 in ASourceObjects)
           {
-            if (!(ASourceObject1.ResultsNode.GetNodeName() != AType) && ASourceObject1.ResultsNode.GetAttributeValue("direction", "", (XMLDOMNamespace) null).TryConvertToFlankDirection(TFlankDirection.right, (Action<string>) null) == AFlankDirection && allMarkedNumbers.Contains<int>(ASourceObject1.ResultsNode.GetValue("counting_no", -1)))
+            if (!(ASourceObject1.ResultsNode.GetNodeName() != AType) && ASourceObject1.ResultsNode.GetAttributeValue("direction", "", (XMLDOMNamespace) null).TryConvertToFlankDirection(TFlankDirection.Right, (Action<string>) null) == AFlankDirection && allMarkedNumbers.Contains<int>(ASourceObject1.ResultsNode.GetValue("counting_no", -1)))
             {
               ICopyGaugePointsNX sourcePoints = ASourceObject1 as ICopyGaugePointsNX;
               if (sourcePoints != null)
@@ -963,7 +1006,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
                   ILoggerNX logger = this.Logger;
                   if (logger != null)
                     logger.Error("No involute Workpiece for '" + ATask.OnTaskMessage() + "' {CAD1D1CC-FE70-4A2B-A700-02A8A70BC7CB}");
-                  return WorkpieceResult.ErrorFatal;
+                  return WorkpieceResult.GeneralError;
                 }
                 if (CommonMath.IsNaN(aFlankAngle))
                   aFlankAngle = AValue;
@@ -999,10 +1042,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
           ILoggerNX logger1 = this.Logger;
           if (logger1 != null)
             logger1.Fatal("interface IMeasuringPointsNX not found on object: '" + ASourceObject.GetType().Name + "'" + ATask.OnTaskMessage() + "' {7CB259B7-5D42-4411-B4C4-ACF718E53A2E}");
-          return WorkpieceResult.ErrorFatal;
+          return WorkpieceResult.GeneralError;
         }
       }
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     protected WorkpieceResult DoTaskCollectCircles(
@@ -1018,7 +1061,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         ILoggerNX logger = this.Logger;
         if (logger != null)
           logger.Error("invalid direction: '" + ADirection + "' for direction '" + ATask.OnTaskMessage() + "' {5A630E94-85D2-404D-BCAF-3ABEF7C31493}");
-        return WorkpieceResult.ErrorParameter;
+        return WorkpieceResult.InvalidEvaluationInformation;
       }
       int parameter = optionNode.GetParameter("pointindex", -1);
       string parameter1 = optionNode.GetParameter("indexes", (string) null);
@@ -1028,7 +1071,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         ILoggerNX logger = this.Logger;
         if (logger != null)
           logger.Error("invalid indexes: '" + parameter1 + "' for indexes '" + ATask.OnTaskMessage() + "' {4F5B0247-BF79-4F62-B07D-86E42174A981}");
-        return WorkpieceResult.ErrorParameter;
+        return WorkpieceResult.InvalidEvaluationInformation;
       }
       foreach (TCircleLocation aCircleLocation in sourceLocations)
       {
@@ -1079,7 +1122,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
           }
         }
       }
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     protected WorkpieceResult DoTaskCollectCylinder(
@@ -1113,7 +1156,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
           }
         }
       }
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     protected WorkpieceResult DoTaskCollectProfiles(
@@ -1129,7 +1172,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         ILoggerNX logger = this.Logger;
         if (logger != null)
           logger.Error("invalid direction: '" + ADirection + "' for direction '" + ATask.OnTaskMessage() + "' {68685528-1D4C-41EC-9B56-831B6AFBB8CE}");
-        return WorkpieceResult.ErrorParameter;
+        return WorkpieceResult.InvalidEvaluationInformation;
       }
       string parameter = optionNode.GetParameter("indexes", (string) null);
       IEnumerable<int> allMarkedNumbers = FluentInterface.GetAllMarkedNumbers(parameter, CommonMath.RoundUp(this.Nominals.Zz));
@@ -1138,7 +1181,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         ILoggerNX logger = this.Logger;
         if (logger != null)
           logger.Error("invalid indexes: '" + parameter + "' for indexes '" + ATask.OnTaskMessage() + "' {96225D44-6829-4502-9120-F2EBC3DB3D63}");
-        return WorkpieceResult.ErrorParameter;
+        return WorkpieceResult.InvalidEvaluationInformation;
       }
       TInterval Alimit1 = DOMDatastore.Get_DiameterInterval(optionNode.GetParameterNode("diameter").GetNode("interval"), TInterval.Infinity);
       Alimit1.Normalize();
@@ -1188,13 +1231,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
           }
         }
       }
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     protected WorkpieceResult ReNumberCounting()
     {
       if (!this.Nominals.IgnoreMissingIndices)
-        return WorkpieceResult.OK;
+        return WorkpieceResult.NoError;
       IList<IXMLDOMNode> nodes1 = this.DataStore.GetNodes("//results/*/counting_no");
       IList<IXMLDOMNode> nodes2 = this.DataStore.GetNodes("//results/*/feature/values/*[@index]");
       List<int> numberList = nodes1.Select<IXMLDOMNode, int>((Func<IXMLDOMNode, int>) (node => node.GetValue2(-1))).Distinct<int>().ToList<int>();
@@ -1215,7 +1258,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         numberList.Remove(-1);
       }
       if (numberList.Count == this.Nominals.Zz)
-        return WorkpieceResult.OK;
+        return WorkpieceResult.NoError;
       numberList.Sort();
       foreach (IXMLDOMNode virtualNode in nodes2.Where<IXMLDOMNode>((Func<IXMLDOMNode, bool>) (node => node.GetAttributeValue("virtual", false))))
       {
@@ -1235,7 +1278,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
           node2.SetAttributeValue("index", index);
         ++index;
       }
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     private static string[] PreCollectings { get; } = new string[2]

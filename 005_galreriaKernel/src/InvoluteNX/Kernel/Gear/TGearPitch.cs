@@ -10,9 +10,6 @@ using static System.Math;
 using static Zenlelio.DortaRa.InvoluteNX.Common.CommonMath;
 using static Zenlelio.DortaRa.InvoluteNX.Common.CommonResult;
 using static Zenlelio.DortaRa.InvoluteNX.Common.CommonResultExtensions;
-using static Zenlelio.DortaRa.InvoluteNX.Common.DOModelExtensions;
-using static Zenlelio.DortaRa.InvoluteNX.Common.Extensions;
-using static Zenlelio.DortaRa.InvoluteNX.Common.FlankDirection;
 using static Zenlelio.DortaRa.InvoluteNX.Common.FlankDirectionExtension;
 using static Zenlelio.DortaRa.InvoluteNX.Common.InvoluteMath;
 using static Zenlelio.DortaRa.InvoluteNX.Common.WorkpieceResult;
@@ -92,7 +89,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             ToothedPoints = null;
             PitchFitResults = null;
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         private void DoStoreAveragePosition()
@@ -116,12 +113,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             ARadius = new TInterval(0, double.MaxValue);
             AWidth = TInterval.Infinity;
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         protected WorkpieceResult DoEvaluateToothIndex(TInterval ARadius, TInterval AWidth)
         {
-            WorkpieceResult lWorkpieceResult = WorkpieceResult.OK;
+            WorkpieceResult lWorkpieceResult = WorkpieceResult.NoError;
 
             // Initialise ToothedPointsResults
             ToothedPoints = new List<TInvolutePointResult>[Nominals.Zz.RoundUp()];
@@ -219,7 +216,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             if ((lResult = base.DoInit_ReadEvaluationInfo()).IsNotOK())
                 return lResult;
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         protected override WorkpieceResult DoPrepareEvaluation(EvaluationStage AEvaluationStage)
@@ -246,7 +243,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
         protected override WorkpieceResult DoBasicEvaluation(EvaluationStage AEvaluationStage)
         {
             if (ResultsNode.GetAttributeValue("mka_data").Length > 0)
-                return WorkpieceResult.OK;
+                return WorkpieceResult.NoError;
 
             DoStoreAveragePosition();
             _CheckedPitches = Nominals.Zz.RoundUp();
@@ -294,7 +291,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 }
             }
 
-            if ((lWorkpieceResult = DoEvaluateToothIndex(lRadius, lWidth)) != WorkpieceResult.OK)
+            if ((lWorkpieceResult = DoEvaluateToothIndex(lRadius, lWidth)) != WorkpieceResult.NoError)
                 return lWorkpieceResult;
 
             for (int lCountedFlank = 0; lCountedFlank < _CheckedPitches; lCountedFlank++)
@@ -357,7 +354,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 };
             }
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         protected override WorkpieceResult DoAdditionalEvaluations()
@@ -368,7 +365,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 if (IWorkpiece.MKAData.Complete)
                 {
                     PitchValues[] lPitchData = IWorkpiece.MKAData.PitchLeft.First();
-                    if (FlankDirection == TFlankDirection.RightFlank)
+                    if (FlankDirection == TFlankDirection.Right)
                         lPitchData = IWorkpiece.MKAData.PitchRight.First();
                     InitialiseWithImportedDeviations(lPitchData, FlankDirection, Link, IWorkpiece.MKAData);
                 }
@@ -382,7 +379,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 {
                     CurrentResultLocalNode.SetAttributeValue("tid", lTaskId);
                 }
-                return WorkpieceResult.OK;
+                return WorkpieceResult.NoError;
             }
 
             // Änderung für Toothroot
@@ -396,7 +393,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             foreach (IXMLDOMNode lTaskNode in EvaluationNode.GetNodes("tasks/task[@type='calculate base_pitch_variation']").WhereIsEnabled())
                 Kernel.KernelMathLayer.GalreriaPitch.DoCalculate_BasePitchVariation(Workpiece, this, Nominals.Flanks[FlankDirection], PitchFitResults, lTaskNode);
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         public void InitialiseWithImportedDeviations(PitchValues[] APitchTable, TFlankDirection AFlankDirection, string ALinkname, MKAData AMKAData)
@@ -558,7 +555,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             AX = double.NaN;
             AY = double.NaN;
             AZ = double.NaN;
-            AFlankDirection = TFlankDirection.LeftFlank;
+            AFlankDirection = TFlankDirection.Left;
             AToothIndex = -1;
 
             if (ToothedPoints == null)
@@ -641,6 +638,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 return 0;
 
             return this.PitchFitResults.Length;
+        }
+
+        public double GetPitchHeight(int AToothIndex)
+        {
+            if (AToothIndex >= PitchParamCount() || AToothIndex < 0 || PitchFitResults[AToothIndex] == null)
+                return double.NaN;
+
+            return PitchFitResults[AToothIndex].Height;
         }
         #endregion implements IGetPitchParameter
 

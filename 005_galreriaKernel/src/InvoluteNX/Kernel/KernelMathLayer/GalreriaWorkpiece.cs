@@ -3,35 +3,33 @@ using System.Collections.Generic;
 using System.Linq;
 using MSXML2;
 using Zenlelio.DortaRa.InvoluteNX.Common;
-using Zenlelio.DortaRa.InvoluteNX.Data.LegacyFilter;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.Common;
-using Zenlelio.DortaRa.InvoluteNX.Kernel.Core;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer {
 	public static class GalreriaWorkpiece {
 
     public static WorkpieceResult GetObjectEvalInfo(TCommonRootObject AParentObject, out TFlankDirection AFlankDirection, out IXMLDOMNode AEvaluationNode) {
       WorkpieceResult result = default(WorkpieceResult);
-      AFlankDirection = TFlankDirection.fd_right;
+      AFlankDirection = TFlankDirection.Right;
       AEvaluationNode = null;
-      AFlankDirection = AParentObject.ResultsNode.GetAttributeValue("direction", "").TryConvertToFlankDirection(TFlankDirection.fd_right, delegate (string str_direction) {
-        result = WorkpieceResult.workpiece_result_bit_error;
+      AFlankDirection = AParentObject.ResultsNode.GetAttributeValue("direction", "").TryConvertToFlankDirection(TFlankDirection.Right, delegate (string str_direction) {
+        result = WorkpieceResult.EvaluationError;
         AParentObject.Workpiece.Logger?.Error("invalid direction: '" + str_direction + "' for object id: '" + AParentObject.ID.ToString() + "' {814F677C-2544-4F13-9C95-D470C776CB7B}");
       });
       if (result.IsNotOK()) {
-        return DOMDatastore.SetErrorInfo<WorkpieceResult>(AParentObject.ResultsNode, AParentObject.Workpiece?.Logger, "invalid direction", "{2741222E-F4BC-4B48-8340-75D9F6DF2C69}", WorkpieceResult.workpiece_result_bit_error);
+        return DOMDatastore.SetErrorInfo<WorkpieceResult>(AParentObject.ResultsNode, AParentObject.Workpiece?.Logger, "invalid direction", "{2741222E-F4BC-4B48-8340-75D9F6DF2C69}", WorkpieceResult.EvaluationError);
       }
       AEvaluationNode = DOMDatastore.GetEvaluationNode(AParentObject.Workpiece.DataStore.GetNode("gear_data_interface_format/evaluation"), AParentObject.ResultsNode.GetNodeName(), AFlankDirection.ConvertToString(), AParentObject.Link);
       if (AEvaluationNode == null) {
         AParentObject.Workpiece.Logger?.Warn("objekt (type: '" + AParentObject.ResultsNode.GetNodeName() + "'; id: '" + AParentObject.ID.ToString() + "') has no evaluation node");
-        return WorkpieceResult.workpiece_result_no_error;
+        return WorkpieceResult.NoError;
       }
       int RID = AEvaluationNode.GetAttributeValue("rid", -1);
       if (RID == -1) {
         AEvaluationNode.SetAttributeValue("rid", RID = AParentObject.Workpiece.IDManager.GenerateID(GenerateNumberID.gnid_numerical_identifier));
       }
       AParentObject.ResultsNode.SetAttributeValue("rid", RID);
-      return WorkpieceResult.workpiece_result_no_error;
+      return WorkpieceResult.NoError;
     }
 
     private static double GetAverageValue(TCommonRootWorkpiece AWorkpiece, string APath, string AFeatureName) {
@@ -78,7 +76,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer {
       var nodeResult = DOMDatastore.CreateResultFeatureNode(ATaskNode, AWorkpiece.ResultsNode, ATaskNode.GetFeatureNode("Kona"));
 			var nodeMeanHV = DOMDatastore.CreateResultFeatureNode(ATaskNode, AWorkpiece.ResultsNode, ATaskNode.GetFeatureNode("meanH+V"));
 			if (nodeResult == null && nodeMeanHV == null) {
-				return WorkpieceResult.workpiece_result_no_error;
+				return WorkpieceResult.NoError;
 			}
 			var ignoreSettings = DOMDatastore.GetOption(ATaskNode, "ignore_settings", false);
 			var evaluationOptions = new List<string>() { "@name", "@sign", "projection", "@angle" };
@@ -94,16 +92,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer {
 			if (double.IsNaN(valueLeft) || double.IsNaN(valueRight)) {
 				return DOMDatastore.SetErrorInfo(new IXMLDOMNode[] { nodeResult, nodeMeanHV }, AWorkpiece, "failed calculation", "{F88089D8-0E83-4051-9CD3-119EDD0F8A63}", ATaskNode, WorkpieceResult.workpiece_result_bit_error_warning);
 			}
-			var value = AHelixDirection == THelixDirection.hd_left ? valueRight - valueLeft : valueLeft - valueRight;
+			var value = AHelixDirection == THelixDirection.Left ? valueRight - valueLeft : valueLeft - valueRight;
 			nodeResult.SetAttributeValue("value", value);
 			nodeMeanHV.SetAttributeValue("value", (valueLeft + valueRight) / 2.0);
-			return WorkpieceResult.workpiece_result_no_error;
+			return WorkpieceResult.NoError;
     }
 
     public static WorkpieceResult DoCalculate_ConicitySlope(TCommonRootWorkpiece AWorkpiece, int AIndexCount, IXMLDOMNode ATaskNode) {
       var nodeResult = DOMDatastore.CreateResultFeatureNode(ATaskNode, AWorkpiece.ResultsNode, ATaskNode.GetFeatureNode("conicity_slope"));
       if (nodeResult == null) {
-        return WorkpieceResult.workpiece_result_no_error;
+        return WorkpieceResult.NoError;
       }
       var ignoreSettings = DOMDatastore.GetOption(ATaskNode, "ignore_settings", false);
       var evaluationOptions = new List<string>() { "@name", "@sign", "projection", "@angle" };
@@ -112,11 +110,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer {
       }
       var path = DOMDatastore.GetOption(ATaskNode, "path", String.Empty);
       if (path.IsNullOrEmpty()) {
-        return DOMDatastore.SetErrorInfo(nodeResult, AWorkpiece, "missing task_option", "{849DC95F-57DC-4ED2-9689-371A1CED3FF9}", ATaskNode, WorkpieceResult.workpiece_result_bit_error);
+        return DOMDatastore.SetErrorInfo(nodeResult, AWorkpiece, "missing task_option", "{849DC95F-57DC-4ED2-9689-371A1CED3FF9}", ATaskNode, WorkpieceResult.EvaluationError);
       }
       var feature = DOMDatastore.GetOption(ATaskNode, "feature_name", String.Empty);
       if (feature.IsNullOrEmpty()) {
-        return DOMDatastore.SetErrorInfo(nodeResult, AWorkpiece, "missing task_option", "{80ADB18D-C54E-4175-904D-42A3507A7FB3}", ATaskNode, WorkpieceResult.workpiece_result_bit_error);
+        return DOMDatastore.SetErrorInfo(nodeResult, AWorkpiece, "missing task_option", "{80ADB18D-C54E-4175-904D-42A3507A7FB3}", ATaskNode, WorkpieceResult.EvaluationError);
       }
       double[] values_H = new double[AIndexCount].FillUpArray(double.NaN);
       double[] values_V = new double[AIndexCount].FillUpArray(double.NaN);
@@ -131,7 +129,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer {
           return DOMDatastore.SetErrorInfo(nodeResult, AWorkpiece, "inconsistent evaluation options for fHbeta values", "{507B457A-510C-463B-8732-3BF9EAAEC0C2}", ATaskNode, WorkpieceResult.workpiece_result_bit_error_warning);
         }
         bool isValid = true;
-        var flankDirection = obj.ResultsNode.GetAttributeValue("direction", "").TryConvertToFlankDirection(TFlankDirection.fd_left, delegate (string str_direction) {
+        var flankDirection = obj.ResultsNode.GetAttributeValue("direction", "").TryConvertToFlankDirection(TFlankDirection.Left, delegate (string str_direction) {
           isValid = false;
           AWorkpiece?.Logger?.Warn("ignoring value - invalid direction: '" + str_direction + "'" + DOMDatastore.OnObjectMessage(obj) + DOMDatastore.OnTaskMessage(ATaskNode) + " {4E62EE29-EF0D-4343-BAA4-3A8FE8C4BE4A}");
         });
@@ -140,9 +138,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer {
         }
         double[] values = null;
         switch (flankDirection) {
-          case TFlankDirection.fd_right: values = values_H;
+          case TFlankDirection.Right: values = values_H;
             break;
-          case TFlankDirection.fd_left: values = values_V;
+          case TFlankDirection.Left: values = values_V;
             break;
         }
         var countingNo = obj.ResultsNode.GetValue("counting_no", Int32.MinValue);
@@ -170,17 +168,17 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer {
       } else {
         return DOMDatastore.SetErrorInfo(new IXMLDOMNode[] { nodeResult }, AWorkpiece, "failed calculation", "{373E4DC0-2D22-4BF5-94A1-0F537648CCF1}", ATaskNode, WorkpieceResult.workpiece_result_bit_error_warning);
       }
-      return WorkpieceResult.workpiece_result_no_error;
+      return WorkpieceResult.NoError;
     }
 
     public static WorkpieceResult DoCalculate_MeanPlusMean(TCommonRootWorkpiece AWorkpiece, IXMLDOMNode ATaskNode) {
       var nodeResult = DOMDatastore.CreateResultFeatureNode(ATaskNode, AWorkpiece.ResultsNode, ATaskNode.GetFeatureNode("mean_plus_mean"));
       if (nodeResult == null) {
-        return WorkpieceResult.workpiece_result_no_error;
+        return WorkpieceResult.NoError;
       }
       var path = DOMDatastore.GetOption(ATaskNode, "path", "");
       if (path.IsNullOrEmpty()) {
-        return DOMDatastore.SetErrorInfo(nodeResult, AWorkpiece, "missing task_option", "{09A16FBB-B8AC-4246-9ABE-E863C627EDE7}", ATaskNode, WorkpieceResult.workpiece_result_bit_error);
+        return DOMDatastore.SetErrorInfo(nodeResult, AWorkpiece, "missing task_option", "{09A16FBB-B8AC-4246-9ABE-E863C627EDE7}", ATaskNode, WorkpieceResult.EvaluationError);
       }
       var feature_1 = DOMDatastore.GetOption(ATaskNode, "feature_name_1", "Ca");
       var feature_2 = DOMDatastore.GetOption(ATaskNode, "feature_name_2", "Calpha");
@@ -190,7 +188,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer {
         return DOMDatastore.SetErrorInfo(nodeResult, AWorkpiece, "failed calculation", "{F57B0E45-AE65-47CA-B5D5-A43B6B5022C0}", ATaskNode, WorkpieceResult.workpiece_result_bit_error_warning);
       }
       nodeResult.SetAttributeValue("value", average_1 + average_2);
-      return WorkpieceResult.workpiece_result_no_error;
+      return WorkpieceResult.NoError;
     }
 
     public static WorkpieceResult DoCalculateAverageValues(TCommonRootWorkpiece AWorkpiece, IXMLDOMNode ATaskNode) {
@@ -200,7 +198,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer {
       var sources = AWorkpiece.DataStore.GetNode("gear_data_interface_format/results").GetNodes(path);
       var resultFeatureNode = DOMDatastore.CreateResultFeatureNode(ATaskNode, AWorkpiece.ResultsNode, ATaskNode.GetFeatureNode(name));
       if (string.IsNullOrWhiteSpace(path)) {
-        return DOMDatastore.SetErrorInfo(resultFeatureNode, AWorkpiece, "missing task_option", "{47FFD6FB-5615-477B-A1BE-D5968079B546}", ATaskNode, WorkpieceResult.workpiece_result_bit_error);
+        return DOMDatastore.SetErrorInfo(resultFeatureNode, AWorkpiece, "missing task_option", "{47FFD6FB-5615-477B-A1BE-D5968079B546}", ATaskNode, WorkpieceResult.EvaluationError);
       }
       var sourcesNode = resultFeatureNode.AddElement("sources");
       IList<double> values = new List<double>();
@@ -264,7 +262,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer {
             break;
           }
         default:
-          return DOMDatastore.SetErrorInfo(resultFeatureNode, AWorkpiece, "invalid evaluation_option", "{92AD5A10-7A20-4D84-BA2A-A53A41388F44}", ATaskNode, WorkpieceResult.workpiece_result_bit_error);
+          return DOMDatastore.SetErrorInfo(resultFeatureNode, AWorkpiece, "invalid evaluation_option", "{92AD5A10-7A20-4D84-BA2A-A53A41388F44}", ATaskNode, WorkpieceResult.EvaluationError);
       }
       if (double.IsNaN(result) == false) {
         resultFeatureNode.SetAttributeValue("value", result);
@@ -277,7 +275,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer {
       if (isValueNull || sourcesNode.hasChildNodes() == false) {
         sourcesNode.DeleteElement();
       }
-      return WorkpieceResult.workpiece_result_no_error;
+      return WorkpieceResult.NoError;
     }
 
     public static IXMLDOMNode DoStoreResults(IXMLDOMNode AValuesNode, IList<double> AValues) {
@@ -303,14 +301,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer {
       var directions = stringDirections.TryGetFlankDirections();
       if (directions == null) {
         ACommonRootWorkpiece.Logger?.Error("invalid direction: '" + stringDirections + "' for direction '" + ATask.OnTaskMessage() + "' {518A7ABE-5BBB-4131-8D79-174D9B780197}");
-        return WorkpieceResult.workpiece_result_bit_error;
+        return WorkpieceResult.EvaluationError;
       }
 
       var stringIndexes = sourceNode.GetParameter("indexes", (string)null);
       var indexList = stringIndexes.GetAllMarkedNumbers(ANominals.Zz.RoundUp());
       if (indexList == null) {
         ACommonRootWorkpiece.Logger?.Error("invalid indexes: '" + stringIndexes + "' for indexes '" + ATask.OnTaskMessage() + "' {C04DCB64-4A8D-4273-86E5-7B93EFF041E6}");
-        return WorkpieceResult.workpiece_result_bit_error;
+        return WorkpieceResult.EvaluationError;
       }
 
       var height = sourceNode.GetParameterNode("height").GetParameter("z", double.NaN);
@@ -329,7 +327,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer {
         DoCollectPitchPoints(generatedObject, ASourceObjects, diameter, diameterScope, height, heightScope, flankDirection, ANominals.Zz, indexList);
       }
 
-      return WorkpieceResult.workpiece_result_no_error;
+      return WorkpieceResult.NoError;
     }
 
     private static void DoCollectPitchPoints(TCommonRootObject APitchObject,
@@ -403,14 +401,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer {
       var directions = stringDirections.TryGetFlankDirections();
       if (directions == null) {
         ACommonRootWorkpiece.Logger?.Error("invalid direction: '" + stringDirections + "' for direction '" + ATask.OnTaskMessage() + "' {A23530DA-D6C1-4D18-B4B9-ECF50413F1C1}");
-        return WorkpieceResult.workpiece_result_bit_error;
+        return WorkpieceResult.EvaluationError;
       }
 
       var stringIndexes = sourceNode.GetParameter("indexes", (string)null);
       var indexList = stringIndexes.GetAllMarkedNumbers(ANominals.Zz.RoundUp());
       if (indexList == null) {
         ACommonRootWorkpiece.Logger?.Error("invalid indexes: '" + stringIndexes + "' for indexes '" + ATask.OnTaskMessage() + "' {E4E9D6A5-62C3-4F4A-856F-066F55AA3733}");
-        return WorkpieceResult.workpiece_result_bit_error;
+        return WorkpieceResult.EvaluationError;
       }
 
 			var heightScope = sourceNode.GetParameterNode("height").GetParameterNode("scope").GetNode("interval").Get_HeightInterval(TInterval.Infinity);
@@ -440,7 +438,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer {
       }
       if (angleScope.IsNaN) {
         ACommonRootWorkpiece.Logger?.Error("invalid angle for axial pitch collection '" + ATask.OnTaskMessage() + "' {4DA0E4D4-88A6-423E-8B77-C08BAF7F7E5C}");
-        return WorkpieceResult.workpiece_result_bit_error;
+        return WorkpieceResult.EvaluationError;
       }
 
       foreach (var flankDirection in directions) {
@@ -454,7 +452,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer {
         PointObjectCollector.DoCollectAxialPitchPoints(ANominals.Axialpitch, generatedObject as IMeasuringPointsNX, directObjects, diameter, diameterScope, heightScope, angle, angleScope);
       }
 
-      return WorkpieceResult.workpiece_result_no_error;
+      return WorkpieceResult.NoError;
     }
 
 	} // class GalreriaWorkpiece

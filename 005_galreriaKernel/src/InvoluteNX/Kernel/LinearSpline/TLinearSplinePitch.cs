@@ -49,7 +49,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
             IXMLDOMNode optionsNode = this.EvaluationNode.GetNode("options");
             ToothPairingMode = optionsNode.GetOption("tooth_pairing", false);
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
 
         }
 
@@ -57,7 +57,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
         {
             if (_Points.Length == 0)
             {
-                return WorkpieceResult.PointsNeeded;
+                return WorkpieceResult.NotEnoughPoints;
             }
 
             foreach (var item in _Points)
@@ -166,7 +166,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
             }
             
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         protected override WorkpieceResult DoAdditionalEvaluations()
@@ -176,7 +176,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
                 KernelMathLayer.GalreriaPitch.DoCalculate_Pitch(this.Workpiece, this, this.Nominals, this.PitchFitResults, this.Nominals.ReferenceRadius, this.Nominals.HelixAngle, taskNode, TDeviationDirection.TotalZ);
             }
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
 
         }
 

@@ -86,7 +86,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
         {
             _Points.SortPoints(ElementMode.Lead, Charakteristic);
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         protected override WorkpieceResult DoInit_ReadEvaluationInfo()
@@ -109,7 +109,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                 }
             }
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         /// <summary>
@@ -140,7 +140,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                 return DOMDatastore.SetErrorInfo(ResultsNode, Workpiece?.Logger, "invalid evaluation_main_range", "{2C329F74-5F26-4E7A-A13E-F051000C9B52}", WorkpieceResult.EvaluationError);
             }
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         public IObjectNX CopyObject()

@@ -173,7 +173,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                 _Points.SortPoints(ElementMode.Spline, Charakteristic);
             }
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         protected override WorkpieceResult DoInit_ReadEvaluationInfo()
@@ -196,7 +196,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                 }
             }
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         /// <summary>
@@ -222,7 +222,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
 
             AMainHeight = TInterval.Infinity;
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         private double GetLengthFactor()

@@ -57,7 +57,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 
 			DeviationDirection
 			  =node.GetOption("deviation_direction", "transverse")
-				   .TryConvertToDeviationDirection(TDeviationDirection.dirTransverse,
+				   .TryConvertToDeviationDirection(TDeviationDirection.Transverse,
 									item => Workpiece.Logger?.Warn(
 "invalid value: '" + item + "' for options.option.deviation_direction. fallback to: '" + "transverse" + "'"));
 			_ToothPairOption = node.GetOption("tooth_pairing", "");
@@ -75,7 +75,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 					,
 						 out TInterval actboundsZ);
 
-			if (result!=WorkpieceResult.resultOk)
+			if (result!=WorkpieceResult.NoError)
 				return result;
 			actboundsR.Normalize();
 			actboundsZ.Normalize();
@@ -86,7 +86,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 			if (_Points !=null){
 				foreach (TLinearSplinePointResult pt in _Points){
 					TFlankDirection direction   =pt.FlankDirection;
-					if (direction !=TFlankDirection.flk_Left && direction !=TFlankDirection.flk_Right)
+					if (direction !=TFlankDirection.Left && direction !=TFlankDirection.Right)
 						pt.FlankDirection=FlankDirection;
 				}
 			}
@@ -185,7 +185,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 												  errorInfo.GUID,
 												  errorInfo.WorkpieceResult);
 
-						if (errorInfo.WorkpieceResult !=WorkpieceResult.resultNotEnoughPointsException)
+						if (errorInfo.WorkpieceResult !=WorkpieceResult.NotEnoughPoints)
 							return errorInfo.WorkpieceResult;
 					}
 					if (_Points.Where(item => !item.Status.TestOneFlag(StatusMask.k_ToothColission
@@ -193,7 +193,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 																		| StatusMask.k_Filtered_US))
 							   .Count() < 1)
 						// at least one not automatically filtered point is necessary
-						return WorkpieceResult.resultAllPointsFilteredException;
+						return WorkpieceResult.NotEnoughPoints;
 				}
 				else
 					_Points.MarkGaps(0);
@@ -245,14 +245,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 			if (rotation.DTooth!=0)
 				ResultsNode.SetValue("pairwise_tooth_thickness_deviation", rotation.DTooth); // addition for DIN 3990-8
 
-			return WorkpieceResult.resultOk;
+			return WorkpieceResult.NoError;
 		}
 
 		protected
 		WorkpieceResult DoSortPoints()
 		{
 			_Points.SortPoints();
-			return WorkpieceResult.resultOk;
+			return WorkpieceResult.NoError;
 		}
 
 		/// <summary>

@@ -129,7 +129,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 			{
 				this.Xn = double.NaN;
 			}
-			this.HelixDirection = BasicdataNode.GetValue("helix_angle/@direction", "straight").TryConvertToHelixDirection(THelixDirection.straight, (str_direction) => { result = WorkpieceResult.unspecified_error; });
+			this.HelixDirection = BasicdataNode.GetValue("helix_angle/@direction", "straight").TryConvertToHelixDirection(THelixDirection.Straight, (str_direction) => { result = WorkpieceResult.GeneralError; });
 			if (result.IsNotOK())
 			{
 				return RootWorkpiece.ResultsNode.parentNode.SetErrorInfo(RootWorkpiece?.Logger, "invalid nominal_data(helix_direction)", "{2CC03E7A-90CD-4368-A67E-31A4EBD39E9C}");
@@ -141,7 +141,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 			}
 			if (CommonMath.IsNaN(this.Beta0n) || CommonMath.IsNaN(this.Mn))
 			{
-				if (this.CalculateInvoluteParameter(RefCircle, AxialModule = BasicdataNode.GetValue("axial_module", double.NaN)) != WorkpieceResult.OK)
+				if (this.CalculateInvoluteParameter(RefCircle, AxialModule = BasicdataNode.GetValue("axial_module", double.NaN)) != WorkpieceResult.NoError)
 				{
 					return RootWorkpiece.ResultsNode.parentNode.SetErrorInfo(RootWorkpiece?.Logger, "invalid nominal_data(helix_angle)", "{A3B5CF1A-48AB-4049-9BA1-9F3E1ABBDF0D}");
 				}
@@ -201,15 +201,15 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 			}
 
 			if (
-			((result = this.Flanks[TFlankDirection.left].Load(RootWorkpiece, this, TFlankDirection.left)).IsNotOK())||
-			((result = this.Flanks[TFlankDirection.right].Load(RootWorkpiece, this, TFlankDirection.right)).IsNotOK()))
+			((result = this.Flanks[TFlankDirection.Left].Load(RootWorkpiece, this, TFlankDirection.Left)).IsNotOK())||
+			((result = this.Flanks[TFlankDirection.Right].Load(RootWorkpiece, this, TFlankDirection.Right)).IsNotOK()))
 			{
 				return result;
 			}
-			if (this.Flanks[TFlankDirection.left].Betabn != this.Flanks[TFlankDirection.right].Betabn && !double.IsNaN(this.ToothThicknessReferenceHeight))
+			if (this.Flanks[TFlankDirection.Left].Betabn != this.Flanks[TFlankDirection.Right].Betabn && !double.IsNaN(this.ToothThicknessReferenceHeight))
 			{
-				double XRight = Math.Tan(this.Flanks[TFlankDirection.left].Betabn) * this.R0 / this.Flanks[TFlankDirection.left].Rb;
-				double XLeft = Math.Tan(this.Flanks[TFlankDirection.right].Betabn) * this.R0 / this.Flanks[TFlankDirection.right].Rb;
+				double XRight = Math.Tan(this.Flanks[TFlankDirection.Left].Betabn) * this.R0 / this.Flanks[TFlankDirection.Left].Rb;
+				double XLeft = Math.Tan(this.Flanks[TFlankDirection.Right].Betabn) * this.R0 / this.Flanks[TFlankDirection.Right].Rb;
 				this.TransverseToothThicknessR0 += (this.ToothThicknessReferenceHeight * (XRight - XLeft) * this.InternalExternal.AsDouble());
 			}
 
@@ -241,7 +241,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 					this.Mx = this.Mn / Math.Sin(Math.Abs(this.Beta0n));
 			}
 
-			return CommonMath.IsNaN(this.Mn) || CommonMath.IsNaN(this.Beta0n) ? WorkpieceResult.unspecified_error : WorkpieceResult.OK;
+			return CommonMath.IsNaN(this.Mn) || CommonMath.IsNaN(this.Beta0n) ? WorkpieceResult.GeneralError : WorkpieceResult.NoError;
 		}
 
 		protected override WorkpieceResult DoStoreAdditionals(IWorkpieceNX ARootWorkpiece, IXMLDOMNode AAdditionaldataNode)
@@ -255,12 +255,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 			AdditionaldataNode.SetValue("base_helix_angle", this.Betabn.RadToDeg());
 
 			WorkpieceResult res;
-			if ((res = this.Flanks[TFlankDirection.left].StoreAdditionals(ARootWorkpiece)).IsNotOK())
+			if ((res = this.Flanks[TFlankDirection.Left].StoreAdditionals(ARootWorkpiece)).IsNotOK())
 				return res;
-			if ((res = this.Flanks[TFlankDirection.right].StoreAdditionals(ARootWorkpiece)).IsNotOK())
+			if ((res = this.Flanks[TFlankDirection.Right].StoreAdditionals(ARootWorkpiece)).IsNotOK())
 				return res;
 
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 		public THarmonicPair GetHarmonics(TCommonRootWorkpiece AWorkpiece, ITransformation ATransformation)
@@ -428,7 +428,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 			if (double.IsNaN(zerodev)) return double.NaN;
 
 			if (this.TeethCountingIndexMode == TCountingIndexMode.searchprefect
-			&& AFlankDirection == TFlankDirection.right
+			&& AFlankDirection == TFlankDirection.Right
 			&& this.TeethCountingGaps == TCountingType.Teeth)
 			{
 				zerodev += this.InternalExternal.AsDouble() * this.Pitch;
@@ -441,8 +441,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 		{
 			double s = this.DoCalculateNominalSphereDistance(AZ00, ASphereDiameter);
 
-			ARightStep = -(this.InternalExternal.AsDouble() * TFlankDirection.left.AsDouble() * Math.Sin(this.Flanks[TFlankDirection.left].Betabn) * 0.5 * ASphereDiameter);
-			ALeftStep = -(this.InternalExternal.AsDouble() * TFlankDirection.right.AsDouble() * Math.Sin(this.Flanks[TFlankDirection.right].Betabn) * 0.5 * ASphereDiameter);
+			ARightStep = -(this.InternalExternal.AsDouble() * TFlankDirection.Left.AsDouble() * Math.Sin(this.Flanks[TFlankDirection.Left].Betabn) * 0.5 * ASphereDiameter);
+			ALeftStep = -(this.InternalExternal.AsDouble() * TFlankDirection.Right.AsDouble() * Math.Sin(this.Flanks[TFlankDirection.Right].Betabn) * 0.5 * ASphereDiameter);
 			return s;
 		}
 
@@ -450,13 +450,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 																          double AZ00, double ASphereDiameter)
 		{
 			TGearPitchFitResult FitRight = new TGearPitchFitResult();
-			FitRight.BetaBase = this.Flanks[TFlankDirection.left].Betabn;
-			FitRight.RadiusBase = this.Flanks[TFlankDirection.left].Rb;
+			FitRight.BetaBase = this.Flanks[TFlankDirection.Left].Betabn;
+			FitRight.RadiusBase = this.Flanks[TFlankDirection.Left].Rb;
 			FitRight.PhiBase = AOffsetRight;
 
 			TGearPitchFitResult FitLeft = new TGearPitchFitResult();
-			FitLeft.BetaBase = this.Flanks[TFlankDirection.right].Betabn;
-			FitLeft.RadiusBase = this.Flanks[TFlankDirection.right].Rb;
+			FitLeft.BetaBase = this.Flanks[TFlankDirection.Right].Betabn;
+			FitLeft.RadiusBase = this.Flanks[TFlankDirection.Right].Rb;
 			FitLeft.PhiBase = AOffsetLeft;
 
 			TVector3D Sphereposition; // Coordinate system is the gears coordinate system whose z-axis always coincides with the tangent pointing from the left into the right flank.  THIS IS THE AXIS OF ROTATION!
@@ -496,17 +496,17 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
             if (ARadius != this.R0)
             {
-                double XalphaKopf_O = Math.Acos(this.Flanks[TFlankDirection.left].Rb / this.R0);
-                double XalphaKopf_U = Math.Acos(this.Flanks[TFlankDirection.right].Rb / this.R0);
-                double XalphaKopfCyl_O = Math.Acos(this.Flanks[TFlankDirection.left].Rb / ARadius);
-                double XalphaKopfCyl_U = Math.Acos(this.Flanks[TFlankDirection.right].Rb / ARadius);
+                double XalphaKopf_O = Math.Acos(this.Flanks[TFlankDirection.Left].Rb / this.R0);
+                double XalphaKopf_U = Math.Acos(this.Flanks[TFlankDirection.Right].Rb / this.R0);
+                double XalphaKopfCyl_O = Math.Acos(this.Flanks[TFlankDirection.Left].Rb / ARadius);
+                double XalphaKopfCyl_U = Math.Acos(this.Flanks[TFlankDirection.Right].Rb / ARadius);
 
 				xthick = ARadius / this.R0 * xthick + ARadius * (InvoluteMath.Evolvence(XalphaKopf_O) - InvoluteMath.Evolvence(XalphaKopfCyl_O) + InvoluteMath.Evolvence(XalphaKopf_U) - InvoluteMath.Evolvence(XalphaKopfCyl_U)) * this.InternalExternal.AsDouble();
             }
 
 			double Xpsi1 = xthick;
-			double XTanPsiLeft = Math.Tan(this.Flanks[TFlankDirection.left].Betabn) * ARadius / this.Flanks[TFlankDirection.left].Rb;
-			double XTanPsiRight = Math.Tan(this.Flanks[TFlankDirection.right].Betabn) * ARadius / this.Flanks[TFlankDirection.right].Rb;
+			double XTanPsiLeft = Math.Tan(this.Flanks[TFlankDirection.Left].Betabn) * ARadius / this.Flanks[TFlankDirection.Left].Rb;
+			double XTanPsiRight = Math.Tan(this.Flanks[TFlankDirection.Right].Betabn) * ARadius / this.Flanks[TFlankDirection.Right].Rb;
 
 			if (!CommonMath.IsNaN(AZ00))
 				Xpsi1 -= AZ00 * (XTanPsiLeft - XTanPsiRight) * this.InternalExternal.AsDouble();
@@ -521,14 +521,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 			double xdeltanominal = this.DoCalculateNominalToothThickness(AZ00, ARadius);
 
 			TGearPitchFitResult FitRight = new TGearPitchFitResult();
-			FitRight.BetaBase = this.Flanks[TFlankDirection.left].Betabn;
-			FitRight.RadiusBase = this.Flanks[TFlankDirection.left].Rb;
-			FitRight.PhiBase = this.NominalOrientation.AsDouble() * (this.InternalExternal.AsDouble() * (this.Pitch - 0.5 * xdeltanominal / ARadius) - InvoluteMath.Evolvence(this.Flanks[TFlankDirection.left].Alpha0t));
+			FitRight.BetaBase = this.Flanks[TFlankDirection.Left].Betabn;
+			FitRight.RadiusBase = this.Flanks[TFlankDirection.Left].Rb;
+			FitRight.PhiBase = this.NominalOrientation.AsDouble() * (this.InternalExternal.AsDouble() * (this.Pitch - 0.5 * xdeltanominal / ARadius) - InvoluteMath.Evolvence(this.Flanks[TFlankDirection.Left].Alpha0t));
 
 			TGearPitchFitResult FitLeft = new TGearPitchFitResult();
-			FitLeft.BetaBase = this.Flanks[TFlankDirection.right].Betabn;
-			FitLeft.RadiusBase = this.Flanks[TFlankDirection.right].Rb;
-			FitLeft.PhiBase = this.NominalOrientation.AsDouble() * (this.InternalExternal.AsDouble() * 0.5 * xdeltanominal / ARadius + InvoluteMath.Evolvence(this.Flanks[TFlankDirection.right].Alpha0t));
+			FitLeft.BetaBase = this.Flanks[TFlankDirection.Right].Betabn;
+			FitLeft.RadiusBase = this.Flanks[TFlankDirection.Right].Rb;
+			FitLeft.PhiBase = this.NominalOrientation.AsDouble() * (this.InternalExternal.AsDouble() * 0.5 * xdeltanominal / ARadius + InvoluteMath.Evolvence(this.Flanks[TFlankDirection.Right].Alpha0t));
 
 			// to calculate the distance:
 			// Coordinate system is the gears coordinate system whose z-axis always coincides with the tangent pointing from the left into the right flank.  THIS IS THE AXIS OF ROTATION!

@@ -2,7 +2,6 @@ using Zenlelio.DortaRa.InvoluteNX.Common;
 using Zenlelio.DortaRa.InvoluteNX.Common.Kernel;
 using Zenlelio.DortaRa.InvoluteNX.Common.Numerics;
 using Zenlelio.DortaRa.InvoluteNX.Common.Numerics.Minimize;
-using Zenlelio.DortaRa.InvoluteNX.Kernel.Profile;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor;
 using Zenlelio.DortaRa.InvoluteNX.Common.LSLP;
 
@@ -518,10 +517,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 				else
 				{
 					if (LUSolver.Solve(alpha, adiff, out double[] esvar) > 0) //Linear equation system has no solution
-						return new TErrorInfo("No solution of optimisation", "{8AA3E1FF-204E-4101-ACE8-80BE9858DBCD}", WorkpieceResult.NoSolution);
+						return new TErrorInfo("No solution of optimisation", "{8AA3E1FF-204E-4101-ACE8-80BE9858DBCD}", WorkpieceResult.EvaluationError);
 					if ((EvaluationMode & RotorEvaluationMask.EvaluateHelixAngle) > 0)
 					{
-						if (Math.Abs(esvar[0]) > CommonMath.m2PI / ANominals.Zz) return new TErrorInfo("lead direction mismatch", "{72C8D9F9-658C-40F6-88BD-D465A35F3BDD}", WorkpieceResult.NoSolution);
+						if (Math.Abs(esvar[0]) > CommonMath.m2PI / ANominals.Zz) return new TErrorInfo("lead direction mismatch", "{72C8D9F9-658C-40F6-88BD-D465A35F3BDD}", WorkpieceResult.EvaluationError);
 					}
 
 					DeltaPhi = kq * Math.Abs(esvar[0]) * 0.5 * ANominals.ReferenceRadius;
@@ -552,7 +551,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 						}
 					}
 					if (OuterIteration++ > 150)
-						return new TErrorInfo("solution does not converge", "{A8FBAAE9-19ED-4790-9AD0-6EC2C3974C08}", WorkpieceResult.NoSolution);
+						return new TErrorInfo("solution does not converge", "{A8FBAAE9-19ED-4790-9AD0-6EC2C3974C08}", WorkpieceResult.EvaluationError);
 				}
 			} while (DeltaPhi > 1.0E-07);
 			if (AFitparams.Status == RotorEvaluationMask.None) AFitparams.Status = EvaluationMode & ~RotorEvaluationMask.Evaluate3D; //if no status has been calculated -> set Absolute

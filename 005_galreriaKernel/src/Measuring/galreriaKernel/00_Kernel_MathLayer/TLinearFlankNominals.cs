@@ -28,7 +28,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 			double xTauB = BaseNominals.Model == TSplineModel.Serrated_spline
 				? BaseNominals.ToothThicknessR0 / BaseNominals.ReferenceRadius / 2.0
 				: Math.Asin((BaseNominals.KeyWidth / BaseNominals.ReferenceRadius) / 2.0);
-			if (ABaseNominals.InternalExternal == TInternalExternal.eExternal && BaseNominals.Model == TSplineModel.Serrated_spline)
+			if (ABaseNominals.InternalExternal == TInternalExternal.External && BaseNominals.Model == TSplineModel.Serrated_spline)
 				xTauB = (BaseNominals.Pitch - BaseNominals.ToothThicknessR0 / BaseNominals.ReferenceRadius) / 2.0;
 
 			ReferencePoint = new TVector3D(
@@ -40,7 +40,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 
 
 
-			double xPsi = ABaseNominals.InternalExternal == TInternalExternal.eInternal ? 0.5 * BaseNominals.ToothAngle : 0.5 * BaseNominals.GapAngle;
+			double xPsi = ABaseNominals.InternalExternal == TInternalExternal.Internal ? 0.5 * BaseNominals.ToothAngle : 0.5 * BaseNominals.GapAngle;
 			double xCentralTheta = BaseNominals.Model == TSplineModel.Serrated_spline ? xPsi : 0.0;
 			ReferenceLine = new TVector3D(
 				Math.Cos(xCentralTheta), 

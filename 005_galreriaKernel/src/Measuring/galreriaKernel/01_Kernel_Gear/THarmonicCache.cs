@@ -10,8 +10,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 		{
 			get
 			{
-				if (AFlankDirection == TFlankDirection.efdRight) return _Right;
-				if (AFlankDirection == TFlankDirection.efdLeft) return _Left;
+				if (AFlankDirection == TFlankDirection.Right) return _Right;
+				if (AFlankDirection == TFlankDirection.Left) return _Left;
 				return null;
 			}
 		}

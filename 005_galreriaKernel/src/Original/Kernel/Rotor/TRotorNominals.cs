@@ -72,10 +72,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 return lWorkpieceResult;
             };
 
-            if (lWorkpieceResult != WorkpieceResult.OK)
+            if (lWorkpieceResult != WorkpieceResult.NoError)
             {
-                DOMDatastore.SetErrorInfo(ARootWorkpiece?.ResultsNode.parentNode, ARootWorkpiece?.Logger, EvaluationError.IsInvalidNominalData("axial_module"), "{C36EEACE-D93D-4485-9EDE-EAB6DBEC8708}", WorkpieceResult.Error);
-            }; // if (lWorkpieceResult != WorkpieceResult.OK)
+                DOMDatastore.SetErrorInfo(ARootWorkpiece?.ResultsNode.parentNode, ARootWorkpiece?.Logger, EvaluationError.IsInvalidNominalData("axial_module"), "{C36EEACE-D93D-4485-9EDE-EAB6DBEC8708}", WorkpieceResult.EvaluationError);
+            }; // if (lWorkpieceResult != WorkpieceResult.NoError)
 
             IXMLDOMNode lRotordataNode = ARootWorkpiece.DataStore.GetNode("gear_data_interface_format/nominals/shape/outline[not(@direction)]");
 
@@ -91,11 +91,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             } // if lRotordataNode != null
             else
             {
-                return DOMDatastore.SetErrorInfo(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, "Kein Knoten für Nominalpunkte vorgegeben", "{F8FB2450-DC95-40FA-BB6A-6BFAC8869906}", WorkpieceResult.Error);
+                return DOMDatastore.SetErrorInfo(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, "Kein Knoten für Nominalpunkte vorgegeben", "{F8FB2450-DC95-40FA-BB6A-6BFAC8869906}", WorkpieceResult.EvaluationError);
             };
             if (HelixDirection != THelixDirection.None && Shape.DefinitionPlane == RotordefinitionPlane.Transverse && CommonMath.IsEqual(Mx, 0.0))
             {
-                return DOMDatastore.SetErrorInfo(ARootWorkpiece?.ResultsNode.parentNode, ARootWorkpiece?.Logger, EvaluationError.IsInvalidNominalData("axial_module "), "{F7942292-322F-4A72-B6D8-3A8A8EAAA069}", WorkpieceResult.Error);
+                return DOMDatastore.SetErrorInfo(ARootWorkpiece?.ResultsNode.parentNode, ARootWorkpiece?.Logger, EvaluationError.IsInvalidNominalData("axial_module "), "{F7942292-322F-4A72-B6D8-3A8A8EAAA069}", WorkpieceResult.EvaluationError);
             }; // if HelixDirection != THelixDirection.None
 
             // Endradien für Schrittweiteberechnung prüfen
@@ -187,7 +187,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                     .SetAttributeValue("u", Shape.Points[i].UV.X)
                     .SetAttributeValue("v", Shape.Points[i].UV.Y);
             }; // for i = 0
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
         #endregion TWorkpiece
         

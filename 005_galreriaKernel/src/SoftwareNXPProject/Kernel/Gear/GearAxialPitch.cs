@@ -50,7 +50,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
         if (this._Rh < this.Nominals.Rb)
         {
           this._Rh = this.Nominals.Rb;
-          this.ResultsNode.SetErrorInfo<WorkpieceResult>(this.Workpiece?.Logger, "Harmonic diameter below base diameter!", "{BBE68CAE-7CCB-4D72-BB96-F337462582FE}", WorkpieceResult.eWPOk);
+          this.ResultsNode.SetErrorInfo<WorkpieceResult>(this.Workpiece?.Logger, "Harmonic diameter below base diameter!", "{BBE68CAE-7CCB-4D72-BB96-F337462582FE}", WorkpieceResult.NoError);
         }
         this.DoResetEvaluation(ResetEvaluation.Nominalwerte_RootObjects);
       }
@@ -60,7 +60,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
     protected override WorkpieceResult DoBasicEvaluation(EvaluationStage AEvaluationStage)
     {
       WorkpieceResult workpieceResult = this.DoGetActiveTestRange(out TInterval ARadius, out TInterval AMainHeight);
-      if (workpieceResult != WorkpieceResult.eWPOk)
+      if (workpieceResult != WorkpieceResult.NoError)
         return workpieceResult;
       IXMLDOMNode nodeExt = (this.ResultsNode as IXMLDOMNode).GetNodeExt("info[@name='harmonic_correction']", true, true);
       nodeExt.SetAttributeValue("value", "off", (XMLDOMNamespace) null);
@@ -87,14 +87,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
       this.PitchFitResults = KernelMath2.AxialTeilungsBerechnung(this.FlankNominals, this._Points, ARadius, this.FlankDirection, this._Harmonics, this._IsHarmonicCorrection, this._Rh, out double phi00, out double zRef);
       this.ZRef = zRef;
       this.Phi00 = phi00;
-      return WorkpieceResult.eWPOk;
+      return WorkpieceResult.NoError;
     }
 
     protected override WorkpieceResult DoAdditionalEvaluations()
     {
       foreach (IXMLDOMNode tNode in this.EvaluationNode.GetNodes("tasks/task[@type='calculate pitch']").WhereIsEnabled<IXMLDOMNode>())
         GalreriaPitch.DoCalculate_Pitch(this.Workpiece, (IGetPitchParameter) this, this.Nominals, this.PitchFitResults, this.Nominals.R0, this.Nominals.HelixAngle, tNode, TDeviationDirection.ddVoid);
-      return WorkpieceResult.eWPOk;
+      return WorkpieceResult.NoError;
     }
 
     public override WorkpieceResult DoResetEvaluation(
@@ -108,7 +108,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
         this._Points = (TInvolutePointResult[]) null;
         this.PointTransformationStatus = PointTransformationSteps.Deliver_or_Rewrite_from_your_Mind;
       }
-      return WorkpieceResult.eWPOk;
+      return WorkpieceResult.NoError;
     }
 
     protected override void DoStorePoints(bool AStoreAllPoints)
@@ -133,8 +133,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
       ARadius.Normalize();
       ARadius.Spread(ARadius.Length / 2.0);
       if (ARadius.Length <= 1E-13)
-        return this.ResultsNode.SetErrorInfo<WorkpieceResult>(this.Workpiece?.Logger, "invalid evaluation_main_range", "{CF682834-4DE8-486D-BADF-904A45CD523F}", WorkpieceResult.eWPWorkpieceSetupDataInvalid);
-      return WorkpieceResult.eWPOk;
+        return this.ResultsNode.SetErrorInfo<WorkpieceResult>(this.Workpiece?.Logger, "invalid evaluation_main_range", "{CF682834-4DE8-486D-BADF-904A45CD523F}", WorkpieceResult.InvalidNominalParameter);
+      return WorkpieceResult.NoError;
     }
 
     public double GetPitchAngleAtRadius(int AToothIndex, double ARadius, double AZ00)

@@ -32,13 +32,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
       this.FlankDirection = ADirection;
       if ((workpieceResult = this.DoInit_ReadEvaluationInfo()).IsNotOK())
         return workpieceResult;
-      return WorkpieceResult.eWPOk;
+      return WorkpieceResult.NoError;
     }
 
     protected override WorkpieceResult DoCopyPoints(ITransformation ATransformation)
     {
       if (this.ResultsNode.GetAttributeValue("mka_data", "", (XMLDOMNamespace) null).Length > 0)
-        return WorkpieceResult.eWPOk;
+        return WorkpieceResult.NoError;
       WorkpieceResult workpieceResult;
       if ((workpieceResult = base.DoCopyPoints(ATransformation)).IsNotOK())
         return workpieceResult;
@@ -54,7 +54,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
           this._Points[index].XYZ += num * this._Points[index].XYZ;
         this._Points[index].TransformedXYZ = new TVector3D(this._Points[index].XYZ);
       }
-      return WorkpieceResult.eWPOk;
+      return WorkpieceResult.NoError;
     }
   }
 }

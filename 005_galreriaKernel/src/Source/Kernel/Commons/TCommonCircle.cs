@@ -2,12 +2,10 @@ using MSXML2;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using XMLData2;
 using Zenlelio.DortaRa.InvoluteNX.Common;
 using Zenlelio.DortaRa.InvoluteNX.Common.Kernel;
 using Zenlelio.DortaRa.InvoluteNX.Kernel;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer;
-using Zenlelio.DortaRa.Kernel;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 {
@@ -70,7 +68,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 		#region [Init]
 		protected override WorkpieceResult DoInitEvaluation()
 		{
-			WorkpieceResult result = WorkpieceResult.OK;
+			WorkpieceResult result = WorkpieceResult.NoError;
 			WorkpieceResult loc_doInitKernel;
 
 			if ((loc_doInitKernel = base.DoInitEvaluation()).IsNotOK())
@@ -78,7 +76,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 
 			CirclePosition = DOMDocumentExtension.GetAttributeValue(this.ResultsNode, @"direction", string.Empty).TryConvertToCircleLocation(TCircleLocation.Tip, (str_direction) =>
 			{
-				result = WorkpieceResult.Error;
+				result = WorkpieceResult.EvaluationError;
 				(this.Workpiece as TCommonRootStructure).Logger?.Error(@"invalid direction: '" + str_direction +
 					@"' for object id: '" + ID + "' " + @"{32EF4CEA-A94B-4120-850E-4ECF91D101F7}");
 			});
@@ -90,12 +88,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 			if ((loc_doInitKernel = DoInit_DetermineEvaluationInfo(CirclePosition.ConvertToString())).IsNotOK())
 				return loc_doInitKernel;
 
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 		protected override WorkpieceResult DoInit_ReadEvaluationInfo()
 		{
-			WorkpieceResult result = WorkpieceResult.OK;
+			WorkpieceResult result = WorkpieceResult.NoError;
 			WorkpieceResult loc_doInitKernel;
 
 			if ((loc_doInitKernel = base.DoInit_ReadEvaluationInfo()).IsNotOK())
@@ -106,7 +104,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 			FitMode =
 				DOMDatastore.GetOption(loc_EvaluationOptions, @"fitmode", @"distance_to_axis").TryConvertToCircleFit(TCircleFit.DistanceToAxis, (str_fitMode) =>
 				{
-					result = WorkpieceResult.Error;
+					result = WorkpieceResult.EvaluationError;
 
 					(this.Workpiece as TCommonRootStructure).Logger?.Error(@"invalid fitmode for circle id: '" + ID +
 						@"' : '" + str_fitMode + "' " + @"{055FB131-E754-4FC5-9CE0-AF2621DA09D2}");
@@ -137,7 +135,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 			}
 			#endregion [GetNommDiameter]
 
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 		protected override WorkpieceResult DoPrepareEvaluation(EvaluationStage AEvaluationStage)
@@ -147,7 +145,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 			if ((loc_PrepResult = base.DoPrepareEvaluation(AEvaluationStage)).IsNotOK())
 				return loc_PrepResult;
 
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 		#endregion [Init]
 
@@ -155,7 +153,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 		protected override WorkpieceResult DoBasicEvaluation(EvaluationStage AEvaluationStage)
 		{
 			if (DOMDocumentExtension.GetAttributeValue(this.ResultsNode, "mka_data", string.Empty).Length > 0)
-			{ return WorkpieceResult.OK; }
+			{ return WorkpieceResult.NoError; }
 
 			DoStoreAveragePosition();
 
@@ -237,7 +235,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 					"base evaluation of circle id: '" + this.ID + @"' failed (" + lclMathLayerResult.Message + " / " + lclMathLayerResult.GUID + ") " + @"{53732F34-2D71-4211-8F82-B228690777C1}");
 
 				return DOMDatastore.SetErrorInfo<WorkpieceResult>(this.ResultsNode, (Workpiece as TCommonRootStructure)?.Logger,
-					lclMathLayerResult.Message, lclMathLayerResult.GUID, WorkpieceResult.Fatal);
+					lclMathLayerResult.Message, lclMathLayerResult.GUID, WorkpieceResult.GeneralError);
 			}
 
 			double r0 = NominalDiameter / 2;
@@ -326,7 +324,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 
 			#endregion [Iterate through Circlepoints]
 
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 		protected override WorkpieceResult
@@ -351,7 +349,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 					Feature.SetAttributeValue("tid", CalcDiaNodeId);
 				}
 
-				return WorkpieceResult.OK;
+				return WorkpieceResult.NoError;
 			}
 
 			foreach (IXMLDOMNode node_Task in this.EvaluationNode.GetNodes("tasks/task[@type='calculate diameter']").WhereIsEnabled())
@@ -362,7 +360,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 					node_Task, CirclePosition, FitMode);
 			}
 
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 		private void DoStoreAveragePosition()

@@ -48,7 +48,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 }
             }
 
-            return WorkpieceResult.K_OK;
+            return WorkpieceResult.NoError;
         }
 
         protected override WorkpieceResult DoInitEvaluation()
@@ -68,12 +68,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 return Result;
             }
 
-            return WorkpieceResult.K_OK;
+            return WorkpieceResult.NoError;
         }
 
         protected override WorkpieceResult DoInit_ReadEvaluationInfo()
         {
-            WorkpieceResult Result = WorkpieceResult.K_OK;
+            WorkpieceResult Result = WorkpieceResult.NoError;
 
 
             if ((Result = base.DoInit_ReadEvaluationInfo()).IsNotOK())
@@ -86,7 +86,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
             DeviationDirection = DeviationDirectionExtension.TryConvertToDeviationDirection(
                 OptionsNode.GetOption("deviation_direction", "transverse"), 
-                TDeviationDirection.dTransverse,
+                TDeviationDirection.Transverse,
                 item => { Workpiece.Logger?.Warn($"invalid value: '{item}' for options.option.deviation_direction. fallback to: 'transverse'"); });
 
             GaugeFitMode = OptionsNode.GetOption("condition", TGaugeFit.K_GAUGE_FIT_BEST_FIT.ConvertToString()).ConvertToGaugeFit();
@@ -118,7 +118,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 return Result;
             }
 
-            return WorkpieceResult.K_OK;
+            return WorkpieceResult.NoError;
         }
 
         protected override WorkpieceResult DoBasicEvaluation(EvaluationStage AEvaluationStage)
@@ -146,7 +146,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 ICopyGaugePointsNX MainGaugePoints = Measuring as ICopyGaugePointsNX;
                 if (MainGaugePoints != null)
                 {
-                    Measuring.DoEvaluation(AEvaluationStage, ref Steps);
+                    Measuring.DoEvaluation(AEvaluationStage, out Steps);
 
                     Array.Resize(ref _Points, Index + MainGaugePoints.Count);
 
@@ -183,7 +183,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             }
 
             WorkpieceResult GetRangeResult = DoGetActiveTestRange(out TInterval RMain, out TInterval ZMain);
-            if (GetRangeResult != WorkpieceResult.K_OK)
+            if (GetRangeResult != WorkpieceResult.NoError)
             {
                 return GetRangeResult;
             }
@@ -238,7 +238,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 AxisTransformationInfo.Write(ResultsNode);
             }
 
-            return WorkpieceResult.K_OK;
+            return WorkpieceResult.NoError;
         }
 
         protected void DoDetermineGaugeProbeDiameter()
@@ -278,14 +278,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                     Workpiece?.Logger,
                     "missing evaluation_main_range",
                     "{C255560C-EA18-42F1-B7DB-6719132A096D}",
-                    WorkpieceResult.K_ERROR_EVALUATION_OPTION_INVALID
+                    WorkpieceResult.InvalidEvaluationInformation
                 );
             }
 
             AMainDiameter = new TInterval(ActualRange.D.Start, ActualRange.D.End);
             AMainHeight = new TInterval(ActualRange.Z.Start, ActualRange.Z.End);
 
-            return WorkpieceResult.K_OK;
+            return WorkpieceResult.NoError;
         }
 
         protected override WorkpieceResult DoBasicEvaluationFinalize(WorkpieceResult APreviousBasicEvaluationResult)
@@ -320,7 +320,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             if (BearingCurveTask != null )
             {
                 KernelMath2.DoCalculateBearingCurve(
-                    BearingCurveTask.GetOption("deviation_direction", "normal").TryConvertToDeviationDirection( TDeviationDirection.dNormal, dev_string => {  new System.IndexOutOfRangeException( "{031B4C11-60AC-4567-8EFC-CD0372DC43D5}" + dev_string); }),
+                    BearingCurveTask.GetOption("deviation_direction", "normal").TryConvertToDeviationDirection( TDeviationDirection.Normal, dev_string => {  new System.IndexOutOfRangeException( "{031B4C11-60AC-4567-8EFC-CD0372DC43D5}" + dev_string); }),
                     Nominals,
                     _Points,
                     out BearingCurve );
@@ -333,7 +333,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
             }
 
-            return WorkpieceResult.K_OK;
+            return WorkpieceResult.NoError;
         }
 
         internal WorkpieceResult DoCalculateGaugeAxis(MSXML2.IXMLDOMNode ATaskNode)
@@ -345,7 +345,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
             if (FeNode == null && FtNode == null)
             {
-                return WorkpieceResult.K_OK;
+                return WorkpieceResult.NoError;
             }
 
             TVector3D tmp = TVector3D.Zero;
@@ -357,7 +357,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             FeNode.SetAttributeValue("value", Fe);
             FtNode.SetAttributeValue("value", Ft);
 
-            return WorkpieceResult.K_OK;
+            return WorkpieceResult.NoError;
         }
 
         internal WorkpieceResult DoCalculateToothOrGapthickness_effective(MSXML2.IXMLDOMNode ATaskNode, bool AAsGap = false)
@@ -366,7 +366,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
             if (EffectiveNode == null)
             {
-                return WorkpieceResult.K_OK;
+                return WorkpieceResult.NoError;
             }
 
 
@@ -377,18 +377,18 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
             double beta_x = Math.Atan(Math.Tan(Nominals.Beta0n) * diameter / Nominals.R0);
 
-            TDeviationDirection DeviationDirection = ATaskNode.GetOption("deviation_direction", "normal").TryConvertToDeviationDirection(TDeviationDirection.dNormal, dev_string => {  new System.IndexOutOfRangeException( "{0E4B59CB-D0D1-4D90-982E-09DE4BCDDCB9}" + dev_string); });
+            TDeviationDirection DeviationDirection = ATaskNode.GetOption("deviation_direction", "normal").TryConvertToDeviationDirection(TDeviationDirection.Normal, dev_string => {  new System.IndexOutOfRangeException( "{0E4B59CB-D0D1-4D90-982E-09DE4BCDDCB9}" + dev_string); });
 
             double Factor = double.NaN;
             switch (DeviationDirection)
             {
                 case TDeviationDirection.dFace: Factor = 1.0 / Math.Tan(Math.Abs(beta_x)); break;
-                case TDeviationDirection.dNormal: Factor = Math.Cos(beta_x); break;
-                case TDeviationDirection.dTransverse: Factor = 1.0; break;
+                case TDeviationDirection.Normal: Factor = Math.Cos(beta_x); break;
+                case TDeviationDirection.Transverse: Factor = 1.0; break;
             }
 
             double Tb = 2 * Math.PI / Nominals.Zz;
-            double effective = InvoluteMath.GetPhiAtRadius(diameter, ToothAngle, Nominals.Rb, Nominals.Betabn, 0, (Nominals.InternalExternal == TInternalExternal.ieExternal) ? TFlankDirection.fdNegative : TFlankDirection.fdPositive, TNominalOrientation.noContraGo) * 2.0;
+            double effective = InvoluteMath.GetPhiAtRadius(diameter, ToothAngle, Nominals.Rb, Nominals.Betabn, 0, (Nominals.InternalExternal == TInternalExternal.External) ? TFlankDirection.fdNegative : TFlankDirection.fdPositive, TNominalOrientation.noContraGo) * 2.0;
             effective = CommonMath.NormalizeAngle(effective);
             if (AAsGap)
             {
@@ -398,7 +398,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
             EffectiveNode.SetAttributeValue("value", effective);
 
-            return WorkpieceResult.K_OK;
+            return WorkpieceResult.NoError;
         }
 
         protected TFlankRangeDefinitions RangeDefinitions { get; private set; }

@@ -96,7 +96,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                    break;
             }
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         protected override WorkpieceResult DoPrepareEvaluation(EvaluationStage AEvaluationStage)
@@ -112,7 +112,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             //
             TGearProfileRangeDefinition rangeDef = RangeDefinitions.Find((TGearProfileRangeDefinition item) => item.Type == RangeSpecific.EvalMainRange);
             this.ReferenceRollAngle = rangeDef.L.Mean / FlankNominals.Rb;
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         private void DoStoreAveragePosition()
@@ -137,16 +137,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             if (range == null)
             {
                 return DOMDatastore.SetErrorInfo(this.ResultsNode, Workpiece?.Logger, "missing evaluation_main_range",
-                                          "{861AA8CF-4186-470B-8AF2-4A2378824C69}", WorkpieceResult.ERR_CONFIGURATION);
+                                          "{861AA8CF-4186-470B-8AF2-4A2378824C69}", WorkpieceResult.InvalidEvaluationInformation);
             }
             ARadius = new TInterval(range.D.Start / 2.0, range.D.End / 2.0);
             if (ARadius.IsNaN || ARadius.Length <= 0.0001)
             {
                 return DOMDatastore.SetErrorInfo(this.ResultsNode, Workpiece?.Logger, "invalid evaluation_main_range",
-                                        "{5BB76C5C-18D0-41A6-B80B-E45AD1BEE5EA}", WorkpieceResult.ERR_CONFIGURATION);
+                                        "{5BB76C5C-18D0-41A6-B80B-E45AD1BEE5EA}", WorkpieceResult.InvalidEvaluationInformation);
             }
             AMainHeight = TInterval.Infinity;
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         protected override void DoMarkExtRange()
@@ -209,7 +209,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
         protected override WorkpieceResult DoSortPoints()
         {
             this._Points.SortPoints(PointSortingAccessFunc, Charakteristic);
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         private double GetLengthFactor()
@@ -291,7 +291,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                     if(definition == null)
                     {
                         DOMDatastore.SetErrorInfo(this.ResultsNode, Workpiece?.Logger, "missing evaluation_main_range",
-                                           "{3F4D7919-5BE0-4CF0-ACE8-63E589E7B8AB}", WorkpieceResult.ERR_CONFIGURATION);
+                                           "{3F4D7919-5BE0-4CF0-ACE8-63E589E7B8AB}", WorkpieceResult.InvalidEvaluationInformation);
                         return 0.0;
                     }
                     return CommonMath.PolynomValue(Math.Tan(APoint.Alpha) * FlankNominals.Rb, definition.CrowningModification.Regression);
@@ -300,7 +300,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                     if (definition == null)
                     {
                         DOMDatastore.SetErrorInfo(this.ResultsNode, Workpiece?.Logger, "missing evaluation_main_range",
-                                           "{3F4D7919-5BE0-4CF0-ACE8-63E589E7B8AB}", WorkpieceResult.ERR_CONFIGURATION);
+                                           "{3F4D7919-5BE0-4CF0-ACE8-63E589E7B8AB}", WorkpieceResult.InvalidEvaluationInformation);
                         return 0.0;
                     }
                     return CommonMath.PolynomValue(Math.Tan(APoint.Alpha) * FlankNominals.Rb, definition.SlopeModification.Regression);

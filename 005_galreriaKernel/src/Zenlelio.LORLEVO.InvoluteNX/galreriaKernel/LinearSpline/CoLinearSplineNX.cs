@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.Common;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline;
 using Zenlelio.DortaRa.InvoluteNX.Common;
-using Zenlelio.DortaRa.InvoluteNX.LibraryCommon;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 {
@@ -114,13 +113,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
         protected override WorkpieceResult EvaluateObjects()
         {
             if (DoEvaluateObjectList(SelectObjects("profile|lead|cylinder"), EvaluationStage.ePostMeasuring, "evaluation.flank_points").IsCanceled())
-                return WorkpieceResult.eCanceled;
+                return WorkpieceResult.EvaluationCanceled;
 
             if (DoEvaluateObjectList(SelectObjects("(pitch|circle)[not(@evaluation) or not(@evaluation='ignore')]"), EvaluationStage.ePostMeasuring, "evaluation.???").IsCanceled())
-                return WorkpieceResult.eCanceled;
+                return WorkpieceResult.EvaluationCanceled;
 
             if (DoEvaluateObjectList(SelectObjects("(pitch_pair|circle_pair)[not(@evaluation) or not(@evaluation='ignore')]"), EvaluationStage.ePostMeasuring, "evaluation.???").IsCanceled())
-                return WorkpieceResult.eCanceled;
+                return WorkpieceResult.EvaluationCanceled;
 
             return WorkpieceResult.eNone;
         }

@@ -19,7 +19,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 
             Z00 = CommonMath.MeanIgnoreNaN(new[] { Pitch.Left?.Z00 ?? Double.NaN, Pitch.Right?.Z00 ?? Double.NaN });
             ResultsNode.SetValue("z00", Z00);
-            return WorkpieceResult.General_OK;
+            return WorkpieceResult.NoError;
         }
 
         public TErrorInfo DoCalculateBallPosition(out IList<TVector3D> APositions, double ABallDiameter,
@@ -29,7 +29,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
             if ((Pitch.Left == null) || (Pitch.Right == null))
             {
                 return new TErrorInfo("incomplete pitch_pair", "{090E31D3-AB0B-442F-BF3E-CE97E7821A19}",
-                    WorkpieceResult.Evaluation_OK);
+                    WorkpieceResult.NoError);
             }
 
             if (Double.IsNaN(AZ00))
@@ -49,7 +49,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
             if ((Pitch.Left == null) || (Pitch.Right == null))
             {
                 return new TErrorInfo("incomplete pitch_pair", "{B4C67CA6-9216-4E8C-892C-BF55C13CDA59}",
-                    WorkpieceResult.Evaluation_OK);
+                    WorkpieceResult.NoError);
             }
 
             for (int I = 0; I < Pitch.Right.Points.Count() - 1; I++)
@@ -77,7 +77,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 
             if (!NeedsPointPair)
                 return new TErrorInfo("invalid evaluation_option", "{B360E67D-B30B-45C7-B4D8-DEA97E34895D}",
-                    WorkpieceResult.Evaluation_OK);
+                    WorkpieceResult.NoError);
 
             var CallingPitch = Pitch.Right;
             if ((Nominals.TeethCountingGaps == TCountingType.Pair) &&
@@ -124,7 +124,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
             if ((Pitch.Left?.LinearPitchResults == null) || (Pitch.Right?.LinearPitchResults == null))
             {
                 return new TErrorInfo("incomplete pitch_pair", "{82307026-4450-42F6-AA5F-480E3266F94B}",
-                    WorkpieceResult.Evaluation_OK);
+                    WorkpieceResult.NoError);
             }
 
             for (int I = 0; I < NumTeeth; I++)
@@ -162,7 +162,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
                         RPResult1.Offset, RPResult2.Offset, ThicknessDeviation, AZ00, out NormalEngagementFactor, out Status, out P1)))
                     {
                         return new TErrorInfo("Sphere does not fit into gap", "{2D42639B-AB45-426A-829A-5BD2879FC8CE}",
-                            WorkpieceResult.Evaluation_Error);
+                            WorkpieceResult.EvaluationError);
                     }
 
                     if (Nominals.TeethCountingGaps == TCountingType.Tooth ||

@@ -128,10 +128,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
             IXMLDOMNode evaluationSettings = EvaluationNode.GetNode("options");
             DeviationDirection = evaluationSettings.GetOption("deviation_direction", "transverse")
-                                                   .TryConvertToDeviationDirection(TDeviationDirection.transverse, (item) =>
+                                                   .TryConvertToDeviationDirection(TDeviationDirection.Transverse, (item) =>
                                                    {
                                                        // warning if option value invalid
-                                                       Workpiece.Logger?.Warn($"invalid value: '{item}' for options.option.deviation_direction. fallback to: '{TDeviationDirection.transverse.ToString()}'");
+                                                       Workpiece.Logger?.Warn($"invalid value: '{item}' for options.option.deviation_direction. fallback to: '{TDeviationDirection.Transverse.ToString()}'");
                                                    });
 
             if (evaluationSettings.GetOption("correction", "") == "to equidistant points")
@@ -273,13 +273,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                     if (EI != null)
                     {
                         ResultsNode.SetErrorInfo(Workpiece?.Logger, EI.Message, EI.GUID, EI.WorkpieceResult);
-                        if (EI.WorkpieceResult != WorkpieceResult.InsufficientPoints)
+                        if (EI.WorkpieceResult != WorkpieceResult.NotEnoughPoints)
                         return EI.WorkpieceResult;
                     }
 
                     if (_Points.Where(item => !item.Status.TestOneFlag(StatusMask.PointOutOfRange | StatusMask.Gap | StatusMask.Algorithmed | StatusMask.PointNoUsed | StatusMask.PointInvalid | StatusMask.PointOutOfShape)).Count() < 1)
                     {
-                        return WorkpieceResult.NoPoints;
+                        return WorkpieceResult.NotEnoughPoints;
                     }
                 }
             }
@@ -405,30 +405,30 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             if (AImportData == null || AImportData.Complete == false)
             {
                 ResultsNode.SetErrorInfo(Workpiece?.Logger, $"No Import data from {AImportData?.Filename} available.", "{D93C0242-7B1F-410B-A82C-A0F804874D14}", WorkpieceResult.all);
-                return WorkpieceResult.OK;
+                return WorkpieceResult.NoError;
             }
 
             // look for correct flank pair
 
             bool isLead = ScanType == ElementMode.Lead;
 
-            var devInfos = FlankDirection == TFlankDirection.flank_left? AImportData.LeadTopoRight: AImportData.LeadTopoLeft;
+            var devInfos = FlankDirection == TFlankDirection.Left? AImportData.LeadTopoRight: AImportData.LeadTopoLeft;
             if (isLead == false)
             {
-                devInfos = FlankDirection == TFlankDirection.flank_left? AImportData.ProfileTopoRight: AImportData.ProfileTopoLeft;
+                devInfos = FlankDirection == TFlankDirection.Left? AImportData.ProfileTopoRight: AImportData.ProfileTopoLeft;
                 // apply specials
                 if (ResultsNode.GetAttributeValue("specific") == "main" &&
                     ResultsNode.GetAttributeValue("intersection") == "1")
                 {
                     // special: use hardcoded MKA profiles, instead of MKA profile topo
-                    devInfos = FlankDirection == TFlankDirection.flank_left?AImportData.ProfilesRight:AImportData.ProfilesLeft;
+                    devInfos = FlankDirection == TFlankDirection.Left?AImportData.ProfilesRight:AImportData.ProfilesLeft;
                 }
             }
             else if (ResultsNode.GetAttributeValue("specific") == "main" &&
                     ResultsNode.GetAttributeValue("intersection") == "1")
                 {
                 // similar special for leads
-                devInfos = FlankDirection == TFlankDirection.flank_left?AImportData.LeadsRight:AImportData.LeadsLeft;
+                devInfos = FlankDirection == TFlankDirection.Left?AImportData.LeadsRight:AImportData.LeadsLeft;
                 }
 
             double position = ResultsNode.GetAttributeValue("measposition", double.NaN);
@@ -467,7 +467,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 var obj = tmp1.First();
 
                 double av_pos = 0.0;
-                if (obj.FlankDirection == TFlankDirection.flank_left)
+                if (obj.FlankDirection == TFlankDirection.Left)
                 {
                     av_pos = (obj.SectionType == "profile")?AImportData.L_RegressionRight.Mean:AImportData.Z_RegressionRight.Mean;
                 }
@@ -478,7 +478,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
                 WritePointResultsFromImportedData(tmp1.First(), av_pos, FlankNominals.Rb, FlankNominals.Betabn, sc);
 
-                if (DeviationDirection != TDeviationDirection.transverse)
+                if (DeviationDirection != TDeviationDirection.Transverse)
                     _Points.Set_F_InDeviationDirection(DeviationDirection);
 
                 PhiBaseTraditional = double.NaN;
@@ -487,12 +487,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 // in order to avoid absolute filenames beeing stored filter out the name.
                 int last_start = AImportData.Filename.LastIndexOfAny(new char[] { '/', '\\' } ) + 1;
                 ResultsNode.SetAttributeValue("mka_data", AImportData.Filename.Substring(last_start));
-                return WorkpieceResult.OK;
+                return WorkpieceResult.NoError;
             }
 
             _Points = new TInvolutePointResult[0];
             ResultsNode.SetAttributeValue("name", "no import");
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
 
             }
 
@@ -506,12 +506,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             if (pointDeviations.SectionType == "profile")
             {
                 filterNode.SetValue("wtl", AImportData.WTLFactor_Profile * 
-                    (FlankDirection == TFlankDirection.flank_right?AImportData.L_ProfileLeft.Length: AImportData.L_ProfileRight.Length));
+                    (FlankDirection == TFlankDirection.Right?AImportData.L_ProfileLeft.Length: AImportData.L_ProfileRight.Length));
             }
             else
             {
                 filterNode.SetValue("wtl", AImportData.WTLFactor_Profile * 
-                    (FlankDirection == TFlankDirection.flank_right?AImportData.Z_LeadLeft.Length: AImportData.Z_LeadRight.Length));
+                    (FlankDirection == TFlankDirection.Right?AImportData.Z_LeadLeft.Length: AImportData.Z_LeadRight.Length));
             }
 
             var probes = ResultsNode.GetNodeExt("technology[@immutable='yes']", true, true);
@@ -567,7 +567,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
             if (AFlankDeviationInfo.SectionType == "lead")
             {
-                double r00 = FlankDirection==TFlankDirection.flank_right?AMKAData.R00Left:AMKAData.R00Right;
+                double r00 = FlankDirection==TFlankDirection.Right?AMKAData.R00Left:AMKAData.R00Right;
                 ResultsNode.SetValue("r00", r00)
                            .SetAttributeValue("immutable", "yes");
 
@@ -583,7 +583,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             ResultsNode.SetAttributeValue("name", fns, false);
 
             var   av_pos = 0.0;
-            if (AFlankDeviationInfo.FlankDirection == TFlankDirection.flank_left)
+            if (AFlankDeviationInfo.FlankDirection == TFlankDirection.Left)
             {
                 av_pos = (AFlankDeviationInfo.SectionType == "profile")?AMKAData.L_RegressionRight.Mean:AMKAData.Z_RegressionRight.Mean;
             }
@@ -668,14 +668,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
             EvaluationSteps validation = default(EvaluationSteps);
             if (EvaluationStatus.HasFlag(EvaluationSteps.Evaluation) == false)
-                DoEvaluation(EvaluationStage.fast, ref validation);
+                DoEvaluation(EvaluationStage.fast, out validation);
 
             if (ATargetTransformation == ExtTransformation)
             {
                 ARadiusBaseFit = RadiusBaseFit;
                 ABetaBaseFit = BetaBaseFit;
                 APhiBaseFit = PhiBaseFit;
-                return WorkpieceResult.OK;
+                return WorkpieceResult.NoError;
             }
 
             // transform points into ATargetTransformation coordinate system or raw data system (if nullable)
@@ -708,7 +708,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
             // extract profile measuring points
             WorkpieceResult WC;
-            if ((WC = DoGetActiveTestRange(out TInterval DiameterRange, out TInterval Abw2)) != WorkpieceResult.OK)
+            if ((WC = DoGetActiveTestRange(out TInterval DiameterRange, out TInterval Abw2)) != WorkpieceResult.NoError)
                 return WC;
 
             DiameterRange.Normalize();
@@ -727,7 +727,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 Nominals.InternalExternal,
                 Nominals.NominalOrientation,
                 ref RB, ref Betab, ref fPhiBase) != null)
-                return WorkpieceResult.NoPoints;
+                return WorkpieceResult.NotEnoughPoints;
 
             APhiBaseFit = fPhiBase;
 
@@ -742,7 +742,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 EvaluationMode == EvalMode.none)
                 ABetaBaseFit = Betab;
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
 }
 
         #region ScanningTester Interface
@@ -784,7 +784,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             AX = double.NaN;
             AY = double.NaN;
             AZ = double.NaN;
-            AFlankDirection = TFlankDirection.flank_right;
+            AFlankDirection = TFlankDirection.Right;
             AToothIndex = -1;
 
             if (_Points == null )

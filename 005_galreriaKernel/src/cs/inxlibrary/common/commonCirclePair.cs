@@ -10,34 +10,34 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
   {
     protected override WorkpieceResult DoPrepareEvaluation(EvaluationStage AEvaluationStage)
     {
-      WorkpieceResult result = WorkpieceResult.IS_OK;
+      WorkpieceResult result = WorkpieceResult.NoError;
 
       if ((result = base.DoPrepareEvaluation(AEvaluationStage)).IsNotOK())
         return result;
 
       // at least one circle must be set
       if (this.TipCircle == null && this.RootCircle == null)
-        return this.ResultsNode.SetErrorInfo(((TCommonRootStructure)this.Workpiece)?.Logger, "invalid pair", "{126092C8-EADF-4D17-B747-63E361E969A2}", WorkpieceResult.BADPARAM);
+        return this.ResultsNode.SetErrorInfo(((TCommonRootStructure)this.Workpiece)?.Logger, "invalid pair", "{126092C8-EADF-4D17-B747-63E361E969A2}", WorkpieceResult.InvalidEvaluationInformation);
 
       if (this.TipCircle != null && this.TipCircle.CirclePosition != TCircleLocation.TIP)
-        return this.ResultsNode.SetErrorInfo(((TCommonRootStructure)this.Workpiece)?.Logger, "invalid pair", "{D289F380-7080-433F-94F3-C0F1653E0324}", WorkpieceResult.BADPARAM);
+        return this.ResultsNode.SetErrorInfo(((TCommonRootStructure)this.Workpiece)?.Logger, "invalid pair", "{D289F380-7080-433F-94F3-C0F1653E0324}", WorkpieceResult.InvalidEvaluationInformation);
 
       if (this.RootCircle != null && this.RootCircle.CirclePosition != TCircleLocation.ROOT)
-        return this.ResultsNode.SetErrorInfo(((TCommonRootStructure)this.Workpiece)?.Logger, "invalid pair", "{EB879AFC-B2A1-4012-9E78-AAF697233A17}", WorkpieceResult.BADPARAM);
+        return this.ResultsNode.SetErrorInfo(((TCommonRootStructure)this.Workpiece)?.Logger, "invalid pair", "{EB879AFC-B2A1-4012-9E78-AAF697233A17}", WorkpieceResult.InvalidEvaluationInformation);
 
-      return WorkpieceResult.IS_OK;
+      return WorkpieceResult.NoError;
     }
 
     protected override WorkpieceResult DoBasicEvaluation(EvaluationStage AEvaluationStage)
     {
-      WorkpieceResult result = WorkpieceResult.IS_OK;
+      WorkpieceResult result = WorkpieceResult.NoError;
 
       if ((result = base.DoBasicEvaluation(AEvaluationStage)).IsNotOK())
         return result;
 
       this.Z00 = new double[] { this.TipCircle?.Z00 ?? double.NaN, RootCircle?.Z00 ?? double.NaN }.MeanIgnoreNaN();
       this.ResultsNode.SetValue("z00", this.Z00);
-      return WorkpieceResult.IS_OK;
+      return WorkpieceResult.NoError;
     }
 
     public IRootObject Tip => TipCircle;

@@ -23,7 +23,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 				// invalid <evaluation_option>
 				return DOMDatastore.SetErrorInfo(kChartOverrunNode, APointObject,
 					"invalid evaluation_option",
-					"{B1E8EBFB-3A96-45AD-8B4E-E82FBFCA2E84}", ATaskNode, WorkpieceResult.InvalidParameter);
+					"{B1E8EBFB-3A96-45AD-8B4E-E82FBFCA2E84}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation);
 			}
 
 			TRangeRegression<RangeDefinition> rangeRegression = ARangeRegressions.Find(item => item.Definition.Type == RangeSpecific.Main);
@@ -32,7 +32,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 				// <evaluation_main_range> is not available
 				return DOMDatastore.SetErrorInfo(kChartOverrunNode, APointObject,
 					"invalid evaluation_main_range",
-					"{833E0785-E1BA-4890-B26C-1F88C75107FE}", ATaskNode, WorkpieceResult.InvalidParameter);
+					"{833E0785-E1BA-4890-B26C-1F88C75107FE}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation);
 			}
 
 			double kchartOverrun = AKChart.CalculateOverrun(ARangeRegressions.Points, AShift);
@@ -238,7 +238,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 				TryConvertToIntersectionMode(TIntersectionMode.VDI_2607_MaxMin,
 				str_fitMode =>
 				{
-					result = WorkpieceResult.InvalidParameter;
+					result = WorkpieceResult.InvalidEvaluationInformation;
 					AWorkpiece.Logger?.Error("invalid intersection mode  : \'" + str_fitMode + "\' {7B06CBFF-530E-4A4C-A60E-B04F222D0348}");
 				});
 
@@ -246,7 +246,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 			string sPath = DOMDatastore.GetParameter(DOMDatastore.GetOptionNode(ATaskNode, "source"), "path", "*");
 
 			int levelCount = AWorkpiece.Nominals.Zz.RoundUp();
-			if (levelCount < 0) return WorkpieceResult.ParameterNotSet;
+			if (levelCount < 0) return WorkpieceResult.InvalidEvaluationInformation;
 
 			bool signInverted = DOMDatastore.GetOption(ATaskNode, "sign_inverse", false);
 

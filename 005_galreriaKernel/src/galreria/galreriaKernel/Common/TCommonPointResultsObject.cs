@@ -24,7 +24,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
                 this._Points[LIndex].XYZ = ATransformation.Transform(this._Points[LIndex].XYZ);
                 this._Points[LIndex].TransformedXYZ = new TVector3D(this._Points[LIndex].XYZ);
             }
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
     }
 }

@@ -20,14 +20,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 			this.TipRadius = ABasicdataNode.GetValue("tip_diameter", double.NaN) / 2.0;
 			if (double.IsNaN(this.TipRadius) || this.TipRadius <= 0.0)
 			{
-				return DOMDatastore.SetErrorInfo(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, "invalid nominal_data (tip_diameter)", "{BC4EEAFC-187A-464A-8A81-B083C6F7B208}", WorkpieceResult.FATAL_ERROR);
+				return DOMDatastore.SetErrorInfo(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, "invalid nominal_data (tip_diameter)", "{BC4EEAFC-187A-464A-8A81-B083C6F7B208}", WorkpieceResult.GeneralError);
 			}
 			this.RootRadius = ABasicdataNode.GetValue("root_diameter", double.NaN) / 2.0;
 			if (double.IsNaN(this.RootRadius) || this.RootRadius <= 0.0)
 			{
-				return DOMDatastore.SetErrorInfo(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, "invalid nominal_data(root_diameter)", "{BD3E4552-0F13-4F07-BEBF-1C81B8B15318}", WorkpieceResult.FATAL_ERROR);
+				return DOMDatastore.SetErrorInfo(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, "invalid nominal_data(root_diameter)", "{BD3E4552-0F13-4F07-BEBF-1C81B8B15318}", WorkpieceResult.GeneralError);
 			}
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 		public bool IsInFlankRange(double ARadius)

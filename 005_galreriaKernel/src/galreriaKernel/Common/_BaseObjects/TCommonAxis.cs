@@ -43,7 +43,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         /// <returns></returns>
         protected override WorkpieceResult DoBasicEvaluation(EvaluationStage AEvaluationStage)
         {
-            return WorkpieceResult.Ok;
+            return WorkpieceResult.NoError;
         }
 
         /// <summary>

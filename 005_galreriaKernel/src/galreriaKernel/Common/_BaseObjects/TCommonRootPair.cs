@@ -41,7 +41,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
             {
                 if (!o.EvaluationStatus.HasFlag(EvaluationSteps.PointListRead))
                 {
-                    _ = o.DoEvaluation(EvaluationStage.PointListRead, ref steps);
+                    _ = o.DoEvaluation(EvaluationStage.Init, out steps);
                 }
             }
 
@@ -49,7 +49,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
             {
                 if (!o.EvaluationStatus.HasFlag(EvaluationSteps.PointListRead))
                 {
-                    _ = o.DoEvaluation(EvaluationStage.PointListRead, ref steps);
+                    _ = o.DoEvaluation(EvaluationStage.Init, out steps);
                 }
             }
 
@@ -307,7 +307,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         /// <returns></returns>
         protected override WorkpieceResult DoBasicEvaluation(EvaluationStage AEvaluationStage)
         {
-            return WorkpieceResult.Ok;
+            return WorkpieceResult.NoError;
         }
     }
 }

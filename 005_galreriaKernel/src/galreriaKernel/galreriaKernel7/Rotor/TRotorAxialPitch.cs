@@ -50,7 +50,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
           Height = rotorPitchResults[i].Height,
         };
       }
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
     
     protected override WorkpieceResult DoAdditionalEvaluations()
@@ -58,7 +58,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
       foreach (IXMLDOMNode CalcPitch in EvaluationNode.GetNodes("tasks/task[@type='calculate pitch']").WhereIsEnabled())
         GalreriaPitch.DoCalculate_Pitch(Workpiece, this, Nominals, PitchFitResults, 0.5 * Nominals.Dm, Nominals.HelixAngle, CalcPitch, TDeviationDirection.BothFlanks);
 
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     public double GetPitchPlaneParameter()

@@ -24,7 +24,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
     protected override WorkpieceResult DoSortPoints()
     {
       _Points.SortPoints(ElementMode.Lead, Charakteristic);
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     protected override void DoSetBogen()
@@ -48,18 +48,18 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
       
       TLeadRangeDefinition DefinitionOfSpecificRange = RangeDefinitions.Find(item => item.Type == RangeSpecific.ASTMMainRange);
       if (DefinitionOfSpecificRange == null)
-        return ResultsNode.SetErrorInfo(Workpiece?.Logger, "missing evaluation_main_range", "{DBD31C03-20D4-464A-90B7-F0D3B446BA25}", WorkpieceResult.ErrorStop);
+        return ResultsNode.SetErrorInfo(Workpiece?.Logger, "missing evaluation_main_range", "{DBD31C03-20D4-464A-90B7-F0D3B446BA25}", WorkpieceResult.EvaluationError);
 
       ARadius = new TInterval(Nominals.RootRadius, Nominals.TipRadius);
       ARadius.Spread(ARadius.Length / 2);
       if (ARadius.Length <= 0.0000000000001)
-        return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_main_range", "{70EB22B9-D3E0-4166-936F-2A1E3585FD46}", WorkpieceResult.ErrorStop);
+        return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_main_range", "{70EB22B9-D3E0-4166-936F-2A1E3585FD46}", WorkpieceResult.EvaluationError);
 
       AMainHeight = new TInterval(DefinitionOfSpecificRange.Z.Start, DefinitionOfSpecificRange.Z.End);
       if (AMainHeight.Length <= 0.0000000000001)
-        return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_main_range", "{451C9E95-0405-4305-A154-FDA8C4DED0FC}", WorkpieceResult.ErrorStop);
+        return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_main_range", "{451C9E95-0405-4305-A154-FDA8C4DED0FC}", WorkpieceResult.EvaluationError);
 
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     public IObjectNX CopyObject()

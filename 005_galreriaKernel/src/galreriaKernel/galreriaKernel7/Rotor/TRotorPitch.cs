@@ -72,7 +72,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
         };
       }
 
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     protected override WorkpieceResult DoAdditionalEvaluations()
@@ -80,7 +80,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
       foreach (IXMLDOMNode CalcPitch in EvaluationNode.GetNodes("tasks/task[@type='calculate pitch']").WhereIsEnabled())
         GalreriaPitch.DoCalculate_Pitch(Workpiece, this, Nominals, PitchFitResults, 0.5 * Nominals.Dm, Nominals.HelixAngle, CalcPitch, TDeviationDirection.LeftFlank);
 
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     public double GetPitchAngleAtRadius(int AToothIndex, double ARadius, double AZ00)

@@ -69,14 +69,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
       TProfileRangeDefinition DefinitionOfSpecificRange = RangeDefinitions.Find(item => item.Type == RangeSpecific.ASTMMainRange);
       if (DefinitionOfSpecificRange == null)
-        return ResultsNode.SetErrorInfo(Workpiece?.Logger, "missing evaluation_main_range", "{885CE484-06B6-48AA-A62A-CD194041AD65}", WorkpieceResult.ErrorStop);
+        return ResultsNode.SetErrorInfo(Workpiece?.Logger, "missing evaluation_main_range", "{885CE484-06B6-48AA-A62A-CD194041AD65}", WorkpieceResult.EvaluationError);
 
       ARadius = new TInterval(DefinitionOfSpecificRange.D.Start / 2.0d, DefinitionOfSpecificRange.D.End / 2.0d);
       if (ARadius.IsNaN || ARadius.Length <= 0.0001)
-        return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_main_range", "{D5832494-65AF-449C-8649-25D5E30E2792}", WorkpieceResult.ErrorStop);
+        return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_main_range", "{D5832494-65AF-449C-8649-25D5E30E2792}", WorkpieceResult.EvaluationError);
 
       AMainHeight = TInterval.Infinity;
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     protected override void DoSetBogen() 

@@ -167,7 +167,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
                 return RC;
 
-            return 0; //WorkpieceResult.wrWPOK;
+            return 0; //WorkpieceResult.NoError;
         }
 
         /// <summary>

@@ -64,7 +64,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             }
 
             var OptionsNode = EvaluationNode.GetNode("options");
-            DeviationDirection = OptionsNode.GetOption("deviation_direction", "transverse").TryConvertToDeviationDirection(TDeviationDirection.dd_transverse, item =>
+            DeviationDirection = OptionsNode.GetOption("deviation_direction", "transverse").TryConvertToDeviationDirection(TDeviationDirection.Transverse, item =>
                                                                                                                                     Workpiece.Logger?.Warn("invalid value: '" + item + "' for options.option.deviation_direction. fallback to: 'transverse'"));
 
             if (OptionsNode.GetOption("correction", "") == "to equidistant points")
@@ -201,7 +201,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             ResultsNode.SetValue("offset", FitResult.Offset);
             Nominals.Offset = FitResult.Offset;
 
-            return 0; //WorkpieceResult.wrWPOK;
+            return 0; //WorkpieceResult.NoError;
         }
 
         /// <summary>
@@ -211,7 +211,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
         protected virtual WorkpieceResult DoSortPoints()
         {
             _Points.SortPoints(ElementMode.Spline, Charakteristic);
-            return WorkpieceResult.wrWPOK;
+            return WorkpieceResult.NoError;
         }
 
         /// special functionality:

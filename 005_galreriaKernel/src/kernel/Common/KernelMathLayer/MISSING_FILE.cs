@@ -68,7 +68,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 			IList<IXMLDOMNode> pointNodes = DOMDocumentExtension.GetNodes(AShapeNode, "point");
 			if (pointNodes.Count<IXMLDOMNode>() == 0)
 			{
-				return new TErrorInfo("Keine Nominalpunkte vorgegeben", "{E98FCD98-4C98-4F6A-BF08-890484005960}", WorkpieceResult.InputError);
+				return new TErrorInfo("Keine Nominalpunkte vorgegeben", "{E98FCD98-4C98-4F6A-BF08-890484005960}", WorkpieceResult.InvalidEvaluationInformation);
 			}
 			if (!double.IsNaN(DOMDocumentExtension.GetAttributeValue(pointNodes[0], "r", double.NaN)))
 			{
@@ -82,13 +82,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 			{
 				if (double.IsNaN(DOMDocumentExtension.GetAttributeValue(pointNodes[0], "u", double.NaN)))
 				{
-					return new TErrorInfo("Keine Definitionsebene vorgegeben", "{227FC97D-B4F7-44D5-8EFF-EFB3DB0B86F3}", WorkpieceResult.InputError);
+					return new TErrorInfo("Keine Definitionsebene vorgegeben", "{227FC97D-B4F7-44D5-8EFF-EFB3DB0B86F3}", WorkpieceResult.InvalidEvaluationInformation);
 				}
 				this.DefinitionPlane = RotordefinitionPlane.U;
 			}
 			if (this.DefinitionPlane == RotordefinitionPlane.Leitlinie && this._Nominals.HelixDirection == THelixDirection.zero)
 			{
-				return new TErrorInfo("Falsche axiale Definitionsebene für geraden Rotor vorgegeben", "{A8AC67C6-89FE-47A7-BDB1-96DF26AB12A5}", WorkpieceResult.InputError);
+				return new TErrorInfo("Falsche axiale Definitionsebene für geraden Rotor vorgegeben", "{A8AC67C6-89FE-47A7-BDB1-96DF26AB12A5}", WorkpieceResult.InvalidEvaluationInformation);
 			}
 			string toleranceDirection = DOMDocumentExtension.GetAttributeValue(DOMDocumentExtension.GetParentNode(AShapeNode), "tolerance_direction", "", null);
 			this.ToleranceDirection = DeviationDirectionExtension.TryConvertToDeviationDirection(toleranceDirection, this.DefinitionPlane.Convert2DeviationDirection(), null);
@@ -117,7 +117,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 			}
 			if (points.Count < 2)
 			{
-				return new TErrorInfo("zu wenig Nominalpunkte", "{A8AC67C6-89FE-47A7-BDB1-96DF26AB12A5}", WorkpieceResult.InputError);
+				return new TErrorInfo("zu wenig Nominalpunkte", "{A8AC67C6-89FE-47A7-BDB1-96DF26AB12A5}", WorkpieceResult.InvalidEvaluationInformation);
 			}
 			this.Points = points.ToArray();
 			this.MarkedPoints = markedPoints.ToArray();
@@ -155,7 +155,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 			this.SplineMaxStep = 0.0;
 			if (APoints.Count<TNominalShapePoint>() < 2)
 			{
-				return new TErrorInfo("Nicht genug Nominalpunkte in Array", "{E2265676-148D-4BB8-9EA6-F389E3DF6EF1}", WorkpieceResult.InputError);
+				return new TErrorInfo("Nicht genug Nominalpunkte in Array", "{E2265676-148D-4BB8-9EA6-F389E3DF6EF1}", WorkpieceResult.InvalidEvaluationInformation);
 			}
 			if (this.DefinitionPlane == RotordefinitionPlane.Winkel)
 			{
@@ -353,7 +353,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 			}
 			if (!this._Spline.ParameterZero(this.ExtensionLength))
 			{
-				return new TErrorInfo("Spline parameter wrong", "{98FB9971-98ED-4FFF-9275-5C3F0B4D3CFC}", WorkpieceResult.Error);
+				return new TErrorInfo("Spline parameter wrong", "{98FB9971-98ED-4FFF-9275-5C3F0B4D3CFC}", WorkpieceResult.EvaluationError);
 			}
 			if (this.DefinitionPlane == RotordefinitionPlane.Angle)
 			{

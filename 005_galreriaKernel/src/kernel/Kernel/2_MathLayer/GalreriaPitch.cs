@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using MSXML2;
 using Zenlelio.DortaRa.InvoluteNX.Common;
-using Zenlelio.DortaRa.InvoluteNX.Common.Kernel.Gear;
-using Zenlelio.DortaRa.InvoluteNX.Common.Matrix;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.Common;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.Gear;
 
@@ -64,7 +62,7 @@ public static class GalreriaPitch
         );
         if (lError != null) return lError.WorkpieceResult;
 
-        if (APointObject.FlankDirection == TFlankDirection.left) lIndex = lz;
+        if (APointObject.FlankDirection == TFlankDirection.Left) lIndex = lz;
         if (AFlankNominals.BaseNominals.TeethCountingDirection == TRotationDirection.ccw) lIndex = (lIndex + 1) % NumEntries;
         loa[lIndex] = lfpe;
       }
@@ -76,9 +74,9 @@ public static class GalreriaPitch
         lNode2.SetAttributeValue("value", Math.Max(Math.Abs(loa[index1]), Math.Abs(loa[index])));
         lNode3.DoStoreVectorND(loa, double.NaN, index, index1);
       }
-      else return DOMDatastore.SetErrorInfo(new IXMLDOMNode[] { lNode2, lNode3 }, APointObject, "failed calculation", "{09EFC095-1C4A-425E-B048-04B5CBB1B992}", ATaskNode, WorkpieceResult.CALCULATION);
+      else return DOMDatastore.SetErrorInfo(new IXMLDOMNode[] { lNode2, lNode3 }, APointObject, "failed calculation", "{09EFC095-1C4A-425E-B048-04B5CBB1B992}", ATaskNode, WorkpieceResult.EvaluationError);
     }
-    return WorkpieceResult.SUCCESS;
+    return WorkpieceResult.NoError;
   }
 
   public static WorkpieceResult DoCalculate_Pitch(
@@ -89,7 +87,7 @@ public static class GalreriaPitch
     double AR0,
     double ABeta0n,
     IXMLDOMNode ATaskNode,
-    TDeviationDirection ADefaultDeviationDirection = TDeviationDirection.Transverse_Angular
+    TDeviationDirection ADefaultDeviationDirection = TDeviationDirection.Transverse
   )
   {
     if (APitchFitResults.Count() < 1) return APointObject.ResultsNode.SetErrorInfo(AWorkpiece?.Logger, "invalid measuring data", "{2FA1AEE3-4672-4616-A656-19E97994D796}", WorkpieceResult.LOGIC);
@@ -139,7 +137,7 @@ public static class GalreriaPitch
     if (lNode3 == null && lNode9 == null && lNode22 == null)
     {
       var lNode43 = ATaskNode.GetNode("feature[@type='Fpk']");
-      if (lNode43 == null) return WorkpieceResult.SUCCESS;
+      if (lNode43 == null) return WorkpieceResult.NoError;
     }
     var lTransverse_Angular = DeviationDirectionExtension.TryConvertToDeviationDirection(DOMDatastore.GetOption(
       ATaskNode,
@@ -172,7 +170,7 @@ public static class GalreriaPitch
         break;
     }
     var lz00 = APitchFitResults.IndexOf(p => p != null && !p.PhiBase.IsNaN());
-    if (lz00 == -1) return WorkpieceResult.MISSING_MEAS_DATA;
+    if (lz00 == -1) return WorkpieceResult.NotEnoughPoints;
 
     var lPhiPRef = APitchFitResults[lz00].PhiP;
     var lTransverseAngularDeviationRef = APitchFitResults[lz00].TransverseAngularDeviation;
@@ -402,7 +400,7 @@ public static class GalreriaPitch
               lNode4.SetAttributeValue("value", fpk[index1]);
               lNode5k.DoStoreVectorND(fpk, double.NaN, index, index1);
             }
-            else DOMDatastore.SetErrorInfo(new IXMLDOMNode[] { lNode4, lNode5k }, APointObject, "failed calculation", "{0E44ECF4-0264-4B73-9531-07737963F6CA}", ATaskNode, WorkpieceResult.CALCULATION);
+            else DOMDatastore.SetErrorInfo(new IXMLDOMNode[] { lNode4, lNode5k }, APointObject, "failed calculation", "{0E44ECF4-0264-4B73-9531-07737963F6CA}", ATaskNode, WorkpieceResult.EvaluationError);
           }
         }
       }
@@ -418,7 +416,7 @@ public static class GalreriaPitch
       }
       else
       {
-        DOMDatastore.SetErrorInfo(new IXMLDOMNode[] { lNode3, lNode5 }, APointObject, "failed calculation", "{64D163DE-B31F-4B7F-AF37-21E70F4ACA70}", ATaskNode, WorkpieceResult.CALCULATION);
+        DOMDatastore.SetErrorInfo(new IXMLDOMNode[] { lNode3, lNode5 }, APointObject, "failed calculation", "{64D163DE-B31F-4B7F-AF37-21E70F4ACA70}", ATaskNode, WorkpieceResult.EvaluationError);
       }
     }
     if (lNode9 != null || lNode14 != null || lNode11 != null)
@@ -453,7 +451,7 @@ public static class GalreriaPitch
       }
       else
       {
-        DOMDatastore.SetErrorInfo(new IXMLDOMNode[] { lNode9, lNode14, lNode11 }, APointObject, "failed calculation", "{CED9B4C1-8F7D-44F2-BA55-74C0109AB682}", ATaskNode, WorkpieceResult.CALCULATION);
+        DOMDatastore.SetErrorInfo(new IXMLDOMNode[] { lNode9, lNode14, lNode11 }, APointObject, "failed calculation", "{CED9B4C1-8F7D-44F2-BA55-74C0109AB682}", ATaskNode, WorkpieceResult.EvaluationError);
       }
     }
     if (lNode22 != null || lNode24 != null)
@@ -495,10 +493,10 @@ public static class GalreriaPitch
       }
       else
       {
-        DOMDatastore.SetErrorInfo(new IXMLDOMNode[] { lNode22, lNode24, lNode27 }, APointObject, "failed calculation", "{54AC35E1-CA0F-490B-B344-8F071DEE0556}", ATaskNode, WorkpieceResult.CALCULATION);
+        DOMDatastore.SetErrorInfo(new IXMLDOMNode[] { lNode22, lNode24, lNode27 }, APointObject, "failed calculation", "{54AC35E1-CA0F-490B-B344-8F071DEE0556}", ATaskNode, WorkpieceResult.EvaluationError);
       }
     }
-    return WorkpieceResult.SUCCESS;
+    return WorkpieceResult.NoError;
   }
 
 }

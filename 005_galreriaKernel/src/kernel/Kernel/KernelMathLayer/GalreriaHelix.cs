@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Zenlelio.DortaRa.InvoluteNX.Common;
-using Zenlelio.DortaRa.InvoluteNX.Common.Base;
 using Zenlelio.DortaRa.InvoluteNX.Common.Kernel;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.Common;
-using Zenlelio.DortaRa.InvoluteNX.Kernel.Measurement;
-using Zenlelio.DortaRa.InvoluteNX.Kernel.Statistics;
 using static Zenlelio.DortaRa.InvoluteNX.Common.DOMDatastore;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer

@@ -37,7 +37,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 
         /// <summary>Performs the evaluation initialization.</summary>
         /// <returns>
-        ///   <c>WorkpieceResult.OK</c> if successful, or a specific <see cref="T:Zenlelio.DortaRa.InvoluteNX.Common.WorkpieceResult" />
+        ///   <c>WorkpieceResult.NoError</c> if successful, or a specific <see cref="T:Zenlelio.DortaRa.InvoluteNX.Common.WorkpieceResult" />
         ///   otherwise.
         /// </returns>
         protected override WorkpieceResult DoInitEvaluation()
@@ -57,13 +57,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
             if ((ResultCode = DoInit_ReadEvaluationInfo()).IsNotOK())
                 return ResultCode;
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         /// <summary>Performs the object-specific point copying.</summary>
         /// <param name="ATransformation">intended point transformation</param>
         /// <returns>
-        ///   <c>WorkpieceResult.OK</c> if successful, or a specific <see cref="T:Zenlelio.DortaRa.InvoluteNX.Common.WorkpieceResult" />
+        ///   <c>WorkpieceResult.NoError</c> if successful, or a specific <see cref="T:Zenlelio.DortaRa.InvoluteNX.Common.WorkpieceResult" />
         ///   otherwise.
         /// </returns>
         protected override WorkpieceResult DoCopyPoints(ITransformation ATransformation)
@@ -82,7 +82,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
                     _Points[i] = new TLinearSplinePointResult(_PreEvaluatedPointResults[i]);
                 }
 
-                return WorkpieceResult.OK;
+                return WorkpieceResult.NoError;
             }
 
             _Points = new TLinearSplinePointResult[MeasuringPoints.Count];
@@ -94,13 +94,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
                 _Points[i].TransformedXYZ = new TVector3D(_Points[i].XYZ);
             }
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
         
         /// <summary>Resets the evaluation results.</summary>
         /// <param name="AResetEvaluation">kind of reset evaluation</param>
         /// <returns>
-        ///   <c>WorkpieceResult.OK</c> if successful, or a specific <see cref="T:Zenlelio.DortaRa.InvoluteNX.Common.WorkpieceResult" />
+        ///   <c>WorkpieceResult.NoError</c> if successful, or a specific <see cref="T:Zenlelio.DortaRa.InvoluteNX.Common.WorkpieceResult" />
         ///   otherwise.
         /// </returns>
         public override WorkpieceResult DoResetEvaluation(ResetEvaluation AResetEvaluation)
@@ -116,7 +116,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
                 PointTransformationStatus = PointTransformationSteps.None;
             }
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         /// <summary>Stores points from internal storage to the results node.</summary>

@@ -48,7 +48,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
         /// Performs the instance initialization based on information stored in the internal evaluation node.
         /// </summary>
         /// <returns>
-        /// <c>WorkpieceResult.OK</c> if successful, or a specific <see cref="T:Zenlelio.DortaRa.InvoluteNX.Common.WorkpieceResult" /> otherwise.
+        /// <c>WorkpieceResult.NoError</c> if successful, or a specific <see cref="T:Zenlelio.DortaRa.InvoluteNX.Common.WorkpieceResult" /> otherwise.
         /// </returns>
         protected override WorkpieceResult DoInit_ReadEvaluationInfo()
         {
@@ -68,7 +68,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
         /// <summary>Performs the evaluation preparation.</summary>
         /// <param name="AEvaluationStage">the intended calculation stage</param>
         /// <returns>
-        ///   <c>WorkpieceResult.OK</c> if successful, or a specific <see cref="T:Zenlelio.DortaRa.InvoluteNX.Common.WorkpieceResult" />
+        ///   <c>WorkpieceResult.NoError</c> if successful, or a specific <see cref="T:Zenlelio.DortaRa.InvoluteNX.Common.WorkpieceResult" />
         ///   otherwise.
         /// </returns>
         protected override WorkpieceResult DoPrepareEvaluation(EvaluationStage AEvaluationStage)
@@ -80,7 +80,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 
             DoStoreAveragePosition();
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         /// <summary>
@@ -107,7 +107,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
         /// <param name="ARadius">The range object to be used for form evaluations.</param>
         /// <param name="AMainHeight">The range object to be used for evaluations.</param>
         /// <returns>
-        ///   <c>WorkpieceResult.OK</c> if successful, or a specific <see cref="T:Zenlelio.DortaRa.InvoluteNX.Common.WorkpieceResult" />
+        ///   <c>WorkpieceResult.NoError</c> if successful, or a specific <see cref="T:Zenlelio.DortaRa.InvoluteNX.Common.WorkpieceResult" />
         ///   otherwise.
         /// </returns>
         protected override WorkpieceResult DoGetActiveTestRange(out TInterval ARadius, out TInterval AMainHeight)
@@ -132,7 +132,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
             if (AMainHeight.Length <= 1E-13)
                 return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_main_range", "{D737FCA6-9F4B-4147-878C-F8EAFA722094}");
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         /// <summary>Performs copy operation and creates a new instance of this object.</summary>

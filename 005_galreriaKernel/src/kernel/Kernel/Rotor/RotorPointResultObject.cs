@@ -31,7 +31,7 @@ public abstract class TRotorPointResultObject : TCommonRootPointResultsObject<TR
                 _Points[i] = new TRotorPointResult(_PreEvaluatedPointResults[i]);
             }
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         _Points = new TRotorPointResult[MeasuringPoints.Count];
@@ -43,7 +43,7 @@ public abstract class TRotorPointResultObject : TCommonRootPointResultsObject<TR
             _Points[i].TransformedXYZ = new TVector3D(_Points[i].XYZ);
         }
 
-        return WorkpieceResult.OK;
+        return WorkpieceResult.NoError;
     }
 
     public override WorkpieceResult DoResetEvaluation(ResetEvaluation AResetEvaluation)
@@ -60,7 +60,7 @@ public abstract class TRotorPointResultObject : TCommonRootPointResultsObject<TR
             PointTransformationStatus = PointTransformationSteps.None;
         }
 
-        return WorkpieceResult.OK;
+        return WorkpieceResult.NoError;
     }
 
     protected override void DoStorePoints(bool AStoreAllPoints)

@@ -32,7 +32,7 @@ public class TRotorTransverseSegment : TRotorTransverseSection, IMeasuringPoints
     protected override WorkpieceResult DoBasicEvaluation(EvaluationStage AEvaluationStage)
     {
         var result = base.DoBasicEvaluation(AEvaluationStage);
-        if (result != WorkpieceResult.OK)
+        if (result != WorkpieceResult.NoError)
         {
             return result;
         }
@@ -113,7 +113,7 @@ public class TRotorTransverseSegment : TRotorTransverseSection, IMeasuringPoints
             DoCalculateRadialOffset(this, ltask);
         }
 
-        return WorkpieceResult.OK;
+        return WorkpieceResult.NoError;
     }
 
     private WorkpieceResult DoCalculateRadialOffset(TRotorSection APointObject, IXMLDOMNode ATaskNode)
@@ -123,7 +123,7 @@ public class TRotorTransverseSegment : TRotorTransverseSection, IMeasuringPoints
 
         if (fxNode == null && rhoNode == null)
         {
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         var lDiameter = ATaskNode.GetOption("boundary_diameter", double.NaN);
@@ -210,7 +210,7 @@ public class TRotorTransverseSegment : TRotorTransverseSection, IMeasuringPoints
             rhoNode.SetAttributeValue("value", lOffsetAngle);
         }
 
-        return WorkpieceResult.OK;
+        return WorkpieceResult.NoError;
     }
 
     public IObjectNX CopyObject()

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer;
-using Zenlelio.DortaRa.InvoluteNX.Kernel.NominalInterface;
 using Zenlelio.DortaRa.InvoluteNX.Common;
 using Zenlelio.DortaRa.InvoluteNX.Common.Kernel;
 
@@ -51,7 +50,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             {
                 if (Math.Abs(Shift) > Points.Count() / 4)
                 {
-                    return new TErrorInfo("Rotorshape cannot be aligned to teeth or gap mode", "{A779910F-9CB9-4CD2-BFCA-0D48292B9FE7}", WorkpieceResult.IN16_WorkpieceMissing);
+                    return new TErrorInfo("Rotorshape cannot be aligned to teeth or gap mode", "{A779910F-9CB9-4CD2-BFCA-0D48292B9FE7}", WorkpieceResult.ObjectNotFound);
                 }
                 Shift = 0;
             }
@@ -467,7 +466,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             {
                 case RotordefinitionPlane.Axial:
                     if (double.IsNaN(RotorBaseNominals.Mx) || double.IsNaN(RotorBaseNominals.Zz))
-                        return (new TErrorInfo("Kein Axialmodell möglich", "{ECE7AD7D-F1FA-49A5-A9CF-31A8A08EAB5C}", WorkpieceResult.IN16_WorkpieceMissing));
+                        return (new TErrorInfo("Kein Axialmodell möglich", "{ECE7AD7D-F1FA-49A5-A9CF-31A8A08EAB5C}", WorkpieceResult.ObjectNotFound));
                     double dZ = CommonMath.RoundToSignificantDigits(Math.PI * RotorBaseNominals.Mx, 12);
 
                     if (_Direction == TDefinitionDirection.Negative)
@@ -543,7 +542,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 case RotordefinitionPlane.Transversal: // drehung von p1 in richtung p2          
                     {
                         if (double.IsNaN(_Nominals.Zz))
-                            return (new TErrorInfo("Zähnezahl fehlt", "{9F6633C1-2C2D-46AB-AD53-2CDEC1E8282D}", WorkpieceResult.IN16_WorkpieceMissing));
+                            return (new TErrorInfo("Zähnezahl fehlt", "{9F6633C1-2C2D-46AB-AD53-2CDEC1E8282D}", WorkpieceResult.ObjectNotFound));
 
                         double dPhi = 2 * Math.PI / _Nominals.Zz;
                         if (_Direction == TDefinitionDirection.CW)

@@ -60,12 +60,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
             {
                 MaxAngleStep = Math.PI / 2 / (4* Nominals.Zz);
             }
-            return WorkpieceResult.Ok;
+            return WorkpieceResult.NoError;
         }
 
         protected override WorkpieceResult DoBasicEvaluation(EvaluationStage AEvaluationStage)
         {
-            return WorkpieceResult.Ok;
+            return WorkpieceResult.NoError;
         }
 
         protected void DoStoreSourceInfo(TInterval referenceRange)
@@ -174,7 +174,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 
             for (int i = 0; i < _SourceObjects.Count(); i++)
             {
-                _SourceObjects[i].DoEvaluation(EvaluationStage.JoinupDatapoints, ref evalSteps);
+                _SourceObjects[i].DoEvaluation(EvaluationStage.JoinupDatapoints, out evalSteps);
 
                 if (SimulatedCountingIndex[i] >= 0)//source flanks with variation 
                 {
@@ -185,7 +185,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 
                     if (result < 0)
                     {
-                        DOMDatastore.SetErrorInfo(ResultsNode, Workpiece?.Logger, "invalid measuring data", "{5B0CEAC6-6646-449D-992F-3ACD6EE80E67}", WorkpieceResult.Error);
+                        DOMDatastore.SetErrorInfo(ResultsNode, Workpiece?.Logger, "invalid measuring data", "{5B0CEAC6-6646-449D-992F-3ACD6EE80E67}", WorkpieceResult.EvaluationError);
                     }
 
                     if (scanMaxAngleStep > maxAngleStep)
@@ -210,7 +210,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 //has test feature flank features that cannot be calculated
                 if (Valid && DOMDocumentExtension.WhereIsEnabled(EvaluationNode.GetNodes("tasks/task[@type='calculate single_flank_composite_test']")).Count() > 0)
                 {
-                    DOMDatastore.SetErrorInfo(ResultsNode, Workpiece?.Logger, "Single flank composite with gaps not suitable for feature calculation", "{5B0CEAC6-6646-449D-992F-3ACD6EE80E67}", WorkpieceResult.Error);
+                    DOMDatastore.SetErrorInfo(ResultsNode, Workpiece?.Logger, "Single flank composite with gaps not suitable for feature calculation", "{5B0CEAC6-6646-449D-992F-3ACD6EE80E67}", WorkpieceResult.EvaluationError);
                 }
                 else
                 {
@@ -225,7 +225,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
             Mean = CompositeDeviations.MarkGapsFillWeights(1.5 * MaxAngleStep, TInterval.NaN, false, false);
 
             if (CommonMath.IsNaN(Mean))
-                return WorkpieceResult.Error;
+                return WorkpieceResult.EvaluationError;
 
             //move deviation to mean value
             for (int i = 0; i < _SourceObjects.Count(); i++)
@@ -310,7 +310,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
             if (!String.IsNullOrEmpty(mka_data_name))
                 ResultsNode.SetAttributeValue("mka_data", mka_data_name);
 
-            return WorkpieceResult.Ok;
+            return WorkpieceResult.NoError;
         }
 
         private WorkpieceResult DoCalculate_SingleFlankCompositeTest(IXMLDOMNode ATaskNode)
@@ -334,7 +334,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
             IXMLDOMNode fkfmnode = DOMDatastore.CreateResultFeatureNode(ATaskNode, ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "fk"));
 
             if (fifianode == null && fianode == null && flmnodes == null && fkfmnode == null)
-                return WorkpieceResult.Ok;
+                return WorkpieceResult.NoError;
 
             bool filter = false;
             //default closed interval in th order of 10% rollangle
@@ -386,7 +386,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 GetFlankExtrema(out List<Tuple<int, double>> min_fi_values, out List<Tuple<int, double>> max_fi_values);
                 if (min_fi_values.Count != Nominals.Zz || max_fi_values.Count != Nominals.Zz)
                 {
-                    DOMDatastore.SetErrorInfo(fianode, Workpiece.Logger, "failed calculation", "{07167A1E-97A9-4228-9A0B-94C861DF05F9}", WorkpieceResult.Error);
+                    DOMDatastore.SetErrorInfo(fianode, Workpiece.Logger, "failed calculation", "{07167A1E-97A9-4228-9A0B-94C861DF05F9}", WorkpieceResult.EvaluationError);
                 }
                 min_fi_values.SortAscending(item => item.Item1);
                 max_fi_values.SortAscending(item => item.Item1);
@@ -411,7 +411,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 GetFlankExtrema(out List<Tuple<int, double>> min_fi_values, out List<Tuple<int, double>> max_fi_values, true);
                 if (min_fi_values.Count != Nominals.Zz || max_fi_values.Count != Nominals.Zz)
                 {
-                    DOMDatastore.SetErrorInfo(fismnodes, Workpiece.Logger, "failed calculation", "{C8897D1E-8D95-4CFF-B18D-191A57DABD14}", WorkpieceResult.Error);
+                    DOMDatastore.SetErrorInfo(fismnodes, Workpiece.Logger, "failed calculation", "{C8897D1E-8D95-4CFF-B18D-191A57DABD14}", WorkpieceResult.EvaluationError);
                 }
                 min_fi_values.SortAscending(item => item.Item1);
                 max_fi_values.SortAscending(item => item.Item1);
@@ -437,7 +437,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                     fifianode.SetAttributeValue("value", fi_max - fi_min, false);
                 else
                 {
-                    DOMDatastore.SetErrorInfo(new IXMLDOMNode[] { fifianode }, this, "failed calculation","{D4706EFC-EA8A-4071-94A3-0349A6B522A5}", ATaskNode, WorkpieceResult.Error);
+                    DOMDatastore.SetErrorInfo(new IXMLDOMNode[] { fifianode }, this, "failed calculation","{D4706EFC-EA8A-4071-94A3-0349A6B522A5}", ATaskNode, WorkpieceResult.EvaluationError);
                 }
             }
 
@@ -447,7 +447,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                     fkfmnode.SetAttributeValue("value", fl_max - fl_min, false);
                 else
                 {
-                    DOMDatastore.SetErrorInfo(new IXMLDOMNode[] { fkfmnode }, this, "failed calculation", "{BCE4E147-9376-4C4C-B2F7-67EA6EA1A483}", ATaskNode, WorkpieceResult.Error);
+                    DOMDatastore.SetErrorInfo(new IXMLDOMNode[] { fkfmnode }, this, "failed calculation", "{BCE4E147-9376-4C4C-B2F7-67EA6EA1A483}", ATaskNode, WorkpieceResult.EvaluationError);
                 }
             }
 
@@ -457,7 +457,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                     flmnodes.SetAttributeValue("value", fis_max - fis_min, false);
                 else
                 {
-                    DOMDatastore.SetErrorInfo(new IXMLDOMNode[] { flmnodes }, this, "failed calculation", "{12C7EF63-8D4C-4584-B2B8-3098E91CD859}", ATaskNode, WorkpieceResult.Error);
+                    DOMDatastore.SetErrorInfo(new IXMLDOMNode[] { flmnodes }, this, "failed calculation", "{12C7EF63-8D4C-4584-B2B8-3098E91CD859}", ATaskNode, WorkpieceResult.EvaluationError);
                 }
             }
 
@@ -495,7 +495,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                         measurement.SetAttributeValue("characteristic", "maximum");
                 }
             }
-            return WorkpieceResult.Ok;
+            return WorkpieceResult.NoError;
         }
 
         private WorkpieceResult DoCalculate_Waviness(IXMLDOMNode ATaskNode,out TInterval refrange)
@@ -507,7 +507,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
             DOMDatastore.CreateResultFeatureNode(ATaskNode, ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "waviness"), ref sfcmnodes, ref featureseval);
             if (sfcmnodes == null)
             {
-                return WorkpieceResult.Ok;
+                return WorkpieceResult.NoError;
             }
 
             TWavinessOptions options =
@@ -607,7 +607,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                        int result = WavinessMath.AddPointDeviations(WavinessDeviations, null,_SourceObjects[sfcFlankIndices[i]], Nominals, options.wavinessEliminationOptions, actualReferenceAngle, FlankNominals.Rb, out scanMaxAngleStep, i, i);
                        if (result < 0)
                         {
-                            DOMDatastore.SetErrorInfo(ResultsNode, Workpiece?.Logger, "invalid measuring data", "{C62C87E8-5403-487F-A7FD-6249FDFF7AAE}", WorkpieceResult.Error);
+                            DOMDatastore.SetErrorInfo(ResultsNode, Workpiece?.Logger, "invalid measuring data", "{C62C87E8-5403-487F-A7FD-6249FDFF7AAE}", WorkpieceResult.EvaluationError);
                         }
                     }
                 }
@@ -646,7 +646,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
             }
     
             if (CommonMath.IsNaN(remaining_deviation_mean))
-                return WorkpieceResult.Error;
+                return WorkpieceResult.EvaluationError;
 
             //retransform
             for (int i = 0; i < _SourceObjects.Count(); i++)
@@ -709,7 +709,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                             options.wavinessEliminationOptions, startingAngle, FlankNominals.Rb, out double scanMaxAngleStep)) <0)
                         { 
 
-                            DOMDatastore.SetErrorInfo(ResultsNode, Workpiece?.Logger, "invalid measuring data", "{4B7A1841-9565-4789-B739-BE15C5089858}{5E107829-47E0-4837-B22A-AD4C71CABCE4}", WorkpieceResult.Error);
+                            DOMDatastore.SetErrorInfo(ResultsNode, Workpiece?.Logger, "invalid measuring data", "{4B7A1841-9565-4789-B739-BE15C5089858}{5E107829-47E0-4837-B22A-AD4C71CABCE4}", WorkpieceResult.EvaluationError);
                         }
                         
                         scanDeviations.SortDeviations();
@@ -735,7 +735,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
             if (orders.Count == 0)
             {
                 Workpiece?.Logger.Warn($"Waviness calculation - no valid orders found {{F221BACE-2A0A-480E-9B46-77CE73801E96}}");
-                return WorkpieceResult.Ok;
+                return WorkpieceResult.NoError;
             }
 
             IXMLDOMNode valuesnode = sfcmnodes.AddElement("values");
@@ -770,7 +770,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
             }
 
             Workpiece?.Logger.Info($"Waviness calculation - found {orders.Count} orders.");
-            return WorkpieceResult.Ok;
+            return WorkpieceResult.NoError;
         }
 
         private double CalculateCompositeInformation()

@@ -79,7 +79,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         NoChannelParameters = -15,
         NoMeasurementFile = -16,
         ObjectNotFound = 9,
+        InvalidNominalParameter = 16,
         InvalidEvaluationInformation = 32,
+        NotEnoughPoints = 64,
         NoLicence = 82,
         GeneralError = 0x0FFFFFFF,
 

@@ -1,5 +1,4 @@
 using Zenlelio.DortaRa.InvoluteNX.Common;
-using Zenlelio.DortaRa.InvoluteNX.Kernel.Misc;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 {

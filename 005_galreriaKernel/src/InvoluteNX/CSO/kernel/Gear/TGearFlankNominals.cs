@@ -2,9 +2,7 @@ using System;
 using System.Runtime.CompilerServices;
 using MSXML2;
 using Zenlelio.DortaRa.InvoluteNX.Common;
-using Zenlelio.DortaRa.InvoluteNX.Kernel.Base;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.Common;
-using Zenlelio.DortaRa.InvoluteNX.Kernel.Print;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 {
@@ -82,7 +80,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             this.PhiB0 = ABaseNominals.InternalExternal.AsInteger() * this.Direction.AsInteger() * (0.5 * ABaseNominals.TransverseToothThicknessR0 / ABaseNominals.R0 + ABaseNominals.InternalExternal.AsInteger() * InvoluteMath.Evolvence(this.Alpha0t));
             if (double.IsNaN(this.Mn))
                 return WorkpieceResult.VALUE_OUT_OF_RANGE;
-            return double.IsNaN(this.Alpha0n) || this.Alpha0n < 0.0 || this.Alpha0n > 1.2566370614359172 ? WorkpieceResult.VALUE_OUT_OF_RANGE : WorkpieceResult.OK;
+            return double.IsNaN(this.Alpha0n) || this.Alpha0n < 0.0 || this.Alpha0n > 1.2566370614359172 ? WorkpieceResult.VALUE_OUT_OF_RANGE : WorkpieceResult.NoError;
         }
 
         public virtual WorkpieceResult StoreAdditionals(IWorkpieceNX ARootWorkpiece)
@@ -104,14 +102,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 }
                 IXMLDOMNode dataNode = newDataNode;
                 if (dataNode == null)
-                    return WorkpieceResult.COMPUTATION_ERROR;
+                    return WorkpieceResult.EvaluationError;
                 dataNode.SetValue("base_diameter", this.Rb * 2.0);
                 dataNode.SetValue("pitch_diameter", this.R0 * 2.0);
                 dataNode.SetValue("operating_pitch_diameter", this.Rv * 2.0);
                 dataNode.SetValue("transverse_pressure_angle", CommonMath.RadToDeg(this.Alpha0t));
                 dataNode.SetValue("base_helix_angle", CommonMath.RadToDeg(this.Betabn));
             }
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         internal void Copy(TGearNominals AGearNominals, TFlankDirection ADirection)

@@ -179,7 +179,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             if (ff_node != null)
             {
                 if (ff_max.IsInfinityOrNaN() || ff_min.IsInfinityOrNaN())
-                    return ff_node.SetErrorInfo((TCommonRootObject)APointObject, "failed calculation", "{19F159E4-D281-4DB1-9158-C3215A19C047}", ATaskNode, WorkpieceResult.FailedCalculation);
+                    return ff_node.SetErrorInfo((TCommonRootObject)APointObject, "failed calculation", "{19F159E4-D281-4DB1-9158-C3215A19C047}", ATaskNode, WorkpieceResult.EvaluationError);
                 MSXML2.IXMLDOMElement ff = ff_node.AddElement("values");
                 ff.AddElement("value").SetAttributeValue("characteristic", "absolute").SetValue(Math.Max(Math.Abs(ff_min), Math.Abs(ff_max)));
                 ff.AddElement("value").SetAttributeValue("characteristic", "minimum").SetAttributeValue("index_min", min_index).SetValue(ff_min);
@@ -194,7 +194,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             {
                 double ff_centered = Math.Abs(ff_max - ff_min);
                 if (ff_centered.IsInfinityOrNaN())
-                    return ff_node.SetErrorInfo((TCommonRootObject)APointObject, "failed calculation", "{3FFFD00C-2203-4C6D-B99B-98556289205A}", ATaskNode, WorkpieceResult.FailedCalculation);
+                    return ff_node.SetErrorInfo((TCommonRootObject)APointObject, "failed calculation", "{3FFFD00C-2203-4C6D-B99B-98556289205A}", ATaskNode, WorkpieceResult.EvaluationError);
                 Rff_node.SetAttributeValue("value", ff_centered);
             }
             return 0;
@@ -377,7 +377,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 if(delFx.MinMaxIndex(out minE, out maxE))
                     DOMDatastore.DoStoreVectorND(delFx_val_node, (System.Collections.Generic.IList<double>)delFx, double.NaN, minE, maxE);
                 else
-                    return delFx_node.SetErrorInfo((TCommonRootObject)APointObject, "Radial allowance for transverse segment can not be calculated", "{344AC116-6EDF-47BF-96F5-0A3C20821B69}", ATaskNode, WorkpieceResult.FailedCalculation);
+                    return delFx_node.SetErrorInfo((TCommonRootObject)APointObject, "Radial allowance for transverse segment can not be calculated", "{344AC116-6EDF-47BF-96F5-0A3C20821B69}", ATaskNode, WorkpieceResult.EvaluationError);
             }
             if (delRho_val_node != null)
             {
@@ -385,7 +385,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 if (delRho.MinMaxIndex(out minE, out maxE))
                     DOMDatastore.DoStoreVectorND(delRho_val_node, (System.Collections.Generic.IList<double>)delRho, double.NaN, minE, maxE);
                 else
-                    return delRho_node.SetErrorInfo((TCommonRootObject)APointObject, "failed calculation", "{12A6DA76-DADE-43DF-84CD-3E5E11B0E9F2}", ATaskNode, WorkpieceResult.FailedCalculation);
+                    return delRho_node.SetErrorInfo((TCommonRootObject)APointObject, "failed calculation", "{12A6DA76-DADE-43DF-84CD-3E5E11B0E9F2}", ATaskNode, WorkpieceResult.EvaluationError);
             }
             return 0;
         }

@@ -28,7 +28,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       if ((WorkpieceResult = DoInit_ReadEvaluationInfo()).IsNotOK())
         return WorkpieceResult;
 
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
     //--------------------------------------------------
     protected override WorkpieceResult DoInit_ReadEvaluationInfo()
@@ -43,7 +43,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       if (this._PresetNo < 1)
         return DOMDatastore.SetErrorInfo<WorkpieceResult>(this.ResultsNode, this.Workpiece?.Logger, $"invalid counting_no: '{_PresetNo}'", "{EFA9917E-0121-4941-BFA8-41B9CE480D3F}");
 
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
     //--------------------------------------------------
     protected override WorkpieceResult DoBasicEvaluation(EvaluationStage AEvaluationStage)
@@ -55,7 +55,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       ResultsNode.SetValue("counting_no", this._PresetNo);
       ResultsNode.SetValue("phi0", CommonMath.NormalizeAngle(phi0, AUnsigned: false));
 
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
     #endregion Evaluation
 

@@ -24,13 +24,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
     //====================================================================================================
     public override WorkpieceResult DoEvaluation(EvaluationStage AEvaluationStatus, out EvaluationSteps AStepsDone)
     {
-      EvaluationSteps EvaluationStepsLeft = (EvaluationSteps)EvaluationSteps.No;
-      EvaluationSteps EvaluationStepsRight = (EvaluationSteps)EvaluationSteps.No;
+      EvaluationSteps EvaluationStepsLeft = (EvaluationSteps)EvaluationSteps.None;
+      EvaluationSteps EvaluationStepsRight = (EvaluationSteps)EvaluationSteps.None;
 
-      Pitch.Right?.DoEvaluation(AEvaluationStatus, ref EvaluationStepsRight);
-      Pitch.Left?.DoEvaluation(AEvaluationStatus, ref EvaluationStepsLeft);
+      Pitch.Right?.DoEvaluation(AEvaluationStatus, out EvaluationStepsRight);
+      Pitch.Left?.DoEvaluation(AEvaluationStatus, out EvaluationStepsLeft);
 
-      if ((EvaluationStepsLeft | EvaluationStepsRight) != EvaluationSteps.No)
+      if ((EvaluationStepsLeft | EvaluationStepsRight) != EvaluationSteps.None)
         DoResetEvaluation(ResetEvaluation.Results);
 
       return base.DoEvaluation(AEvaluationStatus, out AStepsDone);
@@ -46,7 +46,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       if ((WorkpieceResult = base.DoInit_DetermineEvaluationInfo()).IsNotOK())
         return WorkpieceResult;
 
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
     //--------------------------------------------------
     protected override WorkpieceResult DoPrepareEvaluation(EvaluationStage AEvaluationStage)
@@ -65,7 +65,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       if (Pitch.Right != null && Pitch.Right.FlankDirection != TFlankDirection.Right)
         return DOMDatastore.SetErrorInfo<WorkpieceResult>(this.ResultsNode, this.Workpiece?.Logger, $"invalid pair", "{DFE44887-D014-4D11-BF75-7B11199F6009}");
 
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
     //--------------------------------------------------
     protected override WorkpieceResult DoAdditionalEvaluations()
@@ -79,7 +79,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       else
       {
         if (Pitch.Left == null || Pitch.Right == null)
-          return WorkpieceResult.OK;
+          return WorkpieceResult.NoError;
 
         // tooth thickness
         foreach (IXMLDOMNode TaskNode in this.EvaluationNode.GetNodes("tasks/task[@type='calculate tooth_thickness']").WhereIsEnabled())
@@ -129,7 +129,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
           GalreriaPitchPair.DoCalculateBaseTangentLength(TaskNode, this, this.Nominals);
         }
       }
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
     #endregion Evaluation
   }

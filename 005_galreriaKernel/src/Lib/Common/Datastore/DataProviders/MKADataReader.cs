@@ -549,7 +549,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                         {
                             if (flankLineScan.IsTopo)
                             {
-                                if (flankLineScan.FlankDirection == TFlankDirection.fdLeft)
+                                if (flankLineScan.FlankDirection == TFlankDirection.Left)
                                 {
                                     ProfileTopoLeft.Add(flankLineScan);
                                 }
@@ -558,7 +558,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                                     ProfileTopoRight.Add(flankLineScan);
                                 }
                             }
-                            else if (flankLineScan.FlankDirection == TFlankDirection.fdLeft)
+                            else if (flankLineScan.FlankDirection == TFlankDirection.Left)
                             {
                                 ProfilesLeft.Add(flankLineScan);
                             }
@@ -571,7 +571,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                         {
                             if (flankLineScan.IsTopo)
                             {
-                                if (flankLineScan.FlankDirection == TFlankDirection.fdLeft)
+                                if (flankLineScan.FlankDirection == TFlankDirection.Left)
                                 {
                                     LeadTopoLeft.Add(flankLineScan);
                                 }
@@ -580,7 +580,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                                     LeadTopoRight.Add(flankLineScan);
                                 }
                             }
-                            else if (flankLineScan.FlankDirection == TFlankDirection.fdLeft)
+                            else if (flankLineScan.FlankDirection == TFlankDirection.Left)
                             {
                                 LeadsLeft.Add(flankLineScan);
                             }
@@ -668,7 +668,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
         {
             bool lIsTopo = false;
             string lSectionType = "";
-            TFlankDirection lFlankDirection = TFlankDirection.fdLeft;
+            TFlankDirection lFlankDirection = TFlankDirection.Left;
             int lNbOfSections = -1;
             int lCountingNo = -1;
             double lCurrentLine = double.NaN;
@@ -707,11 +707,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                         lSectionType = args[3];
                         if (args[5] == "links")
                         {
-                            lFlankDirection = TFlankDirection.fdLeft;
+                            lFlankDirection = TFlankDirection.Left;
                         }
                         else
                         {
-                            lFlankDirection = TFlankDirection.fdRight;
+                            lFlankDirection = TFlankDirection.Right;
                         }
                         lNbOfSections = Convert.ToInt32(args[6]);
                         lCountingNo = Convert.ToInt32(args[2]);
@@ -732,11 +732,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
                         if (args[n - 4] == "links")
                         {
-                            lFlankDirection = TFlankDirection.fdLeft;
+                            lFlankDirection = TFlankDirection.Left;
                         }
                         else
                         {
-                            lFlankDirection = TFlankDirection.fdRight;
+                            lFlankDirection = TFlankDirection.Right;
                         }
 
                         lNbOfSections = Convert.ToInt32(args[n - 3]);
@@ -776,11 +776,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                     pitchValues = ReadPitch(AReader, line, out direction);
                     if (pitchValues != null)
                     {
-                        if (direction == TFlankDirection.fdLeft)
+                        if (direction == TFlankDirection.Left)
                         {
                             PitchLeft.Add(pitchValues);
                         }
-                        else if (direction == TFlankDirection.fdRight)
+                        else if (direction == TFlankDirection.Right)
                         {
                             PitchRight.Add(pitchValues);
                         }
@@ -821,7 +821,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 for (int i = 0; i < lines.Length; i++)
                 {
                     double lvalue = 0.001 * ConvertMKADouble(lines[i]); // in µm
-                    if (lFlankDirection == TFlankDirection.fdLeft)
+                    if (lFlankDirection == TFlankDirection.Left)
                     {
                         lvalue *= -1;
                     }
@@ -830,8 +830,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                     TVector2D lpos = new TVector2D(lCurrentLine, lCurrentLine - ZShift);
                     if (lSectionType == "profile")
                     {
-                        lpos[0] = (lFlankDirection == TFlankDirection.fdLeft) ? L_ProfileLeft.Start + jj * lstep : L_ProfileRight.Start + jj * lstep;
-                        if (!lpos[0].IsInInterval((lFlankDirection == TFlankDirection.fdLeft) ? L_RegressionLeft : L_RegressionRight))
+                        lpos[0] = (lFlankDirection == TFlankDirection.Left) ? L_ProfileLeft.Start + jj * lstep : L_ProfileRight.Start + jj * lstep;
+                        if (!lpos[0].IsInInterval((lFlankDirection == TFlankDirection.Left) ? L_RegressionLeft : L_RegressionRight))
                         {
                             lstatus |= StatusMask.lOutOfEvalutaionLimit;
                         }
@@ -839,8 +839,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                     else
                     {
                         lpos[0] = ProfileBaseExtension.ConvertDiameterToProfileScale(lCurrentLine, 2.0 * Rb, TProfileBase.Left);
-                        lpos[1] = (lFlankDirection == TFlankDirection.fdLeft) ? Z_LeadLeft.Start + jj * lstep : Z_LeadRight.Start + jj * lstep;
-                        if (!lpos[1].IsInInterval((lFlankDirection == TFlankDirection.fdLeft) ? Z_RegressionLeft : Z_RegressionRight))
+                        lpos[1] = (lFlankDirection == TFlankDirection.Left) ? Z_LeadLeft.Start + jj * lstep : Z_LeadRight.Start + jj * lstep;
+                        if (!lpos[1].IsInInterval((lFlankDirection == TFlankDirection.Left) ? Z_RegressionLeft : Z_RegressionRight))
                         {
                             lstatus |= StatusMask.lOutOfEvalutaionLimit;
                         }
@@ -958,7 +958,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
         protected PitchValues[] ReadPitch(TextReader AReader, string ACurrentLine, out TFlankDirection ADirection)
         {
-            ADirection = TFlankDirection.fdRight;
+            ADirection = TFlankDirection.Right;
             PitchValues[] lValues = new PitchValues[ZZ];
             for (int i = 0; i < ZZ; i++)
             {
@@ -985,10 +985,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                     switch (lArgs[0])
                     {
                         case "rechte":
-                            ADirection = TFlankDirection.fdRight;
+                            ADirection = TFlankDirection.Right;
                             break;
                         case "linke":
-                            ADirection = TFlankDirection.fdLeft;
+                            ADirection = TFlankDirection.Left;
                             break;
                         default:
                             return null;

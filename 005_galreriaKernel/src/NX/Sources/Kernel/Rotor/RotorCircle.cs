@@ -40,7 +40,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
         protected override WorkpieceResult DoPrepareEvaluation(EvaluationStage AEvaluationStage)
         //--------------------------------------
         {
-            var iResult = WorkpieceResult.OK;
+            var iResult = WorkpieceResult.NoError;
             if ((iResult = base.DoPrepareEvaluation(AEvaluationStage)).IsNotOK()) return iResult;
             var iNode = EvaluationNode.GetNode("options").GetOptionNode("correction");
             Fit2Shape = iNode.GetParameter("mode", "") == "according_to_shape";
@@ -68,7 +68,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 if (CorrectionDiameter == 0.0) return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_option", "Invalid correction diameter {D62A6C74-762F-4FDC-8F38-FBC6FF83ED67}");
                 DoResetEvaluation(ResetEvaluation.ResetOutdated);
             }
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
 

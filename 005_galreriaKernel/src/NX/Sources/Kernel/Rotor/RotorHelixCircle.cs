@@ -42,7 +42,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
         protected override WorkpieceResult DoPrepareEvaluation(EvaluationStage AEvaluationStage)
         //--------------------------------------
         {
-            var iResult = WorkpieceResult.OK;
+            var iResult = WorkpieceResult.NoError;
             if ((iResult = base.DoPrepareEvaluation(AEvaluationStage)).IsNotOK()) return iResult;
             var iNode = EvaluationNode.GetNode("options").GetOptionNode("correction");
             Fit2Shape = iNode.GetParameter("mode", "according_to_shape") == "according_to_shape";
@@ -53,7 +53,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 if (NominalDiameter == 0.0) return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_option", "Invalid correction diameter {A76A9CBF-F3D7-4927-9F87-909C5239BF04}");
                 DoResetEvaluation(ResetEvaluation.ResetOutdated);
             }
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
 

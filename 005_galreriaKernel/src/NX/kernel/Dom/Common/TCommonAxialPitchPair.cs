@@ -23,7 +23,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 		protected override WorkpieceResult DoAdditionalEvaluations()
 		{
 			if (Pitch.Left == null || Pitch.Right == null)
-				return WorkpieceResult.WorkpieceResult_OK;
+				return WorkpieceResult.NoError;
 			foreach (var task in EvaluationNode.GetNodes("tasks/task[@type='calculate tooth_thickness']").WhereIsEnabled())
 				GalreriaAxialPitchPair.DoCalculateTooththickness(task, this, Nominals, Pitch.Left, Pitch.Right);
 			foreach (var task in EvaluationNode.GetNodes("tasks/task[@type='calculate gap_thickness']").WhereIsEnabled())
@@ -35,7 +35,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 			foreach (var task in EvaluationNode.GetNodes("tasks/task[@type='calculate three_wire_measurement']").WhereIsEnabled())
 				DoCalculateM3R(Workpiece, task, Nominals);
 
-			return WorkpieceResult.WorkpieceResult_OK;
+			return WorkpieceResult.NoError;
 		}
 
 		protected WorkpieceResult DoCalculateM3R(TCommonRootWorkpiece ARootWorkpiece, IXMLDOMNode ATaskNode, NominalsType ANominals)
@@ -51,7 +51,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 				IXMLDOMNode DeltaFeatureNode = DOMDatastore.CreateResultFeatureNode(ATaskNode, this.ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "RM3R"));
 
 				if (FeatureNode == null && DeltaFeatureNode == null)
-					return WorkpieceResult.WorkpieceResult_OK;
+					return WorkpieceResult.NoError;
 
 				bool APitchDouble = DOMDatastore.GetOption(ATaskNode, "pitch_double", false);
 				double ADiameter = DOMDatastore.GetOption(ATaskNode, "diameter_of_pin", Double.NaN);
@@ -65,7 +65,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 				if (!APitchDouble)
 				{
 					if (Double.IsNaN(ADiameter) || ADiameter <= 0)
-						return DOMDatastore.SetErrorInfo(FeatureNode, ARootWorkpiece, "invalid nominal_data(ball diameter)", "{8464C681-58AC-4ED0-AAAD-D4988D41AC2F}", ATaskNode, WorkpieceResult.WorkpieceResult_Error_System);
+						return DOMDatastore.SetErrorInfo(FeatureNode, ARootWorkpiece, "invalid nominal_data(ball diameter)", "{8464C681-58AC-4ED0-AAAD-D4988D41AC2F}", ATaskNode, WorkpieceResult.GeneralError);
 				}
 
 				IEnumerable<TCommonRootObject> BackPairs = ARootWorkpiece.SelectObjects(PairPath).Where(po => po.ID != this.ID).ToArray();
@@ -114,8 +114,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 						BackPlaneAngle_2,
 						BackHeightInterval);
 
-					if (ARootWorkpiece.DoEvaluateObjectList(ARootWorkpiece.SelectObjects($"axial_pitch[@id='{PairObject0.ID.ToString()}']"), EvaluationStage.EvaluationStage_Additionals, "evaluation.additionals") != WorkpieceResult.WorkpieceResult_OK)
-						return DOMDatastore.SetErrorInfo(FeatureNode, ARootWorkpiece, "right axial_pitch 180° not generated!", "{18ECEFDD-1C37-4DAE-BEE0-1E3B1BBA9487}", ATaskNode, WorkpieceResult.WorkpieceResult_Error_Evaluation);
+					if (ARootWorkpiece.DoEvaluateObjectList(ARootWorkpiece.SelectObjects($"axial_pitch[@id='{PairObject0.ID.ToString()}']"), EvaluationStage.Full, "evaluation.additionals") != WorkpieceResult.NoError)
+						return DOMDatastore.SetErrorInfo(FeatureNode, ARootWorkpiece, "right axial_pitch 180° not generated!", "{18ECEFDD-1C37-4DAE-BEE0-1E3B1BBA9487}", ATaskNode, WorkpieceResult.EvaluationError);
 
 					PairObject1 = ARootWorkpiece.AddObject("axial_pitch");
 					PairObject1.ResultsNode.SetAttributeValue("direction", "left");
@@ -129,8 +129,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 						BackPlaneAngle_2,
 						BackHeightInterval);
 
-					if (ARootWorkpiece.DoEvaluateObjectList(ARootWorkpiece.SelectObjects($"axial_pitch[@id='{PairObject1.ID.ToString()}']"), EvaluationStage.EvaluationStage_Additionals, "evaluation.additionals") != WorkpieceResult.WorkpieceResult_OK)
-						return DOMDatastore.SetErrorInfo(FeatureNode, ARootWorkpiece, "left axial_pitch 180° not generated!", "{862D6A0C-CB7E-4919-BA5A-DCF7E28BD323}", ATaskNode, WorkpieceResult.WorkpieceResult_Error_Evaluation);
+					if (ARootWorkpiece.DoEvaluateObjectList(ARootWorkpiece.SelectObjects($"axial_pitch[@id='{PairObject1.ID.ToString()}']"), EvaluationStage.Full, "evaluation.additionals") != WorkpieceResult.NoError)
+						return DOMDatastore.SetErrorInfo(FeatureNode, ARootWorkpiece, "left axial_pitch 180° not generated!", "{862D6A0C-CB7E-4919-BA5A-DCF7E28BD323}", ATaskNode, WorkpieceResult.EvaluationError);
 
 					OppositePair = ARootWorkpiece.AddPair("axial_pitch_pair",
 						PairObject1,
@@ -141,11 +141,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 						BackBallPositions = AOppositePair.CalculateBallposition(Double.NaN, ref ADiameter, false, out BackPlaneAngle);
 					}
 					if (BackBallPositions.IsNullOrEmpty())
-						return DOMDatastore.SetErrorInfo(FeatureNode, ARootWorkpiece, "ball positions axial_pitch 180° not calculated!", "{24AFD15A-F9DC-4014-BFEB-508DEAEED7ED}", ATaskNode, WorkpieceResult.WorkpieceResult_Error_Evaluation);
+						return DOMDatastore.SetErrorInfo(FeatureNode, ARootWorkpiece, "ball positions axial_pitch 180° not calculated!", "{24AFD15A-F9DC-4014-BFEB-508DEAEED7ED}", ATaskNode, WorkpieceResult.EvaluationError);
 				}
 
 				if (CurBallPositions.IsNullOrEmpty() || BackBallPositions.IsNullOrEmpty())
-					return DOMDatastore.SetErrorInfo(FeatureNode, ARootWorkpiece, "ball positions M3R not calculated!", "{8DC0DA23-4458-4003-BA3E-42117247176B}", ATaskNode, WorkpieceResult.WorkpieceResult_Error_Evaluation);
+					return DOMDatastore.SetErrorInfo(FeatureNode, ARootWorkpiece, "ball positions M3R not calculated!", "{8DC0DA23-4458-4003-BA3E-42117247176B}", ATaskNode, WorkpieceResult.EvaluationError);
 
 				double[] OBackheights = BackBallPositions.Select(item => item.Radius).ToArray();
 				double DeltaPlaneAngle = CommonMath.NormalizeAngle(BackPlaneAngle - CurPlaneAngle - Math.PI, true);
@@ -175,7 +175,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 				}
 
 				if (CmpIdx == Int32.MaxValue)
-					return DOMDatastore.SetErrorInfo(FeatureNode, ARootWorkpiece, "ball positions not in joint height interval", "{0FF0EC5A-E43E-410E-9172-849A0B43A741}", ATaskNode, WorkpieceResult.WorkpieceResult_Error_Evaluation);
+					return DOMDatastore.SetErrorInfo(FeatureNode, ARootWorkpiece, "ball positions not in joint height interval", "{0FF0EC5A-E43E-410E-9172-849A0B43A741}", ATaskNode, WorkpieceResult.EvaluationError);
 
 				List<double> AResults = new List<double>();
 				for (int CurIdx = 0; CurIdx < CurBallPositions.Count; CurIdx++)
@@ -231,7 +231,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 					DeltaFeatureNode.SetAttributeValue("value", AResults[AMaxIndex] - AResults[AMinIndex], false);
 				}
 
-				return WorkpieceResult.WorkpieceResult_OK;
+				return WorkpieceResult.NoError;
 			}
 			finally
 			{

@@ -62,7 +62,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
     /// <returns></returns>
     protected virtual WorkpieceResult DoPrepareEvaluation(EvaluationStage AEvaluationStage)
     {
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     /// <summary>
@@ -71,7 +71,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
     /// <returns></returns>
     protected virtual WorkpieceResult DoAdditionalEvaluations()
     {
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     /// <summary>
@@ -81,7 +81,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
     protected virtual WorkpieceResult DoInitEvaluation()
     {
       Link = ResultsNode.GetValue("@link", "");
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     /// <summary>
@@ -95,13 +95,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
       AStepsDone = EvaluationSteps.None;
 
       // At first check if some rudimentary conditions are met and/or evaluation may go on for sure
-      if (EvaluationStatus.HasFlag(EvaluationSteps.AdditionallyEvaluated))
+      if (EvaluationStatus.HasFlag(EvaluationSteps.Additional))
       {
         if (AEvaluationStage == EvaluationStage.Evaluated)
         {
-          return WorkpieceResult.OK;
+          return WorkpieceResult.NoError;
         }
-        else if (AEvaluationStage == EvaluationStage.BasicEvaluated)
+        else if (AEvaluationStage == EvaluationStage.Basic)
         {
           throw new Exception("processing error: downgrading of evaluation status " +
                               $"(object: '{ResultsNode.GetNodeName()}' id: '{ID}') " +
@@ -111,40 +111,40 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
 
       // Check if current object is initialized (will only once - of course)
       WorkpieceResult lRet;
-      if (!EvaluationStatus.HasFlag(EvaluationSteps.Initialized))
+      if (!EvaluationStatus.HasFlag(EvaluationSteps.Init))
       {
         if ((lRet = DoInitEvaluation()).IsNotOK()) return lRet;
-        AStepsDone |= EvaluationSteps.Initialized;
-        EvaluationStatus |= EvaluationSteps.Initialized;
+        AStepsDone |= EvaluationSteps.Init;
+        EvaluationStatus |= EvaluationSteps.Init;
       }
 
       // check if preparation is to be carried out to detect min nominals and tip diameter ratio or to repeatedly
       // in case of systematic corrections
-      if (AEvaluationStage == EvaluationStage.Initialized)
-        return WorkpieceResult.OK;
+      if (AEvaluationStage == EvaluationStage.Init)
+        return WorkpieceResult.NoError;
       if ((lRet = DoPrepareEvaluation(AEvaluationStage)).IsNotOK()) return lRet;
 
       // Check basic evaluation
-      if (!EvaluationStatus.HasFlag(EvaluationSteps.BasicEvaluated))
+      if (!EvaluationStatus.HasFlag(EvaluationSteps.Basic))
       {
         if ((lRet = DoBasicEvaluationFinalize(DoBasicEvaluation(AEvaluationStage))).IsNotOK()) return lRet;
-        AStepsDone |= EvaluationSteps.BasicEvaluated;
-        EvaluationStatus |= EvaluationSteps.BasicEvaluated;
+        AStepsDone |= EvaluationSteps.Basic;
+        EvaluationStatus |= EvaluationSteps.Basic;
       }
 
       // check again as some items may just want to initialized but not want to be evaluated
-      if (AEvaluationStage == EvaluationStage.BasicEvaluated)
-        return WorkpieceResult.OK;
+      if (AEvaluationStage == EvaluationStage.Basic)
+        return WorkpieceResult.NoError;
 
       // Check additional evaluation
-      if (!EvaluationStatus.HasFlag(EvaluationSteps.AdditionallyEvaluated))
+      if (!EvaluationStatus.HasFlag(EvaluationSteps.Additional))
       {
         if ((lRet = DoAdditionalEvaluations()).IsNotOK()) return lRet;
-        AStepsDone |= EvaluationSteps.AdditionallyEvaluated;
-        EvaluationStatus |= EvaluationSteps.AdditionallyEvaluated;
+        AStepsDone |= EvaluationSteps.Additional;
+        EvaluationStatus |= EvaluationSteps.Additional;
       }
 
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     /// <summary>

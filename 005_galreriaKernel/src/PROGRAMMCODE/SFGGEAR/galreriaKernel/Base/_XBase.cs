@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Zenlelio.DortaRa.InvoluteNX.Common;
 using Zenlelio.DortaRa.InvoluteNX.Common.Kernel;
-using Zenlelio.DortaRa.InvoluteNX.Common.Messaging;
-using Zenlelio.DortaRa.InvoluteNX.Kernel.Base;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer;
 
 using System.Linq;
@@ -742,7 +740,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                         }
                         if (AWindow >= Math.PI)
                         {
-                                return new TErrorInfo("SingleFlankComposite: Falsche Filterbreite für Short-Term Komponente ", "{B5094558-F9C3-4AAF-A0D4-31E896285F30}", WorkpieceResult.MathError);
+                                return new TErrorInfo("SingleFlankComposite: Falsche Filterbreite für Short-Term Komponente ", "{B5094558-F9C3-4AAF-A0D4-31E896285F30}", WorkpieceResult.EvaluationError);
                         }
 
                         double value = 0;

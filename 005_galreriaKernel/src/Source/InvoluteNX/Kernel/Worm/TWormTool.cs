@@ -1,7 +1,6 @@
 using System;
 using Zenlelio.DortaRa.InvoluteNX.Common;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer;
-using Zenlelio.DortaRa.InvoluteNX.External;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
 {

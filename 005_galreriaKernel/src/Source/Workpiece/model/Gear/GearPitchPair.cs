@@ -23,7 +23,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
       }
 
       if (ResultsNode.GetAttributeValue("mka_data", "").Length > 0)
-        return WorkpieceResult.OK;
+        return WorkpieceResult.NoError;
       var value = base.DoBasicEvaluation(AEvaluationStage);
       if (value.IsNotOK())
         return value;
@@ -31,7 +31,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
       Z00 = MeanIgnoreNaN(new[] { Pitch.Left?.Z00 ?? double.NaN, Pitch.Right?.Z00 ?? double.NaN });
       ResultsNode.SetValue("z00", Z00);
       
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
     /// <summary>
@@ -47,7 +47,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
       APositions = new List<TVector3D>(teeth.GenerateElements(_ => TVector3D.NaN));
       if (Pitch.Left?.PitchFitResults == null || Pitch.Right?.PitchFitResults == null)
       {
-        return new TErrorInfo("incomplete pitch_pair", "{A6D4EB7D-A86B-4557-BD0B-1CAF3F269505}", WorkpieceResult.InvalidInput);
+        return new TErrorInfo("incomplete pitch_pair", "{A6D4EB7D-A86B-4557-BD0B-1CAF3F269505}", WorkpieceResult.InvalidEvaluationInformation);
       }
 
       for (int _teethNoRight = 0; _teethNoRight < teeth; _teethNoRight++)
@@ -222,7 +222,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
       APositions = null;
 
       if (Pitch.Left == null || Pitch.Right == null)
-        return new TErrorInfo("incomplete pitch_pair", "{DA9A8096-E9B3-47D7-BFF7-65DB769FE03C}", WorkpieceResult.InvalidInput);
+        return new TErrorInfo("incomplete pitch_pair", "{DA9A8096-E9B3-47D7-BFF7-65DB769FE03C}", WorkpieceResult.InvalidEvaluationInformation);
 
       if (double.IsNaN(AZ00))
         AZ00 = (Pitch.Left.Z00 + Pitch.Right.Z00) / 2;
@@ -250,19 +250,19 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
       if (Pitch.Left == null || Pitch.Right == null)
       {
-        return new TErrorInfo("incomplete pitch_pair", "{D2CEEB74-4F47-4A4D-9278-1A36F94F0818}", WorkpieceResult.InvalidInput);
+        return new TErrorInfo("incomplete pitch_pair", "{D2CEEB74-4F47-4A4D-9278-1A36F94F0818}", WorkpieceResult.InvalidEvaluationInformation);
       }
 
       var count = Pitch.Left.Points.Count;
       if (count != Pitch.Right.Points.Count)
       {
-        return new TErrorInfo("invalid evaluation_option", "{9C081AB8-99B5-4622-B2AB-E957A9587E22}", WorkpieceResult.InvalidInput);
+        return new TErrorInfo("invalid evaluation_option", "{9C081AB8-99B5-4622-B2AB-E957A9587E22}", WorkpieceResult.InvalidEvaluationInformation);
       }
 
       var r_Taster = Pitch.Right.Points[0].TasterRadius;
       if (CommonMath.IsInfinityOrNaN(r_Taster) || CommonMath.IsEqual(r_Taster, 0, 1e-13))
       {
-        return new TErrorInfo("invalid evaluation_option", "{231FE63B-80F3-4497-A85D-785CA67CCE29}", WorkpieceResult.InvalidInput);
+        return new TErrorInfo("invalid evaluation_option", "{231FE63B-80F3-4497-A85D-785CA67CCE29}", WorkpieceResult.InvalidEvaluationInformation);
       }
 
       for (var ti = 0; ti < count - 1; ti++)
@@ -278,7 +278,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
       if (!ok)
       {
-        return new TErrorInfo("invalid evaluation_option", "{72D8D546-E980-4F5A-8C1B-F5F79EFD4A39}", WorkpieceResult.InvalidInput);
+        return new TErrorInfo("invalid evaluation_option", "{72D8D546-E980-4F5A-8C1B-F5F79EFD4A39}", WorkpieceResult.InvalidEvaluationInformation);
       }
 
       var _pitch = Pitch.Right;
@@ -367,11 +367,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
       if (Pitch.Right.PitchFitResults == null || Pitch.Left.PitchFitResults == null)
         return new TErrorInfo(
-          "no pitch results found, no calculation of base tangent length possible", "{21C2FD0B-F091-4EE5-B888-2DA4927C0D95}", WorkpieceResult.CalculationError);
+          "no pitch results found, no calculation of base tangent length possible", "{21C2FD0B-F091-4EE5-B888-2DA4927C0D95}", WorkpieceResult.EvaluationError);
 
       if (ACountingNoRight < 0 || ACountingNoRight >= Pitch.Right.PitchFitResults.Count() || ACountingNoLeft < 0 ||
           ACountingNoLeft >= Pitch.Left.PitchFitResults.Count())
-        return new TErrorInfo("index out of range for base tangent length", "{6DC510EE-F811-4A98-9B6D-1BC0F10F0F66}", WorkpieceResult.CalculationError);
+        return new TErrorInfo("index out of range for base tangent length", "{6DC510EE-F811-4A98-9B6D-1BC0F10F0F66}", WorkpieceResult.EvaluationError);
 
       var foundRight = new TGearPitchFitResult(Pitch.Right.PitchFitResults[ACountingNoRight]);
       var foundLeft  = new TGearPitchFitResult(Pitch.Left.PitchFitResults[ACountingNoLeft]);
@@ -419,7 +419,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
           if (norm_over_diameter > Math.Max(Nominals.RootRadius, Nominals.TipRadius) ||
               norm_over_diameter < Math.Min(Nominals.RootRadius, Nominals.TipRadius))
           {
-            return new TErrorInfo($"base tangent contact point over {ATeeth} teeth outside diameter range", "{03A9C8E2-C66D-4FD2-B1F0-49024CF55138}", WorkpieceResult.CalculationError);
+            return new TErrorInfo($"base tangent contact point over {ATeeth} teeth outside diameter range", "{03A9C8E2-C66D-4FD2-B1F0-49024CF55138}", WorkpieceResult.EvaluationError);
           }
         }
       }

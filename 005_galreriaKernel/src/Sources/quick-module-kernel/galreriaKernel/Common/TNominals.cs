@@ -88,11 +88,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
     public WorkpieceResult Load(IWorkpieceNX ARootWorkpiece)
     {
       if (ARootWorkpiece == null)
-        return WorkpieceResult.InvalidArgument;
+        return WorkpieceResult.InvalidEvaluationInformation;
 
       IXMLDOMNode nominalsNode = ARootWorkpiece.DataStore.GetNode("/*/nominals/basics/data");
       if (nominalsNode == null)
-        return DOMDatastore.SetErrorInfo<WorkpieceResult>(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, @"invalid nominal_data", "{96BC3D04-6E50-4D99-AD2D-D8E30FF0B018}", WorkpieceResult.Failed);
+        return DOMDatastore.SetErrorInfo<WorkpieceResult>(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, @"invalid nominal_data", "{96BC3D04-6E50-4D99-AD2D-D8E30FF0B018}", WorkpieceResult.EvaluationError);
 
       WorkpieceResult retStatus;
       if ((retStatus = DoLoadNominals(ARootWorkpiece, nominalsNode)).IsNotOK())
@@ -102,51 +102,59 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       if ((retStatus = DoStoreAdditionals(ARootWorkpiece, additionalNominalNode)).IsNotOK())
         return retStatus;
 
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
+    }
+
+    /// <summary>
+    /// stores the nominal values the module derives (e.g. base diameter) below results/&lt;module&gt;/additionals/basics/data
+    /// </summary>
+    protected virtual WorkpieceResult DoStoreAdditionals(IWorkpieceNX ARootWorkpiece, IXMLDOMNode AAdditionaldataNode)
+    {
+      return WorkpieceResult.NoError;
     }
 
     protected virtual WorkpieceResult DoLoadNominals(IWorkpieceNX ARootWorkpiece, IXMLDOMNode ABasicdataNode)
     {
-      WorkpieceResult result = WorkpieceResult.OK;
+      WorkpieceResult result = WorkpieceResult.NoError;
 
-      HelixDirection = ABasicdataNode.GetValue("helix_angle/@direction", "straight").TryConvertToHelixDirection(THelixDirection.right
-        , (str_direction) => { result = WorkpieceResult.Failed; });
+      HelixDirection = ABasicdataNode.GetValue("helix_angle/@direction", "straight").TryConvertToHelixDirection(THelixDirection.Right
+        , (str_direction) => { result = WorkpieceResult.EvaluationError; });
       if (result.IsNotOK())
-        return DOMDatastore.SetErrorInfo<WorkpieceResult>(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, @"invalid nominal_data(helix_direction)", "{2CC03E7A-90CD-4368-A67E-31A4EBD39E9C}", WorkpieceResult.Failed);
+        return DOMDatastore.SetErrorInfo<WorkpieceResult>(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, @"invalid nominal_data(helix_direction)", "{2CC03E7A-90CD-4368-A67E-31A4EBD39E9C}", WorkpieceResult.EvaluationError);
 
       Zz = ABasicdataNode.GetValue("number_of_teeth", double.NaN);
       if (double.IsNaN(Zz) || Zz <= 0)
-        return DOMDatastore.SetErrorInfo<WorkpieceResult>(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, @"invalid nominal_data (number_of_teeth)", "{494B1379-9DF4-4C39-8F0D-B98D4BB099EC}", WorkpieceResult.Failed);
+        return DOMDatastore.SetErrorInfo<WorkpieceResult>(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, @"invalid nominal_data (number_of_teeth)", "{494B1379-9DF4-4C39-8F0D-B98D4BB099EC}", WorkpieceResult.EvaluationError);
 
       FaceWidth = ABasicdataNode.GetValue("face_width", double.NaN);
       if (double.IsNaN(FaceWidth) || FaceWidth <= 0)
-        return DOMDatastore.SetErrorInfo<WorkpieceResult>(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, @"invalid nominal_data(face_width)", "{25CC3373-292C-4ADE-820F-E7725D07A23A}", WorkpieceResult.Failed);
+        return DOMDatastore.SetErrorInfo<WorkpieceResult>(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, @"invalid nominal_data(face_width)", "{25CC3373-292C-4ADE-820F-E7725D07A23A}", WorkpieceResult.EvaluationError);
 
       // internal / external
-      InternalExternal = ABasicdataNode.GetValue("design_type", "external").TryConvertToIntExt(TInternalExternal.external
-        , (str_direction) => { result = WorkpieceResult.Failed; });
+      InternalExternal = ABasicdataNode.GetValue("design_type", "external").TryConvertToIntExt(TInternalExternal.External
+        , (str_direction) => { result = WorkpieceResult.EvaluationError; });
       if (result.IsNotOK())
-        return DOMDatastore.SetErrorInfo<WorkpieceResult>(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, @"invalid nominal_data(type)", "{D6F9C4B6-D689-4CBB-8E83-B8E3CCBE2833}", WorkpieceResult.Failed);
+        return DOMDatastore.SetErrorInfo<WorkpieceResult>(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, @"invalid nominal_data(type)", "{D6F9C4B6-D689-4CBB-8E83-B8E3CCBE2833}", WorkpieceResult.EvaluationError);
 
       IXMLDOMNode countingNode = ABasicdataNode.GetNode("counting");
 
       // Counting direction
       TeethCountingDirection = countingNode.GetAttributeValue("direction", "clockwise").TryConvertToRotationDirection(RotationDirection.CounterClockWise
-        , (str_direction) => { result = WorkpieceResult.Failed; });
+        , (str_direction) => { result = WorkpieceResult.EvaluationError; });
       if (result.IsNotOK())
-        return DOMDatastore.SetErrorInfo<WorkpieceResult>(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, "invalid nominal_data (" + @"counting direction" + ")", "{00EEB08D-AFF2-485F-BB4D-7382188AF0B3}", WorkpieceResult.Failed);
+        return DOMDatastore.SetErrorInfo<WorkpieceResult>(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, "invalid nominal_data (" + @"counting direction" + ")", "{00EEB08D-AFF2-485F-BB4D-7382188AF0B3}", WorkpieceResult.EvaluationError);
 
       // Counting gaps or teeth
       TeethCountingGaps = countingNode.GetAttributeValue("type", "teeth").TryConvertToTeethCountingType(TCountingType.gaps
-        , (str_direction) => { result = WorkpieceResult.Failed; });
+        , (str_direction) => { result = WorkpieceResult.EvaluationError; });
       if (result.IsNotOK())
-        return DOMDatastore.SetErrorInfo<WorkpieceResult>(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, "invalid nominal_data (" + @"counting type" + ")", "{CB76D07A-0A02-4AAD-A4AA-DDD14B2FE85E}", WorkpieceResult.Failed);
+        return DOMDatastore.SetErrorInfo<WorkpieceResult>(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, "invalid nominal_data (" + @"counting type" + ")", "{CB76D07A-0A02-4AAD-A4AA-DDD14B2FE85E}", WorkpieceResult.EvaluationError);
 
       // left / rightwinding
       NominalOrientation = countingNode.GetAttributeValue("orientation", "traditional").TryConvertToNominalOrientation(TNominalOrientation.Reverse
-        , (str_direction) => { result = WorkpieceResult.Failed; });
+        , (str_direction) => { result = WorkpieceResult.EvaluationError; });
       if (result.IsNotOK())
-        return DOMDatastore.SetErrorInfo<WorkpieceResult>(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, "invalid nominal_data (" + @"orientation" + ")", "{AD70DC4C-8FED-428B-89C6-909C51E60086}", WorkpieceResult.Failed);
+        return DOMDatastore.SetErrorInfo<WorkpieceResult>(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, "invalid nominal_data (" + @"orientation" + ")", "{AD70DC4C-8FED-428B-89C6-909C51E60086}", WorkpieceResult.EvaluationError);
 
       // tto addendum 
       TeethCountingIndexMode = countingNode.GetAttributeValue("indexing", "").ConvertToIndexMode();
@@ -154,7 +162,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       // set missing index flag
       IgnoreMissingIndices = countingNode.GetAttributeValue("missing_indices", "") == "ignore";
 
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
     /// <param name="AInternalIndex">The zero based index to shift</param>
     internal int DoShiftIndex(int AInternalIndex, bool AIsGapIndex, bool AShiftBackwards = false)
@@ -173,7 +181,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
             return shifted;
           break;
         case TCountingIndexMode.ttoAddendum: //2
-          if (InternalExternal == TInternalExternal.external)
+          if (InternalExternal == TInternalExternal.External)
           {
             if (TeethCountingDirection == RotationDirection.CounterClockWise)
             {

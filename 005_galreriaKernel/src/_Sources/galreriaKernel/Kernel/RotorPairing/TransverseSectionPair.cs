@@ -181,7 +181,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
 
 
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         protected override WorkpieceResult DoBasicEvaluation(EvaluationStage AEvaluationStage)
@@ -208,7 +208,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
             if (!RotorMath.CalculateSurfacepoint(Female.Nominals, Female.Nominals, ref fromP, female_fit1))
             {
                 op.Logger.Error("Keine gültigen Nominaldaten{7182004C-A342-450C-8D12-58EB58F15E43}");
-                return WorkpieceResult.InternalError;
+                return WorkpieceResult.GeneralError;
             }
 
             female_fit1.Offset = -fromP.NominalXYZ.PolarAngle;
@@ -229,7 +229,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
             if (!RotorMath.CalculateSurfacepoint(Male.Nominals, Male.Nominals, ref nominalKnot, male_fit1))
             {
                 op.Logger.Error("Keine gültigen Nominaldaten{7182004C-A342-450C-8D12-58EB58F15E43}");
-                return WorkpieceResult.InternalError;
+                return WorkpieceResult.GeneralError;
             }
             male_fit1.Offset = -nominalKnot.NominalXYZ.PolarAngle;
 
@@ -317,7 +317,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                     if (found.FN < 0d)
                     {
                         op.Logger.Error("Synchronisation - male and female rotors do not fit {C6EC4A0A-4F85-4D7E-85AC-5EACD0C9080D}");
-                        return WorkpieceResult.InternalError;
+                        return WorkpieceResult.GeneralError;
                     }
                 }
             }
@@ -360,7 +360,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                         if (found.FN < 0d)
                         {
                             op.Logger.Error("Synchronisation - male and female rotors do not fit {C6EC4A0A-4F85-4D7E-85AC-5EACD0C9080D}");
-                            return WorkpieceResult.InternalError;
+                            return WorkpieceResult.GeneralError;
                         }
                     }
                 }
@@ -383,7 +383,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
             }
 
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         protected override WorkpieceResult DoAdditionalEvaluations()
@@ -399,7 +399,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
             }
 
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         #endregion
@@ -531,7 +531,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
             }
             else
             {
-                return WorkpieceResult.OK;
+                return WorkpieceResult.NoError;
             }
 
             if (trueNode != null)
@@ -606,7 +606,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
 
 
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
 
@@ -839,7 +839,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
             }
 
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
         #endregion
     }

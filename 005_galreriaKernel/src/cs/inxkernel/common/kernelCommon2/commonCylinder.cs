@@ -20,30 +20,30 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 
     protected override WorkpieceResult DoInitEvaluation()
     {
-      WorkpieceResult result = WorkpieceResult.IS_OK;
+      WorkpieceResult result = WorkpieceResult.NoError;
       {
         if ((result = base.DoInitEvaluation()).IsNotOK())
           return result;
 
-        this.Embodiment = this.ResultsNode.GetAttributeValue("direction").TryConvertToIntExt(TInternalExternal.EXTERNAL, str_direction =>
+        this.Embodiment = this.ResultsNode.GetAttributeValue("direction").TryConvertToIntExt(TInternalExternal.External, str_direction =>
         {
-          result = WorkpieceResult.BADPARAM;
+          result = WorkpieceResult.InvalidEvaluationInformation;
           ((TCommonRootStructure)this.Workpiece).Logger?.Error($"invalid direction: '{str_direction}' for object id: '{this.ID}' {{63B6D61C-4F6A-4829-87E2-140431F2EA9D}}");
         });
 
         if (result.IsNotOK()) // if any error -> break;
-          return this.ResultsNode.SetErrorInfo(((TCommonRootStructure)this.Workpiece)?.Logger, "invalid direction", "{01401721-80E2-438E-8C3F-9A2BC95FB9FA}", WorkpieceResult.BADPARAM);
+          return this.ResultsNode.SetErrorInfo(((TCommonRootStructure)this.Workpiece)?.Logger, "invalid direction", "{01401721-80E2-438E-8C3F-9A2BC95FB9FA}", WorkpieceResult.InvalidEvaluationInformation);
 
         if ((result = this.DoInit_DetermineEvaluationInfo(this.Embodiment.ConvertToString())).IsNotOK())
           return result;
 
-        return WorkpieceResult.IS_OK;
+        return WorkpieceResult.NoError;
       }
     }
 
     protected override WorkpieceResult DoInit_ReadEvaluationInfo()
     {
-      WorkpieceResult result = WorkpieceResult.IS_OK;
+      WorkpieceResult result = WorkpieceResult.NoError;
       if ((result = base.DoInit_ReadEvaluationInfo()).IsNotOK())
         return result;
 
@@ -52,13 +52,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 
       this.Option_FitMode = options.GetOption("fitmode", "distance_to_axis").TryConvertToCylinderFit(TCylinderFit.DIST_TO_AXIS, str_fitMode =>
       {
-        result = WorkpieceResult.BADPARAM;
+        result = WorkpieceResult.InvalidEvaluationInformation;
         ((TCommonRootStructure)this.Workpiece).Logger?.Error($"invalid fitmode for cylinder id: '{this.ID}' : '{str_fitMode}' {{DAAFAD88-B852-4759-8B3E-BC2A104E27A2}}");
       });
 
       this.Option_Radius = options.GetOption("radius", double.NaN);
 
-      return WorkpieceResult.IS_OK;
+      return WorkpieceResult.NoError;
     }
 
     protected override WorkpieceResult DoBasicEvaluation(EvaluationStage AEvaluationStage)
@@ -118,10 +118,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       if (MathLayerResult.IsError())
       {
         ((TCommonRootStructure)this.Workpiece).Logger?.Error($"base evaluation of cylinder id: '{this.ID}' failed ({MathLayerResult.Message} / {MathLayerResult.GUID}) {{FE757AC0-35AF-4D4C-BD27-0BCADE66B3BB}}");
-        return WorkpieceResult.CALC_ERROR;
+        return WorkpieceResult.EvaluationError;
       }
 
-      return WorkpieceResult.IS_OK;
+      return WorkpieceResult.NoError;
     }
 
     protected override WorkpieceResult DoAdditionalEvaluations()
@@ -132,7 +132,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       foreach (var diameter_node in diameter_nodes)
         GalreriaCylinder.DoCalculate_Diameter(this.Workpiece, this, Embodiment, _Points, diameter_node, Option_FitMode);
 
-      return WorkpieceResult.IS_OK;
+      return WorkpieceResult.NoError;
     }
 
     #region TCylinder
@@ -155,7 +155,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 
           if (MathLayerResult.IsError())
           {
-            this.ResultsNode.SetErrorInfo(((TCommonRootStructure)this.Workpiece)?.Logger, MathLayerResult.Message, MathLayerResult.GUID, WorkpieceResult.CALC_ERROR);
+            this.ResultsNode.SetErrorInfo(((TCommonRootStructure)this.Workpiece)?.Logger, MathLayerResult.Message, MathLayerResult.GUID, WorkpieceResult.EvaluationError);
             centerPoint = TVector3D.NaN;
             transMatrix = TMatrix3x3.NaN;
           }

@@ -3,7 +3,6 @@ using MSXML2;
 using System.Linq;
 using Zenlelio.DortaRa.InvoluteNX.Common;
 using Zenlelio.DortaRa.InvoluteNX.Kernel;
-using Zenlelio.DortaRa.InvoluteNX.Kernel.ExtensibilityAndHelpers;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.Gear;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.Common;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer;
@@ -53,7 +52,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                     ARootWorkpiece?.Logger,
                     EvaluationError.IsInvalidNominalData("helix_direction"),
                     "{DD9FF53B-49F4-4B4A-A31A-A72856D94F16}",
-                    WorkpieceResult.ErrorInNominalData);
+                    WorkpieceResult.InvalidNominalParameter);
 
 
             var sharedDataNode = ARootWorkpiece.DataStore.GetNode(@"gear_data_interface_format/nominals/basics/data[not(@direction)]");   
@@ -64,13 +63,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                         ARootWorkpiece?.Logger,
                         "Worm model not defined",
                         "{E2875C7C-3A52-4D1B-8F97-CD098676CD8F}",
-                        WorkpieceResult.ErrorInNominalData);
+                        WorkpieceResult.InvalidNominalParameter);
 
                 
                 Model = WormModelExtension.TryConvertToWormModel(worm_model, TWormModel.Worm_Involute,
                     invalidModel =>
                     {
-                        result = WorkpieceResult.ErrorInNominalData;
+                        result = WorkpieceResult.InvalidNominalParameter;
                     });
 
                 if (result.IsNotOK())
@@ -79,7 +78,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                         ARootWorkpiece?.Logger,
                         "Worm model not defined",
                         "{E2875C7C-3A52-4D1B-8F97-CD098676CD8F}",
-                        WorkpieceResult.ErrorInNominalData);
+                        WorkpieceResult.InvalidNominalParameter);
                 }
                 
                 
@@ -109,7 +108,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                         ARootWorkpiece?.Logger,
                         EvaluationError.IsInvalidNominalData("reference_diameter"),
                         "{A5A3AE77-F9EA-4B7F-B279-BF137C097ECC}",
-                        WorkpieceResult.ErrorInNominalData);
+                        WorkpieceResult.InvalidNominalParameter);
                 }
 
                 Mx = sharedDataNode.GetValue("axial_module", double.NaN);
@@ -145,7 +144,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                         ARootWorkpiece?.Logger,
                         EvaluationError.IsInvalidNominalData("lead_angle"),
                         "{06C5FE88-A753-4E97-B721-BB8637EBB7A5}",
-                        WorkpieceResult.ErrorInNominalData);
+                        WorkpieceResult.InvalidNominalParameter);
                 }
 
                 ToothThicknessReferenceHeight =
@@ -192,7 +191,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                             ARootWorkpiece?.Logger,
                             EvaluationError.IsInvalidNominalData("relative_tooththickness"),
                             "{590E9AF0-A2A2-42C2-A84D-8E2243AAC187}",
-                            WorkpieceResult.ErrorInNominalData);
+                            WorkpieceResult.InvalidNominalParameter);
                     }
 
                     if (Model == TWormModel.Worm_Involute)
@@ -217,11 +216,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                 }
             }
 
-            result = Flanks[TFlankDirection.LeftFlank].Load(ARootWorkpiece, this, TFlankDirection.LeftFlank);
+            result = Flanks[TFlankDirection.Left].Load(ARootWorkpiece, this, TFlankDirection.Left);
             if (result.IsNotOK())
                 return result;
 
-            result = Flanks[TFlankDirection.RightFlank].Load(ARootWorkpiece, this, TFlankDirection.RightFlank);
+            result = Flanks[TFlankDirection.Right].Load(ARootWorkpiece, this, TFlankDirection.Right);
 
             return result;
         }
@@ -245,17 +244,17 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                 AAdditionaldataNode.SetValue("pitch_diameter", Dm);
             }
 
-            if ((result = Flanks[TFlankDirection.LeftFlank].StoreAdditionals(ARootWorkpiece)).IsNotOK())
+            if ((result = Flanks[TFlankDirection.Left].StoreAdditionals(ARootWorkpiece)).IsNotOK())
             {
                 return result;
             }
 
-            if ((result = Flanks[TFlankDirection.RightFlank].StoreAdditionals(ARootWorkpiece)).IsNotOK())
+            if ((result = Flanks[TFlankDirection.Right].StoreAdditionals(ARootWorkpiece)).IsNotOK())
             {
                 return result;
             }
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         public override double DoCalculateNominalToothThickness(double AZ00, double ARadius)
@@ -281,7 +280,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                 double evaluation_radius;
                 StatusMask status_mask;
                 TVector3D coords;
-                return RotorMath.SphereDistance(this, Flanks[TFlankDirection.LeftFlank], Flanks[TFlankDirection.RightFlank],
+                return RotorMath.SphereDistance(this, Flanks[TFlankDirection.Left], Flanks[TFlankDirection.Right],
                     0.5 * ASphereDiameter, 0, 0, AZ00,
                     out evaluation_radius, out status_mask, out coords);
             }
@@ -294,7 +293,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                 return double.NaN;
 
             if (TeethCountingIndexMode == TCountingIndexMode.TwoSided && 
-                AFlankDirection == TFlankDirection.RightFlank &&
+                AFlankDirection == TFlankDirection.Right &&
                 TeethCountingGaps == TCountingType.Separately)
             {
                 offset += InternalExternal.AsDouble()*Pitch;
@@ -329,14 +328,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                 StatusMask status_mask;
 
                 TVector3D coords;
-                sphere_distance = RotorMath.SphereDistance(this, Flanks[TFlankDirection.LeftFlank], Flanks[TFlankDirection.RightFlank],
+                sphere_distance = RotorMath.SphereDistance(this, Flanks[TFlankDirection.Left], Flanks[TFlankDirection.Right],
                     0.5 * ASphereDiameter, 0, 0, AZ00,
                     out evaluation_radius, out status_mask, out coords);
 
                 if (sphere_distance.IsNotNaN())
                 {
                     // Left
-                    double phi_flank_right = Flanks[TFlankDirection.LeftFlank].Shape.FindParameterAtRadius(evaluation_radius, TRotorFlankDirection.Left);
+                    double phi_flank_right = Flanks[TFlankDirection.Left].Shape.FindParameterAtRadius(evaluation_radius, TRotorFlankDirection.Left);
 
 
                     TRotorPointResult rotorPointResult = new TRotorPointResult()
@@ -345,14 +344,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                         V = 0.0
                     };
                     var rotorFitResult = new TRotorFitResult(0.0, 0);
-                    RotorMath.CalculateSurfacepoint(this, Flanks[TFlankDirection.LeftFlank], ref rotorPointResult,
+                    RotorMath.CalculateSurfacepoint(this, Flanks[TFlankDirection.Left], ref rotorPointResult,
                         rotorFitResult);
                     ARightStep = 0.5 * ASphereDiameter * rotorPointResult.NominalUVW[2];
 
                     // Right
-                    double phi_flank_left = Flanks[TFlankDirection.RightFlank].Shape.FindParameterAtRadius(evaluation_radius, TRotorFlankDirection.Right);
+                    double phi_flank_left = Flanks[TFlankDirection.Right].Shape.FindParameterAtRadius(evaluation_radius, TRotorFlankDirection.Right);
                     rotorPointResult.T = phi_flank_left;
-                    RotorMath.CalculateSurfacepoint(this, Flanks[TFlankDirection.RightFlank], ref rotorPointResult,
+                    RotorMath.CalculateSurfacepoint(this, Flanks[TFlankDirection.Right], ref rotorPointResult,
                         rotorFitResult);
                     ALeftStep = 0.5 * ASphereDiameter * rotorPointResult.NominalUVW[2];
                 }
@@ -386,7 +385,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                 double evaluation_radius;
                 StatusMask status_mask;
                 TVector3D nominalXYZ;
-                RotorMath.SphereDistance(this, Flanks[TFlankDirection.LeftFlank], Flanks[TFlankDirection.RightFlank],
+                RotorMath.SphereDistance(this, Flanks[TFlankDirection.Left], Flanks[TFlankDirection.Right],
                     0.5 * ASphereDiameter, AOffsetRight, AOffsetLeft, AZ00,
                     out evaluation_radius, out status_mask, out nominalXYZ);
                 if (status_mask.TestOneFlag(StatusMask.StatusObjectiveValueInvalid))
@@ -422,7 +421,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
             }
 
             double phi_counting;
-            if (((IShapeNominals)Flanks[TFlankDirection.LeftFlank]).DefinitionPlane==RotordefinitionPlane.NormalPlane)
+            if (((IShapeNominals)Flanks[TFlankDirection.Left]).DefinitionPlane==RotordefinitionPlane.NormalPlane)
             {
                 phi_counting = (-AFitResult.Offset * HelixDirection.AsDouble()*2.0/ Mx / Zz).NormalizeAngle();
             }
@@ -467,17 +466,17 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
         {
             var beta = Math.Atan(Mx * Zz / Dm);
 
-            var left_flank_parameter = Flanks[TFlankDirection.LeftFlank].Shape.FindParameterAtRadius(AEvaluationRadius, TRotorFlankDirection.Left);
+            var left_flank_parameter = Flanks[TFlankDirection.Left].Shape.FindParameterAtRadius(AEvaluationRadius, TRotorFlankDirection.Left);
             if (left_flank_parameter.IsNaN())
             {
                 return left_flank_parameter;
             }
 
             TRotorPointResult rotorPointResult_left =
-                RotorMath.AxialSurfacepoint(this, Flanks[TFlankDirection.LeftFlank],
+                RotorMath.AxialSurfacepoint(this, Flanks[TFlankDirection.Left],
                     left_flank_parameter, 0.0, 0, new TRotorFitResult(0, 0));
            
-            var right_flank_parameter = Flanks[TFlankDirection.RightFlank].Shape.FindParameterAtRadius(AEvaluationRadius, TRotorFlankDirection.Right);
+            var right_flank_parameter = Flanks[TFlankDirection.Right].Shape.FindParameterAtRadius(AEvaluationRadius, TRotorFlankDirection.Right);
             if (right_flank_parameter.IsNaN())
             {
                 return right_flank_parameter;
@@ -485,7 +484,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
 
 
             TRotorPointResult rotorPointResult_right =
-                RotorMath.AxialSurfacepoint(this, Flanks[TFlankDirection.RightFlank],
+                RotorMath.AxialSurfacepoint(this, Flanks[TFlankDirection.Right],
                     right_flank_parameter, 0.0, 0, new TRotorFitResult(0, 0));
 
 

@@ -292,7 +292,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 				}
 				else
 				{
-					tErrorInfo = new TErrorInfo("Spline parameters wrong!", "{0700D9C2-58A1-44E3-9519-483F4CC5C773}", WorkpieceResult.eWpEingabe);
+					tErrorInfo = new TErrorInfo("Spline parameters wrong!", "{0700D9C2-58A1-44E3-9519-483F4CC5C773}", WorkpieceResult.InvalidEvaluationInformation);
 				}
 			}
 			return tErrorInfo;

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Zenlelio.DortaRa.InvoluteNX.Common;
-using Zenlelio.DortaRa.InvoluteNX.Common.Datastore;
-using Zenlelio.DortaRa.InvoluteNX.Common.Ext;
 using Zenlelio.DortaRa.InvoluteNX.Common.Kernel;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.Common;
 
@@ -132,7 +130,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                     return DOMDatastore.SetErrorInfo(new IXMLDOMNode[1]
                     {
                         (IXMLDOMNode) valuesNode
-                    }, (TCommonRootObject)ACommonCircle, "invalid nominal_data", "{AEA1BDF6-0BA2-4937-B378-DBC97C96C6E5}", ATaskNode, WorkpieceResult.SoftwareError);
+                    }, (TCommonRootObject)ACommonCircle, "invalid nominal_data", "{AEA1BDF6-0BA2-4937-B378-DBC97C96C6E5}", ATaskNode, WorkpieceResult.GeneralError);
             }
             IList<double> fitDiameters = (IList<double>)null;
             IEnumerable<int> fitMinIndices = (IEnumerable<int>)null;
@@ -226,7 +224,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                     CommonMath.MinMaxIndices(diameters, out minIndices, out maxIndices);
                     break;
                 case TCircleFit.cfFitBestFitCenter:
-                    result = KernelMath2.CalculateInscribedCircumscribedCylinder(ACirclePoints, AIntExt.AsDouble(), AIntExt == TInternalExternal.efInternal ? KernelMath2.CylinderMode.Inscribed : KernelMath2.CylinderMode.Circumscribed, ref silent, out fitRadius, out center, out rotationMatrix);
+                    result = KernelMath2.CalculateInscribedCircumscribedCylinder(ACirclePoints, AIntExt.AsDouble(), AIntExt == TInternalExternal.Internal ? KernelMath2.CylinderMode.Inscribed : KernelMath2.CylinderMode.Circumscribed, ref silent, out fitRadius, out center, out rotationMatrix);
                     if (result.IsError())
                         return DOMDatastore.SetErrorInfo(new IXMLDOMNode[6]
                         {
@@ -275,15 +273,15 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             switch (AFitMode)
             {
                 case TCircleFit.cfFitBestFitCenter:
-                    IXMLDOMElement fitElement = DOMDatastore.DoStoreVectorND(fitValuesNode, (IEnumerable<double>)fitDiameters, double.NaN, AIntExt == TInternalExternal.efInternal ? fitMinIndices : (IEnumerable<int>)null, AIntExt == TInternalExternal.efExternal ? fitMaxIndices : (IEnumerable<int>)null);
-                    fitElement.SetAttributeValue("type", AIntExt == TInternalExternal.efExternal ? "circumscribe" : "inscribe", (XMLDOMNamespace)null);
+                    IXMLDOMElement fitElement = DOMDatastore.DoStoreVectorND(fitValuesNode, (IEnumerable<double>)fitDiameters, double.NaN, AIntExt == TInternalExternal.Internal ? fitMinIndices : (IEnumerable<int>)null, AIntExt == TInternalExternal.External ? fitMaxIndices : (IEnumerable<int>)null);
+                    fitElement.SetAttributeValue("type", AIntExt == TInternalExternal.External ? "circumscribe" : "inscribe", (XMLDOMNamespace)null);
                     fitElement.SetAttributeValue("reference_value", nominal, false);
-                    IXMLDOMElement caliperElement = DOMDatastore.DoStoreVectorND(valuesNode, (IEnumerable<double>)diameters, double.NaN, AIntExt == TInternalExternal.efExternal ? minIndices : (IEnumerable<int>)null, AIntExt == TInternalExternal.efInternal ? maxIndices : (IEnumerable<int>)null);
+                    IXMLDOMElement caliperElement = DOMDatastore.DoStoreVectorND(valuesNode, (IEnumerable<double>)diameters, double.NaN, AIntExt == TInternalExternal.External ? minIndices : (IEnumerable<int>)null, AIntExt == TInternalExternal.Internal ? maxIndices : (IEnumerable<int>)null);
                     caliperElement.SetAttributeValue("type", "caliper", (XMLDOMNamespace)null);
                     caliperElement.SetAttributeValue("reference_value", nominal, false);
-                    if (AIntExt == TInternalExternal.efExternal)
+                    if (AIntExt == TInternalExternal.External)
                         maxDiameter = ((IEnumerable<double>)fitDiameters).Max();
-                    if (AIntExt == TInternalExternal.efInternal)
+                    if (AIntExt == TInternalExternal.Internal)
                         maxDiameter = ((IEnumerable<double>)fitDiameters).Min();
                     if (meanNode != null)
                         DOMDatastore.SetErrorInfo((IXMLDOMNode)meanNode, (TCommonRootObject)ACommonCircle, "feature 'D_mean' is not available for 'ASME_Y14.5M'", "{17C77EC4-23C6-43C5-BE6F-3B28B96E1BDC}", ATaskNode, WorkpieceResult.ToleranceFailed);

@@ -60,7 +60,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
       MSXML2.IXMLDOMNode nominal_data = ADatastore.GetNode("operation_interface_format/nominals[@type='master_gear']/basics/data[not(@direction)]");
       if (nominal_data == null)
       {
-        results_node.parentNode.SetErrorInfo<WorkpieceResult>(ALogger, "invalid nominal_data", "{4CE25E93-F996-459A-A8AB-56D6569EAD91}", WorkpieceResult.InvalidNominals);
+        results_node.parentNode.SetErrorInfo<WorkpieceResult>(ALogger, "invalid nominal_data", "{4CE25E93-F996-459A-A8AB-56D6569EAD91}", WorkpieceResult.InvalidNominalParameter);
         return OperationResult.InvalidNominals;
       }
 
@@ -122,15 +122,15 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
       FaceWidth = nominal_data.GetValue("face_width", double.NaN); 
 
 
-      WorkpieceResult result = WorkpieceResult.OK;
-      InternalExternal = nominal_data.GetValue("design_type", "external").TryConvertToIntExt(TInternalExternal.External, (string str_direction) => { result = WorkpieceResult.InvalidNominals; });
+      WorkpieceResult result = WorkpieceResult.NoError;
+      InternalExternal = nominal_data.GetValue("design_type", "external").TryConvertToIntExt(TInternalExternal.External, (string str_direction) => { result = WorkpieceResult.InvalidNominalParameter; });
 
       if (result.IsNotOK())
         return results_node.parentNode.SetErrorInfo<OperationResult>(ALogger, "invalid nominal_data(type)", "{D6F9C4B6-D689-4CBB-8E83-B8E3CCBE2833}", OperationResult.InvalidNominals);
 
 
 
-      HelixDirection = nominal_data.GetValue("helix_angle/@direction", "").TryConvertToHelixDirection(THelixDirection.None, (string str_direction) => { HelixDirection = THelixDirection.None; HelixDir_State = NominalState.Unknown; result = WorkpieceResult.OK; });
+      HelixDirection = nominal_data.GetValue("helix_angle/@direction", "").TryConvertToHelixDirection(THelixDirection.None, (string str_direction) => { HelixDirection = THelixDirection.None; HelixDir_State = NominalState.Unknown; result = WorkpieceResult.NoError; });
 
       if (Beta0_State == NominalState.Fixed && HelixDir_State==NominalState.Unknown)
         return results_node.parentNode.SetErrorInfo<OperationResult>(ALogger, "invalid nominal_data", "{BD1D09BE-06B6-43F3-981E-23000FEA9751}", OperationResult.InvalidNominals);
@@ -283,7 +283,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
       AAdditionalNode.SetValue("transverse_pressure_angle", Alpha0t.RadToDeg());
       AAdditionalNode.SetValue("base_helix_angle", Betabn.RadToDeg());
 
-      return WorkpieceResult.OK;
+      return WorkpieceResult.NoError;
     }
 
   }

@@ -42,7 +42,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
             var LOptions = EvaluationNode.GetNode("options");
             Option_UseFilteredPoints = LOptions.GetOption("sort_and_filter", false);
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         protected void DoStorePoints()
@@ -83,7 +83,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 LSection.CopyPoints(ATransformation);
             }
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         #endregion

@@ -19,7 +19,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
             Z00 = CommonMath.MeanIgnoreNaN(new[] { Pitch.Left?.Z00 ?? Double.NaN, Pitch.Right?.Z00 ?? Double.NaN });
             ResultsNode.SetValue("z00", Z00);
-            return WorkpieceResult.General_OK;
+            return WorkpieceResult.NoError;
         }
 
         public TErrorInfo DoCalculateBallPosition(out IList<TVector3D> APositions, double ABallDiameter,
@@ -29,7 +29,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             if ((Pitch.Left == null) || (Pitch.Right == null))
             {
                 return new TErrorInfo("incomplete pitch_pair", "{16907AC8-BFD4-455A-B17D-1CBDF0A7841B}",
-                    WorkpieceResult.Evaluation_OK);
+                    WorkpieceResult.NoError);
             }
 
             if (Double.IsNaN(AZ00))
@@ -49,7 +49,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             if ((Pitch.Left == null) || (Pitch.Right == null))
             {
                 return new TErrorInfo("incomplete pitch_pair", "{8ADABD69-382B-44D2-B251-A5A391530B71}",
-                    WorkpieceResult.Evaluation_OK);
+                    WorkpieceResult.NoError);
             }
 
             for (int I = 0; I < Pitch.Right.Points.Count() - 1; I++)
@@ -77,7 +77,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
             if (!NeedsPointPair)
                 return new TErrorInfo("invalid evaluation_option", "{733DBE09-CDE8-43EF-9932-BCFEC12FD1D8}",
-                    WorkpieceResult.Evaluation_OK);
+                    WorkpieceResult.NoError);
 
             var CallingPitch = Pitch.Right;
             if ((Nominals.TeethCountingGaps == TCountingType.Pair) &&
@@ -119,7 +119,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
         {
             ASingleBaseTangentLength = Double.NaN;
             return new TErrorInfo("CalculateSingleBaseTangentLengthByMicrometer not implemented",
-                "{511DB9EB-E5AA-43CD-BB23-D58E384B44EA}", WorkpieceResult.Evaluation_OK);
+                "{511DB9EB-E5AA-43CD-BB23-D58E384B44EA}", WorkpieceResult.NoError);
         }
 
         public TErrorInfo CalculateSingleBaseTangentLength(int i, int j, int ATeeth, double AAngleOffset, double AZ00,
@@ -129,20 +129,20 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             if (ATeeth > Nominals.Zz / 2.0)
             {
                 return new TErrorInfo("invalid no_of_teeth", "{8C933698-564C-4F21-B1D8-1D655258B3FA}",
-                    WorkpieceResult.Evaluation_OK);
+                    WorkpieceResult.NoError);
             }
 
             if ((Pitch.Right.RotorPitchResults == null) || (Pitch.Left.RotorPitchResults == null))
             {
                 return new TErrorInfo("no pitch results found, no calculation of base tangent length possible",
-                    "{3DBAA4F7-B478-4295-88EC-411D59818319}", WorkpieceResult.Evaluation_Error);
+                    "{3DBAA4F7-B478-4295-88EC-411D59818319}", WorkpieceResult.EvaluationError);
             }
 
             if ((i < 0) || (i >= Pitch.Right.RotorPitchResults.Count()) ||
                 (j < 0) || (j >= Pitch.Left.RotorPitchResults.Count()))
             {
                 return new TErrorInfo("index out of range for base tangent length",
-                    "{1E19E757-AEB3-4E08-8F87-12BE2C3AD6E1}", WorkpieceResult.Evaluation_Error);
+                    "{1E19E757-AEB3-4E08-8F87-12BE2C3AD6E1}", WorkpieceResult.EvaluationError);
             }
 
             var Offset1 = Pitch.Right.RotorPitchResults[i].Offset;
@@ -161,13 +161,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             if (CommonMath.IsEqual(ABallDiameter, 0.0, 0.0000001))
             {
                 return new TErrorInfo("Sphere diameter for runout not defined, zero is not possible",
-                    "{3CF893ED-A50F-4EF2-AEB4-2A9625DAED9E}", WorkpieceResult.Evaluation_Error);
+                    "{3CF893ED-A50F-4EF2-AEB4-2A9625DAED9E}", WorkpieceResult.EvaluationError);
             }
 
             if ((Pitch.Left?.RotorPitchResults == null) || (Pitch.Right?.RotorPitchResults == null))
             {
                 return new TErrorInfo("incomplete pitch_pair", "{3D8683DF-CEFF-4714-B17D-174B5B56FF39}",
-                    WorkpieceResult.Evaluation_OK);
+                    WorkpieceResult.NoError);
             }
 
             for (int I = 0; I < NumTeeth; I++)
@@ -197,7 +197,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                         RPResult1.Offset, RPResult2.Offset, AZ00, out NormalEngagementFactor, out Status, out P1)))
                     {
                         return new TErrorInfo("Sphere does not fit into gap", "{4EFF7E42-B851-473E-A229-A9D0C2A9C956}",
-                            WorkpieceResult.Evaluation_Error);
+                            WorkpieceResult.EvaluationError);
                     }
 
                     if (Nominals.TeethCountingGaps == TCountingType.Tooth ||

@@ -84,7 +84,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                 ToolWidth = lNode.GetValue("tool/@width_on_reference_diameter", ABaseNominals.ToolData.ToolWidth);
                 if (ToolWidth.IsNaN() && ABaseNominals.ToothThicknessR0.IsNaN())
                 {
-                    return ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger, "Worm tool width not defined", "{6FF2BDAB-66E7-4AAB-B0A4-C873FF28827F}", WorkpieceResult.InputError);
+                    return ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger, "Worm tool width not defined", "{6FF2BDAB-66E7-4AAB-B0A4-C873FF28827F}", WorkpieceResult.InvalidEvaluationInformation);
                 }
             }
             else // CON
@@ -106,7 +106,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
 
                 if (ToolDistance.IsNaN())
                 {
-                    return ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger, "Worm ZK tool not defined", "{085D7CFE-7BC3-463E-8D02-73728C027DD1}", WorkpieceResult.InputError);
+                    return ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger, "Worm ZK tool not defined", "{085D7CFE-7BC3-463E-8D02-73728C027DD1}", WorkpieceResult.InvalidEvaluationInformation);
                 }
             }
 
@@ -132,7 +132,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
 
             if (Gamma.IsNaN() || Mx.IsNaN())
             {
-                return ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger, "Worm lead not defined", "{AF3F5B2A-3527-473B-BDC9-A6CA79A50C3D}", WorkpieceResult.InputError);
+                return ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger, "Worm lead not defined", "{AF3F5B2A-3527-473B-BDC9-A6CA79A50C3D}", WorkpieceResult.InvalidEvaluationInformation);
             }
 
             return CalculateShape(ARootWorkpiece);
@@ -332,13 +332,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
             Shape.FirstFlank = Direction.ToRotorFlankDirection();
             Shape.SplineStart = 0d;
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         /// <summary>
         /// Get flank nominals for worms according to standard DIN 3975 and DIN 3960.
         /// </summary>
-        /// <returns> Always <see cref="WorkpieceResult.OK"/>. </returns>
+        /// <returns> Always <see cref="WorkpieceResult.NoError"/>. </returns>
         public WorkpieceResult CalculateInvoluteParameter()
         {
             // manufacturing cylinder radius
@@ -351,7 +351,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
             GearFlankNominals.Rb = 0.5 * BaseNominals.Dm * Math.Cos(GearFlankNominals.Alpha0t);
             GearFlankNominals.R0 = 0.5 * BaseNominals.Dm;
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
 
         public virtual WorkpieceResult StoreAdditionals(IWorkpieceNX ARootWorkpiece)
@@ -364,7 +364,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                 IXMLDOMNode lNode = lRootNode.GetNodeExt("basics")?.AddElement("data")?.SetAttributeValue("direction", Direction.ConvertToString());
                 if (lNode is null)
                 {
-                    return WorkpieceResult.SystemError;
+                    return WorkpieceResult.GeneralError;
                 }
 
                 lNode.SetValue("pz", Lead);
@@ -391,7 +391,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                 }
             }
 
-            return WorkpieceResult.OK;
+            return WorkpieceResult.NoError;
         }
         #endregion
 
@@ -467,7 +467,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                 lCounter++;
                 if (lCounter > 45 || lStatus != 0)
                 {
-                    lErrorInfo = new TErrorInfo("No solution for cone-helix contact", "{1E9A02FC-DAEE-4DFC-8367-190391C18D2C}", WorkpieceResult.InputError); // Compute point on ZK2 worm failed
+                    lErrorInfo = new TErrorInfo("No solution for cone-helix contact", "{1E9A02FC-DAEE-4DFC-8367-190391C18D2C}", WorkpieceResult.InvalidEvaluationInformation); // Compute point on ZK2 worm failed
                 }
             } while (lSumVector > 1e-7 && lErrorInfo == null);
 

@@ -72,7 +72,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
             var lOptions = EvaluationNode.GetNode("options");
             DeviationDirection = lOptions.GetOption("deviation_direction", "transverse")
-                .TryConvertToDeviationDirection(TDeviationDirection.TransverseSection,
+                .TryConvertToDeviationDirection(TDeviationDirection.Transverse,
                     item => Workpiece.Logger?.Warn($"invalid value: '{item}' for options.option.deviation_direction. fallback to: 'transverse'"));
 
             var lOption = EvaluationNode.GetNode("options");
@@ -98,14 +98,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 case "":
                     break;
                 default:
-                    lResult = WorkpieceResult.TE8_InvalidParametersError;
+                    lResult = WorkpieceResult.InvalidEvaluationInformation;
                     Workpiece.Logger?.Error($"invalid fitmode for transverse section id: '{ID}' : '{lFitMode}' {{62C23DCE-9C1E-4814-9708-B2ACFEB4ED29}}");
                     break;
             }
 
             if (lResult.IsNotOK())
             {
-                return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_option", "{62C23DCE-9C1E-4814-9708-B2ACFEB4ED29}", WorkpieceResult.TE8_InvalidParametersError);
+                return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_option", "{62C23DCE-9C1E-4814-9708-B2ACFEB4ED29}", WorkpieceResult.InvalidEvaluationInformation);
             }
 
             lFitMode = lOption.GetOption("fitting", "");
@@ -115,13 +115,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             }
             else if (lFitMode.Length > 0)
             {
-                lResult = WorkpieceResult.TE8_InvalidParametersError;
+                lResult = WorkpieceResult.InvalidEvaluationInformation;
                 Workpiece.Logger?.Error($"invalid fitmode for transverse_section id: '{ID}' : '{lFitMode}' {{E849D2CE-AD69-4ED7-978F-22E02CBEFC96}}");
             }
 
             if (lResult.IsNotOK())
             {
-                return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_option", "{8BFA0572-A68F-4243-889E-7BBD5FD7D735}", WorkpieceResult.TE8_InvalidParametersError);
+                return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_option", "{8BFA0572-A68F-4243-889E-7BBD5FD7D735}", WorkpieceResult.InvalidEvaluationInformation);
             }
 
             return VirtualM.E0_NO_ERROR;
@@ -152,7 +152,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 {
                     case 0:
                         Workpiece.Logger?.Error($"can not find transformation: '{lRefModel}' {{D90F5A65-8FDF-4B1B-8B36-16692745FE01}}");
-                        return WorkpieceResult.TE8_InvalidParametersError;
+                        return WorkpieceResult.InvalidEvaluationInformation;
                     case 1:
                         lRefTransformObj = lFoundObjects[0];
                         break;
@@ -164,7 +164,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 if (lRefTransformObj != null && lRefTransformObj.ID != ID)
                 {
                     var lEvaluationSteps = default(EvaluationSteps);
-                    if (lRefTransformObj.DoEvaluation(AEvaluationStage, ref lEvaluationSteps).IsNotOK())
+                    if (lRefTransformObj.DoEvaluation(AEvaluationStage, out lEvaluationSteps).IsNotOK())
                     {
                         Workpiece.Logger?.Warn($"source of bestfit is not evaluable {{CE3D1476-5D2B-4677-AFAF-104015935748}}");
                         return WorkpieceResult.TE7_NotEvaluatedError;
@@ -225,7 +225,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                     if (lError != null)
                     {
                         ResultsNode.SetErrorInfo(Workpiece?.Logger, lError.Message, lError.GUID, lError.WorkpieceResult);
-                        if (lError.WorkpieceResult != WorkpieceResult.TE8_InvalidParametersError)
+                        if (lError.WorkpieceResult != WorkpieceResult.InvalidEvaluationInformation)
                         {
                             return lError.WorkpieceResult;
                         }
@@ -449,7 +449,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
             if (ARadius.Length <= 1e-13)
             {
-                return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_main_range", "{70EB22B9-D3E0-4166-936F-2A1E3585FD46}", WorkpieceResult.TE8_InvalidParametersError);
+                return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_main_range", "{70EB22B9-D3E0-4166-936F-2A1E3585FD46}", WorkpieceResult.InvalidEvaluationInformation);
             }
 
             AMainHeight = TInterval.NaN;

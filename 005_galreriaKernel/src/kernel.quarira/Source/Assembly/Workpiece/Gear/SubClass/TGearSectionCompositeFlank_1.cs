@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Zenlelio.DortaRa.InvoluteNX.Kernel.CirclePitch;
 
 using Zenlelio.DortaRa.InvoluteNX.Common;
 using Zenlelio.DortaRa.InvoluteNX.Common.Kernel;
@@ -46,27 +45,27 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 		protected override WorkpieceResult DoInitEvaluation()
 		{
 			WorkpieceResult result;
-			result = WorkpieceResult.OK;
+			result = WorkpieceResult.NoError;
 			WorkpieceResult WorkpieceResult = (result = base.DoInitEvaluation());
 			if (WorkpieceResult.IsNotOK())
 			{
 				return result;
 			}
-			FlankDirection = ResultsNode.GetAttributeValue("direction", "").TryConvertToFlankDirection(TFlankDirection.right, delegate(string str_direction)
+			FlankDirection = ResultsNode.GetAttributeValue("direction", "").TryConvertToFlankDirection(TFlankDirection.Right, delegate(string str_direction)
 			{
-				result = WorkpieceResult.ERROR_CONFIGURATION;
+				result = WorkpieceResult.InvalidEvaluationInformation;
 				((TCommonRootStructure)Workpiece).Logger?.Error("invalid direction: '" + str_direction + "' for object id: '" + ID + "' {596098E6-7512-48CC-9F3D-92B18C4DEF5D}");
 			});
 			if (result.IsNotOK())
 			{
-				return DOMDatastore.SetErrorInfo<WorkpieceResult>((IXMLDOMNode)base.ResultsNode, ((TCommonRootStructure)base.Workpiece)?.Logger, "invalid direction", "{2741222E-F4BC-4B48-8340-75D9F6DF2C69}", WorkpieceResult.ERROR_CONFIGURATION);
+				return DOMDatastore.SetErrorInfo<WorkpieceResult>((IXMLDOMNode)base.ResultsNode, ((TCommonRootStructure)base.Workpiece)?.Logger, "invalid direction", "{2741222E-F4BC-4B48-8340-75D9F6DF2C69}", WorkpieceResult.InvalidEvaluationInformation);
 			}
 			WorkpieceResult WorkpieceResult2 = (result = base.DoInit_DetermineEvaluationInfo(FlankDirection.ConvertToString()));
 			if (WorkpieceResult2.IsNotOK())
 			{
 				return result;
 			}
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 		protected override WorkpieceResult DoInit_ReadEvaluationInfo()
@@ -79,7 +78,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			IXMLDOMNode node = base.EvaluationNode.GetNode("ranges/range[@specific='base']/regression");
 			if (node == null)
 			{
-				return DOMDatastore.SetErrorInfo<WorkpieceResult>((IXMLDOMNode)base.ResultsNode, ((TCommonRootStructure)base.Workpiece)?.Logger, "Range definition missing!", "{90CC812C-13DD-4B26-ACFF-6C4A2E60F733}", WorkpieceResult.ERROR_CONFIGURATION);
+				return DOMDatastore.SetErrorInfo<WorkpieceResult>((IXMLDOMNode)base.ResultsNode, ((TCommonRootStructure)base.Workpiece)?.Logger, "Range definition missing!", "{90CC812C-13DD-4B26-ACFF-6C4A2E60F733}", WorkpieceResult.InvalidEvaluationInformation);
 			}
 			IXMLDOMNode node2 = base.EvaluationNode.GetNode("ranges/range[@specific='base']/extension") ?? node;
 			Regression = ReadQuadInterval(node);
@@ -106,8 +105,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 					FlankEvalMode = EvalMode.Deviations;
 				}
 			}
-			DeviationDirection = DOMDatastore.GetOption(optionNode, "deviation_direction", "transverse").TryConvertToDeviationDirection(TDeviationDirection.transverse, (string item) => ((TCommonRootStructure)base.Workpiece).Logger?.Warn("invalid value: '" + item + "' for options.option.deviation_direction. fallback to: '" + "transverse" + "'"));
-			return WorkpieceResult.OK;
+			DeviationDirection = DOMDatastore.GetOption(optionNode, "deviation_direction", "transverse").TryConvertToDeviationDirection(TDeviationDirection.Transverse, (string item) => ((TCommonRootStructure)base.Workpiece).Logger?.Warn("invalid value: '" + item + "' for options.option.deviation_direction. fallback to: '" + "transverse" + "'"));
+			return WorkpieceResult.NoError;
 		}
 
 		public WorkpieceResult DoGetActiveTestRange(out TInterval ARadius, out TInterval AMainHeight)
@@ -128,7 +127,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			{
 				AMainHeight = Regression.Z;
 			}
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 		protected override ICommonSection<TInvolutePointResult> DoGenerateSection(TCommonRootPointResultsObject<TInvolutePointResult> ABaseObject)
@@ -175,14 +174,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 				{
 					base.ResultsNode.SetAttributeValue("mka_data", mka_data);
 					base.ResultsNode.SetValue(CountingPointStr, countingNo);
-					return WorkpieceResult.OK;
+					return WorkpieceResult.NoError;
 				}
 			}
 			double Rb = FlankNominals.Rb;
 			double Betabn = FlankNominals.Betabn;
 			double Phib = double.NaN;
 			WorkpieceResult WorkpieceResult;
-			if ((WorkpieceResult = DoGetActiveTestRange(out TInterval ARadius, out TInterval AMainHeight)) != WorkpieceResult.OK)
+			if ((WorkpieceResult = DoGetActiveTestRange(out TInterval ARadius, out TInterval AMainHeight)) != WorkpieceResult.NoError)
 			{
 				return WorkpieceResult;
 			}
@@ -236,7 +235,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 					if (err != null)
 					{
 						DOMDatastore.SetErrorInfo<WorkpieceResult>((IXMLDOMNode)base.ResultsNode, ((TCommonRootStructure)base.Workpiece)?.Logger, err.Message, err.GUID, err.WorkpieceResult);
-						if (err.WorkpieceResult != WorkpieceResult.ERROR_CONFIGURATION)
+						if (err.WorkpieceResult != WorkpieceResult.InvalidEvaluationInformation)
 						{
 							return err.WorkpieceResult;
 						}
@@ -248,7 +247,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 				}).Count();
 				if (ValidPoints < 1)
 				{
-					return WorkpieceResult.ERROR_CALCULATION;
+					return WorkpieceResult.EvaluationError;
 				}
 			}
 			err = KernelMath2.EvolventenFlaeche2002(array, ARadius, AMainHeight, FlankEvalMode, FlankDirection, Nominals.InternalExternal, Nominals.NominalOrientation, ref Rb, ref Betabn, ref Phib);
@@ -309,7 +308,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			CountingNo = Nominals.CalculateCountingIndex(counting_angle);
 			CountingNo = Nominals.DoShiftIndex(CountingNo, Nominals.TeethCountingGaps == TCountingType.counting_base_pitch, store_tooth_index: false) + 1;
 			base.ResultsNode.SetValue(CountingPointStr, CountingNo);
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 		protected override WorkpieceResult DoBasicEvaluationFinalize(WorkpieceResult APreviousBasicEvaluationResult)
@@ -337,8 +336,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			TErrorInfo err;
 			if (mKAData.Complete)
 			{
-				List<TFlankDeviationInfo> source = ((FlankDirection == TFlankDirection.right) ? mKAData.ProfileTopoRight : mKAData.ProfileTopoLeft);
-				List<TFlankDeviationInfo> source2 = ((FlankDirection == TFlankDirection.right) ? mKAData.LeadTopoRight : mKAData.LeadTopoLeft);
+				List<TFlankDeviationInfo> source = ((FlankDirection == TFlankDirection.Right) ? mKAData.ProfileTopoRight : mKAData.ProfileTopoLeft);
+				List<TFlankDeviationInfo> source2 = ((FlankDirection == TFlankDirection.Right) ? mKAData.LeadTopoRight : mKAData.LeadTopoLeft);
 				IEnumerable<TFlankDeviationInfo> enumerable = source.Where((TFlankDeviationInfo line) => line.CountingNo == CountingNo);
 				IEnumerable<TFlankDeviationInfo> enumerable2 = source2.Where((TFlankDeviationInfo line) => line.CountingNo == CountingNo);
 				if (Sections.Where((ICommonSection<TInvolutePointResult> line) => line.SectionType == "profile").Count() > 0)
@@ -598,7 +597,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			{
 				if (!flag)
 				{
-					DOMDatastore.SetErrorInfo<WorkpieceResult>((IXMLDOMNode)base.ResultsNode, ((TCommonRootStructure)base.Workpiece)?.Logger, "no planar distribution for flank evaluation", "{4202B7C3-57DE-4382-8C35-2D4DD9A63849}", WorkpieceResult.ERROR_CALCULATION);
+					DOMDatastore.SetErrorInfo<WorkpieceResult>((IXMLDOMNode)base.ResultsNode, ((TCommonRootStructure)base.Workpiece)?.Logger, "no planar distribution for flank evaluation", "{4202B7C3-57DE-4382-8C35-2D4DD9A63849}", WorkpieceResult.EvaluationError);
 					break;
 				}
 				if ((err = DoCalculate_ffsigma(item9)).IsNotOK())
@@ -608,7 +607,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			}
 			if (WavinessLines.Where((TFlankDeviationInfo line) => line.SectionType == "profile").Count() < 3 && WavinessLines.Where((TFlankDeviationInfo line) => line.SectionType == "lead").Count() < 3)
 			{
-				return WorkpieceResult.OK;
+				return WorkpieceResult.NoError;
 			}
 			foreach (IXMLDOMNode item10 in EvaluationNode.GetNodes("tasks/task[@type='calculate waviness']").WhereIsEnabled())
 			{
@@ -617,7 +616,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 					return DOMDatastore.SetErrorInfo<WorkpieceResult>((IXMLDOMNode)base.ResultsNode, ((TCommonRootStructure)base.Workpiece)?.Logger, err.Message, err.GUID, err.WorkpieceResult);
 				}
 			}
-			return WorkpieceResult.OK;
+			return WorkpieceResult.NoError;
 		}
 
 		private bool deviations_normal = true;
@@ -632,7 +631,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			THelixDirection thelixDirection = DOMDatastore.GetOption(DOMDatastore.GetFeatureNode(ATaskNode, "betaw"), "direction", "").TryConvertToHelixDirection(Nominals.HelixDirection, null);
 			if (thelixDirection == THelixDirection.undefined)
 			{
-				thelixDirection = THelixDirection.right;
+				thelixDirection = THelixDirection.Right;
 			}
 			twavinessOptions.maxBeta *= -thelixDirection.AsDouble() * FlankDirection.AsDouble();
 			twavinessOptions.minBeta *= -thelixDirection.AsDouble() * FlankDirection.AsDouble();
@@ -652,9 +651,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 				{
 					TCommonRootObject tCommonRootObject = obj.First();
 					EvaluationSteps evaluationSteps = default(EvaluationSteps);
-					if (tCommonRootObject.DoEvaluation(EvaluationStage.evaluation_init, ref evaluationSteps).IsNotOK())
+					if (tCommonRootObject.DoEvaluation(EvaluationStage.Init, out evaluationSteps).IsNotOK())
 					{
-						return new TErrorInfo("Topography - Waviness order - SFC spectrum not calculated", "{6A67F912-5990-44D7-AFC7-3331F775EC4B}", WorkpieceResult.ERROR_CALCULATION);
+						return new TErrorInfo("Topography - Waviness order - SFC spectrum not calculated", "{6A67F912-5990-44D7-AFC7-3331F775EC4B}", WorkpieceResult.EvaluationError);
 					}
 					text = tCommonRootObject.ResultsNode.GetAttributeValue("name", "");
 					if (text.IsNullOrEmpty())
@@ -677,7 +676,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 				}
 				if (!flag)
 				{
-					return new TErrorInfo("Topography - Waviness order from SFC spectrum not found", "{981CA84E-9686-4754-B4A2-F80247A8559E}", WorkpieceResult.ERROR_CALCULATION);
+					return new TErrorInfo("Topography - Waviness order from SFC spectrum not found", "{981CA84E-9686-4754-B4A2-F80247A8559E}", WorkpieceResult.EvaluationError);
 				}
 			}
 			if (twavinessOptions.wavinessEliminationOptions.parabolicElimination == CorrectionType.Actual)
@@ -728,16 +727,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 				double num3 = 1.0;
 				switch (DeviationDirection)
 				{
-					case TDeviationDirection.normal:
+					case TDeviationDirection.Normal:
 						num3 = 1.0 / Math.Sin(FlankNominals.Betabn);
 						break;
-					case TDeviationDirection.transverse:
+					case TDeviationDirection.Transverse:
 						num3 = 1.0 / Math.Cos(FlankNominals.Betabn);
 						break;
 				}
 				if (!num3.IsDoubleFinite())
 				{
-					return new TErrorInfo("Topography - wrong nominals (BetaB)", "{7154F2F5-282A-4902-8780-179D2C80A1DF}", WorkpieceResult.ERROR_CALCULATION);
+					return new TErrorInfo("Topography - wrong nominals (BetaB)", "{7154F2F5-282A-4902-8780-179D2C80A1DF}", WorkpieceResult.EvaluationError);
 				}
 				for (int j = 0; j < WavinessLines.Count(); j++)
 				{
@@ -867,7 +866,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 				double value = Math.Abs(num2 - num);
 				if (CommonMath.IsInfinityOrNaN(value))
 				{
-					return new TErrorInfo("failed calculation", "{7082FF8F-EDCD-47C9-B26B-FEAF8AEDAEE1}", WorkpieceResult.ERROR_CALCULATION);
+					return new TErrorInfo("failed calculation", "{7082FF8F-EDCD-47C9-B26B-FEAF8AEDAEE1}", WorkpieceResult.EvaluationError);
 				}
 				iXMLDOMNode.SetAttributeValue("value", value, immutable: false);
 			}
@@ -935,17 +934,17 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 				double num4 = 1.0;
 				switch (DeviationDirection)
 				{
-					case TDeviationDirection.normal:
+					case TDeviationDirection.Normal:
 						num4 = 1.0 / Math.Sin(FlankNominals.Betabn);
 						break;
-					case TDeviationDirection.transverse:
+					case TDeviationDirection.Transverse:
 						num4 = 1.0 / Math.Cos(FlankNominals.Betabn);
 						break;
 				}
 				double value = Math.Abs(num2 - num) * num4;
 				if (CommonMath.IsInfinityOrNaN(value))
 				{
-					return new TErrorInfo("failed calculation", "{0BDB1E45-B584-4468-A1ED-3B0E88E2D19E}", WorkpieceResult.ERROR_CALCULATION);
+					return new TErrorInfo("failed calculation", "{0BDB1E45-B584-4468-A1ED-3B0E88E2D19E}", WorkpieceResult.EvaluationError);
 				}
 				iXMLDOMNode.SetAttributeValue("value", value, immutable: false);
 			}
@@ -1008,8 +1007,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			{
 				return null;
 			}
-			DOMDatastore.SetErrorInfo<WorkpieceResult>(node, ((TCommonRootStructure)base.Workpiece)?.Logger, "failed calculation of intersection points", "{915CD3EF-433B-4D05-A617-C70D2914E9C8}", WorkpieceResult.ERROR_CALCULATION);
-			return new TErrorInfo("failed calculation of intersection points", "{915CD3EF-433B-4D05-A617-C70D2914E9C8}", WorkpieceResult.ERROR_CALCULATION);
+			DOMDatastore.SetErrorInfo<WorkpieceResult>(node, ((TCommonRootStructure)base.Workpiece)?.Logger, "failed calculation of intersection points", "{915CD3EF-433B-4D05-A617-C70D2914E9C8}", WorkpieceResult.EvaluationError);
+			return new TErrorInfo("failed calculation of intersection points", "{915CD3EF-433B-4D05-A617-C70D2914E9C8}", WorkpieceResult.EvaluationError);
 		}
 
 		private TInvolutePointResult DoCalculateIntersectionNew(TFlankDeviationInfo AProfile, TFlankDeviationInfo ALead, TInterval2D ARange)
