@@ -69,7 +69,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             for (int i = 0; i < count; i++)
             {
                 int i1 = i;
-                if (ANominals.TeethCountingGaps == TCountingType.TeethIsGaps)
+                if (ANominals.TeethCountingGaps == TCountingType.Teeth)
                 {
                     i1 = ((i + count +
                            ANominals.TeethCountingDirection.AsInteger() * ANominals.InternalExternal.AsInteger()) %
@@ -82,10 +82,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 if (force == "from neighbor" && (Double.IsNaN(rightAngle) ^ Double.IsNaN(leftAngle)))
                 {
                     //neighboring pitch
-                    if (Double.IsNaN(rightAngle) && ANominals.TeethCountingDirection == RotationDirection.RightHand)
+                    if (Double.IsNaN(rightAngle) && ANominals.TeethCountingDirection == RotationDirection.Counterclockwise)
                     {
                         int i0 = i1;
-                        if (ANominals.TeethCountingGaps != TCountingType.TeethIsGaps)
+                        if (ANominals.TeethCountingGaps != TCountingType.Teeth)
                         {
                             i0 = ((i1 + count - ANominals.InternalExternal.AsInteger()) % count);
                         }
@@ -94,10 +94,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                         rightAngle -= ANominals.NeighboringToothOffset();
                     }
 
-                    if (Double.IsNaN(leftAngle) && ANominals.TeethCountingDirection != RotationDirection.RightHand)
+                    if (Double.IsNaN(leftAngle) && ANominals.TeethCountingDirection != RotationDirection.Counterclockwise)
                     {
                         int i0 = i;
-                        if (ANominals.TeethCountingGaps != TCountingType.TeethIsGaps)
+                        if (ANominals.TeethCountingGaps != TCountingType.Teeth)
                         {
                             i0 = ((i + count - ANominals.InternalExternal.AsInteger()) % count);
                         }
@@ -108,8 +108,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 }
 
                 int index = i1;
-                if ((ANominals.TeethCountingGaps == TCountingType.GapIsGaps ||
-                     !(ANominals.TeethCountingDirection == RotationDirection.LeftHand ^
+                if ((ANominals.TeethCountingGaps == TCountingType.Gaps ||
+                     !(ANominals.TeethCountingDirection == RotationDirection.Clockwise ^
                        ANominals.InternalExternal == TInternalExternal.External)))
                 {
                     index = i;
@@ -153,7 +153,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                                     feature_node!,
                                     minimum_feature_node!.GetParentNode(),
                                     maximum_feature_node!.GetParentNode()
-                            }, APointObject, error.Message, error.GUID, ATaskNode, WorkpieceResult.TRANSFORMATION);
+                            }, APointObject, error.Message, error.GUID, ATaskNode, WorkpieceResult.EvaluationError);
 
                     for (int i = 0; i < count; ++i)
                     {
@@ -273,7 +273,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             for (int i = 0; i < count; i++)
             {
                 int i1 = i;
-                if (ANominals.TeethCountingGaps != TCountingType.TeethIsGaps)
+                if (ANominals.TeethCountingGaps != TCountingType.Teeth)
                 {
                     i1 = ((i + count -
                            ANominals.TeethCountingDirection.AsInteger() * ANominals.InternalExternal.AsInteger()) %
@@ -285,8 +285,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
                 int index = i1;
 
-                if ((ANominals.TeethCountingGaps == TCountingType.TeethIsGaps ||
-                     !((ANominals.TeethCountingDirection == RotationDirection.RightHand) ^
+                if ((ANominals.TeethCountingGaps == TCountingType.Teeth ||
+                     !((ANominals.TeethCountingDirection == RotationDirection.Counterclockwise) ^
                        ANominals.InternalExternal == TInternalExternal.External)))
                 {
                     index = i;
@@ -331,7 +331,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                                     feature_node!,
                                     minimum_feature_node!.GetParentNode(),
                                     maximum_feature_node!.GetParentNode()
-                            }, APointObject, error.Message, error.GUID, ATaskNode, WorkpieceResult.TRANSFORMATION);
+                            }, APointObject, error.Message, error.GUID, ATaskNode, WorkpieceResult.EvaluationError);
 
                     for (int i = 0; i < count; ++i)
                     {
@@ -456,7 +456,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 return DOMDatastore.SetErrorInfo(minimum_feature_node, APointObject,
                     "interface not found: ITransversePitchPair_BallPosition",
                     "{828C976A-E2F2-463B-B7F1-593AC3D5B31C}", ATaskNode,
-                    WorkpieceResult.INTERFACE_ERROR);
+                    WorkpieceResult.GeneralError);
             }
 
             List<double> values = new List<double>(count.GenerateElements(i =>
@@ -582,7 +582,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 return DOMDatastore.SetErrorInfo(feature_node, APointObject,
                     "interface not found: ITransversePitchPair_BallPosition",
                     "{FF3CC239-AA21-457B-BDF1-0204B78D3DF4}", ATaskNode,
-                    WorkpieceResult.INTERFACE_ERROR);
+                    WorkpieceResult.GeneralError);
             }
 
             List<double> values = new List<double>(count.GenerateElements(i => (double.NaN)));
@@ -748,7 +748,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 return DOMDatastore.SetErrorInfo(feature_node, APointObject,
                     "interface not found: ITransversePitchPair_BallPosition",
                     "{5B4FD1F2-C99C-48BA-83C6-73D63CF817CA}", ATaskNode,
-                    WorkpieceResult.INTERFACE_ERROR);
+                    WorkpieceResult.GeneralError);
             }
 
             List<double> values = new List<double>(count.GenerateElements(i => (double.NaN)));
@@ -882,7 +882,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 return DOMDatastore.SetErrorInfo(feature_node, APointObject,
                     "interface not found: ITransversePitchPair_BallPosition",
                     "{5FB96F71-04B1-493A-BA37-8C8EBDF1F1CD}", ATaskNode,
-                    WorkpieceResult.INTERFACE_ERROR);
+                    WorkpieceResult.GeneralError);
             }
 
             List<double> values = new List<double>(count.GenerateElements(i =>
@@ -1063,7 +1063,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 return DOMDatastore.SetErrorInfo(new IXMLDOMNode[] { feature_node, minimum_feature_node },
                     APointObject, "interface not found: IPitchPair_SingleBaseTangentLength",
                     "{4AA368C2-7C1A-4069-A35B-E53B4D08989C}", ATaskNode,
-                    WorkpieceResult.INTERFACE_ERROR);
+                    WorkpieceResult.GeneralError);
             }
 
             IList<double> values = new List<double>(count.GenerateElements(i => double.NaN));
@@ -1075,18 +1075,18 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 {
                     i1 = i + count;
                     //correction of reference tooth calculate angle for base tangent length measure
-                    if ((force == "from_gaps") && ANominals.TeethCountingGaps == TCountingType.GapIsGaps)
+                    if ((force == "from_gaps") && ANominals.TeethCountingGaps == TCountingType.Gaps)
                     {
                         i1 -= ANominals.TeethCountingDirection.AsInteger();
                     }
-                    else if (force == "from_teeth" && ANominals.TeethCountingGaps == TCountingType.TeethIsGaps)
+                    else if (force == "from_teeth" && ANominals.TeethCountingGaps == TCountingType.Teeth)
                     {
                         i1 += ANominals.TeethCountingDirection.AsInteger();
                     }
                     else if ((force != "from_teeth" && force != "from_gaps"))
                     {
                         if ((ANominals.InternalExternal == TInternalExternal.External) ^
-                            ANominals.TeethCountingGaps == TCountingType.TeethIsGaps)
+                            ANominals.TeethCountingGaps == TCountingType.Teeth)
                         {
                             i1 += ANominals.TeethCountingDirection.AsInteger() * (number_of_teeth - 1) + count;
                         }
@@ -1118,7 +1118,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                         break;
                     }
 
-                    if (ANominals.TeethCountingDirection == RotationDirection.LeftHand)
+                    if (ANominals.TeethCountingDirection == RotationDirection.Clockwise)
                     {
                         i1 = i;
                     }

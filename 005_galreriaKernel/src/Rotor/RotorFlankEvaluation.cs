@@ -73,10 +73,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
       WorkpieceResult Result;
       if ((Result = base.DoResetEvaluation(AResetEvaluation)).IsNotOK())
         return Result;
-      if (AResetEvaluation.HasFlag(ResetEvaluation.Matrices))
+      if (AResetEvaluation.HasFlag(ResetEvaluation.TransformationInfo))
       {
         _Points = null;
-        PointTransformationStatus = PointTransformationSteps.NotTransformed;
+        PointTransformationStatus = PointTransformationSteps.NonTransformedPoints;
       }
       return default(WorkpieceResult);
     }

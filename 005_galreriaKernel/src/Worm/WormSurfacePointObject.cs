@@ -205,7 +205,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
           break;
         }
       }
-      CountingNo = Nominals.DoShiftIndex(CountingNo, Nominals.TeethCountingGaps == TCountingType.ingegap) + 1;
+      CountingNo = Nominals.DoShiftIndex(CountingNo, Nominals.TeethCountingGaps == TCountingType.Gaps) + 1;
       ResultsNode.SetValue(TagCountingNo, CountingNo);
       if (Nominals.Model != TWormModel.ofAxiallyCuttingTool)
       {

@@ -23,7 +23,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             {
                 LPhi0 = APhi0;
             }
-            if (IsNaN(LPhi0)) return WorkpieceResult.NotAssessable;
+            if (IsNaN(LPhi0)) return WorkpieceResult.EvaluationError;
 
             foreach (TGaugePointResult point in _Points)
             {
@@ -145,7 +145,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
                 if (EnumeratePoints().IsNotOK())
                 {
-                    return WorkpieceResult.NotAssessable;
+                    return WorkpieceResult.EvaluationError;
                 }
                 {
                     int lcount = _Points.Where(item => ! item.Status.TestOneFlag(TGaugePointStatus.Discarded| TMeasuringPointStatus.MeasuringPointDiscarded)).Count();
@@ -157,8 +157,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             LBetabn = Nominals.Rb;
             LBetab = Nominals.Betabn;
             LSectionAngle = TInterval.Infinity; // open interval
-            GaugeFitMode = TGaugeFit.OrientationMode | TGaugeFit.PosTangOff;
-            GaugeFitOptions = TGaugeFitOption.IncludeTasterDiameters | TGaugeFitOption.IncludeDecenter;
+            GaugeFitMode = TGaugeFit.ConditionGauss | TGaugeFit.ConditionGauss;
+            GaugeFitOptions = TGaugeFitOption.ParamTA | TGaugeFitOption.Position;
             double LPhi0;
             double LToothAngle;
             TVector3D LVector3D;
@@ -169,7 +169,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             }
             if (EnumeratePoints(LPhi0).IsNotOK())
             {
-                return WorkpieceResult.NotAssessable;
+                return WorkpieceResult.EvaluationError;
             }
             for (int n = 0; n < _Points.Length; n++)
             {
@@ -198,7 +198,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             int LLastLeftFlankIndex = _Points.IndexOf(item => item.Status.TestOneFlag(MeasuringPointOnLeftFlank));
             int LLastRightFlankIndex = _Points.IndexOf(item => item.Status.TestOneFlag(MeasuringPointOnRightFlank));
             if (LLastLeftFlankIndex == LLastRightFlankIndex
-                || LLastLeftFlankIndex == -1 || LLastRightFlankIndex == -1) return WorkpieceResult.NotAssessable;
+                || LLastLeftFlankIndex == -1 || LLastRightFlankIndex == -1) return WorkpieceResult.EvaluationError;
 
             if (LLastLeftFlankIndex < LLastRightFlankIndex)
             {
@@ -230,7 +230,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                     LdeltaRofR = Abs(_Points[i].XYZ.Radius - LReferenceDiameter);
                 }
             }
-            if (LReferenceIndex == -1) return WorkpieceResult.NotAssessable;
+            if (LReferenceIndex == -1) return WorkpieceResult.EvaluationError;
             double offsetangle = CountingAngle(_Points[LReferenceIndex].XYZ);
 
             // LDiameterArraySize is the smallest integer not smaller than Nominals.Zz,
@@ -287,7 +287,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 LAverageRight = LAverageLeft < LAverageRight ? LAverageLeft + Nominals.Pitch * 0.5 : LAverageLeft - Nominals.Pitch * 0.5;
             }
 
-            if (Nominals.InternalExternal == TInternalExternal.Gear ^ Nominals.TeethCountingGaps == TCountingType.Gaps)
+            if (Nominals.InternalExternal == TInternalExternal.External ^ Nominals.TeethCountingGaps == TCountingType.Gaps)
             {
                 Nominals.Phi0 = LAverageLeft;
             }
@@ -305,7 +305,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             ACollectPointsNX = null;
             if (_Points == null || _Points.Count() == 0)
             {
-                return CommonResult.MeasuringPointsNothingRead;
+                return CommonResult.GeneralError;
             }
 
             double LBetabn = Nominals.Rb;
@@ -323,7 +323,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 }
                 ACollectPointsNX = LGaugePointResult.GetPoints(ADiameterRange, AHeightRange);
             }
-            return CommonResult.OK;
+            return CommonResult.NoError;
         }
 
         CommonResult IGetCirclePoints.GetPoints(int ACounting, TCircleLocation ACirclePosition, out IReadMeasuringPointsNX AReadMeasuringPointsNX)
@@ -391,7 +391,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 }
             }
             AReadMeasuringPointsNX = LReadMeasuringPointsNX;
-            return CommonResult.OK;
+            return CommonResult.NoError;
         }
     }
 }

@@ -48,8 +48,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
         public CommonResult AddPoint(double AX, double AY, double AZ, double ATasterRad, StatusMask AStatus)
         {
             MeasuringPoints.Add(new TMeasuringPoint(AX, AY, AZ, ATasterRad, AStatus));
-            _ParentTopography.DoResetEvaluation(ResetEvaluation.Evaluation);
-            return CommonResult.eSuccess;
+            _ParentTopography.DoResetEvaluation(ResetEvaluation.PointResults);
+            return CommonResult.NoError;
         }
         public void ClearPoints()
         {
@@ -66,8 +66,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 AY = Double.NaN;
                 AZ = Double.NaN;
                 ATasterRad = Double.NaN;
-                AStatus = StatusMask.eNotPopulated | StatusMask.eMeasured;
-                return CommonResult.eInvalidIndex;
+                AStatus = StatusMask.Invalid | StatusMask.Invalid;
+                return CommonResult.InvalidIndex;
             }
             var AMeasuringPoint = MeasuringPoints[AIndex];
             AX = AMeasuringPoint.XYZ[0];
@@ -75,7 +75,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
             AZ = AMeasuringPoint.XYZ[2];
             ATasterRad = AMeasuringPoint.TasterRadius;
             AStatus = AMeasuringPoint.Status;
-            return CommonResult.eSuccess;
+            return CommonResult.NoError;
         }
         public virtual int Count { get { return ResultPoints == null ? 0
                                                                      : ResultPoints.Count; } }
@@ -93,14 +93,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 AZ = ADeviation.NominalXYZ.Z;
                 AFx = ADeviation.F;
                 AStatus = ADeviation.Status;
-                return CommonResult.eSuccess;
+                return CommonResult.NoError;
             }
             AX = Double.NaN;
             AY = Double.NaN;
             AZ = Double.NaN;
             AFx = Double.NaN;
-            AStatus = StatusMask.eNotPopulated | StatusMask.eMeasured;
-            return CommonResult.eInvalidIndex;
+            AStatus = StatusMask.Invalid | StatusMask.Invalid;
+            return CommonResult.InvalidIndex;
         }
         public virtual CommonResult GetOriginalPoint(int AIndex, out double AX, out double AY, out double AZ, 
                                                     out double ATasterRad, out StatusMask AStatus)
@@ -113,14 +113,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 AZ = ADeviation.OriginalXYZ.Z;
                 ATasterRad = ADeviation.TasterRadius;
                 AStatus = ADeviation.Status;
-                return CommonResult.eSuccess;
+                return CommonResult.NoError;
             }
             AX = Double.NaN;
             AY = Double.NaN;
             AZ = Double.NaN;
             ATasterRad = Double.NaN;
-            AStatus = StatusMask.eNotPopulated | StatusMask.eMeasured;
-            return CommonResult.eInvalidIndex;
+            AStatus = StatusMask.Invalid | StatusMask.Invalid;
+            return CommonResult.InvalidIndex;
         }
         public virtual CommonResult GetTransformedPoint(int AIndex, 
                                         out double AX, out double AY, out double AZ, out StatusMask AStatus)
@@ -132,13 +132,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 AY = ADeviation.TransformedXYZ.Y;
                 AZ = ADeviation.TransformedXYZ.Z;
                 AStatus = ADeviation.Status;
-                return CommonResult.eSuccess;
+                return CommonResult.NoError;
             }
             AX = Double.NaN;
             AY = Double.NaN;
             AZ = Double.NaN;
-            AStatus = StatusMask.eNotPopulated | StatusMask.eMeasured;
-            return CommonResult.eInvalidIndex;
+            AStatus = StatusMask.Invalid | StatusMask.Invalid;
+            return CommonResult.InvalidIndex;
         }
 
         public virtual CommonResult GetProbecorrectedPoint(int AIndex, out double AX, out double AY, out double AZ, out StatusMask AStatus)
@@ -150,13 +150,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 AY = ADeviation.NominalXYZ.Y + ADeviation.FN * ADeviation.NominalUVW.Y;
                 AZ = ADeviation.NominalXYZ.Z + ADeviation.FN * ADeviation.NominalUVW.Z;
                 AStatus = ADeviation.Status;
-                return CommonResult.eSuccess;
+                return CommonResult.NoError;
             }
             AX = Double.NaN;
             AY = Double.NaN;
             AZ = Double.NaN;
-            AStatus = StatusMask.eNotPopulated | StatusMask.eMeasured;
-            return CommonResult.eInvalidIndex;
+            AStatus = StatusMask.Invalid | StatusMask.Invalid;
+            return CommonResult.InvalidIndex;
         }
         public virtual CommonResult GetNormal(int AIndex, out double AX, out double AY, out double AZ, 
                                       out StatusMask AStatus)
@@ -168,13 +168,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 AY = ADeviation.NominalUVW.Y;
                 AZ = ADeviation.NominalUVW.Z;
                 AStatus = ADeviation.Status;
-                return CommonResult.eSuccess;
+                return CommonResult.NoError;
             }
             AX = Double.NaN;
             AY = Double.NaN;
             AZ = Double.NaN;
-            AStatus = StatusMask.eNotPopulated | StatusMask.eMeasured;
-            return CommonResult.eInvalidIndex;
+            AStatus = StatusMask.Invalid | StatusMask.Invalid;
+            return CommonResult.InvalidIndex;
         }
         public virtual CommonResult GetSpecialDeviations(int AIndex, out double AFN, out double AFNUnfiltered, out double AFUnfiltered, out StatusMask AStatus)
         {
@@ -185,13 +185,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 AFNUnfiltered = ADeviation.FN_unfiltered;
                 AFUnfiltered = ADeviation.F_unfiltered;
                 AStatus = ADeviation.Status;
-                return CommonResult.eSuccess;
+                return CommonResult.NoError;
             }
             AFN = Double.NaN;
             AFNUnfiltered = Double.NaN;
             AFUnfiltered = Double.NaN;
-            AStatus = StatusMask.eNotPopulated | StatusMask.eMeasured;
-            return CommonResult.eInvalidIndex;
+            AStatus = StatusMask.Invalid | StatusMask.Invalid;
+            return CommonResult.InvalidIndex;
         }
 
         public CommonResult GetFilteredPoint(int AIndex, out double AX, out double AY, out double AZ, 
@@ -205,14 +205,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 AZ = ADeviation.XYZ.Z;
                 AStatus = ADeviation.Status;
                 ATasterRad = ADeviation.TasterRadius;
-                return CommonResult.eSuccess;
+                return CommonResult.NoError;
             }
             AX = Double.NaN;
             AY = Double.NaN;
             AZ = Double.NaN;
-            AStatus = StatusMask.eNotPopulated | StatusMask.eMeasured;
+            AStatus = StatusMask.Invalid | StatusMask.Invalid;
             ATasterRad = Double.NaN;
-            return CommonResult.eInvalidIndex;
+            return CommonResult.InvalidIndex;
         }
         public abstract void CopyPoints(ITransformation ATransformation);
 

@@ -68,8 +68,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 return result;
 
             DoStoreAveragePosition();
-            ReferenceHeight = RangeDefinitions.Find(item => item.Type == RangeSpecific.main_range).Z.Mean;
-            ReferenceRollAngle = R00.ConvertDiameterToProfileScale(FlankNominals.Rb, TProfileBase.pbNormal);
+            ReferenceHeight = RangeDefinitions.Find(item => item.Type == RangeSpecific.Base).Z.Mean;
+            ReferenceRollAngle = R00.ConvertDiameterToProfileScale(FlankNominals.Rb, TProfileBase.WorkingLength);
             return WorkpieceResult.NoError;
         } //DoPrepareEvaluation
 
@@ -90,9 +90,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
         public TCuttervalleyInfoCache DoCuttervalleyEvaluation()
         {
-            var main_rangeDefinition = RangeDefinitions.Find(item => item.Type == RangeSpecific.main_range);
+            var main_rangeDefinition = RangeDefinitions.Find(item => item.Type == RangeSpecific.Base);
             if (main_rangeDefinition is null) return null;
-            var points = _Points.Where(pt => !pt.Status.TestOneFlag(StatusMask.smSystematicFailures ^ StatusMask.smDeviationsCalculated)
+            var points = _Points.Where(pt => !pt.Status.TestOneFlag(StatusMask.Outlier ^ StatusMask.Invalid)
                                              && main_rangeDefinition.Z.IsIncluding(pt.Zeta)).ToArray();
 
             var calculator = new TCuttervalleyInfoCache(this, points, main_rangeDefinition.Z.Length,
@@ -107,7 +107,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             ARadiusInterval = default;
             AMainHeightInterval = default;
 
-            var main_rangeDefinition = RangeDefinitions.Find(item => item.Type == RangeSpecific.main_range);
+            var main_rangeDefinition = RangeDefinitions.Find(item => item.Type == RangeSpecific.Base);
             if (main_rangeDefinition is null)
                 return DOMDatastore.SetErrorInfo(ResultsNode, Workpiece?.Logger, "missing evaluation_main_range", "{A6720B47-4564-47AB-97FF-6FB284062A97}", WorkpieceResult.InvalidEvaluationInformation);
 
@@ -135,7 +135,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
             foreach (var pt in _Points)
                 if (!window_height.IsIncluding(pt.NominalXYZ[2]))
-                    pt.SetFlags(StatusMask.smApproachRunout);
+                    pt.SetFlags(StatusMask.Outside);
         } //DoMarkExtRange
 
         protected override void DoSetBogen(TFilterBase AFilterBase)
@@ -145,13 +145,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             var warning = false;
             switch (AFilterBase)
             {
-                case TFilterBase.fbSphericDistance:
+                case TFilterBase.Reference:
                     warning = _Points.SetBogen(FilterMode.fmFilterHeight, rb, betabn);
                     break;
-                case TFilterBase.fbProjectedLength:
+                case TFilterBase.CurvePath:
                     warning = _Points.SetBogen(FilterMode.fmFilterProjectedLead, rb, betabn);
                     break;
-                case TFilterBase.fbContactPath:
+                case TFilterBase.ContactPath:
                     warning = _Points.SetBogen(FilterMode.fmFilterContactPath, rb, betabn);
                     break;
             }
@@ -192,7 +192,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             switch (AMode)
             {
                 case CompositeMode.Nominal_Crowning_Substracted:
-                    var definition = RangeDefinitions.Find(item => item.Type == RangeSpecific.main_range);
+                    var definition = RangeDefinitions.Find(item => item.Type == RangeSpecific.Base);
                     if (definition is null)
                     {
                         ResultsNode.SetErrorInfo(Workpiece?.Logger, "missing evaluation_main_range", "{3F4D7919-5BE0-4CF0-ACE8-63E589E7B8AB}", WorkpieceResult.InvalidEvaluationInformation);
@@ -200,7 +200,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                     }
                     return CommonMath.PolynomValue(APoint.Zeta, definition.CrowningModification.Regression);
                 case CompositeMode.Nominal_Slope_Substracted:
-                    definition = RangeDefinitions.Find(item => item.Type == RangeSpecific.main_range);
+                    definition = RangeDefinitions.Find(item => item.Type == RangeSpecific.Base);
                     if (definition is null)
                     {
                         ResultsNode.SetErrorInfo(Workpiece?.Logger, "missing evaluation_main_range", "{3F4D7919-5BE0-4CF0-ACE8-63E589E7B8AB}", WorkpieceResult.InvalidEvaluationInformation);

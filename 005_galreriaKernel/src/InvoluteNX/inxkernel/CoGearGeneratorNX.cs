@@ -59,7 +59,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 
                     int points = item.GetValue("points", 0);
                     if (points == 0) continue;
-                    var scale = item.GetNode("points").GetAttributeValue("scale", "working_length").TryConvertToProfileBase(TProfileBase.pbWorkingLength);
+                    var scale = item.GetNode("points").GetAttributeValue("scale", "working_length").TryConvertToProfileBase(TProfileBase.WorkingLength);
 
                     foreach (var teeth in teethlist)
                     {
@@ -129,7 +129,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                             var phiB = CalculateBaseAngle(workpiecegear.Nominals, teeth, flankmode);
                             TVector3D normalPoint, normalVec;
                             normalPoint = InvoluteMath.InvolutePoint(heightpitch, phic, phiB, workpiecegear.Nominals.Flanks[flankmode].Rb, workpiecegear.Nominals.Flanks[flankmode].Betabn, flankmode, workpiecegear.Nominals.NominalOrientation, out normalVec);
-                            result.Add(new TMeasuringPoint(normalPoint, workpiecegear.Nominals.InternalExternal.AsDouble() * normalVec, Double.NaN, StatusMask.smNone));
+                            result.Add(new TMeasuringPoint(normalPoint, workpiecegear.Nominals.InternalExternal.AsDouble() * normalVec, Double.NaN, StatusMask.None));
                             if (teethlist2.Length > 0)
                             {
                                 teethlist2 = teethlist2 + ";";
@@ -144,20 +144,20 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 if (item.nodeName == "circle")
                 {
                     IXMLDOMNode position = item.GetNode("position");
-                    TCircleLocation offsetmode = item.GetAttributeValue("direction", "", null).TryConvertToCircleLocation(TCircleLocation.clNone);
-                    if (offsetmode == TCircleLocation.clNone)
+                    TCircleLocation offsetmode = item.GetAttributeValue("direction", "", null).TryConvertToCircleLocation(TCircleLocation.None);
+                    if (offsetmode == TCircleLocation.None)
                     {
                         Logger.Error("Circle [" + AProfileNumber + "] not generated Direction (Tip/Root) not defined! ");
                         continue;
                     }
 
-                    var circlediameter = position.GetAttributeValue("d", (offsetmode == TCircleLocation.clTip) ? (workpiecegear.Nominals.TipRadius * 2) : (workpiecegear.Nominals.RootRadius * 2));
+                    var circlediameter = position.GetAttributeValue("d", (offsetmode == TCircleLocation.Tip) ? (workpiecegear.Nominals.TipRadius * 2) : (workpiecegear.Nominals.RootRadius * 2));
 
                     var middle = (workpiecegear.Nominals.TipRadius + workpiecegear.Nominals.RootRadius) / 2.0;
                     var ispositiveoffset = false;
                     if ((int)(workpiecegear.Nominals.InternalExternal) == -1)
                     {
-                        ispositiveoffset = (0.5 * circlediameter > middle ^ (offsetmode == TCircleLocation.clRoot));
+                        ispositiveoffset = (0.5 * circlediameter > middle ^ (offsetmode == TCircleLocation.Root));
                     }
                     var heightcircle = position.GetAttributeValue("z", Double.NaN);
                     if (CommonMath.IsNaN(heightcircle) || CommonMath.IsNaN(circlediameter))
@@ -172,14 +172,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                     foreach (var teeth in teethlist)
                     {
                         var angleoffeset = heightcircle / workpiecegear.Nominals.Rb * Math.Tan(workpiecegear.Nominals.Betabn);
-                        if (offsetmode == TCircleLocation.clRoot)
+                        if (offsetmode == TCircleLocation.Root)
                         {
                             angleoffeset = angleoffeset + workpiecegear.Nominals.TeethCountingGaps.AsDouble() * workpiecegear.Nominals.AngularDirection * workpiecegear.Nominals.Pitch * 0.5;
                         }
 
                         if ((int)(workpiecegear.Nominals.InternalExternal) == -1 & ispositiveoffset)
                         {
-                            if (offsetmode == TCircleLocation.clRoot)
+                            if (offsetmode == TCircleLocation.Root)
                             {
                                 angleoffeset = angleoffeset - workpiecegear.Nominals.AngularDirection * workpiecegear.Nominals.Pitch * 0.5;
                             }
@@ -193,7 +193,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                         TMatrix3x3 matrixangle = TMatrix3x3.RotMatZ(-angleoffeset);
                         var normalpoint = new TVector3D(0.5 * circlediameter, 0, heightcircle);
                         var normalvec = new TVector3D(workpiecegear.Nominals.InternalExternal.AsDouble(), 0, 0);
-                        datapoints.Add(new TMeasuringPoint(matrixangle * normalpoint, matrixangle * normalvec, Double.NaN, StatusMask.smNone));
+                        datapoints.Add(new TMeasuringPoint(matrixangle * normalpoint, matrixangle * normalvec, Double.NaN, StatusMask.None));
                         if (datastring2.Length > 0)
                         {
                             datastring2 = datastring2 + ";";
@@ -261,7 +261,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 {
                     normalPoint = (-1) * normalPoint;
                 }
-                ALeadpath.Add(new TMeasuringPoint(point, normalPoint, Double.NaN, StatusMask.smNone));
+                ALeadpath.Add(new TMeasuringPoint(point, normalPoint, Double.NaN, StatusMask.None));
             }
 
             return ALeadpath;
@@ -276,9 +276,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
         {
             var AProfilepath = new List<TMeasuringPoint>();
             var working_interval = new TInterval(ARange);
-            if (AScale != TProfileBase.pbAlphaRad)
+            if (AScale != TProfileBase.AngularPosition)
             {
-                if ((AScale == TProfileBase.pbRadius) && (working_interval.IsIncluding(2 * ANominals.Flanks[AFlankdir].Rb)))
+                if ((AScale == TProfileBase.Radius) && (working_interval.IsIncluding(2 * ANominals.Flanks[AFlankdir].Rb)))
                 {
                     throw new Exception("Profilbereich unterhalb Grundkreis");
                 }
@@ -296,7 +296,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 {
                     normalPointtwisted = (-1) * normalPointtwisted;
                 }
-                AProfilepath.Add(new TMeasuringPoint(normalPoint, normalPointtwisted, Double.NaN, StatusMask.smNone));
+                AProfilepath.Add(new TMeasuringPoint(normalPoint, normalPointtwisted, Double.NaN, StatusMask.None));
             }
 
             return AProfilepath;

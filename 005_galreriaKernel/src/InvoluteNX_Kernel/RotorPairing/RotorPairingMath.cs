@@ -21,7 +21,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
 
         public static List<TPointDeviation> PrepareDeviations(TRotorTransverseSection ASection)
         {
-            var  rotorSection = ASection.Points?.Where(pt => !pt.Status.TestOneFlag(StatusMask.POINT_INVALID | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE)).ToArray();
+            var  rotorSection = ASection.Points?.Where(pt => !pt.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE)).ToArray();
 
             List<TPointDeviation> deviations = new List<TPointDeviation>();
 
@@ -52,12 +52,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
         {
             TRotorPointResult result = new TRotorPointResult(APoint);
 
-            result.ResetStatus(StatusMask.POINT_INVALID);
+            result.ResetStatus(StatusMask.Invalid);
             result.FN = double.NaN;
 
             if (ARotor.Deviations == null)
             {
-                result.ResetStatus(StatusMask.VALID_POINT);
+                result.ResetStatus(StatusMask.None);
                 result.FN = 0.0;
 
                 return result;
@@ -140,7 +140,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                 result.FN = t_target.Interpol(upperPoint, lowerPoint, false);
 
             if (!result.FN.IsNaN())
-                result.ResetStatus(StatusMask.VALID_POINT);
+                result.ResetStatus(StatusMask.None);
 
             return result;
         }
@@ -171,7 +171,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                 result = new TRotorPointResult(new TMeasuringPoint(expr));
                 result = RotorMath.EstimateFootpoint(AOppositeNominals, AOppositeNominals, 0, result, pInDevoterParams);
 
-                if (result.Status == StatusMask.POINT_INVALID)
+                if (result.Status == StatusMask.Invalid)
                     return result;
 
             }
@@ -197,7 +197,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
 
                 if (minPoint == null)
                 {
-                    if (value.Status == StatusMask.POINT_INVALID) break;
+                    if (value.Status == StatusMask.Invalid) break;
 
                     minPoint = new TRotorPointResult(value);
                 }
@@ -277,15 +277,15 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                 num++;
                 if (num > 250)
                 {
-                    minFNPoint.ResetStatus(StatusMask.POINT_INVALID);
+                    minFNPoint.ResetStatus(StatusMask.Invalid);
                 }
                 if (!(Math.Abs(AStep) > 0.01) && !(Math.Abs(minFNPoint.FN) > 1E-06))
                 {
                     break;
                 }
             }
-            while (!minFNPoint.Status.TestOneFlag(StatusMask.POINT_INVALID | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE));
-            if (minFNPoint.Status.TestOneFlag(StatusMask.POINT_INVALID | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
+            while (!minFNPoint.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE));
+            if (minFNPoint.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
             {
                 minFNPoint.FN = double.NaN;
             }
@@ -310,11 +310,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                 AFemaleParams.Offset += ARotationDirection * pointResult.FN / pointResult.NominalUVW.Radius / pointResult.NominalXYZ.Radius;
 
                 if (ctr++ > 90)
-                    pointResult.ResetStatus(StatusMask.POINT_INVALID);
+                    pointResult.ResetStatus(StatusMask.Invalid);
             }
-            while (Math.Abs(pointResult.FN) > 1E-06 && !pointResult.Status.TestOneFlag(StatusMask.POINT_INVALID | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE));
+            while (Math.Abs(pointResult.FN) > 1E-06 && !pointResult.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE));
 
-            if (pointResult.Status.TestOneFlag(StatusMask.POINT_INVALID | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
+            if (pointResult.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
                 pointResult.FN = double.NaN;
 
             return pointResult;
@@ -367,7 +367,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                                 -pointOnMale.FlankDirection.AsDouble(), pointOnMale, ref AFemaleParams, AMaleParams, ACheckLocal: ACheckLocal);
                         }
 
-                        if (pointResult.Status.TestOneFlag(StatusMask.POINT_INVALID | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
+                        if (pointResult.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
                             return pointResult;
 
                         pointResult.ToothIndex = pointOnMale.ToothIndex;
@@ -378,7 +378,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                     {
                         pointResult = CalculatePointSynchronisation(AMale, AFemale, AxisDistance,
                             AFemPt.FlankDirection.AsDouble(), AFemPt, ref AMaleParams, AFemaleParams, 0.5, ACheckLocal);
-                        if (pointResult.Status.TestOneFlag(StatusMask.POINT_INVALID | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
+                        if (pointResult.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
                             return pointResult;
 
                         double offset = AMaleParams.Offset;
@@ -394,7 +394,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
 
                         pFPoint = CalculatePointSynchronisation(AMale, AFemale, AxisDistance,
                             pFPoint.FlankDirection.AsDouble(), pFPoint, ref AMaleParams, AFemaleParams, 0.5, ACheckLocal);
-                        if (pFPoint.Status.TestOneFlag(StatusMask.POINT_INVALID | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
+                        if (pFPoint.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
                             return pFPoint;
 
                         AFemPt = MapDeviation(AFemale, AFemPt, ACheckLocal);
@@ -407,7 +407,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                         pointResult = CalculatePointSynchronisation(AMale, AFemale, AxisDistance, 
                             AFemPt.FlankDirection.AsDouble(), AFemPt, ref AMaleParams, AFemaleParams, 0.5, ACheckLocal);
                         
-                        if (pointResult.Status.TestOneFlag(StatusMask.POINT_INVALID | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
+                        if (pointResult.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
                             return pointResult;
 
                         double offset = AMaleParams.Offset;
@@ -423,7 +423,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
 
                         pFPoint = CalculatePointSynchronisation(AMale, AFemale, AxisDistance, 
                             pFPoint.FlankDirection.AsDouble(), pFPoint, ref AMaleParams, AFemaleParams, 0.5, ACheckLocal);
-                        if (pFPoint.Status.TestOneFlag(StatusMask.POINT_INVALID | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
+                        if (pFPoint.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
                             return pFPoint;
 
                         AFemPt = MapDeviation(AFemale, AFemPt, ACheckLocal);
@@ -453,12 +453,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
 
             pointMale = MapDeviation(AMale, pointMale, ACheckLocal);
             TRotorPointResult pointResult = OppositePoint(AFemale, pointMale, AxisDistance, AFemale.Nominals.Zz / AMale.Nominals.Zz, sectionParamsFem, -pointMale.NominalXYZ.PolarAngle, ACheckLocal);
-            if (pointResult.Status.TestOneFlag(StatusMask.POINT_INVALID | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
+            if (pointResult.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
                 return double.NaN;
 
             pointResult = MinimumDistance(AFemale, pointMale, AxisDistance, AFemale.Nominals.Zz / AMale.Nominals.Zz, sectionParamsFem, 0.05, ACheckLocal);
 
-            if (pointResult.Status.TestOneFlag(StatusMask.POINT_INVALID | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
+            if (pointResult.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
                 return double.NaN;
 
             double diff = pointResult.FN / Math.Abs(pointResult.NominalUVW.X);
@@ -484,7 +484,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                 errorPoint = CalculateToothPairSynchronisation(RotorPairingSynchronisation.Symmetric, AMale, AFemale, AxisDistance,
                     pointFemTooth, AFemaleToothIndex, AMaleToothIndex, ref sectionParamsMale, ref sectionParamsFem, ACheckLocal);
 
-                if (errorPoint.Status.TestOneFlag(StatusMask.POINT_INVALID | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE)
+                if (errorPoint.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE)
                    || errorPoint.FN < 0.0)
                 {
                     diff *= 0.5;
@@ -519,7 +519,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
 
                     TRotorPointResult pointResult2 = MinimumDistance(AFemale, pointOnMale, AxisDistance, AFemale.Nominals.Zz / AMale.Nominals.Zz, sectionParamsFem, 0.05, ACheckLocal);
 
-                    if (pointResult2.Status.TestOneFlag(StatusMask.POINT_INVALID | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE) || pointResult2.FN.IsNaN())
+                    if (pointResult2.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE) || pointResult2.FN.IsNaN())
                         continue;
 
                     valList.Add(pointResult2.FN / Math.Abs(pointResult2.NominalUVW.X));
@@ -533,12 +533,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                 if (cnt > 20)
                 {
 
-                    errorPoint.ResetStatus(StatusMask.POINT_INVALID);
+                    errorPoint.ResetStatus(StatusMask.Invalid);
                 }
             }
-            while (Math.Abs(diff) > 1E-05 && !errorPoint.Status.TestOneFlag(StatusMask.POINT_INVALID | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE));
+            while (Math.Abs(diff) > 1E-05 && !errorPoint.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE));
 
-            if (errorPoint.Status.TestOneFlag(StatusMask.POINT_INVALID | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
+            if (errorPoint.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
                 AxisDistance = double.NaN;
 
             return AxisDistance;

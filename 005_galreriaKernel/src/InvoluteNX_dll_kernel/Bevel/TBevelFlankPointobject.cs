@@ -102,7 +102,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 							return error_info.WorkpieceResult;
 					}
 
-					if (this._Points.Where(item => !item.Status.TestOneFlag(StatusMask.Ignored | StatusMask.OUTLIER)).Count() < 1)
+					if (this._Points.Where(item => !item.Status.TestOneFlag(StatusMask.Ignored | StatusMask.Outlier)).Count() < 1)
 						return WorkpieceResult.EvaluationError;
 				}
 			}
@@ -122,13 +122,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 			if (int.TryParse(counting_no, out counting ))
 			{
 				if (counting != -1)
-					counting = this.Nominals.DoShiftIndex(counting-1, this.Nominals.TeethCountingGaps == TCountingType.space, true) + 1;
+					counting = this.Nominals.DoShiftIndex(counting-1, this.Nominals.TeethCountingGaps == TCountingType.Gaps, true) + 1;
 
 				var feel_angle = Nominals.DoCalculateTeethCountingAngle(this.FlankDirection, this._FlankFit.PhiFit, counting);
 
 				this.CountingNo = this.Nominals.CalculateCountingIndex(feel_angle, double.NaN);
 
-				this.CountingNo = this.Nominals.DoShiftIndex(this.CountingNo, this.Nominals.TeethCountingGaps == TCountingType.space, false) + 1;
+				this.CountingNo = this.Nominals.DoShiftIndex(this.CountingNo, this.Nominals.TeethCountingGaps == TCountingType.Gaps, false) + 1;
 
 				this.ResultsNode.SetValue("counting_no", this.CountingNo);
 
@@ -159,12 +159,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 			if ((this.CountingNo != ACounting) || (this.FlankDirection != AFlankDirection))
 			{
 				ACollectPointsNX = null;
-				return CommonResult.OK;
+				return CommonResult.NoError;
 			}
 
 			ACollectPointsNX = this._Points.GetPoints(ADiameterRange, AHeightRange);
 
-			return CommonResult.OK;
+			return CommonResult.NoError;
 		}
 		
 	}

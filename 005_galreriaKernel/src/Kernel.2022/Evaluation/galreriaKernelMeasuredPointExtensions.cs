@@ -27,14 +27,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             // clear status
             for (int i = 0; i < APoints.Length; i++)
             {
-                APoints[i].ClearFlags(StatusMask.Diameter);
+                APoints[i].ClearFlags(StatusMask.Gap);
             }
 
             // search for first point that is valid
             int iStart = 0;
             for (int i = 0; i < APoints.Length; i++)
             {
-                if (!APoints[i].Status.TestOneFlag(StatusMask.cMainProfile | StatusMask.cHauptEins | StatusMask.cHauptZwei))
+                if (!APoints[i].Status.TestOneFlag(StatusMask.Invalid | StatusMask.Skip | StatusMask.Outlier))
                 {
                     iStart = i;
                     break;
@@ -44,13 +44,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             int iLast = iStart;
             for (int i = iStart + 1; i < APoints.Length; i++)
             {
-                if (!APoints[i].Status.TestOneFlag(StatusMask.cMainProfile | StatusMask.cHauptEins | StatusMask.cHauptZwei))
+                if (!APoints[i].Status.TestOneFlag(StatusMask.Invalid | StatusMask.Skip | StatusMask.Outlier))
                 {
                     if (Math.Abs(APoints[i].CurveLengthPos - APoints[iLast].CurveLengthPos) > AGapthreshold)
                     {
                         for (int j = iLast; j <= i; j++)
                         {
-                            APoints[j].SetFlags(StatusMask.Diameter);
+                            APoints[j].SetFlags(StatusMask.Gap);
                         }
                         ai++;
                     }
@@ -61,8 +61,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
             if (((APoints[iStart].NominalXYZ - APoints[iLast].NominalXYZ).Norm > AGapthreshold))
             {
-                APoints[0].SetFlags(StatusMask.Diameter);
-                APoints[iLast].SetFlags(StatusMask.Diameter);
+                APoints[0].SetFlags(StatusMask.Gap);
+                APoints[iLast].SetFlags(StatusMask.Gap);
             }
 
             return ai;
@@ -84,7 +84,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             {
                 if (!APoints[i].Status.TestFlags(StatusMask.Invalid))
                 {
-                    IEnumerable<TPointResult> xSelection = APoints.Where((item, index) => (Math.Abs(index-i) <= APeakbreite) && (!item.Status.TestOneFlag(StatusMask.cMainProfile | StatusMask.cRoot)));
+                    IEnumerable<TPointResult> xSelection = APoints.Where((item, index) => (Math.Abs(index-i) <= APeakbreite) && (!item.Status.TestOneFlag(StatusMask.Invalid | StatusMask.Outlier)));
                     double fGleitenderMittelwert = 0;
                     foreach (TPointResult pfitem in xSelection)
                     {
@@ -92,7 +92,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                     }
                     fGleitenderMittelwert += APoints[i].FN;
                     FeltValues[i] = APoints[i].FN - fGleitenderMittelwert / (xSelection.Count() + 1);
-                    if ((i > (int)APeakbreite) && (i < APoints.Length - (int)APeakbreite - 1) && (!(APoints[i].Status.TestFlags(StatusMask.cGlaettungspunkt))))
+                    if ((i > (int)APeakbreite) && (i < APoints.Length - (int)APeakbreite - 1) && (!(APoints[i].Status.TestFlags(StatusMask.EdgePoint))))
                     {
                         fMeanDiffFN += Math.Abs(FeltValues[i]);
                         iCounter++;
@@ -119,13 +119,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                     if (fGlMittelwertFN < fMeanDiffFN) { fGlMittelwertFN = fMeanDiffFN; }
                     if (fGlMittelwertFN > fMeanDiffFN * 5.0) { fGlMittelwertFN = fMeanDiffFN * 5.0; }
 
-                    if (!(AInnerhalb && (APoints[i].Status.TestOneFlag(StatusMask.cGlaettungspunkt))))
+                    if (!(AInnerhalb && (APoints[i].Status.TestOneFlag(StatusMask.EdgePoint))))
                     {
                         if (Math.Abs(FeltValues[i]) > AThompsonFactor * fGlMittelwertFN)
                         {
 
                             iOutlierDetectCounter++;
-                            APoints[i].SetFlags(StatusMask.cOutlier);
+                            APoints[i].SetFlags(StatusMask.Temp);
                         }
                     }
                 }
@@ -139,15 +139,15 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 {
                     // Loop to Adjust tip Data. Reset cOutlier Flag 
                     // and update Status of points around
-                    if (APoints[i].Status.TestOneFlag(StatusMask.cOutlier))
+                    if (APoints[i].Status.TestOneFlag(StatusMask.Temp))
                     {
-                        APoints[i].ClearFlags(StatusMask.cOutlier);
-                        APoints[i].SetFlags(StatusMask.cOutlierEliminated);
+                        APoints[i].ClearFlags(StatusMask.Temp);
+                        APoints[i].SetFlags(StatusMask.Outlier);
                         if ((iPNachStreup > 0) && (iPNachStreup <= APeakbreite))
                         {
                             for (int j = 1; j <= iPNachStreup; j++)
                             {
-                                APoints[i - j].SetFlags(StatusMask.cOutlierEliminated);
+                                APoints[i - j].SetFlags(StatusMask.Outlier);
                                 iOutlierDetectCounter++;
                             }
                         }
@@ -158,7 +158,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                         iPNachStreup++;
                     }
                     // abzugleich mit Evolventenbereich
-                    if (APoints[i].Status.TestOneFlag(StatusMask.cExtendedEvolventenEnd | StatusMask.cEvolventenEnd))
+                    if (APoints[i].Status.TestOneFlag(StatusMask.ExtOutside | StatusMask.Outside))
                     {
                         iPNachStreup = 2 * (int)APeakbreite;
                     }
@@ -175,12 +175,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 {
                     if (!APoints[i].Status.TestOneFlag(StatusMask.Invalid))
                     {
-                        if ((APoints[i].Status.TestOneFlag(StatusMask.cOutlierEliminated)) && (i < APoints.Length-1))
+                        if ((APoints[i].Status.TestOneFlag(StatusMask.Outlier)) && (i < APoints.Length-1))
                         {
                             // search end of area
                             int i2 = 1;
                             while ((APoints[i+i2].Status.TestOneFlag(StatusMask.Invalid)) && (i + i2 < APoints.Length - 1)) { i2++; };
-                            if (!((APoints[i].Status.TestFlags(StatusMask.cSectionIntervall)) && (APoints[i + i2].Status.TestOneFlag(StatusMask.cSectionIntervall))))
+                            if (!((APoints[i].Status.TestFlags(StatusMask.Inside)) && (APoints[i + i2].Status.TestOneFlag(StatusMask.Inside))))
                             {
                                 jCount = ARandPunkte;
                             }
@@ -191,11 +191,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                         {
                             if (jCount != 0)
                             {
-                                APoints[i].SetFlags(StatusMask.cOutlierEliminated);
+                                APoints[i].SetFlags(StatusMask.Outlier);
                                 iOutlierDetectCounter++;
                                 jCount--;
                                 // Stop when section intervall is entered!
-                                if ((APoints[i].Status.TestOneFlag(StatusMask.cSectionIntervall)))
+                                if ((APoints[i].Status.TestOneFlag(StatusMask.Inside)))
                                 {
                                     jCount = 0;
                                 }
@@ -211,12 +211,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 {
                     if (!APoints[i].Status.TestOneFlag(StatusMask.Invalid))
                     {
-                        if ((APoints[i].Status.TestOneFlag(StatusMask.cOutlierEliminated)) && (i > 0))
+                        if ((APoints[i].Status.TestOneFlag(StatusMask.Outlier)) && (i > 0))
                         {
                             // search end of area
                             int i2 = 1;
                             while ((APoints[i - i2].Status.TestOneFlag(StatusMask.Invalid)) && (i- i2 > 0)) { i2++; };
-                            if (!((APoints[i].Status.TestOneFlag(StatusMask.cSectionIntervall)) && (APoints[i - i2].Status.TestOneFlag(StatusMask.cSectionIntervall))))
+                            if (!((APoints[i].Status.TestOneFlag(StatusMask.Inside)) && (APoints[i - i2].Status.TestOneFlag(StatusMask.Inside))))
                             {
                                 jCount = ARandPunkte;
                             }
@@ -227,11 +227,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                         {
                             if (jCount != 0)
                             {
-                                APoints[i].SetFlags(StatusMask.cOutlierEliminated);
+                                APoints[i].SetFlags(StatusMask.Outlier);
                                 iOutlierDetectCounter++;
                                 jCount--;
                                 // Stop when section intervall is entered!
-                                if ((APoints[i].Status.TestOneFlag(StatusMask.cSectionIntervall)))
+                                if ((APoints[i].Status.TestOneFlag(StatusMask.Inside)))
                                 {
                                     jCount = 0;
                                 }
@@ -283,7 +283,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
         {
             switch (ADeviationDirection)
             {
-                case TDeviationDirection.TentDirection:
+                case TDeviationDirection.Axial:
                     foreach (TPointResult pt in APointResults)
                     {
 			            pt.F = pt.FN / Math.Abs(pt.NominalUVW[2]);
@@ -297,7 +297,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                         pt.F_unfiltered = pt.FN_unfiltered;
                     }
                     break;
-                case TDeviationDirection.XYDirection:
+                case TDeviationDirection.Transverse:
                     foreach (TPointResult pt in APointResults)
                     {
                         pt.F = pt.FN / CommonMath.Hypot(pt.NominalUVW[0], pt.NominalUVW[1]);

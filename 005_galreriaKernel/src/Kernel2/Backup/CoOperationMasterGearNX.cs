@@ -123,7 +123,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 				IObjectListNX circle = Master.SelectObjects( "circle[@direction='tip']" );
 				if ( circle.Length > 0 )
 				{
-					IEnumerable<TMeasuringPoint> measuringPoints = ( (IEnumerable<TMeasuringPoint>)( circle[0] as IGetMeasuringPoints ).MeasuringPoints ).Where( pt => !pt.Status.TestOneFlag( StatusMask.PointInvalid | MeasuringPathObject.Status_PointFromIPS ) );
+					IEnumerable<TMeasuringPoint> measuringPoints = ( (IEnumerable<TMeasuringPoint>)( circle[0] as IGetMeasuringPoints ).MeasuringPoints ).Where( pt => !pt.Status.TestOneFlag( StatusMask.Invalid | MeasuringPathObject.Status_PointFromIPS ) );
 					if ( measuringPoints != null && measuringPoints.Count( ) > 0 )
 					{
 						double radius = measuringPoints.Sum( pt => pt.XYZ.Radius - Nominals.InternalExternal.AsDouble( ) * pt.TasterRadius ) / measuringPoints.Count( );
@@ -138,7 +138,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 				IObjectListNX circle = Master.SelectObjects( "circle[@direction='root']" );
 				if ( circle.Length > 0 )
 				{
-					IEnumerable<TMeasuringPoint> measuringPoints = ( (IEnumerable<TMeasuringPoint>)( circle[0] as IGetMeasuringPoints ).MeasuringPoints ).Where( pt => !pt.Status.TestOneFlag( StatusMask.PointInvalid | MeasuringPathObject.Status_PointFromIPS ) );
+					IEnumerable<TMeasuringPoint> measuringPoints = ( (IEnumerable<TMeasuringPoint>)( circle[0] as IGetMeasuringPoints ).MeasuringPoints ).Where( pt => !pt.Status.TestOneFlag( StatusMask.Invalid | MeasuringPathObject.Status_PointFromIPS ) );
 					if ( measuringPoints != null && measuringPoints.Count( ) > 0 )
 					{
 						double radius = measuringPoints.Sum( pt => pt.XYZ.Radius - Nominals.InternalExternal.AsDouble( ) * pt.TasterRadius ) / measuringPoints.Count( );

@@ -1535,7 +1535,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 Tooththickness = Math.Abs(RightVec.NominalXYZ[2] - LeftVec.NominalXYZ[2]);
 
                 // Reverse notation origin Aligned Gap
-                if (ABaseNominals.TeethCountingGaps == TCountingType.AlignedGap)
+                if (ABaseNominals.TeethCountingGaps == TCountingType.Gaps)
                     Tooththickness =
                         CommonMath.RoundToSignificantDigits(ANominalsRight.Mx * Math.PI, 12) - Tooththickness;
 
@@ -1567,7 +1567,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 Tooththickness = Math.Abs(R1 - R2);
 
                 // Reverse notation origin Aligned Gap
-                if (ABaseNominals.TeethCountingGaps == TCountingType.AlignedGap)
+                if (ABaseNominals.TeethCountingGaps == TCountingType.Gaps)
                     Tooththickness = ABaseNominals.Pitch - Tooththickness;
 
                 Tooththickness *= AEvaluationRadius;
@@ -1605,7 +1605,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 return AMinContactRadius;
 
             // Compensate rotation about one tooth pitch length
-            if (ABaseNominals.TeethCountingGaps == TCountingType.AlignedTooth)
+            if (ABaseNominals.TeethCountingGaps == TCountingType.Teeth)
             {
                 var shift = ANominalsLeft.Shape.DefinitionPlane == RotordefinitionPlane.Axial
                     ? -ABaseNominals.AngularDirection * ABaseNominals.HelixDirection.AsDouble() * ANominalsLeft.Mx *
@@ -1928,7 +1928,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             var RightFit = new TRotorFitResult(AOffsetRight, 0.0);
 
             // Compensate rotation about one tooth pitch length
-            if (ABaseNominals.TeethCountingGaps == TCountingType.AlignedGap)
+            if (ABaseNominals.TeethCountingGaps == TCountingType.Gaps)
             {
                 var shifting = ANominalsRight.Shape.DefinitionPlane == RotordefinitionPlane.Axial
                     ? -ABaseNominals.AngularDirection * ABaseNominals.HelixDirection.AsDouble() *

@@ -41,7 +41,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       if (AFilterWtl < 2.5e-6)
       {
-        return new TErrorInfo("WTL zu klein", "{105FEB81-F552-4270-8ED1-241200EAB1D5}", WorkpieceResult.WorkpieceError);
+        return new TErrorInfo("WTL zu klein", "{105FEB81-F552-4270-8ED1-241200EAB1D5}", WorkpieceResult.EvaluationError);
       }
 
       double lw = AFilterWtl;
@@ -57,7 +57,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       var eff_filtered_points = 0;
 
-      var validPoints = APoints.Where(item => !item.Status.TestOneFlag(StatusMask.galreriaPointOutsideMask | StatusMask.galreriaPostFilterAlgorithmNaN | StatusMask.galreriaPostFilterMaskNaN)).ToArray();
+      var validPoints = APoints.Where(item => !item.Status.TestOneFlag(StatusMask.Outside | StatusMask.Invalid | StatusMask.Invalid)).ToArray();
       var points_prefix = 0;
       var points_suffix = validPoints.Length - 1;
       if (ACurveLengthPeriod > 0)
@@ -91,9 +91,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
         var current = validPoints[ii];
         int LMeas = ii;
         int Anz1 = 1;
-        var umkehr_aktL = current.Status.TestOneFlag(StatusMask.galreriaPointFinalRollDirection);
+        var umkehr_aktL = current.Status.TestOneFlag(StatusMask.EdgePoint);
 
-        while (LMeas > 0 && ((!validPoints[LMeas].Status.TestFlags(StatusMask.galreriaPointGeometricalBad) || !validPoints[LMeas - 1].Status.TestFlags(StatusMask.galreriaPointGeometricalBad)) && !(!umkehr_aktL && validPoints[LMeas - 1].Status.TestFlags(StatusMask.galreriaPointFinalRollDirection))))
+        while (LMeas > 0 && ((!validPoints[LMeas].Status.TestFlags(StatusMask.Gap) || !validPoints[LMeas - 1].Status.TestFlags(StatusMask.Gap)) && !(!umkehr_aktL && validPoints[LMeas - 1].Status.TestFlags(StatusMask.EdgePoint))))
         {
           LMeas--;
           Anz1++;
@@ -105,7 +105,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
         }
 
         int RMeas = ii;
-        while (RMeas < validPoints.Length - 1 && ((!validPoints[RMeas + 1].Status.TestFlags(StatusMask.galreriaPointGeometricalBad) || !validPoints[RMeas].Status.TestFlags(StatusMask.galreriaPointGeometricalBad)) && !(!umkehr_aktL && validPoints[RMeas + 1].Status.TestFlags(StatusMask.galreriaPointFinalRollDirection))))
+        while (RMeas < validPoints.Length - 1 && ((!validPoints[RMeas + 1].Status.TestFlags(StatusMask.Gap) || !validPoints[RMeas].Status.TestFlags(StatusMask.Gap)) && !(!umkehr_aktL && validPoints[RMeas + 1].Status.TestFlags(StatusMask.EdgePoint))))
         {
           RMeas++;
           Anz1++;
@@ -218,7 +218,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       if (eff_filtered_points == 0)
       {
-        return new TErrorInfo("Effektiv keine Filterung!", "{736294EC-F790-4131-85F9-2A19E7EADBB8}", WorkpieceResult.WorkpieceError);
+        return new TErrorInfo("Effektiv keine Filterung!", "{736294EC-F790-4131-85F9-2A19E7EADBB8}", WorkpieceResult.EvaluationError);
       }
 
       return null;
@@ -229,7 +229,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
     /// </summary>
     public static TErrorInfo KnickFilter(this IFilterPointBaseInfo[] APoints, double AFilterWtl)
     {
-      var ValidPoints = APoints.Where(item => !item.Status.TestOneFlag(StatusMask.galreriaPointOutsideMask | StatusMask.galreriaPostFilterAlgorithmNaN | StatusMask.galreriaPostFilterMaskNaN)).ToArray();
+      var ValidPoints = APoints.Where(item => !item.Status.TestOneFlag(StatusMask.Outside | StatusMask.Invalid | StatusMask.Invalid)).ToArray();
       // Start values (index list start with 0)
       int iNumber = ValidPoints.Length;
       var fit_spline = new FitSpline(1, iNumber, 1e-6, SplineMode.Standard); // Warning: used index range [0, N]!
@@ -271,9 +271,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       for (int kay = 0; kay < iNumber; kay++)
       {
-        if (!fn[kay].TestOneFlag(StatusMask.galreriaPointOutsideMask | StatusMask.galreriaPostFilterAlgorithmNaN | StatusMask.galreriaPostFilterMaskNaN))
+        if (!fn[kay].TestOneFlag(StatusMask.Outside | StatusMask.Invalid | StatusMask.Invalid))
         {
-          if (fn[kay].TestOneFlag(StatusMask.galreriaPostFilterNaNxMask))
+          if (fn[kay].TestOneFlag(StatusMask.Invalid))
           {
             fit_spline.Weight[kay] = 1e-8;
             // Anderen Stützstellen nicht mehr zu volles Gewicht geben...
@@ -321,12 +321,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       if (knick_index_left > 1)
       {
-        ValidPoints[knick_index_left].SetFlags(StatusMask.galreriaPointFinalRollDirection);
+        ValidPoints[knick_index_left].SetFlags(StatusMask.EdgePoint);
       }
 
       if (knick_index_right > 1)
       {
-        ValidPoints[knick_index_right].SetFlags(StatusMask.galreriaPointFinalRollDirection);
+        ValidPoints[knick_index_right].SetFlags(StatusMask.EdgePoint);
       }
 
       ret = KnickFilterResult(fit_spline, knick_index_left, knick_index_right, AFilterWtl);

@@ -104,7 +104,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
         public TErrorInfo CalculateSingleBaseTangentLengthByMicrometer(int i, int j, IObjectListNX ASourceObjects, out double ASingleBaseTangentLength)
         {
             ASingleBaseTangentLength = double.NaN;
-            return new TErrorInfo("CalculateSingleBaseTangentLengthByMicrometer not implemented", "{2A60B3F5-50CB-487D-A733-98471A0DC885}", WorkpieceResult.Kernel);
+            return new TErrorInfo("CalculateSingleBaseTangentLengthByMicrometer not implemented", "{2A60B3F5-50CB-487D-A733-98471A0DC885}", WorkpieceResult.EvaluationError);
         }
 
         public TErrorInfo CalculateSingleBaseTangentLength(Int32 i, 

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Security.Policy;
 using Zenlelio.DortaRa.InvoluteNX.Common;
@@ -9,6 +10,49 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 {
     public class TGearFlankBase :TGearSurfacePointobject
     {
+        public TGearFlankBase(TCommonRootWorkpiece AWorkpiece, TObjectManager<TCommonRootObject> AObjectManager, TGearNominals AGearNominals, string AName = "flank")
+            : base(AWorkpiece, AObjectManager, AGearNominals, AName)
+        {
+            EvaluationMode = EvalMode.FitFlank;
+        }
+
+        public override double ReferenceHeight { get; protected set; }
+
+        // a flank scan is evaluated along its height, as a lead
+        public override double CalculateRegressionCorrection(TInvolutePointResult APoint, CompositeMode AMode)
+        {
+            switch (AMode)
+            {
+                case CompositeMode.Actual_Slope_Substracted:
+                    return CommonMath.PolynomValue(APoint.Zeta, ActualSlopeRegression);
+                case CompositeMode.Actual_Crowning_Substracted:
+                    return CommonMath.PolynomValue(APoint.Zeta, ActualQuadraticRegression - ActualSlopeRegression);
+                default:
+                    return 0.0;
+            }
+        }
+
+        internal override double CalculateRegressionCorrection(TInvolutePointResult APoint, TVector3D AMeanSlopeRegression)
+            => CommonMath.PolynomValue(APoint.Zeta, AMeanSlopeRegression);
+
+        internal override TInterval GetExtInterval()
+        {
+            var window_height = new TInterval();
+            foreach (TLeadRangeDefinition definition in base._Ranges)
+            {
+                window_height.Expand(definition.Z.End);
+                window_height.Expand(definition.Z.Start);
+            }
+            return window_height;
+        }
+
+        internal override TInterval GetMeshingInterval(TInterval AExtInterval)
+        {
+            if (AExtInterval.IsNaN)
+                AExtInterval = GetExtInterval();
+            return new TInterval(AExtInterval.Start * Math.Tan(FlankNominals.Betabn), AExtInterval.End * Math.Tan(FlankNominals.Betabn));
+        }
+
         protected override WorkpieceResult DoInit_ReadEvaluationInfo()
         {
             WorkpieceResult lresult;
@@ -81,7 +125,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                                                   TInterval heightInterval,
                                                   StatusMask mask)
         {
-            if ((heightInterval.IsNaN && diameterInterval.IsNaN) || mask == StatusMask.MS_OK)
+            if ((heightInterval.IsNaN && diameterInterval.IsNaN) || mask == StatusMask.None)
                 return;
 
             if (!heightInterval.IsNaN)

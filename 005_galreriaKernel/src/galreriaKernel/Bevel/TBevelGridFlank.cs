@@ -50,10 +50,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             if (int.TryParse(countingNoValue, out int ACountingNumber))
             {
                 if (ACountingNumber != -1)
-                    ACountingNumber = Nominals.DoShiftIndex(ACountingNumber - 1, Nominals.TeethCountingGaps == TCountingType.ALTERNATING_GAP, true) + 1;
+                    ACountingNumber = Nominals.DoShiftIndex(ACountingNumber - 1, Nominals.TeethCountingGaps == TCountingType.Gaps, true) + 1;
                 double ARelativeToBaseAngle = Nominals.DoCalculateRelativeAngle(PhiFit, ACountingNumber);
                 CountingNo = Nominals.CalculateCountingIndexRelative(ARelativeToBaseAngle);
-                CountingNo = Nominals.DoShiftIndex(CountingNo, Nominals.TeethCountingGaps == TCountingType.ALTERNATING_GAP, false) + 1;
+                CountingNo = Nominals.DoShiftIndex(CountingNo, Nominals.TeethCountingGaps == TCountingType.Gaps, false) + 1;
                 ResultsNode.SetValue("counting_no", CountingNo);
                 if (ACountingNumber > 0 && ACountingNumber != CountingNo)
                     Workpiece.Logger?.Warn("preset counting number (" + ACountingNumber.ToString() + ") does not match calculated counting number (" + CountingNo.ToString() + ")");

@@ -224,7 +224,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 
       double halfToothThicknessAngle = 0.5 * ToothThicknessAngle;
       double phiFit = APhiFit;
-      if (TeethCountingGaps == TCountingType.gap)
+      if (TeethCountingGaps == TCountingType.Gaps)
       {
         phiFit = APhiFit + X * C1 * (0.5 * Pitch - halfToothThicknessAngle);
       }
@@ -435,7 +435,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
       double diffa = BevelMath.BevelPointSimpleFit(refPoint, measPoint);
       if ((TeethCountingIndexMode == TCountingIndexMode.direct)
         && (AFlankDirection == TFlankDirection.Right)
-        && (TeethCountingGaps == TCountingType.tooth))
+        && (TeethCountingGaps == TCountingType.Teeth))
       {
         diffa += InternalExternal.AsDouble() * Pitch;
       }

@@ -174,15 +174,15 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             if (FlankDirection != AFlankDirection)
             {
                 ACollectPointsNX = null;
-                return CommonResult.Ok;
+                return CommonResult.NoError;
             }
             if (ACounting <= 0 || ToothedPoints.Count<List<TBevelPointResult>>() < ACounting)
             {
                 ACollectPointsNX = null;
-                return CommonResult.Error;
+                return CommonResult.GeneralError;
             }
             ACollectPointsNX = ToothedPoints[ACounting - 1].GetPoints(ADiameterRange, AHeightRange);
-            return CommonResult.Ok;
+            return CommonResult.NoError;
         }
 
         public double GetPitchAngleAtRadius(int AToothIndex, double ARadius, double AZ00)

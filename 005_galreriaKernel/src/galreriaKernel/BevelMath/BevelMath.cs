@@ -467,7 +467,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             if (ALeadPoints.Count == 0 && AProfilePoints.Count == 0)
                 return WorkpieceResult.MISSING_NOMINAL_MESHPOINTS;
 
-            return WorkpieceResult.DONE;
+            return WorkpieceResult.NoError;
         }
 
         public static WorkpieceResult
@@ -475,7 +475,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                                 IList<TBevelPointResult> ALeadPoints,
                                 TBevelFlankFitResult AFitResult)
         {
-            WorkpieceResult LRes = WorkpieceResult.DONE;
+            WorkpieceResult LRes = WorkpieceResult.NoError;
 
             TVector3D[] LLeadPoints = (from LPt in ALeadPoints
                                        let rho = LPt.XYZ.Norm
@@ -543,7 +543,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             }
 
             // Circle fit failed or circle too large: fit a straight lead line by principal component
-            if (LRes != WorkpieceResult.DONE || AFitResult.ToolCircle > 2.0 * LMaxEcc)
+            if (LRes != WorkpieceResult.NoError || AFitResult.ToolCircle > 2.0 * LMaxEcc)
             {
                 double[,] LGram2 = new double[2, 2];
                 for (int i = 0; i < LLeadXY.Count(); i++)
@@ -579,7 +579,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                         return WorkpieceResult.MISSING_NOMINAL_MESHPOINTS;
                 }
             }
-            return WorkpieceResult.DONE;
+            return WorkpieceResult.NoError;
         }
         #endregion
 
@@ -589,7 +589,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                   TBevelFlankFitResult AFitParams)
         {
 
-            WorkpieceResult LResult = WorkpieceResult.DONE;
+            WorkpieceResult LResult = WorkpieceResult.NoError;
 
             double LSIBeta0 = Math.Sin(AFitParams.DeltaB);
             double LCOBeta0 = Math.Cos(AFitParams.DeltaB);

@@ -857,7 +857,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 
                 WorkpieceResult LResult = Footpoint(LFlankRight, ref RightBallPoint, LFitResultRight);
 
-                if (RightBallPoint.Status.TestOneFlag(StatusMask.NotOnSurface) || LResult != WorkpieceResult.DONE)
+                if (RightBallPoint.Status.TestOneFlag(StatusMask.NotOnSurface) || LResult != WorkpieceResult.NoError)
                 {
                     return new TErrorInfo("Ballposition - contact point calculation failed",
                                           "{B7A2BB54-7BC0-4C4D-A6CB-97AE76E61055}", WorkpieceResult.EvaluationError);
@@ -867,7 +867,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                 LeftBallPoint.ResetStatus(StatusMask.None);
                 LResult = Footpoint(LFlankLeft, ref LeftBallPoint, LFitResultLeft);
 
-                if (LeftBallPoint.Status.TestOneFlag(StatusMask.NotOnSurface) || LResult != WorkpieceResult.DONE)
+                if (LeftBallPoint.Status.TestOneFlag(StatusMask.NotOnSurface) || LResult != WorkpieceResult.NoError)
                 {
                     return new TErrorInfo("Ballposition - contact point calculation failed",
                                           "{F6445F4C-9A0B-4375-91CF-C013304C34E0}",

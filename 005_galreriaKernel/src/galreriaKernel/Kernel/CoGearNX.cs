@@ -95,14 +95,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 					if (AObjectA is TCommonCircle circleA && AObjectB is TCommonCircle circleB)
 					{
 						if (circleA.CirclePosition == circleB.CirclePosition
-							|| circleA.CirclePosition == TCircleLocation.circumference || circleB.CirclePosition == TCircleLocation.circumference)
+							|| circleA.CirclePosition == TCircleLocation.None || circleB.CirclePosition == TCircleLocation.None)
 						{
 							Logger?.Error($"generate a pair object of type: 'circle_pair' fails - objects have mismatch of direction: 'id:{circleA.ID} - {circleA.CirclePosition}' , 'id:{circleB.ID} - {circleB.CirclePosition}' {{CC4AFDF6-1025-4CCB-8475-18F8160CE321}}");
 							return null;
 						}
 
-						var left = circleA.CirclePosition == TCircleLocation.tip ? circleA : circleB;
-						var right = circleB.CirclePosition == TCircleLocation.root ? circleB : circleA;
+						var left = circleA.CirclePosition == TCircleLocation.Tip ? circleA : circleB;
+						var right = circleB.CirclePosition == TCircleLocation.Root ? circleB : circleA;
 
 						return DoCreateCirclePair(left, right, -1);
 					}
@@ -697,9 +697,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			if (diameter.IsNaN()) return WorkpieceResult.InvalidEvaluationInformation;
 
 			var deviationDirection = DOMDatastore.GetOption(DOMDatastore.GetFeatureNode(ATaskNode, "tooth_thickness"), "deviation_direction", "")
-											  .TryConvertToDeviationDirection(TDeviationDirection.External);
+											  .TryConvertToDeviationDirection(TDeviationDirection.Transverse);
 
-			var unit = Nominals.GetConversionFactor(0.5 * diameter, TDeviationDirection.External, deviationDirection);
+			var unit = Nominals.GetConversionFactor(0.5 * diameter, TDeviationDirection.Transverse, deviationDirection);
 
 			var value = Nominals.DoCalculateNominalToothThickness(height, 0.5 * diameter);
 
@@ -720,9 +720,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			if (diameter.IsNaN() || height.IsNaN()) return WorkpieceResult.InvalidEvaluationInformation;
 
 			var deviationDirection = DOMDatastore.GetOption(DOMDatastore.GetFeatureNode(ATaskNode, "tooth_thickness"), "deviation_direction", "")
-											  .TryConvertToDeviationDirection(TDeviationDirection.External, null);
+											  .TryConvertToDeviationDirection(TDeviationDirection.Transverse, null);
 
-			var unit = Nominals.GetConversionFactor(0.5 * diameter, TDeviationDirection.External, deviationDirection);
+			var unit = Nominals.GetConversionFactor(0.5 * diameter, TDeviationDirection.Transverse, deviationDirection);
 
 			var value = Nominals.Pitch * 0.5 * diameter - Nominals.DoCalculateNominalToothThickness(height, 0.5 * diameter);
 

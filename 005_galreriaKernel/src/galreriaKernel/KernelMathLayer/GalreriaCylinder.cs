@@ -86,7 +86,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             {
                 case TCylinderFit.Circumscribed:
                 case TCylinderFit.Inscribed:
-                case TCylinderFit.BestFit:
+                case TCylinderFit.ConditionGauss:
                     LDiameterMinDom = ATaskNode.CreateResultFeatureNode(ACommonCylinder.ResultsNode, ATaskNode.GetFeatureNode("fxD"));
                     LDiameterMaxDom = ATaskNode.CreateResultFeatureNode(ACommonCylinder.ResultsNode, ATaskNode.GetFeatureNode("fcD"));
                     break;
@@ -107,7 +107,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 			{
                 default:
                    throw new IndexOutOfRangeException("{B5D9D661-4949-40AD-A90F-5F839FE9A2A3} " + AFitMode.ToString());
-				case TCylinderFit.GM:
+				case TCylinderFit.DistanceToAxis:
 				{
                     Calculate_DiameterWithAxis(APoints, ADirection, out LDiameters, out LDiameterDeviations);
 					
@@ -139,7 +139,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                     
                     break;
 				}
-				case TCylinderFit.BestFit:
+				case TCylinderFit.ConditionGauss:
 				{
 					var LKernErr = KernelMath2.CalculateBestFitCylinder(
 						APoints, ADirection.AsDouble(),
@@ -179,7 +179,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 			LDiameterDom.SetAttributeValue("value", LDiameterMean);
 			if (LDiameterXDom != null)
 			{
-				if (AFitMode == TCylinderFit.GM)
+				if (AFitMode == TCylinderFit.DistanceToAxis)
 				{
 					LDiameterXDom.SetErrorInfo(ACommonCylinder,
 						"feature 'D_x' is not available for '" + AFitMode.ConvertToString() + "'",

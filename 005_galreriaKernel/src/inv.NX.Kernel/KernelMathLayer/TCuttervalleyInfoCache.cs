@@ -60,7 +60,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 }
                 if (lOtherCuttervalleys.Count == 0)
                 {
-                    return WorkpieceResult.IMinResultPossible;
+                    return WorkpieceResult.EvaluationError;
                 }
                 if (lOtherCountingNo > AZz / 2)
                 {
@@ -87,7 +87,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             }
             if (double.IsNaN(lSelOtherZ))
             {
-                return WorkpieceResult.IMinResultPossible;
+                return WorkpieceResult.EvaluationError;
             }
             if ((lSelOtherZ - lSelZ) * lOtherCountingNo < 0)
             {
@@ -231,7 +231,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 {
                     if (!CommonMath.RegressionFunc2D(lMaxima.ToArray(), out lFunction, false, false, false))
                     {
-                        return WorkpieceResult.IMinResultPossible;
+                        return WorkpieceResult.EvaluationError;
                     }
                 }
                 while (KernelMath2.CleanMaxima(lMaxima, lFunction, 0.1 * lFunction[1]) > 0);
@@ -279,7 +279,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 {
                     if (!CommonMath.RegressionFunc2D(lFeedResults.ToArray(), out lRegVec, false, false, true))
                     {
-                        return WorkpieceResult.IMinResultPossible;
+                        return WorkpieceResult.EvaluationError;
                     }
                 }
                 while (KernelMath2.CleanMaxima(lFeedResults, lRegVec, 0.2 * lRegVec[1]) > 0);
@@ -292,7 +292,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             // Abweichung über 25% ist zu groß, wird komplett verworfen
             if (Math.Abs(lRegVec[1] - AFeedEstimate) > 0.25 * Math.Max(AFeedEstimate, lRegVec[1]))
             {
-                return WorkpieceResult.IMinResultPossible;
+                return WorkpieceResult.EvaluationError;
             }
             this.Cuttervalleys.Clear();
             lFeedResults.ForEach(p =>

@@ -37,13 +37,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       IXMLDOMNode nominal_signed_falpha = DOMDatastore.CreateResultFeatureNode( ATaskNode, APointObject.ResultsNode, signed_falpha_node );
 
       if ( nominal_falpha == null && nominal_signed_falpha == null )
-        return WorkpieceResult.Undone;
+        return WorkpieceResult.NoError;
 
       // if a range is defined, we must calculate the crownig or the flank slope angle.
       IXMLDOMNode range_info_node = ATaskNode.GetNode( "option[@name='range']" );
       string range_name = DOMDatastore.GetParameter( range_info_node, "regression", "" );
 
-      TRangeRegression<TypeRangeDefinition> range = range_name.IsNullOrEmpty() ? ARangeRegressions.Find( item => item.Definition.Type == RangeSpecific.Main ) : ARangeRegressions.Find( item => item.Definition.Name == range_name );
+      TRangeRegression<TypeRangeDefinition> range = range_name.IsNullOrEmpty() ? ARangeRegressions.Find( item => item.Definition.Type == RangeSpecific.Base ) : ARangeRegressions.Find( item => item.Definition.Name == range_name );
       if ( range == null || range.Regression.IsNaN )
       {
         return DOMDatastore.SetErrorInfo( nominal_falpha, APointObject, "invalid evaluation_range", "{C2C9CC64-4609-43DE-9CA5-BA9085590FA6}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation );
@@ -102,7 +102,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
         nominal_signed_falpha_values.AddElement( "value", null ).SetAttributeValue( "characteristic", "maximum", null ).SetValue( falpha1 );
       }
 
-      return WorkpieceResult.Done;
+      return WorkpieceResult.NoError;
     }
 
     /// <summary>
@@ -121,12 +121,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       IXMLDOMNode node = DOMDatastore.CreateResultFeatureNode( ATaskNode, APointObject.ResultsNode, DOMDatastore.GetFeatureNode( ATaskNode, "fHalpha" ) );
 
       if ( node == null )
-        return WorkpieceResult.Undone;
+        return WorkpieceResult.NoError;
 
       // if a range is defined, we must calculate the crownig or the flank slope angle.
       string range_name = ATaskNode.GetOption( "regression", "" );
 
-      TRangeRegression<TypeRangeDefinition> range = range_name.IsNullOrEmpty() ? ARangeRegressions.Find( item => item.Definition.Type == RangeSpecific.Main ) : ARangeRegressions.Find( item => item.Definition.Name == range_name );
+      TRangeRegression<TypeRangeDefinition> range = range_name.IsNullOrEmpty() ? ARangeRegressions.Find( item => item.Definition.Type == RangeSpecific.Base ) : ARangeRegressions.Find( item => item.Definition.Name == range_name );
       if ( range == null || range.Regression.IsNaN )
       {
         return DOMDatastore.SetErrorInfo( node, APointObject, "invalid evaluation_range", "{3F19E71D-15C3-4351-BB38-1C6A4EE34B9D}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation );
@@ -145,7 +145,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
         return DOMDatastore.SetErrorInfo( node, APointObject, "invalid evaluation_range", "{7740A523-A44D-4EE3-A867-44BB5E3ACF04}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation );
       }
 
-      GearProfileSlopeSign sign = ATaskNode.GetOption( "sign", "" ).TryConvertToGearProfileSlopeSign( GearProfileSlopeSign.None );
+      GearProfileSlopeSign sign = ATaskNode.GetOption( "sign", "" ).TryConvertToGearProfileSlopeSign( GearProfileSlopeSign.invalid_sign );
       bool signInverse = ATaskNode.GetOption( "sign_inverse", false );
       string formatOption = ATaskNode.GetOption( "format", "" );
 
@@ -159,7 +159,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
         new TVector2D( projection_range.End, CommonMath.PolynomValue( projection_range.End, regr ) ) );
 
       double Steigung = CommonMath.PolynomValue( projection_range.End, regr ) - CommonMath.PolynomValue( projection_range.Start, regr );
-      if ( sign == GearProfileSlopeSign.PlusMinus || sign == GearProfileSlopeSign.MinusPlus )
+      if ( sign == GearProfileSlopeSign.DIN_3960_1987_03 || sign == GearProfileSlopeSign.DIN_3960_2002_09 )
         Steigung *= AInternalExternal.AsInteger();
       if ( signInverse )
         Steigung *= -1;
@@ -203,7 +203,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
           SetAttributeValue( "value", range.Definition.SlopeModification.Value ).
           SetAttributeValue( "rho_length", Math.Abs( range.Definition.SlopeModification.Interval.End - range.Definition.SlopeModification.Interval.Start ) );
       }
-      return WorkpieceResult.Done;
+      return WorkpieceResult.NoError;
     }
 
     /// <summary>
@@ -222,7 +222,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       IXMLDOMNode node_ffalpha_min_max = DOMDatastore.CreateResultFeatureNode( ATaskNode, APointObject.ResultsNode, node_ffalpha_min );
 
       if ( node_ffalpha == null && node_ffalpha_max == null && node_ffalpha_min_max == null )
-        return WorkpieceResult.Undone;
+        return WorkpieceResult.NoError;
 
       bool ffalpha_min_max_signed = DOMDatastore.GetOption( node_ffalpha_min, "signed", true );
 
@@ -237,7 +237,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
         IXMLDOMNode range_node = i < range_nodes.Count ? range_nodes[i] : null;
         string range_name = DOMDatastore.GetParameter( range_node, "regression", "" );
 
-        TRangeRegression<TypeRangeDefinition> range = range_name.IsNullOrEmpty() ? ARangeRegressions.Find( item => item.Definition.Type == RangeSpecific.Main ) : ARangeRegressions.Find( item => item.Definition.Name == range_name );
+        TRangeRegression<TypeRangeDefinition> range = range_name.IsNullOrEmpty() ? ARangeRegressions.Find( item => item.Definition.Type == RangeSpecific.Base ) : ARangeRegressions.Find( item => item.Definition.Name == range_name );
         if ( range != null )
         {
           if ( !range.Regression.IsNaN )
@@ -282,7 +282,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       node_ffalpha_max.SetAttributeValue( "value", ffalpha_max );
       node_ffalpha_min_max.SetAttributeValue( "value", ffalpha_min_max_signed ? ffalpha_min_max : Math.Abs( ffalpha_min_max ) );
 
-      return WorkpieceResult.Done;
+      return WorkpieceResult.NoError;
     }
 
     #endregion public methods

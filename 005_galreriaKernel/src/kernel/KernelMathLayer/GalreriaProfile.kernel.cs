@@ -24,12 +24,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       IXMLDOMNode nominal_dC = DOMDatastore.CreateResultFeatureNode( ATaskNode, APointObject.ResultsNode, DOMDatastore.GetFeatureNode( ATaskNode, "dC" ) );
 
       if ( nominal_Calpha == null && nominal_fCalpha == null && nominal_dC == null )
-        return WorkpieceResult.Undone;
+        return WorkpieceResult.NoError;
 
       bool according_to_slope = DOMDatastore.GetOption( DOMDatastore.GetFeatureNode( ATaskNode, "dC" ), "according_to_slope", false );
 
       string range_name = ATaskNode.GetOption( "regression", "" );
-      TRangeRegression<TypeRangeDefinition> range = range_name.IsNullOrEmpty() ? ARangeRegressions.Find( item => item.Definition.Type == RangeSpecific.Main ) : ARangeRegressions.Find( item => item.Definition.Name == range_name );
+      TRangeRegression<TypeRangeDefinition> range = range_name.IsNullOrEmpty() ? ARangeRegressions.Find( item => item.Definition.Type == RangeSpecific.Base ) : ARangeRegressions.Find( item => item.Definition.Name == range_name );
       if ( range == null || range.Regression.IsNaN )
       {
         return DOMDatastore.SetErrorInfo( new[] { nominal_Calpha, nominal_fCalpha, nominal_dC }, APointObject, "invalid evaluation_main_range", "{AB152074-4024-4947-8351-44236ED1E4A2}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation );
@@ -92,7 +92,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       nominal_dC.SetAttributeValue( "value", dCd );
       range.Regression.Store( nominal_dC.AddElement( "regression" ) );
 
-      return WorkpieceResult.Done;
+      return WorkpieceResult.NoError;
     }
 
     internal static WorkpieceResult DoCalculateRelief( TCommonRootObject APointObject, TRangeRegressions<TypeRangeDefinition> ARangeRegressions, TInternalExternal AInternalExternal, FuncGetRangeInterval AGetInterval, FuncConvertDiameterToModelBase AConvertDiameterToModelBase, IXMLDOMNode ATaskNode, string ATitleAmount, string ATitleLength, string ADefaultReliefName, int ASign, double ALengthFactor )
@@ -104,7 +104,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       int materialside = DOMDatastore.GetOption( ATaskNode, "materialside", "positive" ) == "negative" ? -1 : +1;
 
       if ( nominal_relief == null && nominal_relief_window_size == null )
-        return WorkpieceResult.Undone;
+        return WorkpieceResult.NoError;
 
       double ditip = AConvertDiameterToModelBase( DOMDatastore.GetParameter( DOMDatastore.GetOptionNode( node_relief_window_size, "override" ), "d", double.NaN ) );
 
@@ -195,11 +195,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       double bu = (double)CommonMath.PolynomValue( (decimal)amount_start, main_regression );
       double au = (double)CommonMath.PolynomValue( (decimal)amount_end, relief_regression );
 
-      if ( relief_mode == TReliefMode.Tip )
+      if ( relief_mode == TReliefMode.LastMeasuringpoint )
       {
         TVector2D relief_tip_point = TVector2D.NaN;
         double relief_tip_distance = double.PositiveInfinity;
-        var main_range_definition = ARangeRegressions.Find( item => item.Definition.Type == RangeSpecific.Main ).Definition;
+        var main_range_definition = ARangeRegressions.Find( item => item.Definition.Type == RangeSpecific.Base ).Definition;
         TInterval main_non_material_interval = new TInterval( AGetInterval( null, main_range_definition, false ).Mean );
         main_non_material_interval.Expand( amount_end );
         for ( int i = 0; i < ARangeRegressions.Points.Length; i++ )
@@ -243,17 +243,17 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
         relief_regression.Store( nominal_relief.AddElement( "relief_chord_regression" ) );
       if ( Farelst.IsInfinityOrNaN() || relief_amount_material.IsInfinityOrNaN() )
         return WorkpieceResult.EvaluationError;
-      return WorkpieceResult.Done;
+      return WorkpieceResult.NoError;
     }
 
     internal static WorkpieceResult DoCalculateHarmonicAmplitude( TCommonRootObject APointObject, TRangeRegressions<TGearProfileRangeDefinition> ARangeRegressions, double ARb, double AZz, IXMLDOMNode ATaskNode )
     {
-      WorkpieceResult workpiece_result = WorkpieceResult.Done;
+      WorkpieceResult workpiece_result = WorkpieceResult.NoError;
       IXMLDOMNode result_node = DOMDatastore.CreateResultFeatureNode( ATaskNode, APointObject.ResultsNode, DOMDatastore.GetFeatureNode( ATaskNode, "H1alpha" ) );
       if ( result_node == null )
-        return WorkpieceResult.Undone;
+        return WorkpieceResult.NoError;
 
-      var range = ARangeRegressions.Find( item => item.Definition.Type == RangeSpecific.Main );
+      var range = ARangeRegressions.Find( item => item.Definition.Type == RangeSpecific.Base );
 
       var eval_interval = DOMDatastore.Get_DiameterInterval( DOMDatastore.GetOptionNode( ATaskNode, "reference" ).GetNode( "interval" ), range.Definition.D ).DiameterToRho( ARb * 2 );
       eval_interval.Normalize();
@@ -355,9 +355,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       IXMLDOMNode node_plot = DOMDatastore.CreateResultFeatureNode( ATaskNode, APointObject.ResultsNode, DOMDatastore.GetFeatureNode( ATaskNode, "hump_guide" ) );
 
       if ( nominal_hump_h == null && nominal_hump_dh == null )
-        return WorkpieceResult.Undone;
+        return WorkpieceResult.NoError;
 
-      TRangeRegression<TGearProfileRangeDefinition> range = ARangeRegressions.Find( item => item.Definition.Type == RangeSpecific.Main );
+      TRangeRegression<TGearProfileRangeDefinition> range = ARangeRegressions.Find( item => item.Definition.Type == RangeSpecific.Base );
 
       // get evaluation range  in rho space "reference" || evaluate over complete range
       TInterval reference = DoGetOptionIntervall( ATaskNode, "reference", AConvertDiameterToModelBase, new TInterval( AConvertDiameterToModelBase( range.Definition.D.End ), AConvertDiameterToModelBase( range.Definition.D_Extension.End ) ) );
@@ -419,7 +419,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       }
       node_plot.GetNode( "values/value[@characteristic='peak']" ).SetAttributeValue( "fmax", hump_point[1] );
 
-      return WorkpieceResult.Done;
+      return WorkpieceResult.NoError;
     }
 
     internal static WorkpieceResult DoCalculate_Indentation( TCommonRootObject APointObject, TRangeRegressions<TGearProfileRangeDefinition> ARangeRegressions, FuncConvertDiameterToModelBase AConvertDiameterToModelBase, IXMLDOMNode ATaskNode, string ATitle, GalreriaCommon.Indentation AIndentation )
@@ -427,9 +427,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       IXMLDOMNode nominal_indentation = DOMDatastore.CreateResultFeatureNode( ATaskNode, APointObject.ResultsNode, DOMDatastore.GetFeatureNode( ATaskNode, ATitle ) );
 
       if ( nominal_indentation == null )
-        return WorkpieceResult.Undone;
+        return WorkpieceResult.NoError;
 
-      TRangeRegression<TGearProfileRangeDefinition> range = ARangeRegressions.Find( item => item.Definition.Type == RangeSpecific.Main );
+      TRangeRegression<TGearProfileRangeDefinition> range = ARangeRegressions.Find( item => item.Definition.Type == RangeSpecific.Base );
       if ( range == null || range.Regression.IsNaN )
       {
         return DOMDatastore.SetErrorInfo( nominal_indentation, APointObject, "invalid evaluation_main_range", "{D93BF9F3-430B-41EE-B220-F033FBE04BAA}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation );
@@ -459,7 +459,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       {
         nominal_indentation.SetAttributeValue( "value", szRwert );
       }
-      return WorkpieceResult.Done;
+      return WorkpieceResult.NoError;
     }
 
     public static WorkpieceResult DoCalculate_DynamicZoneDeviation( TCommonRootObject APointObject, TRangeRegressions<TypeRangeDefinition> ARangeRegressions, FuncConvertDiameterToModelBase AConvertDiameterToModelBase, FuncConvertModelBaseToDiameter AConvertModelBaseToDiameter, IXMLDOMNode ATaskNode, bool ARegressionWithWeight, FuncMakeKChart AMakeKChart, out TKChart AKChart, out double AKChartShift, out TInterval AKChartRange )
@@ -475,7 +475,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       IXMLDOMNode nominal_fHalpha_dyn = DOMDatastore.CreateResultFeatureNode( ATaskNode, APointObject.ResultsNode, DOMDatastore.GetFeatureNode( ATaskNode, "fHalpha_dyn" ) );
 
       if ( nominal_dynamic_zone_overrun == null && nominal_Falpha_dyn == null && nominal_ffalpha_dyn == null && nominal_fHalpha_dyn == null )
-        return WorkpieceResult.Undone;
+        return WorkpieceResult.NoError;
 
       bool with_zone_c = DOMDatastore.GetOption( node_dynamic_zone_overrun, "with_zone_c", false );
 
@@ -562,7 +562,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       AKChart = AMakeKChart( kchart_node );
 
-      TRangeRegression<TypeRangeDefinition> range = ARangeRegressions.Find( item => item.Definition.Type == RangeSpecific.Main );
+      TRangeRegression<TypeRangeDefinition> range = ARangeRegressions.Find( item => item.Definition.Type == RangeSpecific.Base );
       if ( range == null || range.Regression.IsNaN )
       {
         DOMDatastore.SetErrorInfo( nominal_dynamic_zone_overrun, APointObject, "invalid evaluation_main_range", "{B62E02DA-CD6A-49CB-957C-FD84B37D1360}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation );
@@ -625,7 +625,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       {
         nominal_dynamic_zone_overrun.SetAttributeValue( "value", overr ).SetAttributeValue( "ooT", true );
       }
-      return WorkpieceResult.Done;
+      return WorkpieceResult.NoError;
     }
   }
 }

@@ -123,7 +123,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       string range_name = DOMDatastore.GetParameter( ARegressionInfoNode, "regression", ADefaultReliefName );
       if ( range_name.IsNullOrEmpty() )
       {
-        ARange = ARangeRegressions.Find( item => item.Definition.Type == RangeSpecific.Main );
+        ARange = ARangeRegressions.Find( item => item.Definition.Type == RangeSpecific.Base );
       }
       else
       {
@@ -136,13 +136,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       var relief_regression = ARange.RegressionDecimal;
       var reference_interval = AGetInterval( null, ARange.Definition, false );
-      var ref_interval = DoGetParameterIntervall( ARegressionInfoNode, "reference", AConvertDiameterToModelBase, AReliefMode == TReliefMode.RollAngle? reference_interval : TInterval.NaN );
+      var ref_interval = DoGetParameterIntervall( ARegressionInfoNode, "reference", AConvertDiameterToModelBase, AReliefMode == TReliefMode.SlopeAjar? reference_interval : TInterval.NaN );
       if ( !ref_interval.IsNaN )
       {
         relief_regression = CommonMath.CalculateLine( new TDecimal2D( (decimal)ref_interval.Start, CommonMath.PolynomValue( (decimal)ref_interval.Start, relief_regression ) ), new TDecimal2D( (decimal)ref_interval.End, CommonMath.PolynomValue( (decimal)ref_interval.End, relief_regression ) ) );
       }
 
-      if ( AReliefMode == TReliefMode.RollAngle )
+      if ( AReliefMode == TReliefMode.SlopeAjar )
       {
         relief_regression[0] = relief_regression[0] + CommonMath.PolynomValue( (decimal)reference_interval.Mean, ARange.RegressionDecimal ) - CommonMath.PolynomValue( (decimal)reference_interval.Mean, relief_regression );
       }

@@ -93,16 +93,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
       {
         ToothAngle = CommonMath.DegToRad(ABasicdataNode.GetValue("tooth_angle", double.NaN));
         if (double.IsNaN(ToothAngle) || ToothAngle < 0)
-          if (TeethCountingGaps == TCountingType.GapAxis)
+          if (TeethCountingGaps == TCountingType.Gaps)
             return ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger,
               "invalid nominal_data", "{6C4D9C87-F5D1-44E7-8A6D-26700E207E9C}", WorkpieceResult.ResultOKQualityNotOK);
         GapAngle = CommonMath.DegToRad(ABasicdataNode.GetValue("gap_angle", double.NaN));
         if (double.IsNaN(GapAngle) || GapAngle < 0)
-          if (TeethCountingGaps == TCountingType.Tooth)
+          if (TeethCountingGaps == TCountingType.Teeth)
             return ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger,
               "invalid nominal_data(pressure_angle)", "{F74CD7B9-24B3-4192-BF69-D01A4E8ECBCC}", WorkpieceResult.ResultOKQualityNotOK);
 
-        if (TeethCountingGaps == TCountingType.GapAxis)
+        if (TeethCountingGaps == TCountingType.Gaps)
         {
           double gapAngleNew = ToothAngle + InternalExternal.AsDouble() * Pitch;
           if (!CommonMath.IsNaN(GapAngle) && !CommonMath.IsEqual(GapAngle, gapAngleNew))
@@ -111,7 +111,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
           if (CommonMath.IsNaN(GapAngle))
             GapAngle = gapAngleNew;
         } // Gap
-        if (TeethCountingGaps == TCountingType.Tooth)
+        if (TeethCountingGaps == TCountingType.Teeth)
         {
           double toothAngleNew = GapAngle - InternalExternal.AsDouble() * Pitch;
           if (!CommonMath.IsNaN(ToothAngle) && !CommonMath.IsEqual(ToothAngle, toothAngleNew))
@@ -226,7 +226,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
       if (!double.IsNaN(AFitResult.Offset))
       {
         double newPhi0 = BaseAngleFromPresetTooth(AFitResult.Offset, APresetToothNo); // relative winkel 
-        if ((TeethCountingGaps == TCountingType.Tooth) ^ (InternalExternal == TInternalExternal.Internal))
+        if ((TeethCountingGaps == TCountingType.Teeth) ^ (InternalExternal == TInternalExternal.Internal))
           newPhi0 += .5 * AngularDirection * Pitch; // bezugswinkel im Zahnlückentyp
         Phi0 = CommonMath.NormalizeAngle(newPhi0, false); // alle Phi0 normalisieren sich auf den gleichen Wert
       }
@@ -245,7 +245,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
         return double.NaN;
       else
       {
-        if (TeethCountingIndexMode == TCountingIndexMode.Gap && AFlankDirection == TFlankDirection.Right && TeethCountingGaps == TCountingType.GapAxis)
+        if (TeethCountingIndexMode == TCountingIndexMode.Gap && AFlankDirection == TFlankDirection.Right && TeethCountingGaps == TCountingType.Gaps)
           fitResult.Offset += InternalExternal.AsDouble() * Pitch;
         return DoCalculateRelativeAngle(fitResult, APresetCountingNo);
       }

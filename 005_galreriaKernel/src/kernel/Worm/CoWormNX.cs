@@ -87,10 +87,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 case "circle_pair":
                 {
                     if (AObjectA is TCommonCircle circleLeft && AObjectB is TCommonCircle circleRight && circleLeft.CirclePosition != circleRight.CirclePosition 
-                                                             && circleLeft.CirclePosition != TCircleLocation.undefined && circleRight.CirclePosition != TCircleLocation.undefined)
+                                                             && circleLeft.CirclePosition != TCircleLocation.None && circleRight.CirclePosition != TCircleLocation.None)
                     {
-                        return DoCreateCirclePair(circleLeft.CirclePosition == TCircleLocation.top ? circleLeft : circleRight 
-                                                , circleRight.CirclePosition == TCircleLocation.bottom ? circleRight : circleLeft, -1);
+                        return DoCreateCirclePair(circleLeft.CirclePosition == TCircleLocation.Tip ? circleLeft : circleRight 
+                                                , circleRight.CirclePosition == TCircleLocation.Root ? circleRight : circleLeft, -1);
                     }
                     break;
                 }

@@ -465,7 +465,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 					APointObject,
 					"interface not found: IPitchPair_SingleBaseTangentLength",
 					"{F9B2A34C-F5DC-4BF0-8836-38C37486C834}",
-					ATaskNode, WorkpieceResult.wrErrorOther);
+					ATaskNode, WorkpieceResult.GeneralError);
 			}
 
 			var base_tangential_length = new List<double>(0);

@@ -44,11 +44,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                     if (AObjectA is Common.TCommonCircle CircleObjectA &&
                         AObjectB is Common.TCommonCircle CircleObjectB &&
                         CircleObjectA.CirclePosition != CircleObjectB.CirclePosition &&
-                        CircleObjectA.CirclePosition != TCircleLocation.clNone &&
-                        CircleObjectB.CirclePosition != TCircleLocation.clNone)
+                        CircleObjectA.CirclePosition != TCircleLocation.None &&
+                        CircleObjectB.CirclePosition != TCircleLocation.None)
                     {
-                        var ctip = CircleObjectA.CirclePosition == TCircleLocation.clTip ? CircleObjectA : CircleObjectB;
-                        var croot = CircleObjectA.CirclePosition != TCircleLocation.clTip ? CircleObjectA:  CircleObjectB;
+                        var ctip = CircleObjectA.CirclePosition == TCircleLocation.Tip ? CircleObjectA : CircleObjectB;
+                        var croot = CircleObjectA.CirclePosition != TCircleLocation.Tip ? CircleObjectA:  CircleObjectB;
                         return DoCreateCirclePair(croot, ctip, AGeneratedbyTaskID: -1);
                     }
                     break;

@@ -68,7 +68,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 if (flankdir.IsNullOrEmpty())
                 {
                     dirs2Generate.Add(TFlankDirection.Right);
-                    if (workpiece.Nominals.AngularDirection * workpiece.Nominals.InternalExternal.AsInteger() == 1 ^ workpiece.Nominals.TeethCountingGaps == TCountingType.GAPS)
+                    if (workpiece.Nominals.AngularDirection * workpiece.Nominals.InternalExternal.AsInteger() == 1 ^ workpiece.Nominals.TeethCountingGaps == TCountingType.Gaps)
                     {
                         dirs2Generate.Add(TFlankDirection.Left);
                     }
@@ -83,7 +83,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 }
 
                 double thetaShift = 0;
-                if (workpiece.Nominals.TeethCountingGaps == TCountingType.GAPS)
+                if (workpiece.Nominals.TeethCountingGaps == TCountingType.Gaps)
                 {
                     thetaShift += -workpiece.Nominals.HelixDirection.AsDouble() * workpiece.Nominals.AngularDirection * workpiece.Nominals.Pitch * 0.25 / Math.PI * workpiece.Nominals.Lead;
                 }
@@ -168,7 +168,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 
                 if (feature.nodeName == "helix")
                 {
-                    TCircleLocation position = feature.GetAttributeValue("direction", "").TryConvertToCircleLocation(TCircleLocation.Undefined);
+                    TCircleLocation position = feature.GetAttributeValue("direction", "").TryConvertToCircleLocation(TCircleLocation.None);
                     MSXML2.IXMLDOMNode range = feature.GetNode("range");
                     double D = range.GetAttributeValue("d", position == TCircleLocation.Root ? 2.0 * workpiece.Nominals.RootRadius : 2.0 * workpiece.Nominals.TipRadius);
                     bool shifty = false;
@@ -191,7 +191,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                             double theta = workpiece.Nominals.HelixDirection.AsDouble() * z / workpiece.Nominals.Lead * 2.0 * Math.PI;
                             if (position == TCircleLocation.Root)
                             {
-                                theta += (workpiece.Nominals.TeethCountingGaps == TCountingType.GAPS ? -1 : 1) * workpiece.Nominals.AngularDirection * workpiece.Nominals.Pitch * 0.5;
+                                theta += (workpiece.Nominals.TeethCountingGaps == TCountingType.Gaps ? -1 : 1) * workpiece.Nominals.AngularDirection * workpiece.Nominals.Pitch * 0.5;
                             }
 
                             theta += workpiece.Nominals.AngularDirection * workpiece.Nominals.Pitch * (sectorOffset - 1);
@@ -385,8 +385,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 if (feature.nodeName == "circle")
                 {
                     MSXML2.IXMLDOMNode position = feature.GetNode("position");
-                    TCircleLocation circleDir = feature.GetAttributeValue("direction", "").TryConvertToCircleLocation(TCircleLocation.Undefined);
-                    if (circleDir == TCircleLocation.Undefined)
+                    TCircleLocation circleDir = feature.GetAttributeValue("direction", "").TryConvertToCircleLocation(TCircleLocation.None);
+                    if (circleDir == TCircleLocation.None)
                     {
                         Logger.Error("Circle [" + featnr + "] not generated Direction (Tip/Root) not defined! ");
                         continue;
@@ -413,7 +413,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                         double theta = workpiece.Nominals.HelixDirection.AsDouble() * z / workpiece.Nominals.Lead * 2.0 * Math.PI;
                         if (circleDir == TCircleLocation.Root)
                         {
-                            theta += (workpiece.Nominals.TeethCountingGaps == TCountingType.GAPS ? -1 : 1) * workpiece.Nominals.AngularDirection * workpiece.Nominals.Pitch * 0.5;
+                            theta += (workpiece.Nominals.TeethCountingGaps == TCountingType.Gaps ? -1 : 1) * workpiece.Nominals.AngularDirection * workpiece.Nominals.Pitch * 0.5;
                         }
                         if ((workpiece.Nominals.InternalExternal == TInternalExternal.Internal) && shifty)
                         {

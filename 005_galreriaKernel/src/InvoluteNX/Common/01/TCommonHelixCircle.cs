@@ -40,7 +40,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         return result;
 
       WorkpieceResult function_result = WorkpieceResult.NoError;
-      HelixPosition = ResultsNode.GetAttributeValue("direction", "tip").TryConvertToHelixLocation(THelixLocation.hlTip, str_direction =>
+      HelixPosition = ResultsNode.GetAttributeValue("direction", "tip").TryConvertToHelixLocation(THelixLocation.Tip, str_direction =>
       {
         function_result = WorkpieceResult.GeneralError;
         Workpiece.Logger?.Error("invalid direction: '" + str_direction + "' for object id: '" + this.ID + "' {9805512D-88A2-4699-80F5-6636F3373707}");
@@ -66,7 +66,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 
       Option_FitMode = HelixFitModeExtension.ConvertToHelixFitMode(DOMDatastore.GetOption(options, "fitmode", "circle"));
 
-      if (Option_FitMode == HelixFitMode.None)
+      if (Option_FitMode == HelixFitMode.Unknown)
         return Workpiece.ResultsNode.SetErrorInfo(Workpiece.Logger, "invalid fitmode for helix id: '" + this.ID.ToString() + "' : '" + Option_FitMode.ToString() + "'", "{ 711D6377-7D0F-443A-A9FA-7DD6ED1F7973}", WorkpieceResult.GeneralError);
 
       Option_IsCorrectEccentricity = DOMDatastore.GetOption(options, "correct_eccentricity", false);
@@ -83,7 +83,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
     {
       AMainHeight = null;
 
-      var feval = RangeDefinitions.Find(item => item.Type == RangeSpecific.ALL);
+      var feval = RangeDefinitions.Find(item => item.Type == RangeSpecific.Base);
 
       if (feval == null)
         return ResultsNode.SetErrorInfo(Workpiece?.Logger, "missing evaluation_main_range", "{DBD31C03-20D4-464A-90B7-F0D3B446BA25}", WorkpieceResult.GeneralError);
@@ -104,7 +104,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       double diameter_of_pin      = ResultsNode.GetValue("diameter_of_pin",  Double.NaN);
 
       if (Points.Count < 1)
-        return WorkpieceResult.WarningError;
+        return WorkpieceResult.EvaluationError;
 
       TInterval zrange;
 
@@ -121,7 +121,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       {
         switch (HelixPosition)
         {
-          case THelixLocation.hlMean:
+          case THelixLocation.Gap:
             double count = apt.Count();
             var tsum = apt.Sum(item => item.XYZ.Radius);
 
@@ -129,10 +129,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 
             ResultsNode.AddElement("mean_center_distance").SetValue(key_nominal_distance);
             break;
-          case THelixLocation.hlTip:
+          case THelixLocation.Tip:
             key_nominal_distance = Nominals.TipRadius;
             break;
-          case THelixLocation.hlRoot:
+          case THelixLocation.Root:
             key_nominal_distance = Nominals.RootRadius;
             break;
           default:
@@ -155,12 +155,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 
       if (errorInfo != null)
       {
-        ResultsNode.SetErrorInfo(Workpiece?.Logger, errorInfo.Message, errorInfo.GUID, WorkpieceResult.WarningError);
+        ResultsNode.SetErrorInfo(Workpiece?.Logger, errorInfo.Message, errorInfo.GUID, WorkpieceResult.EvaluationError);
         location_X00 = TVector3D.NaN;
         orientation = TMatrix3x3.NaN;
       }
 
-      AxisTransformationInfo = new TTransformationInfo(location_X00, orientation, Workpiece.IDManager.GenerateID(GenerateNumberID.TransformationInfo));
+      AxisTransformationInfo = new TTransformationInfo(location_X00, orientation, Workpiece.IDManager.GenerateID(GenerateNumberID.TransformationID));
       var node_coord = AxisTransformationInfo.Write(ResultsNode);
 
       if (errorInfo == null && Option_IsCorrectEccentricity)
@@ -193,7 +193,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 
         // Auszuwertende Messpunkte, die Höhe vom Sollformkreis ist innerhalb Auswerteberiech
         if (!_Points[i].NominalXYZ.Z.IsInInterval(zrange))
-          _Points[i].SetFlags(StatusMask.mpsBounded);
+          _Points[i].SetFlags(StatusMask.Outside);
 
         Z00 += _Points[i].XYZ.Z;
       }
@@ -240,20 +240,20 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
           }
 
           // Mindestanzahl an Messpunkten, legt das weitere Verhalten fest
-          if (_Points.Where(item => !item.Status.TestOneFlag(StatusMask.mpsGaps | StatusMask.mpsEliminated | StatusMask.mpsOutlier)).Count() < 1)
-            return WorkpieceResult.WarningError;
+          if (_Points.Where(item => !item.Status.TestOneFlag(StatusMask.Gap | StatusMask.Skip | StatusMask.Outlier)).Count() < 1)
+            return WorkpieceResult.EvaluationError;
         }
 
         foreach (var item in _Points)
         {
-          if (Double.IsNaN(item.FN) || item.Status.TestFlags(StatusMask.mpsEliminated))
+          if (Double.IsNaN(item.FN) || item.Status.TestFlags(StatusMask.Skip))
             continue;
 
           item.FN_unfiltered = item.FN;
           item.FN = item.F;
 
           if (!item.XYZ.Z.IsInInterval(zrange))
-            item.SetFlags(StatusMask.mpsBounded);
+            item.SetFlags(StatusMask.Outside);
         }
       }
 
@@ -262,11 +262,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 
       int index_counting = Nominals.CalculateCountingIndex(_Points[index_q].NominalXYZ.PolarAngle, _Points[index_q].NominalXYZ[2]);
 
-      if ((HelixPosition != THelixLocation.hlTip) ^
-          (Nominals.TeethCountingGaps == TCountingType.TCGaps))
+      if ((HelixPosition != THelixLocation.Tip) ^
+          (Nominals.TeethCountingGaps == TCountingType.Gaps))
         index_counting = Nominals.CalculateCountingIndex(_Points[index_q].NominalXYZ.PolarAngle - (Nominals.AngularDirection * 0.5 * Nominals.Pitch), _Points[index_q].NominalXYZ[2]);
 
-      ResultsNode.SetValue("counting_no", Nominals.DoShiftIndex(index_counting, HelixPosition != THelixLocation.hlTip) + 1);
+      ResultsNode.SetValue("counting_no", Nominals.DoShiftIndex(index_counting, HelixPosition != THelixLocation.Tip) + 1);
 
       return WorkpieceResult.NoError;
     }
@@ -310,7 +310,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         {
           var point = _Points[i];
 
-          if (point.NominalXYZ.Z.IsInInterval(zrange) && !point.Status.TestOneFlag(StatusMask.mpsGaps | StatusMask.mpsEliminated))
+          if (point.NominalXYZ.Z.IsInInterval(zrange) && !point.Status.TestOneFlag(StatusMask.Gap | StatusMask.Skip))
           {
             count++;
 
@@ -330,7 +330,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
           }
 
 
-          if (!point.Status.TestOneFlag(StatusMask.mpsGaps | StatusMask.mpsEliminated))
+          if (!point.Status.TestOneFlag(StatusMask.Gap | StatusMask.Skip))
             MeasuringRange.Expand(point.NominalXYZ.Z);
         }
 
@@ -353,12 +353,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         faxrun_ax = Math.Abs(maxValue - minValue);
 
         if (faxrun_ax.IsInfinityOrNaN())
-          return node_faxrun.SetErrorInfo(this, "failed calculation", "{ABB9065A-3B13-4FBF-AB7B-73034DDD0254}", ATaskNode, WorkpieceResult.WarningError);
+          return node_faxrun.SetErrorInfo(this, "failed calculation", "{ABB9065A-3B13-4FBF-AB7B-73034DDD0254}", ATaskNode, WorkpieceResult.EvaluationError);
 
         node_faxrun.SetAttributeValue("value", faxrun_ax);
 
         if (maxValue.IsInfinityOrNaN() || minValue.IsInfinityOrNaN())
-          return node_faxrun.SetErrorInfo(this, "failed calculation", "{F302157A-FB47-4A3D-923F-DEFC0AC5978F}", ATaskNode, WorkpieceResult.WarningError);
+          return node_faxrun.SetErrorInfo(this, "failed calculation", "{F302157A-FB47-4A3D-923F-DEFC0AC5978F}", ATaskNode, WorkpieceResult.EvaluationError);
 
         if (zrange.Length.IsInfinityOrNaN())
         {
@@ -394,7 +394,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         tH = AxisTransformationInfo.Transform(new TVector3D(0, 0, Z00));
 
         if (tH.IsNaN)
-          return node_fe.SetErrorInfo(this, "failed calculation", "{67AB6CEE-6AD1-44A1-845E-680AA29DAAD5}", ATaskNode, WorkpieceResult.WarningError);
+          return node_fe.SetErrorInfo(this, "failed calculation", "{67AB6CEE-6AD1-44A1-845E-680AA29DAAD5}", ATaskNode, WorkpieceResult.EvaluationError);
 
         node_fe.SetAttributeValue("value", tH.Radius).SetAttributeValue("x", tH.X).SetAttributeValue("y", tH.Y).SetAttributeValue("z", Z00);
         node_fc.SetAttributeValue("value", 2.0 * tH.Radius);

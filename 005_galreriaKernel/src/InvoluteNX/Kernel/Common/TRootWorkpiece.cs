@@ -65,9 +65,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
     {
       IXMLDOMNode nodeExt = this.DataStore.GetNode("gear_data_interface_format/evaluation");
       ResultMessage resultMessage;
-      if ((resultMessage = IDManager.CheckAndSetIDs(nodeExt.GetNodes("*"), "rid", GenerateNumberID.When)) != null)
+      if ((resultMessage = IDManager.CheckAndSetIDs(nodeExt.GetNodes("*"), "rid", GenerateNumberID.ResID)) != null)
         return this.ResultsNode.GetParentNode().SetErrorInfo(this.Logger, resultMessage.Message, resultMessage.GUID, WorkpieceResult.InvalidEvaluationInformation);
-      if ((resultMessage = IDManager.CheckAndSetIDs(nodeExt.GetNodes("*/tasks/task"), "tid", GenerateNumberID.Always)) != null)
+      if ((resultMessage = IDManager.CheckAndSetIDs(nodeExt.GetNodes("*/tasks/task"), "tid", GenerateNumberID.TaskID)) != null)
         return this.ResultsNode.GetParentNode().SetErrorInfo(this.Logger, resultMessage.Message, resultMessage.GUID, WorkpieceResult.InvalidEvaluationInformation);
       foreach (TCommonRootObject commonRootObject in this.Objects)
       {
@@ -150,7 +150,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       int rid = this.EvaluationNode.GetAttributeValue("rid", -1);
       if (rid == -1)
       {
-        this.EvaluationNode.SetAttributeValue("rid", rid = IDManager.GenerateID(GenerateNumberID.When));
+        this.EvaluationNode.SetAttributeValue("rid", rid = IDManager.GenerateID(GenerateNumberID.ResID));
       }
       this.ResultsNode.SetAttributeValue("rid", rid);
       this.DataStore.GetNodeExt("gear_data_interface_format/system/evaluation_module", true, false).SetAttributeValue("version", this.ModuleVersion, (XMLDOMNamespace) null).SetAttributeValue("name", this.ModuleName, (XMLDOMNamespace) null);
@@ -658,7 +658,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       for (int rightIndex = 0; rightIndex < teethCount; ++rightIndex)
       {
         int leftIndex = rightIndex;
-        if (ANominals.TeethCountingGaps != TCountingType.zeros)
+        if (ANominals.TeethCountingGaps != TCountingType.Teeth)
           leftIndex = (rightIndex + teethCount - ANominals.TeethCountingDirection.AsInteger() * ANominals.InternalExternal.AsInteger()) % teethCount;
         TObjectList<TCommonRootObject> objectList1 = this.SelectObjects(parameter + "[(@direction='right') and (counting_no='" + (rightIndex + 1).ToString() + "')]");
         if (objectList1.Count > 0)
@@ -697,7 +697,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
           continue;
         }
         int shiftIndex = leftIndex;
-        if (ANominals.TeethCountingGaps == TCountingType.zeros || !((int) ANominals.TeethCountingDirection == -1 ^ ANominals.InternalExternal == TInternalExternal.External))
+        if (ANominals.TeethCountingGaps == TCountingType.Teeth || !((int) ANominals.TeethCountingDirection == -1 ^ ANominals.InternalExternal == TInternalExternal.External))
           shiftIndex = rightIndex;
         int AIndex = ANominals.DoShiftIndex(shiftIndex, true, false);
         if (gapIndex >= 0 && AIndex != gapIndex)
@@ -736,7 +736,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
           tinterval.Start = ALeftPointsRange.Start + rightStep;
           tinterval.End = ARightPointsRange.End + leftStep;
           break;
-        case THelixDirection.both:
+        case THelixDirection.Straight:
           tinterval.Start = Math.Max(ALeftPointsRange.Start + rightStep, ARightPointsRange.Start + leftStep);
           tinterval.End = Math.Max(ALeftPointsRange.End + rightStep, ARightPointsRange.End + leftStep);
           break;
@@ -761,7 +761,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         double flankBestfitOffset1 = this.Nominals.CalculateFlankBestfitOffset(source1, TFlankDirection.Left);
         double flankBestfitOffset2 = this.Nominals.CalculateFlankBestfitOffset(source2, TFlankDirection.Right);
         TVector3D ballCenter = this.Nominals.DoCalculateNominalSpherePosition(flankBestfitOffset1, flankBestfitOffset2, positionZ + 0.5 * main_step, dMMP);
-        measuringPointsNx.AddPoint(ballCenter.X, ballCenter.Y, ballCenter.Z, 0.5 * dMMP, ballCenter.IsNaN ? StatusMask.StatusInvalid : StatusMask.StatusOK);
+        measuringPointsNx.AddPoint(ballCenter.X, ballCenter.Y, ballCenter.Z, 0.5 * dMMP, ballCenter.IsNaN ? StatusMask.Invalid : StatusMask.None);
       }
       List<TCommonRootObject> AGeneratedObjects = new List<TCommonRootObject>()
       {
@@ -785,14 +785,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         double nominalX, nominalY, nominalZ;
         StatusMask probecorrectedStatus;
         ALeadPointResults.GetProbecorrectedPoint(APointIndex, out nominalX, out nominalY, out nominalZ, out probecorrectedStatus);
-        if (!probecorrectedStatus.TestOneFlag(StatusMask.StatusInvalid | StatusMask.StatusProbeCorrectionFailed | StatusMask.StatusMissingOrigins))
+        if (!probecorrectedStatus.TestOneFlag(StatusMask.Invalid | StatusMask.Invalid | StatusMask.Invalid))
         {
           double originalX, originalY, originalZ, originalD;
           StatusMask originalStatus;
           ALeadPointResults.GetOriginalPoint(APointIndex, out originalX, out originalY, out originalZ, out originalD, out originalStatus);
-          if (!originalStatus.TestOneFlag(StatusMask.StatusInvalid | StatusMask.StatusProbeCorrectionFailed | StatusMask.StatusMissingOrigins))
+          if (!originalStatus.TestOneFlag(StatusMask.Invalid | StatusMask.Invalid | StatusMask.Invalid))
           {
-            TPointResult tpointResult = new TPointResult(new TMeasuringPoint(originalX, originalY, originalZ, originalD, StatusMask.StatusOK))
+            TPointResult tpointResult = new TPointResult(new TMeasuringPoint(originalX, originalY, originalZ, originalD, StatusMask.None))
             {
               NominalXYZ = new TVector3D(nominalX, nominalY, nominalZ)
             };
@@ -892,7 +892,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
                   }
                   List<TPointResult> tpointResultList = new List<TPointResult>();
                   foreach (TVector3D ballPosition in ballPositions)
-                    tpointResultList.Add(new TPointResult(new TMeasuringPoint(ballPosition, 0.0, StatusMask.StatusOK)));
+                    tpointResultList.Add(new TPointResult(new TMeasuringPoint(ballPosition, 0.0, StatusMask.None)));
                   bool fitFlag = false;
                   KernelMath2.CalculateBestFitCylinder(tpointResultList, 1.0, ref fitFlag, out double _, out TVector3D axisPoint, out TMatrix3x3 _);
                   if (axisPoint.IsNaN)
@@ -990,7 +990,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         IMeasuringPointsNX measuringPoints = ASourceObject as IMeasuringPointsNX;
         if (measuringPoints != null)
         {
-          measuringPoints.Charakteristic = PointAcquisitionCharakteristic.CopyGauge;
+          measuringPoints.Charakteristic = PointAcquisitionCharakteristic.Manuell;
           double aFlankAngle = double.NaN;
           foreach (TCommonRootObject ASourceObject1 in ASourceObjects)
           {
@@ -1111,7 +1111,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
                         ILoggerNX logger = this.Logger;
                         if (logger != null)
                           logger.Error("failing call 'IReadMeasuringPointsNX.GetPoint'" + ((IObjectNX) ASourceObject).OnObjectMessage() + " " + pointResult.ToString() + "{C56A596F-0168-46B1-9455-28D98E29EF69}");
-                        return WorkpieceResult.ErrorNotImplemented;
+                        return WorkpieceResult.GeneralError;
                       }
                       (tcommonRootObject as IMeasuringPointsNX)?.AddPoint(AX, AY, AZ, AD, AStatus);
                     }

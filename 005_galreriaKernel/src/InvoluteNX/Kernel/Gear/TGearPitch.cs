@@ -235,7 +235,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                     _Rh = mHD * 0.5;
                 }
                 _IsHarmonicCorrection = true;
-                DoResetEvaluation(ResetEvaluation.Nominals);
+                DoResetEvaluation(ResetEvaluation.PointResults);
             }
             return base.DoPrepareEvaluation(AEvaluationStage);
         }
@@ -276,7 +276,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 {
                     _IsHarmonicCorrection = false;
                     mHarmonicCorrectionInfoNode.SetAttributeValue("value", "no");
-                    if (AEvaluationStage == EvaluationStage.NominalData)
+                    if (AEvaluationStage == EvaluationStage.Full)
                     {
                         Workpiece.Logger?.Warn("pitch id: '" + ID.ToString() + "' harmonic correction is enabled but invalid");
                     }
@@ -388,7 +388,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             for (int i = 0; i < lAddedNodes.length; i++) ResultsNode.removeChild(lAddedNodes[i]);
 
             foreach (IXMLDOMNode lTaskNode in EvaluationNode.GetNodes("tasks/task[@type='calculate pitch']").WhereIsEnabled())
-                Kernel.KernelMathLayer.GalreriaPitch.DoCalculate_Pitch(Workpiece, this, Nominals, PitchFitResults, FlankNominals.R0, FlankNominals.Beta0n, lTaskNode, TDeviationDirection.DeviationValue);
+                Kernel.KernelMathLayer.GalreriaPitch.DoCalculate_Pitch(Workpiece, this, Nominals, PitchFitResults, FlankNominals.R0, FlankNominals.Beta0n, lTaskNode, TDeviationDirection.Transverse);
 
             foreach (IXMLDOMNode lTaskNode in EvaluationNode.GetNodes("tasks/task[@type='calculate base_pitch_variation']").WhereIsEnabled())
                 Kernel.KernelMathLayer.GalreriaPitch.DoCalculate_BasePitchVariation(Workpiece, this, Nominals.Flanks[FlankDirection], PitchFitResults, lTaskNode);
@@ -559,7 +559,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             AToothIndex = -1;
 
             if (ToothedPoints == null)
-                return CommonResult.Error;
+                return CommonResult.GeneralError;
 
             var lCountedFlank = 0;
             for (; lCountedFlank < _CheckedPitches; lCountedFlank++)
@@ -571,11 +571,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             }
 
             if (lCountedFlank >= _CheckedPitches || AIndex < 0 || AIndex >= ToothedPoints[lCountedFlank].Count)
-                return CommonResult.Error;
+                return CommonResult.GeneralError;
 
             TInvolutePointResult lDataPoint = ToothedPoints[lCountedFlank][AIndex];
             if (lDataPoint == null)
-                return CommonResult.OK;
+                return CommonResult.NoError;
 
             AX = lDataPoint.XYZ.X;
             AY = lDataPoint.XYZ.Y;
@@ -583,7 +583,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
             AFlankDirection = FlankDirection;
             AToothIndex = lCountedFlank;
-            return CommonResult.OK;
+            return CommonResult.NoError;
         }
         #endregion implements_IPointResultsNX
 
@@ -594,17 +594,17 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             if (FlankDirection != AFlankDirection)
             {
                 ACollectPointsNX = null;
-                return CommonResult.OK;
+                return CommonResult.NoError;
             }
 
             if (ACounting <= 0 || ToothedPoints.Count() < ACounting)
             {
                 ACollectPointsNX = null;
-                return CommonResult.Error;
+                return CommonResult.GeneralError;
             }
 
             ACollectPointsNX = ToothedPoints[ACounting - 1].GetPoints(ADiameterRange, AHeightRange);
-            return CommonResult.OK;
+            return CommonResult.NoError;
         }
         #endregion implements IGetFlankPoints
 

@@ -26,7 +26,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer {
       }
       int RID = AEvaluationNode.GetAttributeValue("rid", -1);
       if (RID == -1) {
-        AEvaluationNode.SetAttributeValue("rid", RID = AParentObject.Workpiece.IDManager.GenerateID(GenerateNumberID.gnid_numerical_identifier));
+        AEvaluationNode.SetAttributeValue("rid", RID = AParentObject.Workpiece.IDManager.GenerateID(GenerateNumberID.ResID));
       }
       AParentObject.ResultsNode.SetAttributeValue("rid", RID);
       return WorkpieceResult.NoError;
@@ -87,10 +87,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer {
 			var valueLeft = GetAverageValues(AWorkpiece, "lead[@direction='left']", "fHbeta", evaluationOptions, ref references).FirstOrDefaultIfEmpty(double.NaN);
 			var valueRight = GetAverageValues(AWorkpiece, "lead[@direction='right']", "fHbeta", evaluationOptions, ref references).FirstOrDefaultIfEmpty(double.NaN);
 			if (references.Count > 1) {
-				return DOMDatastore.SetErrorInfo(new IXMLDOMNode[] { nodeResult, nodeMeanHV }, AWorkpiece, "inconsistent evaluation options for fHbeta values", "{D73FF598-4EF6-4EF2-AF9B-4C32ED102C78}", ATaskNode, WorkpieceResult.workpiece_result_bit_error_warning);
+				return DOMDatastore.SetErrorInfo(new IXMLDOMNode[] { nodeResult, nodeMeanHV }, AWorkpiece, "inconsistent evaluation options for fHbeta values", "{D73FF598-4EF6-4EF2-AF9B-4C32ED102C78}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation);
 			}
 			if (double.IsNaN(valueLeft) || double.IsNaN(valueRight)) {
-				return DOMDatastore.SetErrorInfo(new IXMLDOMNode[] { nodeResult, nodeMeanHV }, AWorkpiece, "failed calculation", "{F88089D8-0E83-4051-9CD3-119EDD0F8A63}", ATaskNode, WorkpieceResult.workpiece_result_bit_error_warning);
+				return DOMDatastore.SetErrorInfo(new IXMLDOMNode[] { nodeResult, nodeMeanHV }, AWorkpiece, "failed calculation", "{F88089D8-0E83-4051-9CD3-119EDD0F8A63}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation);
 			}
 			var value = AHelixDirection == THelixDirection.Left ? valueRight - valueLeft : valueLeft - valueRight;
 			nodeResult.SetAttributeValue("value", value);
@@ -126,7 +126,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer {
           reference = obj.ResultsNode;
         }
         if (!DOMDatastore.IsResultTypeEqual(reference, obj.ResultsNode, evaluationOptions)) {
-          return DOMDatastore.SetErrorInfo(nodeResult, AWorkpiece, "inconsistent evaluation options for fHbeta values", "{507B457A-510C-463B-8732-3BF9EAAEC0C2}", ATaskNode, WorkpieceResult.workpiece_result_bit_error_warning);
+          return DOMDatastore.SetErrorInfo(nodeResult, AWorkpiece, "inconsistent evaluation options for fHbeta values", "{507B457A-510C-463B-8732-3BF9EAAEC0C2}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation);
         }
         bool isValid = true;
         var flankDirection = obj.ResultsNode.GetAttributeValue("direction", "").TryConvertToFlankDirection(TFlankDirection.Left, delegate (string str_direction) {
@@ -166,7 +166,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer {
       if (CommonMath.MinMaxIndex(values_KS, out index_min, out index_max)) {
         DOMDatastore.DoStoreVectorND(nodeResult.GetNodeExt("values", true, true), values_KS, values_KS.MeanIgnoreNaN(), index_min, index_max);
       } else {
-        return DOMDatastore.SetErrorInfo(new IXMLDOMNode[] { nodeResult }, AWorkpiece, "failed calculation", "{373E4DC0-2D22-4BF5-94A1-0F537648CCF1}", ATaskNode, WorkpieceResult.workpiece_result_bit_error_warning);
+        return DOMDatastore.SetErrorInfo(new IXMLDOMNode[] { nodeResult }, AWorkpiece, "failed calculation", "{373E4DC0-2D22-4BF5-94A1-0F537648CCF1}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation);
       }
       return WorkpieceResult.NoError;
     }
@@ -185,7 +185,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer {
       var average_1 = GetAverageValue(AWorkpiece, path, feature_1);
       var average_2 = GetAverageValue(AWorkpiece, path, feature_2);
       if (double.IsNaN(average_1) || double.IsNaN(average_2)) {
-        return DOMDatastore.SetErrorInfo(nodeResult, AWorkpiece, "failed calculation", "{F57B0E45-AE65-47CA-B5D5-A43B6B5022C0}", ATaskNode, WorkpieceResult.workpiece_result_bit_error_warning);
+        return DOMDatastore.SetErrorInfo(nodeResult, AWorkpiece, "failed calculation", "{F57B0E45-AE65-47CA-B5D5-A43B6B5022C0}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation);
       }
       nodeResult.SetAttributeValue("value", average_1 + average_2);
       return WorkpieceResult.NoError;

@@ -40,21 +40,21 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                 case TWormModel.twmLowPreci:
                     switch (FilterBase)
                     {
-                        case TFilterBase.fbReference:
+                        case TFilterBase.Reference:
                             _Points.SetBogen(
                                 FilterMode.fmFilterHeight,
                                 FlankNominals.GearFlankNominals.Rb,
                                 FlankNominals.GearFlankNominals.Betabn);
                             break;
 
-                        case TFilterBase.fbProjectedLength:
+                        case TFilterBase.CurvePath:
                             _Points.SetBogen(
                                 FilterMode.fmFilterProjectedLead,
                                 FlankNominals.GearFlankNominals.Rb,
                                 FlankNominals.GearFlankNominals.Betabn);
                             break;
 
-                        case TFilterBase.fbContactPath:
+                        case TFilterBase.ContactPath:
                             _Points.SetBogen(
                                 FilterMode.fmFilterContactPath,
                                 FlankNominals.GearFlankNominals.Rb,
@@ -64,7 +64,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                     break;
 
                 default:
-                    if (FilterBase == TFilterBase.fbContactPath)
+                    if (FilterBase == TFilterBase.ContactPath)
                     {
                         _Points.SetBogen(
                             FilterMode.fmFilterContactPath,

@@ -52,14 +52,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                         {
                             switch (FilterBase)
                             {
-                                case TFilterBase.fbReference:
+                                case TFilterBase.Reference:
                                     _Points.SetBogen(
                                         FilterMode.fmFilterRollingLength,
                                         FlankNominals.GearFlankNominals.Rb,
                                         FlankNominals.GearFlankNominals.Betabn);
                                     break;
 
-                                case TFilterBase.fbProjectedLength:
+                                case TFilterBase.CurvePath:
                                 {
                                     if (ScanType == ElementMode.AxialProfile)
                                     {
@@ -89,7 +89,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                                     break;
                                 }
 
-                                case TFilterBase.fbContactPath:
+                                case TFilterBase.ContactPath:
                                     _Points.SetBogen(
                                         FilterMode.fmFilterContactPath,
                                         FlankNominals.GearFlankNominals.Rb,
@@ -117,7 +117,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                         {
                             switch (FilterBase)
                             {
-                                case TFilterBase.fbContactPath:
+                                case TFilterBase.ContactPath:
                                     _Points.SetBogen(
                                         FilterMode.fmFilterContactPath,
                                         Nominals,
@@ -150,7 +150,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                             break;
                     }
 
-                    if (FilterBase == TFilterBase.fbReference)
+                    if (FilterBase == TFilterBase.Reference)
                     {
                         Workpiece
                             ?.Logger.Warn(

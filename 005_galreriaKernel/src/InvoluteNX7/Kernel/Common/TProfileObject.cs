@@ -112,7 +112,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 					// find flank with different sign ("counting_no")
 					objOthers =Workpiece.SelectObjects(ResultsNode.nodeName + "[@counting_no='" +
 						   (Nominals.DoShiftIndex(ToothIndex
-									, Nominals.TeethCountingGaps == TCountingType.ctGaps
+									, Nominals.TeethCountingGaps == TCountingType.Gaps
 									, directionForward:false) +1) + "']")
 						   .Select(obj => obj as TLinearSplinePointObject)
 						   .ToList();
@@ -228,7 +228,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 			counting=ResultsNode.GetAttributeValue("counting_no", -1);
 			if (counting !=-1){
 				counting=Nominals.DoShiftIndex(counting - 1
-									  , Nominals.TeethCountingGaps == TCountingType.ctGaps
+									  , Nominals.TeethCountingGaps == TCountingType.Gaps
 									  , directionForward:true) +1;
 			}
 
@@ -238,7 +238,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 			this.ToothIndex=Nominals.CalculateCountingIndex(_Points[pos].NominalXYZ.PolarAngle, _Points[pos].NominalXYZ[2]);
 			ResultsNode.SetValue("counting_no"
 							   , Nominals.DoShiftIndex(this.ToothIndex
-									 , Nominals.TeethCountingGaps == TCountingType.ctGaps
+									 , Nominals.TeethCountingGaps == TCountingType.Gaps
 									 , directionForward:false) +1);
 			ResultsNode.SetValue("offset", rotation.Offset);
 			Nominals.Offset=rotation.Offset;

@@ -184,8 +184,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 			if (CommonMath.IsNaN(BasicdataNode.GetValue("addendum_modification", double.NaN)) || (CommonMath.IsNaN(this.Xn)))
 			{
 				this.TransverseToothThicknessR0 = ABasicdataNode.GetValue("tooththickness", double.NaN);
-				var direction = BasicdataNode.GetValue("tooththickness/@direction", "").TryConvertToDeviationDirection(TDeviationDirection.circular);
-				this.TransverseToothThicknessR0 = this.TransverseToothThicknessR0 * GetConversionFactor(this.R0, direction, TDeviationDirection.circular);
+				var direction = BasicdataNode.GetValue("tooththickness/@direction", "").TryConvertToDeviationDirection(TDeviationDirection.Transverse);
+				this.TransverseToothThicknessR0 = this.TransverseToothThicknessR0 * GetConversionFactor(this.R0, direction, TDeviationDirection.Transverse);
 			}
 			if (this.Alpha0n.Equals(0.0) && CommonMath.IsNaN(this.TransverseToothThicknessR0))
 			{
@@ -367,7 +367,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 			double intext = this.InternalExternal.AsDouble();
 			double angleFactorOffset = 0.5 * this.TransverseToothThicknessR0 / this.R0;
 			double APhi;
-			if (this.TeethCountingGaps == TCountingType.Spaces)
+			if (this.TeethCountingGaps == TCountingType.Gaps)
 			{
 				APhi = APhiBase + dir * intext * ((this.Pitch * 0.5) - angleFactorOffset) - dir * evol;
 			}
@@ -427,7 +427,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
 			if (double.IsNaN(zerodev)) return double.NaN;
 
-			if (this.TeethCountingIndexMode == TCountingIndexMode.searchprefect
+			if (this.TeethCountingIndexMode == TCountingIndexMode.CZ
 			&& AFlankDirection == TFlankDirection.Right
 			&& this.TeethCountingGaps == TCountingType.Teeth)
 			{

@@ -86,7 +86,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 		{
 			ARadius = null;
 			AMainHeight = null;
-			var xMainRange = RangeDefinitions.Find(AItem => AItem.Type == RangeSpecific.Main);
+			var xMainRange = RangeDefinitions.Find(AItem => AItem.Type == RangeSpecific.Base);
 			if (xMainRange is null)
 				return DOMDatastore.SetErrorInfo<WorkpieceResult>(ResultsNode, Workpiece?.Logger, "missing evaluation_main_range", "{885CE484-06B6-48AA-A62A-CD194041AD65}");
 

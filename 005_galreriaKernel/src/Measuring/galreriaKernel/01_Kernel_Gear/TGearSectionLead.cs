@@ -27,7 +27,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
 		protected override void sortPoints()
 		{
-			Points.SortPoints(TGearLead.PointSortingAccessFunc, PointAcquisitionCharakteristic.Default);
+			Points.SortPoints(TGearLead.PointSortingAccessFunc, PointAcquisitionCharakteristic.Scanning);
 		}
 
 		protected override TErrorInfo doFilterAndOutlier(IXMLDOMNode sortOptionNode, double ARadiusbase, double ABetabase)

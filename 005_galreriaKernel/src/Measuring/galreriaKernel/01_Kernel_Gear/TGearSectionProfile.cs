@@ -28,7 +28,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
 		protected override void sortPoints()
 		{
-			Points.SortPoints(TGearProfile.PointSortingAccessFunc, PointAcquisitionCharakteristic.Default);
+			Points.SortPoints(TGearProfile.PointSortingAccessFunc, PointAcquisitionCharakteristic.Scanning);
 		}
 
 		protected override TErrorInfo doFilterAndOutlier(IXMLDOMNode sortOptionNode, double ARadiusbase, double ABetabase)

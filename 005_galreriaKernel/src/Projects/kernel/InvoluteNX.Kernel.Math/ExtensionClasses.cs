@@ -29,9 +29,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
           foreach(TPointResult Item in APoints)
           {
-            if(Item.Status.TestOneFlag(StatusMask.POINT_STATUS_SOFT_OUTLYER))
+            if(Item.Status.TestOneFlag(StatusMask.Temp))
             {
-              Item.SetFlags(StatusMask.POINT_STATUS_HARD_OUTLYER);
+              Item.SetFlags(StatusMask.Outlier);
             }
           }
 
@@ -44,7 +44,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             {
               if(!Item.NominalXYZ.Z.IsInInterval(heightInterval))
               {
-                Item.SetFlags(StatusMask.POINT_STATUS_HARD_OUTLYER);
+                Item.SetFlags(StatusMask.Outlier);
               }
             }
           }
@@ -55,7 +55,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             {
               if ((2.0 * Item.NominalXYZ.Radius).IsInInterval(diaInterval) == false)
               {
-                Item.SetFlags(StatusMask.POINT_STATUS_HARD_OUTLYER);
+                Item.SetFlags(StatusMask.Outlier);
               }
             }
           }
@@ -121,9 +121,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
         // just work with points which are measured and not hard an soft outlyers
         IEnumerable<TPointResult> EH = APoints.Where(item => item.Status.TestOneFlag((StatusMask)(
-          StatusMask.POINT_STATUS_POINT_NOT_MEASURED
-          | StatusMask.POINT_STATUS_HARD_OUTLYER
-          | StatusMask.POINT_STATUS_SOFT_OUTLYER)) == false);
+          StatusMask.Invalid
+          | StatusMask.Outlier
+          | StatusMask.Temp)) == false);
 
         switch (filterAlgorithmIndicator)
         {
@@ -139,7 +139,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
             for(int i=0;i<APoints.Length;i++)
             {
-              if(APoints[i].Status.TestOneFlag(StatusMask.POINT_STATUS_LAST_ON_PART))
+              if(APoints[i].Status.TestOneFlag(StatusMask.EdgePoint))
               {
                 AFilterResultNode.AddElement("edge_index").SetValue((double)i);
               }
@@ -192,7 +192,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       if(gaps > Pad)
       {
         ErrorInfo = new TErrorInfo("Keine Lückenerkennung wegen zu geringer Punktdichte", "{3647731B-70FD-46A3-877E-F982855246AB}");
-        APoints.ClearFlags(StatusMask.POINT_STATUS_GAP);
+        APoints.ClearFlags(StatusMask.Gap);
       }
       if(gaps != 0)
       {

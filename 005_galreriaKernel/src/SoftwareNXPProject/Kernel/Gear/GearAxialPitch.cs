@@ -52,7 +52,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
           this._Rh = this.Nominals.Rb;
           this.ResultsNode.SetErrorInfo<WorkpieceResult>(this.Workpiece?.Logger, "Harmonic diameter below base diameter!", "{BBE68CAE-7CCB-4D72-BB96-F337462582FE}", WorkpieceResult.NoError);
         }
-        this.DoResetEvaluation(ResetEvaluation.Nominalwerte_RootObjects);
+        this.DoResetEvaluation(ResetEvaluation.PointResults);
       }
       return workpieceResult;
     }
@@ -75,7 +75,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
         {
           this._IsHarmonicCorrection = false;
           nodeExt.SetAttributeValue("value", "no", (XMLDOMNamespace) null);
-          if (AEvaluationStage == EvaluationStage.wpExecute)
+          if (AEvaluationStage == EvaluationStage.Full)
             this.Workpiece.Logger?.Warn(string.Concat("pitch id: '", this.ID.ToString(), "' harmonic correction is enabled but invalid"));
         }
         else if (this._Harmonics.Harmonics_RadiusBase.NoEccentric || this._Harmonics.Harmonics_BetaBase.NoEccentric)
@@ -93,7 +93,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
     protected override WorkpieceResult DoAdditionalEvaluations()
     {
       foreach (IXMLDOMNode tNode in this.EvaluationNode.GetNodes("tasks/task[@type='calculate pitch']").WhereIsEnabled<IXMLDOMNode>())
-        GalreriaPitch.DoCalculate_Pitch(this.Workpiece, (IGetPitchParameter) this, this.Nominals, this.PitchFitResults, this.Nominals.R0, this.Nominals.HelixAngle, tNode, TDeviationDirection.ddVoid);
+        GalreriaPitch.DoCalculate_Pitch(this.Workpiece, (IGetPitchParameter) this, this.Nominals, this.PitchFitResults, this.Nominals.R0, this.Nominals.HelixAngle, tNode, TDeviationDirection.Axial);
       return WorkpieceResult.NoError;
     }
 
@@ -103,10 +103,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
       WorkpieceResult workpieceResult;
       if ((workpieceResult = base.DoResetEvaluation(AResetEvaluation)).IsNotOK())
         return workpieceResult;
-      if (AResetEvaluation.HasFlag(ResetEvaluation.Nominalwerte_RootObjects))
+      if (AResetEvaluation.HasFlag(ResetEvaluation.PointResults))
       {
         this._Points = (TInvolutePointResult[]) null;
-        this.PointTransformationStatus = PointTransformationSteps.Deliver_or_Rewrite_from_your_Mind;
+        this.PointTransformationStatus = PointTransformationSteps.None;
       }
       return WorkpieceResult.NoError;
     }

@@ -177,33 +177,33 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 
 					break;
 
-				case TCircleFit.CircumcisedVIZ:
+				case TCircleFit.CircumscribedCircle:
 					lclMathLayerResult = (_Points as TPointResult[]).CalculateInscribedCircumscribedCylinder(
 						(int)(this.Nominals.InternalExternal.AsDouble()), KernelMath2.CylinderMode.Circumscribed, ref lclReduced, out lclRadius, out fitPosition, out fitRotation);
 
 					break;
 
-				case TCircleFit.InscribedCircleVIZ:
+				case TCircleFit.InscribedCircle:
 					lclMathLayerResult = (_Points as TPointResult[]).CalculateInscribedCircumscribedCylinder(
 						(int)(this.Nominals.InternalExternal.AsDouble()), KernelMath2.CylinderMode.Inscribed, ref lclReduced, out lclRadius, out fitPosition, out fitRotation);
 
 					break;
 
-				case TCircleFit.Auto:
+				case TCircleFit.ISO:
 					lclMathLayerResult = (_Points as TPointResult[]).CalculateBestFitCylinder(
 						(int)(this.Nominals.InternalExternal.AsDouble()), ref lclReduced, out lclRadius, out fitPosition, out fitRotation);
 
 					break;
 
-				case TCircleFit.ZenlelioLeastSquare:
+				case TCircleFit.ConditionGauss:
 					lclMathLayerResult = (_Points as TPointResult[]).CalculateBestFitCylinder(
 						(int)(this.Nominals.InternalExternal.AsDouble()), ref lclReduced, out lclRadius, out fitPosition, out fitRotation);
 					break;
 
-				case TCircleFit.CylinderConform:
+				case TCircleFit.ASME:
 					lclMathLayerResult = (_Points as TPointResult[]).CalculateInscribedCircumscribedCylinder(
 						(int)(this.Nominals.InternalExternal.AsDouble()),
-						this.Nominals.InternalExternal == TInternalExternal.IsInternal ?
+						this.Nominals.InternalExternal == TInternalExternal.Internal ?
 						KernelMath2.CylinderMode.Inscribed : KernelMath2.CylinderMode.Circumscribed, ref lclReduced, out lclRadius, out fitPosition, out fitRotation);
 					break;
 
@@ -299,23 +299,23 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 							_Indexed_Points[index] = GalreriaCircle.CompressCirclePoints(indexFilter, fitPosition);
 						break;
 
-						case TCircleFit.CircumcisedVIZ:
+						case TCircleFit.CircumscribedCircle:
 							_Indexed_Points[index] = indexFilter.OrderBy((p) => p.XYZ.Radius).Last();
 						break;
 
-						case TCircleFit.InscribedCircleVIZ:
+						case TCircleFit.InscribedCircle:
 							_Indexed_Points[index] = indexFilter.OrderByDescending((p) => p.XYZ.Radius).Last();
 						break;
 
-						case TCircleFit.Auto:
+						case TCircleFit.ISO:
 							_Indexed_Points[index] = GalreriaCircle.CompressCirclePoints(indexFilter, fitPosition);
 							break;
 
-						case TCircleFit.ZenlelioLeastSquare:
+						case TCircleFit.ConditionGauss:
 							_Indexed_Points[index] = GalreriaCircle.CompressCirclePoints(indexFilter, fitPosition);
 							break;
 
-						case TCircleFit.CylinderConform:
+						case TCircleFit.ASME:
 							_Indexed_Points[index] = indexFilter.Last();
 							break;
 					}

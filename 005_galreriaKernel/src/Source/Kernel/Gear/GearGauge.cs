@@ -28,7 +28,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 Array.Resize(ref _Points, MeasuringPoints.Count);
                 for (int Index = 0; Index < MeasuringPoints.Count; Index++)
                 {
-                    TFlankDirection FlanckDirection = TFlankDirection.fdNegative;
+                    TFlankDirection FlanckDirection = TFlankDirection.Right;
 
                     double Counting0 = 0.0;
 
@@ -89,13 +89,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 TDeviationDirection.Transverse,
                 item => { Workpiece.Logger?.Warn($"invalid value: '{item}' for options.option.deviation_direction. fallback to: 'transverse'"); });
 
-            GaugeFitMode = OptionsNode.GetOption("condition", TGaugeFit.K_GAUGE_FIT_BEST_FIT.ConvertToString()).ConvertToGaugeFit();
+            GaugeFitMode = OptionsNode.GetOption("condition", TGaugeFit.ConditionGauss.ConvertToString()).ConvertToGaugeFit();
 
-            GaugeFitOptions = TGaugeFitOption.K_GAUGE_FIT_OPTION_ALL; // standard
+            GaugeFitOptions = TGaugeFitOption.AllParam; // standard
             switch( OptionsNode.GetOption( "fitting", "entire" ) )
             {
-                case "no_axis": GaugeFitOptions = TGaugeFitOption.K_GAUGE_FIT_OPTION_ALL & (~TGaugeFitOption.K_GAUGE_FIT_OPTION_AXIS); break;
-                case "no_position_axis": GaugeFitOptions = TGaugeFitOption.K_GAUGE_FIT_OPTION_ALL & (~(TGaugeFitOption.K_GAUGE_FIT_OPTION_POSITION | TGaugeFitOption.K_GAUGE_FIT_OPTION_AXIS)); break;
+                case "no_axis": GaugeFitOptions = TGaugeFitOption.AllParam & (~TGaugeFitOption.Axis); break;
+                case "no_position_axis": GaugeFitOptions = TGaugeFitOption.AllParam & (~(TGaugeFitOption.Position | TGaugeFitOption.Axis)); break;
                 case "entire": break;
                 default: Workpiece.Logger?.Warn($"invalid value: '{OptionsNode.GetOption("fitting", string.Empty)}' for options.option.fitting. fallback to: 'entire'"); break;
             }
@@ -160,7 +160,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                             out double WorkingY,
                             out double WorkingZ,
                             out TFlankDirection FlankDirection,
-                            out int Tooth) == CommonResult.K_OK)
+                            out int Tooth) == CommonResult.NoError)
                         {
                             MainGaugePoints.GetOriginalPoint(I,
                                                          out double OriginalX,
@@ -201,7 +201,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             if (ZInterval.Length < 0.1 * Nominals.Rb)
             {
                 // withut z being taken into account there's no way to get the fit correctly
-                GaugeFitOptions &= ~TGaugeFitOption.K_GAUGE_FIT_OPTION_AXIS;
+                GaugeFitOptions &= ~TGaugeFitOption.Axis;
             }
 
             Z00 = ZInterval.Mean;
@@ -231,9 +231,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             FitRotation = Parameter_FitRotataion;
             FitCenter = Parameter_OffsetCenter;
 
-            if (AEvaluationStage == EvaluationStage.EV_Points)
+            if (AEvaluationStage == EvaluationStage.Full)
             {
-                AxisTransformationInfo = new TTransformationInfo(Parameter_OffsetCenter, Parameter_FitRotataion, Workpiece.IDManager.GenerateID(GenerateNumberID.K_ID_GENERATOR_3));
+                AxisTransformationInfo = new TTransformationInfo(Parameter_OffsetCenter, Parameter_FitRotataion, Workpiece.IDManager.GenerateID(GenerateNumberID.TransformationID));
 
                 AxisTransformationInfo.Write(ResultsNode);
             }
@@ -271,7 +271,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
         {
             AMainDiameter = null;
             AMainHeight = null;
-            TFlankRangeDefinition ActualRange = RangeDefinitions.Find(item => item.Type == RangeSpecific.K_GEAR_RANGE_MAIN);
+            TFlankRangeDefinition ActualRange = RangeDefinitions.Find(item => item.Type == RangeSpecific.Base);
             if (ActualRange == null)
             {
                 return ResultsNode.SetErrorInfo<WorkpieceResult>(
@@ -382,13 +382,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             double Factor = double.NaN;
             switch (DeviationDirection)
             {
-                case TDeviationDirection.dFace: Factor = 1.0 / Math.Tan(Math.Abs(beta_x)); break;
+                case TDeviationDirection.Axial: Factor = 1.0 / Math.Tan(Math.Abs(beta_x)); break;
                 case TDeviationDirection.Normal: Factor = Math.Cos(beta_x); break;
                 case TDeviationDirection.Transverse: Factor = 1.0; break;
             }
 
             double Tb = 2 * Math.PI / Nominals.Zz;
-            double effective = InvoluteMath.GetPhiAtRadius(diameter, ToothAngle, Nominals.Rb, Nominals.Betabn, 0, (Nominals.InternalExternal == TInternalExternal.External) ? TFlankDirection.fdNegative : TFlankDirection.fdPositive, TNominalOrientation.noContraGo) * 2.0;
+            double effective = InvoluteMath.GetPhiAtRadius(diameter, ToothAngle, Nominals.Rb, Nominals.Betabn, 0, (Nominals.InternalExternal == TInternalExternal.External) ? TFlankDirection.Right : TFlankDirection.Left, TNominalOrientation.Traditional) * 2.0;
             effective = CommonMath.NormalizeAngle(effective);
             if (AAsGap)
             {
@@ -415,7 +415,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 return new TErrorInfo(
                     "Index out of bounds within BearingCurve",
                     "{20A94E1E-DC5E-489E-8385-7A888B0219A7}",
-                    WorkpieceResult.K_ERROR_OPERATION_NOT_ALLOWED);
+                    WorkpieceResult.GeneralError);
             }
             AReference = BearingCurve[AIndex].X;
             AValue = BearingCurve[AIndex].Y;

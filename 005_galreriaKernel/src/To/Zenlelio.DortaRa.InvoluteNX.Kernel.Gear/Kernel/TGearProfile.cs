@@ -89,7 +89,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                     break;
                 case "vdi":
                 default:
-                    if (RangeDefinitions.Find((item) => item.Type == RangeSpecific.EvalMainRange).ReliefRegression == TReliefRegression.Regression_Shape_From_Reference_Range)
+                    if (RangeDefinitions.Find((item) => item.Type == RangeSpecific.Base).ReliefRegression == TReliefRegression.Parabolic)
                         this.EvaluationMode = EvalMode.VDIRuleProfileCrowning;
                     else
                         this.EvaluationMode = EvalMode.VDIRuleProfileSlope;
@@ -110,7 +110,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             //
             // ReferenceRollAngle is used for the VDI-Rules
             //
-            TGearProfileRangeDefinition rangeDef = RangeDefinitions.Find((TGearProfileRangeDefinition item) => item.Type == RangeSpecific.EvalMainRange);
+            TGearProfileRangeDefinition rangeDef = RangeDefinitions.Find((TGearProfileRangeDefinition item) => item.Type == RangeSpecific.Base);
             this.ReferenceRollAngle = rangeDef.L.Mean / FlankNominals.Rb;
             return WorkpieceResult.NoError;
         }
@@ -133,7 +133,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
         {
             ARadius = null;
             AMainHeight = null;
-            TProfileRangeDefinition range = RangeDefinitions.Find((TGearProfileRangeDefinition item) => item.Type == RangeSpecific.EvalMainRange);
+            TProfileRangeDefinition range = RangeDefinitions.Find((TGearProfileRangeDefinition item) => item.Type == RangeSpecific.Base);
             if (range == null)
             {
                 return DOMDatastore.SetErrorInfo(this.ResultsNode, Workpiece?.Logger, "missing evaluation_main_range",
@@ -161,7 +161,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             {
                 if (!extRange.IsIncluding(2 * point.NominalXYZ.Radius, true))
                 {
-                    point.SetFlags(StatusMask.OutsideExtendedRange);
+                    point.SetFlags(StatusMask.ExtOutside);
                 }
             }
         }
@@ -173,10 +173,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             bool noResult = false;
             switch (AFilterBase)
             {
-                case TFilterBase.ResponsibleMarco:
+                case TFilterBase.Reference:
                     noResult = this._Points.SetBogen(FilterMode.fmFilterRollingLength, rb, beta);
                     break;
-                case TFilterBase.Projection:
+                case TFilterBase.CurvePath:
                     if (ScanType == ElementMode.AxialProfile)
                         noResult = this._Points.SetBogen(FilterMode.fmFilterProjectedAxialProfile, rb, beta);
                     else if (ScanType == ElementMode.TransverseProfile || ScanType == ElementMode.Profile)
@@ -194,13 +194,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             if (ScanType == ElementMode.Lead)
             {
                 DOMDatastore.SetErrorInfo(this.ResultsNode, Workpiece?.Logger, "Mismatch profile scan <==> lead scan!",
-                                          "{DBB731E9-434A-4509-999B-E1B125DEE8F7}", WorkpieceResult.CRT_EVALUATION);
+                                          "{DBB731E9-434A-4509-999B-E1B125DEE8F7}", WorkpieceResult.EvaluationError);
                 return;
             }
             if (ScanType == ElementMode.Mesh)
             {
                 DOMDatastore.SetErrorInfo(this.ResultsNode, Workpiece?.Logger, "Profile scan does not match transverse or axial plane either!",
-                                          "{3F2B15D5-FDA1-4C1B-BF92-9C229161268F}", WorkpieceResult.CRT_EVALUATION);
+                                          "{3F2B15D5-FDA1-4C1B-BF92-9C229161268F}", WorkpieceResult.EvaluationError);
                 return;
             }
 
@@ -268,12 +268,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             if (ScanType == ElementMode.Lead)
             {
                 return new TErrorInfo("Profile scan seems to be lead type!",
-                                          "{3F2B15D5-FDA1-4C1B-BF92-9C229161268F}", WorkpieceResult.CRT_EVALUATION);
+                                          "{3F2B15D5-FDA1-4C1B-BF92-9C229161268F}", WorkpieceResult.EvaluationError);
             }
             if (ScanType != ElementMode.TransverseProfile && ScanType != ElementMode.AxialProfile)
             {
                 DOMDatastore.SetErrorInfo(this.ResultsNode, Workpiece?.Logger, "Profile scan does not match transverse or axial plane either!",
-                                          "{3F2B15D5-FDA1-4C1B-BF92-9C229161268F}", WorkpieceResult.CRT_EVALUATION);
+                                          "{3F2B15D5-FDA1-4C1B-BF92-9C229161268F}", WorkpieceResult.EvaluationError);
             }
             return null;
         }
@@ -287,7 +287,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             switch(AMode)
             {
                 case CompositeMode.Nominal_Crowning_Substracted:
-                    TGearProfileRangeDefinition definition = RangeDefinitions.Find((item) => item.Type == RangeSpecific.EvalMainRange);
+                    TGearProfileRangeDefinition definition = RangeDefinitions.Find((item) => item.Type == RangeSpecific.Base);
                     if(definition == null)
                     {
                         DOMDatastore.SetErrorInfo(this.ResultsNode, Workpiece?.Logger, "missing evaluation_main_range",
@@ -296,7 +296,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                     }
                     return CommonMath.PolynomValue(Math.Tan(APoint.Alpha) * FlankNominals.Rb, definition.CrowningModification.Regression);
                 case CompositeMode.Nominal_Slope_Substracted:
-                    definition = RangeDefinitions.Find((item) => item.Type == RangeSpecific.EvalMainRange);
+                    definition = RangeDefinitions.Find((item) => item.Type == RangeSpecific.Base);
                     if (definition == null)
                     {
                         DOMDatastore.SetErrorInfo(this.ResultsNode, Workpiece?.Logger, "missing evaluation_main_range",

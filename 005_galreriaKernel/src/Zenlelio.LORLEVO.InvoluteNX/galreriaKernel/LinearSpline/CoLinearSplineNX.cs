@@ -47,7 +47,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
             switch (AName.ToLowerInvariant())
             {
                 case "circle_pair":
-                    if ((AObjectA is TCommonCircle circleA) && (AObjectB is TCommonCircle circleB) && circleA.CirclePosition != circleB.CirclePosition && circleA.CirclePosition != TCircleLocation.NotDefined && circleB.CirclePosition != TCircleLocation.NotDefined)
+                    if ((AObjectA is TCommonCircle circleA) && (AObjectB is TCommonCircle circleB) && circleA.CirclePosition != circleB.CirclePosition && circleA.CirclePosition != TCircleLocation.None && circleB.CirclePosition != TCircleLocation.None)
                     {
                         var circleTop = circleA.CirclePosition == TCircleLocation.ProfileSide ? circleA : circleB;
                         var circleBottom = circleB.CirclePosition == TCircleLocation.LeadSide ? circleB : circleA;

@@ -130,7 +130,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
             for (int I = 0; I < NumTeeth; I++)
             {
                 int NPitch2 = I;
-                if (Nominals.TeethCountingGaps != TCountingType.Tooth)
+                if (Nominals.TeethCountingGaps != TCountingType.Teeth)
                 {
                     if ((int)Nominals.TeethCountingDirection == -1)
                     {
@@ -165,7 +165,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
                             WorkpieceResult.EvaluationError);
                     }
 
-                    if (Nominals.TeethCountingGaps == TCountingType.Tooth ||
+                    if (Nominals.TeethCountingGaps == TCountingType.Teeth ||
                         !((int)Nominals.TeethCountingDirection == -1 ^ Nominals.InternalExternal == TInternalExternal.External))
                     {
                         NPitch2 = I;

@@ -109,7 +109,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             if ((wrc = base.DoResetEvaluation(AResetEvaluation)).IsNotOK())
                 return wrc;
 
-            if (AResetEvaluation.HasFlag(ResetEvaluation.HardReset))
+            if (AResetEvaluation.HasFlag(ResetEvaluation.PointResults))
             {
                 _Points = null;
                 PointTransformationStatus = PointTransformationSteps.None;
@@ -234,7 +234,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 {
                     if (_Points[j].OriginalXYZ.Distance(_Points[j - 1].OriginalXYZ) < 1E-13)
                     {
-                        _Points[j].SetFlags(StatusMask.Algorithmed);
+                        _Points[j].SetFlags(StatusMask.Outlier);
                     }
                 }
 
@@ -258,7 +258,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
                 if (filterNode != null || outlierNode != null)
                 {
-                    DoSetBogen(TFilterBase.reference);
+                    DoSetBogen(TFilterBase.Reference);
                     DoMarkExtRange();
 
                     IXMLDOMElement gaps_node = ResultsNode.AddElement("filter");
@@ -277,7 +277,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                         return EI.WorkpieceResult;
                     }
 
-                    if (_Points.Where(item => !item.Status.TestOneFlag(StatusMask.PointOutOfRange | StatusMask.Gap | StatusMask.Algorithmed | StatusMask.PointNoUsed | StatusMask.PointInvalid | StatusMask.PointOutOfShape)).Count() < 1)
+                    if (_Points.Where(item => !item.Status.TestOneFlag(StatusMask.Outside | StatusMask.Gap | StatusMask.Outlier | StatusMask.Skip | StatusMask.Invalid | StatusMask.Outside)).Count() < 1)
                     {
                         return WorkpieceResult.NotEnoughPoints;
                     }
@@ -314,9 +314,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             else
             {
                 PhiBaseFit = phiB;
-                if (EvaluationMode == EvalMode.FitProfile || EvaluationMode == EvalMode.none || EvaluationMode == EvalMode.VDIRuleProfileSlope || EvaluationMode == EvalMode.VDIRuleProfileCrowning)
+                if (EvaluationMode == EvalMode.FitProfile || EvaluationMode == EvalMode.FitFlank || EvaluationMode == EvalMode.VDIRuleProfileSlope || EvaluationMode == EvalMode.VDIRuleProfileCrowning)
                     RadiusBaseFit = RB;
-                if (EvaluationMode == EvalMode.FitLead || EvaluationMode == EvalMode.none || EvaluationMode == EvalMode.VDIRuleLead || EvaluationMode == EvalMode.PTB2004RuleLead)
+                if (EvaluationMode == EvalMode.FitLead || EvaluationMode == EvalMode.FitFlank || EvaluationMode == EvalMode.VDIRuleLead || EvaluationMode == EvalMode.PTB2004RuleLead)
                     BetaBaseFit = ABetabn;
             }
 
@@ -379,11 +379,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             {
                 if (pc != -1)
                 {
-                    pc = Nominals.DoShiftIndex(pc - 1, Nominals.TeethCountingGaps == TCountingType.AtGaps, true) + 1;
+                    pc = Nominals.DoShiftIndex(pc - 1, Nominals.TeethCountingGaps == TCountingType.Gaps, true) + 1;
                 }
                 double fCountAngle = Nominals.DoCalculateTeethCountingAngle(FlankDirection, phiB, pc, double.NaN);
                 CountingNo = Nominals.CalculateCountingIndex(fCountAngle, 0);
-                CountingNo = Nominals.DoShiftIndex(CountingNo, Nominals.TeethCountingGaps == TCountingType.AtGaps, false) + 1;
+                CountingNo = Nominals.DoShiftIndex(CountingNo, Nominals.TeethCountingGaps == TCountingType.Gaps, false) + 1;
                 ResultsNode.SetValue(COUNTINGNO, CountingNo);
 
                 if (pc > 0 && pc != CountingNo)
@@ -404,7 +404,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
         {
             if (AImportData == null || AImportData.Complete == false)
             {
-                ResultsNode.SetErrorInfo(Workpiece?.Logger, $"No Import data from {AImportData?.Filename} available.", "{D93C0242-7B1F-410B-A82C-A0F804874D14}", WorkpieceResult.all);
+                ResultsNode.SetErrorInfo(Workpiece?.Logger, $"No Import data from {AImportData?.Filename} available.", "{D93C0242-7B1F-410B-A82C-A0F804874D14}", WorkpieceResult.NoMeasurementFile);
                 return WorkpieceResult.NoError;
             }
 
@@ -436,7 +436,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             if (isLead)
             {
                 // convert diameter to profile scale
-                position = position.ConvertDiameterToProfileScale(FlankNominals.Rb *2, TProfileBase.absolute);
+                position = position.ConvertDiameterToProfileScale(FlankNominals.Rb *2, TProfileBase.WorkingLength);
             }
 
             var tmp1 = devInfos.Where(line => line.CountingNo == this.CountingNo && 
@@ -445,11 +445,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             // point deviations are in MKA data coordinate system
             if (tmp1.Count() > 1)
             {
-                ResultsNode.SetErrorInfo(Workpiece?.Logger, $"Multiple scan objects on teeth no. {CountingNo} from {AImportData.Filename} available.", "{3A0FB5CD-44B7-46E6-AF17-80B3D2AC7189}", WorkpieceResult.MKAFileAmbiguous);
+                ResultsNode.SetErrorInfo(Workpiece?.Logger, $"Multiple scan objects on teeth no. {CountingNo} from {AImportData.Filename} available.", "{3A0FB5CD-44B7-46E6-AF17-80B3D2AC7189}", WorkpieceResult.UploadFileInconsistency);
             }
             if (tmp1.Count() == 0)
             {
-                ResultsNode.SetErrorInfo(Workpiece?.Logger, $"No scan objects on teeth no. {CountingNo} from {AImportData.Filename} available.", "{3A0FB5CD-44B7-46E6-AF17-80B3D2AC7189}", WorkpieceResult.MKAFileAmbiguous);
+                ResultsNode.SetErrorInfo(Workpiece?.Logger, $"No scan objects on teeth no. {CountingNo} from {AImportData.Filename} available.", "{3A0FB5CD-44B7-46E6-AF17-80B3D2AC7189}", WorkpieceResult.UploadFileInconsistency);
             }
             else
             {
@@ -571,7 +571,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 ResultsNode.SetValue("r00", r00)
                            .SetAttributeValue("immutable", "yes");
 
-                pos = pos.ConvertProfileScaleToDiameter(AMKAData.Rb*2.0, TProfileBase.absolute);
+                pos = pos.ConvertProfileScaleToDiameter(AMKAData.Rb*2.0, TProfileBase.WorkingLength);
 
                 if (pos.IsEqual(2.0*r00, 1E-7))
                 {
@@ -667,8 +667,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             APhiBaseFit = double.NaN;
 
             EvaluationSteps validation = default(EvaluationSteps);
-            if (EvaluationStatus.HasFlag(EvaluationSteps.Evaluation) == false)
-                DoEvaluation(EvaluationStage.fast, out validation);
+            if (EvaluationStatus.HasFlag(EvaluationSteps.Basic) == false)
+                DoEvaluation(EvaluationStage.Basic, out validation);
 
             if (ATargetTransformation == ExtTransformation)
             {
@@ -733,13 +733,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
             // store base radius for further calculations
             if (EvaluationMode == EvalMode.FitProfile ||
-                EvaluationMode == EvalMode.none)
+                EvaluationMode == EvalMode.FitFlank)
                 ARadiusBaseFit = RB;
 
 
             // store base rotation angle for further calculations
             if (EvaluationMode == EvalMode.FitLead ||
-                EvaluationMode == EvalMode.none)
+                EvaluationMode == EvalMode.FitFlank)
                 ABetaBaseFit = Betab;
 
             return WorkpieceResult.NoError;
@@ -759,7 +759,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 AAlpha = double.NaN;
                 AZeta = double.NaN;
                 ALy = double.NaN;
-                AStatus = (StatusMask)StatusMask.PointOutOfRange;
+                AStatus = (StatusMask)StatusMask.Outside;
                 return (CommonResult)ReturnValues.ListEnd;
 
             }
@@ -851,7 +851,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             ShortTermDeviation = double.NaN;
             WavinessValue = double.NaN;
             ID = -1;
-            AStatus = (StatusMask)StatusMask.All;
+            AStatus = (StatusMask)StatusMask.Invalid;
 
             return (CommonResult)ReturnValues.ListEnd;
         }
@@ -878,7 +878,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
             Position = double.NaN;
             Deviation = double.NaN;
-            AStatus = (StatusMask)StatusMask.All;
+            AStatus = (StatusMask)StatusMask.Invalid;
 
             return (CommonResult)ReturnValues.ListEnd;
         }
@@ -900,7 +900,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             Deviation = double.NaN;
             WavinessValue = double.NaN;
             ID = -1;
-            AStatus = (StatusMask)StatusMask.All;
+            AStatus = (StatusMask)StatusMask.Invalid;
 
             return (CommonResult)ReturnValues.ListEnd;
         }

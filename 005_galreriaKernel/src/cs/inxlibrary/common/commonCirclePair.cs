@@ -19,10 +19,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       if (this.TipCircle == null && this.RootCircle == null)
         return this.ResultsNode.SetErrorInfo(((TCommonRootStructure)this.Workpiece)?.Logger, "invalid pair", "{126092C8-EADF-4D17-B747-63E361E969A2}", WorkpieceResult.InvalidEvaluationInformation);
 
-      if (this.TipCircle != null && this.TipCircle.CirclePosition != TCircleLocation.TIP)
+      if (this.TipCircle != null && this.TipCircle.CirclePosition != TCircleLocation.Tip)
         return this.ResultsNode.SetErrorInfo(((TCommonRootStructure)this.Workpiece)?.Logger, "invalid pair", "{D289F380-7080-433F-94F3-C0F1653E0324}", WorkpieceResult.InvalidEvaluationInformation);
 
-      if (this.RootCircle != null && this.RootCircle.CirclePosition != TCircleLocation.ROOT)
+      if (this.RootCircle != null && this.RootCircle.CirclePosition != TCircleLocation.Root)
         return this.ResultsNode.SetErrorInfo(((TCommonRootStructure)this.Workpiece)?.Logger, "invalid pair", "{EB879AFC-B2A1-4012-9E78-AAF697233A17}", WorkpieceResult.InvalidEvaluationInformation);
 
       return WorkpieceResult.NoError;

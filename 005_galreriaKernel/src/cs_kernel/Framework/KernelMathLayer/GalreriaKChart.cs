@@ -26,7 +26,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 					"{B1E8EBFB-3A96-45AD-8B4E-E82FBFCA2E84}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation);
 			}
 
-			TRangeRegression<RangeDefinition> rangeRegression = ARangeRegressions.Find(item => item.Definition.Type == RangeSpecific.Main);
+			TRangeRegression<RangeDefinition> rangeRegression = ARangeRegressions.Find(item => item.Definition.Type == RangeSpecific.Base);
 			if (rangeRegression == null || rangeRegression.Regression.IsNaN)
 			{
 				// <evaluation_main_range> is not available
@@ -201,7 +201,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 		public static WorkpieceResult DoCalculate_ProfileTwist<NominalsType>(TRootWorkpiece<NominalsType> AWorkpiece, IXMLDOMNode ATaskNode)
 			where NominalsType : TNominals
 		{
-			if (AWorkpiece.Nominals.NominalOrientation == TNominalOrientation.Right)
+			if (AWorkpiece.Nominals.NominalOrientation == TNominalOrientation.Traditional)
 				return DoCalculateTwist(AWorkpiece, ATaskNode, "profile", "alpha", "z00", "_top", "_bottom");
 
 			return DoCalculateTwist(AWorkpiece, ATaskNode, "profile", "alpha", "z00", "_bottom", "_top", true);
@@ -299,7 +299,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 							default:
 								return DOMDatastore.SetErrorInfo(twistNode, AWorkpiece,
 									"Failed calculation of " + APOName + " twist",
-									"{43486BD7-5A2A-4320-9C3F-FFB10AE5D5D4}", ATaskNode, WorkpieceResult.ResultDataError);
+									"{43486BD7-5A2A-4320-9C3F-FFB10AE5D5D4}", ATaskNode, WorkpieceResult.EvaluationError);
 						}
 
 						// fH_alpha... , tooth, location
@@ -334,15 +334,15 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 			if (resultCount == 0)
 			{
 				DOMDatastore.SetErrorInfo(twistNode, AWorkpiece, "Failed calculation of " + APOName + " twist",
-					"{A676C911-FDE1-4697-93E7-2FA5EFDAFC0E}", ATaskNode, WorkpieceResult.ResultDataError);
+					"{A676C911-FDE1-4697-93E7-2FA5EFDAFC0E}", ATaskNode, WorkpieceResult.EvaluationError);
 
 				DOMDatastore.SetErrorInfo(twistUpperNode, AWorkpiece, "Failed calculation of " + APOName + " twist",
-					"{A676C911-FDE1-4697-93E7-2FA5EFDAFC0E}", ATaskNode, WorkpieceResult.ResultDataError);
+					"{A676C911-FDE1-4697-93E7-2FA5EFDAFC0E}", ATaskNode, WorkpieceResult.EvaluationError);
 
 				DOMDatastore.SetErrorInfo(twistLowerNode, AWorkpiece, "Failed calculation of " + APOName + " twist",
-					"{A676C911-FDE1-4697-93E7-2FA5EFDAFC0E}", ATaskNode, WorkpieceResult.ResultDataError);
+					"{A676C911-FDE1-4697-93E7-2FA5EFDAFC0E}", ATaskNode, WorkpieceResult.EvaluationError);
 
-				return WorkpieceResult.ResultDataError;
+				return WorkpieceResult.EvaluationError;
 			}
 
 			return result;

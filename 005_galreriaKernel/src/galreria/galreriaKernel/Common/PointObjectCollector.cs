@@ -8,6 +8,11 @@ using Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 {
+    /// <summary>
+    /// action on one point of an object for the area iterations of <see cref="PointObjectCollector"/>
+    /// </summary>
+    public delegate T DoStuffWithPoint<T>(TMeasuringPoint APoint, T AInput, TCommonRootObject AObject, int AIndex, object AArgs);
+
 	public static partial class PointObjectCollector
 	{
 	    private static List<PointCollection> SelectMeasuringPointForSupport(TMeasuringPoint APoint, List<PointCollection> APointList, TCommonRootObject ASourceObject, int AIndex, object AArgs)
@@ -146,7 +151,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
                 {
                     for (int i = 0; i < LTempPoints.Count; i++)
                     {
-                        if (LTempPoints.GetProbecorrectedPoint(i, out double LX, out double LY, out double LZ, out StatusMask LStatus) == CommonResult.OK)
+                        if (LTempPoints.GetProbecorrectedPoint(i, out double LX, out double LY, out double LZ, out StatusMask LStatus) == CommonResult.NoError)
                         {
                             double LD = CommonMath.Hypot(LX, LY) * 2;
                             if (ADiamaterInterval.IsIncluding(LD, true))
@@ -179,7 +184,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
                 {
                     for (int i = 0; i < LTempPoints.Count; i++)
                     {
-                        if (LTempPoints.GetOriginalPoint(i, out double LX, out double LY, out double LZ, out double LTaster, out StatusMask LStatus) == CommonResult.OK)
+                        if (LTempPoints.GetOriginalPoint(i, out double LX, out double LY, out double LZ, out double LTaster, out StatusMask LStatus) == CommonResult.NoError)
                         {
                             TInterval LDExpand = ADiamaterInterval.AsNormalizedCopy();
                             LDExpand.Spread(LTaster);
@@ -212,7 +217,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
                 {
                     for (int i = 0; i < LTempPoints.Count; i++)
                     {
-                        if (LTempPoints.GetProjectedPoint(i, out double LX, out double LY, out double LZ, out double LRadius, out StatusMask LStatus) == CommonResult.OK)
+                        if (LTempPoints.GetProjectedPoint(i, out double LX, out double LY, out double LZ, out double LRadius, out StatusMask LStatus) == CommonResult.NoError)
                         {
                             TInterval LDExpand = ADiamaterInterval.AsNormalizedCopy();
                             LDExpand.Spread(LRadius);

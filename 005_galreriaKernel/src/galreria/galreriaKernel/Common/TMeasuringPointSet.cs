@@ -12,13 +12,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 		public TMeasuringPointSet()
 		{
 			this._MeasuringPoints = new List<TMeasuringPoint>();
-			this._Charakteristic = PointAcquisitionCharakteristic.MEASURED_POINTS;
+			this._Charakteristic = PointAcquisitionCharakteristic.Scanning;
 		}
 
 		public TMeasuringPointSet(IReadOnlyList<TMeasuringPoint> AMeasuringPoints)
 		{
 			this._MeasuringPoints = new List<TMeasuringPoint>(AMeasuringPoints);
-			this._Charakteristic = PointAcquisitionCharakteristic.MEASURED_POINTS;
+			this._Charakteristic = PointAcquisitionCharakteristic.Scanning;
 		}
 
 		public void AddPoint(TMeasuringPoint AMeasuringPoint)
@@ -38,15 +38,15 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 				AY = double.NaN;
 				AZ = double.NaN;
 				ATasterRad = double.NaN;
-				AStatus = StatusMask.InvalidRequestedPoint;
-				return CommonResult.FATAL_ERROR;
+				AStatus = StatusMask.Invalid;
+				return CommonResult.GeneralError;
 			}
 			AX = this._MeasuringPoints[AIndex].XYZ.X;
 			AY = this._MeasuringPoints[AIndex].XYZ.Y;
 			AZ = this._MeasuringPoints[AIndex].XYZ.Z;
 			ATasterRad = this._MeasuringPoints[AIndex].TasterRadius;
 			AStatus = this._MeasuringPoints[AIndex].Status;
-			return CommonResult.OK;
+			return CommonResult.NoError;
 		}
 	}
 }

@@ -33,7 +33,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         /// <param name="AAxisMatrix"></param>
         public TCommonAxis(TCommonRootWorkpiece AWorkpiece, TObjectManager<TCommonRootObject> AObjectManager, string AName, TVector3D AZeroPosition, TMatrix3x3 AAxisMatrix) : this(AWorkpiece,AObjectManager,AName)
         {
-                AxisTransformationInfo = new TTransformationInfo(AZeroPosition, AAxisMatrix, AWorkpiece.IDManager.GenerateID(GenerateNumberID.Constant));
+                AxisTransformationInfo = new TTransformationInfo(AZeroPosition, AAxisMatrix, AWorkpiece.IDManager.GenerateID(GenerateNumberID.TransformationID));
         }
             
         /// <summary>

@@ -39,7 +39,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 
             foreach (var o in APointobjectList1)
             {
-                if (!o.EvaluationStatus.HasFlag(EvaluationSteps.PointListRead))
+                if (!o.EvaluationStatus.HasFlag(EvaluationSteps.Init))
                 {
                     _ = o.DoEvaluation(EvaluationStage.Init, out steps);
                 }
@@ -47,7 +47,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 
             foreach (var o in APointobjectList2)
             {
-                if (!o.EvaluationStatus.HasFlag(EvaluationSteps.PointListRead))
+                if (!o.EvaluationStatus.HasFlag(EvaluationSteps.Init))
                 {
                     _ = o.DoEvaluation(EvaluationStage.Init, out steps);
                 }

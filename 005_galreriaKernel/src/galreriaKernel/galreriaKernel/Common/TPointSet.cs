@@ -41,15 +41,15 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         AZ = tResult.NominalXYZ.Z;
         AFx = tResult.F;
         AStatus = tResult.Status;
-        return CommonResult.Ok;
+        return CommonResult.NoError;
       }
 
       AX = double.NaN;
       AY = double.NaN;
       AZ = double.NaN;
       AFx = double.NaN;
-      AStatus = StatusMask.eUnknown | StatusMask.eText;
-      return CommonResult.Errors;
+      AStatus = StatusMask.Invalid | StatusMask.Invalid;
+      return CommonResult.GeneralError;
     }
 
     public CommonResult GetProbecorrectedPoint(int AIndex, out double AX, out double AY, out double AZ, out StatusMask AStatus)
@@ -61,14 +61,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         AY = tResult.NominalXYZ.Y + tResult.NominalUVW.Y * tResult.FN; // 3/3-information
         AZ = tResult.NominalXYZ.Z + tResult.NominalUVW.Z * tResult.FN; // 3/3-information
         AStatus = tResult.Status;
-        return CommonResult.Ok;
+        return CommonResult.NoError;
       }
 
       AX = double.NaN;
       AY = double.NaN;
       AZ = double.NaN;
-      AStatus = StatusMask.eUnknown | StatusMask.eText;
-      return CommonResult.Errors;
+      AStatus = StatusMask.Invalid | StatusMask.Invalid;
+      return CommonResult.GeneralError;
     }
 
     public CommonResult GetOriginalPoint(int AIndex, out double AX, out double AY, out double AZ, out double ATasterRad, out StatusMask AStatus)
@@ -81,15 +81,15 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         AZ = tResult.OriginalXYZ.Z;
         ATasterRad = tResult.TasterRadius;
         AStatus = tResult.Status;
-        return CommonResult.Ok;
+        return CommonResult.NoError;
       }
 
       AX = double.NaN;
       AY = double.NaN;
       AZ = double.NaN;
       ATasterRad = double.NaN;
-      AStatus = StatusMask.eUnknown | StatusMask.eText;
-      return CommonResult.Errors;
+      AStatus = StatusMask.Invalid | StatusMask.Invalid;
+      return CommonResult.GeneralError;
     }
 
     public CommonResult GetTransformedPoint(int AIndex, out double AX, out double AY, out double AZ, out StatusMask AStatus)
@@ -101,14 +101,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         AY = tResult.TransformedXYZ.Y;
         AZ = tResult.TransformedXYZ.Z;
         AStatus = tResult.Status;
-        return CommonResult.Ok;
+        return CommonResult.NoError;
       }
 
       AX = double.NaN;
       AY = double.NaN;
       AZ = double.NaN;
-      AStatus = StatusMask.eUnknown | StatusMask.eText;
-      return CommonResult.Errors;
+      AStatus = StatusMask.Invalid | StatusMask.Invalid;
+      return CommonResult.GeneralError;
     }
 
     public CommonResult GetNormal(int AIndex, out double AX, out double AY, out double AZ, out StatusMask AStatus)
@@ -120,14 +120,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         AY = tResult.NominalUVW.Y;
         AZ = tResult.NominalUVW.Z;
         AStatus = tResult.Status;
-        return CommonResult.Ok;
+        return CommonResult.NoError;
       }
 
       AX = double.NaN;
       AY = double.NaN;
       AZ = double.NaN;
-      AStatus = StatusMask.eUnknown | StatusMask.eText;
-      return CommonResult.Errors;
+      AStatus = StatusMask.Invalid | StatusMask.Invalid;
+      return CommonResult.GeneralError;
     }
 
     public CommonResult GetSpecialDeviations(int AIndex, out double AFN, out double AFNUnfiltered, out double AFUnfiltered, out StatusMask AStatus)
@@ -139,14 +139,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         AFNUnfiltered = tResult.FN_unfiltered;
         AFUnfiltered = tResult.F_unfiltered;
         AStatus = tResult.Status;
-        return CommonResult.Ok;
+        return CommonResult.NoError;
       }
 
       AFN = double.NaN;
       AFNUnfiltered = double.NaN;
       AFUnfiltered = double.NaN;
-      AStatus = StatusMask.eUnknown | StatusMask.eText;
-      return CommonResult.Errors;
+      AStatus = StatusMask.Invalid | StatusMask.Invalid;
+      return CommonResult.GeneralError;
     }
 
     public CommonResult GetFilteredPoint(int AIndex, out double AX, out double AY, out double AZ, out double ATasterRad, out StatusMask AStatus)
@@ -159,15 +159,15 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         AZ = tResult.XYZ.Z;
         ATasterRad = tResult.TasterRadius;
         AStatus = tResult.Status;
-        return CommonResult.Ok;
+        return CommonResult.NoError;
       }
 
       AX = double.NaN;
       AY = double.NaN;
       AZ = double.NaN;
       ATasterRad = double.NaN;
-      AStatus = StatusMask.eUnknown | StatusMask.eText;
-      return CommonResult.Errors;
+      AStatus = StatusMask.Invalid | StatusMask.Invalid;
+      return CommonResult.GeneralError;
     }
   }
 }

@@ -95,7 +95,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             V = Double.NaN;
             F = Double.NaN;
             CurveLengthPos = Double.NaN;
-            Status = StatusMask.smInvalid;
+            Status = StatusMask.Invalid;
         }
 
         /// <summary>
@@ -107,7 +107,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             V = Double.NaN;
             F = Double.NaN;
             CurveLengthPos = Double.NaN;
-            Status = StatusMask.smInvalid;
+            Status = StatusMask.Invalid;
         }
 
         public void Merge(TRotorPointResult AOriginal)
@@ -262,7 +262,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             Func<TRotorPointResult, double> leadPointAccess = AItem => AItem.NominalXYZ.Z;
             switch (ACharakteristic)
             {
-                case PointAcquisitionCharakteristic.Mergesort:
+                case PointAcquisitionCharakteristic.Manuell:
                     switch (AMode)
                     {
                         case ElementMode.Lead:
@@ -276,7 +276,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                             return;
                     }
                     break;
-                case PointAcquisitionCharakteristic.Stairs:
+                case PointAcquisitionCharakteristic.Scanning:
                     switch (AMode)
                     {
                         case ElementMode.Lead:

@@ -197,7 +197,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             AT = Double.NaN;
             AV = Double.NaN;
             ATooth = -1;
-            AStatus = StatusMask.smInvalid;
+            AStatus = StatusMask.Invalid;
             return CommonResult.crIndexError;
         }
         #endregion

@@ -90,7 +90,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             LHeightInterval.Normalize();
 
             // alle Rueckrechnungen
-            _Points.ResetStatus(StatusMask.smNone);
+            _Points.ResetStatus(StatusMask.None);
             TRotorFitResult FitResult = new TRotorFitResult();
 
             RotorEvaluationMask LMask = RotorEvaluationMask.TakeOffsetIntoAccount;
@@ -184,7 +184,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             if (Counting != -1)
             {
                 Counting = Nominals.DoShiftIndex(index: Counting - 1,
-                                                 IncludeGaps: Nominals.TeethCountingGaps == TCountingType.ct_gap - 1,
+                                                 IncludeGaps: Nominals.TeethCountingGaps == TCountingType.Gaps - 1,
                                                  ToInternalIndex: true) + 1;
             }
 
@@ -194,7 +194,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             int ResultCountingNo = Nominals.CalculateCountingIndex(_Points[MidIndex].NominalXYZ.PolarAngle, _Points[MidIndex].NominalXYZ[2]);
 
             ResultsNode.SetValue("counting_no", Nominals.DoShiftIndex(ResultCountingNo,
-                                                                      IncludeGaps: Nominals.TeethCountingGaps == TCountingType.ct_gap - 1,
+                                                                      IncludeGaps: Nominals.TeethCountingGaps == TCountingType.Gaps - 1,
                                                                       ToInternalIndex: false) + 1);
 
             // aktuellen Achsabstand speichern

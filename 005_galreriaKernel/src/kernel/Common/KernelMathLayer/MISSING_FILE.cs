@@ -383,7 +383,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 			}
 			if (Math.Abs(ARadius - this.RMin) < 1E-05)
 			{
-				if (this._Nominals.TeethCountingGaps == TCountingType.InGaps)
+				if (this._Nominals.TeethCountingGaps == TCountingType.Gaps)
 				{
 					return this.Parameter(this.MidIndex);
 				}
@@ -393,7 +393,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 			{
 				if (Math.Abs(ARadius - this.RMax) < 1E-05)
 				{
-					if (this._Nominals.TeethCountingGaps == TCountingType.InTeeth)
+					if (this._Nominals.TeethCountingGaps == TCountingType.Teeth)
 					{
 						return this.Parameter(this.MidIndex);
 					}

@@ -90,7 +90,7 @@ public static class GalreriaPitch
     TDeviationDirection ADefaultDeviationDirection = TDeviationDirection.Transverse
   )
   {
-    if (APitchFitResults.Count() < 1) return APointObject.ResultsNode.SetErrorInfo(AWorkpiece?.Logger, "invalid measuring data", "{2FA1AEE3-4672-4616-A656-19E97994D796}", WorkpieceResult.LOGIC);
+    if (APitchFitResults.Count() < 1) return APointObject.ResultsNode.SetErrorInfo(AWorkpiece?.Logger, "invalid measuring data", "{2FA1AEE3-4672-4616-A656-19E97994D796}", WorkpieceResult.EvaluationError);
 
     var lNode3 = DOMDatastore.CreateResultFeatureNode(
       ATaskNode,
@@ -157,10 +157,10 @@ public static class GalreriaPitch
     double lFactor_Chi = 1;
     switch (lTransverse_Angular)
     {
-      case TDeviationDirection.RadialRunout:
+      case TDeviationDirection.Axial:
         lFactor_Eta = 1 / Math.Tan(Math.Abs(ABeta0n));
         break;
-      case TDeviationDirection.AxialRunout:
+      case TDeviationDirection.Normal:
         lFactor_Eta = Math.Cos(ABeta0n);
         lFactor_Chi = Math.Sin(Math.Abs(ABeta0n));
         break;
@@ -368,7 +368,7 @@ public static class GalreriaPitch
         double lFi = double.NaN;
         if (lteeth <= 0)
         {
-          DOMDatastore.SetErrorInfo(new IXMLDOMNode[] { lNode4, lNode5k }, APointObject, "invalid evaluation_option", "{2AA696F4-204D-455A-B319-60AD6F7FC053}", ATaskNode, WorkpieceResult.LOGIC);
+          DOMDatastore.SetErrorInfo(new IXMLDOMNode[] { lNode4, lNode5k }, APointObject, "invalid evaluation_option", "{2AA696F4-204D-455A-B319-60AD6F7FC053}", ATaskNode, WorkpieceResult.EvaluationError);
         }
         else
         {

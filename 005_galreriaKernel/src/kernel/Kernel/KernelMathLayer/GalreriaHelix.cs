@@ -70,7 +70,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       if (node == null && rdNode == null)
       {
-        return WorkpieceResult.wrComplete;
+        return WorkpieceResult.NoError;
       }
 
       // handling non_material..
@@ -79,12 +79,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       if (non_material_surface.IsNaN)
       {
-        non_material_surface = ARangeRegressions.Find(item => ((TRangeSwatch)item.Definition).Type == RangeSpecific.Invalid)?.Definition.Z_Extension
+        non_material_surface = ARangeRegressions.Find(item => ((TRangeSwatch)item.Definition).Type == RangeSpecific.Base)?.Definition.Z_Extension
                                ?? TInterval.NaN;
 
         if (non_material_surface.IsNaN)
         {
-          return DOMDatastore.SetErrorInfo(new[] { node, rdNode }, AHelixPointObject, "invalid evaluation_range", "{760AD604-50A2-4D0D-BD7C-982A3D1E48B2}", ATaskNode, WorkpieceResult.wrNotUsed);
+          return DOMDatastore.SetErrorInfo(new[] { node, rdNode }, AHelixPointObject, "invalid evaluation_range", "{760AD604-50A2-4D0D-BD7C-982A3D1E48B2}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation);
         }
       }
 
@@ -93,12 +93,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       if (material_surface.IsNaN)
       {
-        material_surface = ARangeRegressions.Find(item => ((TRangeSwatch)item.Definition).Type == RangeSpecific.Invalid)?.Definition.Z
+        material_surface = ARangeRegressions.Find(item => ((TRangeSwatch)item.Definition).Type == RangeSpecific.Base)?.Definition.Z
                            ?? TInterval.NaN;
 
         if (material_surface.IsNaN)
         {
-          return DOMDatastore.SetErrorInfo(new[] { node, rdNode }, AHelixPointObject, "invalid evaluation_range", "{B2629474-BF1D-4474-ADFC-7B1EC091CA50}", ATaskNode, WorkpieceResult.wrNotUsed);
+          return DOMDatastore.SetErrorInfo(new[] { node, rdNode }, AHelixPointObject, "invalid evaluation_range", "{B2629474-BF1D-4474-ADFC-7B1EC091CA50}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation);
         }
       }
 
@@ -106,13 +106,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       switch (AHelixPointObject.HelixPosition)
       {
-        case THelixLocation.AtPitchCircle:
+        case THelixLocation.Gap:
           offset = AHelixPointObject.ResultsNode.GetValue("mean_center_distance", double.NaN);
           break;
-        case THelixLocation.AtTipDiameter:
+        case THelixLocation.Tip:
           offset = ATipRadius;
           break;
-        case THelixLocation.AtRootDiameter:
+        case THelixLocation.Root:
           offset = ARootRadius;
           break;
       }
@@ -145,7 +145,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       if (max.IsInfinityOrNaN() || min.IsInfinityOrNaN())
       {
-        return DOMDatastore.SetErrorInfo(new[] { node, rdNode }, AHelixPointObject, "invalid measuring data", "{BC275F23-C86D-4430-A620-8DD8F73679EC}", ATaskNode, WorkpieceResult.wrNotCalculated);
+        return DOMDatastore.SetErrorInfo(new[] { node, rdNode }, AHelixPointObject, "invalid measuring data", "{BC275F23-C86D-4430-A620-8DD8F73679EC}", ATaskNode, WorkpieceResult.EvaluationError);
       }
 
       var result = new[] { 2.0 * max, 2.0 * min };
@@ -156,7 +156,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       rdNode.SetAttributeValue("value", (min - max) * 2, false);
 
-      return WorkpieceResult.wrComplete;
+      return WorkpieceResult.NoError;
     }
 
     public static WorkpieceResult DoCalculate_MeanDiameter(
@@ -168,19 +168,19 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       if (node == null)
       {
-        return WorkpieceResult.wrComplete;
+        return WorkpieceResult.NoError;
       }
 
       var rangeInterval = GalreriaCommon.GetOptionHeightInterval(ATaskNode, "range", TInterval.NaN);
 
       if (rangeInterval.IsNaN)
       {
-        rangeInterval = ARangeRegressions.Find(item => ((TRangeSwatch)item.Definition).Type == RangeSpecific.Invalid)?.Definition.Z
+        rangeInterval = ARangeRegressions.Find(item => ((TRangeSwatch)item.Definition).Type == RangeSpecific.Base)?.Definition.Z
                         ?? TInterval.NaN;
 
         if (rangeInterval.IsNaN)
         {
-          return DOMDatastore.SetErrorInfo(node, AHelixPointObject, "invalid evaluation_range", "{760AD604-50A2-4D0D-BD7C-982A3D1E48B2}", ATaskNode, WorkpieceResult.wrNotUsed);
+          return DOMDatastore.SetErrorInfo(node, AHelixPointObject, "invalid evaluation_range", "{760AD604-50A2-4D0D-BD7C-982A3D1E48B2}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation);
         }
       }
 
@@ -198,14 +198,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       if (count == 0 || result.IsInfinityOrNaN())
       {
-        return DOMDatastore.SetErrorInfo(node, AHelixPointObject, "invalid measuring data", "{BA9D3808-A471-460E-9762-04B14D2DBD77}", ATaskNode, WorkpieceResult.wrNotCalculated);
+        return DOMDatastore.SetErrorInfo(node, AHelixPointObject, "invalid measuring data", "{BA9D3808-A471-460E-9762-04B14D2DBD77}", ATaskNode, WorkpieceResult.EvaluationError);
       }
 
       result /= count;
 
       node.SetAttributeValue("value", result * 2.0, false);
 
-      return WorkpieceResult.wrComplete;
+      return WorkpieceResult.NoError;
     }
 
     /// <summary>Calc Fhelix from the selected range regression.</summary>
@@ -217,17 +217,17 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       if (node == null)
       {
-        return WorkpieceResult.wrComplete;
+        return WorkpieceResult.NoError;
       }
 
       var optionNode = ATaskNode.GetNode("option[@name='range']");
       var range_name = optionNode.GetParameter("regression", "");
 
-      var rangeRegression = range_name.IsNullOrEmpty() ? ARangeRegressions.Find(item => ((TRangeSwatch)item.Definition).Type == RangeSpecific.Invalid) : ARangeRegressions.Find(item => ((TRangeSwatch)item.Definition).Name == range_name);
+      var rangeRegression = range_name.IsNullOrEmpty() ? ARangeRegressions.Find(item => ((TRangeSwatch)item.Definition).Type == RangeSpecific.Base) : ARangeRegressions.Find(item => ((TRangeSwatch)item.Definition).Name == range_name);
 
       if (rangeRegression == null || rangeRegression.Regression.IsNaN)
       {
-        return DOMDatastore.SetErrorInfo(node, APointObject, "invalid evaluation_range", "{054DF3D7-CA17-45FE-9B27-A5F6252B7FD6}", ATaskNode, WorkpieceResult.wrNotUsed);
+        return DOMDatastore.SetErrorInfo(node, APointObject, "invalid evaluation_range", "{054DF3D7-CA17-45FE-9B27-A5F6252B7FD6}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation);
       }
 
       var material_surface = GalreriaCommon.GetParameterHeightIntervall(optionNode, "material", rangeRegression.Definition.Z);
@@ -236,7 +236,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       if (material_surface.IsNaN || nonmaterial_surface.IsNaN)
       {
-        return DOMDatastore.SetErrorInfo(node, APointObject, "invalid evaluation_range", "{A4E07D25-CFFD-4C20-BAC8-C57369E54885}", ATaskNode, WorkpieceResult.wrNotUsed);
+        return DOMDatastore.SetErrorInfo(node, APointObject, "invalid evaluation_range", "{A4E07D25-CFFD-4C20-BAC8-C57369E54885}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation);
       }
 
       var crowningModification = TVector3D.Zero;
@@ -254,12 +254,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       if (result.IsInfinityOrNaN())
       {
-        return DOMDatastore.SetErrorInfo(node, APointObject, "failed calculation", "{2C4BC7C3-41C3-462E-8F40-82CF24823730}", ATaskNode, WorkpieceResult.wrNotCalculated);
+        return DOMDatastore.SetErrorInfo(node, APointObject, "failed calculation", "{2C4BC7C3-41C3-462E-8F40-82CF24823730}", ATaskNode, WorkpieceResult.EvaluationError);
       }
 
       node.SetAttributeValue("value", result, false);
 
-      return WorkpieceResult.wrComplete;
+      return WorkpieceResult.NoError;
     }
 
     internal static WorkpieceResult DoCalculate_fHhelix(TCommonRootObject APointObject, double AFaceWidth, TRangeRegressions<TLeadRangeDefinition> ARangeRegressions, MSXML2.IXMLDOMNode ATaskNode)
@@ -268,23 +268,23 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       if (node == null)
       {
-        return WorkpieceResult.wrComplete;
+        return WorkpieceResult.NoError;
       }
 
       var range_name = ATaskNode.GetOption("regression", "");
 
-      var rangeRegression = range_name.IsNullOrEmpty() ? ARangeRegressions.Find(item => ((TRangeSwatch)item.Definition).Type == RangeSpecific.Invalid) : ARangeRegressions.Find(item => ((TRangeSwatch)item.Definition).Name == range_name);
+      var rangeRegression = range_name.IsNullOrEmpty() ? ARangeRegressions.Find(item => ((TRangeSwatch)item.Definition).Type == RangeSpecific.Base) : ARangeRegressions.Find(item => ((TRangeSwatch)item.Definition).Name == range_name);
 
       if (rangeRegression == null || rangeRegression.Regression.IsNaN)
       {
-        return DOMDatastore.SetErrorInfo(node, APointObject, "invalid evaluation_range", "{403F11C4-D089-4FB6-AB2A-530C976F0C98}", ATaskNode, WorkpieceResult.wrNotUsed);
+        return DOMDatastore.SetErrorInfo(node, APointObject, "invalid evaluation_range", "{403F11C4-D089-4FB6-AB2A-530C976F0C98}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation);
       }
 
       var referenceInterval = DoGetOptionIntervall(ATaskNode, "reference", rangeRegression.Definition.Z);
 
       if (referenceInterval.IsNaN)
       {
-        return DOMDatastore.SetErrorInfo(node, APointObject, "invalid evaluation_range", "{74DE5C78-BE27-4172-8F4D-14C38AB343B0}", ATaskNode, WorkpieceResult.wrNotUsed);
+        return DOMDatastore.SetErrorInfo(node, APointObject, "invalid evaluation_range", "{74DE5C78-BE27-4172-8F4D-14C38AB343B0}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation);
       }
 
       TInterval interval = null;
@@ -315,10 +315,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       if (interval != null && interval.IsNaN)
       {
-        return DOMDatastore.SetErrorInfo(node, APointObject, "invalid evaluation_range", "{75C06959-A5C4-44B6-953E-93161EF153DB}", ATaskNode, WorkpieceResult.wrNotUsed);
+        return DOMDatastore.SetErrorInfo(node, APointObject, "invalid evaluation_range", "{75C06959-A5C4-44B6-953E-93161EF153DB}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation);
       }
 
-      var sign = GearLeadSlopeSign.Invalid;
+      var sign = GearLeadSlopeSign.invalid_sign;
       var format = ATaskNode.GetOption("format", "");
 
       // Determine regression ...
@@ -348,7 +348,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       if (result.IsInfinityOrNaN())
       {
-        return DOMDatastore.SetErrorInfo(node, APointObject, "failed calculation", "{F392AFB4-EF12-4EF5-BA28-4E771198DC83}", ATaskNode, WorkpieceResult.wrNotCalculated);
+        return DOMDatastore.SetErrorInfo(node, APointObject, "failed calculation", "{F392AFB4-EF12-4EF5-BA28-4E771198DC83}", ATaskNode, WorkpieceResult.EvaluationError);
       }
 
       node.SetAttributeValue("value", result, false);
@@ -382,7 +382,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
           .SetAttributeValue("sign", rangeRegression.Definition.SlopeModification.SlopeSign.ConvertToString());
       }
 
-      return WorkpieceResult.wrComplete;
+      return WorkpieceResult.NoError;
     }
 
     public static WorkpieceResult DoCalculate_ffhelix(TCommonRootObject APointObject, TRangeRegressions<TLeadRangeDefinition> ARangeRegressions, MSXML2.IXMLDOMNode ATaskNode)
@@ -391,7 +391,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       if (node == null)
       {
-        return WorkpieceResult.wrComplete;
+        return WorkpieceResult.NoError;
       }
 
       var result = double.NaN;
@@ -403,11 +403,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
         var range_name = optionNode.GetParameter("regression", "");
 
-        var rangeRegression = range_name.IsNullOrEmpty() ? ARangeRegressions.Find(item => ((TRangeSwatch)item.Definition).Type == RangeSpecific.Invalid) : ARangeRegressions.Find(item => ((TRangeSwatch)item.Definition).Name == range_name);
+        var rangeRegression = range_name.IsNullOrEmpty() ? ARangeRegressions.Find(item => ((TRangeSwatch)item.Definition).Type == RangeSpecific.Base) : ARangeRegressions.Find(item => ((TRangeSwatch)item.Definition).Name == range_name);
 
         if (rangeRegression == null || rangeRegression.Regression.IsNaN)
         {
-          return DOMDatastore.SetErrorInfo(node, APointObject, "invalid evaluation_main_range", "{4A38D446-090D-4124-A7B2-27D7DA7F406D}", ATaskNode, WorkpieceResult.wrNotUsed);
+          return DOMDatastore.SetErrorInfo(node, APointObject, "invalid evaluation_main_range", "{4A38D446-090D-4124-A7B2-27D7DA7F406D}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation);
         }
 
         var material_surface = GalreriaCommon.GetParameterHeightIntervall(optionNode, "material", rangeRegression.Definition.Z);
@@ -416,7 +416,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
         if (material_surface.IsNaN || nonmaterial_surface.IsNaN)
         {
-          return DOMDatastore.SetErrorInfo(node, APointObject, "invalid evaluation_range", "{1CE97010-FB74-47F6-8C46-66328F5AE40D}", ATaskNode, WorkpieceResult.wrNotUsed);
+          return DOMDatastore.SetErrorInfo(node, APointObject, "invalid evaluation_range", "{1CE97010-FB74-47F6-8C46-66328F5AE40D}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation);
         }
 
         var points = ARangeRegressions.Points;
@@ -430,12 +430,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       if (result.IsInfinityOrNaN())
       {
-        return DOMDatastore.SetErrorInfo(node, APointObject, "failed calculation", "{40C6A9A6-3CF8-4F16-9DA9-5D33480051DB}", ATaskNode, WorkpieceResult.wrNotCalculated);
+        return DOMDatastore.SetErrorInfo(node, APointObject, "failed calculation", "{40C6A9A6-3CF8-4F16-9DA9-5D33480051DB}", ATaskNode, WorkpieceResult.EvaluationError);
       }
 
       node.SetAttributeValue("value", result, false);
 
-      return WorkpieceResult.wrComplete;
+      return WorkpieceResult.NoError;
     }
   }
 }

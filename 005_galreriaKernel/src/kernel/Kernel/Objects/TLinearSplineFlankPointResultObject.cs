@@ -110,7 +110,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
             if ((ResultCode = base.DoResetEvaluation(AResetEvaluation)).IsNotOK())
                 return ResultCode;
 
-            if (AResetEvaluation.HasFlag(ResetEvaluation.All))
+            if (AResetEvaluation.HasFlag(ResetEvaluation.Full))
             {
                 _Points = null;
                 PointTransformationStatus = PointTransformationSteps.None;

@@ -54,7 +54,7 @@ public abstract class TRotorPointResultObject : TCommonRootPointResultsObject<TR
             return lResult;
         }
 
-        if (AResetEvaluation.HasFlag(ResetEvaluation.Transformation))
+        if (AResetEvaluation.HasFlag(ResetEvaluation.TransformationInfo))
         {
             _Points = null;
             PointTransformationStatus = PointTransformationSteps.None;

@@ -44,7 +44,7 @@ public class TRotorTransverseSegment : TRotorTransverseSection, IMeasuringPoints
             foreach (var rslt in Points)
             {
                 if (!rslt.Status.TestFlags(
-                        StatusMask.Ignored | StatusMask.Extrapolated | StatusMask.OutOfMeasuringRange))
+                        StatusMask.Ignored | StatusMask.Estimated | StatusMask.OutOfMeasuringRange))
                 {
                     counting[rslt.ToothIndex]++;
                 }

@@ -174,7 +174,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 
             for (int i = 0; i < _SourceObjects.Count(); i++)
             {
-                _SourceObjects[i].DoEvaluation(EvaluationStage.JoinupDatapoints, out evalSteps);
+                _SourceObjects[i].DoEvaluation(EvaluationStage.Basic, out evalSteps);
 
                 if (SimulatedCountingIndex[i] >= 0)//source flanks with variation 
                 {
@@ -238,14 +238,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
             maxPositionGap = 0;
             for (int i = 1; i < CompositeDeviations.Count; i++)
             {
-                if (CompositeDeviations[i].Status.TestOneFlag(StatusMask.AcceptFeature) &&
-                    CompositeDeviations[i - 1].Status.TestOneFlag(StatusMask.AcceptFeature))
+                if (CompositeDeviations[i].Status.TestOneFlag(StatusMask.Inside) &&
+                    CompositeDeviations[i - 1].Status.TestOneFlag(StatusMask.Inside))
                 {
                     maxPositionGap = Math.Max(maxPositionGap, CompositeDeviations[i].Position - CompositeDeviations[i - 1].Position);
                 }
             }
-            if (CompositeDeviations.Last().Status.TestOneFlag(StatusMask.AcceptFeature) &&
-                   CompositeDeviations.First().Status.TestOneFlag(StatusMask.AcceptFeature))
+            if (CompositeDeviations.Last().Status.TestOneFlag(StatusMask.Inside) &&
+                   CompositeDeviations.First().Status.TestOneFlag(StatusMask.Inside))
             {
                 maxPositionGap = Math.Max(maxPositionGap, CommonMath.NormalizeAngle(CompositeDeviations.Last().Position - CompositeDeviations.First().Position, true));
             }
@@ -318,7 +318,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
             //has measured deviations ?
             if (CompositeDeviations.Count < 2)
             {
-                return DOMDatastore.SetErrorInfo(ResultsNode, Workpiece.Logger, "invalid measuring data", "(7D8A3932-2DE2-4C78-B104-1AB96CBE881C)", WorkpieceResult.InvalidData);
+                return DOMDatastore.SetErrorInfo(ResultsNode, Workpiece.Logger, "invalid measuring data", "(7D8A3932-2DE2-4C78-B104-1AB96CBE881C)", WorkpieceResult.EvaluationError);
             }
 
             //create result nodes
@@ -879,7 +879,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 WavinessValue = LData.Deviation - LData.RemainingDeviation;
                 ID = LData.ScanID;
                 AStatus = LData.Status;
-                return CommonResult.Ok;
+                return CommonResult.NoError;
             }
             else if (!Valid && WavinessDeviations != null && 0 <= AIndex && AIndex < WavinessDeviations.Count)
             {
@@ -890,7 +890,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 WavinessValue = LData.Deviation - LData.RemainingDeviation;
                 ID = LData.ScanID;
                 AStatus = LData.Status;
-                return CommonResult.Ok;
+                return CommonResult.NoError;
             }
             else
             {
@@ -899,7 +899,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 ShortTermDeviation = Double.NaN;
                 WavinessValue = Double.NaN;
                 ID = -1;
-                AStatus = StatusMask.Error | StatusMask.OutliersDetected;
+                AStatus = StatusMask.Invalid | StatusMask.Invalid;
                 return CommonResult.InvalidIndex;
             }
         }
@@ -924,13 +924,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 Position = LData.Position;
                 Deviation = LData.Deviation;
                 AStatus = LData.Status;
-                return CommonResult.Ok;
+                return CommonResult.NoError;
             }
             else
             {
                 Position = Double.NaN;
                 Deviation = Double.NaN;
-                AStatus = StatusMask.Error | StatusMask.OutliersDetected;
+                AStatus = StatusMask.Invalid | StatusMask.Invalid;
                 return CommonResult.InvalidIndex;
             }
         }
@@ -946,7 +946,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 WavinessValue = LData.Deviation - LData.RemainingDeviation;
                 ID = LData.ScanID;
                 AStatus = LData.Status;
-                return CommonResult.Ok;
+                return CommonResult.NoError;
             }
             else
             {
@@ -954,7 +954,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 Deviation = Double.NaN;
                 WavinessValue = Double.NaN;
                 ID = -1;
-                AStatus = StatusMask.Error | StatusMask.OutliersDetected;
+                AStatus = StatusMask.Invalid | StatusMask.Invalid;
                 return CommonResult.InvalidIndex;
             }
         }

@@ -79,8 +79,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             this.Rb = this.R0 * Math.Cos(this.Alpha0t);
             this.PhiB0 = ABaseNominals.InternalExternal.AsInteger() * this.Direction.AsInteger() * (0.5 * ABaseNominals.TransverseToothThicknessR0 / ABaseNominals.R0 + ABaseNominals.InternalExternal.AsInteger() * InvoluteMath.Evolvence(this.Alpha0t));
             if (double.IsNaN(this.Mn))
-                return WorkpieceResult.VALUE_OUT_OF_RANGE;
-            return double.IsNaN(this.Alpha0n) || this.Alpha0n < 0.0 || this.Alpha0n > 1.2566370614359172 ? WorkpieceResult.VALUE_OUT_OF_RANGE : WorkpieceResult.NoError;
+                return WorkpieceResult.InvalidNominalParameter;
+            return double.IsNaN(this.Alpha0n) || this.Alpha0n < 0.0 || this.Alpha0n > 1.2566370614359172 ? WorkpieceResult.InvalidNominalParameter : WorkpieceResult.NoError;
         }
 
         public virtual WorkpieceResult StoreAdditionals(IWorkpieceNX ARootWorkpiece)

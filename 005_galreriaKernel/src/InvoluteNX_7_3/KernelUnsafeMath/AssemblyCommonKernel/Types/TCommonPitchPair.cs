@@ -31,7 +31,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       Pitch.Left?.DoEvaluation(AEvaluationStatus, out EvaluationStepsLeft);
 
       if ((EvaluationStepsLeft | EvaluationStepsRight) != EvaluationSteps.None)
-        DoResetEvaluation(ResetEvaluation.Results);
+        DoResetEvaluation(ResetEvaluation.PointResults);
 
       return base.DoEvaluation(AEvaluationStatus, out AStepsDone);
     }

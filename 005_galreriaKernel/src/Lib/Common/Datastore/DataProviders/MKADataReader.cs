@@ -755,12 +755,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                     diameters = ReadCircle(AReader, line, out location, out radius);
                     if (diameters != null)
                     {
-                        if (location == TCircleLocation.TipCircle)
+                        if (location == TCircleLocation.Tip)
                         {
                             TipCircle.Add(diameters);
                             TipCircleHeight.Add(radius);
                         }
-                        else if (location == TCircleLocation.RootCircle)
+                        else if (location == TCircleLocation.Root)
                         {
                             RootCircle.Add(diameters);
                             RootCircleHeight.Add(radius);
@@ -826,27 +826,27 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                         lvalue *= -1;
                     }
 
-                    StatusMask lstatus = CommonMath.IsNaN(lvalue) ? StatusMask.lOutOfWorkingRange : 0;
+                    StatusMask lstatus = CommonMath.IsNaN(lvalue) ? StatusMask.Invalid : 0;
                     TVector2D lpos = new TVector2D(lCurrentLine, lCurrentLine - ZShift);
                     if (lSectionType == "profile")
                     {
                         lpos[0] = (lFlankDirection == TFlankDirection.Left) ? L_ProfileLeft.Start + jj * lstep : L_ProfileRight.Start + jj * lstep;
                         if (!lpos[0].IsInInterval((lFlankDirection == TFlankDirection.Left) ? L_RegressionLeft : L_RegressionRight))
                         {
-                            lstatus |= StatusMask.lOutOfEvalutaionLimit;
+                            lstatus |= StatusMask.Outside;
                         }
                     }
                     else
                     {
-                        lpos[0] = ProfileBaseExtension.ConvertDiameterToProfileScale(lCurrentLine, 2.0 * Rb, TProfileBase.Left);
+                        lpos[0] = ProfileBaseExtension.ConvertDiameterToProfileScale(lCurrentLine, 2.0 * Rb, TProfileBase.WorkingLength);
                         lpos[1] = (lFlankDirection == TFlankDirection.Left) ? Z_LeadLeft.Start + jj * lstep : Z_LeadRight.Start + jj * lstep;
                         if (!lpos[1].IsInInterval((lFlankDirection == TFlankDirection.Left) ? Z_RegressionLeft : Z_RegressionRight))
                         {
-                            lstatus |= StatusMask.lOutOfEvalutaionLimit;
+                            lstatus |= StatusMask.Outside;
                         }
                     }
                     lFlankLine.FlankPointDeviations[jj] = new TFlankPointDeviation(lpos, lvalue, cosBetabn * lvalue, lstatus);
-                    if (!lFlankLine.FlankPointDeviations[jj].Status.TestOneFlag(StatusMask.lOutOfEvalutaionLimit | StatusMask.lOutOfWorkingRange))
+                    if (!lFlankLine.FlankPointDeviations[jj].Status.TestOneFlag(StatusMask.Outside | StatusMask.Invalid))
                     {
                         lFlankLine.FlankPointDeviations[jj].Weight = 1.0;
                     }
@@ -879,7 +879,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
         protected double[] ReadCircle(TextReader AReader, string ACurrentLine, out TCircleLocation ALocation, out double AHeight)
         {
-            ALocation = TCircleLocation.Unknown;
+            ALocation = TCircleLocation.None;
             AHeight = double.NaN;
             if (ACurrentLine == null)
             {
@@ -897,11 +897,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             {
                 if (lArgs[0].Contains("Fu"))
                 {
-                    ALocation = TCircleLocation.RootCircle;
+                    ALocation = TCircleLocation.Root;
                 }
                 else if (lArgs[0].Contains("Kopf"))
                 {
-                    ALocation = TCircleLocation.TipCircle;
+                    ALocation = TCircleLocation.Tip;
                 }
                 AHeight = ConvertMKADouble(lArgs[2]);
 

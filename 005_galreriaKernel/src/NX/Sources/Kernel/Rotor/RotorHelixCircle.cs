@@ -130,7 +130,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
         //------------------------------------------
         {
             int iPointsCount = _Points.Length;
-            int iValidpointsCount = _Points.Where(item => !((TPointStatus)item).Status.TestOneFlag(StatusMask.NotProbed | StatusMask.OutlierPoint | StatusMask.NotUsedInFit | StatusMask.NotRecalcSimu)).Count();
+            int iValidpointsCount = _Points.Where(item => !((TPointStatus)item).Status.TestOneFlag(StatusMask.NotProbed | StatusMask.Outlier | StatusMask.NotUsedInFit | StatusMask.NotRecalcSimu)).Count();
 
             var iMeasuringPointsNode = ResultsNode.GetNodeExt("measuring_points", true, false)
                                                   .SetAttributeValue("pointscount", iPointsCount)

@@ -20,6 +20,24 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 		PitchType APitchObjectRight,
 		PitchType APitchObjectLeft) : base(AWorkpiece, AObjectManager, ANominals, AGeneratedbyTaskID, APitchObjectRight, APitchObjectLeft, "axial_pitch_pair") { }
 
+		/// <summary>
+		/// center of a ball of the given diameter touching the right and left flank measured at the indexes, at the height AZ00;
+		/// a module without that geometry has none
+		/// </summary>
+		protected virtual TVector3D DoCalculateBallPosition(int ARightIndex, int ALeftIndex, double ABallDiameter, double AZ00)
+		{
+			return TVector3D.NaN;
+		}
+
+		/// <summary>
+		/// center and diameter of the probe ball that measured the right and left flank at the indexes in one touch; none by default
+		/// </summary>
+		protected virtual TVector3D DoCalculateBallPositionByProbe(int ARightIndex, int ALeftIndex, out double ABallDiameter)
+		{
+			ABallDiameter = double.NaN;
+			return TVector3D.NaN;
+		}
+
 		protected override WorkpieceResult DoAdditionalEvaluations()
 		{
 			if (Pitch.Left == null || Pitch.Right == null)

@@ -166,7 +166,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
     protected TCommonRootOperationItem(CoOperationRotorPairingNX AParentOperation, int AGeneratedbyTaskID, string AName)
     {
       ParentOperation = AParentOperation;
-      ID = AParentOperation.IDManager.GenerateID(GenerateNumberID.CommonTask);
+      ID = AParentOperation.IDManager.GenerateID(GenerateNumberID.TaskID);
 
       // establish a result node in the corresponding operation node within the interface document with a unique ID 
       ResultsNode = AParentOperation.DataStore.GetNode("operation_interface_format/results").AddElement(AName.ToLower());

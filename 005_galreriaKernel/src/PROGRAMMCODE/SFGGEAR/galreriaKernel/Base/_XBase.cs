@@ -280,9 +280,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                                 {
                                         last = i;
 
-                                        if (!AResults[i].Status.TestOneFlag(StatusMask.PointInvalid | StatusMask.PointIsMistake | StatusMask.PointOutside | StatusMask.PointIsUnlegal))
+                                        if (!AResults[i].Status.TestOneFlag(StatusMask.Invalid | StatusMask.Outlier | StatusMask.Outside | StatusMask.Invalid))
                                         {
-                                                if ((i > currentRev) && AResults[i].Status.TestOneFlag(StatusMask.PointIsBoundary))
+                                                if ((i > currentRev) && AResults[i].Status.TestOneFlag(StatusMask.EdgePoint))
                                                 {
                                                         break;
                                                 }
@@ -581,7 +581,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                         //Flags vom Rundungspaket loeschen
                         for (var point = AResults.Count - 1; point >= 0; point--)
                         {
-                                AResults[point].ClearFlags(StatusMask.PointIsBoundary);
+                                AResults[point].ClearFlags(StatusMask.EdgePoint);
                                 //Bohrungspunkte wurden von der Fernwelligkeit ausgenommen
                                 if (AResults[point].ScanID < 0) { AResults.RemoveAt(point); }
                         }
@@ -589,7 +589,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                         //erste gueltiger Datensatz
                         for (int point = 0; point < AResults.Count; point++)
                         {
-                                if (!AResults[point].Status.TestOneFlag(StatusMask.PointInvalid | StatusMask.PointIsMistake | StatusMask.PointOutside | StatusMask.PointIsUnlegal))
+                                if (!AResults[point].Status.TestOneFlag(StatusMask.Invalid | StatusMask.Outlier | StatusMask.Outside | StatusMask.Invalid))
                                 {
                                         firstPoint = point;
                                         break;
@@ -599,7 +599,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                         int currentPoint = firstPoint;
                         for (int point = firstPoint + 1; point < AResults.Count; point++)
                         {
-                                if (!AResults[point].Status.TestOneFlag(StatusMask.PointInvalid | StatusMask.PointIsMistake | StatusMask.PointOutside | StatusMask.PointIsUnlegal))
+                                if (!AResults[point].Status.TestOneFlag(StatusMask.Invalid | StatusMask.Outlier | StatusMask.Outside | StatusMask.Invalid))
                                 {
 
                                         //        |-------|
@@ -609,7 +609,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                                                 //Fehlstellenmarkierung fuer Rundung
                                                 for (int ifehler = currentPoint; ifehler <= point; ifehler++)
                                                 {
-                                                        AResults[ifehler].SetFlags(StatusMask.PointIsBoundary);
+                                                        AResults[ifehler].SetFlags(StatusMask.EdgePoint);
                                                 }
                                                 gaps++;
                                         }
@@ -625,13 +625,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                         //Gewichte von Punkten nach Fehlstellen neu ermitteln
                         for (int point = 1; point < AResults.Count - 1; point++)
                         {
-                                if (AResults[point].Status.HasFlag(StatusMask.PointIsBoundary))
+                                if (AResults[point].Status.HasFlag(StatusMask.EdgePoint))
                                 {
-                                        if (AResults[point - 1].Status.HasFlag(StatusMask.PointIsBoundary) && !AResults[point + 1].Status.HasFlag(StatusMask.PointIsBoundary))
+                                        if (AResults[point - 1].Status.HasFlag(StatusMask.EdgePoint) && !AResults[point + 1].Status.HasFlag(StatusMask.EdgePoint))
                                         {
                                                 AResults[point].Weight = 2 * (AResults[point + 1].Position - AResults[point].Position);
                                         }
-                                        else if (!AResults[point - 1].Status.HasFlag(StatusMask.PointIsBoundary) && AResults[point + 1].Status.HasFlag(StatusMask.PointIsBoundary))
+                                        else if (!AResults[point - 1].Status.HasFlag(StatusMask.EdgePoint) && AResults[point + 1].Status.HasFlag(StatusMask.EdgePoint))
                                         {
                                                 AResults[point].Weight = 2 * (AResults[point].Position - AResults[point - 1].Position);
                                         }
@@ -649,10 +649,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                         double overlap = CommonMath.NormalizeAngle(AResults[firstPoint].Position - AResults[currentPoint].Position, true);
                         if (Math.Abs(overlap) > AMaxStep)
                         {
-                                AResults[firstPoint].SetFlags(StatusMask.PointIsBoundary);
-                                AResults[currentPoint].SetFlags(StatusMask.PointIsBoundary);
-                                if (!AResults[1].Status.HasFlag(StatusMask.PointIsBoundary)) { AResults[0].Weight = 2 * (AResults[1].Position - AResults[0].Position); }
-                                if (!AResults[currentPoint - 1].Status.HasFlag(StatusMask.PointIsBoundary)) { AResults[currentPoint].Weight = 2 * (AResults[currentPoint].Position - AResults[currentPoint - 1].Position); }
+                                AResults[firstPoint].SetFlags(StatusMask.EdgePoint);
+                                AResults[currentPoint].SetFlags(StatusMask.EdgePoint);
+                                if (!AResults[1].Status.HasFlag(StatusMask.EdgePoint)) { AResults[0].Weight = 2 * (AResults[1].Position - AResults[0].Position); }
+                                if (!AResults[currentPoint - 1].Status.HasFlag(StatusMask.EdgePoint)) { AResults[currentPoint].Weight = 2 * (AResults[currentPoint].Position - AResults[currentPoint - 1].Position); }
                         }
                         else
                         {
@@ -736,7 +736,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 {
                         if (AResults.Count < 3)
                         {
-                                return new TErrorInfo("SingleFlankComposite: Zu wenige Punkte für Short-Term Komponente ", "{B5094558-F9C3-4AAF-A0D4-31E896285F30}", WorkpieceResult.OutOfGeometryRange);
+                                return new TErrorInfo("SingleFlankComposite: Zu wenige Punkte für Short-Term Komponente ", "{B5094558-F9C3-4AAF-A0D4-31E896285F30}", WorkpieceResult.EvaluationError);
                         }
                         if (AWindow >= Math.PI)
                         {

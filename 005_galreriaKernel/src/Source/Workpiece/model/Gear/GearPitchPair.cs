@@ -53,7 +53,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
       for (int _teethNoRight = 0; _teethNoRight < teeth; _teethNoRight++)
       {
         var _teethNoLeft = _teethNoRight;
-        if (Nominals.TeethCountingGaps != TCountingType.FromTooth1Only)
+        if (Nominals.TeethCountingGaps != TCountingType.Teeth)
           _teethNoLeft = (_teethNoRight - Nominals.TeethCountingDirection.AsInteger() * Nominals.InternalExternal.AsInteger() + teeth) % teeth;
 
         var pitchRight = Pitch.Right.PitchFitResults[_teethNoRight];
@@ -72,7 +72,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
           if (error != null)
             return error;
 
-          if (Nominals.TeethCountingGaps == TCountingType.FromTooth1Only ||
+          if (Nominals.TeethCountingGaps == TCountingType.Teeth ||
              !(Nominals.TeethCountingDirection == TDirection.Clockwise ^ Nominals.InternalExternal == TInternalExternal.External))
             _teethNoLeft = _teethNoRight;
 
@@ -139,7 +139,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
       var ext_int  = Nominals.InternalExternal.AsDouble();
 
       for (var i = 0; i < APoints.Length; i++)
-        if ((APoints[i].Status & StatusMask.DesignNotOK) == 0)
+        if ((APoints[i].Status & StatusMask.Invalid) == 0)
         {
           var delta = Math.Abs(APhiB_flank - APhi_mid) - APoints[i].Alpha;
 
@@ -172,7 +172,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
           {
             foreach (var measuringPoint in getMeasuringPoints.MeasuringPoints)
             {
-              if(measuringPoint.Status.TestOneFlag(StatusMask.InvalidXYZ | StatusMask.ErrorInAlgorithm))
+              if(measuringPoint.Status.TestOneFlag(StatusMask.Invalid | StatusMask.Invalid))
                 continue;
 
               _pl.Add(new TInvolutePointResult(measuringPoint));
@@ -283,7 +283,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
       var _pitch = Pitch.Right;
 
-      if (Nominals.TeethCountingGaps == TCountingType.FromGap1Only &&
+      if (Nominals.TeethCountingGaps == TCountingType.Gaps &&
           Nominals.AngularDirection == -1 ^ Nominals.InternalExternal == TInternalExternal.External)
         _pitch = Pitch.Left;
 
@@ -400,7 +400,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
       TErrorInfo error;
       
-      if(Nominals.NominalOrientation == TNominalOrientation.Normal)
+      if(Nominals.NominalOrientation == TNominalOrientation.Traditional)
         error = Zahnweite(foundRight, foundLeft, AZ00, out ASingleBaseTangentLength);
       else
         error = Zahnweite(foundLeft, foundRight, AZ00, out ASingleBaseTangentLength);

@@ -139,19 +139,19 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       IXMLDOMNode countingNode = ABasicdataNode.GetNode("counting");
 
       // Counting direction
-      TeethCountingDirection = countingNode.GetAttributeValue("direction", "clockwise").TryConvertToRotationDirection(RotationDirection.CounterClockWise
+      TeethCountingDirection = countingNode.GetAttributeValue("direction", "clockwise").TryConvertToRotationDirection(RotationDirection.Counterclockwise
         , (str_direction) => { result = WorkpieceResult.EvaluationError; });
       if (result.IsNotOK())
         return DOMDatastore.SetErrorInfo<WorkpieceResult>(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, "invalid nominal_data (" + @"counting direction" + ")", "{00EEB08D-AFF2-485F-BB4D-7382188AF0B3}", WorkpieceResult.EvaluationError);
 
       // Counting gaps or teeth
-      TeethCountingGaps = countingNode.GetAttributeValue("type", "teeth").TryConvertToTeethCountingType(TCountingType.gaps
+      TeethCountingGaps = countingNode.GetAttributeValue("type", "teeth").TryConvertToTeethCountingType(TCountingType.Gaps
         , (str_direction) => { result = WorkpieceResult.EvaluationError; });
       if (result.IsNotOK())
         return DOMDatastore.SetErrorInfo<WorkpieceResult>(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, "invalid nominal_data (" + @"counting type" + ")", "{CB76D07A-0A02-4AAD-A4AA-DDD14B2FE85E}", WorkpieceResult.EvaluationError);
 
       // left / rightwinding
-      NominalOrientation = countingNode.GetAttributeValue("orientation", "traditional").TryConvertToNominalOrientation(TNominalOrientation.Reverse
+      NominalOrientation = countingNode.GetAttributeValue("orientation", "traditional").TryConvertToNominalOrientation(TNominalOrientation.ReferenceBased
         , (str_direction) => { result = WorkpieceResult.EvaluationError; });
       if (result.IsNotOK())
         return DOMDatastore.SetErrorInfo<WorkpieceResult>(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, "invalid nominal_data (" + @"orientation" + ")", "{AD70DC4C-8FED-428B-89C6-909C51E60086}", WorkpieceResult.EvaluationError);
@@ -174,23 +174,23 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 
       switch (TeethCountingIndexMode)
       {
-        case TCountingIndexMode.zeroBased: // 0
+        case TCountingIndexMode.Angle: // 0
           return AInternalIndex;
-        case TCountingIndexMode.ttoMinimized: //1
-          if (AIsGapIndex && TeethCountingGaps == TCountingType.gaps)
+        case TCountingIndexMode.VDI: //1
+          if (AIsGapIndex && TeethCountingGaps == TCountingType.Gaps)
             return shifted;
           break;
-        case TCountingIndexMode.ttoAddendum: //2
+        case TCountingIndexMode.CZ: //2
           if (InternalExternal == TInternalExternal.External)
           {
-            if (TeethCountingDirection == RotationDirection.CounterClockWise)
+            if (TeethCountingDirection == RotationDirection.Counterclockwise)
             {
-              if (TeethCountingGaps == TCountingType.teeth && !AIsGapIndex)
+              if (TeethCountingGaps == TCountingType.Teeth && !AIsGapIndex)
                 return shifted;
             }
             else
             {
-              if (TeethCountingGaps == TCountingType.gaps)
+              if (TeethCountingGaps == TCountingType.Gaps)
               {
                 if (AIsGapIndex)
                   return shifted;
@@ -199,9 +199,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
           }
           else
           {
-            if (TeethCountingDirection == RotationDirection.CounterClockWise)
+            if (TeethCountingDirection == RotationDirection.Counterclockwise)
             {
-              if (TeethCountingGaps == TCountingType.gaps)
+              if (TeethCountingGaps == TCountingType.Gaps)
               {
                 if (AIsGapIndex)
                   return shifted;
@@ -209,7 +209,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
             }
             else
             {
-              if (TeethCountingGaps == TCountingType.teeth && !AIsGapIndex)
+              if (TeethCountingGaps == TCountingType.Teeth && !AIsGapIndex)
                 return shifted;
             }
           }
@@ -228,7 +228,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
     {
       List<double> shiftedResult = new List<double>(AInternalIndices);
 
-      if (TeethCountingIndexMode != TCountingIndexMode.zeroBased)
+      if (TeethCountingIndexMode != TCountingIndexMode.Angle)
       {
         for (int x = 0; x < AInternalIndices.Count; x++)
         {
@@ -249,7 +249,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 
     public int CalculateCountingIndex(double ACountingAngle, double AHeight, TCircleLocation ACirclePosition)
     {
-      if (TeethCountingGaps == TCountingType.teeth ^ ACirclePosition == TCircleLocation.ttoAddendum) // xor
+      if (TeethCountingGaps == TCountingType.Teeth ^ ACirclePosition == TCircleLocation.Tip) // xor
         ACountingAngle -= AngularDirection * Pitch / 2.0;
 
       return CalculateCountingIndex(ACountingAngle, AHeight);
@@ -308,7 +308,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
     {
       switch (ADestinationDirection)
       {
-        case TDeviationDirection.Face:
+        case TDeviationDirection.Axial:
           // b_1 = b_0 * Cos(beta) = b_0 * E / (2*r*Pi) 
           return Lead / (ARadius * 2.0 * Math.PI);
         case TDeviationDirection.Normal:
@@ -337,7 +337,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
     {
       switch (ASourceDirection)
       {
-        case TDeviationDirection.Face:
+        case TDeviationDirection.Axial:
           // b_0 = b_1 / Cos(beta) = b_1 * (2*r*Pi) / E
           return ARadius * 2.0 * Math.PI / Lead;
         case TDeviationDirection.Normal:

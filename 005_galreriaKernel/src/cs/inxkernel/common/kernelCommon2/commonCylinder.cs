@@ -14,7 +14,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       string AName = "cylinder")
       : base(AWorkpiece, AObjectManager, AName)
     {
-      this.Option_FitMode = TCylinderFit.DIST_TO_AXIS;
+      this.Option_FitMode = TCylinderFit.DistanceToAxis;
       this.Option_Radius = double.NaN;
     }
 
@@ -50,7 +50,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       // XML: <options>
       IXMLDOMNode options = this.EvaluationNode.GetNode("options");
 
-      this.Option_FitMode = options.GetOption("fitmode", "distance_to_axis").TryConvertToCylinderFit(TCylinderFit.DIST_TO_AXIS, str_fitMode =>
+      this.Option_FitMode = options.GetOption("fitmode", "distance_to_axis").TryConvertToCylinderFit(TCylinderFit.DistanceToAxis, str_fitMode =>
       {
         result = WorkpieceResult.InvalidEvaluationInformation;
         ((TCommonRootStructure)this.Workpiece).Logger?.Error($"invalid fitmode for cylinder id: '{this.ID}' : '{str_fitMode}' {{DAAFAD88-B852-4759-8B3E-BC2A104E27A2}}");
@@ -70,7 +70,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       TMathLayerResult MathLayerResult = null;
       switch (this.Option_FitMode)
       {
-        case TCylinderFit.DIST_TO_AXIS:
+        case TCylinderFit.DistanceToAxis:
 
           if (double.IsNaN(this.Option_Radius))
           {
@@ -92,13 +92,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
           }
           break;
 
-        case TCylinderFit.CIRCUMSCRIBED:
+        case TCylinderFit.Circumscribed:
           MathLayerResult = KernelMath2.CalculateInscribedCircumscribedCylinder(_Points, Embodiment.AsDouble(), KernelMath2.CylinderMode.Circumscribed, ref bVertical, out dRadius, out center, out TMatrix3x3 transMatrix1);
           break;
-        case TCylinderFit.INSCRIBED:
+        case TCylinderFit.Inscribed:
           MathLayerResult = KernelMath2.CalculateInscribedCircumscribedCylinder(_Points, Embodiment.AsDouble(), KernelMath2.CylinderMode.Inscribed, ref bVertical, out dRadius, out center, out TMatrix3x3 transMatrix2);
           break;
-        case TCylinderFit.BEST_FIT:
+        case TCylinderFit.ConditionGauss:
           MathLayerResult = KernelMath2.CalculateBestFitCylinder(_Points, Embodiment.AsDouble(), ref bVertical, out dRadius, out center, out TMatrix3x3 transMatrix3);
           break;
 
@@ -160,7 +160,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
             transMatrix = TMatrix3x3.NaN;
           }
 
-          this.AxisTransformationInfo = new TTransformationInfo(centerPoint, transMatrix, this.Workpiece.IDManager.GenerateID(GenerateNumberID.TMP_ID));
+          this.AxisTransformationInfo = new TTransformationInfo(centerPoint, transMatrix, this.Workpiece.IDManager.GenerateID(GenerateNumberID.TransformationID));
 
           // save Transformation
           this.AxisTransformationInfo.Write(this.ResultsNode);

@@ -60,7 +60,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 		{
 			if (_points.GetLength(1) > dim)
 			{
-				return new TErrorInfo("Dimension of Point vector greater than Spline dimension", "{A16754DC-47AC-4698-A478-DC7272E76B2C}", WorkpieceResult.eWpAbdruck);
+				return new TErrorInfo("Dimension of Point vector greater than Spline dimension", "{A16754DC-47AC-4698-A478-DC7272E76B2C}", WorkpieceResult.EvaluationError);
 			}
 			int num = _points.GetLength(0);
 			SetLength(num);
@@ -78,7 +78,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 		{
 			if (dim != 1)
 			{
-				return new TErrorInfo("Dimension of Point vector greater than Spline dimension", "{A16754DC-47AC-4698-A478-DC7272E76B2C}", WorkpieceResult.eWpAbdruck);
+				return new TErrorInfo("Dimension of Point vector greater than Spline dimension", "{A16754DC-47AC-4698-A478-DC7272E76B2C}", WorkpieceResult.EvaluationError);
 			}
 			int num = _points.Count();
 			SetLength(num);
@@ -86,7 +86,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 			for (int i = 0; i < num; i++)
 			{
 				F[0][i] = _points[i];
-				if (_status[i].TestOneFlag(StatusMask.B31))
+				if (_status[i].TestOneFlag(StatusMask.Gap))
 				{
 					num2++;
 				}
@@ -143,7 +143,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 		{
 			if (3 != dim)
 			{
-				return new TErrorInfo("3D point dim greater than Spline dimension", "{A16754DC-47AC-4698-A478-DC7272E76B2C}", WorkpieceResult.eWpAbdruck);
+				return new TErrorInfo("3D point dim greater than Spline dimension", "{A16754DC-47AC-4698-A478-DC7272E76B2C}", WorkpieceResult.EvaluationError);
 			}
 			int num = _points.Length;
 			SetLength(num);
@@ -161,7 +161,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 		{
 			if (edge_index < 0 || edge_index > N - 1)
 			{
-				return new TErrorInfo("No Edge on this point index possible", "{2A72B378-2DD9-4060-9F70-A77A1B3840DC}", WorkpieceResult.eWpWinkels);
+				return new TErrorInfo("No Edge on this point index possible", "{2A72B378-2DD9-4060-9F70-A77A1B3840DC}", WorkpieceResult.EvaluationError);
 			}
 			if (segment[0] == 0)
 			{
@@ -208,7 +208,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 			if (_wtl < 1E-07)
 			{
 				num = 1E+20;
-				result = new TErrorInfo("Wave length threshold very small", "{C26A4882-2F5A-4E9F-9651-3FD4931149B4}", WorkpieceResult.eWpWinkels);
+				result = new TErrorInfo("Wave length threshold very small", "{C26A4882-2F5A-4E9F-9651-3FD4931149B4}", WorkpieceResult.EvaluationError);
 			}
 			Weight[0] = num * (T[1] - T[0]) * AEndsReduction;
 			for (int i = 1; i < N; i++)
@@ -231,7 +231,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 		{
 			if (_start < 0 || _end >= N)
 			{
-				return new TErrorInfo("Falsche Indexvorgabe", "{55F3F0CB-8414-4655-B1B3-2A6BBCC89882}", WorkpieceResult.eWpIndex);
+				return new TErrorInfo("Falsche Indexvorgabe", "{55F3F0CB-8414-4655-B1B3-2A6BBCC89882}", WorkpieceResult.EvaluationError);
 			}
 			for (int i = _start; i <= _end; i++)
 			{
@@ -252,11 +252,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 				double num = ((!flag) ? (T[i] - T[i - 1]) : PointDistance(i - 1, i));
 				if (num < 1E-07)
 				{
-					return new TErrorInfo("Spline on following equal parametrised points", "{5C9118EA-3F67-4A89-AAA9-1B91DE7BC969}", WorkpieceResult.eWpWinkels);
+					return new TErrorInfo("Spline on following equal parametrised points", "{5C9118EA-3F67-4A89-AAA9-1B91DE7BC969}", WorkpieceResult.EvaluationError);
 				}
 				if (dim > 1 && i < N && PointDistance(i - 1, i + 1) < 1E-07)
 				{
-					return new TErrorInfo("Spline on predecessing and successing equal points", "{5C9118EA-3F67-4A89-AAA9-1B91DE7BC969}", WorkpieceResult.eWpWinkels);
+					return new TErrorInfo("Spline on predecessing and successing equal points", "{5C9118EA-3F67-4A89-AAA9-1B91DE7BC969}", WorkpieceResult.EvaluationError);
 				}
 				if (flag)
 				{
@@ -577,7 +577,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 			h3[N] = 6.0 / Weight[N];
 			if (double.IsNaN(h3[N]) || double.IsInfinity(h3[N]))
 			{
-				return new TErrorInfo("No weights defined", "{A37D6AAE-DDC8-49E2-B75F-1471EAC961EE}", WorkpieceResult.eWpAbdruck);
+				return new TErrorInfo("No weights defined", "{A37D6AAE-DDC8-49E2-B75F-1471EAC961EE}", WorkpieceResult.EvaluationError);
 			}
 			for (int j = 0; j <= N - 2; j++)
 			{
@@ -665,7 +665,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 			h2[N] = h2[0];
 			if (double.IsNaN(h2[N]) || double.IsInfinity(h2[N]))
 			{
-				return new TErrorInfo("No weights defined", "{9BCA9463-47C7-43C6-A2DE-37306C69B3A7}", WorkpieceResult.eWpAbdruck);
+				return new TErrorInfo("No weights defined", "{9BCA9463-47C7-43C6-A2DE-37306C69B3A7}", WorkpieceResult.EvaluationError);
 			}
 			for (int j = 0; j <= N - 1; j++)
 			{

@@ -41,7 +41,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             double angle = sumAngle / divisor;
             double Z = sumZ / divisor;
             double tasterRadius = sumTasterRadius / divisor;
-            return new TPointResult(new TMeasuringPoint(new TVector3D(Math.Cos(angle) * radius, Math.Sin(angle) * radius, Z) + AFitCenter, tasterRadius, StatusMask.d2NONE));
+            return new TPointResult(new TMeasuringPoint(new TVector3D(Math.Cos(angle) * radius, Math.Sin(angle) * radius, Z) + AFitCenter, tasterRadius, StatusMask.None));
         }
 
         private static void Calculate_DiameterWithOppositeExtrema(
@@ -110,19 +110,19 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             IXMLDOMElement rangeNode = DOMDatastore.CreateResultFeatureNode(ATaskNode, ((TCommonRootObject)ACommonCircle).ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "RD"));
             IXMLDOMElement eccentricityNode = DOMDatastore.CreateResultFeatureNode(ATaskNode, ((TCommonRootObject)ACommonCircle).ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "fxD"));
             IXMLDOMElement concentricityNode = DOMDatastore.CreateResultFeatureNode(ATaskNode, ((TCommonRootObject)ACommonCircle).ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "fcD"));
-            if (AFitMode == TCircleFit.cfFitBestFitCenter)
+            if (AFitMode == TCircleFit.ASME)
                 fitValuesNode = ((IXMLDOMNode)valuesNode).GetParentNode().AddElement("values", (XMLDOMNamespace)null);
             if (valuesNode == null && meanNode == null && xNode == null && runoutNode == null && rangeNode == null && eccentricityNode == null && concentricityNode == null)
-                return WorkpieceResult.NoResult;
+                return WorkpieceResult.NoError;
             double nominal = ((IXMLDOMNode)DOMDatastore.GetFeatureNode(ATaskNode, "D")).GetValue("nominal/@value", double.NaN);
             if (CommonMath.IsInfinityOrNaN(nominal))
             {
                 switch (ACircleDirection)
                 {
-                    case TCircleLocation.cfInternalDiameter:
+                    case TCircleLocation.Tip:
                         nominal = 2.0 * ATipRadius;
                         break;
-                    case TCircleLocation.cfExternDiameter:
+                    case TCircleLocation.Root:
                         nominal = 2.0 * ARootRadius;
                         break;
                 }
@@ -147,7 +147,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             TMatrix3x3 rotationMatrix;
             switch (AFitMode)
             {
-                case TCircleFit.cfCaliper:
+                case TCircleFit.DistanceToAxis:
                     GalreriaCircle.Calculate_DiameterWithAxis(ACirclePoints, AIntExt, TVector3D.Zero, out diameters);
                     CommonMath.MinMaxIndices(diameters, out minIndices, out maxIndices);
                     result = KernelMath2.CalculateBestFitCylinder(ACirclePoints, AIntExt.AsDouble(), ref silent, out fitRadius, out axisPoint, out rotationMatrix);
@@ -156,7 +156,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                     else
                         center = axisPoint;
                     break;
-                case TCircleFit.cfFitInscribedCircumscribedCylinderCenter:
+                case TCircleFit.CircumscribedCircle:
                     result = KernelMath2.CalculateInscribedCircumscribedCylinder(ACirclePoints, AIntExt.AsDouble(), KernelMath2.CylinderMode.Circumscribed, ref silent, out fitRadius, out center, out rotationMatrix);
                     if (result.IsError())
                         return DOMDatastore.SetErrorInfo(new IXMLDOMNode[7]
@@ -168,12 +168,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                             (IXMLDOMNode) rangeNode,
                             (IXMLDOMNode) eccentricityNode,
                             (IXMLDOMNode) concentricityNode
-                        }, (TCommonRootObject)ACommonCircle, result.Message, result.GUID, ATaskNode, WorkpieceResult.ToleranceFailed);
+                        }, (TCommonRootObject)ACommonCircle, result.Message, result.GUID, ATaskNode, WorkpieceResult.EvaluationError);
                     center[2] = 0.0;
                     GalreriaCircle.Calculate_DiameterWithAxis(ACirclePoints, AIntExt, center, out diameters);
                     CommonMath.MinMaxIndices(diameters, out minIndices, out maxIndices);
                     break;
-                case TCircleFit.cfFitInscribedCylinderCenter:
+                case TCircleFit.InscribedCircle:
                     result = KernelMath2.CalculateInscribedCircumscribedCylinder(ACirclePoints, AIntExt.AsDouble(), KernelMath2.CylinderMode.Inscribed, ref silent, out fitRadius, out center, out rotationMatrix);
                     if (result.IsError())
                         return DOMDatastore.SetErrorInfo(new IXMLDOMNode[7]
@@ -185,12 +185,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                             (IXMLDOMNode) rangeNode,
                             (IXMLDOMNode) eccentricityNode,
                             (IXMLDOMNode) concentricityNode
-                        }, (TCommonRootObject)ACommonCircle, result.Message, result.GUID, ATaskNode, WorkpieceResult.ToleranceFailed);
+                        }, (TCommonRootObject)ACommonCircle, result.Message, result.GUID, ATaskNode, WorkpieceResult.EvaluationError);
                     center[2] = 0.0;
                     GalreriaCircle.Calculate_DiameterWithAxis(ACirclePoints, AIntExt, center, out diameters);
                     CommonMath.MinMaxIndices(diameters, out minIndices, out maxIndices);
                     break;
-                case TCircleFit.cfFitIndexableCenter:
+                case TCircleFit.ConditionGauss:
                     result = KernelMath2.CalculateBestFitCylinder(ACirclePoints, AIntExt.AsDouble(), ref silent, out fitRadius, out center, out rotationMatrix);
                     if (result.IsError())
                         return DOMDatastore.SetErrorInfo(new IXMLDOMNode[7]
@@ -202,12 +202,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                             (IXMLDOMNode) rangeNode,
                             (IXMLDOMNode) eccentricityNode,
                             (IXMLDOMNode) concentricityNode
-                        }, (TCommonRootObject)ACommonCircle, result.Message, result.GUID, ATaskNode, WorkpieceResult.ToleranceFailed);
+                        }, (TCommonRootObject)ACommonCircle, result.Message, result.GUID, ATaskNode, WorkpieceResult.EvaluationError);
                     center[2] = 0.0;
                     GalreriaCircle.Calculate_DiameterWithAxis(ACirclePoints, AIntExt, center, out diameters);
                     CommonMath.MinMaxIndices(diameters, out minIndices, out maxIndices);
                     break;
-                case TCircleFit.cfFitCylinder:
+                case TCircleFit.ISO:
                     result = KernelMath2.CalculateBestFitCylinder(ACirclePoints, AIntExt.AsDouble(), ref silent, out fitRadius, out center, out rotationMatrix);
                     if (result.IsError())
                         return DOMDatastore.SetErrorInfo(new IXMLDOMNode[6]
@@ -218,12 +218,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                             (IXMLDOMNode) rangeNode,
                             (IXMLDOMNode) eccentricityNode,
                             (IXMLDOMNode) concentricityNode
-                        }, (TCommonRootObject)ACommonCircle, result.Message, result.GUID, ATaskNode, WorkpieceResult.ToleranceFailed);
+                        }, (TCommonRootObject)ACommonCircle, result.Message, result.GUID, ATaskNode, WorkpieceResult.EvaluationError);
                     center[2] = 0.0;
                     GalreriaCircle.Calculate_DiameterWithOppositeExtrema(ACirclePoints, AIntExt, center, out diameters);
                     CommonMath.MinMaxIndices(diameters, out minIndices, out maxIndices);
                     break;
-                case TCircleFit.cfFitBestFitCenter:
+                case TCircleFit.ASME:
                     result = KernelMath2.CalculateInscribedCircumscribedCylinder(ACirclePoints, AIntExt.AsDouble(), AIntExt == TInternalExternal.Internal ? KernelMath2.CylinderMode.Inscribed : KernelMath2.CylinderMode.Circumscribed, ref silent, out fitRadius, out center, out rotationMatrix);
                     if (result.IsError())
                         return DOMDatastore.SetErrorInfo(new IXMLDOMNode[6]
@@ -234,7 +234,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                             (IXMLDOMNode) rangeNode,
                             (IXMLDOMNode) eccentricityNode,
                             (IXMLDOMNode) concentricityNode
-                        }, (TCommonRootObject)ACommonCircle, result.Message, result.GUID, ATaskNode, WorkpieceResult.ToleranceFailed);
+                        }, (TCommonRootObject)ACommonCircle, result.Message, result.GUID, ATaskNode, WorkpieceResult.EvaluationError);
                     center[2] = 0.0;
                     GalreriaCircle.Calculate_DiameterWithAxis(ACirclePoints, AIntExt, center, out fitDiameters);
                     CommonMath.MinMaxIndices(fitDiameters, out fitMinIndices, out fitMaxIndices);
@@ -250,7 +250,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                             (IXMLDOMNode) rangeNode,
                             (IXMLDOMNode) eccentricityNode,
                             (IXMLDOMNode) concentricityNode
-                        }, (TCommonRootObject)ACommonCircle, result.Message, result.GUID, ATaskNode, WorkpieceResult.ToleranceFailed);
+                        }, (TCommonRootObject)ACommonCircle, result.Message, result.GUID, ATaskNode, WorkpieceResult.EvaluationError);
                     bestFitCenter.Z = 0.0;
                     GalreriaCircle.Calculate_DiameterWithOppositeExtrema(ACirclePoints, AIntExt, bestFitCenter, out diameters);
                     CommonMath.MinMaxIndices(diameters, out minIndices, out maxIndices);
@@ -264,7 +264,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             minDiameter = minIndices.Count<int>() > 0 ? diameters[minIndices.First<int>()] : double.NaN;
             maxDiameter = maxIndices.Count<int>() > 0 ? diameters[maxIndices.First<int>()] : double.NaN;
             ((IXMLDOMNode)valuesNode).GetParentNode().SetAttributeValue("reference_value", nominal, false);
-            if (AFitMode != TCircleFit.cfFitBestFitCenter)
+            if (AFitMode != TCircleFit.ASME)
             {
                 double mean = CommonMath.MeanIgnoreNaN((IEnumerable<double>)diameters);
                 DOMDatastore.DoStoreVectorND(valuesNode, (IEnumerable<double>)diameters, mean, minIndices, maxIndices).SetAttributeValue("reference_value", nominal, false);
@@ -272,7 +272,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             }
             switch (AFitMode)
             {
-                case TCircleFit.cfFitBestFitCenter:
+                case TCircleFit.ASME:
                     IXMLDOMElement fitElement = DOMDatastore.DoStoreVectorND(fitValuesNode, (IEnumerable<double>)fitDiameters, double.NaN, AIntExt == TInternalExternal.Internal ? fitMinIndices : (IEnumerable<int>)null, AIntExt == TInternalExternal.External ? fitMaxIndices : (IEnumerable<int>)null);
                     fitElement.SetAttributeValue("type", AIntExt == TInternalExternal.External ? "circumscribe" : "inscribe", (XMLDOMNamespace)null);
                     fitElement.SetAttributeValue("reference_value", nominal, false);
@@ -284,19 +284,19 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                     if (AIntExt == TInternalExternal.Internal)
                         maxDiameter = ((IEnumerable<double>)fitDiameters).Min();
                     if (meanNode != null)
-                        DOMDatastore.SetErrorInfo((IXMLDOMNode)meanNode, (TCommonRootObject)ACommonCircle, "feature 'D_mean' is not available for 'ASME_Y14.5M'", "{17C77EC4-23C6-43C5-BE6F-3B28B96E1BDC}", ATaskNode, WorkpieceResult.ToleranceFailed);
+                        DOMDatastore.SetErrorInfo((IXMLDOMNode)meanNode, (TCommonRootObject)ACommonCircle, "feature 'D_mean' is not available for 'ASME_Y14.5M'", "{17C77EC4-23C6-43C5-BE6F-3B28B96E1BDC}", ATaskNode, WorkpieceResult.EvaluationError);
                     if (xNode != null)
-                        DOMDatastore.SetErrorInfo((IXMLDOMNode)xNode, (TCommonRootObject)ACommonCircle, "feature 'D_x' is not available for 'ASME_Y14.5M'", "{E336D397-C9E3-4DDA-9BB3-A16C88C83321}", ATaskNode, WorkpieceResult.ToleranceFailed);
+                        DOMDatastore.SetErrorInfo((IXMLDOMNode)xNode, (TCommonRootObject)ACommonCircle, "feature 'D_x' is not available for 'ASME_Y14.5M'", "{E336D397-C9E3-4DDA-9BB3-A16C88C83321}", ATaskNode, WorkpieceResult.EvaluationError);
                     break;
-                case TCircleFit.cfFitInscribedCircumscribedCylinderCenter:
-                case TCircleFit.cfFitInscribedCylinderCenter:
-                case TCircleFit.cfFitIndexableCenter:
+                case TCircleFit.CircumscribedCircle:
+                case TCircleFit.InscribedCircle:
+                case TCircleFit.ConditionGauss:
                     xNode.SetAttributeValue("value", fitRadius * 2.0, false);
                     break;
-                case TCircleFit.cfCaliper:
+                case TCircleFit.DistanceToAxis:
                 default:
                     if (xNode != null)
-                        DOMDatastore.SetErrorInfo((IXMLDOMNode)xNode, (TCommonRootObject)ACommonCircle, "feature 'D_x' is not available for '" + AFitMode.ConvertToString() + "'", "{FDC10538-C766-4282-823E-26AC5606F5FC}", ATaskNode, WorkpieceResult.ToleranceFailed);
+                        DOMDatastore.SetErrorInfo((IXMLDOMNode)xNode, (TCommonRootObject)ACommonCircle, "feature 'D_x' is not available for '" + AFitMode.ConvertToString() + "'", "{FDC10538-C766-4282-823E-26AC5606F5FC}", ATaskNode, WorkpieceResult.EvaluationError);
                     break;
             }
             rangeNode.SetAttributeValue("value", maxDiameter - minDiameter, false);
@@ -313,7 +313,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 if (!double.IsNaN(smallest) && !double.IsNaN(largest))
                     runoutNode.SetAttributeValue("value", (largest - smallest) / 2.0, false);
             }
-            return WorkpieceResult.NoResult;
+            return WorkpieceResult.NoError;
         }
     }
 }

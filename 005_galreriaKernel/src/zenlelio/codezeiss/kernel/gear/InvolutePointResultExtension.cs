@@ -56,7 +56,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 				case FilterMode.fmFilterProjectedLead:                // Projizierte Flankenlinie mit verzerrung
 					{
 						double LSumRB = 0;
-						var LSelect = AResults.Where(item => !item.Status.TestOneFlag(StatusMask.RADIUS_LIMITED));
+						var LSelect = AResults.Where(item => !item.Status.TestOneFlag(StatusMask.Outside));
 						foreach (IInvolutePointResult item in LSelect)
 						{
 							LSumRB += CommonMath.Hypot(item.NominalXYZ[0], item.NominalXYZ[1]);
@@ -91,7 +91,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 			{
 				if (Math.Abs(AResults[i - 1].CurveLengthPos - AResults[i].CurveLengthPos) < LEpsilon)
 				{
-					AResults[i].SetFlags(StatusMask.BOGEN_ARRAY_IDENTICAL);
+					AResults[i].SetFlags(StatusMask.Outlier);
 					LReturn = true;
 				}
 			}
@@ -107,11 +107,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 			}
 			switch (ACharakteristic)
 			{
-				case PointAcquisitionCharakteristic.PointRegularArrangement:
+				case PointAcquisitionCharakteristic.Scanning:
 					AResults.SortAscending(AFunctionPointAccess);
 					break;
 
-				case PointAcquisitionCharakteristic.PointAcquisitionCharakteristicRandom:
+				case PointAcquisitionCharakteristic.Manuell:
 					AResults.Mergesort_Ascending(AFunctionPointAccess);
 					break;
 				default:

@@ -25,7 +25,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
             Points = new TPointsPooling<PointResultType>(_Sections);
             PhiBase = Double.NaN;
 
-            PointTransformationStatus = PointTransformationSteps.pts_None;
+            PointTransformationStatus = PointTransformationSteps.None;
             FixedWorkingPoints = false;
         }
 

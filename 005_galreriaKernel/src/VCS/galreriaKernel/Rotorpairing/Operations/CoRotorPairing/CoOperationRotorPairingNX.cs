@@ -82,11 +82,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
             //{6cceda07-b298-4d06-8cd7-7af99057b4c5}
             IXMLDOMNode rootNode = DataStore.GetNode("operation_interface_format/evaluation");
             {
-                var idRes = IDManager.CheckAndSetIDs(rootNode.GetNodes("*"), "rid", GenerateNumberID.Rid);
+                var idRes = IDManager.CheckAndSetIDs(rootNode.GetNodes("*"), "rid", GenerateNumberID.ResID);
                 if (idRes != null) return DOMDatastore.SetErrorInfo(this.ResultsNode.GetParentNode(), Logger, idRes.Message, idRes.GUID);
             }
             {
-                var idRes2 = IDManager.CheckAndSetIDs(rootNode.GetNodes("*/tasks/task"), "tid", GenerateNumberID.Tid);
+                var idRes2 = IDManager.CheckAndSetIDs(rootNode.GetNodes("*/tasks/task"), "tid", GenerateNumberID.TaskID);
                 if (idRes2 != null) return DOMDatastore.SetErrorInfo(this.ResultsNode.GetParentNode(), Logger, idRes2.Message, "{E6CC31FA-695E-4798-A65C-3BD717BD6F57}");
             }
 

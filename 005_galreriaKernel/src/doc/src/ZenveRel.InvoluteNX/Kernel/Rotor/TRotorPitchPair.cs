@@ -173,7 +173,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             for (int I = 0; I < NumTeeth; I++)
             {
                 int NPitch2 = I;
-                if (Nominals.TeethCountingGaps != TCountingType.Tooth)
+                if (Nominals.TeethCountingGaps != TCountingType.Teeth)
                 {
                     if ((int)Nominals.TeethCountingDirection == -1)
                     {
@@ -200,7 +200,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                             WorkpieceResult.EvaluationError);
                     }
 
-                    if (Nominals.TeethCountingGaps == TCountingType.Tooth ||
+                    if (Nominals.TeethCountingGaps == TCountingType.Teeth ||
                         !((int)Nominals.TeethCountingDirection == -1 ^ Nominals.InternalExternal == TInternalExternal.External))
                     {
                         NPitch2 = I;

@@ -281,7 +281,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                     {
                         TRotorPointResult lNominalPoint = RotorMath.TransverseSurfacepoint(Nominals, Nominals, Nominals.Shape[lPoints[i].splineNo].SplineParameter, Z00, lPoints[i].toothIndex, Fit_params);
                         TMeasuringPoint lTmpPnt = new TMeasuringPoint(lNominalPoint.NominalXYZ + (Nominals.InternalExternal.AsDouble()) * lNominalPoint.NominalUVW * lPoints[i].nomDeviation,
-                                                                        0.0, StatusMask.NONE);
+                                                                        0.0, StatusMask.None);
                         lMeanPoints[i] = new TRotorPointResult(lTmpPnt);
                         lMeanPoints[i].OriginalXYZ = lMeanPoints[i].XYZ;
                         lMeanPoints[i].CurveLengthPos = lPoints[i].curveParameter;
@@ -346,7 +346,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
             if (Fit_params.FitCenter.Norm > 0)
             {
-                TTransformationInfo lTInfo = new TTransformationInfo(Fit_params.FitCenter, TMatrix3x3.Identity, Workpiece.IDManager.GenerateID(GenerateNumberID.WORKPIECEUID));
+                TTransformationInfo lTInfo = new TTransformationInfo(Fit_params.FitCenter, TMatrix3x3.Identity, Workpiece.IDManager.GenerateID(GenerateNumberID.TransformationID));
                 lTInfo.Write(ResultsNode);
             }
 
@@ -528,7 +528,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             var lPointSet = new TMeasuringPointSet();
             double lAngularDirectionMidPitch = Nominals.AngularDirection * Nominals.Pitch * 0.5;
 
-            if (ACirclePosition == TCircleLocation.Disk ^ Nominals.TeethCountingGaps == TCountingType.Gap) lAngularDirectionMidPitch = 0;
+            if (ACirclePosition == TCircleLocation.Disk ^ Nominals.TeethCountingGaps == TCountingType.Gaps) lAngularDirectionMidPitch = 0;
 
             // threshold distance between nomimal cylinder and z range of the section
             var lRadiusThreshold = new TInterval(Nominals.TipRadius, Nominals.RootRadius).Length / 2;
@@ -619,7 +619,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             double lAngularDirectionMidPitch = Nominals.AngularDirection * Nominals.Pitch * 0.5;
             if (Nominals.TeethCountingIndexMode == TCountingIndexMode.EveryNToothIndex) lAngularDirectionMidPitch *= -1.0;
             // Ignore AngularDirection with gap
-            if (ACirclePosition == TCircleLocation.Disk ^ Nominals.TeethCountingGaps == TCountingType.Gap) lAngularDirectionMidPitch = 0;
+            if (ACirclePosition == TCircleLocation.Disk ^ Nominals.TeethCountingGaps == TCountingType.Gaps) lAngularDirectionMidPitch = 0;
             #endregion
 
             if (AOutlinePointIndex < 0 || AOutlinePointIndex >= Nominals.Shape.Count)

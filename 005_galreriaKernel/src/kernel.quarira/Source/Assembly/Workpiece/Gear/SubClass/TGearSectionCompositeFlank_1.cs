@@ -202,7 +202,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			}
 			if (interval2.Length < 0.2 * Nominals.FaceWidth)
 			{
-				FlankEvalMode = ((FlankEvalMode == EvalMode.FitLead) ? EvalMode.FitBase : EvalMode.FitFlank);
+				FlankEvalMode = ((FlankEvalMode == EvalMode.FitLead) ? EvalMode.Deviations : EvalMode.FitFlank);
 			}
 			IXMLDOMNode optionsNode = base.EvaluationNode.GetNode("options");
 			IXMLDOMNode optionNode = DOMDatastore.GetOptionNode(optionsNode, "sort_and_filter");
@@ -302,11 +302,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			int counting_no = base.ResultsNode.GetAttributeValue(CountingPointStr, -1);
 			if (counting_no != -1)
 			{
-				counting_no = Nominals.DoShiftIndex(counting_no - 1, Nominals.TeethCountingGaps == TCountingType.counting_base_pitch) + 1;
+				counting_no = Nominals.DoShiftIndex(counting_no - 1, Nominals.TeethCountingGaps == TCountingType.Gaps) + 1;
 			}
 			double counting_angle = Nominals.DoCalculateTeethCountingAngle(FlankDirection, Phib, counting_no);
 			CountingNo = Nominals.CalculateCountingIndex(counting_angle);
-			CountingNo = Nominals.DoShiftIndex(CountingNo, Nominals.TeethCountingGaps == TCountingType.counting_base_pitch, store_tooth_index: false) + 1;
+			CountingNo = Nominals.DoShiftIndex(CountingNo, Nominals.TeethCountingGaps == TCountingType.Gaps, store_tooth_index: false) + 1;
 			base.ResultsNode.SetValue(CountingPointStr, CountingNo);
 			return WorkpieceResult.NoError;
 		}
@@ -384,7 +384,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 					foreach (TFlankPointDeviation flankPointDeviation in waviness_line.FlankPointDeviations)
 					{
 						TVector2D position;
-						if (!flankPointDeviation.Position[0].ConvertProfileScaleToDiameter(2.0 * FlankNominals.Rb, TProfileBase.rho).IsInInterval(Regression.D) || !flankPointDeviation.Position[1].IsInInterval(Regression.Z))
+						if (!flankPointDeviation.Position[0].ConvertProfileScaleToDiameter(2.0 * FlankNominals.Rb, TProfileBase.WorkingLength).IsInInterval(Regression.D) || !flankPointDeviation.Position[1].IsInInterval(Regression.Z))
 						{
 							flankPointDeviation.Status |= (StatusMask)2;
 							flankPointDeviation.Weight = 0.0;
@@ -629,7 +629,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			}
 			TWavinessOptions twavinessOptions = WavinessMath.ReadWavinessOptions(ATaskNode, FlankNominals.Rb, Nominals.Zz.RoundUp());
 			THelixDirection thelixDirection = DOMDatastore.GetOption(DOMDatastore.GetFeatureNode(ATaskNode, "betaw"), "direction", "").TryConvertToHelixDirection(Nominals.HelixDirection, null);
-			if (thelixDirection == THelixDirection.undefined)
+			if (thelixDirection == THelixDirection.Straight)
 			{
 				thelixDirection = THelixDirection.Right;
 			}
@@ -704,7 +704,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 				foreach (TFlankDeviationInfo item in WavinessLines)
 				{
 					bool isProfile = item.SectionType == "profile";
-					if (CommonMath.RegressionFunc2D(item.FlankPointDeviations.Where((TFlankPointDeviation pt) => isProfile ? pt.Position[0].ConvertProfileScaleToDiameter(2.0 * FlankNominals.Rb, TProfileBase.rho).IsInInterval(Regression.D) : pt.Position[1].IsInInterval(Regression.Z)).Select((TFlankPointDeviation pt) => new TVector2D(isProfile ? pt.Position[0] : pt.Position[1], pt.Deviation)).ToArray(), out TVector3D CoeffsParam, true, true, false))
+					if (CommonMath.RegressionFunc2D(item.FlankPointDeviations.Where((TFlankPointDeviation pt) => isProfile ? pt.Position[0].ConvertProfileScaleToDiameter(2.0 * FlankNominals.Rb, TProfileBase.WorkingLength).IsInInterval(Regression.D) : pt.Position[1].IsInInterval(Regression.Z)).Select((TFlankPointDeviation pt) => new TVector2D(isProfile ? pt.Position[0] : pt.Position[1], pt.Deviation)).ToArray(), out TVector3D CoeffsParam, true, true, false))
 					{
 						foreach (TFlankPointDeviation flankPointDeviation3 in item.FlankPointDeviations)
 						{
@@ -1154,10 +1154,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 		{
 			Position = default(TVector2D);
 			Deviation = (RemainingDeviation = (OriginalDeviation = double.NaN));
-			AStatus = StatusMask.OK;
+			AStatus = StatusMask.None;
 			if (ALineIndex < 0 || ALineIndex >= Lines())
 			{
-				return CommonResult.ERROR;
+				return CommonResult.GeneralError;
 			}
 			if (AIndex >= 0 && AIndex < WavinessLines[ALineIndex].FlankPointDeviations.Count())
 			{
@@ -1166,9 +1166,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 				RemainingDeviation = WavinessLines[ALineIndex].FlankPointDeviations[AIndex].RemainingDeviation;
 				OriginalDeviation = WavinessLines[ALineIndex].FlankPointDeviations[AIndex].OriginalDeviation;
 				AStatus = WavinessLines[ALineIndex].FlankPointDeviations[AIndex].Status;
-				return CommonResult.OK;
+				return CommonResult.NoError;
 			}
-			return CommonResult.ERROR;
+			return CommonResult.GeneralError;
 		}
 	}
 }

@@ -6,7 +6,7 @@ using Zenlelio.DortaRa.InvoluteNX.Common;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel {
-    /// DO NOT USE Status = StatusMask.Ok
+    /// DO NOT USE Status = StatusMask.None
     /// Use Status = (StatusMask)1 instead
     /// if you want to reset the status
 	public class TBevelPointResult : TPointResult {
