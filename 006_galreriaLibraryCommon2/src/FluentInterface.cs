@@ -68,27 +68,91 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
       return ASource.Skip(AStart).Take(AEnd - AStart);
     }
 
-    public static IEnumerable<T> GenerateElements<T>(int ACount, Func<int, T> AGenerator)
+    public static IEnumerable<T> GenerateElements<T>(this int ACount, Func<int, T> AGenerator)
     {
       for (int i = 0; i < ACount; i++)
         yield return AGenerator(i);
     }
 
     /// <summary>
-    /// Sorts the list in place by the key; equal keys keep their order.
+    /// Sorts the list (or array) in place by the key; equal keys keep their order.
     /// </summary>
-    public static void SortAscending<T, TKey>(this List<T> AList, Func<T, TKey> AKey, bool AStable = true)
+    public static void SortAscending<T, TKey>(this IList<T> AList, Func<T, TKey> AKey, bool AStable = true)
     {
-      var sorted = AList.OrderBy(AKey).ToList();
-      AList.Clear();
-      AList.AddRange(sorted);
+      SortSelective(AList, AKey, AStable, false);
     }
 
-    public static void SortDescending<T, TKey>(this List<T> AList, Func<T, TKey> AKey, bool AStable = true)
+    public static void SortDescending<T, TKey>(this IList<T> AList, Func<T, TKey> AKey, bool AStable = true)
     {
-      var sorted = AList.OrderByDescending(AKey).ToList();
-      AList.Clear();
-      AList.AddRange(sorted);
+      SortSelective(AList, AKey, AStable, true);
+    }
+
+    /// <summary>
+    /// Sorts the list (or array) in place by the key, ascending or descending; the sort is stable.
+    /// </summary>
+    public static void SortSelective<T, TKey>(this IList<T> AList, Func<T, TKey> AKey, bool AStable, bool ADescending)
+    {
+      var sorted = (ADescending ? AList.OrderByDescending(AKey) : AList.OrderBy(AKey)).ToList();
+      for (int i = 0; i < sorted.Count; i++)
+        AList[i] = sorted[i];
+    }
+
+    /// <summary>
+    /// Stable merge sort of the list (or array) in place, for points acquired in no particular order.
+    /// </summary>
+    public static void Mergesort_Ascending<T>(this IList<T> AList, Func<T, double> AKey)
+    {
+      var keys = AList.Select(AKey).ToArray();
+      var items = AList.ToArray();
+      var order = Enumerable.Range(0, items.Length).ToArray();
+      var buffer = new int[items.Length];
+      for (int width = 1; width < items.Length; width *= 2)
+      {
+        for (int start = 0; start < items.Length; start += 2 * width)
+        {
+          int middle = Math.Min(start + width, items.Length), end = Math.Min(start + 2 * width, items.Length);
+          int left = start, right = middle, k = start;
+          while (left < middle || right < end)
+            buffer[k++] = (right >= end || (left < middle && keys[order[left]] <= keys[order[right]])) ? order[left++] : order[right++];
+        }
+        Array.Copy(buffer, order, items.Length);
+      }
+      for (int i = 0; i < items.Length; i++)
+        AList[i] = items[order[i]];
+    }
+
+    public static void Swap<T>(this IList<T> AList, int AIndex1, int AIndex2)
+    {
+      T item = AList[AIndex1];
+      AList[AIndex1] = AList[AIndex2];
+      AList[AIndex2] = item;
+    }
+
+    public static IList<TResult> Extract<T, TResult>(this IEnumerable<T> ASource, Func<T, TResult> ASelector)
+    {
+      return ASource.Select(ASelector).ToList();
+    }
+
+    /// <summary>
+    /// A copy of the sequence, so that the source may change while the copy is walked through.
+    /// </summary>
+    public static List<T> Copy<T>(this IEnumerable<T> ASource)
+    {
+      return ASource.ToList();
+    }
+
+    public static void AddRange<T>(this IList<T> AList, IEnumerable<T> AItems)
+    {
+      foreach (var item in AItems)
+        AList.Add(item);
+    }
+
+    /// <summary>
+    /// The elements that are of the type TResult.
+    /// </summary>
+    public static IEnumerable<TResult> WhereCast<T, TResult>(this IEnumerable<T> ASource)
+    {
+      return ASource.OfType<TResult>();
     }
 
     public static void DoWithIndex<T>(this IEnumerable<T> ASource, Action<T, long> AAction)

@@ -196,6 +196,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         /// </summary>
         Referencepoint = 1 << 19,
         /// <summary>
+        /// point is on a left flank
+        /// </summary>
+        OnLeftFlank = 1 << 20,
+        /// <summary>
+        /// point is on a right flank
+        /// </summary>
+        OnRightFlank = 1 << 21,
+        /// <summary>
         /// Point outside polygon
         /// </summary>
         PermanentInvalid = 1 << 24,

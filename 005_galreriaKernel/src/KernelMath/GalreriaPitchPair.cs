@@ -171,10 +171,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
 
             double[] values_2, values2_2;
-            values_2 = ANominals.DoShiftIndex(values, correct: false,
-                flip: false).ToArray();
-            values2_2 = ANominals.DoShiftIndex(values2, correct: false,
-                flip: false).ToArray();
+            values_2 = ANominals.DoShiftIndex(values, false,
+                false).ToArray();
+            values2_2 = ANominals.DoShiftIndex(values2, false,
+                false).ToArray();
 
             GalreriaWorkpiece.DoStoreResults(minimum_feature_node!, values2_2);
 
@@ -349,10 +349,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
 
             double[] values_2, values2_2;
-            values_2 = ANominals.DoShiftIndex(values, correct: true,
-                flip: false).ToArray();
-            values2_2 = ANominals.DoShiftIndex(values2, correct: true,
-                flip: false).ToArray();
+            values_2 = ANominals.DoShiftIndex(values, true,
+                false).ToArray();
+            values2_2 = ANominals.DoShiftIndex(values2, true,
+                false).ToArray();
 
 
             GalreriaWorkpiece.DoStoreResults(minimum_feature_node!, values2_2);
@@ -651,7 +651,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 }
             }
 
-            values = ANominals.DoShiftIndex(values, correct: true, flip: false).ToList();
+            values = ANominals.DoShiftIndex(values, true, false).ToList();
             GalreriaWorkpiece.DoStoreResults(feature_node!, values);
 
             if (pitch_double)
@@ -780,7 +780,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 }
             }
 
-            values = ANominals.DoShiftIndex(values, correct: true, flip: false).ToList();
+            values = ANominals.DoShiftIndex(values, true, false).ToList();
             GalreriaWorkpiece.DoStoreResults(feature_node!, values);
 
             if (pitch_double)

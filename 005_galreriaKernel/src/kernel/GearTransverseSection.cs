@@ -16,14 +16,35 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 {
     public class TGearTransverseSection : TCommonRootPointResultsObject<TGaugePointResult>, IGetFlankPoints, IGetCirclePoints
     {
+        protected TGearNominals Nominals { get; private set; }
+
+        /// <summary>
+        /// diameter interval of the flank points that take part in the fit
+        /// </summary>
+        public TInterval FlankDiameterInterval { get; protected set; }
+
+        public TGaugeFit GaugeFitMode { get; protected set; }
+
+        public TGaugeFitOption GaugeFitOptions { get; protected set; }
+
+        public double ToothAngle { get; protected set; }
+
+        public double Phi0 { get; protected set; }
+
+        public TGearTransverseSection(TCommonRootWorkpiece AWorkpiece, TObjectManager<TCommonRootObject> AObjectManager, TGearNominals ANominals, string AName = "transverse_section")
+            : base(AWorkpiece, AObjectManager, AName)
+        {
+            Nominals = ANominals;
+        }
+
         protected WorkpieceResult EnumeratePoints(double APhi0 = Double.NaN)
         {
             double LPhi0 = Nominals.Phi0;
-            if (!IsNaN(APhi0))
+            if (!APhi0.IsNaN())
             {
                 LPhi0 = APhi0;
             }
-            if (IsNaN(LPhi0)) return WorkpieceResult.EvaluationError;
+            if (LPhi0.IsNaN()) return WorkpieceResult.EvaluationError;
 
             foreach (TGaugePointResult point in _Points)
             {
@@ -87,7 +108,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                     ArrayMax[LPitchIndex] = Double.NegativeInfinity;
                     for (int LPointIndex = 0; LPointIndex < _Points.Length; LPointIndex++)
                     {
-                        double u_refPoint = Normalize2FirstValue(_Points[LPointIndex].F, 2 * PI, pitch_interval_upper_limit);
+                        double u_refPoint = _Points[LPointIndex].F.Normalize2FirstValue(2 * PI, pitch_interval_upper_limit);
                         if (u_refPoint.IsInInterval(new TInterval(pitch_interval_lower_limit, pitch_interval_upper_limit)))
                         {
                             if (_Points[LPointIndex].XYZ.Radius > ArrayMax[LPitchIndex])
@@ -109,11 +130,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 //     Identify the maximum of the minimum form diameters. That is the root diameter.
                 for (int pitch = 0; pitch < LDiameterArraySize; pitch++)
                 {
-                    if (!IsInfinityOrNaN(ArrayMax[pitch]))
+                    if (!ArrayMax[pitch].IsInfinityOrNaN())
                     {
                         LTipDiameter = Min(LTipDiameter, 2 * ArrayMax[pitch]);
                     }
-                    if (!IsInfinityOrNaN(ArrayMin[pitch]))
+                    if (!ArrayMin[pitch].IsInfinityOrNaN())
                     {
                         LRootDiameter = Max(LRootDiameter, 2 * ArrayMin[pitch]);
                     }
@@ -127,14 +148,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 {
                     if (point.XYZ.Radius > 0.5 * FlankDiameterInterval.End)
                     {
-                        point.ResetStatus(TooLarge | TipOverFlow);
+                        point.ResetStatus(StatusMask.Outside | StatusMask.TempTip);
                     }
                     if (point.XYZ.Radius < 0.5 * FlankDiameterInterval.Start)
                     {
-                        point.ResetStatus(TooSmall | MinOverFlow);
+                        point.ResetStatus(StatusMask.Outside | StatusMask.TempRoot);
                     }
                 }
-                if (IsNaN(Nominals.Phi0))
+                if (Nominals.Phi0.IsNaN())
                 {
                     WorkpieceResult LWorkpieceResult = DeterminePhi0();
                     if (LWorkpieceResult != WorkpieceResult.NoError)
@@ -148,7 +169,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                     return WorkpieceResult.EvaluationError;
                 }
                 {
-                    int lcount = _Points.Where(item => ! item.Status.TestOneFlag(TGaugePointStatus.Discarded| TMeasuringPointStatus.MeasuringPointDiscarded)).Count();
+                    int lcount = _Points.Where(item => ! item.Status.TestOneFlag(StatusMask.Skip| StatusMask.Invalid)).Count();
                     // adding Logging Hint
                     Workpiece.Logger?.Info(lcount.ToString() + " Flankenpunkte zur Einpassung");
                 }
@@ -173,7 +194,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             }
             for (int n = 0; n < _Points.Length; n++)
             {
-                _Points[n].ResetStatus(TMeasuringPointStatus.MeasuringPointOK);
+                _Points[n].ResetStatus(StatusMask.None);
             }
 
             if (KernelMath2.PassVerzahnung(ref _Points, FlankDiameterInterval, LSectionAngle, GaugeFitMode, GaugeFitOptions, Nominals, out LBetabn, out LBetab, out LPhi0, out LToothAngle, out LVector3D, out _) is TErrorInfo LErrorInfo2)
@@ -195,8 +216,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
         // and the tip of the left and right flank.
         protected WorkpieceResult DeterminePhi0()
         {
-            int LLastLeftFlankIndex = _Points.IndexOf(item => item.Status.TestOneFlag(MeasuringPointOnLeftFlank));
-            int LLastRightFlankIndex = _Points.IndexOf(item => item.Status.TestOneFlag(MeasuringPointOnRightFlank));
+            int LLastLeftFlankIndex = _Points.IndexOf(item => item.Status.TestOneFlag(StatusMask.OnLeftFlank));
+            int LLastRightFlankIndex = _Points.IndexOf(item => item.Status.TestOneFlag(StatusMask.OnRightFlank));
             if (LLastLeftFlankIndex == LLastRightFlankIndex
                 || LLastLeftFlankIndex == -1 || LLastRightFlankIndex == -1) return WorkpieceResult.EvaluationError;
 
@@ -204,7 +225,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             {
                 for (int i = LLastLeftFlankIndex; i < _Points.Length; i++)
                 {
-                    if (!_Points[i].Status.TestOneFlag(MeasuringPointOnLeftFlank)) break;
+                    if (!_Points[i].Status.TestOneFlag(StatusMask.OnLeftFlank)) break;
                     LLastLeftFlankIndex = i;
                 }
             }
@@ -212,7 +233,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             {
                 for (int i = LLastRightFlankIndex; i < _Points.Length; i++)
                 {
-                    if (!_Points[i].Status.TestOneFlag(MeasuringPointOnRightFlank)) break;
+                    if (!_Points[i].Status.TestOneFlag(StatusMask.OnRightFlank)) break;
                     LLastRightFlankIndex = i;
                 }
             }
@@ -238,7 +259,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             //   e.g: Zz = 48.0 => LDiameterArraySize = 48 
             //   e.g: Zz = 48.9 => LDiameterArraySize = 49
 
-            int LDiameterArraySize = RoundUp(Nominals.Zz);
+            int LDiameterArraySize = Nominals.Zz.RoundUp();
             double[] LMax = new double[LDiameterArraySize];
             double[] LMin = new double[LDiameterArraySize];
             double delta_left = 0, delta_right = 0;
@@ -246,7 +267,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             for (int LIndex = 0; LIndex < LDiameterArraySize; LIndex++)
             {
                 double limit = offsetangle + LIndex * Nominals.Pitch;
-                var itemsLeft = _Points.Where(item => item.Status.TestOneFlag(MeasuringPointOnLeftFlank) &&
+                var itemsLeft = _Points.Where(item => item.Status.TestOneFlag(StatusMask.OnLeftFlank) &&
                                        NormalizeAngle(CountingAngle(item.XYZ), limit) >= limit
                                     && NormalizeAngle(CountingAngle(item.XYZ), limit) < limit + Nominals.Pitch);
                 if (itemsLeft.Count() == 0)
@@ -259,7 +280,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                     delta_left = Abs(NormalizeAngle(itemsLeft.Max(item => CountingAngle(item.XYZ)), limit) - NormalizeAngle(itemsLeft.Min(item => CountingAngle(item.XYZ)), limit));
                 }
 
-                var itemsRight = _Points.Where(item => item.Status.TestOneFlag(MeasuringPointOnRightFlank) &&
+                var itemsRight = _Points.Where(item => item.Status.TestOneFlag(StatusMask.OnRightFlank) &&
                                        NormalizeAngle(CountingAngle(item.XYZ), limit) >= limit
                                     && NormalizeAngle(CountingAngle(item.XYZ), limit) < limit + Nominals.Pitch);
                 if (itemsRight.Count() == 0)
@@ -275,8 +296,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             }
 
             // determine the average left and right pitches in relation to the index where we measured
-            var LAverageLeft = LMax.Sum(item => IsDoubleFinite(item) ? Normalize2FirstValue(item, Nominals.Pitch, offsetangle) : 0) / LMax.Count(item => IsDoubleFinite(item));
-            var LAverageRight = LMin.Sum(item => IsDoubleFinite(item) ? Normalize2FirstValue(item, Nominals.Pitch, offsetangle) : 0) / LMin.Count(item => IsDoubleFinite(item));
+            var LAverageLeft = LMax.Sum(item => item.IsDoubleFinite() ? item.Normalize2FirstValue(Nominals.Pitch, offsetangle) : 0) / LMax.Count(item => item.IsDoubleFinite());
+            var LAverageRight = LMin.Sum(item => item.IsDoubleFinite() ? item.Normalize2FirstValue(Nominals.Pitch, offsetangle) : 0) / LMin.Count(item => item.IsDoubleFinite());
 
             if (delta_left > delta_right)
             {
@@ -360,7 +381,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 }
                 if (LReferencePoint != null)
                 {
-                    LReadMeasuringPointsNX.AddPoint(new TMeasuringPoint(LReferencePoint.XYZ, LReferencePoint.TasterRadius, TMeasuringPointStatus.MeasuringPointOK));
+                    LReadMeasuringPointsNX.AddPoint(new TMeasuringPoint(LReferencePoint.XYZ, LReferencePoint.TasterRadius, StatusMask.None));
                 }
             }
             else
@@ -387,7 +408,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 }
                 if (LReferencePoint != null)
                 {
-                    LReadMeasuringPointsNX.AddPoint(new TMeasuringPoint(LReferencePoint.XYZ, LReferencePoint.TasterRadius, TMeasuringPointStatus.MeasuringPointOK));
+                    LReadMeasuringPointsNX.AddPoint(new TMeasuringPoint(LReferencePoint.XYZ, LReferencePoint.TasterRadius, StatusMask.None));
                 }
             }
             AReadMeasuringPointsNX = LReadMeasuringPointsNX;

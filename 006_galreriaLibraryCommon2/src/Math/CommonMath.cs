@@ -77,13 +77,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
             return root;
         }
 
-        public static double MinIgnoreNaN(IEnumerable<double> AValues)
+        public static double MinIgnoreNaN(this IEnumerable<double> AValues)
         {
             MinMaxIgnoreNaN(AValues, out double min, out double _);
             return min;
         }
 
-        public static double MaxIgnoreNaN(IEnumerable<double> AValues)
+        public static double MaxIgnoreNaN(this IEnumerable<double> AValues)
         {
             MinMaxIgnoreNaN(AValues, out double _, out double max);
             return max;
@@ -105,7 +105,160 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
             }
         }
 
-        public static double PolynomValue(double AX, TVector3D APolynom) => APolynom[0] + AX * (APolynom[1] + AX * APolynom[2]);
+        public static double Hypot(double AX, double AY) => Math.Sqrt(AX * AX + AY * AY);
+
+        /// <summary>
+        /// Non-negative remainder of the division by AModulus.
+        /// </summary>
+        public static double Mod(double AValue, double AModulus) => AValue - AModulus * Math.Floor(AValue / AModulus);
+
+        public static bool IsEven(this int AValue) => AValue % 2 == 0;
+
+        public static double InfinityToNaN(this double AValue) => double.IsInfinity(AValue) ? double.NaN : AValue;
+
+        public static double RoundToSignificantDigits(double AValue, int ADigits)
+        {
+            if (AValue == 0.0 || AValue.IsInfinityOrNaN())
+                return AValue;
+            double scale = Math.Pow(10, Math.Floor(Math.Log10(Math.Abs(AValue))) + 1 - ADigits);
+            return scale * Math.Round(AValue / scale);
+        }
+
+        /// <summary>
+        /// The value cut (not rounded) to ADigits significant digits, as invariant text.
+        /// </summary>
+        public static string TruncateToSignificantDigits(this double AValue, int ADigits)
+        {
+            if (AValue == 0.0 || AValue.IsInfinityOrNaN())
+                return AValue.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            double scale = Math.Pow(10, Math.Floor(Math.Log10(Math.Abs(AValue))) + 1 - ADigits);
+            return (scale * Math.Truncate(AValue / scale)).ToString("G" + ADigits, System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// The value shifted by whole periods into the half period around AFirstValue.
+        /// </summary>
+        public static double Normalize2FirstValue(this double AValue, double APeriod, double AFirstValue)
+        {
+            return AValue - APeriod * Math.Round((AValue - AFirstValue) / APeriod);
+        }
+
+        public static double[] FillUpArray(this double[] AArray, double AValue)
+        {
+            for (int i = 0; i < AArray.Length; i++)
+                AArray[i] = AValue;
+            return AArray;
+        }
+
+        public static double MeanIgnoreNaN(this IEnumerable<double> AValues)
+        {
+            var values = AValues.Where(v => !double.IsNaN(v)).ToArray();
+            return values.Length == 0 ? double.NaN : values.Average();
+        }
+
+        /// <summary>
+        /// The larger of two values, NaN only if both are NaN.
+        /// </summary>
+        public static double MinIgnoreNaN(this double AValue, double AOther) => double.IsNaN(AValue) ? AOther : (double.IsNaN(AOther) ? AValue : Math.Min(AValue, AOther));
+
+        public static double MaxIgnoreNaN(this double AValue, double AOther) => double.IsNaN(AValue) ? AOther : (double.IsNaN(AOther) ? AValue : Math.Max(AValue, AOther));
+
+        /// <summary>
+        /// Indices of the first minimum and maximum that are not NaN; false if all values are NaN.
+        /// </summary>
+        public static bool MinMaxIndex(this IEnumerable<double> AValues, out int AMinIndex, out int AMaxIndex)
+        {
+            AMinIndex = AMaxIndex = -1;
+            int i = 0;
+            double min = double.NaN, max = double.NaN;
+            foreach (double value in AValues)
+            {
+                if (!double.IsNaN(value))
+                {
+                    if (AMinIndex < 0 || value < min) { min = value; AMinIndex = i; }
+                    if (AMaxIndex < 0 || value > max) { max = value; AMaxIndex = i; }
+                }
+                i++;
+            }
+            return AMinIndex >= 0;
+        }
+
+        /// <summary>
+        /// All indices holding the minimum and the maximum value.
+        /// </summary>
+        public static bool MinMaxIndices(this IEnumerable<double> AValues, out IEnumerable<int> AMinIndices, out IEnumerable<int> AMaxIndices)
+        {
+            var values = AValues.ToList();
+            bool ok = values.MinMaxIndex(out int min, out int max);
+            AMinIndices = ok ? Enumerable.Range(0, values.Count).Where(i => values[i] == values[min]).ToList() : new List<int>();
+            AMaxIndices = ok ? Enumerable.Range(0, values.Count).Where(i => values[i] == values[max]).ToList() : new List<int>();
+            return ok;
+        }
+
+        /// <summary>
+        /// Linear interpolation at AX between two points; outside them only if AExtrapolate.
+        /// </summary>
+        public static double Interpolate(double AX, TVector2D AP1, TVector2D AP2, bool AExtrapolate = true)
+        {
+            if (!AExtrapolate && (AX < Math.Min(AP1.X, AP2.X) || AX > Math.Max(AP1.X, AP2.X)))
+                return double.NaN;
+            if (AP1.X == AP2.X)
+                return 0.5 * (AP1.Y + AP2.Y);
+            return AP1.Y + (AX - AP1.X) * (AP2.Y - AP1.Y) / (AP2.X - AP1.X);
+        }
+
+        /// <summary>
+        /// Abscissae where two polynomials meet.
+        /// </summary>
+        public static IEnumerable<decimal> PointsOfIntersection(TRegression3D APolynom1, TRegression3D APolynom2)
+        {
+            double a = (double)(APolynom1.C2 - APolynom2.C2), b = (double)(APolynom1.C1 - APolynom2.C1), c = (double)(APolynom1.C0 - APolynom2.C0);
+            var roots = new List<decimal>();
+            if (Math.Abs(a) < 1e-15)
+            {
+                if (Math.Abs(b) > 1e-15)
+                    roots.Add((decimal)(-c / b));
+                return roots;
+            }
+            double discriminant = b * b - 4 * a * c;
+            if (discriminant < 0)
+                return roots;
+            double q = -0.5 * (b + Math.Sign(b == 0 ? 1 : b) * Math.Sqrt(discriminant));
+            roots.Add((decimal)(q / a));
+            if (discriminant > 0 && q != 0)
+                roots.Add((decimal)(c / q));
+            return roots.OrderBy(r => r);
+        }
+
+        /// <summary>
+        /// Least squares surface over the points (X, Y): plane c0 + c1 x + c2 y, or with AQuadratic the full quadric
+        /// c0 + c1 x + c2 y + c3 x² + c4 x y + c5 y². AWeight weights each value with the Z of its point.
+        /// </summary>
+        public static bool RegressionFunc3D(TVector3D[] APoints, out double[] ACoefficients, bool AQuadratic, double[] AValues, bool AWeight)
+        {
+            int n = AQuadratic ? 6 : 3;
+            ACoefficients = null;
+            var matrix = new double[n, n];
+            var vector = new double[n];
+            int count = 0;
+            for (int i = 0; i < APoints.Length; i++)
+            {
+                if (APoints[i].IsNaN || double.IsNaN(AValues[i]))
+                    continue;
+                double x = APoints[i].X, y = APoints[i].Y, w = AWeight ? APoints[i].Z : 1.0;
+                var basis = AQuadratic ? new[] { 1, x, y, x * x, x * y, y * y } : new[] { 1, x, y };
+                for (int r = 0; r < n; r++)
+                {
+                    vector[r] += w * basis[r] * AValues[i];
+                    for (int c = 0; c < n; c++)
+                        matrix[r, c] += w * basis[r] * basis[c];
+                }
+                count++;
+            }
+            return count >= n && Numerics.LUSolver.Solve(matrix, vector, out ACoefficients) == 0;
+        }
+
+        public static double PolynomValue(this double AX, TVector3D APolynom) => APolynom[0] + AX * (APolynom[1] + AX * APolynom[2]);
 
         public static decimal PolynomValue(decimal AX, TRegression3D APolynom) => APolynom.C0 + AX * (APolynom.C1 + AX * APolynom.C2);
 
@@ -116,6 +269,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         {
             double slope = (AP2.Y - AP1.Y) / (AP2.X - AP1.X);
             return new TVector3D(AP1.Y - slope * AP1.X, slope, 0.0);
+        }
+
+        public static TRegression3D CalculateLine(TDecimal2D AP1, TDecimal2D AP2)
+        {
+            decimal slope = (AP2.Y - AP1.Y) / (AP2.X - AP1.X);
+            return new TRegression3D(AP1.Y - slope * AP1.X, slope, 0m);
         }
 
         /// <summary>

@@ -22,6 +22,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         {
         }
 
+        public TVector2D(TVector2D AVector) : this(AVector.X, AVector.Y)
+        {
+        }
+
         public static TVector2D NaN => new TVector2D(double.NaN);
 
         public static TVector2D Zero => new TVector2D(0.0);

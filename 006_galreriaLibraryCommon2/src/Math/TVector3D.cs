@@ -62,12 +62,21 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 
         public bool IsNaN => double.IsNaN(X) || double.IsNaN(Y) || double.IsNaN(Z);
 
-        public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
+        public double Norm => Math.Sqrt(X * X + Y * Y + Z * Z);
 
         /// <summary>
         /// Distance from the z axis.
         /// </summary>
         public double Radius => Math.Sqrt(X * X + Y * Y);
+
+        /// <summary>
+        /// Angle of the point around the z axis, counterclockwise from the x axis.
+        /// </summary>
+        public double PolarAngle => Math.Atan2(Y, X);
+
+        public double Distance(TVector3D AOther) => (this - AOther).Norm;
+
+        public bool IsEqualTo(TVector3D AOther, double AEpsilon = 1e-12) => Distance(AOther) <= AEpsilon;
 
         public bool IsZero => X == 0.0 && Y == 0.0 && Z == 0.0;
 

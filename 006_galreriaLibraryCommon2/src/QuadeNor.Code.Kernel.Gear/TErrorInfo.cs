@@ -40,7 +40,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common.Kernel
         /// <param name="AMessage">The message.</param>
         /// <param name="AGUID">The unique identifier.</param>
         /// <param name="AWorkpieceResult">The workpiece result to lock.</param>
-        public TErrorInfo([NotNull] string AMessage, [NotNull] string AGUID, [NotNull] WorkpieceResult AWorkpieceResult)
+        public TErrorInfo([NotNull] string AMessage, [NotNull] string AGUID, [NotNull] WorkpieceResult AWorkpieceResult = WorkpieceResult.EvaluationError)
         {
             Message = AMessage;
             GUID = AGUID;

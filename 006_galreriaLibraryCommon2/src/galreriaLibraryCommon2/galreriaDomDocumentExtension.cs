@@ -303,7 +303,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 			return ANode.SetAttributeValue(AAttributeName, AValue ? "yes" : "no");
 		}
 
-		public static IXMLDOMNode SetAttributeValue(this IXMLDOMNode ANode, string AAttributeName, double AValue, bool procompare = false )
+		public static IXMLDOMNode SetAttributeValue(this IXMLDOMNode ANode, string AAttributeName, double AValue, bool immutable = false )
 		{
 			if (double.IsNaN(AValue))
 			{
@@ -311,7 +311,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 				return ANode;
 			}
 
-			if (procompare)
+			if (immutable)
 				return ANode.SetAttributeValue(AAttributeName, AValue.ToString("0.########", CultureInfo.InvariantCulture));
 			else
 				return ANode.SetAttributeValue(AAttributeName, AValue.ToString("0.###############", CultureInfo.InvariantCulture));
@@ -539,12 +539,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 		// otherwise if right params create xpath and return last part
 		// otherwise return null
 		// set AClear true to remove childs of last part
-		public static IXMLDOMNode GetNodeExt(this IXMLDOMNode ANode, string AXPath, bool ACreate = false, bool AClear = false)
+		public static IXMLDOMNode GetNodeExt(this IXMLDOMNode ANode, string AXPath, bool createIfMissing = false, bool removeIfPresent = false)
 		{
 			if (ANode == null)
 				return null;
 			IXMLDOMNode result = ANode.selectSingleNode(AXPath);
-			if (AClear && result != null)
+			if (removeIfPresent && result != null)
 			{
 				if (result.hasChildNodes())
 				{
@@ -555,7 +555,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 				}
 			}
 
-			if (ACreate && result == null)
+			if (createIfMissing && result == null)
 			{
 				// exists no node with AXPath
 				// parse xpath and create each element

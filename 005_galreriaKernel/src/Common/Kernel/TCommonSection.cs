@@ -20,6 +20,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 
         protected PointResultType[] _Points;
 
+        protected TCommonRootSectionsObject<PointResultType> _ParentTopography;
+
 
         public int SourceID { get { return _BaseObject.ID; } }
 

@@ -8,6 +8,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 {
     public class TGearLead : TGearSurfacePointobject, IMeasuringPointsObjectNX
     {
+        protected TLeadRangeDefinitions RangeDefinitions;
+
         #region Static Methods
 
         public static double PointSortingAccessFunc(TInvolutePointResult AItem) => AItem.NominalXYZ.Z;

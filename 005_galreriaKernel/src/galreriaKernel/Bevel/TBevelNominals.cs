@@ -193,11 +193,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
       }
 
       double flankshift = Math.Abs(Flanks[TFlankDirection.Right].FlankShiftAngle
-        - CommonMath.Normalize2FirstValue(Flanks[TFlankDirection.Left].FlankShiftAngle, TMath._2PI, Flanks[TFlankDirection.Right].FlankShiftAngle));
+        - CommonMath.Normalize2FirstValue(Flanks[TFlankDirection.Left].FlankShiftAngle, CommonMath.TWO_PI, Flanks[TFlankDirection.Right].FlankShiftAngle));
       if (flankshift == 0.0)
       {
         double a_right = Flanks[TFlankDirection.Right].ReferenceMeshpoint.XYZ.PolarAngle;
-        double a_left = CommonMath.Normalize2FirstValue(Flanks[TFlankDirection.Left].ReferenceMeshpoint.XYZ.PolarAngle, TMath._2PI, a_right);
+        double a_left = CommonMath.Normalize2FirstValue(Flanks[TFlankDirection.Left].ReferenceMeshpoint.XYZ.PolarAngle, CommonMath.TWO_PI, a_right);
         flankshift = Math.Abs(a_right - a_left);
       }
 
@@ -209,7 +209,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
         }
         else
         {
-          ToothThicknessAngle = TMath.PI / Zz; // sicher nicht exakt
+          ToothThicknessAngle = Math.PI / Zz; // sicher nicht exakt
         }
       }
 

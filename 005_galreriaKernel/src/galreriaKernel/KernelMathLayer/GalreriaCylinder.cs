@@ -31,7 +31,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                     var LVectorPoint = LPoint.XYZ - ACenter;
                     var LVectorOppositePoint = LOppositePoint.XYZ - ACenter;
 
-                    LDiameter = LVectorPoint.XYLength + LVectorOppositePoint.XYLength;
+                    LDiameter = LVectorPoint.Radius + LVectorOppositePoint.Radius;
 
                     // Abzug der Tastkugelradien
                     LDiameter -= (LPoint.TasterRadius + LOppositePoint.TasterRadius) * AInEx.AsDouble();
@@ -51,7 +51,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 var LDiameter = double.NaN;
 				var LPoint = ACylPoints[LPointIndex];
 				if (LPoint != null)
-					LDiameter = 2.0 * (LPoint.NominalXYZ.XYLength - LPoint.TasterRadius * LInEx);
+					LDiameter = 2.0 * (LPoint.NominalXYZ.Radius - LPoint.TasterRadius * LInEx);
 				ADiameters[LPointIndex] = LDiameter;
 
 				ADiameterDeviations[LPointIndex] = LPoint != null ? LPoint.FN * 2 : double.NaN;
@@ -135,7 +135,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                     Calculate_DiameterWithAxis(APoints, ADirection, out LDiameters, out LDiameterDeviations);
 
 					LDiameters.MinMaxIndices(out LDiameterIndicesMin, out LDiameterIndicesMax);
-                    LDiameterXVal = LCircleCenter.XYLength;
+                    LDiameterXVal = LCircleCenter.Radius;
                     
                     break;
 				}
@@ -156,7 +156,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                     Calculate_DiameterWithAxis(APoints, ADirection, out LDiameters, out LDiameterDeviations);
 
 					LDiameters.MinMaxIndices(out LDiameterIndicesMin, out LDiameterIndicesMax);
-                    LDiameterXVal = LCircleCenter.XYLength;
+                    LDiameterXVal = LCircleCenter.Radius;
                     
 					break;
 				}

@@ -78,7 +78,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 						if (!lHeight.IsNaN()) l_height = lHeight;
 
 						angle = APitchRight.GetPitchAngleAtRadius(rightIdx, lDiam, l_height);
-						var angleLeft = APitchLeft.GetPitchAngleAtRadius(leftIdx, lDiam, l_height).Normalize2FirstValue(TMath.DoublePI, angle);
+						var angleLeft = APitchLeft.GetPitchAngleAtRadius(leftIdx, lDiam, l_height).Normalize2FirstValue(CommonMath.TWO_PI, angle);
 
 						if (!angleLeft.IsNaN() && (left_height + pitch_offset).IsInInterval(gapAt)) {
 							ltdsb = ANominals.DoCalculateNominalToothThickness(l_height, lDiam) * lConvA;
@@ -184,7 +184,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 				if(l_height.IsNaN()) l_height = gapOffsets[i].MeanHeight;
 
 				var angleR = APitchRight.GetPitchAngleAtRadius(gapOffsets[i].RightIndex, lDiam, l_height);
-				var angleL = APitchLeft.GetPitchAngleAtRadius(gapOffsets[i].LeftIndex, lDiam, l_height).Normalize2FirstValue(TMath.DoublePI, angleR);
+				var angleL = APitchLeft.GetPitchAngleAtRadius(gapOffsets[i].LeftIndex, lDiam, l_height).Normalize2FirstValue(CommonMath.TWO_PI, angleR);
 
 				if(double.IsNaN(angleR) || double.IsNaN(angleL)) {
 					values[i] = double.NaN;

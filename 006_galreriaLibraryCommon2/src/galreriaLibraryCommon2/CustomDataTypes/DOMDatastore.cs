@@ -481,7 +481,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
     }
 
     public static IXMLDOMElement
-      CreateResultFeatureNode(IXMLDOMNode ATaskNode, IXMLDOMNode AResultNode, IXMLDOMNode AFeatureNode)
+      CreateResultFeatureNode(this IXMLDOMNode ATaskNode, IXMLDOMNode AResultNode, IXMLDOMNode AFeatureNode)
     {
       if (
         AFeatureNode == null
@@ -526,7 +526,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 
     public static bool
       CreateResultFeatureNode(
-        IXMLDOMNode ATaskNode,
+        this IXMLDOMNode ATaskNode,
         IXMLDOMNode AResultNode,
         IXMLDOMNode AFeatureNode,
         out IXMLDOMNode AResultFeature,

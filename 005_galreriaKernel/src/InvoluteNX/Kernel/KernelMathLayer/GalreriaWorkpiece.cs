@@ -35,7 +35,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer {
     private static double GetAverageValue(TCommonRootWorkpiece AWorkpiece, string APath, string AFeatureName) {
 			var list = new List<double>();
 			var objects = AWorkpiece.SelectObjects(APath);
-			for (int i = 0; i < objects.Length; i++) {
+			for (int i = 0; i < objects.Count; i++) {
 				var value = objects[i].ResultsNode.GetNode($"feature[@name='{AFeatureName}']").GetAttributeValue("value", double.NaN);
 				list.Add(value);
 			}
@@ -45,7 +45,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer {
 		private static List<double> GetAverageValues(TCommonRootWorkpiece AWorkpiece, string APath, string AFeatureName, IEnumerable<string> ACheckList, ref List<IXMLDOMNode> AReferenceNodeList) {
 			var objects = AWorkpiece.SelectObjects(APath);
 			var featureNodes = new List<IXMLDOMNode>();
-			for (int i = 0; i < objects.Length; i++) {
+			for (int i = 0; i < objects.Count; i++) {
 				IXMLDOMNode nodeFeature = objects[i].ResultsNode.GetNode($"feature[@name='{AFeatureName}']");
 				if (nodeFeature != null) {
 					featureNodes.Add(nodeFeature);
@@ -120,7 +120,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer {
       double[] values_V = new double[AIndexCount].FillUpArray(double.NaN);
       var objects = AWorkpiece.SelectObjects(path);
       IXMLDOMNode reference = null;
-      for (int i = 0; i < objects.Length; i++) {
+      for (int i = 0; i < objects.Count; i++) {
         var obj = objects[i];
         if (reference == null) {
           reference = obj.ResultsNode;

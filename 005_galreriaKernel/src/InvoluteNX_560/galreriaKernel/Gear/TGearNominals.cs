@@ -104,7 +104,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 			}
 			if (this.Zs > this.Zz) 
 			{
-				return RootWorkpiece.ResultsNode.parentNode.SetErrorInfo(RootWorkpiece?.Logger, "invalid nominal_data(teeth_in_sector)", "{40960679-B6F5-4B41-9ADB-09FF6A70604E}");
+				return RootWorkpiece.ResultsNode.parentNode.SetErrorInfo(RootWorkpiece?.Logger, "invalid nominal_data(teeth_in_sector)", "{40960679-B6F5-4B41-9ADB-09FF6A70604E}", WorkpieceResult.InvalidNominalParameter);
 			}
 			this.Xn = BasicdataNode.GetValue("addendum_modification", 0.0);
 
@@ -118,12 +118,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 			}
 			if (CommonMath.IsNaN(this.Mn) && CommonMath.IsNaN(this.Mx))
 			{
-				return RootWorkpiece.ResultsNode.parentNode.SetErrorInfo(RootWorkpiece?.Logger, "invalid nominal_data(normal_module)", "{4AE1BE1E-A4DD-4CB1-8BB0-E25FBC316E83}");
+				return RootWorkpiece.ResultsNode.parentNode.SetErrorInfo(RootWorkpiece?.Logger, "invalid nominal_data(normal_module)", "{4AE1BE1E-A4DD-4CB1-8BB0-E25FBC316E83}", WorkpieceResult.InvalidNominalParameter);
 			}
 			this.Alpha0n = BasicdataNode.GetValue("pressure_angle", double.NaN).DegToRad();
 			if (double.IsNaN(this.Alpha0n) || this.Alpha0n < 0.0 || this.Alpha0n > Math.PI * 2 / 5)
 			{
-				return RootWorkpiece.ResultsNode.parentNode.SetErrorInfo(RootWorkpiece?.Logger, "invalid nominal_data(pressure_angle)", "{E1431829-0C23-403F-83E4-35E98F8A7AF9}");
+				return RootWorkpiece.ResultsNode.parentNode.SetErrorInfo(RootWorkpiece?.Logger, "invalid nominal_data(pressure_angle)", "{E1431829-0C23-403F-83E4-35E98F8A7AF9}", WorkpieceResult.InvalidNominalParameter);
 			}
 			if (this.Alpha0n == 0)
 			{
@@ -132,24 +132,24 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 			this.HelixDirection = BasicdataNode.GetValue("helix_angle/@direction", "straight").TryConvertToHelixDirection(THelixDirection.Straight, (str_direction) => { result = WorkpieceResult.GeneralError; });
 			if (result.IsNotOK())
 			{
-				return RootWorkpiece.ResultsNode.parentNode.SetErrorInfo(RootWorkpiece?.Logger, "invalid nominal_data(helix_direction)", "{2CC03E7A-90CD-4368-A67E-31A4EBD39E9C}");
+				return RootWorkpiece.ResultsNode.parentNode.SetErrorInfo(RootWorkpiece?.Logger, "invalid nominal_data(helix_direction)", "{2CC03E7A-90CD-4368-A67E-31A4EBD39E9C}", WorkpieceResult.InvalidNominalParameter);
 			}
 			this.Beta0n = BasicdataNode.GetValue("helix_angle", double.NaN).DegToRad().AdjustBetaSign(this.HelixDirection);
 			if (CommonMath.IsNaN(this.Beta0n) && CommonMath.IsNaN(RefCircle))
 			{
-				return RootWorkpiece.ResultsNode.parentNode.SetErrorInfo(RootWorkpiece?.Logger, "invalid nominal_data(helix_angle)", "{A3B5CF1A-48AB-4049-9BA1-9F3E1ABBDF0D}");
+				return RootWorkpiece.ResultsNode.parentNode.SetErrorInfo(RootWorkpiece?.Logger, "invalid nominal_data(helix_angle)", "{A3B5CF1A-48AB-4049-9BA1-9F3E1ABBDF0D}", WorkpieceResult.InvalidNominalParameter);
 			}
 			if (CommonMath.IsNaN(this.Beta0n) || CommonMath.IsNaN(this.Mn))
 			{
 				if (this.CalculateInvoluteParameter(RefCircle, AxialModule = BasicdataNode.GetValue("axial_module", double.NaN)) != WorkpieceResult.NoError)
 				{
-					return RootWorkpiece.ResultsNode.parentNode.SetErrorInfo(RootWorkpiece?.Logger, "invalid nominal_data(helix_angle)", "{A3B5CF1A-48AB-4049-9BA1-9F3E1ABBDF0D}");
+					return RootWorkpiece.ResultsNode.parentNode.SetErrorInfo(RootWorkpiece?.Logger, "invalid nominal_data(helix_angle)", "{A3B5CF1A-48AB-4049-9BA1-9F3E1ABBDF0D}", WorkpieceResult.InvalidNominalParameter);
 				}
 			}
 			this.R0 = InvoluteMath.Calculate_PitchDiameter(this.Mn, this.Zz, this.Beta0n, this.InternalExternal) / 2;
 			if (double.IsNaN(this.R0))
 			{
-				return RootWorkpiece.ResultsNode.parentNode.SetErrorInfo(RootWorkpiece?.Logger, "invalid nominal_data(pitch_diameter)", "{6F0AAD41-CD86-4430-AB8E-B5926BA63962}");
+				return RootWorkpiece.ResultsNode.parentNode.SetErrorInfo(RootWorkpiece?.Logger, "invalid nominal_data(pitch_diameter)", "{6F0AAD41-CD86-4430-AB8E-B5926BA63962}", WorkpieceResult.InvalidNominalParameter);
 			}
 			if (CommonMath.IsNaN(this.Xn))
 			{
@@ -161,7 +161,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 			}
 			if (double.IsNaN(this.Rv))
 			{
-				return RootWorkpiece.ResultsNode.parentNode.SetErrorInfo(RootWorkpiece?.Logger, "invalid nominal_data(operating_pitch_diameter)", "{43142B4E-1E6B-40C2-8C3F-B6D6EA290BD5}");
+				return RootWorkpiece.ResultsNode.parentNode.SetErrorInfo(RootWorkpiece?.Logger, "invalid nominal_data(operating_pitch_diameter)", "{43142B4E-1E6B-40C2-8C3F-B6D6EA290BD5}", WorkpieceResult.InvalidNominalParameter);
 			}
 			if (CommonMath.IsNaN(this.Mx))
 			{
@@ -173,7 +173,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 			this.Rb = this.R0 * Math.Cos(this.Alpha0t);
 			if (double.IsNaN(this.Rb))
 			{
-				return RootWorkpiece.ResultsNode.parentNode.SetErrorInfo(RootWorkpiece?.Logger, "invalid nominal_data(base_diameter)", "{98E0F51B-2DD6-437F-A31A-C10071A3BF5A}");
+				return RootWorkpiece.ResultsNode.parentNode.SetErrorInfo(RootWorkpiece?.Logger, "invalid nominal_data(base_diameter)", "{98E0F51B-2DD6-437F-A31A-C10071A3BF5A}", WorkpieceResult.InvalidNominalParameter);
 			}
 			this.ToothThicknessReferenceHeight = BasicdataNode.GetValue("tooththickness_reference", double.NaN);
 			if (CommonMath.IsNaN(this.ToothThicknessReferenceHeight))
@@ -189,7 +189,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 			}
 			if (this.Alpha0n.Equals(0.0) && CommonMath.IsNaN(this.TransverseToothThicknessR0))
 			{
-				return RootWorkpiece.ResultsNode.parentNode.SetErrorInfo(RootWorkpiece?.Logger, "invalid nominal_data(tooth_thickness) - pressure angle 0 requires explicit nominal tooth thickness", "{4BD0825A-E2C6-4033-A3E5-E15F2DD5B1DF}");
+				return RootWorkpiece.ResultsNode.parentNode.SetErrorInfo(RootWorkpiece?.Logger, "invalid nominal_data(tooth_thickness) - pressure angle 0 requires explicit nominal tooth thickness", "{4BD0825A-E2C6-4033-A3E5-E15F2DD5B1DF}", WorkpieceResult.InvalidNominalParameter);
 			}
 			if (CommonMath.IsNaN(this.TransverseToothThicknessR0) && !CommonMath.IsNaN(this.Xn))
 			{
@@ -197,7 +197,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 			}
 			if (double.IsNaN(this.TransverseToothThicknessR0))
 			{
-				return RootWorkpiece.ResultsNode.parentNode.SetErrorInfo(RootWorkpiece?.Logger, "invalid nominal_data(tooth_thickness)", "{8B62D9B2-AC09-4CD7-BB5A-17957C964D16}");
+				return RootWorkpiece.ResultsNode.parentNode.SetErrorInfo(RootWorkpiece?.Logger, "invalid nominal_data(tooth_thickness)", "{8B62D9B2-AC09-4CD7-BB5A-17957C964D16}", WorkpieceResult.InvalidNominalParameter);
 			}
 
 			if (

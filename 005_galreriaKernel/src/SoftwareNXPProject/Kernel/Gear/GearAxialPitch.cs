@@ -92,8 +92,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
     protected override WorkpieceResult DoAdditionalEvaluations()
     {
-      foreach (IXMLDOMNode tNode in this.EvaluationNode.GetNodes("tasks/task[@type='calculate pitch']").WhereIsEnabled<IXMLDOMNode>())
-        GalreriaPitch.DoCalculate_Pitch(this.Workpiece, (IGetPitchParameter) this, this.Nominals, this.PitchFitResults, this.Nominals.R0, this.Nominals.HelixAngle, tNode, TDeviationDirection.Axial);
+      foreach (IXMLDOMNode tNode in this.EvaluationNode.GetNodes("tasks/task[@type='calculate pitch']").WhereIsEnabled())
+        GalreriaPitch.DoCalculate_Pitch(this.Workpiece, this, this.Nominals, this.PitchFitResults, this.Nominals.R0, this.Nominals.HelixAngle, tNode, TDeviationDirection.Axial);
       return WorkpieceResult.NoError;
     }
 

@@ -15,6 +15,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
     public TFlankDirection FlankDirection { get; protected set; }
 
+    protected TGearFlankEvaluation(TCommonRootWorkpiece AWorkpiece, TObjectManager<TCommonRootObject> AObjectManager, TGearNominals ANominals, string AName)
+      : base(AWorkpiece, AObjectManager, AName)
+    {
+      this.Nominals = ANominals;
+    }
+
     protected TGearFlankEvaluation(TGearFlankEvaluation ASourceObject)
       : base((TCommonRootPointResultsObject<TInvolutePointResult>) ASourceObject)
     {
@@ -27,7 +33,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
       if ((workpieceResult = base.DoInitEvaluation()).IsNotOK())
         return workpieceResult;
       TFlankDirection ADirection;
-      if ((workpieceResult = GalreriaWorkpiece.GetObjectEvalInfo((IObjectNX) this, out ADirection, out this._EvaluationNode)).IsNotOK())
+      if ((workpieceResult = GalreriaWorkpiece.GetObjectEvalInfo(this, out ADirection, out this._EvaluationNode)).IsNotOK())
         return workpieceResult;
       this.FlankDirection = ADirection;
       if ((workpieceResult = this.DoInit_ReadEvaluationInfo()).IsNotOK())

@@ -82,7 +82,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 			});
 
 			if (result.IsNotOK())
-				return DOMDatastore.SetErrorInfo<WorkpieceResult>(this.ResultsNode, (Workpiece as TCommonRootStructure)?.Logger, @"invalid direction", @"{21D3B997-5B16-44DB-9217-76E7FAE7B3DA}");
+				return DOMDatastore.SetErrorInfo<WorkpieceResult>(this.ResultsNode, (Workpiece as TCommonRootStructure)?.Logger, @"invalid direction", @"{21D3B997-5B16-44DB-9217-76E7FAE7B3DA}", WorkpieceResult.InvalidEvaluationInformation);
 
 
 			if ((loc_doInitKernel = DoInit_DetermineEvaluationInfo(CirclePosition.ConvertToString())).IsNotOK())
@@ -111,7 +111,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 				});
 
 			if (result.IsNotOK())
-				return DOMDatastore.SetErrorInfo<WorkpieceResult>(this.ResultsNode, (Workpiece as TCommonRootStructure)?.Logger, @"invalid evaluation_option", @"{DBF9691C-9D50-4EAB-B30C-C2FAA687BFD6}");
+				return DOMDatastore.SetErrorInfo<WorkpieceResult>(this.ResultsNode, (Workpiece as TCommonRootStructure)?.Logger, @"invalid evaluation_option", @"{DBF9691C-9D50-4EAB-B30C-C2FAA687BFD6}", WorkpieceResult.InvalidEvaluationInformation);
 
 			#region [GetNommDiameter]
 			NominalDiameter = DOMDatastore.GetOption(loc_EvaluationOptions, @"nominal_diameter", double.NaN);

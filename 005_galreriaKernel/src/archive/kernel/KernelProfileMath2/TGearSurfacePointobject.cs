@@ -13,6 +13,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
     {
         protected bool _RegressionWithWeight = false;
 
+        protected readonly List<TRangeSwatch> _Ranges = new List<TRangeSwatch>();
+
         public abstract double ReferenceHeight { get; protected set; }
 
         internal abstract WorkpieceResult DoGetActiveTestRange(out TInterval ARadius, out TInterval AMainHeight);
@@ -580,7 +582,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
              }
 
             string fns = pos.TruncateToSignificantDigits(4);
-            ResultsNode.SetAttributeValue("name", fns, false);
+            ResultsNode.SetAttributeValue("name", fns);
 
             var   av_pos = 0.0;
             if (AFlankDeviationInfo.FlankDirection == TFlankDirection.Left)
@@ -760,7 +762,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 AZeta = double.NaN;
                 ALy = double.NaN;
                 AStatus = (StatusMask)StatusMask.Outside;
-                return (CommonResult)ReturnValues.ListEnd;
+                return CommonResult.InvalidIndex;
 
             }
 
@@ -771,7 +773,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             ALy = Math.Tan(pnt.Alpha) * Nominals.Rb; // BaseRadius);
             AStatus = pnt.Status;
 
-            return (CommonResult)ReturnValues.OK;
+            return CommonResult.NoError;
         }
 
         CommonResult ICopyGaugePointsNX.GetWorkingPoint(int AIndex, 
@@ -789,16 +791,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
             if (_Points == null )
             {
-                return (CommonResult)ReturnValues.ListEnd; // not found
+                return CommonResult.InvalidIndex; // not found
             }
             if(AIndex < 0 || AIndex >= _Points.Count())
             {
-                return (CommonResult)ReturnValues.ListEnd; // not found
+                return CommonResult.InvalidIndex; // not found
             }
 
             TInvolutePointResult pnt = _Points?[AIndex];
             if(pnt == null )
-                return (CommonResult)ReturnValues.OK;
+                return CommonResult.NoError;
 
             AX = pnt.XYZ.X;
             AY = pnt.XYZ.Y;
@@ -806,7 +808,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             AFlankDirection = FlankDirection;
             AToothIndex = CountingNo - 1;
 
-            return (CommonResult)ReturnValues.OK;
+            return CommonResult.NoError;
         }
 
 
@@ -818,10 +820,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             if (CountingNo != ACounting || FlankDirection != AFlankDirection)
             {
                 ACollectPointsNX = null;
-                return (CommonResult)ReturnValues.OK;
+                return CommonResult.NoError;
             }
             ACollectPointsNX = _Points.GetPoints(ADiameterRange, AHeightRange);
-            return (CommonResult)ReturnValues.OK;
+            return CommonResult.NoError;
         }
 
         #endregion
@@ -843,7 +845,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 WavinessValue = dev.Deviation - dev.RemainingDeviation;
                 ID = dev.ScanID;
                 AStatus = dev.Status;
-                return (CommonResult)ReturnValues.OK;
+                return CommonResult.NoError;
             }
 
             Position = double.NaN;
@@ -853,7 +855,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             ID = -1;
             AStatus = (StatusMask)StatusMask.Invalid;
 
-            return (CommonResult)ReturnValues.ListEnd;
+            return CommonResult.InvalidIndex;
         }
 
         public int ObjectPointCount(int AObjectID)
@@ -873,14 +875,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 Position = dev.Position;
                 Deviation = dev.Deviation;
                 AStatus = dev.Status;
-                return (CommonResult)ReturnValues.OK;
+                return CommonResult.NoError;
             }
 
             Position = double.NaN;
             Deviation = double.NaN;
             AStatus = (StatusMask)StatusMask.Invalid;
 
-            return (CommonResult)ReturnValues.ListEnd;
+            return CommonResult.InvalidIndex;
         }
 
         public CommonResult GetWavinessDeviations(int AIndex, out double Position, out double Deviation, out double WavinessValue, out int ID, out StatusMask AStatus)
@@ -893,7 +895,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 WavinessValue = dev.Deviation - dev.RemainingDeviation;
                 ID = dev.ScanID;
                 AStatus = dev.Status;
-                return (CommonResult)ReturnValues.OK;
+                return CommonResult.NoError;
             }
 
             Position = double.NaN;
@@ -902,7 +904,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             ID = -1;
             AStatus = (StatusMask)StatusMask.Invalid;
 
-            return (CommonResult)ReturnValues.ListEnd;
+            return CommonResult.InvalidIndex;
         }
         #endregion
     }

@@ -51,5 +51,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         /// coordinate definitions 
         /// </summary>
         public ITransformation Transformation => AxisTransformationInfo;
+
+        protected TTransformationInfo AxisTransformationInfo { get; set; }
     }
 }

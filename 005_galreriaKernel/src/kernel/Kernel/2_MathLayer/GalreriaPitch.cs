@@ -176,7 +176,7 @@ public static class GalreriaPitch
     var lTransverseAngularDeviationRef = APitchFitResults[lz00].TransverseAngularDeviation;
     var lAxialPitchDeviationRef = APitchFitResults[lz00].AxialPitchDeviation;
     var lharmonic_corrected = false;
-    var lStdAngle = TMath.TwoPI / ANominals.Zz;
+    var lStdAngle = CommonMath.TWO_PI / ANominals.Zz;
     var NumEntries = APitchFitResults.Count();
     for (int lz = lz00; lz < NumEntries; lz++)
     {
@@ -185,8 +185,8 @@ public static class GalreriaPitch
         if (!lPhiPRef.IsNaN())
         {
           var lx = APitchFitResults[lz].PhiP - lPhiPRef - (lz - lz00) * ANominals.AngularDirection * lStdAngle;
-          if (lx > lStdAngle / 4) lx -= TMath.TwoPI;
-          if (lx < -lStdAngle / 4) lx += TMath.TwoPI;
+          if (lx > lStdAngle / 4) lx -= CommonMath.TWO_PI;
+          if (lx < -lStdAngle / 4) lx += CommonMath.TWO_PI;
           loc[lz].Fp = ANominals.AngularDirection * lx * AR0 * lFactor_Eta;
         }
         else if (!lTransverseAngularDeviationRef.IsNaN())
@@ -229,7 +229,7 @@ public static class GalreriaPitch
       {
         if (!double.IsNaN(loc[k].Fp))
         {
-          var x = k * TMath.TwoPI / ANominals.Zz;
+          var x = k * CommonMath.TWO_PI / ANominals.Zz;
           var y = loc[k].Fp;
           lHarmonicWs.Add(new(x, y));
         }
@@ -242,7 +242,7 @@ public static class GalreriaPitch
         {
           if (!double.IsNaN(loc[k].Fp))
           {
-            var x = k * TMath.TwoPI / ANominals.Zz;
+            var x = k * CommonMath.TWO_PI / ANominals.Zz;
             var fp = ErrorHarmonics.CosComponent * Math.Cos(x) + ErrorHarmonics.SinComponent * Math.Sin(x);
             if (double.IsNaN(fp0)) fp0 = fp;
             loc[k].Fp = loc[k].Fp - fp + fp0;

@@ -65,8 +65,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       TRangeRegressions<TLeadRangeDefinition> ARangeRegressions,
       MSXML2.IXMLDOMNode ATaskNode)
     {
-      var node = CreateResultFeatureNode(ATaskNode, AHelixPointObject.ResultsNode, GetFeatureNode(ATaskNode, "D")).AddElement("values");
-      var rdNode = CreateResultFeatureNode(ATaskNode, AHelixPointObject.ResultsNode, GetFeatureNode(ATaskNode, "RD"));
+      var node = DOMDatastore.CreateResultFeatureNode(ATaskNode, AHelixPointObject.ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "D")).AddElement("values");
+      var rdNode = DOMDatastore.CreateResultFeatureNode(ATaskNode, AHelixPointObject.ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "RD"));
 
       if (node == null && rdNode == null)
       {
@@ -164,7 +164,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       TRangeRegressions<TLeadRangeDefinition> ARangeRegressions,
       MSXML2.IXMLDOMNode ATaskNode)
     {
-      var node = CreateResultFeatureNode(ATaskNode, AHelixPointObject.ResultsNode, GetFeatureNode(ATaskNode, "D_mean"));
+      var node = DOMDatastore.CreateResultFeatureNode(ATaskNode, AHelixPointObject.ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "D_mean"));
 
       if (node == null)
       {
@@ -213,7 +213,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
     /// <param name="ATaskNode">Task node with options.</param>
     public static WorkpieceResult DoCalculate_Fhelix(TCommonRootObject APointObject, TRangeRegressions<TLeadRangeDefinition> ARangeRegressions, MSXML2.IXMLDOMNode ATaskNode)
     {
-      var node = CreateResultFeatureNode(ATaskNode, APointObject.ResultsNode, GetFeatureNode(ATaskNode, "Fhelix"));
+      var node = DOMDatastore.CreateResultFeatureNode(ATaskNode, APointObject.ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "Fhelix"));
 
       if (node == null)
       {
@@ -264,7 +264,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
     internal static WorkpieceResult DoCalculate_fHhelix(TCommonRootObject APointObject, double AFaceWidth, TRangeRegressions<TLeadRangeDefinition> ARangeRegressions, MSXML2.IXMLDOMNode ATaskNode)
     {
-      var node = CreateResultFeatureNode(ATaskNode, APointObject.ResultsNode, GetFeatureNode(ATaskNode, "fHhelix"));
+      var node = DOMDatastore.CreateResultFeatureNode(ATaskNode, APointObject.ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "fHhelix"));
 
       if (node == null)
       {
@@ -387,7 +387,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
     public static WorkpieceResult DoCalculate_ffhelix(TCommonRootObject APointObject, TRangeRegressions<TLeadRangeDefinition> ARangeRegressions, MSXML2.IXMLDOMNode ATaskNode)
     {
-      var node = CreateResultFeatureNode(ATaskNode, APointObject.ResultsNode, GetFeatureNode(ATaskNode, "ffhelix"));
+      var node = DOMDatastore.CreateResultFeatureNode(ATaskNode, APointObject.ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "ffhelix"));
 
       if (node == null)
       {

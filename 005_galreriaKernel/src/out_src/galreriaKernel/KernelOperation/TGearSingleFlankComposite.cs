@@ -11,6 +11,51 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 {
     public class TGearSingleFlankComposite : TGearFlankEvaluation, ICompositeDeviations, IReadMeasuringPointsNX
     {
+        #region fields
+
+        private List<TGearSurfacePointobject> _SourceObjects;
+
+        /// <summary>
+        /// deviations of all source flanks over the rotation angle
+        /// </summary>
+        public List<TCompositeDeviation> CompositeDeviations { get; private set; }
+
+        public List<TCompositeDeviation> WavinessDeviations { get; private set; }
+
+        /// <summary>
+        /// deviations of each source flank, as they were added
+        /// </summary>
+        private List<TObjectPointDeviation>[] OriginalPointDeviations;
+
+        /// <summary>
+        /// zero based tooth index of each source flank
+        /// </summary>
+        private int[] SimulatedCountingIndex;
+
+        private int[] ResultIDs;
+
+        /// <summary>
+        /// true if the source flanks cover the whole rotation without gaps
+        /// </summary>
+        public bool Valid { get; private set; }
+
+        public bool HasCrowning { get; private set; }
+
+        public double ReferenceAngle { get; private set; }
+
+        public double ReferenceRadius { get; private set; }
+
+        public double MaxAngleStep { get; private set; }
+
+        /// <summary>
+        /// mean of the composite deviations, taken off them
+        /// </summary>
+        public double Mean { get; private set; }
+
+        public double MeshingFactor { get; private set; }
+
+        #endregion
+
         #region ctor
 
         public TGearSingleFlankComposite(TCommonRootWorkpiece AWorkpiece, TObjectManager<TCommonRootObject> AObjectManager,

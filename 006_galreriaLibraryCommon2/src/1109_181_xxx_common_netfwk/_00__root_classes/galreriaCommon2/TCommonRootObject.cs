@@ -55,7 +55,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
             }
             return WorkpieceResult.NoError;
         }
-        protected WorkpieceResult DoInit_DetermineEvaluationInfo(String ADirection)
+        protected WorkpieceResult DoInit_DetermineEvaluationInfo(String ADirection = null)
         {
             String lPitchPair = this.ResultsNode.GetAttributeValue("pitch_pair_id");
             if (String.IsNullOrEmpty(lPitchPair))

@@ -6,7 +6,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 {
     public static class MeasuringPointExtension
     {
-        public static void ResetStatus<T>(this IEnumerable<T> APoints, StatusMask AStatusMask) where T : TMeasuringPoint
+        public static void ResetStatus<T>(this IEnumerable<T> APoints, StatusMask AStatusMask = StatusMask.None) where T : TMeasuringPoint
         {
             foreach(T lPoint in APoints)
                 lPoint.ResetStatus(AStatusMask);

@@ -16,7 +16,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
       }
     }
 
-    static public TCountingIndexMode ConvertToIndexMode(this string AString, TCountingIndexMode ADefault, Action<string> AFallback = null)
+    static public TCountingIndexMode ConvertToIndexMode(this string AString, TCountingIndexMode ADefault = TCountingIndexMode.Angle, Action<string> AFallback = null)
     {
       switch (AString) {
         case "angle": return TCountingIndexMode.Angle;

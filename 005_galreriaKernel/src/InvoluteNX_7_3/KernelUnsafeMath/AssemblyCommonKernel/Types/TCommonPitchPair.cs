@@ -16,6 +16,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         ResultsNode.SetAttributeValue("left", Pitch.Left.ID);
     }
 
+    public NominalsType Nominals { get; }
+    public TSideStore<PitchType> Pitch { get; }
+
     public IRootObject Right => Pitch.Right;
     public IRootObject Left => Pitch.Left;
 
@@ -57,13 +60,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         return WorkpieceResult;
 
       if (Pitch.Left == null && Pitch.Right == null)
-        return DOMDatastore.SetErrorInfo<WorkpieceResult>(this.ResultsNode, this.Workpiece?.Logger, $"invalid pair", "{5DE6E5AE-9839-4E18-869D-4CDEADB22E96}");
+        return DOMDatastore.SetErrorInfo<WorkpieceResult>(this.ResultsNode, this.Workpiece?.Logger, $"invalid pair", "{5DE6E5AE-9839-4E18-869D-4CDEADB22E96}", WorkpieceResult.InvalidEvaluationInformation);
 
       if (Pitch.Left != null && Pitch.Left.FlankDirection != TFlankDirection.Left)
-        return DOMDatastore.SetErrorInfo<WorkpieceResult>(this.ResultsNode, this.Workpiece?.Logger, $"invalid pair", "{4EA12FC9-BAC7-4667-A8E6-B40C3FA7486E}");
+        return DOMDatastore.SetErrorInfo<WorkpieceResult>(this.ResultsNode, this.Workpiece?.Logger, $"invalid pair", "{4EA12FC9-BAC7-4667-A8E6-B40C3FA7486E}", WorkpieceResult.InvalidEvaluationInformation);
 
       if (Pitch.Right != null && Pitch.Right.FlankDirection != TFlankDirection.Right)
-        return DOMDatastore.SetErrorInfo<WorkpieceResult>(this.ResultsNode, this.Workpiece?.Logger, $"invalid pair", "{DFE44887-D014-4D11-BF75-7B11199F6009}");
+        return DOMDatastore.SetErrorInfo<WorkpieceResult>(this.ResultsNode, this.Workpiece?.Logger, $"invalid pair", "{DFE44887-D014-4D11-BF75-7B11199F6009}", WorkpieceResult.InvalidEvaluationInformation);
 
       return WorkpieceResult.NoError;
     }

@@ -46,8 +46,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 		{
 			WorkpieceResult result;
 			result = WorkpieceResult.NoError;
-			WorkpieceResult WorkpieceResult = (result = base.DoInitEvaluation());
-			if (WorkpieceResult.IsNotOK())
+			WorkpieceResult workpieceResult = (result = base.DoInitEvaluation());
+			if (workpieceResult.IsNotOK())
 			{
 				return result;
 			}
@@ -180,10 +180,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			double Rb = FlankNominals.Rb;
 			double Betabn = FlankNominals.Betabn;
 			double Phib = double.NaN;
-			WorkpieceResult WorkpieceResult;
-			if ((WorkpieceResult = DoGetActiveTestRange(out TInterval ARadius, out TInterval AMainHeight)) != WorkpieceResult.NoError)
+			WorkpieceResult workpieceResult;
+			if ((workpieceResult = DoGetActiveTestRange(out TInterval ARadius, out TInterval AMainHeight)) != WorkpieceResult.NoError)
 			{
-				return WorkpieceResult;
+				return workpieceResult;
 			}
 			ARadius.Normalize();
 			AMainHeight.Normalize();
@@ -306,7 +306,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			}
 			double counting_angle = Nominals.DoCalculateTeethCountingAngle(FlankDirection, Phib, counting_no);
 			CountingNo = Nominals.CalculateCountingIndex(counting_angle);
-			CountingNo = Nominals.DoShiftIndex(CountingNo, Nominals.TeethCountingGaps == TCountingType.Gaps, store_tooth_index: false) + 1;
+			CountingNo = Nominals.DoShiftIndex(CountingNo, Nominals.TeethCountingGaps == TCountingType.Gaps, false) + 1;
 			base.ResultsNode.SetValue(CountingPointStr, CountingNo);
 			return WorkpieceResult.NoError;
 		}
