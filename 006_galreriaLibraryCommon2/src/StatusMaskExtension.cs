@@ -24,7 +24,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
     /// <summary>
     /// True if the point may be drawn: it is not invalid.
     /// </summary>
-    static public bool IsDrawStatusOK(StatusMask AStatus)
+    static public bool IsDrawStatusOK(this StatusMask AStatus)
     {
       return !AStatus.TestOneFlag(StatusMask.Invalid);
     }

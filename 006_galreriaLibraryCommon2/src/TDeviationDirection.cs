@@ -4,6 +4,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
   {
     Axial = 0,
     Normal = 1,
-    Transverse = 2
+    Transverse = 2,
+    /// <summary>
+    /// angle in the transverse plane
+    /// </summary>
+    AngularTransverse = 3
   }
 }

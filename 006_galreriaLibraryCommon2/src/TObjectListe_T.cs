@@ -53,12 +53,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
       _InternalList.Add(AItem);
     }
 
-    IEnumerator<T> IEnumerable<T>.GetEnumerator()
+    public IEnumerator<T> GetEnumerator()
     {
       return _InternalList.GetEnumerator();
     }
 
-    public IEnumerator GetEnumerator()
+    IEnumerator IEnumerable.GetEnumerator()
     {
       return _InternalList.GetEnumerator();
     }

@@ -11,7 +11,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
     {
         public const double TWO_PI = 2.0 * Math.PI;
 
-        public static void Swap<T>(ref T A, ref T B)
+        public static void Swap<T>(this ref T A, ref T B) where T : struct
         {
             T temp = A;
             A = B;
@@ -40,12 +40,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         public static int RoundUp(this double AValue) => (int)Math.Round(AValue, MidpointRounding.AwayFromZero);
 
         /// <summary>
-        /// The angle in [0, 2π) where APositive, else in (-π, π].
+        /// The angle in [0, 2π) where AUnsigned, else in (-π, π].
         /// </summary>
-        public static double NormalizeAngle(this double AAngle, bool APositive = false)
+        public static double NormalizeAngle(this double AAngle, bool AUnsigned = false)
         {
             double angle = AAngle - TWO_PI * Math.Floor(AAngle / TWO_PI);
-            return !APositive && angle > Math.PI ? angle - TWO_PI : angle;
+            return !AUnsigned && angle > Math.PI ? angle - TWO_PI : angle;
         }
 
         /// <summary>
@@ -259,6 +259,17 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         }
 
         public static double PolynomValue(this double AX, TVector3D APolynom) => APolynom[0] + AX * (APolynom[1] + AX * APolynom[2]);
+
+        /// <summary>
+        /// Value at (AX, AY) of a surface fitted by <see cref="RegressionFunc3D"/>: a plane of 3 or a quadric of 6 coefficients.
+        /// </summary>
+        public static double PolynomValue(double AX, double AY, double[] ACoefficients)
+        {
+            double value = ACoefficients[0] + ACoefficients[1] * AX + ACoefficients[2] * AY;
+            if (ACoefficients.Length >= 6)
+                value += ACoefficients[3] * AX * AX + ACoefficients[4] * AX * AY + ACoefficients[5] * AY * AY;
+            return value;
+        }
 
         public static decimal PolynomValue(decimal AX, TRegression3D APolynom) => APolynom.C0 + AX * (APolynom.C1 + AX * APolynom.C2);
 

@@ -41,22 +41,26 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
             }
         }
 
+        /// <summary>
+        /// Rotation of the coordinate system about x by AAngle: the coordinates of a fixed point in the rotated system
+        /// (so RotMatZ(-a) turns a point by +a, counterclockwise).
+        /// </summary>
         public static TMatrix3x3 RotMatX(double AAngle)
         {
             double c = Math.Cos(AAngle), s = Math.Sin(AAngle);
-            return new TMatrix3x3(1, 0, 0, 0, c, -s, 0, s, c);
+            return new TMatrix3x3(1, 0, 0, 0, c, s, 0, -s, c);
         }
 
         public static TMatrix3x3 RotMatY(double AAngle)
         {
             double c = Math.Cos(AAngle), s = Math.Sin(AAngle);
-            return new TMatrix3x3(c, 0, s, 0, 1, 0, -s, 0, c);
+            return new TMatrix3x3(c, 0, -s, 0, 1, 0, s, 0, c);
         }
 
         public static TMatrix3x3 RotMatZ(double AAngle)
         {
             double c = Math.Cos(AAngle), s = Math.Sin(AAngle);
-            return new TMatrix3x3(c, -s, 0, s, c, 0, 0, 0, 1);
+            return new TMatrix3x3(c, s, 0, -s, c, 0, 0, 0, 1);
         }
 
         /// <summary>
@@ -72,7 +76,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         /// </summary>
         public TVector3D RotationAngles()
         {
-            return new TVector3D(Math.Atan2(_Data[2, 1], _Data[2, 2]), Math.Asin(-Math.Max(-1.0, Math.Min(1.0, _Data[2, 0]))), Math.Atan2(_Data[1, 0], _Data[0, 0]));
+            return new TVector3D(Math.Atan2(-_Data[2, 1], _Data[2, 2]), Math.Asin(Math.Max(-1.0, Math.Min(1.0, _Data[2, 0]))), Math.Atan2(-_Data[1, 0], _Data[0, 0]));
         }
 
         public static TMatrix3x3 operator *(TMatrix3x3 A, TMatrix3x3 B)

@@ -78,6 +78,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 
         public bool IsEqualTo(TVector3D AOther, double AEpsilon = 1e-12) => Distance(AOther) <= AEpsilon;
 
+        /// <summary>
+        /// As polynomial coefficients (C0, C1, C2): a parabola, all three coefficients used.
+        /// </summary>
+        public bool IsTridimensional => !IsNaN && Z != 0.0;
+
         public bool IsZero => X == 0.0 && Y == 0.0 && Z == 0.0;
 
         public static TVector3D operator +(TVector3D A, TVector3D B) => new TVector3D(A.X + B.X, A.Y + B.Y, A.Z + B.Z);

@@ -256,7 +256,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 			return attrNode == null ? ADefault : (bool)Utilities.ConvertVariant<bool>(attrNode.nodeTypedValue, ADefault, out bool converted);
 		}
 
-		public static IXMLDOMNode SetAttributeValue(this IXMLDOMNode ANode, string AAttributeName, string AValue, XMLDOMNamespace ANamespace = null)
+		public static IXMLDOMNode SetAttributeValue(this IXMLDOMNode ANode, string AAttributeName, string AValue = "", XMLDOMNamespace ANamespace = null)
 		{
 			// kein Namespace
 			if (ANamespace == null)

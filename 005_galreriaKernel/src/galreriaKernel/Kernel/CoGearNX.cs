@@ -15,6 +15,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 	[AutomationProxy(true)]
 	public class CoGearNX : TRootWorkpiece<TGearNominals>
 	{
+		/// <summary>
+		/// tooth counts of the gears that may be evaluated without a licence
+		/// </summary>
+		private readonly int[] DemoGears;
+
+		/// <summary>
+		/// deviations imported from an MKA file
+		/// </summary>
+		public MKAData MKAData { get; private set; }
+
 		public CoGearNX()
 			: base("gear")
 		{

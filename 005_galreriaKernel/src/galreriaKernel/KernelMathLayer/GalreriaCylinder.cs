@@ -71,7 +71,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             TPointResult[] APoints,
             IXMLDOMNode ATaskNode,
             TCylinderFit AFitMode,
-            bool ADoRotation)
+            bool ADoRotation = false)
         {
             var LDiameterMeanDom = ATaskNode.CreateResultFeatureNode(ACommonCylinder.ResultsNode,
                 ATaskNode.GetFeatureNode("D")).AddElement("values");

@@ -19,6 +19,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
         public List<TCuttervalley> Cuttervalleys = new List<TCuttervalley>();
 
         /// <summary>
+        /// the lead whose cutter valleys are evaluated
+        /// </summary>
+        public TCommonRootObject CommonObject { get; private set; }
+
+        /// <summary>
         /// wird die Vorschubrichtung ermittelt
         /// </summary>
         public static WorkpieceResult CalculateFeedDirection(IEnumerable<TCuttervalleyInfoCache> ACuttervalleyInfoCaches, double AZz, ref double AFeed)
@@ -220,7 +225,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             }
         }
 
-        public WorkpieceResult Calculate(double AFeedEstimate)
+        public WorkpieceResult Calculate(double AFeedEstimate = double.NaN)
         {
             if (double.IsNaN(AFeedEstimate))
             {

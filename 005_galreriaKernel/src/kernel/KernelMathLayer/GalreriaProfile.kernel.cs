@@ -499,10 +499,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       TInterval top_af_tol = null, bottom_af_tol = null, left_tol = null, right_tol = null;
       bool dummy = false;
 
-      DOMDatastore.GetTolerances( dca_node, ref bottom_af_tol, ref dummy );
-      DOMDatastore.GetTolerances( zero_point_node, ref right_tol, ref dummy );
-      DOMDatastore.GetTolerances( dam_node, ref top_af_tol, ref dummy );
-      DOMDatastore.GetTolerances( daf_node, ref left_tol, ref dummy );
+      DOMDatastore.GetTolerances( dca_node, out bottom_af_tol, out dummy );
+      DOMDatastore.GetTolerances( zero_point_node, out right_tol, out dummy );
+      DOMDatastore.GetTolerances( dam_node, out top_af_tol, out dummy );
+      DOMDatastore.GetTolerances( daf_node, out left_tol, out dummy );
 
       TVector2D[] regression_points = CommonMath.CopyAndCut( ARangeRegressions.Points, zero_point_range );
 

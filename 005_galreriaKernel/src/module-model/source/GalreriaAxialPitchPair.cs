@@ -43,8 +43,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 				TDeviationDirection.Transverse,
 				(string dev_string) => APointObject.Parent.Logger?.Warn($"invalid value: '{dev_string}' for deviation_direction {ATaskNode.OnTaskMessage()} / {{C0EDED4B-1A4F-4524-8D41-186A68017878}}"));
 
-			double lConvA = ANominals.GetConversionFactor(lDiam, TagFlank.AngularTransverse, lDevDir);
-			double lConvL = ANominals.GetConversionFactor(lDiam, TagFlank.Transverse, lDevDir);
+			double lConvA = ANominals.GetConversionFactor(lDiam, TDeviationDirection.AngularTransverse, lDevDir);
+			double lConvL = ANominals.GetConversionFactor(lDiam, TDeviationDirection.Transverse, lDevDir);
 
 			double ltdsb = ANominals.DoCalculateNominalToothThickness(lHeight, lDiam) * lConvA;
 			if(ltdsb < 0 || ltdsb.IsNaN()) {
@@ -157,8 +157,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 				TDeviationDirection.Transverse,
 				(string dev_string) => APointObject.Parent.Logger?.Warn($"invalid value: '{dev_string}' for deviation_direction {ATaskNode.OnTaskMessage()} / {{843BC318-9242-4DC1-B019-73BA2AF8E57A}}"));
 
-			double lConvA = ANominals.GetConversionFactor(lDiam, TagFlank.AngularTransverse, lDevDir);
-			double lConvL = ANominals.GetConversionFactor(lDiam, TagFlank.Transverse, lDevDir);
+			double lConvA = ANominals.GetConversionFactor(lDiam, TDeviationDirection.AngularTransverse, lDevDir);
+			double lConvL = ANominals.GetConversionFactor(lDiam, TDeviationDirection.Transverse, lDevDir);
 
 			double ltdeb = ((ANominals.Pitch * lDiam) - ANominals.DoCalculateNominalToothThickness(lHeight, lDiam)) * lConvA;
 			if(ltdeb < 0 || ltdeb.IsNaN()) {
@@ -394,7 +394,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
 			// reference height
 			double z00 = DOMDatastore.GetOption(ATaskNode, "reference_height", double.NaN);
-			if(!DOMDatastore.GetOption<bool>(ATaskNode, "height_correction", true)) z00 = double.NaN;
+			if(!DOMDatastore.GetOption(ATaskNode, "height_correction", true)) z00 = double.NaN;
 
 			if(no_of_teeth < 1) {
 				return DOMDatastore.SetErrorInfo(

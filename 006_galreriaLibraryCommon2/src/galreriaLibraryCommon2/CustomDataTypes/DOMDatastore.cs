@@ -198,7 +198,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
       GetOption(
         this IXMLDOMNode AOptionsNode,
         string AOptionName,
-        string ADefault)
+        string ADefault = null)
     {
       IXMLDOMNode optionNode = AOptionsNode.GetOptionNode(
         AOptionName);
@@ -578,7 +578,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
     }
 
     public static bool IsEvaluationOK(
-      IXMLDOMNode ANode
+      this IXMLDOMNode ANode
       )
     {
       IXMLDOMNode errorCode = ANode.GetNode("@errorcode");
@@ -594,7 +594,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 
     public static bool
       IsSpecificMain(
-        IXMLDOMNode ANode,
+        this IXMLDOMNode ANode,
         bool AAllSpecificMain
         )
     {
@@ -603,7 +603,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 
     public static IXMLDOMNode
       DoStoreVectorND(
-          IXMLDOMNode AValuesNode,
+          this IXMLDOMNode AValuesNode,
           IList<double> AValues,
           double AMean,
           int AMin,
@@ -669,7 +669,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 
     public static IXMLDOMElement
       DoStoreVectorND(
-          IXMLDOMElement AValuesNode,
+          this IXMLDOMElement AValuesNode,
           IEnumerable<double> AValues,
           double AMean,
           IEnumerable<int> AMinIndices,
@@ -1405,12 +1405,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 
     public static WorkpieceResult
       SetErrorInfo(
-        IXMLDOMNode ResultFeatureNode,
+        this IXMLDOMNode ResultFeatureNode,
         TCommonRootObject AObject,
         string AMessage,
         string AGUID,
-        IXMLDOMNode ATaskNode,
-        WorkpieceResult AReturnWorkpieceCode
+        IXMLDOMNode ATaskNode = null,
+        WorkpieceResult AReturnWorkpieceCode = WorkpieceResult.EvaluationError
       )
     {
       ResultFeatureNode?.SetAttributeValue(
@@ -1436,8 +1436,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
       TCommonRootObject AObject,
       string AMessage,
       string AGUID,
-      IXMLDOMNode ATaskNode,
-      WorkpieceResult AReturnWorkpieceCode
+      IXMLDOMNode ATaskNode = null,
+      WorkpieceResult AReturnWorkpieceCode = WorkpieceResult.EvaluationError
       )
     {
       foreach (var item in ResultFeatureNodes)
@@ -1462,7 +1462,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 
     public static WorkpieceResult
       SetErrorInfo(
-        IXMLDOMNode ResultFeatureNode,
+        this IXMLDOMNode ResultFeatureNode,
         TCommonRootWorkpiece AWorkpiece,
         string AMessage,
         string AGUID,

@@ -17,6 +17,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
     protected double           Z00 { get; private set; }
     public TInterval           MeasuringRange { get; private set; }
 
+    protected TLeadRangeDefinitions RangeDefinitions;
+    protected TTransformationInfo AxisTransformationInfo { get; private set; }
+
     private HelixFitMode Option_FitMode;
     private bool         Option_IsCorrectEccentricity;
 

@@ -24,6 +24,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
     public NominalsType Nominals { get; protected set; }
 
     /// <summary>
+    /// the module's node below gear_data_interface_format/evaluation
+    /// </summary>
+    public IXMLDOMNode EvaluationNode { get; protected set; }
+
+    /// <summary>
     /// evaluates the objects of the workpiece after the index evaluation; modules order the evaluation by object types
     /// </summary>
     protected virtual WorkpieceResult EvaluateObjects()

@@ -250,7 +250,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             PitchFitResults = new TGearPitchFitResult[_CheckedPitches];
 
             WorkpieceResult lWorkpieceResult;
-            if ((lWorkpieceResult = DoGetActiveTestRange(out TInterval lRadius, out TInterval lWidth)) != OK)
+            if ((lWorkpieceResult = DoGetActiveTestRange(out TInterval lRadius, out TInterval lWidth)) != WorkpieceResult.NoError)
                 return lWorkpieceResult;
 
             // Normalisiere die Intervalle, die Intervall-Objekte sind Referenztypen

@@ -385,7 +385,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 			return APhi;
 		}
 
-		public override int CalculateCountingIndex(double ACountingAngle, double AHeight)
+		public override int CalculateCountingIndex(double ACountingAngle, double AHeight = 0.0)
 		{
 			double APhiHeight = this.HelixDirection.AsDouble() * 2 * AHeight / this.Mx / this.Zz; //Abweichung des Zahns in Abhängigkeit zur Höhe
 
@@ -394,11 +394,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 			if (CommonMath.IsNaN(this.PhiSymm))
 			{
 				XAlpha1aktuell = ACountingAngle - APhiHeight;
-				XAlpha1aktuell = XAlpha1aktuell.NormalizeAngle(Math.PI); //Betrag des Drehwinkels in (-Pi;+Pi), da Aufmittig zum Zahn
+				XAlpha1aktuell = CommonMath.NormalizeAngle(XAlpha1aktuell, Math.PI); //Betrag des Drehwinkels in (-Pi;+Pi), da Aufmittig zum Zahn
 			}
 			else
 			{
-				XAlpha1aktuell = (ACountingAngle - APhiHeight).NormalizeAngle(PhiSymm);
+				XAlpha1aktuell = CommonMath.NormalizeAngle(ACountingAngle - APhiHeight, PhiSymm);
 			}
 			this.Phi0 = XAlpha1aktuell;
 			return ((int)(Math.Round(this.AngularDirection * (XAlpha1aktuell - this.Phi0) / this.Pitch) + ZZcounting)) % ZZcounting;

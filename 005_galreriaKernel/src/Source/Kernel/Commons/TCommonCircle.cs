@@ -130,7 +130,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 
 					default:
 						return DOMDatastore.SetErrorInfo<WorkpieceResult>(this.ResultsNode, (Workpiece as TCommonRootStructure)?.Logger,
-							@"invalid diameter type (" + CirclePosition.ConvertToString() + @")", @"{7A0A1017-FBA5-47E4-A1FB-880028CC8164}");
+							@"invalid diameter type (" + CirclePosition.ConvertToString() + @")", @"{7A0A1017-FBA5-47E4-A1FB-880028CC8164}", WorkpieceResult.InvalidEvaluationInformation);
 				}
 			}
 			#endregion [GetNommDiameter]

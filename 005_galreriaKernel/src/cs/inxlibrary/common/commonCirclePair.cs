@@ -8,6 +8,21 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
   /// </summary>
   public class TCommonCirclePair : TCommonRootPair, ICommonCirclePair
   {
+    public TCommonCircle TipCircle { get; }
+    public TCommonCircle RootCircle { get; }
+
+    /// <summary>
+    /// mean height of both circles
+    /// </summary>
+    public double Z00 { get; private set; }
+
+    public TCommonCirclePair(TCommonRootWorkpiece AWorkpiece, TObjectManager<TCommonRootObject> AObjectManager, int AGeneratedbyTaskID, TCommonCircle ARootCircle, TCommonCircle ATipCircle)
+      : base(AWorkpiece, AObjectManager, AGeneratedbyTaskID, "circle_pair")
+    {
+      RootCircle = ARootCircle;
+      TipCircle = ATipCircle;
+    }
+
     protected override WorkpieceResult DoPrepareEvaluation(EvaluationStage AEvaluationStage)
     {
       WorkpieceResult result = WorkpieceResult.NoError;

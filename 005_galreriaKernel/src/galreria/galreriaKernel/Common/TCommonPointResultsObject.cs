@@ -6,6 +6,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 {
 	public abstract class TCommonPointResultsObject : TCommonRootPointResultsObject<TPointResult>
 	{
+        protected TCommonPointResultsObject(TCommonRootWorkpiece AWorkpiece, TObjectManager<TCommonRootObject> AObjectManager, string AName) : base(AWorkpiece, AObjectManager, AName)
+        {
+        }
+
         protected TCommonPointResultsObject(TCommonPointResultsObject ASourceObject) : base(ASourceObject)
         {
         }

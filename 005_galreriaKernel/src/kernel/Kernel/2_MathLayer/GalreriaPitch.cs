@@ -31,7 +31,7 @@ public static class GalreriaPitch
     var lZ00 = APointObject.Z00;
     var lRhoFa = AFlankNominals.BaseNominals.RootRadius;
     var lRhoFf = AFlankNominals.BaseNominals.TipRadius;
-    if (AFlankNominals.BaseNominals.InternalExternal == InternalExternal.External)
+    if (AFlankNominals.BaseNominals.InternalExternal == TInternalExternal.External)
     {
       lRhoFa.Swap(ref lRhoFf);
     }
@@ -63,7 +63,7 @@ public static class GalreriaPitch
         if (lError != null) return lError.WorkpieceResult;
 
         if (APointObject.FlankDirection == TFlankDirection.Left) lIndex = lz;
-        if (AFlankNominals.BaseNominals.TeethCountingDirection == TRotationDirection.ccw) lIndex = (lIndex + 1) % NumEntries;
+        if (AFlankNominals.BaseNominals.TeethCountingDirection == RotationDirection.Counterclockwise) lIndex = (lIndex + 1) % NumEntries;
         loa[lIndex] = lfpe;
       }
     }
@@ -207,7 +207,7 @@ public static class GalreriaPitch
       {
         lCompositeDeviations.Add(new(lz * ANominals.Pitch, loc[lz].Fp, APointObject.ID));
       }
-      lCompositeDeviations.MarkGapsFillWeights(1.2 * ANominals.Pitch);
+      lCompositeDeviations.MarkGapsFillWeights(1.2 * ANominals.Pitch, TInterval.NaN);
       var lWavinessOpts = new TWavinessOptions() { maxOrder = NumEntries / 4, maxResultCount = NumEntries / 4 };
       var lOrders = lCompositeDeviations.AnalyzeWaviness(1, lWavinessOpts);
       var lSigma = lCompositeDeviations.OptimizeWaviness(lOrders, lWavinessOpts);

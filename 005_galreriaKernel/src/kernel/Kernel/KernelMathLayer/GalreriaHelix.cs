@@ -74,7 +74,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       }
 
       // handling non_material..
-      var optionNode = GetOptionNode(ATaskNode, "range");
+      var optionNode = ATaskNode.GetOptionNode("range");
       var non_material_surface = GalreriaCommon.GetParameterHeightIntervall(optionNode, "non_material", TInterval.NaN);
 
       if (non_material_surface.IsNaN)
@@ -152,7 +152,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       result.MinMaxIndex(out var minIndex, out var maxIndex);
 
-      DoStoreVectorND(node, result, double.NaN, minIndex, maxIndex);
+      DOMDatastore.DoStoreVectorND(node, result, double.NaN, minIndex, maxIndex);
 
       rdNode.SetAttributeValue("value", (min - max) * 2, false);
 

@@ -549,7 +549,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
             //create required result nodes
             IXMLDOMNode sfcmnodes = null;
             IXMLDOMNode featureseval = null;
-            DOMDatastore.CreateResultFeatureNode(ATaskNode, ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "waviness"), ref sfcmnodes, ref featureseval);
+            DOMDatastore.CreateResultFeatureNode(ATaskNode, ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "waviness"), out sfcmnodes, out featureseval);
             if (sfcmnodes == null)
             {
                 return WorkpieceResult.NoError;

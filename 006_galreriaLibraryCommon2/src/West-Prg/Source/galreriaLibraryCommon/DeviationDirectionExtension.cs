@@ -19,7 +19,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
       }
     }
 
-    static public TDeviationDirection TryConvertToDeviationDirection(this string AString, TDeviationDirection ADefault, Action<string> AFallback = null)
+    static public TDeviationDirection TryConvertToDeviationDirection(this string AString, TDeviationDirection ADefault = TDeviationDirection.Transverse, Action<string> AFallback = null)
     {
       switch (AString) {
         case Axial : return TDeviationDirection.Axial;

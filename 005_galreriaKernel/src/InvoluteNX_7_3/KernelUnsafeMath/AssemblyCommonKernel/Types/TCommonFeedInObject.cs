@@ -6,6 +6,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 {
   internal class TCommonFeedInObject<BaseNominalsType> : TCommonPointResultsObject where BaseNominalsType : TNominals
   {
+    private readonly BaseNominalsType _Nominals;
+    private TFlankDirection _FlankDirection;
+    private int _PresetNo;
+
     public TCommonFeedInObject(TCommonRootWorkpiece AWorkpiece, TObjectManager<TCommonRootObject> AObjectManager, BaseNominalsType ANominals, string AName = "feed_in") : base(AWorkpiece, AObjectManager, AName)
     {
       _Nominals = ANominals;
@@ -41,7 +45,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       IXMLDOMNode OptionsNode = this.EvaluationNode.GetNode("options");
       this._PresetNo = DOMDatastore.GetOption(OptionsNode, "counting_no", 1);
       if (this._PresetNo < 1)
-        return DOMDatastore.SetErrorInfo<WorkpieceResult>(this.ResultsNode, this.Workpiece?.Logger, $"invalid counting_no: '{_PresetNo}'", "{EFA9917E-0121-4941-BFA8-41B9CE480D3F}");
+        return DOMDatastore.SetErrorInfo<WorkpieceResult>(this.ResultsNode, this.Workpiece?.Logger, $"invalid counting_no: '{_PresetNo}'", "{EFA9917E-0121-4941-BFA8-41B9CE480D3F}", WorkpieceResult.InvalidEvaluationInformation);
 
       return WorkpieceResult.NoError;
     }

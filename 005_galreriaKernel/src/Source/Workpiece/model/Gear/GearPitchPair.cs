@@ -15,6 +15,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
   public class TGearPitchPair
     : TCommonPitchPair<TGearPitch, TGearNominals, TInvolutePointResult>, ITransversePitchPair_BallPosition, ICommonPitchPair, IRootObject, IPitchPair_SingleBaseTangentLength
   {
+    /// <summary>
+    /// mean height of both pitch objects
+    /// </summary>
+    public double Z00 { get; private set; }
+
+    public TGearPitchPair(TCommonRootWorkpiece AWorkpiece, TObjectManager<TCommonRootObject> AObjectManager, TGearNominals ANominals, int AGeneratedbyTaskID, TGearPitch APitchObjectRight, TGearPitch APitchObjectLeft, string APoName = "pitch_pair")
+      : base(AWorkpiece, AObjectManager, ANominals, AGeneratedbyTaskID, APitchObjectRight, APitchObjectLeft, APoName)
+    {
+    }
+
     protected override WorkpieceResult DoBasicEvaluation(EvaluationStage AEvaluationStage)
     {
       if (Workpiece is CoGearNX gearWorkpiece && gearWorkpiece.MKAData.Complete)
@@ -28,7 +38,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
       if (value.IsNotOK())
         return value;
       
-      Z00 = MeanIgnoreNaN(new[] { Pitch.Left?.Z00 ?? double.NaN, Pitch.Right?.Z00 ?? double.NaN });
+      Z00 = new[] { Pitch.Left?.Z00 ?? double.NaN, Pitch.Right?.Z00 ?? double.NaN }.MeanIgnoreNaN();
       ResultsNode.SetValue("z00", Z00);
       
       return WorkpieceResult.NoError;
@@ -73,7 +83,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             return error;
 
           if (Nominals.TeethCountingGaps == TCountingType.Teeth ||
-             !(Nominals.TeethCountingDirection == TDirection.Clockwise ^ Nominals.InternalExternal == TInternalExternal.External))
+             !(Nominals.TeethCountingDirection == RotationDirection.Clockwise ^ Nominals.InternalExternal == TInternalExternal.External))
             _teethNoLeft = _teethNoRight;
 
           APositions[_teethNoLeft] = position;

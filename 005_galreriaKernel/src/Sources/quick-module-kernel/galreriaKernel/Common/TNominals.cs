@@ -261,7 +261,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
     /// <param name="ACountingAngle">Angle in z direction</param>
     /// <param name="AHeight"></param>
     /// <returns>Zero based critical teeth/gap index</returns>
-    public virtual int CalculateCountingIndex(double ACountingAngle, double AHeight)
+    public virtual int CalculateCountingIndex(double ACountingAngle, double AHeight = 0.0)
     {
       double d = HelixDirection.AsDouble() * 2 * AHeight / Mx / Zz;
       int teethCount = CommonMath.RoundUp(Zz);
@@ -350,6 +350,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
           return 1.0 / Math.Sin(helixAngle);
         case TDeviationDirection.Transverse:
           return 1.0;
+        case TDeviationDirection.AngularTransverse:
+          // arc length of the angle at the radius
+          return ARadius;
         default:
           return double.NaN;
       }

@@ -8,6 +8,17 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 {
   public class TCommonCylinder : TCommonPointResultsObject, IGetTransformationInfo
   {
+    /// <summary>
+    /// outer (external) or inner (internal) cylinder
+    /// </summary>
+    public TInternalExternal Embodiment { get; private set; }
+
+    public TCylinderFit Option_FitMode { get; private set; }
+
+    public double Option_Radius { get; private set; }
+
+    public TTransformationInfo AxisTransformationInfo { get; private set; }
+
     public TCommonCylinder(
       TCommonRootWorkpiece AWorkpiece,
       TObjectManager<TCommonRootObject> AObjectManager,

@@ -758,8 +758,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			IXMLDOMNode featureNodeStatus = null;
 			IXMLDOMNode featureNode2 = null;
 			IXMLDOMNode featureNodeStatus2 = null;
-			DOMDatastore.CreateResultFeatureNode(ATaskNode, ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "waviness"), ref featureNode, ref featureNodeStatus);
-			DOMDatastore.CreateResultFeatureNode(ATaskNode, ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "betaw"), ref featureNode2, ref featureNodeStatus2);
+			DOMDatastore.CreateResultFeatureNode(ATaskNode, ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "waviness"), out featureNode, out featureNodeStatus);
+			DOMDatastore.CreateResultFeatureNode(ATaskNode, ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "betaw"), out featureNode2, out featureNodeStatus2);
 			if (featureNode == null)
 			{
 				return null;
