@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 using Zenlelio.DortaRa.InvoluteNX.Common;
 using Zenlelio.DortaRa.InvoluteNX.Common.Kernel;
@@ -63,6 +64,56 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
         #endregion Initialization / Ctors / Dtors
 
         #region Protected Methodes
+
+        /// <summary>
+        /// Regressions of the ranges over the deviations along the roll length, and the profile tasks on them.
+        /// </summary>
+        protected override WorkpieceResult DoAdditionalEvaluations()
+        {
+            WorkpieceResult result;
+            if ((result = base.DoAdditionalEvaluations()).IsNotOK() || _Points == null)
+                return result;
+            double rb = FlankNominals.Rb;
+            var regressions = new TGearProfileRangeRegressions(RangeDefinitions);
+            var points = _Points.Where(p => !double.IsNaN(p.F) && !p.Status.TestOneFlag(StatusMask.Invalid | StatusMask.Skip | StatusMask.Outlier))
+                .Select(p => new TVector2D(rb * Math.Tan(p.Alpha), p.F)).OrderBy(p => p.X).ToArray();
+            var error = regressions.CalculateRegressions(points, _RegressionWithWeight);
+            if (error != null)
+                return ResultsNode.SetErrorInfo(Workpiece?.Logger, error.Message, error.GUID, error.WorkpieceResult);
+            var main = regressions.Find(item => item.Definition.Type == RangeSpecific.Base);
+            ActualQuadraticRegression = main.Regression;
+            ActualSlopeRegression = CommonMath.CalculateLine(new TVector2D(main.Definition.L.Start, main.Definition.L.Start.PolynomValue(main.Regression)),
+                new TVector2D(main.Definition.L.End, main.Definition.L.End.PolynomValue(main.Regression)));
+            regressions.Store(ResultsNode);
+
+            GalreriaProfile<TGearProfileRangeDefinition>.FuncGetRangeInterval getInterval = (AOptionNode, ARange, AExtension) =>
+            {
+                var interval = AOptionNode?.GetNode("interval");
+                if (interval != null)
+                    return new TInterval(interval.GetAttributeValue("df", double.NaN).DiameterToRho(2 * rb), interval.GetAttributeValue("da", double.NaN).DiameterToRho(2 * rb));
+                return ARange == null ? null : (AExtension ? ARange.L_Extension : ARange.L);
+            };
+            GalreriaProfile<TGearProfileRangeDefinition>.FuncGetReferencePosition getReference = AOptionNode =>
+                AOptionNode.GetAttributeValue("value", 2 * FlankNominals.R0).DiameterToRho(2 * rb);
+            FuncConvertModelBaseToDiameter toDiameter = ARho => ARho.RhoToDiameter(2 * rb);
+            foreach (IXMLDOMNode task in EvaluationNode.GetNodes("tasks/task").WhereIsEnabled())
+            {
+                switch (task.GetAttributeValue("type", ""))
+                {
+                    case "calculate Falpha":
+                    case "calculate signedFalpha":
+                        GalreriaProfile<TGearProfileRangeDefinition>.DoCalculate_Falpha(this, regressions, getInterval, getReference, Nominals.InternalExternal, task);
+                        break;
+                    case "calculate fHalpha":
+                        GalreriaProfile<TGearProfileRangeDefinition>.DoCalculate_fHalpha(this, regressions, getInterval, toDiameter, Nominals.InternalExternal, task, 1.0);
+                        break;
+                    case "calculate ffalpha":
+                        GalreriaProfile<TGearProfileRangeDefinition>.DoCalculate_ffalpha(this, regressions, getInterval, task);
+                        break;
+                }
+            }
+            return WorkpieceResult.NoError;
+        }
 
         protected override WorkpieceResult DoInit_ReadEvaluationInfo()
         {

@@ -39,17 +39,17 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 
             foreach (var o in APointobjectList1)
             {
-                if (!o.EvaluationStatus.HasFlag(EvaluationSteps.Init))
+                if (!o.EvaluationStatus.HasFlag(EvaluationSteps.Basic))
                 {
-                    _ = o.DoEvaluation(EvaluationStage.Init, out steps);
+                    _ = o.DoEvaluation(EvaluationStage.Basic, out steps);
                 }
             }
 
             foreach (var o in APointobjectList2)
             {
-                if (!o.EvaluationStatus.HasFlag(EvaluationSteps.Init))
+                if (!o.EvaluationStatus.HasFlag(EvaluationSteps.Basic))
                 {
-                    _ = o.DoEvaluation(EvaluationStage.Init, out steps);
+                    _ = o.DoEvaluation(EvaluationStage.Basic, out steps);
                 }
             }
 

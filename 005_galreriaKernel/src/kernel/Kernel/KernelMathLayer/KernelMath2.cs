@@ -61,7 +61,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
         /// <summary>
         /// Deviations of the points from the involute helicoid. The parameters are fitted to the points inside the radius and height
         /// ranges (all points for <see cref="EvalMode.UnknownRange"/>): the base angle where APhiB is NaN or the mode fits, the base radius
-        /// for the profile fits, the base helix angle for the lead fits, both for <see cref="EvalMode.FitFlank"/>.
+        /// for <see cref="EvalMode.FitProfile"/>, the base helix angle for <see cref="EvalMode.FitLead"/>, both for <see cref="EvalMode.FitFlank"/>;
+        /// the rule modes (VDI, PTB) keep the nominal base radius and helix angle.
         /// </summary>
         public static TErrorInfo EvolventenFlaeche2002(IInvolutePointResult[] APoints, TInterval ARadiusRange, TInterval AHeightRange, EvalMode AEvalMode,
             TFlankDirection AFlankDirection, TInternalExternal AInternalExternal, TNominalOrientation AOrientation, ref double ARb, ref double ABetab, ref double APhiB)
@@ -70,8 +71,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 return new TErrorInfo("no measuring points", "{8D2F1E0B-5C1B-4B5D-8C6F-2A4B9E7D1C30}", WorkpieceResult.NotEnoughPoints);
             double sigma = Sigma(AFlankDirection, AOrientation);
             double rbStart = ARb, betabStart = ABetab;
-            bool fitRb = AEvalMode == EvalMode.FitFlank || AEvalMode == EvalMode.FitProfile || AEvalMode == EvalMode.VDIRuleProfileSlope || AEvalMode == EvalMode.VDIRuleProfileCrowning;
-            bool fitBeta = AEvalMode == EvalMode.FitFlank || AEvalMode == EvalMode.FitLead || AEvalMode == EvalMode.VDIRuleLead || AEvalMode == EvalMode.PTB2004RuleLead;
+            bool fitRb = AEvalMode == EvalMode.FitFlank || AEvalMode == EvalMode.FitProfile;
+            bool fitBeta = AEvalMode == EvalMode.FitFlank || AEvalMode == EvalMode.FitLead;
             bool fitPhi = double.IsNaN(APhiB) || fitRb || fitBeta;
 
             var fitPoints = APoints.Where(p => !p.XYZ.IsNaN && !p.Status.TestOneFlag(NotFitted)

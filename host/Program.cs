@@ -1,0 +1,122 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using MSXML2;
+using Zenlelio.DortaRa.InvoluteNX.Common;
+using Zenlelio.DortaRa.InvoluteNX.Common.Logger;
+using Zenlelio.DortaRa.InvoluteNX.Kernel;
+
+namespace InvoluteNX.Host
+{
+    /// <summary>
+    /// The host's part, as the measuring program does it: creates the kernel's classes, hands them the user's files, calls them
+    /// and writes what they return. The kernel's log goes to a file beside the output.
+    /// </summary>
+    public static class Program
+    {
+        private const string Usage = "usage:\n  generate gear <datastore.xml> <out.xml>\n  evaluate gear <datastore.xml> <points.txt> <out.xml>";
+
+        public static int Main(string[] AArgs)
+        {
+            if (AArgs.Length == 4 && AArgs[0] == "generate" && AArgs[1] == "gear")
+                return Report(Generate(AArgs[2], AArgs[3]), AArgs[3]);
+            if (AArgs.Length == 5 && AArgs[0] == "evaluate" && AArgs[1] == "gear")
+                return Report(Evaluate(AArgs[2], AArgs[3], AArgs[4]), AArgs[4]);
+            Console.Error.WriteLine(Usage);
+            return 2;
+        }
+
+        private static int Report(WorkpieceResult AResult, string AOutFile)
+        {
+            string log = FileLogger.FileName;
+            FileLogger.Close();
+            Console.WriteLine($"evaluation: {AResult}, results written to {AOutFile}, log: {log}");
+            return AResult.IsNotOK() ? 1 : 0;
+        }
+
+        /// <summary>
+        /// The generator builds the workpiece with nominal points from the file's measuring info, the workpiece evaluates.
+        /// </summary>
+        public static WorkpieceResult Generate(string ADatastoreFile, string AOutFile)
+        {
+            var datastore = Load(ADatastoreFile);
+            var logger = MakeLogger(AOutFile);
+            var generator = new CoGearGeneratorNX { Logger = logger };
+            var workpiece = generator.Generate(w => { w.Logger = logger; CopyDatastore(datastore, w.DataStore); }, datastore);
+            var result = workpiece.Evaluate(null, null);
+            File.WriteAllText(AOutFile, workpiece.DataStore.xml);
+            return result;
+        }
+
+        /// <summary>
+        /// The workpiece is filled from the file, gets one object for each block of the points file and evaluates.
+        /// </summary>
+        public static WorkpieceResult Evaluate(string ADatastoreFile, string APointsFile, string AOutFile)
+        {
+            IWorkpieceNX workpiece = new CoGearNX();
+            workpiece.Logger = MakeLogger(AOutFile);
+            CopyDatastore(Load(ADatastoreFile), workpiece.DataStore);
+            AddObjects(workpiece, File.ReadAllLines(APointsFile));
+            var result = workpiece.Evaluate(null, null);
+            File.WriteAllText(AOutFile, workpiece.DataStore.xml);
+            return result;
+        }
+
+        /// <summary>
+        /// Blocks separated by blank lines: a header "type key=value ..." (the object type, attributes of its results node), then one
+        /// point a line "x y z [probe radius]". Lines starting with '#' are comments.
+        /// </summary>
+        public static void AddObjects(IWorkpieceNX AWorkpiece, string[] ALines)
+        {
+            IMeasuringPointsNX points = null;
+            foreach (var raw in ALines)
+            {
+                var line = raw.Trim();
+                if (line.StartsWith("#"))
+                    continue;
+                if (line.Length == 0)
+                {
+                    points = null;
+                    continue;
+                }
+                var parts = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                if (points == null)
+                {
+                    var obj = AWorkpiece.AddObject(parts[0]);
+                    foreach (var pair in parts.Skip(1).Select(p => p.Split('=')))
+                        obj.ResultsNode.SetAttributeValue(pair[0], pair[1]);
+                    points = (IMeasuringPointsNX)obj;
+                    continue;
+                }
+                var values = parts.Select(p => double.Parse(p, CultureInfo.InvariantCulture)).ToArray();
+                points.AddPoint(values[0], values[1], values[2], values.Length > 3 ? values[3] : 0.0, StatusMask.None);
+            }
+        }
+
+        private static DOMDocument60 Load(string AFile)
+        {
+            var document = new DOMDocument60();
+            if (!document.load(AFile))
+                throw new FileNotFoundException("cannot read datastore", AFile);
+            return document;
+        }
+
+        // as the nominal data channel's DatastoreReader.CopyDatastore does it
+        private static void CopyDatastore(IXMLDOMDocument3 ASource, IXMLDOMDocument3 ADestination)
+        {
+            IXMLDOMNode sourceRoot = ASource.GetNode("gear_data_interface_format");
+            IXMLDOMNode destinationRoot = ADestination.GetNodeExt("gear_data_interface_format", true);
+            foreach (var name in new[] { "system", "nominals", "identification", "evaluation", "measurement" })
+                destinationRoot.replaceChild(ADestination.importNode(sourceRoot.GetNodeExt(name, true), true), destinationRoot.GetNodeExt(name, true));
+        }
+
+        private static readonly CoFileLoggerNX FileLogger = new CoFileLoggerNX();
+
+        private static ILoggerNX MakeLogger(string AOutFile)
+        {
+            string directory = Path.GetDirectoryName(Path.GetFullPath(AOutFile));
+            return FileLogger.Create(directory, Path.GetFileNameWithoutExtension(AOutFile), LoggerPriority.Info);
+        }
+    }
+}
