@@ -204,6 +204,38 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         /// </summary>
         OnRightFlank = 1 << 21,
         /// <summary>
+        /// nominal point or normal vector could not be calculated
+        /// </summary>
+        VectorIsNaN = 1 << 22,
+        /// <summary>
+        /// foot point calculation failed or left the requested range
+        /// </summary>
+        CalculationProblems = 1 << 23,
+        /// <summary>
+        /// foot point lies on a section of changing helix direction
+        /// </summary>
+        FootPointHelixModDirection = 1 << 25,
+        /// <summary>
+        /// foot point lies at a nominal point with singular normal direction
+        /// </summary>
+        SingularNormalDirection = 1 << 26,
+        /// <summary>
+        /// foot point found by the search over the whole shape, not near the previous point
+        /// </summary>
+        ShortestPath = 1 << 27,
+        /// <summary>
+        /// point changed its state too often during the fit
+        /// </summary>
+        Manipulated = 1 << 28,
+        /// <summary>
+        /// second point at the same nominal point, corrected by the flank alignment
+        /// </summary>
+        FitFlankCorrection = 1 << 29,
+        /// <summary>
+        /// point can not be reached by the probe
+        /// </summary>
+        Inaccessible = 1 << 30,
+        /// <summary>
         /// Point outside polygon
         /// </summary>
         PermanentInvalid = 1 << 24,

@@ -59,6 +59,26 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
       /// <summary>
       /// internal use
       /// </summary>
-      EndPoint = (1 << 9)
+      EndPoint = (1 << 9),
+      /// <summary>
+      /// point of the nominal shape given by the host with its own coordinates (fit points)
+      /// </summary>
+      HZPoint = (1 << 10),
+      /// <summary>
+      /// nominal point carries its normal vector
+      /// </summary>
+      HasNormal = (1 << 11),
+      /// <summary>
+      /// coordinates calculated from the series of the worm flank
+      /// </summary>
+      CoordinatesCalculatedBySeries = (1 << 12),
+      /// <summary>
+      /// normal direction of the point is singular (cusp of the shape)
+      /// </summary>
+      SingularNormalDirection = (1 << 13),
+      /// <summary>
+      /// point lies on a circle concentric to the axis
+      /// </summary>
+      Concentric = (1 << 14)
     } 
 }

@@ -61,6 +61,50 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         /// </summary>
         Tooththickness = (1 << 10),
 
-        IgnoreUserSectionFlags = (1 << 11)
+        IgnoreUserSectionFlags = (1 << 11),
+        /// <summary>
+        /// fit the lead (axial module) too
+        /// </summary>
+        FitLead = (1 << 12),
+        /// <summary>
+        /// filter points lying near each other
+        /// </summary>
+        FilterNearNeighbours = (1 << 13),
+        /// <summary>
+        /// filter points at singular normal directions
+        /// </summary>
+        FilterSingularPoints = (1 << 14),
+        /// <summary>
+        /// fit of the jaw: region ends are not marked
+        /// </summary>
+        FitJaw = (1 << 15),
+        /// <summary>
+        /// align several points at one nominal point
+        /// </summary>
+        AlignFlankPoint = (1 << 16),
+        /// <summary>
+        /// fit the rotation about the x axis
+        /// </summary>
+        VariationXRotation = (1 << 17),
+        /// <summary>
+        /// fit the rotation about the y axis
+        /// </summary>
+        VariationYRotation = (1 << 18),
+        /// <summary>
+        /// fit for the pitch
+        /// </summary>
+        Pitch = (1 << 19),
+        /// <summary>
+        /// fit of actual points
+        /// </summary>
+        Actual = (1 << 20),
+        /// <summary>
+        /// fit for the teeth counting
+        /// </summary>
+        CalculateForCounting = (1 << 21),
+        /// <summary>
+        /// offset and start angle forced by the caller
+        /// </summary>
+        OffsetAndPhiT_forced = (1 << 22)
     } 
 }

@@ -8,6 +8,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
     /// <summary>
     /// angle in the transverse plane
     /// </summary>
-    AngularTransverse = 3
+    AngularTransverse = 3,
+    /// <summary>
+    /// no direction given
+    /// </summary>
+    Invalid = 4
   }
 }

@@ -41,7 +41,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
 
         protected override WorkpieceResult DoPrepareEvaluation(EvaluationStage AEvaluationStage)
         {
-            if (Nominals.Model == TWormModel.wmInvalid)
+            if (Nominals.Model == TWormModel.ZI)
             {
                 var lOptionsNode = EvaluationNode.GetNode("options");
                 _IsHarmonicCorrection = false;
@@ -57,7 +57,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                     if (!CommonMath.IsNaN(lRi))
                         _Rh = lRi / 2.0;
 
-                    DoResetEvaluation(ResetEvaluation.ResetIdentification);
+                    DoResetEvaluation(ResetEvaluation.TransformationInfo);
                 }
             }
             return base.DoPrepareEvaluation(AEvaluationStage);
@@ -110,7 +110,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
 
         protected override WorkpieceResult DoBasicEvaluation(EvaluationStage AEvaluationStage)
         {
-            if (Nominals.Model == TWormModel.wmInvalid)
+            if (Nominals.Model == TWormModel.ZI)
             {
                 _InvolutePoints = _Points.Select((item) => new TInvolutePointResult(new TPointResult(item))).ToArray();
             }
@@ -125,7 +125,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                 lFit.Status = RotorEvaluationMask.Pitch;
             }
 
-            if (Nominals.Model == TWormModel.wmInvalid)
+            if (Nominals.Model == TWormModel.ZI)
             {
                 var lRadiusInterval = new TInterval(Nominals.RootRadius, Nominals.TipRadius);
                 var lWidthInterval = TInterval.Infinity;
@@ -155,7 +155,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                     {
                         _IsHarmonicCorrection = false;
                         lNode.SetAttributeValue("value", "no");
-                        if (AEvaluationStage == EvaluationStage.Evaluation)
+                        if (AEvaluationStage == EvaluationStage.Full)
                         {
                             Workpiece.Logger?.Warn("pitch id: '" + ID + "' harmonic correction is enabled but invalid");
                         }
@@ -231,7 +231,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
 
                 Z00 = alphaP0;
                 ResultsNode.SetValue("z00", Z00);
-                if (Nominals.Model != TWormModel.wmInvalid)
+                if (Nominals.Model != TWormModel.ZI)
                 {
                     ResultsNode.SetValue("offset", lFit.Offset);
                     if ((Math.Abs(lFit.Offset - Nominals.Offset)) < Math.PI / 2 * Nominals.Mx)
@@ -299,7 +299,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
             {
                 return double.NaN;
             }
-            if (Nominals.Model == TWormModel.wmInvalid)
+            if (Nominals.Model == TWormModel.ZI)
             {
                 if (PitchFitResults == null)
                 {
@@ -335,6 +335,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                 return 0;
             }
             return PitchFitResults.Length;
+        }
+
+        public double GetPitchHeight(int AToothIndex)
+        {
+            if (AToothIndex >= PitchParamCount() || AToothIndex < 0 || PitchFitResults[AToothIndex] == null)
+                return double.NaN;
+            return PitchFitResults[AToothIndex].Height;
         }
 
         double IDistancedObject.Dist(IDistancedObject AOtherObject)

@@ -2,6 +2,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
 {
   using System;
   using Common;
+  using Zenlelio.DortaRa.InvoluteNX.Common;
   using Kernel.KernelMathLayer;
   using Kernel.Rotor;
   using MSXML2;
@@ -27,6 +28,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
     #endregion public properties
 
     #region constructor
+
+    protected TWormFlankEvaluation(TCommonRootWorkpiece AWorkpiece, TObjectManager<TCommonRootObject> AObjectManager, TWormNominals ANominals, string AName)
+      : base(AWorkpiece, AObjectManager, AName) => Nominals = ANominals;
 
     protected TWormFlankEvaluation(TWormFlankEvaluation ASourceObject)
       : base(ASourceObject) => Nominals = ASourceObject.Nominals;

@@ -3,6 +3,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
   using System;
   using System.Linq;
   using Common;
+  using Zenlelio.DortaRa.InvoluteNX.Common;
+  using Zenlelio.DortaRa.InvoluteNX.Common.Kernel;
   using Kernel.Gear;
   using Kernel.KernelMathLayer;
   using Kernel.Rotor;
@@ -30,7 +32,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
       _Points = null;
       EvaluationMode = EvalMode.Deviations;
       ScanType = ElementMode.Unknown;
-      FilterBase = TFilterBase.Undefined;
+      FilterBase = TFilterBase.Reference;
     }
 
     protected TWormSurfacePointObject(TWormSurfacePointObject ASourceObject)
@@ -39,7 +41,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
       _Points = null;
       EvaluationMode = EvalMode.Deviations;
       ScanType = ElementMode.Unknown;
-      FilterBase = TFilterBase.Undefined;
+      FilterBase = TFilterBase.Reference;
     }
 
     #endregion constructor
@@ -85,11 +87,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
       AFaceWidth.Normalize();
       _Points.ResetStatus();
       TRotorFitResult ARotorFitResult = new TRotorFitResult();
-      RotorEvaluationMask Status = RotorEvaluationMask.OK;
+      RotorEvaluationMask Status = RotorEvaluationMask.False;
       if (ARotorFitResult.Offset.IsNaN())
       {
         ARotorFitResult.Offset = Nominals.Offset;
-        ARotorFitResult.Status = RotorEvaluationMask.OK;
+        ARotorFitResult.Status = RotorEvaluationMask.False;
       }
       IXMLDOMNode NodeSortAndFilter = EvaluationNode.GetNode("options/option[@name='sort_and_filter']").WhereIsEnabled();
       if (NodeSortAndFilter != null)
@@ -102,7 +104,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
         String FilterBase_String = NodeFilter.GetParameter("basis", "curve_path");
         FilterBase = FilterBase_String.TryConvertToFilterBase(default(TFilterBase), delegate(String message)
         { Workpiece?.Logger.Warn(message + " is not defined as filterbase option {81A34334-3255-471A-8A5F-75AD2ED12C3F}"); });
-        if (Nominals.Model == TWormModel.ofAxiallyCuttingTool)
+        if (Nominals.Model == TWormModel.ZA)
         {
           if ((ErrorInfo = KernelMath2.EvolventenFlaeche2002(_Points, ARadius, AFaceWidth, EvalMode.Deviations, FlankDirection, Nominals.InternalExternal, Nominals.NominalOrientation,
               ref Rb, ref Betabn, ref phi_baseN)) != null)
@@ -137,16 +139,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
           if (ErrorInfo != null)
           {
             ResultsNode.SetErrorInfo<WorkpieceResult>(Workpiece?.Logger, ErrorInfo.Message, ErrorInfo.GUID, ErrorInfo.WorkpieceResult);
-            if (ErrorInfo.WorkpieceResult != WorkpieceResult.OptionalCalculationFailed)
+            if (ErrorInfo.WorkpieceResult != WorkpieceResult.GeneralError)
               return ErrorInfo.WorkpieceResult;
           }
-          if (_Points.Where(item => !item.Status.TestOneFlag(StatusMask.Unknown | StatusMask.Validated)).Count() < 1)
-            return WorkpieceResult.MissingMeasurements | WorkpieceResult.NotEnoughPoints;
+          if (_Points.Where(item => !item.Status.TestOneFlag(StatusMask.Gap | StatusMask.Outlier)).Count() < 1)
+            return WorkpieceResult.EvaluationError;
         }
         else
           PointResultExtension.MarkGaps(_Points, 0.0);
       }
-      if (Nominals.Model == TWormModel.ofAxiallyCuttingTool)
+      if (Nominals.Model == TWormModel.ZA)
       {
         Rb = FlankNominals.GearFlankNominals.Rb;
         Betabn = FlankNominals.GearFlankNominals.Betabn;
@@ -176,7 +178,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
       }
       else
       {
-        if ((ErrorInfo = RotorMath.Rotorflaeche2013(Nominals, FlankNominals, RotorEvaluationMask.OK, _Points, ARotorFitResult, FlankDirection.ToRotorFlankDirection(), ARadius, AFaceWidth,
+        if ((ErrorInfo = RotorMath.Rotorflaeche2013(Nominals, FlankNominals, RotorEvaluationMask.False, _Points, ARotorFitResult, FlankDirection.ToRotorFlankDirection(), ARadius, AFaceWidth,
             -1)) != null)
           return ResultsNode.SetErrorInfo<WorkpieceResult>(Workpiece?.Logger, ErrorInfo.Message, ErrorInfo.GUID, ErrorInfo.WorkpieceResult);
         for (int i = 0; i < _Points.Length; i++)
@@ -193,13 +195,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
       PointResultExtension.Set_F_InDeviationDirection(_Points, DeviationDirection);
       String TagCountingNo = "counting_no";
       int oldCountingNo = ResultsNode.GetAttributeValue(TagCountingNo, -1);
-      if (Nominals.Model == TWormModel.ofAxiallyCuttingTool)
+      if (Nominals.Model == TWormModel.ZA)
         Nominals.DoCalculateTeethCountingAngle(FlankDirection, phi_baseN, oldCountingNo);
       else
         Nominals.DoCalculateTeethCountingAngle(ARotorFitResult, oldCountingNo);
       foreach (TWormPointResult point in _Points)
       {
-        if (!point.Status.TestOneFlag(StatusMask.Unknown))
+        if (!point.Status.TestOneFlag(StatusMask.Invalid))
         {
           CountingNo = Nominals.CalculateCountingIndex(point.NominalXYZ.PolarAngle, point.NominalXYZ[2]);
           break;
@@ -207,14 +209,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
       }
       CountingNo = Nominals.DoShiftIndex(CountingNo, Nominals.TeethCountingGaps == TCountingType.Gaps) + 1;
       ResultsNode.SetValue(TagCountingNo, CountingNo);
-      if (Nominals.Model != TWormModel.ofAxiallyCuttingTool)
+      if (Nominals.Model != TWormModel.ZA)
       {
         ResultsNode.SetValue("offset", ARotorFitResult.Offset);
         if (Nominals.Offset.IsNaN() || (Math.Abs(ARotorFitResult.Offset - Nominals.Offset) < (0.5 * Math.PI * Nominals.Mx)))
           Nominals.Offset = ARotorFitResult.Offset;
         else
           return ResultsNode.SetErrorInfo<WorkpieceResult>(Workpiece?.Logger,
-            "Einpassung nicht konsistent", "{396A897D-F8C2-4075-B1DB-5E08C287ED2F}", WorkpieceResult.AllPivotError);
+            "Einpassung nicht konsistent", "{396A897D-F8C2-4075-B1DB-5E08C287ED2F}", WorkpieceResult.EvaluationError);
       }
       return default(WorkpieceResult);
     }

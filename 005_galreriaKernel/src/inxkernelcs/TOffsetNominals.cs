@@ -62,17 +62,17 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
       if (result.IsNotOK()) { return result; }
 
       HelixDirection = ABasicdataNode.GetValue("helix_angle/@direction", "straight").TryConvertToHelixDirection(THelixDirection.Straight, str_direction => {
-        result = WorkpieceResult.EXC_INVALID_DATA;
+        result = WorkpieceResult.InvalidNominalParameter;
       });
 
       if (result.IsNotOK()) {
-        return ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger, $"invalid nominal_data(helix_direction)", "{CBEE363F-5958-48DD-9148-C2FAF449F629}");
+        return ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger, $"invalid nominal_data(helix_direction)", "{CBEE363F-5958-48DD-9148-C2FAF449F629}", WorkpieceResult.InvalidNominalParameter);
       }
 
       Dm = ABasicdataNode.GetValue("reference_diameter", Double.NaN);
 
       if (Dm.IsNaN()) {
-        return ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger, EvaluationError.IsInvalidNominalData("reference_diameter"), "{1964FE1A-CBF1-486B-B853-BDC8B65C20B7}");
+        return ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger, EvaluationError.IsInvalidNominalData("reference_diameter"), "{1964FE1A-CBF1-486B-B853-BDC8B65C20B7}", WorkpieceResult.InvalidNominalParameter);
       }
 
       if (Dm <= 0) {
@@ -86,7 +86,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
       } else {
         Mx = ABasicdataNode.GetValue("axial_module", Double.NaN);
         if (Mx.IsNaN() || Mx.IsEqual(0.0,0.01)) {
-          return ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger, EvaluationError.IsInvalidNominalData("axial_module"), "{B6E92085-20A4-43B9-8037-AEDE5E607303}");
+          return ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger, EvaluationError.IsInvalidNominalData("axial_module"), "{B6E92085-20A4-43B9-8037-AEDE5E607303}", WorkpieceResult.InvalidNominalParameter);
         }
 
         Gamma = HelixDirection.AsDouble() * Math.Atan(Mx * Zz / Dm);

@@ -107,6 +107,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 
         public static double Hypot(double AX, double AY) => Math.Sqrt(AX * AX + AY * AY);
 
+        public static double Dot(TVector3D A, TVector3D B) => A.X * B.X + A.Y * B.Y + A.Z * B.Z;
+
+        public static TVector3D Cross(TVector3D A, TVector3D B) => new TVector3D(A.Y * B.Z - A.Z * B.Y, A.Z * B.X - A.X * B.Z, A.X * B.Y - A.Y * B.X);
+
         /// <summary>
         /// Non-negative remainder of the division by AModulus.
         /// </summary>
@@ -138,7 +142,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         /// <summary>
         /// The value shifted by whole periods into the half period around AFirstValue.
         /// </summary>
-        public static double Normalize2FirstValue(this double AValue, double APeriod, double AFirstValue)
+        public static double Normalize2FirstValue(this double AValue, double APeriod, double AFirstValue = 0.0)
         {
             return AValue - APeriod * Math.Round((AValue - AFirstValue) / APeriod);
         }
@@ -198,7 +202,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         /// <summary>
         /// Linear interpolation at AX between two points; outside them only if AExtrapolate.
         /// </summary>
-        public static double Interpolate(double AX, TVector2D AP1, TVector2D AP2, bool AExtrapolate = true)
+        public static double Interpolate(this double AX, TVector2D AP1, TVector2D AP2, bool AExtrapolate = true)
         {
             if (!AExtrapolate && (AX < Math.Min(AP1.X, AP2.X) || AX > Math.Max(AP1.X, AP2.X)))
                 return double.NaN;

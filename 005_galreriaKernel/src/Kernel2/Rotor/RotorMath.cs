@@ -38,7 +38,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             var Zz = (int)ABaseNominals.Zz;
 
             var Mx = ANominals.Mx;
-            if ((AFitParams.Status & RotorEvaluationMask.VariationDM) > 0)
+            if ((AFitParams.Status & RotorEvaluationMask.AxialModul) > 0)
                 Mx = ANominals.Mx + AFitParams.DMx;
 
             // Normalize shape parameter and calculate tangential position
@@ -61,7 +61,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
             // Add radial offset
 
-            if ((AFitParams.Status & RotorEvaluationMask.VariationRadial) > 0)
+            if ((AFitParams.Status & RotorEvaluationMask.RadialOffset) > 0)
             {
                 var Scale = (r + AFitParams.DR) / r;
 
@@ -70,7 +70,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             }
 
             var Polarangle = AFitParams.Offset + ABaseNominals.AngularDirection * 2 * Math.PI * sfpos.ToothIndex / Zz;
-            if (ANominals.HelixDirection != THelixDirection.None)
+            if (ANominals.HelixDirection != THelixDirection.Straight)
                 Polarangle += 2.0 * ANominals.HelixDirection.AsDouble() * Az / Mx / Zz;
 
             var RotationMatrix = TMatrix2x2.Rotation(Polarangle);
@@ -81,14 +81,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             nominalXYZ[0] = ProfilePoint[0];
             nominalXYZ[1] = ProfilePoint[1];
             nominalXYZ[2] = Az;
-            if ((AFitParams.Status & RotorEvaluationMask.VariationXy) > 0)
+            if ((AFitParams.Status & RotorEvaluationMask.Center) > 0)
                 nominalXYZ += AFitParams.FitCenter;
 
             sfpos.NominalXYZ = nominalXYZ;
 
             var dhh = new TVector2D(0.0, 0.0);
 
-            if (ANominals.HelixDirection != THelixDirection.None)
+            if (ANominals.HelixDirection != THelixDirection.Straight)
             {
                 dhh[0] = -2.0 * ANominals.HelixDirection.AsDouble() * ProfilePoint[1] / Mx / Zz;
                 dhh[1] = 2.0 * ANominals.HelixDirection.AsDouble() * ProfilePoint[0] / Mx / Zz;
@@ -105,7 +105,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                                sfpos.NominalUVW.Norm * sfpos.NominalUVW;
 
             // Apply 3D rotation
-            if ((AFitParams.Status & RotorEvaluationMask.VariationRotation) > 0)
+            if ((AFitParams.Status & RotorEvaluationMask.Rotation) > 0)
             {
                 var mt = TMatrix3x3.Transpose(AFitParams.FitRotation);
 
@@ -122,9 +122,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
             sfpos.FlankDirection = sfpos.ShapePointIndex < ANominals.Shape.MidIndex
                 ? ANominals.Shape.FirstFlank
-                : ANominals.Shape.FirstFlank == TRotorFlankDirection.RightFlank
-                    ? TRotorFlankDirection.LeftFlank
-                    : TRotorFlankDirection.RightFlank;
+                : ANominals.Shape.FirstFlank == TRotorFlankDirection.Right
+                    ? TRotorFlankDirection.Left
+                    : TRotorFlankDirection.Right;
 
             sfpos.ResetStatus(0);
             if (ANominals.Shape[sfpos.ShapePointIndex].Status.TestOneFlag(NominalMask.SingularNormalDirection))
@@ -185,7 +185,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
             // Radial offset
             var Mx = ANominals.Mx;
-            if ((AFitParams.Status & RotorEvaluationMask.VariationDM) > 0)
+            if ((AFitParams.Status & RotorEvaluationMask.AxialModul) > 0)
                 Mx = ANominals.Mx + AFitParams.DMx;
 
             // Normalize shape parameter and calculate axial position
@@ -213,7 +213,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
             var nominalXYZ = new TVector3D();
             var r = xz[0];
-            if ((AFitParams.Status & RotorEvaluationMask.VariationRadial) > 0)
+            if ((AFitParams.Status & RotorEvaluationMask.RadialOffset) > 0)
                 r += AFitParams.DR;
 
             nominalXYZ[0] = co * r;
@@ -222,7 +222,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                             Zz * Mx * (-Math.PI * ABaseNominals.AngularDirection * ANominals.HelixDirection.AsDouble() *
                                        nominal.ToothIndex / Zz + nominal.V / 2.0);
 
-            if ((AFitParams.Status & RotorEvaluationMask.VariationXy) > 0)
+            if ((AFitParams.Status & RotorEvaluationMask.Center) > 0)
                 nominalXYZ += AFitParams.FitCenter;
 
             nominal.NominalXYZ = nominalXYZ;
@@ -241,7 +241,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             nominal.NominalUVW *= ABaseNominals.InternalExternal.AsDouble() / nominal.NominalUVW.Norm;
 
             // Apply 3D rotation
-            if ((AFitParams.Status & RotorEvaluationMask.VariationRotation) > 0)
+            if ((AFitParams.Status & RotorEvaluationMask.Rotation) > 0)
             {
                 var mt = TMatrix3x3.Transpose(AFitParams.FitRotation);
 
@@ -258,9 +258,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
             nominal.FlankDirection = nominal.ShapePointIndex < ANominals.Shape.MidIndex
                 ? ANominals.Shape.FirstFlank
-                : ANominals.Shape.FirstFlank == TRotorFlankDirection.RightFlank
-                    ? TRotorFlankDirection.LeftFlank
-                    : TRotorFlankDirection.RightFlank;
+                : ANominals.Shape.FirstFlank == TRotorFlankDirection.Right
+                    ? TRotorFlankDirection.Left
+                    : TRotorFlankDirection.Right;
 
             // Nominal with bad normal direction at this point
             if (ANominals.Shape[nominal.ShapePointIndex].Status.TestOneFlag(NominalMask.SingularNormalDirection))
@@ -354,8 +354,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             }
 
             var Status = AFootpoint.Status;
-            Status &= ~(StatusMask.Unknown | StatusMask.FootPointHelixModDirection | StatusMask.SingularNormalDirection |
-                        StatusMask.FootFPositive | StatusMask.CalculationProblems | StatusMask.VectorIsNaN);
+            Status &= ~(StatusMask.DualContact | StatusMask.FootPointHelixModDirection | StatusMask.SingularNormalDirection |
+                        StatusMask.CalculationProblems | StatusMask.CalculationProblems | StatusMask.VectorIsNaN);
 
             do
             {
@@ -522,9 +522,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
             AFootpoint.FlankDirection = AFootpoint.ShapePointIndex < ANominals.Shape.MidIndex
                 ? ANominals.Shape.FirstFlank
-                : ANominals.Shape.FirstFlank == TRotorFlankDirection.RightFlank
-                    ? TRotorFlankDirection.LeftFlank
-                    : TRotorFlankDirection.RightFlank;
+                : ANominals.Shape.FirstFlank == TRotorFlankDirection.Right
+                    ? TRotorFlankDirection.Left
+                    : TRotorFlankDirection.Right;
 
             AFootpoint.F = FNom;
             AFootpoint.FN = FNom;
@@ -583,7 +583,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             {
                 // Calculate angle (reference is at height h=0)
                 var df = 0.0;
-                if (ANominals.HelixDirection != THelixDirection.None)
+                if (ANominals.HelixDirection != THelixDirection.Straight)
                     df = 2 * pu[2] * ANominals.HelixDirection.AsDouble() / Mx / ABaseNominals.Zz;
 
                 Search = CommonMath.NormalizeAngle(pu.PolarAngle - AFitParams.Offset - df, false);
@@ -692,8 +692,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             }
 
             var Status = AFootpoint.Status;
-            Status &= ~(StatusMask.Unknown | StatusMask.FootPointHelixModDirection | StatusMask.SingularNormalDirection |
-                        StatusMask.FootFPositive | StatusMask.CalculationProblems | StatusMask.VectorIsNaN);
+            Status &= ~(StatusMask.DualContact | StatusMask.FootPointHelixModDirection | StatusMask.SingularNormalDirection |
+                        StatusMask.CalculationProblems | StatusMask.CalculationProblems | StatusMask.VectorIsNaN);
 
             // only keep minima with suitable direction
             for (var row = 0; row < Maxima.Count; row++)
@@ -706,7 +706,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                     continue;
                 }
 
-                if (ANominalDirection != TRotorFlankDirection.Auto &&
+                if (ANominalDirection != TRotorFlankDirection.Default &&
                     Maxima[row].FlankDirection != ANominalDirection)
                     Maxima.RemoveAt(row--);
             }
@@ -721,7 +721,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             if (Maxima.Count == 1)
             {
                 AFootpoint = Maxima[0];
-                AFootpoint.ResetStatus(Status | StatusMask.Unknown);
+                AFootpoint.ResetStatus(Status | StatusMask.DualContact);
                 return AFootpoint;
             }
 
@@ -732,7 +732,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             {
                 // if this failes start with second local minimum
                 AFootpoint = Maxima[1];
-                AFootpoint.ResetStatus(Status | StatusMask.Unknown);
+                AFootpoint.ResetStatus(Status | StatusMask.DualContact);
                 return AFootpoint;
             }
 
@@ -782,7 +782,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
         {
             if (ANominals.Shape == null || ANominals.Shape.Count < 2)
                 return new TErrorInfo("No shape for rotor best fit", "{A894BC52-6CD6-4FE9-9F08-DDAF8FBDCA6D}",
-                    WorkpieceResult.DataIncomplete);
+                    WorkpieceResult.InvalidNominalParameter);
 
             var axialRotor = ANominals.Shape.DefinitionPlane == RotordefinitionPlane.Axial;
 
@@ -795,7 +795,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             var ResultHeight = AResults.Select(item => item.XYZ.Z).GetMinMaxInterval();
 
             var refangle = Math.Atan2(AResults[0].XYZ[1], AResults[0].XYZ[0]);
-            var ResultPolar = AResults.Select(item => item.XYZ.PolarAngle.NormalizeAngle(refangle))
+            var ResultPolar = AResults.Select(item => CommonMath.NormalizeAngle(item.XYZ.PolarAngle, refangle))
                 .GetMinMaxInterval();
 
             if ((AFitparams.Status == 0) | double.IsNaN(AFitparams.Offset))
@@ -819,20 +819,20 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                     RadiusInterval.Start = ABaseNominals.RootRadius;
                     RadiusInterval.End = ABaseNominals.TipRadius;
                     RadiusInterval.Normalize();
-                    if (ANominalDirection == TRotorFlankDirection.Auto)
+                    if (ANominalDirection == TRotorFlankDirection.Default)
                         RadiusInterval.Spread(-RadiusInterval.Length / 10.0);
                 }
 
-                var curvedir = TRotorFlankDirection.LeftFlank;
-                if (ANominalDirection == TRotorFlankDirection.RightFlank)
-                    curvedir = TRotorFlankDirection.RightFlank;
+                var curvedir = TRotorFlankDirection.Left;
+                if (ANominalDirection == TRotorFlankDirection.Right)
+                    curvedir = TRotorFlankDirection.Right;
 
                 // detect the transverse section shape between starting radius and top radius
                 var Param = ANominals.Shape.FindParameterAtRadius(RadiusInterval.Start, curvedir);
                 if (double.IsNaN(Param))
                 {
                     return new TErrorInfo("Nominal shape error", "{73AA0CD8-A717-43CE-B593-564164C66C8D}",
-                        WorkpieceResult.DataIncomplete);
+                        WorkpieceResult.InvalidNominalParameter);
                 }
 
                 // Scale radius with radius difference between starting and top radius
@@ -854,7 +854,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 if (double.IsNaN(Param))
                 {
                     return new TErrorInfo("Nominal shape error", "{65FA3930-5718-470A-A122-F4A7207CB28B}",
-                        WorkpieceResult.DataIncomplete);
+                        WorkpieceResult.InvalidNominalParameter);
                 }
 
                 // Get the correction for fit radius with tip height and add to fit radius
@@ -879,8 +879,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 var LastHeight = RadiusInterval.Mean + raddiff;
 
                 foreach (var item in AResults)
-                    if (ANominalDirection == TRotorFlankDirection.Auto ||
-                        item.FlankDirection == TRotorFlankDirection.Auto ||
+                    if (ANominalDirection == TRotorFlankDirection.Default ||
+                        item.FlankDirection == TRotorFlankDirection.Default ||
                         item.FlankDirection == ANominalDirection)
                     {
                         if (!AHeightInterval.IsNaN)
@@ -903,16 +903,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
                 if (runout.XYZ.IsNaN)
                     return new TErrorInfo("No range with measuring points",
-                        "{17648836-B01C-43D5-AE9B-00C9747104EC}", WorkpieceResult.DateIncompatible);
+                        "{17648836-B01C-43D5-AE9B-00C9747104EC}", WorkpieceResult.EvaluationError);
 
-                if (runout.FlankDirection == TRotorFlankDirection.Auto &&
-                    ANominalDirection != TRotorFlankDirection.Auto)
+                if (runout.FlankDirection == TRotorFlankDirection.Default &&
+                    ANominalDirection != TRotorFlankDirection.Default)
                     runout.FlankDirection = ANominalDirection;
 
                 if (FeedInParameter(ABaseNominals, ANominals, ANominalDirection, runout, AResults,
                         AFitparams) != 0)
                     return new TErrorInfo("No range and direction with measuring points",
-                        "{E069995A-BE70-412C-A89F-CD3DC9741B62}", WorkpieceResult.DateIncompatible);
+                        "{E069995A-BE70-412C-A89F-CD3DC9741B62}", WorkpieceResult.EvaluationError);
             }
 
             var SolverSize = (long) 0;
@@ -920,9 +920,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             if ((EvaluationMode & RotorEvaluationMask.FitLead) > 0)
                 SolverSize += 1;
 
-            if (ANominals.HelixDirection != THelixDirection.None)
+            if (ANominals.HelixDirection != THelixDirection.Straight)
             {
-                if ((EvaluationMode & RotorEvaluationMask.VariationDM) > 0)
+                if ((EvaluationMode & RotorEvaluationMask.AxialModul) > 0)
                     if (ResultHeight.Length > ANominals.Mx * Math.PI / 2)
                         SolverSize += 1;
                     else
@@ -933,10 +933,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             }
             else
             {
-                EvaluationMode = EvaluationMode & ~RotorEvaluationMask.VariationDM;
+                EvaluationMode = EvaluationMode & ~RotorEvaluationMask.AxialModul;
             }
 
-            if ((EvaluationMode & RotorEvaluationMask.VariationRadial) > 0)
+            if ((EvaluationMode & RotorEvaluationMask.RadialOffset) > 0)
                 if (ResultPolar.Length > Math.PI / 2 * 1.8 ||
                     (ResultHeight.Length > ANominals.Mx * Math.PI / 2 || ResultPolar.Length > Math.PI / ABaseNominals.Zz)
                     && ResultRadius.Length > ANominals.Mx)
@@ -947,7 +947,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                         "Optimization of radial offset without distributed data is not possible",
                         "{EEB5D850-E75A-42E6-8A99-508BD27AD887}", WorkpieceResult.InvalidEvaluationInformation);
 
-            if ((EvaluationMode & RotorEvaluationMask.VariationXy) > 0)
+            if ((EvaluationMode & RotorEvaluationMask.Center) > 0)
                 if (ResultPolar.Length > Math.PI * 1.5 / ABaseNominals.Zz)
                     SolverSize += 2;
                 else
@@ -956,7 +956,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                         "Optimization of eccentricity without polar distributed data not possible",
                         "{EEB5D850-E75A-42E6-8A99-508BD27AD887}", WorkpieceResult.InvalidEvaluationInformation);
 
-            if ((EvaluationMode & RotorEvaluationMask.VariationRotation) > 0)
+            if ((EvaluationMode & RotorEvaluationMask.Rotation) > 0)
                 if (ResultHeight.Length > ANominals.Mx * Math.PI / 2)
                     SolverSize += 2;
                 else
@@ -999,7 +999,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 for (var i = 0; i < cnter; i++)
                 {
                     var state = AResults[i].Status;
-                    AResults[i].ClearFlags(StatusMask.SakuraLeaf | StatusMask.CollisionDetected |
+                    AResults[i].ClearFlags(StatusMask.EdgePoint | StatusMask.Inaccessible |
                                            StatusMask.FitFlankCorrection | StatusMask.FootPointHelixModDirection |
                                            StatusMask.Manipulated);
                     if (AResults[i].Status.TestOneFlag(StatusMask.VectorIsNaN) ||
@@ -1044,7 +1044,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
 
                     // discard points from other flank
-                    if (ANominalDirection != TRotorFlankDirection.Auto &&
+                    if (ANominalDirection != TRotorFlankDirection.Default &&
                         AResults[i].FlankDirection != ANominalDirection)
                         AResults[i].SetFlags(StatusMask.VectorIsNaN);
 
@@ -1065,14 +1065,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                     {
                         var nm = ANominals.Shape[AResults[i].ShapePointIndex].Status &
                                  ANominals.Shape[AResults[i].ShapePointIndex + 1].Status;
-                        if (nm.TestOneFlag(NominalMask.UpperEnd))
+                        if (nm.TestOneFlag(NominalMask.EndPoint))
                             AResults[i].SetFlags(StatusMask.CalculationProblems);
 
-                        if (nm.TestOneFlag(NominalMask.LowerEndAtShape))
+                        if (nm.TestOneFlag(NominalMask.Edge))
                             AResults[i].SetFlags(StatusMask.Manipulated);
 
-                        if (nm.TestOneFlag(NominalMask.FirstIndexRegionSegments))
-                            AResults[i].SetFlags(StatusMask.SakuraLeaf);
+                        if (nm.TestOneFlag(NominalMask.Discontinous))
+                            AResults[i].SetFlags(StatusMask.EdgePoint);
                     }
 
                     // Set initial values for distance
@@ -1091,8 +1091,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 if ((EvaluationMode & (RotorEvaluationMask.AlignFlankPoint | RotorEvaluationMask.VariationXRotation |
                                        RotorEvaluationMask.VariationYRotation)) > 0)
                     for (var i = 0; i < cnter; i++)
-                        if (!AResults[i].Status.TestOneFlag(StatusMask.VectorIsManipulated |
-                                                             StatusMask.TastpointCanNotReached |
+                        if (!AResults[i].Status.TestOneFlag(StatusMask.Manipulated |
+                                                             StatusMask.Inaccessible |
                                                              StatusMask.FootPointHelixModDirection |
                                                              StatusMask.Manipulated |
                                                              StatusMask.CalculationProblems |
@@ -1125,9 +1125,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
                 for (var i = cnter - 1; i >= 0; i--)
                     // count only point with correct normals
-                    if (!AResults[i].Status.TestOneFlag(StatusMask.VectorIsManipulated |
-                                                         StatusMask.SakuraLeaf |
-                                                         StatusMask.TastpointCanNotReached |
+                    if (!AResults[i].Status.TestOneFlag(StatusMask.Manipulated |
+                                                         StatusMask.EdgePoint |
+                                                         StatusMask.Inaccessible |
                                                          StatusMask.FootPointHelixModDirection |
                                                          StatusMask.Manipulated |
                                                          StatusMask.CalculationProblems |
@@ -1148,9 +1148,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 // Sum up
                 for (var i = 0; i < cnter; i++)
                     // count only point with correct normals
-                    if (!AResults[i].Status.TestOneFlag(StatusMask.VectorIsManipulated |
-                                                         StatusMask.SakuraLeaf |
-                                                         StatusMask.TastpointCanNotReached |
+                    if (!AResults[i].Status.TestOneFlag(StatusMask.Manipulated |
+                                                         StatusMask.EdgePoint |
+                                                         StatusMask.Inaccessible |
                                                          StatusMask.FootPointHelixModDirection |
                                                          StatusMask.Manipulated |
                                                          StatusMask.CalculationProblems |
@@ -1170,15 +1170,15 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                                 if ((EvaluationMode & RotorEvaluationMask.FitLead) > 0)
                                     Diff[ipos++] = AResults[i].NominalUVW[2];
 
-                                if ((EvaluationMode & RotorEvaluationMask.VariationDM) > 0)
+                                if ((EvaluationMode & RotorEvaluationMask.AxialModul) > 0)
                                     Diff[ipos++] = ANominals.HelixDirection.AsDouble() * AResults[i].NominalUVW[2] *
                                                    (AResults[i].V / (2 * Math.PI) +
                                                     AResults[i].ToothIndex / ABaseNominals.Zz);
 
-                                if ((EvaluationMode & RotorEvaluationMask.VariationRadial) > 0)
+                                if ((EvaluationMode & RotorEvaluationMask.RadialOffset) > 0)
                                     Diff[ipos++] = AResults[i].NominalUVW[0] * Math.Cos(AResults[i].V) +
                                                    AResults[i].NominalUVW[1] * Math.Sin(AResults[i].V);
-                                if ((EvaluationMode & RotorEvaluationMask.VariationXy) > 0)
+                                if ((EvaluationMode & RotorEvaluationMask.Center) > 0)
                                 {
                                     Diff[ipos++] = AResults[i].NominalUVW[0] * Math.Cos(AResults[i].V);
                                     Diff[ipos++] = AResults[i].NominalUVW[1] * Math.Sin(AResults[i].V);
@@ -1191,16 +1191,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                                 if ((EvaluationMode & RotorEvaluationMask.FitLead) > 0)
                                     Diff[ipos++] = CommonMath.Dot(AResults[i].NominalUVW, helix);
 
-                                if ((EvaluationMode & RotorEvaluationMask.VariationDM) > 0)
+                                if ((EvaluationMode & RotorEvaluationMask.AxialModul) > 0)
                                 {
                                     helix[2] = 1;
                                     Diff[ipos++] = -2.0 * Math.PI * AResults[i].V / (CommonMath.Sqr(Math.PI * ABaseNominals.Zz *
                                                 (ANominals.Mx + AFitparams.DMx))) * CommonMath.Dot(AResults[i].NominalUVW, helix);
                                 }
-                                if ((EvaluationMode & RotorEvaluationMask.VariationRadial) > 0)
+                                if ((EvaluationMode & RotorEvaluationMask.RadialOffset) > 0)
                                     Diff[ipos++] = AResults[i].NominalUVW[0] * Math.Cos(AResults[i].NominalXYZ.PolarAngle) +
                                                    AResults[i].NominalUVW[1] * Math.Sin(AResults[i].NominalXYZ.PolarAngle);
-                                if ((EvaluationMode & RotorEvaluationMask.VariationXy) > 0)
+                                if ((EvaluationMode & RotorEvaluationMask.Center) > 0)
                                 {
                                     Diff[ipos++] = ABaseNominals.InternalExternal.AsDouble() *
                                                    ABaseNominals.AngularDirection * AResults[i].SplineDirection[1];
@@ -1208,7 +1208,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                                                    ABaseNominals.AngularDirection * AResults[i].SplineDirection[0];
                                 }
                             }
-                            if ((EvaluationMode & RotorEvaluationMask.VariationRotation) > 0)
+                            if ((EvaluationMode & RotorEvaluationMask.Rotation) > 0)
                             {
                                 Diff[ipos++] = -AResults[i].NominalUVW[2] *
                                                (AResults[i].XYZ[1] - AFitparams.FitCenter[1]) +
@@ -1267,12 +1267,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
                 if (LUSolver.Solve(JacJac, Jac, out hj) > 0)
                     return new TErrorInfo("No solution of optimisation",
-                        "{8AA3E1FF-204E-4101-ACE8-80BE9858DBCD}", WorkpieceResult.DateIncompatible);
+                        "{8AA3E1FF-204E-4101-ACE8-80BE9858DBCD}", WorkpieceResult.EvaluationError);
 
                 if (!axialRotor && ((EvaluationMode & RotorEvaluationMask.FitLead) > 0) &&
                     Math.Abs(hj[0]) > 2 * Math.PI / ABaseNominals.Zz)
                     return new TErrorInfo("lead direction mismatch", "{72C8D9F9-658C-40F6-88BD-D465A35F3BDD}",
-                        WorkpieceResult.DateIncompatible);
+                        WorkpieceResult.EvaluationError);
 
                 if (nIter > 0)
                 {
@@ -1293,7 +1293,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 Epsilon2 = Relax * Math.Abs(hj[0] * 0.5 * ABaseNominals.Dm);
 
                 for (var i = 1; i < SolverSize; i++)
-                    if (((EvaluationMode & RotorEvaluationMask.VariationRotation) > 0) && i > SolverSize - 3)
+                    if (((EvaluationMode & RotorEvaluationMask.Rotation) > 0) && i > SolverSize - 3)
                         Epsilon2 += Relax * Math.Abs(hj[i]) * ABaseNominals.FaceWidth;
                     else
                         Epsilon2 += Relax * Math.Abs(hj[i]);
@@ -1305,20 +1305,20 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
                 if (nIter > 0)
                 {
-                    if ((EvaluationMode & RotorEvaluationMask.VariationDM) > 0)
+                    if ((EvaluationMode & RotorEvaluationMask.AxialModul) > 0)
                         AFitparams.DMx += ANominals.HelixDirection.AsDouble() * Relax * hj[ipos++] / ABaseNominals.Zz /
                                           Math.PI;
 
-                    if ((EvaluationMode & RotorEvaluationMask.VariationRadial) > 0)
+                    if ((EvaluationMode & RotorEvaluationMask.RadialOffset) > 0)
                         AFitparams.DR += hj[ipos++] * Relax;
 
-                    if ((EvaluationMode & RotorEvaluationMask.VariationXy) > 0)
+                    if ((EvaluationMode & RotorEvaluationMask.Center) > 0)
                     {
                         AFitparams.FitCenter[0] += hj[ipos++];
                         AFitparams.FitCenter[1] += hj[ipos++];
                     }
 
-                    if ((EvaluationMode & RotorEvaluationMask.VariationRotation) > 0)
+                    if ((EvaluationMode & RotorEvaluationMask.Rotation) > 0)
                     {
                         var pitch0 = hj[ipos++];
                         var pitch1 = hj[ipos++];
@@ -1357,14 +1357,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
             // Feed in with both flanks, first try left flank
             var TypeOfFlank = AFeedInPoint.FlankDirection;
-            var OnlyLeftRight = AFeedInPoint.FlankDirection == TRotorFlankDirection.Auto;
+            var OnlyLeftRight = AFeedInPoint.FlankDirection == TRotorFlankDirection.Default;
 
             var Point = new TRotorPointResult[APointResults.Count()];
             for (var i = 0; i < APointResults.Count(); i++)
                 Point[i] = new TRotorPointResult(APointResults[i]);
 
             if (OnlyLeftRight)
-                TypeOfFlank = TRotorFlankDirection.LeftFlank;
+                TypeOfFlank = TRotorFlankDirection.Left;
             var Err = new double[2];
             var PRes = new double[2];
             var AFit = new TRotorFitResult[2];
@@ -1474,9 +1474,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 PRes[nIter] += kwk;
 
                 if (OnlyLeftRight)
-                    TypeOfFlank = TypeOfFlank == TRotorFlankDirection.LeftFlank
-                        ? TRotorFlankDirection.RightFlank
-                        : TRotorFlankDirection.LeftFlank;
+                    TypeOfFlank = TypeOfFlank == TRotorFlankDirection.Left
+                        ? TRotorFlankDirection.Right
+                        : TRotorFlankDirection.Left;
                 nIter++;
             } while (OnlyLeftRight && nIter <= 1);
 
@@ -1518,14 +1518,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             if (ANominalsRight.Shape.DefinitionPlane == RotordefinitionPlane.Axial)
             {
                 var ParamRight = ANominalsRight.Shape.FindParameterAtRadius(AEvaluationRadius,
-                    TRotorFlankDirection.LeftFlank);
+                    TRotorFlankDirection.Left);
                 if (double.IsNaN(ParamRight))
                     return ParamRight;
 
                 var RightVec = AxialSurfacepoint(ABaseNominals, ANominalsRight, ParamRight, 0.0, 0,
                     new TRotorFitResult(0.0, 0.0));
                 var ParamLeft = ANominalsLeft.Shape.FindParameterAtRadius(AEvaluationRadius,
-                    TRotorFlankDirection.RightFlank);
+                    TRotorFlankDirection.Right);
                 if (double.IsNaN(ParamLeft))
                     return ParamLeft;
 
@@ -1541,20 +1541,20 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
                 if (ADefinitionPlane == TDeviationDirection.Normal)
                     Tooththickness *= Math.Cos(lx);
-                if (ADefinitionPlane == TDeviationDirection.Flank)
+                if (ADefinitionPlane == TDeviationDirection.Axial)
                     Tooththickness /= Math.Tan(lx);
             }
             else
             {
                 var ParamRight = ANominalsRight.Shape.FindParameterAtRadius(AEvaluationRadius,
-                    TRotorFlankDirection.LeftFlank);
+                    TRotorFlankDirection.Left);
                 if (double.IsNaN(ParamRight))
                     return ParamRight;
 
                 var RightVec = TransverseSurfacepoint(ABaseNominals, ANominalsRight, ParamRight, 0.0, 0,
                     new TRotorFitResult(0.0, 0.0));
                 var ParamLeft = ANominalsLeft.Shape.FindParameterAtRadius(AEvaluationRadius,
-                    TRotorFlankDirection.RightFlank);
+                    TRotorFlankDirection.Right);
                 if (double.IsNaN(ParamLeft))
                     return ParamLeft;
 
@@ -1573,7 +1573,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 Tooththickness *= AEvaluationRadius;
                 if (ADefinitionPlane == TDeviationDirection.Normal)
                     Tooththickness *= Math.Sin(lx);
-                if (ADefinitionPlane == TDeviationDirection.Nominal)
+                if (ADefinitionPlane == TDeviationDirection.Axial)
                     Tooththickness *= Math.Tan(lx);
             }
 
@@ -1618,7 +1618,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                     LeftFit.Offset += shift;
             }
 
-            var spos = new TMeasuringPoint(TVector3D.Zero, ASphereRadius);
+            var spos = new TMeasuringPoint(TVector3D.Zero, ASphereRadius, StatusMask.None);
 
             var ds = ABaseNominals.Dm * 0.5;
             if (ds > ANominalsLeft.Shape.RMax || ds < ANominalsLeft.Shape.RMin)
@@ -1626,13 +1626,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
             var pSphereLeft = new TRotorPointResult(spos)
             {
-                FlankDirection = TRotorFlankDirection.RightFlank,
-                T = ANominalsLeft.Shape.FindParameterAtRadius(ds, TRotorFlankDirection.RightFlank)
+                FlankDirection = TRotorFlankDirection.Right,
+                T = ANominalsLeft.Shape.FindParameterAtRadius(ds, TRotorFlankDirection.Right)
             };
             var pSphereRight = new TRotorPointResult(spos)
             {
-                FlankDirection = TRotorFlankDirection.LeftFlank,
-                T = ANominalsRight.Shape.FindParameterAtRadius(ds, TRotorFlankDirection.LeftFlank)
+                FlankDirection = TRotorFlankDirection.Left,
+                T = ANominalsRight.Shape.FindParameterAtRadius(ds, TRotorFlankDirection.Left)
             };
 
             // Calculate first estimation assuming points on parallel circles
@@ -1683,13 +1683,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 pSphereRight.XYZ = spos.XYZ;
                 pSphereRight = Footpoint(ABaseNominals, ANominalsRight, pSphereRight, RightFit);
                 if (pSphereRight.Status.TestOneFlag(StatusMask.VectorIsNaN) ||
-                    pSphereRight.FlankDirection != TRotorFlankDirection.LeftFlank)
+                    pSphereRight.FlankDirection != TRotorFlankDirection.Left)
                     return double.NaN;
 
                 pSphereLeft.XYZ = spos.XYZ;
                 pSphereLeft = Footpoint(ABaseNominals, ANominalsLeft, pSphereLeft, LeftFit);
                 if (pSphereLeft.Status.TestOneFlag(StatusMask.VectorIsNaN) ||
-                    pSphereLeft.FlankDirection != TRotorFlankDirection.RightFlank)
+                    pSphereLeft.FlankDirection != TRotorFlankDirection.Right)
                     return double.NaN;
 
                 if (Math.Abs(pSphereRight.FN) + Math.Abs(pSphereLeft.FN) < Epsilon)
@@ -1947,8 +1947,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 : ABaseNominals.InternalExternal.AsDouble() * FactorZ * ABaseNominals.Pitch;
 
             // Start point flank and flank helix angle
-            pRight.T = ANominalsRight.Shape.FindParameterAtRadius(ds, TRotorFlankDirection.LeftFlank);
-            pLeft.T = ANominalsLeft.Shape.FindParameterAtRadius(ds, TRotorFlankDirection.RightFlank);
+            pRight.T = ANominalsRight.Shape.FindParameterAtRadius(ds, TRotorFlankDirection.Left);
+            pLeft.T = ANominalsLeft.Shape.FindParameterAtRadius(ds, TRotorFlankDirection.Right);
 
             var Helix = LeadAngleFromAxialmodule(ABaseNominals, ds);
 
@@ -1965,7 +1965,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             else
             {
                 var so = 0.0;
-                if (ABaseNominals.HelixDirection != THelixDirection.None)
+                if (ABaseNominals.HelixDirection != THelixDirection.Straight)
                     so = (Pitch + FactorZ * ANominalsRight.Mx * Math.PI * Math.Cos(Helix)) *
                          Math.Cos(Helix);
 
@@ -1975,7 +1975,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             if (!(CalculateSurfacepoint(ABaseNominals, ANominalsRight, ref pRight, RightFit) &
                   CalculateSurfacepoint(ABaseNominals, ANominalsLeft, ref pLeft, LeftFit)))
                 return new TErrorInfo("Surface point calculation failed",
-                    "{9D8388A1-6AD8-4253-AD8F-AA2DE0348872}", WorkpieceResult.DateIncompatible);
+                    "{9D8388A1-6AD8-4253-AD8F-AA2DE0348872}", WorkpieceResult.EvaluationError);
 
             // Newton iteration with Kantendetection. Ensures that the result is not in a tooth gap.
             // Direction vector for calculation of helix angle gradient and start value in phi direction
@@ -2004,7 +2004,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 if (!(CalculateSurfacepoint(ABaseNominals, ANominalsRight, ref pRight, RightFit) &
                       CalculateSurfacepoint(ABaseNominals, ANominalsLeft, ref pLeft, LeftFit)))
                     return new TErrorInfo("Surface point calculation failed",
-                        "{7F1E6FBA-D23A-424D-9F1D-F1B0BE7AD3D2}", WorkpieceResult.DateIncompatible);
+                        "{7F1E6FBA-D23A-424D-9F1D-F1B0BE7AD3D2}", WorkpieceResult.EvaluationError);
 
                 var dd = pRight.NominalXYZ - pLeft.NominalXYZ;
 
@@ -2066,7 +2066,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 // Iteration too large. no result
                 if (nGrenze++ > 1800)
                     return new TErrorInfo("Iterations > 1800", "{E1BB88D1-C99C-440F-9157-D7B9FCF86E14}",
-                        WorkpieceResult.DateIncompatible);
+                        WorkpieceResult.EvaluationError);
             } while (epsilong > Epsilon);
 
             if (!double.IsInfinity(Os))
@@ -2093,7 +2093,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             if (double.IsInfinity(ANominals.Mx))
                 return ret;
 
-            if (ANominalDirection == TRotorFlankDirection.Auto)
+            if (ANominalDirection == TRotorFlankDirection.Default)
                 return ret;
 
             var PointCount = AResults.Count();
@@ -2134,7 +2134,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 return ret;
 
             var startAngle = spueren.First().NominalXYZ.PolarAngle;
-            var ssueren = spueren.Select(item => item.NominalXYZ.PolarAngle.NormalizeAngle(startAngle)).ToArray();
+            var ssueren = spueren.Select(item => CommonMath.NormalizeAngle(item.NominalXYZ.PolarAngle, startAngle)).ToArray();
             APlaneAngle = ssueren.Sum() / ssueren.Count();
 
             var epspositions = spueren.Select(item => item.NominalXYZ[2]).ToArray();
@@ -2266,7 +2266,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             AZ00 = double.NaN;
             TRotorPitchResult[] ret = Array.Empty<TRotorPitchResult>();
 
-            if (ANominalDirection == TRotorFlankDirection.Auto)
+            if (ANominalDirection == TRotorFlankDirection.Default)
                 return ret;
 
             if (AResults.Count() == 0)

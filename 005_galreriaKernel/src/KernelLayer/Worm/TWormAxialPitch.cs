@@ -47,26 +47,26 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
 		{
 			WorkpieceResult lResult = DoGetActiveTestRange(out TInterval lRadius, out TInterval lMainHeight);
 
-			if (lResult != DWorkpieceResult.WORKPIECE_RESULT_OK) return lResult;
+			if (lResult != WorkpieceResult.NoError) return lResult;
 			lRadius.Normalize();
 
 			_Points.ResetStatus();
 
-			if (Nominals.Model == TWormModel.Cylindrical)
+			if (Nominals.Model == TWormModel.ZI)
 			{
 				// Convert rotor points to gear points for evaluation
 				_InvolutePoints = _Points.Select(item =>  new TInvolutePointResult(new TPointResult(item))).ToArray();
 			}
 			
-			if (Nominals.Model != TWormModel.Cylindrical)
+			if (Nominals.Model != TWormModel.ZI)
 			{
 				TRotorFitResult lRotorFitting = new TRotorFitResult();
-				var lMask = DRotorEvaluationMask.ROTOR_EVALUATION_MASK_USE_OFFSET;
+				var lMask = RotorEvaluationMask.Offset;
 
 				if (double.IsNaN(lRotorFitting.Offset))
 				{
 					lRotorFitting.Offset = Nominals.Offset;
-					lRotorFitting.Status = DRotorEvaluationMask.ROTOR_EVALUATION_MASK_USE_OFFSET;
+					lRotorFitting.Status = RotorEvaluationMask.Offset;
 				}
 
 				var lError = RotorMath.Rotorflaeche2013(Nominals, FlankNominals, lMask, _Points, lRotorFitting, FlankDirection.ToRotorFlankDirection(), TInterval.NaN, TInterval.NaN, -1);
@@ -87,7 +87,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
 				}
 				else
 				{
-					return ResultsNode.SetErrorInfo(Workpiece?.Logger, "Einpassung nicht konsistent", "{7A7B75D9-E44C-4EF2-98CD-86C5FE03CFE1}", DWorkpieceResult.WORKPIECE_RESULT_ERROR_WHEEL_FITTING_INCONSITENT);
+					return ResultsNode.SetErrorInfo(Workpiece?.Logger, "Einpassung nicht konsistent", "{7A7B75D9-E44C-4EF2-98CD-86C5FE03CFE1}", WorkpieceResult.EvaluationError);
 				}
 
 				PitchFitResults = new TGearPitchFitResult[RotorPitchResults.Length];
@@ -113,15 +113,15 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
 				Phi00 = lPhi00;
 			}
 			
-			return DWorkpieceResult.WORKPIECE_RESULT_OK;
+			return WorkpieceResult.NoError;
 		}
 
 		protected override WorkpieceResult DoInit_ReadEvaluationInfo()
 		{
-			WorkpieceResult Result = DWorkpieceResult.WORKPIECE_RESULT_OK;
+			WorkpieceResult Result = WorkpieceResult.NoError;
 
 			if ((Result = base.DoInit_ReadEvaluationInfo()).IsNotOK()) return Result;
-			return DWorkpieceResult.WORKPIECE_RESULT_OK;
+			return WorkpieceResult.NoError;
 		}
 
 		protected WorkpieceResult DoGetActiveTestRange(out TInterval ARadius,out TInterval AMainHeight)
@@ -133,14 +133,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
 			ARadius.Spread(ARadius.Length/2);
 
 			if (ARadius.Length <= 1e-13)
-				return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_main_range", "{70EB22B9-D3E0-4166-936F-2A1E3585FD46}", DWorkpieceResult.WORKPIECE_RESULT_ERROR_INVALID_EVALUATION_MAIN_RANGE);
+				return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_main_range", "{70EB22B9-D3E0-4166-936F-2A1E3585FD46}", WorkpieceResult.InvalidEvaluationInformation);
 
 			AMainHeight = new TInterval(Double.NegativeInfinity, Double.PositiveInfinity);
 
 			if (AMainHeight.Span<=1e-13)
-				return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_main_range", "{30F73B6B-58CE-436E-B0DD-6A3DF34D17DE}", DWorkpieceResult.WORKPIECE_RESULT_ERROR_INVALID_EVALUATION_MAIN_RANGE);
+				return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_main_range", "{30F73B6B-58CE-436E-B0DD-6A3DF34D17DE}", WorkpieceResult.InvalidEvaluationInformation);
 
-			return DWorkpieceResult.WORKPIECE_RESULT_OK;
+			return WorkpieceResult.NoError;
 		}
 
 		protected override WorkpieceResult DoAdditionalEvaluations()
@@ -151,9 +151,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
 					Workpiece,
 					this, Nominals, PitchFitResults,
 					0.5 * Nominals.Dm, Nominals.HelixAngle,
-					lCalcNode, TDeviationDirection.dd_Undefined);
+					lCalcNode, TDeviationDirection.Invalid);
 			}
-			return DWorkpieceResult.WORKPIECE_RESULT_OK;
+			return WorkpieceResult.NoError;
 		}
 		#endregion
 
@@ -163,7 +163,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
 		{
 			if (AToothIndex >= PitchParamCount() || AToothIndex < 0) return double.NaN;
 
-			if (Nominals.Model == TWormModel.Cylindrical)
+			if (Nominals.Model == TWormModel.ZI)
 			{
 				if (PitchFitResults == null) return double.NaN;
 				var lResult = PitchFitResults[AToothIndex];

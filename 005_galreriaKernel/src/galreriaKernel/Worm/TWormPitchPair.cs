@@ -43,7 +43,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
 
             if (Pitch.Left == null || Pitch.Right == null)
             {
-                return new TErrorInfo("incomplete pitch_pair", "{A6D4EB7D-A86B-4557-BD0B-1CAF3F269505}", WorkpieceResult.eWarning);
+                return new TErrorInfo("incomplete pitch_pair", "{A6D4EB7D-A86B-4557-BD0B-1CAF3F269505}", WorkpieceResult.EvaluationError);
             }
 
             var prevPhiBall = double.NaN;
@@ -51,9 +51,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
             for (var i = 0; i < Zz; i++)
             {
                 var j = i;
-                if (Nominals.TeethCountingGaps != TCountingType.eDistance)
+                if (Nominals.TeethCountingGaps != TCountingType.Teeth)
                 {
-                    if (Nominals.TeethCountingDirection == TCountingDirection.eCountingCw)
+                    if (Nominals.TeethCountingDirection == RotationDirection.Clockwise)
                         j = (i + Nominals.InternalExternal.AsInteger() + Zz) % Zz;
                     else
                         j = (i - Nominals.InternalExternal.AsInteger() + Zz) % Zz;
@@ -61,7 +61,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
 
                 TVector3D vectorPosition;
 
-                if (Nominals.Model == TWormModel.eGear)
+                if (Nominals.Model == TWormModel.ZI)
                 {
                     var gpancKey = Pitch.Right.PitchFitResults?[i];
                     var gpancMultiple = Pitch.Left.PitchFitResults?[j];
@@ -137,7 +137,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                 }
 
                 
-                if (Nominals.TeethCountingGaps == TCountingType.eDistance || ((Nominals.TeethCountingDirection == TCountingDirection.eCountingCw) == (Nominals.InternalExternal == TInternalExternal.External)))
+                if (Nominals.TeethCountingGaps == TCountingType.Teeth || ((Nominals.TeethCountingDirection == RotationDirection.Clockwise) == (Nominals.InternalExternal == TInternalExternal.External)))
                 {
                     // In Abstandsrichtung die Position nicht umkehren, andersrum haben wir im pitch_pair (TCommonPitchPair.DoPitchEvaluation)
                     // die Punkte (und die Ergebnisreihenfolge) schon für j den counting_type angepasst!
@@ -155,7 +155,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
 
             if (Pitch.Left == null || Pitch.Right == null)
             {
-                return new TErrorInfo("incomplete pitch_pair", "{DA9A8096-E9B3-47D7-BFF7-65DB769FE03C}", WorkpieceResult.eWarning);
+                return new TErrorInfo("incomplete pitch_pair", "{DA9A8096-E9B3-47D7-BFF7-65DB769FE03C}", WorkpieceResult.EvaluationError);
             }
 
             if (double.IsNaN(AZ00))
@@ -181,7 +181,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
             // überprüft, ob sowohl Pitch.Left als auch Pitch.Right im Datenmodell verfügbar sind
             if (Pitch.Left == null || Pitch.Right == null)
             {
-                return new TErrorInfo("incomplete pitch_pair", "{D2CEEB74-4F47-4A4D-9278-1A36F94F0818}", WorkpieceResult.eWarning);
+                return new TErrorInfo("incomplete pitch_pair", "{D2CEEB74-4F47-4A4D-9278-1A36F94F0818}", WorkpieceResult.EvaluationError);
             }
 
             //Prüft, ob die Zahnflanken-Punkte und Asteil Diameter gleich genug für alle verwendeten Zähnen ist
@@ -207,11 +207,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
 
             if (!allBallDiameter)
             {
-                return new TErrorInfo("invalid evaluation_option", "{72D8D546-E980-4F5A-8C1B-F5F79EFD4A39}", WorkpieceResult.eWarning);
+                return new TErrorInfo("invalid evaluation_option", "{72D8D546-E980-4F5A-8C1B-F5F79EFD4A39}", WorkpieceResult.EvaluationError);
             }
 
             var activePitch = Pitch.Right;
-            if (Nominals.TeethCountingGaps == TCountingType.eCrossing && (Nominals.TeethCountingDirection == TCountingDirection.eCountingCw) != (Nominals.InternalExternal == TInternalExternal.External))
+            if (Nominals.TeethCountingGaps == TCountingType.Gaps && (Nominals.TeethCountingDirection == RotationDirection.Clockwise) != (Nominals.InternalExternal == TInternalExternal.External))
             {
                 activePitch = Pitch.Left;
             }
@@ -227,7 +227,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                 {
                     TVector3D vA;
 
-                    if (Nominals.Model == TWormModel.eGear)
+                    if (Nominals.Model == TWormModel.ZI)
                     {
                         vA = activePitch.ToothedPoints[i][0].OriginalXYZ;
                     }
@@ -257,7 +257,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
         {
             ASingleBaseTangentLength = double.NaN;
             return new TErrorInfo("CalculateSingleBaseTangentLengthByMicrometer not implemented", "{B812BF17-A4C9-42AF-A8A0-299798B06A1D}",
-                WorkpieceResult.eWarning);
+                WorkpieceResult.EvaluationError);
         }
 
         public TErrorInfo CalculateSingleBaseTangentLength(int i, int j, int ATeeth, double AAngleOffset, double AZ00, bool AAllowVirtualContactPoints, out double ASingleBaseTangentLength)
@@ -277,7 +277,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                 return new TErrorInfo("index out of range for base tangent length", "{D3ADA436-058E-41AE-BDAF-C7078D47748D}",
                                     WorkpieceResult.GeneralError);
             }
-            if (Nominals.Model == TWormModel.eGear)
+            if (Nominals.Model == TWormModel.ZI)
             {
                 TGearPitchFitResult pafR = new TGearPitchFitResult(Pitch.Right.PitchFitResults[i]);
                 TGearPitchFitResult pafL = new TGearPitchFitResult(Pitch.Left.PitchFitResults[j]);

@@ -58,7 +58,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
       ReferenceRadius= .5 * ABasicdataNode.GetValue("reference_diameter", double.NaN);
 
       var refmodule = 2 * ReferenceRadius / Zz;
-      if (HelixDirection == THelixDirection.None)
+      if (HelixDirection == THelixDirection.Straight)
       {
         Mx = double.PositiveInfinity;
         Beta = 0;
@@ -140,7 +140,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
         switch (toothThicknessDirection)
         {
           case TDeviationDirection.Transverse:
-            if (HelixDirection == THelixDirection.None)
+            if (HelixDirection == THelixDirection.Straight)
               return ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger,
                 "Tooththickness must be defined in transverse directioninvalid nominal_data", "{7D070BB4-1A98-42F2-B262-D5A1F2342C82}", WorkpieceResult.ResultOKQualityNotOK);
             ToothThicknessR0 /= System.Math.Tan(Beta);

@@ -130,25 +130,25 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
         {
             WorkpieceResult lResult;
             // Evaluate all points, pitch and pair objects
-            lResult = DoEvaluateObjectList(SelectObjects("profile|lead|cylinder"), EvaluationStage.EvalWormFlankPoints, "evaluation.flank_points");
+            lResult = DoEvaluateObjectList(SelectObjects("profile|lead|cylinder"), EvaluationStage.Full, "evaluation.flank_points");
             if (lResult.IsNotOK())
             {
                 return lResult;
             }
 
-            lResult = DoEvaluateObjectList(SelectObjects("pitch|axial_pitch|circle"), EvaluationStage.EvalWormFlankPoints, "evaluation.???");
+            lResult = DoEvaluateObjectList(SelectObjects("pitch|axial_pitch|circle"), EvaluationStage.Full, "evaluation.???");
             if (lResult.IsNotOK())
             {
                 return lResult;
             }
 
-            lResult = DoEvaluateObjectList(SelectObjects("pitch_pair| axial_pitch_pair|circle_pair"), EvaluationStage.EvalWormFlankPoints, "evaluation.???");
+            lResult = DoEvaluateObjectList(SelectObjects("pitch_pair| axial_pitch_pair|circle_pair"), EvaluationStage.Full, "evaluation.???");
             if (lResult.IsNotOK())
             {
                 return lResult;
             }
 
-            lResult = DoEvaluateObjectList(SelectObjects("helix"), EvaluationStage.EvalWormFlankPoints, "evaluation.helix");
+            lResult = DoEvaluateObjectList(SelectObjects("helix"), EvaluationStage.Full, "evaluation.helix");
             if (lResult.IsNotOK())
             {
                 return lResult;

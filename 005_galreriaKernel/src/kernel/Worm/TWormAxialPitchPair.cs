@@ -46,7 +46,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                 return TVector3D.NaN;
             }
             TVector3D lBallPosition;
-            if (Nominals.Model == TWormModel.Involute)
+            if (Nominals.Model == TWormModel.ZI)
             {
                 lBallPosition = Pitch.Right.PitchFitResults[ARightIndex].Originalpoint;
             }
@@ -63,7 +63,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
         protected override TVector3D DoCalculateBallPosition(int ARightIndex, int ALeftIndex, double ABallDiameter, double AZ00)
         {
             TVector3D lBallPosition = TVector3D.NaN;
-            if (Nominals.Model == TWormModel.Involute)
+            if (Nominals.Model == TWormModel.ZI)
             {
                 TGearPitchFitResult lFitRight = Pitch.Right.PitchFitResults?[ARightIndex];
                 TGearPitchFitResult lFitleft = Pitch.Left.PitchFitResults?[ALeftIndex];
@@ -150,14 +150,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
             ASingleBaseTangentLength = double.NaN;
             if (Pitch.Right.PitchFitResults == null || Pitch.Left.PitchFitResults == null)
             {
-                return new TErrorInfo("no pitch results found, no calculation of base tangent length possible", "{9D4B7BE2-A614-4E1D-9DAD-5B681336B373}", WorkpieceResult.Invalid);
+                return new TErrorInfo("no pitch results found, no calculation of base tangent length possible", "{9D4B7BE2-A614-4E1D-9DAD-5B681336B373}", WorkpieceResult.EvaluationError);
             }
             if (i < 0 || i >= Pitch.Right.PitchFitResults.Count() || j < 0 || j >= Pitch.Left.PitchFitResults.Count())
             {
-                return new TErrorInfo("index out of range for base tangent length", "{58A52988-591E-4173-8635-9312E1590590}", WorkpieceResult.Invalid);
+                return new TErrorInfo("index out of range for base tangent length", "{58A52988-591E-4173-8635-9312E1590590}", WorkpieceResult.EvaluationError);
             }
 
-            if (Nominals.Model == TWormModel.Involute)
+            if (Nominals.Model == TWormModel.ZI)
             {
                 TGearPitchFitResult lFit0 = new TGearPitchFitResult(Pitch.Right.PitchFitResults[i]);
                 TGearPitchFitResult lFit1 = new TGearPitchFitResult(Pitch.Left.PitchFitResults[j]);
@@ -204,7 +204,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                         double lRadius = CommonMath.Hypot(f.RadiusBase , lEta);
                         if (lRadius > Math.Max(Nominals.RootRadius, Nominals.TipRadius) || lRadius < Math.Min(Nominals.RootRadius, Nominals.TipRadius))
                         {
-                            return new TErrorInfo("base tangent contact point over " + ATeeth.ToString() + " teeth outside diameter range", "{F1CA2ABD-5B57-4A27-B029-AF5129DC0C32}", WorkpieceResult.Invalid);
+                            return new TErrorInfo("base tangent contact point over " + ATeeth.ToString() + " teeth outside diameter range", "{F1CA2ABD-5B57-4A27-B029-AF5129DC0C32}", WorkpieceResult.EvaluationError);
                         }
                     }
                 }

@@ -70,14 +70,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 
             TRotorFitResult profRes = new TRotorFitResult();
 
-            RotorEvaluationMask mask = RotorEvaluationMask.None;
+            RotorEvaluationMask mask = RotorEvaluationMask.False;
 
             TErrorInfo errInfo = null;
 
             if (profRes.Offset.IsNaN())
             {
                 profRes.Offset = this.Nominals.Offset;
-                profRes.Status = RotorEvaluationMask.None;
+                profRes.Status = RotorEvaluationMask.False;
 
                 if (profRes.Offset.IsNaN())
                 {

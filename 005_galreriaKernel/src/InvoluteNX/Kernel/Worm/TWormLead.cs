@@ -31,13 +31,15 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
 
         #endregion
 
+        public TLeadRangeDefinitions RangeDefinitions { get; private set; }
+
         #region Methods
 
         protected override void DoSetBogen()
         {
             switch (Nominals.Model)
             {
-                case TWormModel.twmLowPreci:
+                case TWormModel.ZI:
                     switch (FilterBase)
                     {
                         case TFilterBase.Reference:
@@ -120,7 +122,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
             ARadius = null;
             AMainHeight = null;
 
-            TLeadRangeDefinition mainRange = RangeDefinitions.Find(item => item.Type == RangeSpecific.ermMain);
+            TLeadRangeDefinition mainRange = RangeDefinitions.Find(item => item.Type == RangeSpecific.Base);
             if (mainRange == null)
             {
                 return DOMDatastore.SetErrorInfo(ResultsNode, Workpiece?.Logger, "missing evaluation_main_range", "{D5888643-9A78-4FE5-9C96-35999ECE5F05}", WorkpieceResult.EvaluationError);

@@ -44,7 +44,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
         {
             switch (Nominals.Model)
             {
-                case TWormModel.twmLowPreci:
+                case TWormModel.ZI:
                 {
                     switch (SortMode)
                     {
@@ -137,7 +137,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                                             Workpiece?.Logger,
                                             "Profile scan does not match axial plane!",
                                             "{8D81797D-D709-4FF6-B91F-80A648C28694}",
-                                            WorkpieceResult.AllErrors);
+                                            WorkpieceResult.EvaluationError);
                                     }
 
                                     break;
@@ -208,7 +208,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
             AMainHeight = null;
 
             TProfileRangeDefinition mainRange = RangeDefinitions.Find(
-                item => item.Type == RangeSpecific.ermMain);
+                item => item.Type == RangeSpecific.Base);
             if (mainRange == null)
             {
                 return DOMDatastore.SetErrorInfo(ResultsNode, Workpiece?.Logger, "missing evaluation_main_range", "{745250B6-4E2E-41F1-A0B1-18D3BAABC381}", WorkpieceResult.EvaluationError);
@@ -261,7 +261,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
         {
             double result = ASourceNode.GetAttributeValue("value", FlankNominals.BaseNominals.Dm);
 
-            if (Nominals.Model == TWormModel.twmLowPreci)
+            if (Nominals.Model == TWormModel.ZI)
             {
                 return InvoluteMath.DiameterToRho(result, FlankNominals.GearFlankNominals.Rb * 2);
             }

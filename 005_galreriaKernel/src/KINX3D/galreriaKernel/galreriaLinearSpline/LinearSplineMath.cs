@@ -86,7 +86,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 
 			double phi = AFitOffset + ANominals.AngularDirection * 2 * Math.PI * APoint.ToothIndex / Zz;
 
-			if (ANominals.HelixDirection != THelixDirection.None)
+			if (ANominals.HelixDirection != THelixDirection.Straight)
 				phi += 2.0 * ANominals.HelixDirection.AsDouble() * Az / Mn / Zz;
 
 			TMatrix3x3 RotMatZ = TMatrix3x3.RotMatZ(-phi);
@@ -102,7 +102,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 
 			TVector3D HelixVector = new TVector3D(0, 0, 0);
 
-			if (ANominals.HelixDirection != THelixDirection.None)
+			if (ANominals.HelixDirection != THelixDirection.Straight)
 			{
 				HelixVector[0] = -2.0 * ANominals.HelixDirection.AsDouble() * P1[1] / Mn / Zz; // => z=0
 				HelixVector[1] = 2.0 * ANominals.HelixDirection.AsDouble() * P1[0] / Mn / Zz;  // => z=0
@@ -265,7 +265,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 			int countingoffset2 = 0;
 			if (ANominals.InternalExternal == TInternalExternal.Internal)
 			{
-				if (ANominals.TeethCountingDirection == RotationDirection.CW)
+				if (ANominals.TeethCountingDirection == RotationDirection.Clockwise)
 					countingoffset = 1;
 				else
 					countingoffset2 = 1;
@@ -381,10 +381,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 				double refangle = Math.Atan2(AResults[0].XYZ[1], AResults[0].XYZ[0]); ;
 				var AngularInterval = AResults.Select(item => item.XYZ.PolarAngle.NormalizeAngle(refangle)).GetMinMaxInterval();
 
-				if ((AFitparams.Status == RotorEvaluationMask.None) || double.IsNaN(AFitparams.Offset))
+				if ((AFitparams.Status == RotorEvaluationMask.False) || double.IsNaN(AFitparams.Offset))
 					AFitparams.Offset = AngularInterval.Mean;
 			}
-			AFitparams.Status = RotorEvaluationMask.None;
+			AFitparams.Status = RotorEvaluationMask.False;
 			long VariableCount = 0;
 			{
 				if ((EvaluationMode & RotorEvaluationMask.EvaluateHelixAngle) > 0) VariableCount++; //Argument argument LinearSpline-position
@@ -554,7 +554,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 						return new TErrorInfo("solution does not converge", "{A8FBAAE9-19ED-4790-9AD0-6EC2C3974C08}", WorkpieceResult.EvaluationError);
 				}
 			} while (DeltaPhi > 1.0E-07);
-			if (AFitparams.Status == RotorEvaluationMask.None) AFitparams.Status = EvaluationMode & ~RotorEvaluationMask.Evaluate3D; //if no status has been calculated -> set Absolute
+			if (AFitparams.Status == RotorEvaluationMask.False) AFitparams.Status = EvaluationMode & ~RotorEvaluationMask.Evaluate3D; //if no status has been calculated -> set Absolute
 			AFitparams.Sigma = sigma;
 			return null;
 		}

@@ -11,7 +11,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
     public class TRotorNominals
         : TOffsetNominals
         , IShapeNominals
-        , Common.IOutlineNX
+        , IOutlineNX
     {
         #region Properties
         #region IShapeNominal
@@ -93,19 +93,19 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             {
                 return DOMDatastore.SetErrorInfo(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, "Kein Knoten für Nominalpunkte vorgegeben", "{F8FB2450-DC95-40FA-BB6A-6BFAC8869906}", WorkpieceResult.EvaluationError);
             };
-            if (HelixDirection != THelixDirection.None && Shape.DefinitionPlane == RotordefinitionPlane.Transverse && CommonMath.IsEqual(Mx, 0.0))
+            if (HelixDirection != THelixDirection.Straight && Shape.DefinitionPlane == RotordefinitionPlane.Transverse && CommonMath.IsEqual(Mx, 0.0))
             {
                 return DOMDatastore.SetErrorInfo(ARootWorkpiece?.ResultsNode.parentNode, ARootWorkpiece?.Logger, EvaluationError.IsInvalidNominalData("axial_module "), "{F7942292-322F-4A72-B6D8-3A8A8EAAA069}", WorkpieceResult.EvaluationError);
-            }; // if HelixDirection != THelixDirection.None
+            }; // if HelixDirection != THelixDirection.Straight
 
             // Endradien für Schrittweiteberechnung prüfen
             if (!CommonMath.IsEqual(Shape.RMax, TipRadius))
             {
-                DOMDatastore.SetErrorInfo(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, "Nominal tip diameter and radial maximum of shape do not match", "{54B7AE23-DD6C-4D67-BEE4-C07AAB35AC43}", WorkpieceResult.Warning);
+                DOMDatastore.SetErrorInfo(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, "Nominal tip diameter and radial maximum of shape do not match", "{54B7AE23-DD6C-4D67-BEE4-C07AAB35AC43}", WorkpieceResult.EvaluationError);
             }; // if
             if (!CommonMath.IsEqual(Shape.RMin, RootRadius))
             {
-                DOMDatastore.SetErrorInfo(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, "Nominal root diameter and radial minimum of shape do not match", "{4F70A40A-2092-48E2-8B05-C1E3671622AA}", WorkpieceResult.Warning);
+                DOMDatastore.SetErrorInfo(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, "Nominal root diameter and radial minimum of shape do not match", "{4F70A40A-2092-48E2-8B05-C1E3671622AA}", WorkpieceResult.EvaluationError);
             }; // if
 
             TRotorFitResult lFitResult = new TRotorFitResult(0.0, 0.0);
@@ -122,9 +122,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 {
                     lResult = RotorMath.AxialSurfacepoint(this, this, lShapePoint.SplineParameter, 0.0, 0, lFitResult);
                 }; // else if if (Shape.DefinitionPlane == RotordefinitionPlane.Transverse)
-                if (lResult.Status.TestOneFlag(StatusMask.TransformationFailed))
+                if (lResult.Status.TestOneFlag(StatusMask.CalculationProblems))
                 {
-                    DOMDatastore.SetErrorInfo(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, "Calculation of shape point normal failed", "{DB6DF234-D377-4B07-AFBB-D7FFEC076A0A}", WorkpieceResult.Warning);
+                    DOMDatastore.SetErrorInfo(ARootWorkpiece.ResultsNode.parentNode, ARootWorkpiece?.Logger, "Calculation of shape point normal failed", "{DB6DF234-D377-4B07-AFBB-D7FFEC076A0A}", WorkpieceResult.EvaluationError);
                 }; // if
 
                 if (Shape.DefinitionPlane == RotordefinitionPlane.Transverse)
@@ -137,11 +137,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 if (Shape.ToleranceDirection != TDeviationDirection.Invalid)
                 {
                     double lFactor = 1.0;
-                    if (Shape.ToleranceDirection == TDeviationDirection.w)
+                    if (Shape.ToleranceDirection == TDeviationDirection.AngularTransverse)
                     {
                         lFactor = lResult.NominalUVW.Radius;
                     }; // if
-                    if (Shape.ToleranceDirection == TDeviationDirection.v)
+                    if (Shape.ToleranceDirection == TDeviationDirection.Axial)
                     {
                         lFactor = lResult.NominalUVW.Z;
                     }; // if
@@ -170,13 +170,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             double lBallDistance;
             StatusMask lStatus;
             double lSphereDiameter = RotorMath.SphereDiameter(this, this, this, 0.0, ref lRadius, out lBallDistance, out lStatus);
-            if (!lStatus.TestOneFlag(StatusMask.IsInfinite | StatusMask.Outside | StatusMask.TransformationFailed))
+            if (!lStatus.TestOneFlag(StatusMask.VectorIsNaN | StatusMask.Outside | StatusMask.CalculationProblems))
             {
                 AAdditionaldataNode
                     .SetValue("sphere_diameter", lSphereDiameter)
                     .SetAttributeValue("ball_distance", lBallDistance)
                     .SetAttributeValue("contact_diameter", 2.0 * lRadius); // Kontaktradius b_Kr
-            }; // if !lStatus.TestOneFlag(StatusMask.IsInfinite | StatusMask.Outside | StatusMask.TransformationFailed);
+            }; // if !lStatus.TestOneFlag(StatusMask.VectorIsNaN | StatusMask.Outside | StatusMask.CalculationProblems);
 
             IXMLDOMNode lShapepointsNode = ARootWorkpiece.DataStore.GetNodeExt("gear_data_interface_format/results/" + ARootWorkpiece.ModuleName + "/additionals/shape/outline", true);
             for (int i = 0; i < Shape.Count; i++)
@@ -217,13 +217,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             TRotorPointResult[] lPoints = APoints.Select(item => new TRotorPointResult(item)).ToArray();
             // Flankenangabe umrechnen
             // Ausgleichen
-            if (RotorMath.Rotorflaeche2013(this, this, RotorEvaluationMask.Actual, lPoints, lFitResult, AFlankDirection.ToRotorFlankDirection()) != null || (lFitResult.Sigma > 0.01))
+            if (RotorMath.Rotorflaeche2013(this, this, RotorEvaluationMask.Actual, lPoints, lFitResult, AFlankDirection.ToRotorFlankDirection(), TInterval.NaN, TInterval.NaN) != null || (lFitResult.Sigma > 0.01))
             {
                 return double.NaN;
             }; // if
 
             // Korrektur des Teilungsabstandes bei Spurlagebezug aus Lückenlage
-            if (TeethCountingIndexMode == TCountingIndexMode.Contact && AFlankDirection == TFlankDirection.Descending && TeethCountingGaps == TCountingType.Contra)
+            if (TeethCountingIndexMode == TCountingIndexMode.CZ && AFlankDirection == TFlankDirection.Right && TeethCountingGaps == TCountingType.Gaps)
             {
                 lFitResult.Offset += InternalExternal.AsDouble()* Pitch;
             }; // if
@@ -237,13 +237,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             double lDistance = RotorMath.SphereDistance(this, this, this, 0.5 * ASphereDiameter, 0, 0, AZ00, out double lRadius, out StatusMask lStatus, out TVector3D lNormal);
             if (!double.IsNaN(lDistance))
             {
-                double lRight = Shape.FindParameterAtRadius(lRadius, TRotorFlankDirection.Descending);
+                double lRight = Shape.FindParameterAtRadius(lRadius, TRotorFlankDirection.Right);
                 TRotorPointResult lPoint = new TRotorPointResult() { T = lRight, V = 0 };
                 TRotorFitResult lFit = new TRotorFitResult(0, 0);
                 RotorMath.CalculateSurfacepoint(this, this, ref lPoint, lFit);
                 ARightStep = 0.5 * ASphereDiameter * lPoint.NominalUVW.Z;
 
-                double lLeft = Shape.FindParameterAtRadius(lRadius, TRotorFlankDirection.Ascending);
+                double lLeft = Shape.FindParameterAtRadius(lRadius, TRotorFlankDirection.Left);
                 lPoint.T = lLeft;
                 RotorMath.CalculateSurfacepoint(this, this, ref lPoint, lFit);
                 ALeftStep = 0.5 * ASphereDiameter * lPoint.NominalUVW.Z;
@@ -258,10 +258,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
         {
             // Sollposition der Prüfkugel 
             RotorMath.SphereDistance(this, this, this, 0.5 * ASphereDiameter, AOffsetRight, AOffsetLeft, AZ00, out double lRadius, out StatusMask lStatus, out TVector3D lNormal);
-            if (lStatus.TestOneFlag(StatusMask.TransformationFailed))
+            if (lStatus.TestOneFlag(StatusMask.CalculationProblems))
             {
                 lNormal = TVector3D.NaN;
-            }; // if lStatus.TestOneFlag(StatusMask.TransformationFailed)
+            }; // if lStatus.TestOneFlag(StatusMask.CalculationProblems)
             return lNormal;
         }
 
@@ -269,7 +269,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
         {
             TRotorFitResult lFit = new TRotorFitResult(Offset, 0.0);
             TRotorPointResult[] lPoints = APoints.Select(item => new TRotorPointResult(item)).ToArray();
-            if (RotorMath.Rotorflaeche2013(this, this, RotorEvaluationMask.Actual, lPoints, lFit, AFlankDirection.ToRotorFlankDirection()) != null)
+            if (RotorMath.Rotorflaeche2013(this, this, RotorEvaluationMask.Actual, lPoints, lFit, AFlankDirection.ToRotorFlankDirection(), TInterval.NaN, TInterval.NaN) != null)
             {
                 lFit.Offset = double.NaN;
             }; // if
@@ -278,14 +278,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
         public override double DoCalculateNominalToothThickness(double AZ00, double ARadius)
         {
-            return RotorMath.NominalTooththickness(this, this, this, ARadius, TDeviationDirection.w);
+            return RotorMath.NominalTooththickness(this, this, this, ARadius, TDeviationDirection.AngularTransverse);
         }
 
         /// <returns>Sollabstand der Prüfkugeln</returns>
         public override double DoCalculateNominalSphereDistance(double AZ00, double ASphereDiameter)
         {
             double lDistance = RotorMath.SphereDistance(this, this, this, 0.5 * ASphereDiameter, 0, 0, 0, out double lRadius, out StatusMask lStatus,out TVector3D lNormal);           
-            if (lRadius <= RootRadius || lStatus.TestOneFlag(StatusMask.TransformationFailed | StatusMask.NotConverged | StatusMask.Invalid))
+            if (lRadius <= RootRadius || lStatus.TestOneFlag(StatusMask.CalculationProblems | StatusMask.CalculationProblems | StatusMask.Invalid))
             {
                 lDistance = double.NaN;
             }; 
@@ -327,7 +327,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             else
             {
                 // hier APhi in mm
-                return InternalExternal.AsDouble() * HelixDirection.AsDouble() * (APhiRight - APhiLeft) * GetConversionFactor(ARadius, TDeviationDirection.v, TDeviationDirection.w);
+                return InternalExternal.AsDouble() * HelixDirection.AsDouble() * (APhiRight - APhiLeft) * GetConversionFactor(ARadius, TDeviationDirection.Axial, TDeviationDirection.AngularTransverse);
             }; // if Shape.DefinitionPlane 
         }
 
@@ -339,7 +339,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             }
             else
             {
-                return InternalExternal.AsDouble() * HelixDirection.AsDouble() * (APhiLeft - APhiRight) * GetConversionFactor(ARadius, TDeviationDirection.v, TDeviationDirection.w);
+                return InternalExternal.AsDouble() * HelixDirection.AsDouble() * (APhiLeft - APhiRight) * GetConversionFactor(ARadius, TDeviationDirection.Axial, TDeviationDirection.AngularTransverse);
             }; // if Shape.DefinitionPlane
         }
 
@@ -351,20 +351,20 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
         /// <summary>
         /// Anzahl der Zahnflankenkonturpunkte.
         /// </summary>
-        int Common.IOutlineNX.Count => Shape.Count;
+        int IOutlineNX.Count => Shape.Count;
 
-        int Common.IOutlineNX.EdgePointCount => Shape.EdgeIndices == null ? 0 : Shape.EdgeIndices.Length;
+        int IOutlineNX.EdgePointCount => Shape.EdgeIndices == null ? 0 : Shape.EdgeIndices.Length;
 
-        double Common.IOutlineNX.Length => Shape.SplineParameterEnd;
+        double IOutlineNX.Length => Shape.SplineParameterEnd;
 
-        int Common.IOutlineNX.Teeth => CommonMath.RoundUp(Zz);
+        int IOutlineNX.Teeth => CommonMath.RoundUp(Zz);
 
-        RotordefinitionPlane Common.IOutlineNX.Type => Shape.DefinitionPlane;
+        RotordefinitionPlane IOutlineNX.Type => Shape.DefinitionPlane;
 
-        int Common.IOutlineNX.GetEdgePoint(int AIndex, out double AT)
+        int IOutlineNX.GetEdgePoint(int AIndex, out double AT)
         {
             AT = double.NaN;
-            if (AIndex < 0 || AIndex >= ((Common.IOutlineNX)this).EdgePointCount)
+            if (AIndex < 0 || AIndex >= ((IOutlineNX)this).EdgePointCount)
             {
                 return -1;
             }; // if
@@ -372,7 +372,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             return 0;
         }
 
-        void Common.IOutlineNX.GetNormal(double AT, double AV, int ATooth, out double AX, out double AY, out double AZ)
+        void IOutlineNX.GetNormal(double AT, double AV, int ATooth, out double AX, out double AY, out double AZ)
         {
             AX = double.NaN;
             AY = double.NaN;
@@ -399,7 +399,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 lResult = RotorMath.AxialSurfacepoint(this, this, AT, AV, ATooth - 1, lFit);
             }; // else if Shape.DefinitionPlane == RotordefinitionPlane.Transverse
 
-            if (lResult.Status.TestOneFlag(StatusMask.TransformationFailed))
+            if (lResult.Status.TestOneFlag(StatusMask.CalculationProblems))
             {
                 return;
             }; // if
@@ -409,9 +409,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             AZ = lResult.NominalUVW.Z;
         }
 
-        int Common.IOutlineNX.GetParameterAtRadius(double ARadius, int AFlankDirection, out double AParameter)
+        int IOutlineNX.GetParameterAtRadius(double ARadius, int AFlankDirection, out double AParameter)
         {
-            TRotorFlankDirection lDirection = AFlankDirection == (int)TFlankDirection.Ascending ? TRotorFlankDirection.Ascending : TRotorFlankDirection.Descending;
+            TRotorFlankDirection lDirection = AFlankDirection == (int)TFlankDirection.Left ? TRotorFlankDirection.Left : TRotorFlankDirection.Right;
             if (Shape.IsFlank)
             {
                 lDirection = Shape.FirstFlank;
@@ -420,7 +420,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             return 0;
         }
 
-        void Common.IOutlineNX.GetPoint(double AT, double AV, int ATooth, out double AX, out double AY, out double AZ)
+        void IOutlineNX.GetPoint(double AT, double AV, int ATooth, out double AX, out double AY, out double AZ)
         {
             AX = double.NaN;
             AY = double.NaN;
@@ -443,7 +443,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             {
                 lResult = RotorMath.AxialSurfacepoint(this, this, AT, AV, ATooth - 1, lFit);
             }; // else if if Shape.DefinitionPlane == RotordefinitionPlane.Transverse
-            if (lResult.Status.TestOneFlag(StatusMask.TransformationFailed))
+            if (lResult.Status.TestOneFlag(StatusMask.CalculationProblems))
             {
                 return;
             }; // if lResult.Status
@@ -452,7 +452,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             AZ = lResult.NominalXYZ.Z;
         }
 
-        void Common.IOutlineNX.GetTolerance(double AT, out double AUpperTolerance, out double ALowerTolerance)
+        void IOutlineNX.GetTolerance(double AT, out double AUpperTolerance, out double ALowerTolerance)
         {
             AUpperTolerance = double.NaN;
             ALowerTolerance = double.NaN;
@@ -466,7 +466,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             TNominalShapePoint lPointi = Shape.Points[lPointindex];
             TNominalShapePoint lPointi1 = Shape.Points[lPointindex + 1];
 
-            if (lPointi1.Status.TestOneFlag(NominalMask.SplineEnd))
+            if (lPointi1.Status.TestOneFlag(NominalMask.EndPoint))
             {
                 ALowerTolerance = lPointi.LowerTolerance;
                 AUpperTolerance = lPointi.UpperTolerance;

@@ -34,7 +34,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
     //========================================================constructors =============================
     public TNominalShapePoint()
     {
-      Status = NominalMask.NOMINAL_POINT_VIRTUAL;
+      Status = NominalMask.Inserted;
       UpperTolerance = double.NaN;
       LowerTolerance = double.NaN;
       OriginalIndex = "-1";
@@ -46,22 +46,22 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       OriginalToothShift = 0;
     }
 
-    public TNominalShapePoint(RotordefinitionPlane ShapeType, double rx, double zy, NominalMask status)
+    public TNominalShapePoint(RotordefinitionPlane ShapeType, double rx, double zy, NominalMask status = NominalMask.None)
     {
       XY[0] = rx;
       XY[1] = zy;
       Status = status;
       switch(ShapeType)
       {
-        case RotordefinitionPlane.RdpPXY:
+        case RotordefinitionPlane.Transverse:
           Radius = CommonMath.Hypot(XY[0], XY[1]);
           break;
 
-        case RotordefinitionPlane.RdpPRZ:
+        case RotordefinitionPlane.Axial:
           Radius = XY[0];
           break;
 
-        case RotordefinitionPlane.RdpUV:
+        case RotordefinitionPlane.Normal:
           break;
 
         default:
@@ -110,19 +110,19 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       switch (ShapeType)
       {
-        case RotordefinitionPlane.RdpPXY: // X Y Z
+        case RotordefinitionPlane.Transverse: // X Y Z
           XY[0] = APointNode.GetAttributeValue("x", double.NaN);
           XY[1] = APointNode.GetAttributeValue("y", double.NaN);
           Radius = CommonMath.Hypot(XY[0], XY[1]);
           break;
 
-        case RotordefinitionPlane.RdpPRZ: //R Z
+        case RotordefinitionPlane.Axial: //R Z
           XY[0] = APointNode.GetAttributeValue("r", double.NaN);
           XY[1] = APointNode.GetAttributeValue("z", double.NaN);
           Radius = XY[0];
           break;
 
-        case RotordefinitionPlane.RdpUV:
+        case RotordefinitionPlane.Normal:
           throw new Exception("{5350A65C-C17F-4D41-AF73-06B04232FD6A} Rotorschnittdefinition falsch");
       }
 

@@ -182,7 +182,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                     break;
                 case FilterMode.fmFilterProjectedLead:
                     double MeanRadius = 0;
-                    var mittelpunktnomial = AResults.Where(item => !item.Status.TestOneFlag(StatusMask.smBlurr | StatusMask.smProcessing | StatusMask.smRange | StatusMask.smUnspecified));
+                    var mittelpunktnomial = AResults.Where(item => !item.Status.TestOneFlag(StatusMask.Outlier | StatusMask.Temp | StatusMask.Outside | StatusMask.Invalid));
                     foreach (var item in mittelpunktnomial)
                     {
                         MeanRadius += item.NominalXYZ.Radius;
@@ -209,11 +209,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
                     for (int i = 1; i < AResults.Length - 1; i++)
                     {
-                        if (AResults[i].Status.TestOneFlag(StatusMask.smInaccessible) && !AResults[i-1].Status.TestOneFlag(StatusMask.smInaccessible))
+                        if (AResults[i].Status.TestOneFlag(StatusMask.Inaccessible) && !AResults[i-1].Status.TestOneFlag(StatusMask.Inaccessible))
                         {
                             for (int p = i; p < (AResults.Length - 1); p++)
                             {
-                                if (AResults[p].Status.TestOneFlag(StatusMask.smInaccessible) && !AResults[p+1].Status.TestOneFlag(StatusMask.smInaccessible))
+                                if (AResults[p].Status.TestOneFlag(StatusMask.Inaccessible) && !AResults[p+1].Status.TestOneFlag(StatusMask.Inaccessible))
                                 {
                                     double diffToAdd = 0.01e-6;
 
@@ -240,9 +240,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             for (int i = 1; i < AResults.Length; i++)
             {
                 if (Math.Abs(AResults[i - 1].CurveLengthPos - AResults[i].CurveLengthPos) < threshold
-                    && !AResults[i].Status.TestOneFlag(StatusMask.smInaccessible))
+                    && !AResults[i].Status.TestOneFlag(StatusMask.Inaccessible))
                 {
-                    AResults[i].SetFlags(StatusMask.smJump);
+                    AResults[i].SetFlags(StatusMask.Skip);
                     Result = true;
                 }
             }

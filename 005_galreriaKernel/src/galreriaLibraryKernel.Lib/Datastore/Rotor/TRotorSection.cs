@@ -66,7 +66,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             DTooth = 0.0;
             FitCenter = TVector3D.Zero;
             FitRotation = TMatrix3x3.Identity;
-            Status = RotorEvaluationMask.None;
+            Status = RotorEvaluationMask.False;
             ValidPoints = 0;
         }
 
@@ -83,7 +83,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             DTooth = thicknessdeviation;
             FitCenter = TVector3D.Zero;
             FitRotation = TMatrix3x3.Identity;
-            Status = RotorEvaluationMask.TakeOffsetIntoAccount;
+            Status = RotorEvaluationMask.Offset;
             ValidPoints = 0;
         }
 
@@ -198,7 +198,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             AV = Double.NaN;
             ATooth = -1;
             AStatus = StatusMask.Invalid;
-            return CommonResult.crIndexError;
+            return CommonResult.InvalidIndex;
         }
         #endregion
     }

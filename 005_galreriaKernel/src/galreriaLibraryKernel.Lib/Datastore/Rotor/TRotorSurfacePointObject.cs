@@ -93,7 +93,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             _Points.ResetStatus(StatusMask.None);
             TRotorFitResult FitResult = new TRotorFitResult();
 
-            RotorEvaluationMask LMask = RotorEvaluationMask.TakeOffsetIntoAccount;
+            RotorEvaluationMask LMask = RotorEvaluationMask.Offset;
             if (_IgnoreUserSectionFlags)
             {
                 LMask |= RotorEvaluationMask.IgnoreSectionUserFlags;
@@ -103,7 +103,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             if (CommonMath.IsNaN(FitResult.Offset))
             {
                 FitResult.Offset = Nominals.Offset;
-                FitResult.Status = RotorEvaluationMask.TakeOffsetIntoAccount;
+                FitResult.Status = RotorEvaluationMask.Offset;
             }
 
             LRC = RotorMath.Rotorflaeche2013(
@@ -140,8 +140,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                             return LRC.WorkpieceResult;
                     }
 
-                    if (_Points.Where(item => !item.Status.TestOneFlag(StatusMask.smBlurr | StatusMask.smJump | StatusMask.smProcessing
-                                | StatusMask.smRange | StatusMask.smUnspecified)).Count() < 1)
+                    if (_Points.Where(item => !item.Status.TestOneFlag(StatusMask.Outlier | StatusMask.Skip | StatusMask.Temp
+                                | StatusMask.Outside | StatusMask.Invalid)).Count() < 1)
                         return WorkpieceResult.wrWPResultsFilteredOut;
                 }
                 else

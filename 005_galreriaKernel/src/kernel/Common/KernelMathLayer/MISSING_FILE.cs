@@ -72,11 +72,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 			}
 			if (!double.IsNaN(DOMDocumentExtension.GetAttributeValue(pointNodes[0], "r", double.NaN)))
 			{
-				this.DefinitionPlane = RotordefinitionPlane.Angle;
+				this.DefinitionPlane = RotordefinitionPlane.Transverse;
 			}
 			else if (!double.IsNaN(DOMDocumentExtension.GetAttributeValue(pointNodes[0], "x", double.NaN)))
 			{
-				this.DefinitionPlane = RotordefinitionPlane.Leitlinie;
+				this.DefinitionPlane = RotordefinitionPlane.Axial;
 			}
 			else
 			{
@@ -84,9 +84,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 				{
 					return new TErrorInfo("Keine Definitionsebene vorgegeben", "{227FC97D-B4F7-44D5-8EFF-EFB3DB0B86F3}", WorkpieceResult.InvalidEvaluationInformation);
 				}
-				this.DefinitionPlane = RotordefinitionPlane.U;
+				this.DefinitionPlane = RotordefinitionPlane.Normal;
 			}
-			if (this.DefinitionPlane == RotordefinitionPlane.Leitlinie && this._Nominals.HelixDirection == THelixDirection.zero)
+			if (this.DefinitionPlane == RotordefinitionPlane.Axial && this._Nominals.HelixDirection == THelixDirection.Straight)
 			{
 				return new TErrorInfo("Falsche axiale Definitionsebene für geraden Rotor vorgegeben", "{A8AC67C6-89FE-47A7-BDB1-96DF26AB12A5}", WorkpieceResult.InvalidEvaluationInformation);
 			}
@@ -157,7 +157,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 			{
 				return new TErrorInfo("Nicht genug Nominalpunkte in Array", "{E2265676-148D-4BB8-9EA6-F389E3DF6EF1}", WorkpieceResult.InvalidEvaluationInformation);
 			}
-			if (this.DefinitionPlane == RotordefinitionPlane.Winkel)
+			if (this.DefinitionPlane == RotordefinitionPlane.Transverse)
 			{
 				this.Points = this.Convert2Axial(APoints, ADm, AMx);
 			}
@@ -180,7 +180,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 		}
 		public TNominalShapePoint[] Convert2Axial(TNominalShapePoint[] APoints, double ADm, double AMx)
 		{
-			if (this._Nominals.HelixDirection == THelixDirection.zero)
+			if (this._Nominals.HelixDirection == THelixDirection.Straight)
 			{
 				return null;
 			}
@@ -194,7 +194,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 				axialPoints[i].XY[0] = CommonMath.Hypot(APoints[i].XY[0], APoints[i].XY[1] * sinAngle);
 				axialPoints[i].XY[1] = this._Nominals.Zz * AMx / 2.0 * Math.Atan2(APoints[i].XY[1] * sinAngle, APoints[i].XY[0]) + cosAngle * APoints[i].XY[1];
 			}
-			this.DefinitionPlane = RotordefinitionPlane.Leitlinie;
+			this.DefinitionPlane = RotordefinitionPlane.Axial;
 			return axialPoints.ToArray();
 		}
 		public virtual TInterval ParameterInterval(double mpPos, double searchrange)
@@ -301,7 +301,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 			for (int i = 0; i < this.Points.Count<TNominalShapePoint>() - 1; i++)
 			{
 				double step;
-				if (this.DefinitionPlane == RotordefinitionPlane.Angle)
+				if (this.DefinitionPlane == RotordefinitionPlane.Transverse)
 				{
 					step = Math.Abs(this.Points[i].PolarAngle - CommonMath.NormalizeAngle(this.Points[i + 1].PolarAngle, this.Points[i].PolarAngle));
 				}
@@ -337,7 +337,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 				coordinates[k, 0] = extendedPoints[k].XY[0];
 				coordinates[k, 1] = extendedPoints[k].XY[1];
 			}
-			this._Spline = new FitSpline(2, extendedPoints.Count<TNominalShapePoint>(), 1E-06, ((this._Nominals.Zz == 1.0 && this.DefinitionPlane == RotordefinitionPlane.Angle) ? SplineMode.Closed : SplineMode.Periodic));
+			this._Spline = new FitSpline(2, extendedPoints.Count<TNominalShapePoint>(), 1E-06, ((this._Nominals.Zz == 1.0 && this.DefinitionPlane == RotordefinitionPlane.Transverse) ? SplineMode.Periodic : SplineMode.Periodic));
 			this._Spline.AssignPoints(coordinates);
 			for (int l = 0; l < extendedPoints.Count<TNominalShapePoint>(); l++)
 			{
@@ -355,7 +355,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 			{
 				return new TErrorInfo("Spline parameter wrong", "{98FB9971-98ED-4FFF-9275-5C3F0B4D3CFC}", WorkpieceResult.EvaluationError);
 			}
-			if (this.DefinitionPlane == RotordefinitionPlane.Angle)
+			if (this.DefinitionPlane == RotordefinitionPlane.Transverse)
 			{
 				this.SplineStart = Math.Atan2(coordinates[this.ExtensionLength, 1], coordinates[this.ExtensionLength, 0]);
 			}
@@ -430,7 +430,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 						TVector2D derivative = this.SplineDerivatives(1, parameter);
 						double radiusDerivative = derivative[0];
 						radius = coords[0];
-						if (this.DefinitionPlane == RotordefinitionPlane.Angle)
+						if (this.DefinitionPlane == RotordefinitionPlane.Transverse)
 						{
 							radius = CommonMath.Hypot(coords[0], coords[1]);
 							radiusDerivative = (derivative[0] * coords[0] + derivative[1] * coords[1]) / radius;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Zenlelio.DortaRa.InvoluteNX.Common;
 using Zenlelio.DortaRa.InvoluteNX.Common.Kernel;
+using Zenlelio.DortaRa.InvoluteNX.Kernel.Common;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.Gear;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
@@ -157,7 +158,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
         /// Kind of a scan from the spread of its points: a lead keeps its radius, a transverse profile its height,
         /// an axial profile its angle (in a plane through the axis); anything else is a spline.
         /// </summary>
-        public static ElementMode PointObjectClassification(IInvolutePointResult[] APoints, TGearNominals ANominals, double ARadiusRange, double AHeightRange)
+        public static ElementMode PointObjectClassification(IInvolutePointResult[] APoints, TCylindricNominals ANominals, double ARadiusRange, double AHeightRange)
         {
             var points = APoints.Where(p => !p.XYZ.IsNaN && !p.Status.TestOneFlag(StatusMask.Invalid)).Select(p => p.XYZ).ToArray();
             if (points.Length < 2)

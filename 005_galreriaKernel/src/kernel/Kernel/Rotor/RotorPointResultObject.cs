@@ -9,6 +9,12 @@ public abstract class TRotorPointResultObject : TCommonRootPointResultsObject<TR
 
     protected bool IsPreEvaluated => _PreEvaluatedPointResults != null;
 
+    protected TRotorPointResultObject(TCommonRootWorkpiece AWorkpiece, TObjectManager<TCommonRootObject> AObjectManager, TRotorNominals ARotorNominals, string AName)
+        : base(AWorkpiece, AObjectManager, AName)
+    {
+        Nominals = ARotorNominals;
+    }
+
     protected TRotorPointResultObject(TRotorPointResultObject ASourceObject)
         : base(ASourceObject)
     {

@@ -142,14 +142,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
         {
             Array.Reverse(Points); // zun umdrehen der Punkteliste
 
-            if (_Direction == TDefinitionDirection.CCW)
-                _Direction = TDefinitionDirection.CW;
-            else if (_Direction == TDefinitionDirection.CW)
-                _Direction = TDefinitionDirection.CCW;
-            else if (_Direction == TDefinitionDirection.Positive)
-                _Direction = TDefinitionDirection.Negative;
-            else if (_Direction == TDefinitionDirection.Negative)
-                _Direction = TDefinitionDirection.Positive;
+            if (_Direction == TDefinitionDirection.CounterClockwise)
+                _Direction = TDefinitionDirection.Clockwise;
+            else if (_Direction == TDefinitionDirection.Clockwise)
+                _Direction = TDefinitionDirection.CounterClockwise;
+            else if (_Direction == TDefinitionDirection.BottomToTop)
+                _Direction = TDefinitionDirection.TopToBottom;
+            else if (_Direction == TDefinitionDirection.TopToBottom)
+                _Direction = TDefinitionDirection.BottomToTop;
             return (null);
         }
 
@@ -160,7 +160,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
         /// <returns></returns>
         protected TDefinitionDirection DetermineDirection()
         {
-            RotordefinitionPlane tmpType = _DefinitionPlane;
+            RotordefinitionPlane tmpType = DefinitionPlane;
 
             switch (tmpType)
             {
@@ -168,20 +168,20 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                     double ySTmp = Points.First().XY[1];
                     double yETmp = Points.Last().XY[1];
                     if (ySTmp > yETmp)
-                        _Direction = TDefinitionDirection.Negative;
+                        _Direction = TDefinitionDirection.TopToBottom;
                     else
-                        _Direction = TDefinitionDirection.Positive;
+                        _Direction = TDefinitionDirection.BottomToTop;
 
-                    if (_Direction == TDefinitionDirection.Positive && _Nominals.HelixDirection.AsDouble() * _Nominals.AngularDirection > 0)
+                    if (_Direction == TDefinitionDirection.BottomToTop && _Nominals.HelixDirection.AsDouble() * _Nominals.AngularDirection > 0)
                     {
                         RevertDirection();
                     }
-                    if (_Direction == TDefinitionDirection.Negative && _Nominals.HelixDirection.AsDouble() * _Nominals.AngularDirection < 0)
+                    if (_Direction == TDefinitionDirection.TopToBottom && _Nominals.HelixDirection.AsDouble() * _Nominals.AngularDirection < 0)
                     {
                         RevertDirection();
                     }
                     break;
-                case RotordefinitionPlane.Transversal:
+                case RotordefinitionPlane.Transverse:
                     int midPoint = Points.Count() / 3; // if all points are copied x-values on pos x axis this could be "Points.Count()/2"
                     double phiStart = CommonMath.NormalizeAngle(Math.Atan2(Points.First().XY[1], Points.First().XY[0]), false);
                     double phiEnd = CommonMath.NormalizeAngle(Math.Atan2(Points.Last().XY[1], Points.Last().XY[0]), phiStart);
@@ -191,14 +191,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
                     if (phiStart > phiEnd)
 
-                        _Direction = Math.Abs(phiEnd - phiStart) > Math.PI ? TDefinitionDirection.CCW : TDefinitionDirection.CW;
+                        _Direction = Math.Abs(phiEnd - phiStart) > Math.PI ? TDefinitionDirection.CounterClockwise : TDefinitionDirection.Clockwise;
                     else
-                        _Direction = Math.Abs(phiEnd - phiStart) > Math.PI ? TDefinitionDirection.CW : TDefinitionDirection.CCW;
+                        _Direction = Math.Abs(phiEnd - phiStart) > Math.PI ? TDefinitionDirection.Clockwise : TDefinitionDirection.CounterClockwise;
 
                     if (_Direction.AsInteger() != _Nominals.AngularDirection)
                         RevertDirection();
                     break;
-                case RotordefinitionPlane.Helix:
+                case RotordefinitionPlane.Normal:
                 default:
                     throw (new Exception("not implemented"));
             }
@@ -302,15 +302,15 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             }
 
             int ret;
-            if ((_Nominals.TeethCountingGaps == TCountingType.TeethContacts) ^ (_Nominals.InternalExternal == TInternalExternal.External))
+            if ((_Nominals.TeethCountingGaps == TCountingType.Teeth) ^ (_Nominals.InternalExternal == TInternalExternal.External))
             {
                 if (_Nominals.TeethCountingDirection.AsDouble() > 0)
                 {
-                    FirstFlank = TRotorFlankDirection.CCW;
+                    FirstFlank = TRotorFlankDirection.Left;
                 }
                 else
                 {
-                    FirstFlank = TRotorFlankDirection.CW;
+                    FirstFlank = TRotorFlankDirection.Right;
                 }
 
                 if (RMinIdx < RMaxIdx)
@@ -323,11 +323,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             {
                 if (_Nominals.TeethCountingDirection.AsDouble() > 0)
                 {
-                    FirstFlank = TRotorFlankDirection.CW;
+                    FirstFlank = TRotorFlankDirection.Right;
                 }
                 else
                 {
-                    FirstFlank = TRotorFlankDirection.CCW;
+                    FirstFlank = TRotorFlankDirection.Left;
                 }
 
                 if (RMinIdx > RMaxIdx)
@@ -348,10 +348,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
         /// <returns></returns>
         public override TInterval ParameterInterval(Double APos, Double ARange)
         {
-            if (!IsInitialized)
+            if (!_IsInitialized)
                 return (TInterval.NaN);
             TInterval ret = TInterval.NaN;
-            if (DefinitionPlane == RotordefinitionPlane.Transversal)
+            if (DefinitionPlane == RotordefinitionPlane.Transverse)
             {
                 ret.Start = AngularParam(APos - ARange - SplineMaxStep);
                 ret.End = AngularParam(APos + ARange + SplineMaxStep);
@@ -380,7 +380,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             int Faktor = (int)Math.Floor(rotierterWinkel / zahnteilungswinkel);
             switch (_Direction)
             {
-                case TDefinitionDirection.CW:  // nötig für rovo geschichte 
+                case TDefinitionDirection.Clockwise:  // nötig für rovo geschichte 
                     Faktor = (int)Math.Floor((2 * Math.PI - rotierterWinkel) / zahnteilungswinkel);
                     for (int i = 1; i < Count; i++)
                     {
@@ -390,7 +390,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                         }
                     }
                     break;
-                case TDefinitionDirection.CCW:
+                case TDefinitionDirection.CounterClockwise:
                     for (int i = 1; i < Count; i++)
                     {
                         if (CommonMath.NormalizeAngle(this[i].PolarAngle - SplineStart, false) > rotierterWinkel - Faktor * zahnteilungswinkel) // rovo 
@@ -415,10 +415,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             int Faktor = (int)Math.Floor((AZ - SplineStart) / Zahnteilungshoehe);
             switch (_Direction)
             {
-                case TDefinitionDirection.CW:
-                case TDefinitionDirection.CCW:
+                case TDefinitionDirection.Clockwise:
+                case TDefinitionDirection.CounterClockwise:
                     break;
-                case TDefinitionDirection.Positive:
+                case TDefinitionDirection.BottomToTop:
                     for (int i = 0; i < Count; i++)
                     {
                         if (this[i].XY[1] > AZ - Faktor * Zahnteilungshoehe)
@@ -428,7 +428,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                     }
 
                     break;
-                case TDefinitionDirection.Negative:
+                case TDefinitionDirection.TopToBottom:
                     for (int i = Count - 1; i >= 0; i--)
                     {
                         if (this[i].XY[1] > AZ - Faktor * Zahnteilungshoehe)
@@ -461,15 +461,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
         protected TErrorInfo FitFirstAndLast(int shift)
         {
             double tol = 1e-3;
-            RotordefinitionPlane tmpType = _DefinitionPlane;
+            RotordefinitionPlane tmpType = DefinitionPlane;
             switch (tmpType)
             {
                 case RotordefinitionPlane.Axial:
+                {
                     if (double.IsNaN(RotorBaseNominals.Mx) || double.IsNaN(RotorBaseNominals.Zz))
                         return (new TErrorInfo("Kein Axialmodell möglich", "{ECE7AD7D-F1FA-49A5-A9CF-31A8A08EAB5C}", WorkpieceResult.ObjectNotFound));
                     double dZ = CommonMath.RoundToSignificantDigits(Math.PI * RotorBaseNominals.Mx, 12);
 
-                    if (_Direction == TDefinitionDirection.Negative)
+                    if (_Direction == TDefinitionDirection.TopToBottom)
                         dZ *= -1;
 
                     //Punkte in Liste schreiben
@@ -515,7 +516,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                         {
                             p1.XY[0] = 0.5 * (p1.XY[0] + p2.XY[0]);
                             p1.XY[1] = 0.5 * (p1.XY[1] + p2.XY[1]);
-                            p1.Status = NominalMask.ExtendedPoint; // extended point
+                            p1.Status = NominalMask.Inserted; // extended point
                             pList.Add(p1);
                             p1 = new TNominalShapePoint(pList.Last());
                             p1.XY[1] -= dZ;
@@ -539,13 +540,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                     }
                     Points = pList.ToArray();
                     break;
-                case RotordefinitionPlane.Transversal: // drehung von p1 in richtung p2          
+                }
+                case RotordefinitionPlane.Transverse: // drehung von p1 in richtung p2          
                     {
                         if (double.IsNaN(_Nominals.Zz))
                             return (new TErrorInfo("Zähnezahl fehlt", "{9F6633C1-2C2D-46AB-AD53-2CDEC1E8282D}", WorkpieceResult.ObjectNotFound));
 
                         double dPhi = 2 * Math.PI / _Nominals.Zz;
-                        if (_Direction == TDefinitionDirection.CW)
+                        if (_Direction == TDefinitionDirection.Clockwise)
                             dPhi = -dPhi;
 
                         //Punkte in Liste schreiben
@@ -614,7 +616,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                         Points = pList.ToArray();
                         break;
                     }
-                case RotordefinitionPlane.Helix:
+                case RotordefinitionPlane.Normal:
                     break;
             }
 
@@ -630,7 +632,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
         protected override TNominalShapePoint[] Extend()
         {
             List<TNominalShapePoint> ret = Points.ToList();
-            RotordefinitionPlane tmpType = _DefinitionPlane;
+            RotordefinitionPlane tmpType = DefinitionPlane;
             switch (tmpType)
             {
                 case RotordefinitionPlane.Axial:
@@ -638,11 +640,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                     for (int i = 0; i < ExtensionLength; i++)
                     {
                         TNominalShapePoint tmp = new TNominalShapePoint(Points[Points.Count() - 2 - i]);
-                        if (_Direction == TDefinitionDirection.Negative)
+                        if (_Direction == TDefinitionDirection.TopToBottom)
                         {
                             tmp.XY[1] += dZ;
                         }
-                        else if (_Direction == TDefinitionDirection.Positive)
+                        else if (_Direction == TDefinitionDirection.BottomToTop)
                         {
                             tmp.XY[1] -= dZ;
                         }
@@ -651,31 +653,31 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                     for (int i = 0; i < ExtensionLength; i++)
                     {
                         TNominalShapePoint tmp = new TNominalShapePoint(Points[i + 1]);
-                        if (_Direction == TDefinitionDirection.Negative)
+                        if (_Direction == TDefinitionDirection.TopToBottom)
                         {
                             tmp.XY[1] -= dZ;
                         }
-                        else if (_Direction == TDefinitionDirection.Positive)
+                        else if (_Direction == TDefinitionDirection.BottomToTop)
                         {
                             tmp.XY[1] += dZ;
                         }
                         ret.Add(tmp);
                     }
                     break;
-                case RotordefinitionPlane.Transversal:
+                case RotordefinitionPlane.Transverse:
                     {
                         double dPhi = 2 * Math.PI / _Nominals.Zz;
                         TMatrix2x2 mRight = TMatrix2x2.Rotation(dPhi);
                         TMatrix2x2 mLeft = TMatrix2x2.Rotation(-dPhi);
                         int tmpCount = Points.Count();
-                        TMatrix2x2 mBefore = (_Direction == TDefinitionDirection.CW) ? mRight : mLeft;
+                        TMatrix2x2 mBefore = (_Direction == TDefinitionDirection.Clockwise) ? mRight : mLeft;
                         for (int i = 0; i < ExtensionLength; i++)
                         {
                             TNominalShapePoint tmp = new TNominalShapePoint(Points[tmpCount - i - 2]);
                             tmp.XY = mBefore * tmp.XY;
                             ret.Insert(0, tmp);
                         }
-                        TMatrix2x2 mAfter = (_Direction == TDefinitionDirection.CW) ? mLeft : mRight;
+                        TMatrix2x2 mAfter = (_Direction == TDefinitionDirection.Clockwise) ? mLeft : mRight;
                         for (int i = 0; i < ExtensionLength; i++)
                         {
                             TNominalShapePoint tmp = new TNominalShapePoint(Points[i + 1]);
@@ -684,7 +686,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                         }
                         break;
                     }
-                case RotordefinitionPlane.Helix:
+                case RotordefinitionPlane.Normal:
                     break;
             }
             return (ret.ToArray());
@@ -700,7 +702,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             double zz = RotorBaseNominals.Zz;
             TRotorNominalShape ret = new TRotorNominalShape();
             ret.DefinitionPlane = RotordefinitionPlane.Axial;
-            if (DefinitionPlane == RotordefinitionPlane.Transversal)
+            if (DefinitionPlane == RotordefinitionPlane.Transverse)
             {
                 double dDivisor = 0.5 * mx * zz;
 
@@ -743,7 +745,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             double zz = RotorBaseNominals.Zz;
             var helixAngle = _Nominals.HelixDirection;
             TRotorNominalShape ret = new TRotorNominalShape();
-            ret.DefinitionPlane = RotordefinitionPlane.Transversal;
+            ret.DefinitionPlane = RotordefinitionPlane.Transverse;
             if (DefinitionPlane == RotordefinitionPlane.Axial)
             {
                 List<TNominalShapePoint> pointsTmp = new List<TNominalShapePoint>();
@@ -767,7 +769,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 ret.Points = pointsTmp.ToArray();
                 return (ret);
             }
-            else if (DefinitionPlane == RotordefinitionPlane.Transversal)
+            else if (DefinitionPlane == RotordefinitionPlane.Transverse)
             {
                 this.Points.CopyTo(ret.Points, 0);
                 return (ret);

@@ -86,7 +86,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
         //------------------------------
         {
             var iFitResult = new TRotorFitResult();
-            var iEvaluationMode = RotorEvaluationMask.None;
+            var iEvaluationMode = RotorEvaluationMask.False;
             if (Fit2Shape)
             {
                 var iCount = 0;

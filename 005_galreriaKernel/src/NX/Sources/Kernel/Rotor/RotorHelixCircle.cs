@@ -71,7 +71,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
         //--------------------------------------
         {
             var iFitResult = new TRotorFitResult();
-            var iEvaluationMode = RotorEvaluationMask.None;
+            var iEvaluationMode = RotorEvaluationMask.False;
             if (Fit2Shape)
             {
                 var iCount = 0;

@@ -156,12 +156,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                   .TryConvertToRotationDirection();
 
                 MaleCoast = MainRotationDirection == RotationDirection.Counterclockwise
-                            ? TRotorFlankDirection.RightFlank
-                            : TRotorFlankDirection.LeftFlank;
+                            ? TRotorFlankDirection.Right
+                            : TRotorFlankDirection.Left;
             }
             else
             {
-                MaleCoast = TRotorFlankDirection.RightFlank;
+                MaleCoast = TRotorFlankDirection.Right;
             }
 
             CheckGaps = !EvaluationNode.GetNode("options")
@@ -447,9 +447,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                     TRotorPointResult pDesc = new TRotorPointResult(new TMeasuringPoint(TVector3D.NaN, 0d, 0))
                     {
                         T = Male.Nominals.Shape.FindParameterAtRadius(op.MainRollRadius,
-                                                                      MaleCoast == TRotorFlankDirection.RightFlank
-                                                                        ? TRotorFlankDirection.LeftFlank
-                                                                        : TRotorFlankDirection.RightFlank),
+                                                                      MaleCoast == TRotorFlankDirection.Right
+                                                                        ? TRotorFlankDirection.Left
+                                                                        : TRotorFlankDirection.Right),
                         V = 0d,
                         ToothIndex = MaleToothPositions[0]
                     };
@@ -466,7 +466,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                     if (trueNode != null)
                     {
                         var distM0 = RotorPairingMath.CalculateMinimumAxialDistance(maleNominal, femaleNominal, op.AxisDistance,
-                                                                                    TRotorFlankDirection.RightFlank,
+                                                                                    TRotorFlankDirection.Right,
                                                                                     MaleToothPositions[0],
                                                                                     FemaleToothPositions[0],
                                                                                     maleEvalFit1, femaleEvalFit1, ACheckLocal);
@@ -500,9 +500,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                         TRotorPointResult pDesc = new TRotorPointResult(new TMeasuringPoint(TVector3D.NaN, 0d, 0))
                         {
                             T = Male.Nominals.Shape.FindParameterAtRadius(op.MainRollRadius,
-                                                                          MaleCoast == TRotorFlankDirection.RightFlank
-                                                                            ? TRotorFlankDirection.LeftFlank
-                                                                            : TRotorFlankDirection.RightFlank),
+                                                                          MaleCoast == TRotorFlankDirection.Right
+                                                                            ? TRotorFlankDirection.Left
+                                                                            : TRotorFlankDirection.Right),
                             V = 0d,
                             ToothIndex = MaleToothPositions[i]
                         };
@@ -519,7 +519,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                         if (trueNode != null)
                         {
                             var distM0 = RotorPairingMath.CalculateMinimumAxialDistance(Male, Female, op.AxisDistance,
-                                                                                        TRotorFlankDirection.RightFlank,
+                                                                                        TRotorFlankDirection.Right,
                                                                                         MaleToothPositions[i],
                                                                                         FemaleToothPositions[i],
                                                                                         maleEvalFit1, femaleEvalFit1, ACheckLocal);
@@ -646,7 +646,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                     double phiDeltaMin = phiDelta.MinIgnoreNaN();
                     valuesNode.AddElement("value").SetValue(phiDeltaMin).SetAttributeValue("characteristic", "minimum");
 
-                    phiDeltaNode.SetAttributeValue("male_rotation", MaleCoast == TRotorFlankDirection.RightFlank ? "clockwise" : "counterclockwise");
+                    phiDeltaNode.SetAttributeValue("male_rotation", MaleCoast == TRotorFlankDirection.Right ? "clockwise" : "counterclockwise");
                     phiDeltaNode.SetAttributeValue("value", phiDeltaMax - phiDeltaMin, false);
                 }
 

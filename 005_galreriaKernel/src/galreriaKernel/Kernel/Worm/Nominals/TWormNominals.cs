@@ -47,7 +47,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
             if (result.IsNotOK())
                 return result;
 
-            if (HelixDirection == THelixDirection.hdDefault)
+            if (HelixDirection == THelixDirection.Straight)
                 return DOMDatastore.SetErrorInfo(ARootWorkpiece.ResultsNode.parentNode,
                     ARootWorkpiece?.Logger,
                     EvaluationError.IsInvalidNominalData("helix_direction"),
@@ -66,7 +66,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                         WorkpieceResult.InvalidNominalParameter);
 
                 
-                Model = WormModelExtension.TryConvertToWormModel(worm_model, TWormModel.Worm_Involute,
+                Model = WormModelExtension.TryConvertToWormModel(worm_model, TWormModel.ZI,
                     invalidModel =>
                     {
                         result = WorkpieceResult.InvalidNominalParameter;
@@ -96,7 +96,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                         0.5 * (ToolData.ToolDiameter + Dm));
                 
 
-                if (Model == TWormModel.Worm_Involute)
+                if (Model == TWormModel.ZI)
                 {
                     GearBaseNominals.Load(ARootWorkpiece);
                 }
@@ -158,7 +158,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
 
                 ToothThicknessR0 = double.NaN;
                 if (sharedDataNode.GetValue("addendum_modification", double.NaN).IsNaN() ||
-                    Model != TWormModel.Worm_Involute)
+                    Model != TWormModel.ZI)
                 {
                     ToothThicknessR0 = sharedDataNode.GetValue("tooththickness", double.NaN);
 
@@ -168,13 +168,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                         case TDeviationDirection.Transverse:
                             ToothThicknessR0 *= Math.Cos(beta);
                             break;
-                        case TDeviationDirection.Tangential:
+                        case TDeviationDirection.Axial:
                             ToothThicknessR0 *= Math.Sin(beta);
                             break;
                     }
                 }
 
-                if (Model == TWormModel.Worm_Involute)
+                if (Model == TWormModel.ZI)
                 {
                     ToothThicknessR0 = GearBaseNominals.TransverseToothThicknessR0*
                                        Math.Sin(beta); //Tooththickness at radius reference
@@ -194,7 +194,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                             WorkpieceResult.InvalidNominalParameter);
                     }
 
-                    if (Model == TWormModel.Worm_Involute)
+                    if (Model == TWormModel.ZI)
                     {
                         ToothThicknessR0 =
                             Mx*Math.PI*tooththicknessReferenceRelative/Math.Tan(beta);
@@ -208,7 +208,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
 
                 }
 
-                if (ToothThicknessR0.IsNaN() && Model != TWormModel.Worm_Involute)
+                if (ToothThicknessR0.IsNaN() && Model != TWormModel.ZI)
                 {
                     ToothThicknessR0 =
                         0.5*Mx*Math.PI*Math.Cos(beta);
@@ -232,7 +232,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
             if (result.IsNotOK())
                 return result;
 
-            if (Model == TWormModel.Worm_Involute)
+            if (Model == TWormModel.ZI)
             {
                 AAdditionaldataNode.SetValue("base_diameter", (2.0 * GearBaseNominals.Rb));
                 AAdditionaldataNode.SetValue("pitch_diameter", (2.0 * GearBaseNominals.R0));
@@ -259,19 +259,19 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
 
         public override double DoCalculateNominalToothThickness(double AZ00, double ARadius)
         {
-            if (Model == TWormModel.Worm_Involute)
+            if (Model == TWormModel.ZI)
             {
                 return GearBaseNominals.DoCalculateNominalToothThickness(AZ00, ARadius);
             }
             else
             {
-                return NominalTooththickness(ARadius, TDeviationDirection.Tangential);
+                return NominalTooththickness(ARadius, TDeviationDirection.Axial);
             }
         }
 
         public override double DoCalculateNominalSphereDistance(double AZ00, double ASphereDiameter)
         {
-            if (Model == TWormModel.Worm_Involute)
+            if (Model == TWormModel.ZI)
             {
                 return GearBaseNominals.DoCalculateNominalSphereDistance(AZ00, ASphereDiameter);
             }
@@ -292,15 +292,15 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
             if (offset.IsNaN())
                 return double.NaN;
 
-            if (TeethCountingIndexMode == TCountingIndexMode.TwoSided && 
+            if (TeethCountingIndexMode == TCountingIndexMode.VDI && 
                 AFlankDirection == TFlankDirection.Right &&
-                TeethCountingGaps == TCountingType.Separately)
+                TeethCountingGaps == TCountingType.Gaps)
             {
                 offset += InternalExternal.AsDouble()*Pitch;
             }
 
 
-            if (Model == TWormModel.Worm_Involute)
+            if (Model == TWormModel.ZI)
             {
                 return DoCalculateTeethCountingAngle(AFlankDirection, offset, APresetCountingNo);
             }
@@ -318,7 +318,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
         public override double DoCalculateNominalSphereSteps(double AZ00, double ASphereDiameter, out double ALeftStep, out double ARightStep)
         {
             double sphere_distance;
-            if (Model == TWormModel.Worm_Involute)
+            if (Model == TWormModel.ZI)
             {
                 sphere_distance = GearBaseNominals.DoCalculateNominalSphereSteps(AZ00, ASphereDiameter, out ALeftStep, out ARightStep);
             }
@@ -332,7 +332,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                     0.5 * ASphereDiameter, 0, 0, AZ00,
                     out evaluation_radius, out status_mask, out coords);
 
-                if (sphere_distance.IsNotNaN())
+                if (!sphere_distance.IsNaN())
                 {
                     // Left
                     double phi_flank_right = Flanks[TFlankDirection.Left].Shape.FindParameterAtRadius(evaluation_radius, TRotorFlankDirection.Left);
@@ -370,7 +370,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
         /// </summary>
         public override TVector3D DoCalculateNominalSpherePosition(double AOffsetRight, double AOffsetLeft, double AZ00, double ASphereDiameter)
         {
-            if (Model == TWormModel.Worm_Involute)
+            if (Model == TWormModel.ZI)
             {
                 var flanknominalLeft = GearBaseNominals.DoCalculateNominalSpherePosition(AOffsetRight, AOffsetLeft,
                     AZ00, ASphereDiameter);
@@ -388,7 +388,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                 RotorMath.SphereDistance(this, Flanks[TFlankDirection.Left], Flanks[TFlankDirection.Right],
                     0.5 * ASphereDiameter, AOffsetRight, AOffsetLeft, AZ00,
                     out evaluation_radius, out status_mask, out nominalXYZ);
-                if (status_mask.TestOneFlag(StatusMask.StatusObjectiveValueInvalid))
+                if (status_mask.TestOneFlag(StatusMask.CalculationProblems))
                     nominalXYZ = TVector3D.NaN;
 
                 if (IsInFlankRange(evaluation_radius))
@@ -415,13 +415,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
         {
             
 
-            if (Model == TWormModel.Worm_Involute)
+            if (Model == TWormModel.ZI)
             {
                 throw new Exception("wrong code path for involute worms {F515879D-8EEE-4DEC-A11D-CBA6FB0FB86F}");
             }
 
             double phi_counting;
-            if (((IShapeNominals)Flanks[TFlankDirection.Left]).DefinitionPlane==RotordefinitionPlane.NormalPlane)
+            if (((IShapeNominals)Flanks[TFlankDirection.Left]).DefinitionPlane==RotordefinitionPlane.Normal)
             {
                 phi_counting = (-AFitResult.Offset * HelixDirection.AsDouble()*2.0/ Mx / Zz).NormalizeAngle();
             }
@@ -442,7 +442,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
             int APresetToothNo)
         {
             
-            if (GearBaseNominals.R0 <= 0 || Model != TWormModel.Worm_Involute)
+            if (GearBaseNominals.R0 <= 0 || Model != TWormModel.ZI)
             {
                 throw new Exception("wrong code path for not involute worms {C8B365A3-CFD6-40AE-A073-B55E09CE835B}");
             }
@@ -503,7 +503,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                 b_n0 *= Math.Cos(beta); // jetzt auf Normalschnitt projizieren
             }
 
-            if (ADefinitionPlane == TDeviationDirection.Tangential)
+            if (ADefinitionPlane == TDeviationDirection.Axial)
             {
                 b_n0 /= Math.Tan(beta); // jetzt auf Stirnschnitt projizieren
             }
@@ -520,14 +520,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
             {
                 case "":
                 case "pitch_diameter":
-                    if (Model == TWormModel.Worm_Involute)
+                    if (Model == TWormModel.ZI)
                         return (GearBaseNominals.R0 * 2.0);
                     else
                         return Dm;
                 case "reference_diameter":
                     return Dm;
                 case "operating_pitch_diameter":
-                    if (Model == TWormModel.Worm_Involute)
+                    if (Model == TWormModel.ZI)
                         return (GearBaseNominals.Rv * 2.0);
                     else return Dm;
                 default:
@@ -544,7 +544,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
         public override double CalculateFlankBestfitOffset(
             System.Collections.Generic.IEnumerable<TPointResult> APoints, TFlankDirection AFlankDirection)
         {
-            if (Model == TWormModel.Worm_Involute)
+            if (Model == TWormModel.ZI)
             {
                 return GearBaseNominals.CalculateFlankBestfitOffset(APoints, AFlankDirection);
             }
@@ -567,7 +567,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
         internal override double DoCalculateRadialToothThicknessDeviation(double APhiLeft, double APhiRight,
             double AHeight, double ARadius)
         {
-            if (Model == TWormModel.Worm_Involute)
+            if (Model == TWormModel.ZI)
             {
                 return GearBaseNominals.DoCalculateRadialToothThicknessDeviation(APhiLeft, APhiRight, AHeight, ARadius);
             }
@@ -577,7 +577,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
         internal override double DoCalculateRadialGapThicknessDeviation(double APhiLeft, double APhiRight,
             double AHeight, double ARadius)
         {
-            if (Model == TWormModel.Worm_Involute)
+            if (Model == TWormModel.ZI)
             {
                 return GearBaseNominals.DoCalculateRadialGapThicknessDeviation(APhiLeft, APhiRight, AHeight, ARadius);
             }
@@ -587,14 +587,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
         internal override double DoCalculateAxialToothThicknessDeviation(double APhiLeft, double APhiRight,
             double AHeight, double ARadius)
         {
-            if (Model == TWormModel.Worm_Involute)
+            if (Model == TWormModel.ZI)
             {
                 return GearBaseNominals.DoCalculateAxialToothThicknessDeviation(APhiLeft, APhiRight, AHeight, ARadius);
             }
             else //For calculation it is analogous to ELL
             {
                 return InternalExternal.AsDouble()*HelixDirection.AsDouble()*(APhiRight - APhiLeft)*
-                       GetConversionFactor(ARadius, TDeviationDirection.Transverse, TDeviationDirection.Tangential);
+                       GetConversionFactor(ARadius, TDeviationDirection.Transverse, TDeviationDirection.Axial);
             }
         }
 
@@ -602,14 +602,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
             double AHeight,
             double ARadius)
         {
-            if (Model == TWormModel.Worm_Involute)
+            if (Model == TWormModel.ZI)
             {
                 return GearBaseNominals.DoCalculateAxialGapThicknessDeviation(APhiLeft, APhiRight, AHeight, ARadius);
             }
             else
             {
                 return InternalExternal.AsDouble()*HelixDirection.AsDouble()*(APhiLeft - APhiRight)*
-                       GetConversionFactor(ARadius, TDeviationDirection.Transverse, TDeviationDirection.Tangential);
+                       GetConversionFactor(ARadius, TDeviationDirection.Transverse, TDeviationDirection.Axial);
             }
         }
 
@@ -620,7 +620,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
         /// </summary>
         internal override double NeighboringToothOffset()
         {
-            if (Model == TWormModel.Worm_Involute)
+            if (Model == TWormModel.ZI)
             {
                 return GearBaseNominals.NeighboringToothOffset();
             }
@@ -633,7 +633,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
 
         public bool TestSphereContactOnFlank(double ASphereCenterRadius, double ASphereRadius)
         {
-            if (Model == TWormModel.Worm_Involute)
+            if (Model == TWormModel.ZI)
                 return GearBaseNominals.TestSphereContactOnFlank(ASphereCenterRadius, ASphereRadius);
             return true;
         }

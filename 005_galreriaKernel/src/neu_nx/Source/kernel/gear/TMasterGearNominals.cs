@@ -130,7 +130,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 
 
 
-      HelixDirection = nominal_data.GetValue("helix_angle/@direction", "").TryConvertToHelixDirection(THelixDirection.None, (string str_direction) => { HelixDirection = THelixDirection.None; HelixDir_State = NominalState.Unknown; result = WorkpieceResult.NoError; });
+      HelixDirection = nominal_data.GetValue("helix_angle/@direction", "").TryConvertToHelixDirection(THelixDirection.Straight, (string str_direction) => { HelixDirection = THelixDirection.Straight; HelixDir_State = NominalState.Unknown; result = WorkpieceResult.NoError; });
 
       if (Beta0_State == NominalState.Fixed && HelixDir_State==NominalState.Unknown)
         return results_node.parentNode.SetErrorInfo<OperationResult>(ALogger, "invalid nominal_data", "{BD1D09BE-06B6-43F3-981E-23000FEA9751}", OperationResult.InvalidNominals);

@@ -73,7 +73,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
             IXMLDOMNode lNode = ARootWorkpiece.DataStore.GetNode("gear_data_interface_format/nominals/basics/data[@direction='" + ADirection.ConvertToString() + "']");
             HelixDirection = lNode.GetValue("helix_angle/@direction", string.Empty).TryConvertToHelixDirection(ABaseNominals.HelixDirection);
 
-            if (ABaseNominals.Model != TWormModel.CON) // ZA, ZN, ZK
+            if (ABaseNominals.Model != TWormModel.ZI) // ZA, ZN, ZK
             {
                 ToolAngle = lNode.GetValue("tool_angle", double.NaN).DegToRad();
                 if (ToolAngle.IsNaN())
@@ -111,7 +111,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
             }
 
             Mx = lNode.GetValue("axial_module", ABaseNominals.Mx);
-            if (Mx.IsNaN() && ABaseNominals.Model == TWormModel.CON)
+            if (Mx.IsNaN() && ABaseNominals.Model == TWormModel.ZI)
             {
                 Mx = GearFlankNominals.Mn / Math.Tan(Math.Abs(ABaseNominals.GearBaseNominals.Beta0n));
             }
@@ -166,7 +166,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                 lT = ToolDistance - (lShapeStartEnd.Start + lPoint * lIncrement);
                 ZKPoint(lT, out double lXi, out _, out _, out double lZeta);
                 lZeta *= -BaseNominals.HelixDirection.AsDouble() * Direction.AsDouble();
-                if (BaseNominals.TeethCountingGaps == TCountingType.Profile)
+                if (BaseNominals.TeethCountingGaps == TCountingType.Teeth)
                 {
                     lZeta += -BaseNominals.HelixDirection.AsDouble() * Direction.AsDouble() * Math.PI * Mx * 0.5;
                 }
@@ -176,13 +176,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                     lPoints.RemoveAt(lPoints.Count - 1);
                 }
 
-                var lPoint2 = new TNominalShapePoint(RotordefinitionPlane.SZS, lXi, lZeta);
+                var lPoint2 = new TNominalShapePoint(RotordefinitionPlane.Transverse, lXi, lZeta);
                 lPoints.Add(lPoint2);
             }
 
             if (lPoints.First().Radius > lShapeStartEnd.Start)
             {
-                lPoints.Insert(0, new TNominalShapePoint(RotordefinitionPlane.SZS, lShapeStartEnd.Start, lPoints.First().XY.Y));
+                lPoints.Insert(0, new TNominalShapePoint(RotordefinitionPlane.Transverse, lShapeStartEnd.Start, lPoints.First().XY.Y));
             }
 
             return lPoints.ToArray();
@@ -213,7 +213,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                     ToolWidth = (Mx * Math.PI - lTHelper) * Math.Cos(Gamma);
                 }
 
-                if (BaseNominals.InternalExternal == TGearType.Internal)
+                if (BaseNominals.InternalExternal == TInternalExternal.Internal)
                 {
                     lTHelper = Axialpitch - lTHelper;
                     ToolWidth = Mx * Math.PI * Math.Cos(Gamma) - ToolWidth;
@@ -248,12 +248,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                 TVector2D lP = NormalShapeCoords(lt);
                 lP[1] *= HelixDirection.AsDouble() * Direction.AsDouble();
 
-                if (BaseNominals.TeethCountingGaps == TCountingType.Profile ^ BaseNominals.InternalExternal == TGearType.Internal)
+                if (BaseNominals.TeethCountingGaps == TCountingType.Teeth ^ BaseNominals.InternalExternal == TInternalExternal.Internal)
                 {
                     lP[1] -= HelixDirection.AsDouble() * Direction.AsDouble() * Math.PI * Mx * 0.5;
                 }
 
-                var lPoint2 = new TNominalShapePoint(RotordefinitionPlane.SZS, lP.X, lP.Y, (lPoint == 0 || lPoint == POINTS_PER_SHAPE - 1)
+                var lPoint2 = new TNominalShapePoint(RotordefinitionPlane.Transverse, lP.X, lP.Y, (lPoint == 0 || lPoint == POINTS_PER_SHAPE - 1)
                     ? NominalMask.CoordinatesCalculatedBySeries : NominalMask.None);
                 lPoints.Add(lPoint2);
             }
@@ -272,7 +272,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
             List<TNominalShapePoint> lPoints = new List<TNominalShapePoint>();
 
             double lToothWidth = BaseNominals.ToothThicknessR0 / Math.Cos(Gamma);
-            if (BaseNominals.InternalExternal == TGearType.Internal)
+            if (BaseNominals.InternalExternal == TInternalExternal.Internal)
             {
                 lToothWidth = Mx * Math.PI - lToothWidth;
             }
@@ -288,7 +288,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                 R = lStartEndRange.Start + lPoint * lIncrement;
                 phi = (0.5 * BaseNominals.Dm - R) * Math.Tan(ToolAngle) + 0.5 * lToothWidth;
                 phi *= -HelixDirection.AsDouble() * Direction.AsDouble();
-                var lPoint2 = new TNominalShapePoint(RotordefinitionPlane.SZS, R, phi, (lPoint == 0 || lPoint == POINTS_PER_SHAPE - 1)
+                var lPoint2 = new TNominalShapePoint(RotordefinitionPlane.Transverse, R, phi, (lPoint == 0 || lPoint == POINTS_PER_SHAPE - 1)
                     ? NominalMask.CoordinatesCalculatedBySeries : NominalMask.None);
                 lPoints.Add(lPoint2);
             }
@@ -302,7 +302,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
 
             switch (BaseNominals.Model)
             {
-                case TWormModel.CON:
+                case TWormModel.ZI:
                     return CalculateInvoluteParameter();
                 case TWormModel.ZA:
                     lPoints = CalculateZAShape();
@@ -323,7 +323,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
             }
 
             Shape = new TNominalShape();
-            TErrorInfo lErrorInfo = Shape.Initialize(lPoints, RotordefinitionPlane.SZS, BaseNominals, BaseNominals.Dm, Mx);
+            TErrorInfo lErrorInfo = Shape.Initialize(lPoints, RotordefinitionPlane.Transverse, BaseNominals, BaseNominals.Dm, Mx);
             if (lErrorInfo != null)
             {
                 return ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger, lErrorInfo.Message, lErrorInfo.GUID, lErrorInfo.WorkpieceResult);
@@ -368,7 +368,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                 }
 
                 lNode.SetValue("pz", Lead);
-                if (BaseNominals.Model == TWormModel.CON)
+                if (BaseNominals.Model == TWormModel.ZI)
                 {
                     lNode.SetValue("base_diameter", GearFlankNominals.Rb * 2.0);
                     lNode.SetValue("pitch_diameter", GearFlankNominals.R0 * 2.0);
@@ -377,7 +377,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                     lNode.SetValue("base_helix_angle", GearFlankNominals.Betabn.RadToDeg());
                 }
             }
-            if (BaseNominals.Model != TWormModel.CON)
+            if (BaseNominals.Model != TWormModel.ZI)
             {
                 IXMLDOMNode lNodeOutline = lRootNode?.GetNodeExt("shape[@direction='" + Direction.ConvertToString() + "']", true, true).AddElement("outline");
                 for (int lPoint = 0; lPoint < Shape.Points.Length; lPoint++)

@@ -265,7 +265,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
             if (((URotorEvaluationMask)Options & URotorEvaluationMask.NOMINAL_POINT_MASK_SYNTHETIC) > 0)
             {
-                if (Nominals.Shape.DefinitionPlane != RotordefinitionPlane.RP_Y_Z)
+                if (Nominals.Shape.DefinitionPlane != RotordefinitionPlane.Transverse)
                 {
                     Workpiece.Logger?.Warn($"Wrong option nominal_point_mask_synthetic with axial shape nominals: {ID}' {{A21C5429-730A-4BA4-84B6-CCDDF5E395E6}}");
 
