@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -15,14 +16,27 @@ namespace InvoluteNX.Host
     /// </summary>
     public static class Program
     {
-        private const string Usage = "usage:\n  generate gear <datastore.xml> <out.xml>\n  evaluate gear <datastore.xml> <points.txt> <out.xml>";
+        private const string Usage = "usage:\n  generate gear|worm <datastore.xml> <out.xml>\n  evaluate gear|worm <datastore.xml> <points.txt> <out.xml>";
+
+        // the modules and generators the host creates by name
+        public static readonly Dictionary<string, Func<IWorkpieceNX>> Modules = new Dictionary<string, Func<IWorkpieceNX>>
+        {
+            ["gear"] = () => new CoGearNX(),
+            ["worm"] = () => new CoWormNX(),
+        };
+
+        public static readonly Dictionary<string, Func<IGenerator>> Generators = new Dictionary<string, Func<IGenerator>>
+        {
+            ["gear"] = () => new CoGearGeneratorNX(),
+            ["worm"] = () => new CoWormGeneratorNX(),
+        };
 
         public static int Main(string[] AArgs)
         {
-            if (AArgs.Length == 4 && AArgs[0] == "generate" && AArgs[1] == "gear")
-                return Report(Generate(AArgs[2], AArgs[3]), AArgs[3]);
-            if (AArgs.Length == 5 && AArgs[0] == "evaluate" && AArgs[1] == "gear")
-                return Report(Evaluate(AArgs[2], AArgs[3], AArgs[4]), AArgs[4]);
+            if (AArgs.Length == 4 && AArgs[0] == "generate" && Generators.ContainsKey(AArgs[1]))
+                return Report(Generate(AArgs[1], AArgs[2], AArgs[3]), AArgs[3]);
+            if (AArgs.Length == 5 && AArgs[0] == "evaluate" && Modules.ContainsKey(AArgs[1]))
+                return Report(Evaluate(AArgs[1], AArgs[2], AArgs[3], AArgs[4]), AArgs[4]);
             Console.Error.WriteLine(Usage);
             return 2;
         }
@@ -38,11 +52,12 @@ namespace InvoluteNX.Host
         /// <summary>
         /// The generator builds the workpiece with nominal points from the file's measuring info, the workpiece evaluates.
         /// </summary>
-        public static WorkpieceResult Generate(string ADatastoreFile, string AOutFile)
+        public static WorkpieceResult Generate(string AModule, string ADatastoreFile, string AOutFile)
         {
             var datastore = Load(ADatastoreFile);
             var logger = MakeLogger(AOutFile);
-            var generator = new CoGearGeneratorNX { Logger = logger };
+            var generator = Generators[AModule]();
+            generator.Logger = logger;
             var workpiece = generator.Generate(w => { w.Logger = logger; CopyDatastore(datastore, w.DataStore); }, datastore);
             var result = workpiece.Evaluate(null, null);
             File.WriteAllText(AOutFile, workpiece.DataStore.xml);
@@ -52,9 +67,9 @@ namespace InvoluteNX.Host
         /// <summary>
         /// The workpiece is filled from the file, gets one object for each block of the points file and evaluates.
         /// </summary>
-        public static WorkpieceResult Evaluate(string ADatastoreFile, string APointsFile, string AOutFile)
+        public static WorkpieceResult Evaluate(string AModule, string ADatastoreFile, string APointsFile, string AOutFile)
         {
-            IWorkpieceNX workpiece = new CoGearNX();
+            IWorkpieceNX workpiece = Modules[AModule]();
             workpiece.Logger = MakeLogger(AOutFile);
             CopyDatastore(Load(ADatastoreFile), workpiece.DataStore);
             AddObjects(workpiece, File.ReadAllLines(APointsFile));
@@ -94,7 +109,7 @@ namespace InvoluteNX.Host
             }
         }
 
-        private static DOMDocument60 Load(string AFile)
+        public static DOMDocument60 Load(string AFile)
         {
             var document = new DOMDocument60();
             if (!document.load(AFile))
@@ -103,7 +118,7 @@ namespace InvoluteNX.Host
         }
 
         // as the nominal data channel's DatastoreReader.CopyDatastore does it
-        private static void CopyDatastore(IXMLDOMDocument3 ASource, IXMLDOMDocument3 ADestination)
+        public static void CopyDatastore(IXMLDOMDocument3 ASource, IXMLDOMDocument3 ADestination)
         {
             IXMLDOMNode sourceRoot = ASource.GetNode("gear_data_interface_format");
             IXMLDOMNode destinationRoot = ADestination.GetNodeExt("gear_data_interface_format", true);

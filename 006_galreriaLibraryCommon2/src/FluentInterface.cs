@@ -163,14 +163,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
     }
 
     /// <summary>
-    /// The numbers a mark list names ("1, 3, 5-8"; "all" for 1 to AMaximum), each from 1 to AMaximum; null where the list is invalid.
+    /// The numbers a mark list names ("1, 3, 5-8"; "all" for 1 to AMaximum), each from 0 to AMaximum; null where the list is invalid.
     /// </summary>
     public static IEnumerable<int> GetAllMarkedNumbers(this string AMarks, int AMaximum)
     {
       if (AMarks != null && AMarks.Trim() == "all")
         return Enumerable.Range(1, AMaximum).ToList();
       var numbers = GetAllMarkedNumbers2(AMarks);
-      return numbers != null && numbers.All(n => n >= 1 && n <= AMaximum) ? numbers : null;
+      return numbers != null && numbers.All(n => n >= 0 && n <= AMaximum) ? numbers : null;
     }
 
     /// <summary>

@@ -15,7 +15,7 @@ namespace InvoluteNX.Tests
     /// </summary>
     public class GearModuleTests
     {
-        private static readonly string Samples = Path.Combine(FindRoot(), "host", "samples");
+        internal static readonly string Samples = Path.Combine(FindRoot(), "host", "samples");
 
         private static string FindRoot()
         {
@@ -34,7 +34,7 @@ namespace InvoluteNX.Tests
             return document;
         }
 
-        private static XmlDocument Evaluate() => Run(o => Program.Evaluate(Path.Combine(Samples, "gear18.xml"), Path.Combine(Samples, "gear18_points.txt"), o), WorkpieceResult.NoError);
+        private static XmlDocument Evaluate() => Run(o => Program.Evaluate("gear", Path.Combine(Samples, "gear18.xml"), Path.Combine(Samples, "gear18_points.txt"), o), WorkpieceResult.NoError);
 
         private static double Feature(XmlDocument ADocument, string AObject, string AType)
         {
@@ -45,7 +45,7 @@ namespace InvoluteNX.Tests
         [Fact]
         public void GeneratedNominalPointsEvaluateToNoDeviation()
         {
-            var results = Run(o => Program.Generate(Path.Combine(Samples, "gear18.xml"), o), WorkpieceResult.NoError);
+            var results = Run(o => Program.Generate("gear", Path.Combine(Samples, "gear18.xml"), o), WorkpieceResult.NoError);
             foreach (var type in new[] { "Falpha", "fHalpha", "ffalpha" })
                 Assert.InRange(Feature(results, "profile[@direction='left']", type), -1e-9, 1e-9);
             Assert.InRange(Feature(results, "pitch[@direction='right']", "Fp"), 0, 1e-9);
@@ -91,7 +91,7 @@ namespace InvoluteNX.Tests
         {
             string datastore = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
             File.WriteAllText(datastore, File.ReadAllText(Path.Combine(Samples, "gear18.xml")).Replace("<number_of_teeth>18<", "<number_of_teeth>19<"));
-            var results = Run(o => Program.Generate(datastore, o), WorkpieceResult.NoLicence);
+            var results = Run(o => Program.Generate("gear", datastore, o), WorkpieceResult.NoLicence);
             Assert.Equal("licence missing", ((XmlElement)results.SelectSingleNode("//results")).GetAttribute("error"));
             Assert.Null(results.SelectSingleNode("//results//feature"));
         }

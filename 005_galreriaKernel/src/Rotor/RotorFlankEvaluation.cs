@@ -80,7 +80,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
       if (AResetEvaluation.HasFlag(ResetEvaluation.TransformationInfo))
       {
         _Points = null;
-        PointTransformationStatus = PointTransformationSteps.NonTransformedPoints;
+        PointTransformationStatus = PointTransformationSteps.None;
       }
       return default(WorkpieceResult);
     }

@@ -104,7 +104,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
         String FilterBase_String = NodeFilter.GetParameter("basis", "curve_path");
         FilterBase = FilterBase_String.TryConvertToFilterBase(default(TFilterBase), delegate(String message)
         { Workpiece?.Logger.Warn(message + " is not defined as filterbase option {81A34334-3255-471A-8A5F-75AD2ED12C3F}"); });
-        if (Nominals.Model == TWormModel.ZA)
+        if (Nominals.Model == TWormModel.ZI)
         {
           if ((ErrorInfo = KernelMath2.EvolventenFlaeche2002(_Points, ARadius, AFaceWidth, EvalMode.Deviations, FlankDirection, Nominals.InternalExternal, Nominals.NominalOrientation,
               ref Rb, ref Betabn, ref phi_baseN)) != null)
@@ -148,7 +148,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
         else
           PointResultExtension.MarkGaps(_Points, 0.0);
       }
-      if (Nominals.Model == TWormModel.ZA)
+      if (Nominals.Model == TWormModel.ZI)
       {
         Rb = FlankNominals.GearFlankNominals.Rb;
         Betabn = FlankNominals.GearFlankNominals.Betabn;
@@ -195,7 +195,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
       PointResultExtension.Set_F_InDeviationDirection(_Points, DeviationDirection);
       String TagCountingNo = "counting_no";
       int oldCountingNo = ResultsNode.GetAttributeValue(TagCountingNo, -1);
-      if (Nominals.Model == TWormModel.ZA)
+      if (Nominals.Model == TWormModel.ZI)
         Nominals.DoCalculateTeethCountingAngle(FlankDirection, phi_baseN, oldCountingNo);
       else
         Nominals.DoCalculateTeethCountingAngle(ARotorFitResult, oldCountingNo);
@@ -209,7 +209,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
       }
       CountingNo = Nominals.DoShiftIndex(CountingNo, Nominals.TeethCountingGaps == TCountingType.Gaps) + 1;
       ResultsNode.SetValue(TagCountingNo, CountingNo);
-      if (Nominals.Model != TWormModel.ZA)
+      if (Nominals.Model != TWormModel.ZI)
       {
         ResultsNode.SetValue("offset", ARotorFitResult.Offset);
         if (Nominals.Offset.IsNaN() || (Math.Abs(ARotorFitResult.Offset - Nominals.Offset) < (0.5 * Math.PI * Nominals.Mx)))

@@ -151,7 +151,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
 					Workpiece,
 					this, Nominals, PitchFitResults,
 					0.5 * Nominals.Dm, Nominals.HelixAngle,
-					lCalcNode, TDeviationDirection.Invalid);
+					lCalcNode, TDeviationDirection.Axial);
 			}
 			return WorkpieceResult.NoError;
 		}

@@ -123,7 +123,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                                 foreach (TFlankDirection fd in dirs2Generate)
                                 {
                                     IReadOnlyList<TMeasuringPoint> profilePointsAxial = null;
-                                    if (workpiece.Nominals.Model == TWormModel.ZA)
+                                    if (workpiece.Nominals.Model == TWormModel.ZI)
                                     {
                                         double phiB0 = CoGearGeneratorNX.CalculateBaseAngle(workpiece.Nominals.GearBaseNominals, sectorOffset, fd);
                                         profilePointsAxial = GenerateAxialProfile(workpiece.Nominals, fd, phiB0, deg, heightRange, diameterRange, w, numpoints);
@@ -152,7 +152,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                         foreach (TFlankDirection fd in dirs2Generate)
                         {
                             IReadOnlyList<TMeasuringPoint> leadpoint = null;
-                            if (workpiece.Nominals.Model == TWormModel.ZA)
+                            if (workpiece.Nominals.Model == TWormModel.ZI)
                             {
                                 double phiB0 = CoGearGeneratorNX.CalculateBaseAngle(workpiece.Nominals.GearBaseNominals, sectorOffset, fd);
                                 leadpoint = CoGearGeneratorNX.GenerateLead(workpiece.Nominals.GearBaseNominals, fd, phiB0, diameter, leadRange, numpoints);
@@ -246,7 +246,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 
                         double alpha = 0;
                         TRotorPointResult res = null;
-                        if (workpiece.Nominals.Model == TWormModel.ZA)
+                        if (workpiece.Nominals.Model == TWormModel.ZI)
                         {
                             alpha = InvoluteMath.RadiusToAlpha(D * 0.5, workpiece.Nominals.Flanks[flank].GearFlankNominals.Rb);
                         }
@@ -264,7 +264,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                             string pitchids = "";
                             foreach (int sector in teeth)
                             {
-                                if (workpiece.Nominals.Model == TWormModel.ZA)
+                                if (workpiece.Nominals.Model == TWormModel.ZI)
                                 {
                                     res = new TRotorPointResult();
                                     double phiB0 = workpiece.Nominals.AngularDirection * workpiece.Nominals.Pitch * (sector - 1) + workpiece.Nominals.Flanks[flank].GearFlankNominals.PhiB0;
@@ -332,7 +332,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                             List<TMeasuringPoint> axialpitchpoints = new List<TMeasuringPoint>();
 
                             double alpha = 0;
-                            if (workpiece.Nominals.Model == TWormModel.ZA)
+                            if (workpiece.Nominals.Model == TWormModel.ZI)
                             {
                                 alpha = InvoluteMath.RadiusToAlpha(D * 0.5, workpiece.Nominals.Flanks[flank].GearFlankNominals.Rb);
                             }
@@ -353,7 +353,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                                     foreach (int sectorOffset in teeth)
                                     {
                                         TRotorPointResult res;
-                                        if (workpiece.Nominals.Model == TWormModel.ZA)
+                                        if (workpiece.Nominals.Model == TWormModel.ZI)
                                         {
                                             res = new TRotorPointResult();
                                             double phiB0 = workpiece.Nominals.AngularDirection * workpiece.Nominals.Pitch * (sectorOffset - 1) + workpiece.Nominals.Flanks[flank].GearFlankNominals.PhiB0;
