@@ -236,6 +236,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         /// </summary>
         Inaccessible = 1 << 30,
         /// <summary>
+        /// coordinates already moved from the probe centre onto the surface
+        /// </summary>
+        VectorTransformed = 1u << 31,
+        /// <summary>
         /// Point outside polygon
         /// </summary>
         PermanentInvalid = 1 << 24,

@@ -10,6 +10,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
     using MSXML2;
     public class TBevelPitchPair : TCommonPitchPair<TBevelPitch, TBevelNominals, TBevelPointResult>, ITransversePitchPair_BallPosition, ICommonPitchPair, IRootObject
     {
+        public double Z00 { get; private set; } = double.NaN;
+
+        public TBevelPitchPair(TCommonRootWorkpiece AWorkpiece, TObjectManager<TCommonRootObject> AObjectManager, TBevelNominals ANominals, int AGeneratedbyTaskID, TBevelPitch APitchObjectRight, TBevelPitch APitchObjectLeft, string AName = "pitch_pair")
+            : base(AWorkpiece, AObjectManager, ANominals, AGeneratedbyTaskID, APitchObjectRight, APitchObjectLeft, AName)
+        {
+        }
+
         protected override WorkpieceResult DoBasicEvaluation(EvaluationStage AEvaluationStage)
         {
             var result = base.DoBasicEvaluation(AEvaluationStage);
@@ -77,6 +84,39 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             return DoCalculateBallPositionZ(out APositions, ABallDiameter, AZ00);
         }
 
+        /// <summary>
+        /// ball positions where the pitch was probed with one ball touching both flanks of each gap: the right and left points
+        /// coincide and carry the ball radius
+        /// </summary>
+        public TErrorInfo DoCalculateBallPositionByProbe(out IList<TVector3D> APositions, out double ABallDiameter, out double AZ00, out double ADeltaZ)
+        {
+            var zz = CommonMath.RoundUp(Nominals.Zz);
+            APositions = new List<TVector3D>(zz.GenerateElements(i => TVector3D.NaN));
+            ABallDiameter = AZ00 = ADeltaZ = double.NaN;
+            if (Pitch.Left == null || Pitch.Right == null)
+                return new TErrorInfo("incomplete pitch_pair", "{5E0B7C2A-9D41-4F3E-A8C6-1B2D3E4F5A60}", WorkpieceResult.EvaluationError);
+            var radius = Pitch.Right.Points.FirstOrDefault()?.TasterRadius ?? double.NaN;
+            if (Pitch.Left.Points.Count != Pitch.Right.Points.Count || CommonMath.IsInfinityOrNaN(radius) || radius == 0.0
+                || Pitch.Right.Points.Zip(Pitch.Left.Points, (r, l) => (r.OriginalXYZ - l.OriginalXYZ).Norm > 1e-7 || r.TasterRadius != radius || l.TasterRadius != radius).Any(differs => differs))
+                return new TErrorInfo("invalid evaluation_option", "{6F1C8D3B-0E52-4A4F-B9D7-2C3E4F5A6B71}", WorkpieceResult.EvaluationError);
+            var heights = new List<double>();
+            for (int k = 0; k < zz; k++)
+            {
+                var points = Pitch.Right.ToothedPointsResults?[k];
+                if (points == null || points.Count == 0)
+                    continue;
+                APositions[k] = points[0].OriginalXYZ;
+                heights.Add(points[0].OriginalXYZ.Z);
+            }
+            ABallDiameter = 2.0 * radius;
+            if (heights.Count > 0)
+            {
+                AZ00 = heights.Average();
+                ADeltaZ = heights.Max() - heights.Min();
+            }
+            return null;
+        }
+
         public WorkpieceResult DoEstimateRunout(IXMLDOMNode ATaskNode)
         {
             TErrorInfo error = null;
@@ -116,7 +156,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             TVector3D rmp_left_nrm = flank_left.ReferenceMeshpoint.UVW;
             TVector3D baseline_left = new TVector3D(0,-1,0);
             TVector3D baseline_right = new TVector3D(0, 1, 0);
-            if (Nominals.TeethCountingGaps == TCountingType.FlanksGap)
+            if (Nominals.TeethCountingGaps == TCountingType.Gaps)
             {
                 TMatrix3x3 rot_m = TMatrix3x3.RotMatZ(-Nominals.Pitch);
                 rmp_left = rot_m * rmp_left;
@@ -151,7 +191,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                     harmonic_distance[j] = pp;
                 }
             }
-            var distance = new List<double>(zz.GenerateElements((i) => harmonic_distance[i][1]));
+            IList<double> distance = new List<double>(zz.GenerateElements((i) => harmonic_distance[i][1]));
 
             THarmonicResult result_harmonic_fr = THarmonicResult.NaN;
             double delta_valf = double.NaN;

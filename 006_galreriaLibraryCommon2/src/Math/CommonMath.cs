@@ -114,7 +114,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         /// <summary>
         /// Non-negative remainder of the division by AModulus.
         /// </summary>
-        public static double Mod(double AValue, double AModulus) => AValue - AModulus * Math.Floor(AValue / AModulus);
+        public static double Mod(this double AValue, double AModulus) => AValue - AModulus * Math.Floor(AValue / AModulus);
 
         public static bool IsEven(this int AValue) => AValue % 2 == 0;
 

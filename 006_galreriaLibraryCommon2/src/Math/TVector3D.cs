@@ -74,6 +74,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         /// </summary>
         public double PolarAngle => Math.Atan2(Y, X);
 
+        /// <summary>
+        /// Angle between the vector and the negative z axis (the flanks of a bevel wheel lie below its apex at the origin):
+        /// the half angle of the cone about the axis through the point.
+        /// </summary>
+        public double ConicalAngle => Math.Atan2(Radius, -Z);
+
         public double Distance(TVector3D AOther) => (this - AOther).Norm;
 
         public bool IsEqualTo(TVector3D AOther, double AEpsilon = 1e-12) => Distance(AOther) <= AEpsilon;

@@ -7,6 +7,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 {
 	public abstract class TBevelFlankEvaluation : TCommonRootPointResultsObject<TBevelPointResult>
 	{
+		protected TBevelNominals Nominals;
+
+		public TFlankDirection FlankDirection { get; protected set; }
+
+		protected TBevelFlankEvaluation(TCommonRootWorkpiece AWorkpiece, TObjectManager<TCommonRootObject> AObjectManager, TBevelNominals ANominals, string AName)
+			: base(AWorkpiece, AObjectManager, AName) => Nominals = ANominals;
+
 		protected TBevelFlankNominals FlankNominals
 		{
 			get { return Nominals.Flanks[FlankDirection]; }

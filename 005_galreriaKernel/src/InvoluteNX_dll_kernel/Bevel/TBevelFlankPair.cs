@@ -10,6 +10,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 	/// </summary>
 	public class TBevelFlankPair : Common.TCommonRootPair
 	{
+		public TBevelFlankTopography FlankRight { get; private set; }
+
+		public TBevelFlankTopography FlankLeft { get; private set; }
+
+		public TBevelNominals BevelNominals { get; private set; }
+
+		public int CountingNo { get; private set; }
+
 		/// <summary>
 		/// Initializes a new instance of the <see cref="TBevelFlankPair"/> class.
 		/// </summary>
@@ -179,10 +187,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 			string nameattribute = DOMDatastore.GetOption(ATaskNode, "sum_feature_name", "");
 			EvaluationSteps evaluationSteps = default(EvaluationSteps);
 
-			if (!this.FlankLeft.EvaluationStatus.HasFlag(EvaluationSteps.EvaluationAvailable))
+			if (!this.FlankLeft.EvaluationStatus.HasFlag(EvaluationSteps.Basic))
 				this.FlankLeft.DoEvaluation(EvaluationStage.Basic, out evaluationSteps);
 
-			if (!this.FlankRight.EvaluationStatus.HasFlag(EvaluationSteps.EvaluationAvailable))
+			if (!this.FlankRight.EvaluationStatus.HasFlag(EvaluationSteps.Basic))
 				this.FlankRight.DoEvaluation(EvaluationStage.Basic, out evaluationSteps);
 
 			if (nameattribute.IsNullOrEmpty())

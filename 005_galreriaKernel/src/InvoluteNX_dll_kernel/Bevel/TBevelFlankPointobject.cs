@@ -10,6 +10,19 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 {
 	public abstract class TBevelFlankPointobject : TBevelFlankEvaluation, IGetFlankPoints
 	{
+		protected TBevelFlankFitResult _FlankFit;
+
+		protected BevelEvaluationMask EvalMode { get; set; }
+
+		/// <summary>
+		/// nominal grid point the fit is referred to
+		/// </summary>
+		public TBevelPointResult FitReferencePoint { get; protected set; }
+
+		public double PhiFit { get; protected set; }
+
+		public int CountingNo { get; protected set; }
+
 		protected TBevelFlankPointobject(TCommonRootWorkpiece AWorkpiece, TObjectManager<TCommonRootObject> AObjectManager, TBevelNominals ANominals, string AName)
 			: base(AWorkpiece, AObjectManager, ANominals, AName)
 		{
@@ -18,6 +31,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 			this.EvalMode = BevelEvaluationMask.Offset;
 		}
 
+		protected abstract void DoSetBogen();
+
+		protected abstract WorkpieceResult DoSortPoints();
+
+		protected abstract TErrorInfo DoCheckScanType();
+
 		public override WorkpieceResult DoResetEvaluation(ResetEvaluation AResetEvaluation)
 		{
 			WorkpieceResult workpieceResult;
@@ -25,7 +44,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 			if ((workpieceResult = base.DoResetEvaluation(AResetEvaluation)).IsNotOK())
 				return workpieceResult;
 
-			if (AResetEvaluation.HasFlag(ResetEvaluation.PARAMETERS))
+			if (AResetEvaluation.HasFlag(ResetEvaluation.TransformationInfo))
 			{
 				this._Points = null;
 
@@ -47,7 +66,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 						Workpiece.Logger?.Warn("invalid value: '" + item + "' for options.option.deviation_direction. fallback to: '" + "normal" + "'");
 					}
 				);
-			if (this.FlankNominals.NominalFlankParameter.Status == FlankStatus.NOMINAL_FAILURE)
+			if (this.FlankNominals.NominalFlankParameter.Status == BevelEvaluationMask.NominalFailure)
 				return WorkpieceResult.InvalidNominalParameter;
 
 			this._FlankFit = new TBevelFlankFitResult(this.FlankNominals.NominalFlankParameter)
@@ -78,7 +97,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 				for (int i = 1, l = this._Points.Count(); i < l; i++)
 				{
 					if (this._Points[i].OriginalXYZ.Distance(this._Points[i - 1].OriginalXYZ) < 1e-13)
-						this._Points[i].SetFlags(StatusMask.Ignored);
+						this._Points[i].SetFlags(StatusMask.Skip);
 				}
 
 				if ((error_info = BevelMath.KugelEvolventenFlaeche2015(this.FlankNominals, ref bevel_mask, this._Points, this._FlankFit, null)) != null)
@@ -102,7 +121,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 							return error_info.WorkpieceResult;
 					}
 
-					if (this._Points.Where(item => !item.Status.TestOneFlag(StatusMask.Ignored | StatusMask.Outlier)).Count() < 1)
+					if (this._Points.Where(item => !item.Status.TestOneFlag(StatusMask.Skip | StatusMask.Outlier)).Count() < 1)
 						return WorkpieceResult.EvaluationError;
 				}
 			}

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Zenlelio.DortaRa.InvoluteNX.Common;
 using Zenlelio.DortaRa.InvoluteNX.Common.Kernel;
-using Zenlelio.DortaRa.InvoluteNX.Common.Serialization;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer.Bevel;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.Common;
 
@@ -71,7 +70,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
           foreach (var node in pointNodes)
           {
             TBevelPointResult meshpoint = node.Load();
-            if (meshpoint.Status.TestFlags(StatusMask.CALC_BEVEL_POINT))
+            if (meshpoint.Status.TestFlags(StatusMask.Gridpoint))
             {
 							LineInterval.Expand(meshpoint.LineIndex);
 							ColumnInterval.Expand(meshpoint.ColumnIndex);

@@ -123,7 +123,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             var lDists = new List<TVector3D>();
             foreach (TBevelPointResult fp in AMesh)
             {
-                if (((TPointStatus)fp).Status.TestOneFlag(StatusMask.PointInverted))
+                if (((TPointStatus)fp).Status.TestOneFlag(StatusMask.Gridpoint))
                 {
                     TVector3D lValue = TVector3D.NaN;
                     lValue[0] = fp.Alpha;
@@ -193,7 +193,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             double[] DC;
             if (LUSolver.Solve(MAS, lB, out DC)!=0)
             {
-                return WorkpieceResult.ErrorAdjusting;
+                return WorkpieceResult.EvaluationError;
             }
 
             //copy solution to fit
@@ -223,7 +223,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             }
             _Eps = Math.Sqrt(_Eps / lDists.Count());
 
-            if (_Eps > cEpsMax) return WorkpieceResult.ErrorAdjusting;
+            if (_Eps > cEpsMax) return WorkpieceResult.EvaluationError;
 
             return WorkpieceResult.NoError;
 

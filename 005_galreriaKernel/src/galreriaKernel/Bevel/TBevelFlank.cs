@@ -1,6 +1,6 @@
+using System.Collections.Generic;
 using Zenlelio.DortaRa.InvoluteNX.Common;
 using Zenlelio.DortaRa.InvoluteNX.Common.Kernel;
-using Zenlelio.DortaRa.InvoluteNX.Common.StatusExt;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.Common;
 using MSXML2;
 
@@ -11,6 +11,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
     /// </summary>
     public class TBevelFlank : TCommonPointResultsObject
     {
+        protected readonly List<TRangeSwatch> _Ranges = new List<TRangeSwatch>();
+
+        public TBevelFlank(TCommonRootWorkpiece AWorkpiece, TObjectManager<TCommonRootObject> AObjectManager, string AName)
+            : base(AWorkpiece, AObjectManager, AName)
+        {
+        }
 
         protected override WorkpieceResult DoInit_ReadEvaluationInfo()
         {

@@ -4,7 +4,6 @@ using System.Linq;
 using Zenlelio.DortaRa.InvoluteNX.Common;
 using Zenlelio.DortaRa.InvoluteNX.Common.Kernel;
 using MSXML2;
-using Zenlelio.DortaRa.InvoluteNX.Common.StatusExt;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 {

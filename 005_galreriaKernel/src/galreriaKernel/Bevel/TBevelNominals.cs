@@ -351,7 +351,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
     CalculateHeightCorrectionPolarAngle(TPointResult APoint)
     {
       TVector3D v = APoint.XYZ;
-      if (!APoint.NominalUVW.IsNaN && !APoint.Status.TestOneFlag(TPointStatus.vecTransformedFlag))
+      if (!APoint.NominalUVW.IsNaN && !APoint.Status.TestOneFlag(StatusMask.VectorTransformed))
       {
         // backtransform
         v -= APoint.TasterRadius * APoint.NominalUVW;
@@ -433,7 +433,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
       }
 
       double diffa = BevelMath.BevelPointSimpleFit(refPoint, measPoint);
-      if ((TeethCountingIndexMode == TCountingIndexMode.direct)
+      if ((TeethCountingIndexMode == TCountingIndexMode.CZ)
         && (AFlankDirection == TFlankDirection.Right)
         && (TeethCountingGaps == TCountingType.Teeth))
       {
@@ -513,7 +513,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
       {
         case TDeviationDirection.Axial:
           throw new NotSupportedException();
-        case TDeviationDirection.radial:
+        case TDeviationDirection.Normal:
           return Math.Cos(SpiralAngle);
         case TDeviationDirection.Transverse:
           return 1.0;
@@ -527,7 +527,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
       {
         case TDeviationDirection.Axial:
           throw new NotSupportedException();
-        case TDeviationDirection.radial:
+        case TDeviationDirection.Normal:
           return 1 / Math.Cos(SpiralAngle);
         case TDeviationDirection.Transverse:
           return 1.0;

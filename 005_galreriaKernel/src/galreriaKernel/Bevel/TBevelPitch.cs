@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Zenlelio.DortaRa.InvoluteNX.Common;
 using Zenlelio.DortaRa.InvoluteNX.Common.Kernel;
-using Zenlelio.DortaRa.InvoluteNX.Common.StatusExt;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.Common;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer;
 using MSXML2;
@@ -17,6 +16,22 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
         IGetPitchParameter, 
         IDistancedObject
     {
+        protected List<TBevelPointResult>[] ToothedPoints;
+        protected TBevelFlankFitResult _FlankFit;
+        protected int _CheckedPitches;
+
+        public TBevelPitchFitResult[] PitchFitResults { get; protected set; }
+
+        /// <summary>
+        /// mean height of the measuring points
+        /// </summary>
+        public double Z00 { get; protected set; } = double.NaN;
+
+        public TBevelPitch(TCommonRootWorkpiece AWorkpiece, TObjectManager<TCommonRootObject> AObjectManager, TBevelNominals ANominals, string AName = "pitch")
+            : base(AWorkpiece, AObjectManager, ANominals, AName)
+        {
+        }
+
         public IList<TBevelPointResult>[] ToothedPointsResults
         {
             get
@@ -24,6 +39,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                 IList<TBevelPointResult>[] toothedPoints = ToothedPoints;
                 return toothedPoints;
             }
+        }
+
+        public double GetPitchHeight(int AToothIndex)
+        {
+            if (PitchFitResults == null || AToothIndex < 0 || AToothIndex >= PitchFitResults.Length || PitchFitResults[AToothIndex] == null)
+                return double.NaN;
+            return PitchFitResults[AToothIndex].Originalpoint.Z;
         }
 
         protected override WorkpieceResult DoCopyPoints(
@@ -144,7 +166,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                 ResultsNode.removeChild(xmldomNodeList[index]);
             double AReferenceAngle = Math.Acos(FlankNominals.ReferenceMeshpoint.NominalUVW.Z);
             foreach (IXMLDOMNode t1 in EvaluationNode.GetNodes("tasks/task[@type='calculate pitch']").WhereIsEnabled())
-                GalreriaPitch.DoCalculate_Pitch(Workpiece, this, Nominals, PitchFitResults, Nominals.ReferenceRadius, AReferenceAngle, t1, TDeviationDirection.eeBoth);
+                GalreriaPitch.DoCalculate_Pitch(Workpiece, this, Nominals, PitchFitResults, Nominals.ReferenceRadius, AReferenceAngle, t1, TDeviationDirection.Transverse);
             return WorkpieceResult.NoError;
         }
 

@@ -465,7 +465,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             }
 
             if (ALeadPoints.Count == 0 && AProfilePoints.Count == 0)
-                return WorkpieceResult.MISSING_NOMINAL_MESHPOINTS;
+                return WorkpieceResult.InvalidNominalParameter;
 
             return WorkpieceResult.NoError;
         }
@@ -567,16 +567,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                 }
 
                 LStd = Math.Sqrt(LStd / LLeadXY.Count());
-                if (LStd < 0.002 * LMeanXY.Norm)
+                if (LStd < 0.002 * LMeanXY.Length)
                 {
                     AFitResult.FlankForm = TBevelFlankForm.bevHelixContinous;
-                    AFitResult.ToolCircle = LMeanXY.Norm * Math.Sin(LAlpha);
+                    AFitResult.ToolCircle = LMeanXY.Length * Math.Sin(LAlpha);
                     AFitResult.ToolEcc = Double.NaN;
 
                     if (LPCX2[0] * LPCX2[1] > 0.0 && AHxDirection != THelixDirection.Left)
-                        return WorkpieceResult.MISSING_NOMINAL_MESHPOINTS;
+                        return WorkpieceResult.InvalidNominalParameter;
                     else if (LPCX2[0] * LPCX2[1] < 0.0 && AHxDirection != THelixDirection.Right)
-                        return WorkpieceResult.MISSING_NOMINAL_MESHPOINTS;
+                        return WorkpieceResult.InvalidNominalParameter;
                 }
             }
             return WorkpieceResult.NoError;
@@ -597,7 +597,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             AFootpoint.FlankDirection = ANominals.Direction;
 
             // Start values from the measured position, corrected by the probe radius
-            if ((AFootpoint.Status.TestOneFlag(StatusMask.NotOnSurface | StatusMask.Missing) ||
+            if ((AFootpoint.Status.TestOneFlag(StatusMask.Outside | StatusMask.Invalid) ||
                  AFootpoint.NominalXYZ.IsNaN))
             {
 
@@ -657,12 +657,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                     AFootpoint.R += LSpiral;
 
                 if (!CalculateSurfacepoint(ANominals.BaseNominals, ref AFootpoint, AFitParams))
-                    AFootpoint.SetFlags(StatusMask.NotOnSurface);
+                    AFootpoint.SetFlags(StatusMask.Outside);
 
                 LIt++;
-            } while ((Math.Abs(LProfile) + Math.Abs(LSpiral)) > 1.0E-7 && !(AFootpoint.Status.TestOneFlag(StatusMask.NotOnSurface | StatusMask.Missing)) && (LIt < LItMax));
+            } while ((Math.Abs(LProfile) + Math.Abs(LSpiral)) > 1.0E-7 && !(AFootpoint.Status.TestOneFlag(StatusMask.Outside | StatusMask.Invalid)) && (LIt < LItMax));
 
-            if (AFootpoint.Status.TestOneFlag(StatusMask.NotOnSurface | StatusMask.Missing))
+            if (AFootpoint.Status.TestOneFlag(StatusMask.Outside | StatusMask.Invalid))
             {
                 return WorkpieceResult.NotEnoughPoints;
             }

@@ -160,16 +160,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             foreach (TBevelPointResult LPoint in AResults)
             {
                 if (LPoint.XYZ.Z > 0)
-                    LPoint.ResetStatus(StatusMask.NotOnSurface);
+                    LPoint.ResetStatus(StatusMask.Outside);
                 else
                 {
                     LAlphaRange.Expand(LPoint.XYZ.Norm);
                     LBetaRange.Expand(Math.Atan(-LPoint.XYZ.Radius / LPoint.XYZ.Z));
-                    LPoint.ClearFlags(StatusMask.NotOnSurface);
+                    LPoint.ClearFlags(StatusMask.Outside);
                 }
             }
 
-            if (AResults.Count(p => !p.Status.TestOneFlag(StatusMask.NotOnSurface)) == 0)
+            if (AResults.Count(p => !p.Status.TestOneFlag(StatusMask.Outside)) == 0)
             {
                 return new TErrorInfo("No points for flank optimisation",
                                        "{4A5AC72B-E06B-447B-829D-9F2130E5A26F}",
@@ -254,7 +254,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             if (LBetaRange.Span < 0.2 * ANominals.BaseNominals.Delta0 / ANominals.BaseNominals.Zz)
                 AEvalMode = AEvalMode & ~ BevelEvaluationMask.BaseCone;
 
-            if (ANominals.BaseNominals.HelixDirection != THelixDirection.Zero)
+            if (ANominals.BaseNominals.HelixDirection != THelixDirection.Straight)
             {
                 if (ANominals.BaseNominals.FlankForm == TBevelFlankForm.bevHelixContinous)
                     AEvalMode = AEvalMode & ~ BevelEvaluationMask.ArcParameter;
@@ -321,7 +321,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                     }
 
                     // Only consider valid points
-                    if (LIndex[LIdx2] <= 10 && !AResults[LIdx2].Status.TestOneFlag(StatusMask.NotOnSurface | StatusMask.Missing))
+                    if (LIndex[LIdx2] <= 10 && !AResults[LIdx2].Status.TestOneFlag(StatusMask.Outside | StatusMask.Invalid))
                     {
                         if (LItCount <= 0 || !((AEvalMode & BevelEvaluationMask.ReferencePoint) != 0) || LReferenceCnt < 0 || LIdx2 == LReferenceCnt)
                         {
@@ -479,7 +479,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                 AFitResult.Mue0 = CalculateMueGenerating(AFitResult, AFitResult.LRef);
 
             if ((AEvalMode & BevelEvaluationMask.ReferencePoint) != 0 && LReferenceCnt >= 0)
-                AResults[LReferenceCnt].ResetStatus(StatusMask.RemovedIndex);
+                AResults[LReferenceCnt].ResetStatus(StatusMask.Skip);
 
 
             AFitResult.Status = AEvalMode & ~BevelEvaluationMask.LastEvaluation;
@@ -500,7 +500,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
         {
             switch (ADeviationDirection)
             {
-                case TDeviationDirection.CartesianZ:
+                case TDeviationDirection.Axial:
                     for (int i = 0; i < APointResults.Count(); i++)
                     {
                         APointResults[i].F = APointResults[i].FN / Math.Abs(APointResults[i].NominalUVW[2]);
@@ -514,7 +514,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                     }
                     break;
 
-                case TDeviationDirection.Radial:
+                case TDeviationDirection.Transverse:
                     for (int i = 0; i < APointResults.Count(); i++)
                     {
                         APointResults[i].F = APointResults[i].FN / APointResults[i].NominalUVW.Radius;
@@ -528,7 +528,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
         {
             if (ANominals.LineInterval.Length == 0 || ANominals.ColumnInterval.Length == 0)
             {
-                return new TErrorInfo("no nominal meshpoints with indices", "{BD6544DF-A9B3-4546-BA85-5A1A0EA918C7}", WorkpieceResult.MISSING_NOMINAL_MESHPOINTS);
+                return new TErrorInfo("no nominal meshpoints with indices", "{BD6544DF-A9B3-4546-BA85-5A1A0EA918C7}", WorkpieceResult.InvalidNominalParameter);
             }
 
             double LSpacingPerp = ANominals.RRange.Length / (ANominals.ColumnInterval.Length - 1);
@@ -637,14 +637,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             {
                 return new TErrorInfo("no nominal meshpoints with indices",
                                      "{3423364E-CAE3-4588-8484-9F93D27C1E54}",
-                                      WorkpieceResult.MISSING_NOMINAL_MESHPOINTS);
+                                      WorkpieceResult.InvalidNominalParameter);
             }
 
             if (AFlankNominals.LineInterval.Length == 0 || AFlankNominals.ColumnInterval.Length == 0)
             {
                 return new TErrorInfo("no nominal meshpoints with indices",
                                      "{C73B8C89-D7BC-42BE-ABDE-421DD8B3454F}",
-                                     WorkpieceResult.MISSING_NOMINAL_MESHPOINTS);
+                                     WorkpieceResult.InvalidNominalParameter);
             }
 
             // First find nearest point to ReferenceMeshpoint at the same height
@@ -668,7 +668,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             {
                 return new TErrorInfo("simple fit to grid not possible",
                                       "{AFBD2EDF-AD7B-438B-8B77-71A2F2B9A604}",
-                                      WorkpieceResult.MISSING_NOMINAL_MESHPOINTS);
+                                      WorkpieceResult.InvalidNominalParameter);
             }
 
             TMatrix3x3 m = TMatrix3x3.RotMatZ(-APhiFit);
@@ -702,7 +702,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                 {
                     return new TErrorInfo("simple index evaluation to grid not possible",
                                           "{A4E0D5B6-8305-49B7-B91C-40089AA2B921}",
-                                          WorkpieceResult.MISSING_NOMINAL_MESHPOINTS);
+                                          WorkpieceResult.InvalidNominalParameter);
                 }
                 LPoint.NominalUVW = LNearestPoint2.UVW;
                 LPoint.NominalXYZ = LPoint.XYZ - (LPoint.TasterRadius + LPoint.FN) * LPoint.NominalUVW;
@@ -817,7 +817,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             LFitResultRight.PhiFit = AOffsetRight;
 
             APosition = TVector3D.NaN;
-            AStatus = StatusMask.NotOnSurface;
+            AStatus = StatusMask.Outside;
 
             if (CommonMath.IsNaN(AOffsetLeft) || CommonMath.IsNaN(AOffsetRight) || CommonMath.IsNaN(AZ00) ||
                 CommonMath.IsNaN(ASphereRadius))
@@ -857,7 +857,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 
                 WorkpieceResult LResult = Footpoint(LFlankRight, ref RightBallPoint, LFitResultRight);
 
-                if (RightBallPoint.Status.TestOneFlag(StatusMask.NotOnSurface) || LResult != WorkpieceResult.NoError)
+                if (RightBallPoint.Status.TestOneFlag(StatusMask.Outside) || LResult != WorkpieceResult.NoError)
                 {
                     return new TErrorInfo("Ballposition - contact point calculation failed",
                                           "{B7A2BB54-7BC0-4C4D-A6CB-97AE76E61055}", WorkpieceResult.EvaluationError);
@@ -867,7 +867,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                 LeftBallPoint.ResetStatus(StatusMask.None);
                 LResult = Footpoint(LFlankLeft, ref LeftBallPoint, LFitResultLeft);
 
-                if (LeftBallPoint.Status.TestOneFlag(StatusMask.NotOnSurface) || LResult != WorkpieceResult.NoError)
+                if (LeftBallPoint.Status.TestOneFlag(StatusMask.Outside) || LResult != WorkpieceResult.NoError)
                 {
                     return new TErrorInfo("Ballposition - contact point calculation failed",
                                           "{F6445F4C-9A0B-4375-91CF-C013304C34E0}",
@@ -924,7 +924,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             AStatus = StatusMask.None;
             if ((LeftBallPoint.NominalXYZ - RightBallPoint.NominalXYZ).Norm < 1.0E-7)
             {
-                AStatus = StatusMask.NotEvaluable;
+                AStatus = StatusMask.Invalid;
             }
             return null;
         }

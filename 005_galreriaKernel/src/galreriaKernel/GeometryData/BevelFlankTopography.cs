@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Zenlelio.DortaRa.InvoluteNX.Common;
-using Zenlelio.DortaRa.InvoluteNX.Common.Imaging;
 using Zenlelio.DortaRa.InvoluteNX.Common.Kernel;
 using MSXML2;
 
@@ -13,6 +12,25 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
   /// </summary>
   public class TBevelFlankTopography : TBevelFlankPointobject, IDistancedObject
   {
+    public TIndexInterval ColumnIndexRange { get; protected set; }
+    public TIndexInterval LineIndexRange { get; protected set; }
+    public BevelFlankMode FlankFitMode { get; protected set; }
+    public double WarpCoefficient { get; protected set; }
+    /// <summary>
+    /// measured points at the nominal grid points
+    /// </summary>
+    public TBevelPointResult[] TopoResults { get; protected set; }
+    /// <summary>
+    /// point at the pitch mark of the grid
+    /// </summary>
+    public TBevelPointResult PitchResult { get; protected set; }
+    public TVector3D[] ProfileRegressions { get; protected set; }
+    public TVector3D[] ProfileQuadraticRegressions { get; protected set; }
+    public TVector3D[] LeadRegressions { get; protected set; }
+    public TVector3D[] LeadQuadraticRegressions { get; protected set; }
+    public double[] ProfileLength { get; protected set; }
+    public double[] LeadLength { get; protected set; }
+
     public TBevelFlankTopography (TCommonRootWorkpiece AWorkpiece, TObjectManager<TCommonRootObject> AObjectManager, TBevelNominals ANominals, string AName = "flank" ) : base(AWorkpiece, AObjectManager, ANominals, AName )
     {
       FlankFitMode = BevelFlankMode.Fit_Each_M_0;
@@ -76,7 +94,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
       }
 
       FlankFitMode = BevelFlankModeExtension.TryConvertToBevelFlankMode ( 
-                                   DOMDatastore.GetOption ( LOptionsNode, "fitting", "separate_M_0" )
+                                   DOMDatastore.GetOption ( LOptionsNode, "fitting", "separate_M_0" ), BevelFlankMode.Fit_Each_M_0
                                    );
       return  WorkpieceResult.NoError;
     }
@@ -117,10 +135,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
               EvaluationSteps LSteps = default;
               for ( int LIndex = 0; LIndex < LFullTemplateFlankList.Count; LIndex++ )
               {
-                if ( LFullTemplateFlankList[LIndex].DoEvaluation ( AEvaluationStage, ref LSteps ).IsNotOK () )
+                if ( LFullTemplateFlankList[LIndex].DoEvaluation ( AEvaluationStage, out LSteps ).IsNotOK () )
                 {
                   Workpiece.Logger?.Warn ( "source of bestfit is not evaluable {16EB4A92-D95C-4658-A3F9-F204C52BC76A}" );
-                  return WorkpieceResult.RangeError;
+                  return WorkpieceResult.EvaluationError;
                 }
               }
               LTemplateFlankList = Workpiece.SelectObjects (
@@ -130,7 +148,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             {
               case 0 :
                 Workpiece.Logger?.Error ( "can not find reference flank: '" + Nominals.FirstDirection.ConvertToString () + "' flank {AFB9D429-40E5-498A-9331-B69A976197E3}" );
-                return WorkpieceResult.NoReference;
+                return WorkpieceResult.NoReferenceAvailable;
               case 1:
                 LTemplateFlank = LTemplateFlankList[0];
                 break;
@@ -183,7 +201,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             .Where ( pt => pt.LineIndex == lineIndex && pt.ColumnIndex == colIndex )
             .FirstOrDefault ();
 
-          if ( ( LPointResult != null ) && !LPointResult.Status.TestFlags ( StatusMask.Missing ) )
+          if ( ( LPointResult != null ) && !LPointResult.Status.TestFlags ( StatusMask.Invalid ) )
           {
             if ( LPrevPoint == null )
             {
@@ -231,7 +249,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             .Where ( pt => pt.LineIndex == lineIndex && pt.ColumnIndex == colIndex )
             .FirstOrDefault ();
 
-          if ( ( LPointResult != null ) && !LPointResult.Status.TestFlags ( StatusMask.Missing ) )
+          if ( ( LPointResult != null ) && !LPointResult.Status.TestFlags ( StatusMask.Invalid ) )
           {
             if ( LPrevPoint == null )
             {
@@ -508,7 +526,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
         for ( int ColumnIndex = AColumns.Start; ColumnIndex <= AColumns.End; ColumnIndex++ )
         {
           TBevelPointResult LCurrentPoint = GetMeshDeviationPoint ( LineIndex, ColumnIndex, out TBevelPointResult LPitchPoint );
-          if ( !LCurrentPoint.Status.TestOneFlag ( StatusMask.Missing ) )
+          if ( !LCurrentPoint.Status.TestOneFlag ( StatusMask.Invalid ) )
           {
             LPoints.Add ( LCurrentPoint );
             if ( LPitchPoint != null )

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using MSXML2;
 using Zenlelio.DortaRa.InvoluteNX.Common;
+using Zenlelio.DortaRa.InvoluteNX.Kernel.Common;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 {
@@ -13,6 +14,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
     [Guid("4BE70C2A-1F61-4F07-800B-CB44A919F564")]
     public partial class CoBevelNX : Common.TRootWorkpiece<Bevel.TBevelNominals>
     {
+        private readonly int[] DemoBevels;
+
         public CoBevelNX() : base("bevel")
         {
             DemoBevels = new int[] { 11, 16, 20, 24, 45, 85, 92, 181 };

@@ -466,6 +466,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
       return new TInterval(ADefault);
     }
 
+    public static TIndexInterval
+      Get_IndexInterval(
+        this IXMLDOMNode AIntervalNode
+        )
+    {
+      return new TIndexInterval(
+        AIntervalNode.GetAttributeValue("start", 0),
+        AIntervalNode.GetAttributeValue("end", -1));
+    }
+
     #endregion Common Data Readers
 
     #region Datastore manipulations in Output-Stage 

@@ -68,5 +68,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
         PolynomBase = 0x2000,
         ConeCorrection = 0x4000,
         ReferencePoint = 0x8000,
+        FlankModification = 0x10000, // Flankenmodifikation der Sollflanke verwenden
+        LastEvaluation = 0x20000, // letzter Durchlauf der Optimierung
+        NominalFailure = 0x40000, // Sollflanke nicht berechenbar
     }
 }

@@ -110,7 +110,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel {
 
 	public static class TBevelPointExtension {
 
-		public static TBevelPointResult Load(IXMLDOMNode pointnode) {
+		public static TBevelPointResult Load(this IXMLDOMNode pointnode) {
 
 			TVector3D P = default;
 			TVector3D N = default;
@@ -139,7 +139,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel {
 			result.Mark = pointnode.GetAttributeValue("mark", "");
 
 			if (result.LineIndex >= 0 && result.ColumnIndex >= 0) {
-				result.SetFlags(StatusMask.ProfileMesh);
+				result.SetFlags(StatusMask.Gridpoint);
 			}
 			return result;
 		}
@@ -175,7 +175,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel {
 
 			}else
 			{
-				double vecnormDiff = CommonMath.RadToDeg(Math.Acos(AMeshPoint.NominalUVW * AMeshPoint.UVW));
+				double vecnormDiff = CommonMath.RadToDeg(Math.Acos(CommonMath.Dot(AMeshPoint.NominalUVW, AMeshPoint.UVW)));
 				result
 					.SetAttributeValue("Length", AMeshPoint.R)
 					.SetAttributeValue("f", AMeshPoint.FN)
