@@ -7,6 +7,7 @@ using MSXML2;
 using Zenlelio.DortaRa.InvoluteNX.Common;
 using Zenlelio.DortaRa.InvoluteNX.Common.Logger;
 using Zenlelio.DortaRa.InvoluteNX.Kernel;
+using Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel;
 
 namespace InvoluteNX.Host
 {
@@ -16,13 +17,14 @@ namespace InvoluteNX.Host
     /// </summary>
     public static class Program
     {
-        private const string Usage = "usage:\n  generate gear|worm <datastore.xml> <out.xml>\n  evaluate gear|worm <datastore.xml> <points.txt> <out.xml>";
+        private const string Usage = "usage:\n  generate gear|worm <datastore.xml> <out.xml>\n  evaluate gear|worm|bevel <datastore.xml> <points.txt> <out.xml>";
 
         // the modules and generators the host creates by name
         public static readonly Dictionary<string, Func<IWorkpieceNX>> Modules = new Dictionary<string, Func<IWorkpieceNX>>
         {
             ["gear"] = () => new CoGearNX(),
             ["worm"] = () => new CoWormNX(),
+            ["bevel"] = () => new CoBevelNX(),
         };
 
         public static readonly Dictionary<string, Func<IGenerator>> Generators = new Dictionary<string, Func<IGenerator>>

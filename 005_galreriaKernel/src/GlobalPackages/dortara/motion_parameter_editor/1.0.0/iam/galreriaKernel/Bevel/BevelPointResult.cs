@@ -123,7 +123,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel {
 			N[1] = pointnode.GetValue("@ny", double.NaN);
 			N[2] = pointnode.GetValue("@nz", double.NaN);
 
-			var status = (StatusMask)1;
+			var status = StatusMask.None;
 
 			var taster_r = pointnode.GetValue("@r", 0.0);
 
