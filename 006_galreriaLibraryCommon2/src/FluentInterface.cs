@@ -39,11 +39,15 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
       return ASource.Any(APredicate);
     }
 
-    public static int IndexOf<T>(this IList<T> AList, Func<T, bool> APredicate)
+    public static int IndexOf<T>(this IEnumerable<T> AList, Func<T, bool> APredicate)
     {
-      for (int i = 0; i < AList.Count; i++)
-        if (APredicate(AList[i]))
+      int i = 0;
+      foreach (var item in AList)
+      {
+        if (APredicate(item))
           return i;
+        i++;
+      }
       return -1;
     }
 

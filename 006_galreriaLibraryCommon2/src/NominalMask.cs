@@ -79,6 +79,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
       /// <summary>
       /// point lies on a circle concentric to the axis
       /// </summary>
-      Concentric = (1 << 14)
+      Concentric = (1 << 14),
+      /// <summary>
+      /// fixed point of the outline
+      /// </summary>
+      Fix = (1 << 15),
+      /// <summary>
+      /// point of the protuberance at the root
+      /// </summary>
+      Protuberance = (1 << 16)
     } 
 }

@@ -114,6 +114,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         /// <summary>
         /// Non-negative remainder of the division by AModulus.
         /// </summary>
+        /// <summary>
+        /// Greatest common divisor.
+        /// </summary>
+        public static int GCD(int A, int B) => B == 0 ? Math.Abs(A) : GCD(B, A % B);
+
         public static double Mod(this double AValue, double AModulus) => AValue - AModulus * Math.Floor(AValue / AModulus);
 
         public static bool IsEven(this int AValue) => AValue % 2 == 0;

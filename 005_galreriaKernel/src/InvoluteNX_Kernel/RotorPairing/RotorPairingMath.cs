@@ -21,7 +21,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
 
         public static List<TPointDeviation> PrepareDeviations(TRotorTransverseSection ASection)
         {
-            var  rotorSection = ASection.Points?.Where(pt => !pt.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE)).ToArray();
+            var  rotorSection = ASection.Points?.Where(pt => !pt.Status.TestOneFlag(StatusMask.Invalid | StatusMask.Outside | StatusMask.CalculationProblems)).ToArray();
 
             List<TPointDeviation> deviations = new List<TPointDeviation>();
 
@@ -119,8 +119,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                 lowerPoint.X += (ARotor.Nominals.Zz * ARotor.Nominals.Shape.SplineParameterEnd);
             }
 
-            if (ARotor.Deviations[index2].Status.TestOneFlag(StatusMask.SECTION_ERROR_BEYOND_INVOLUTE)
-                && ARotor.Deviations[index].Status.TestOneFlag(StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
+            if (ARotor.Deviations[index2].Status.TestOneFlag(StatusMask.CalculationProblems)
+                && ARotor.Deviations[index].Status.TestOneFlag(StatusMask.CalculationProblems))
             {
                 if (t_target - upperPoint.X < lowerPoint.X - t_target)
                 {
@@ -133,11 +133,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                 if (result.FN.IsNaN())
                 {
                     if (ACheckLocal) return result;
-                    result.FN = t_target.Interpol(upperPoint, lowerPoint, false);
+                    result.FN = t_target.Interpolate(upperPoint, lowerPoint, false);
                 }
             }
             else
-                result.FN = t_target.Interpol(upperPoint, lowerPoint, false);
+                result.FN = t_target.Interpolate(upperPoint, lowerPoint, false);
 
             if (!result.FN.IsNaN())
                 result.ResetStatus(StatusMask.None);
@@ -168,7 +168,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                 result = new TRotorPointResult(ALastPoint) { XYZ = expr };
             else
             {
-                result = new TRotorPointResult(new TMeasuringPoint(expr));
+                result = new TRotorPointResult(new TMeasuringPoint(expr, 0.0, StatusMask.None));
                 result = RotorMath.EstimateFootpoint(AOppositeNominals, AOppositeNominals, 0, result, pInDevoterParams);
 
                 if (result.Status == StatusMask.Invalid)
@@ -284,8 +284,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                     break;
                 }
             }
-            while (!minFNPoint.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE));
-            if (minFNPoint.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
+            while (!minFNPoint.Status.TestOneFlag(StatusMask.Invalid | StatusMask.Outside | StatusMask.CalculationProblems));
+            if (minFNPoint.Status.TestOneFlag(StatusMask.Invalid | StatusMask.Outside | StatusMask.CalculationProblems))
             {
                 minFNPoint.FN = double.NaN;
             }
@@ -312,9 +312,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                 if (ctr++ > 90)
                     pointResult.ResetStatus(StatusMask.Invalid);
             }
-            while (Math.Abs(pointResult.FN) > 1E-06 && !pointResult.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE));
+            while (Math.Abs(pointResult.FN) > 1E-06 && !pointResult.Status.TestOneFlag(StatusMask.Invalid | StatusMask.Outside | StatusMask.CalculationProblems));
 
-            if (pointResult.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
+            if (pointResult.Status.TestOneFlag(StatusMask.Invalid | StatusMask.Outside | StatusMask.CalculationProblems))
                 pointResult.FN = double.NaN;
 
             return pointResult;
@@ -345,7 +345,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                         TRotorPointResult pointOnMale = new TRotorPointResult(
                             new TMeasuringPoint(TVector3D.NaN, 0.0, 0U));
 
-                        TNominalShapePoint firstControlPoint = AMale.Nominals.Shape.Points.Find(pt => pt.Status.TestOneFlag(NominalMask.P_IS_CONTOUR));
+                        TNominalShapePoint firstControlPoint = AMale.Nominals.Shape.Points.Find(pt => pt.Status.TestOneFlag(NominalMask.Pairing));
    
                         pointOnMale.T = firstControlPoint.SplineParameter;
                         pointOnMale.V = 0;
@@ -367,7 +367,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                                 -pointOnMale.FlankDirection.AsDouble(), pointOnMale, ref AFemaleParams, AMaleParams, ACheckLocal: ACheckLocal);
                         }
 
-                        if (pointResult.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
+                        if (pointResult.Status.TestOneFlag(StatusMask.Invalid | StatusMask.Outside | StatusMask.CalculationProblems))
                             return pointResult;
 
                         pointResult.ToothIndex = pointOnMale.ToothIndex;
@@ -378,7 +378,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                     {
                         pointResult = CalculatePointSynchronisation(AMale, AFemale, AxisDistance,
                             AFemPt.FlankDirection.AsDouble(), AFemPt, ref AMaleParams, AFemaleParams, 0.5, ACheckLocal);
-                        if (pointResult.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
+                        if (pointResult.Status.TestOneFlag(StatusMask.Invalid | StatusMask.Outside | StatusMask.CalculationProblems))
                             return pointResult;
 
                         double offset = AMaleParams.Offset;
@@ -394,7 +394,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
 
                         pFPoint = CalculatePointSynchronisation(AMale, AFemale, AxisDistance,
                             pFPoint.FlankDirection.AsDouble(), pFPoint, ref AMaleParams, AFemaleParams, 0.5, ACheckLocal);
-                        if (pFPoint.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
+                        if (pFPoint.Status.TestOneFlag(StatusMask.Invalid | StatusMask.Outside | StatusMask.CalculationProblems))
                             return pFPoint;
 
                         AFemPt = MapDeviation(AFemale, AFemPt, ACheckLocal);
@@ -407,7 +407,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                         pointResult = CalculatePointSynchronisation(AMale, AFemale, AxisDistance, 
                             AFemPt.FlankDirection.AsDouble(), AFemPt, ref AMaleParams, AFemaleParams, 0.5, ACheckLocal);
                         
-                        if (pointResult.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
+                        if (pointResult.Status.TestOneFlag(StatusMask.Invalid | StatusMask.Outside | StatusMask.CalculationProblems))
                             return pointResult;
 
                         double offset = AMaleParams.Offset;
@@ -423,7 +423,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
 
                         pFPoint = CalculatePointSynchronisation(AMale, AFemale, AxisDistance, 
                             pFPoint.FlankDirection.AsDouble(), pFPoint, ref AMaleParams, AFemaleParams, 0.5, ACheckLocal);
-                        if (pFPoint.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
+                        if (pFPoint.Status.TestOneFlag(StatusMask.Invalid | StatusMask.Outside | StatusMask.CalculationProblems))
                             return pFPoint;
 
                         AFemPt = MapDeviation(AFemale, AFemPt, ACheckLocal);
@@ -453,12 +453,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
 
             pointMale = MapDeviation(AMale, pointMale, ACheckLocal);
             TRotorPointResult pointResult = OppositePoint(AFemale, pointMale, AxisDistance, AFemale.Nominals.Zz / AMale.Nominals.Zz, sectionParamsFem, -pointMale.NominalXYZ.PolarAngle, ACheckLocal);
-            if (pointResult.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
+            if (pointResult.Status.TestOneFlag(StatusMask.Invalid | StatusMask.Outside | StatusMask.CalculationProblems))
                 return double.NaN;
 
             pointResult = MinimumDistance(AFemale, pointMale, AxisDistance, AFemale.Nominals.Zz / AMale.Nominals.Zz, sectionParamsFem, 0.05, ACheckLocal);
 
-            if (pointResult.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
+            if (pointResult.Status.TestOneFlag(StatusMask.Invalid | StatusMask.Outside | StatusMask.CalculationProblems))
                 return double.NaN;
 
             double diff = pointResult.FN / Math.Abs(pointResult.NominalUVW.X);
@@ -484,7 +484,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                 errorPoint = CalculateToothPairSynchronisation(RotorPairingSynchronisation.Symmetric, AMale, AFemale, AxisDistance,
                     pointFemTooth, AFemaleToothIndex, AMaleToothIndex, ref sectionParamsMale, ref sectionParamsFem, ACheckLocal);
 
-                if (errorPoint.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE)
+                if (errorPoint.Status.TestOneFlag(StatusMask.Invalid | StatusMask.Outside | StatusMask.CalculationProblems)
                    || errorPoint.FN < 0.0)
                 {
                     diff *= 0.5;
@@ -519,7 +519,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
 
                     TRotorPointResult pointResult2 = MinimumDistance(AFemale, pointOnMale, AxisDistance, AFemale.Nominals.Zz / AMale.Nominals.Zz, sectionParamsFem, 0.05, ACheckLocal);
 
-                    if (pointResult2.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE) || pointResult2.FN.IsNaN())
+                    if (pointResult2.Status.TestOneFlag(StatusMask.Invalid | StatusMask.Outside | StatusMask.CalculationProblems) || pointResult2.FN.IsNaN())
                         continue;
 
                     valList.Add(pointResult2.FN / Math.Abs(pointResult2.NominalUVW.X));
@@ -536,9 +536,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                     errorPoint.ResetStatus(StatusMask.Invalid);
                 }
             }
-            while (Math.Abs(diff) > 1E-05 && !errorPoint.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE));
+            while (Math.Abs(diff) > 1E-05 && !errorPoint.Status.TestOneFlag(StatusMask.Invalid | StatusMask.Outside | StatusMask.CalculationProblems));
 
-            if (errorPoint.Status.TestOneFlag(StatusMask.Invalid | StatusMask.FLANK_OUTSIDE_BASE_CIRCLE | StatusMask.SECTION_ERROR_BEYOND_INVOLUTE))
+            if (errorPoint.Status.TestOneFlag(StatusMask.Invalid | StatusMask.Outside | StatusMask.CalculationProblems))
                 AxisDistance = double.NaN;
 
             return AxisDistance;

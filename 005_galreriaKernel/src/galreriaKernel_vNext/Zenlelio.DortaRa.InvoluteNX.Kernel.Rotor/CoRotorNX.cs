@@ -89,8 +89,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 					}
 					break;
 				case "circle_pair":
-					if (AObjectA is TCommonCircle circleObjectLeft && AObjectB is TCommonCircle circleObjectRight && circleObjectLeft.CirclePosition != circleObjectRight.CirclePosition && circleObjectLeft.CirclePosition != TCircleLocation.flank_center && circleObjectRight.CirclePosition != TCircleLocation.flank_center) {
-						return DoCreateCirclePair(circleObjectLeft.CirclePosition == TCircleLocation.left ? circleObjectLeft : circleObjectRight, circleObjectRight.CirclePosition == TCircleLocation.right ? circleObjectRight : circleObjectLeft, -1);
+					if (AObjectA is TCommonCircle circleObjectLeft && AObjectB is TCommonCircle circleObjectRight && circleObjectLeft.CirclePosition != circleObjectRight.CirclePosition && circleObjectLeft.CirclePosition != TCircleLocation.None && circleObjectRight.CirclePosition != TCircleLocation.None) {
+						return DoCreateCirclePair(circleObjectLeft.CirclePosition == TCircleLocation.Tip ? circleObjectLeft : circleObjectRight, circleObjectRight.CirclePosition == TCircleLocation.Root ? circleObjectRight : circleObjectLeft, -1);
 					}
 					break;
 				case "pitch_pair":
@@ -120,16 +120,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 		/// </summary>
 		protected override WorkpieceResult EvaluateObjects()
 		{
-			if (DoEvaluateObjectList<TCommonRootObject>(SelectObjects("transverse_section|transverse_segment|profile|lead|axial_section|gauge|cylinder"), EvaluationStage.eval3, "evaluation.flank_points").IsCanceled()) {
+			if (DoEvaluateObjectList<TCommonRootObject>(SelectObjects("transverse_section|transverse_segment|profile|lead|axial_section|gauge|cylinder"), EvaluationStage.Full, "evaluation.flank_points").IsCanceled()) {
 				return WorkpieceResult.EvaluationCanceled;
 			}
-			if (DoEvaluateObjectList<TCommonRootObject>(SelectObjects("(pitch|axial_pitch|circle)[not(@evaluation) or not(@evaluation='ignore')]"), EvaluationStage.eval3, "evaluation.???").IsCanceled()) {
+			if (DoEvaluateObjectList<TCommonRootObject>(SelectObjects("(pitch|axial_pitch|circle)[not(@evaluation) or not(@evaluation='ignore')]"), EvaluationStage.Full, "evaluation.???").IsCanceled()) {
 				return WorkpieceResult.EvaluationCanceled;
 			}
-			if (DoEvaluateObjectList<TCommonRootObject>(SelectObjects("(pitch_pair|circle_pair)[not(@evaluation) or not(@evaluation='ignore')]"), EvaluationStage.eval3, "evaluation.???").IsCanceled()) {
+			if (DoEvaluateObjectList<TCommonRootObject>(SelectObjects("(pitch_pair|circle_pair)[not(@evaluation) or not(@evaluation='ignore')]"), EvaluationStage.Full, "evaluation.???").IsCanceled()) {
 				return WorkpieceResult.EvaluationCanceled;
 			}
-			if (DoEvaluateObjectList<TCommonRootObject>(SelectObjects("helix"), EvaluationStage.eval3, "evaluation.helix").IsCanceled()) {
+			if (DoEvaluateObjectList<TCommonRootObject>(SelectObjects("helix"), EvaluationStage.Full, "evaluation.helix").IsCanceled()) {
 				return WorkpieceResult.EvaluationCanceled;
 			}
 
@@ -420,7 +420,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 
 					if (AIsPostEvaluation && sourceTransverseSegment.GetCopyOfPointResults(index, out var sourcePointResult)) {
 						if (counting_index != segment - 1) {
-							sourcePointResult.SetFlags(StatusMask.pre_segment_evaluation);
+							sourcePointResult.SetFlags(StatusMask.Temp);
 						}
 
 						preSegmentEvaluationResults.Add(sourcePointResult);
@@ -535,7 +535,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 
 				var radius_of_contact = 0.5 * diameter_of_contact;
 				var diameter = RotorMath.SphereDiameter(Nominals, Nominals, Nominals, 0.0, ref radius_of_contact, out var lastPoint, out var status);
-				if (status.TestOneFlag(StatusMask.SystemError | StatusMask.FailureOccured | StatusMask.OutOfTolerance)) {
+				if (status.TestOneFlag(StatusMask.VectorIsNaN | StatusMask.CalculationProblems | StatusMask.Outside)) {
 					return WorkpieceResult.EvaluationError;
 				}
 
@@ -559,7 +559,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 				var distance = RotorMath.SphereDistance(Nominals, Nominals, Nominals, 0.5 * diameter, 0.0, 0.0, 0.0, out var radius_of_contact, out var status, out var hitPoint);
 				distance += Nominals.InternalExternal.AsDouble() * 0.5 * diameter;
 
-				if (status.TestOneFlag(StatusMask.SystemError | StatusMask.FailureOccured | StatusMask.OutOfTolerance)) {
+				if (status.TestOneFlag(StatusMask.VectorIsNaN | StatusMask.CalculationProblems | StatusMask.Outside)) {
 					distance = double.NaN;
 					result = WorkpieceResult.EvaluationError;
 				}
@@ -581,7 +581,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 				}
 
 				var deviationDirectionText = DOMDatastore.GetOption(DOMDatastore.GetFeatureNode(ATaskNode, "tooth_thickness"), "deviation_direction", "");
-				var deviationDirection = deviationDirectionText.TryConvertToDeviationDirection(TDeviationDirection.flank_face);
+				var deviationDirection = deviationDirectionText.TryConvertToDeviationDirection(TDeviationDirection.Transverse);
 				var tooth_thickness = RotorMath.NominalTooththickness(Nominals, Nominals, Nominals, 0.5 * diameter, deviationDirection);
 
 				resultNode.SetAttributeValue("value", tooth_thickness);
@@ -604,10 +604,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 				var lead_angle = RotorMath.LeadAngleFromAxialmodule(Nominals, 0.5 * diameter);
 
 				switch (deviationDirection) {
-					case TDeviationDirection.flank_tangential:
+					case TDeviationDirection.Axial:
 						gap_thickness *= Math.Tan(lead_angle);
 						break;
-					case TDeviationDirection.flank_face:
+					case TDeviationDirection.Transverse:
 						gap_thickness *= Math.Sin(lead_angle);
 						break;
 					case TDeviationDirection.Normal:

@@ -1442,7 +1442,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 
     public static WorkpieceResult
     SetErrorInfo(
-      IXMLDOMNode[] ResultFeatureNodes,
+      this IXMLDOMNode[] ResultFeatureNodes,
       TCommonRootObject AObject,
       string AMessage,
       string AGUID,

@@ -11,7 +11,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 {
   public class TRotorAxialPitch : TRotorFlankPointResultObject, IGetPitchParameter, IDistancedObject, IMeasuringPointsObjectNX
   {
-    private TGearPitchFitResult[] PitchFitResults;
+    internal TGearPitchFitResult[] PitchFitResults;
 
     public double Phi00 { get; protected set; }
 
@@ -28,8 +28,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
     protected override WorkpieceResult DoBasicEvaluation(EvaluationStage AEvaluationStage)
     {
-      RotorEvaluationMask EvaluationMask = RotorEvaluationMask.Rev0;
-      if (_IgnoreUserSectionFlags) EvaluationMask |= RotorEvaluationMask.Rev800;
+      RotorEvaluationMask EvaluationMask = RotorEvaluationMask.False;
+      if (_IgnoreUserSectionFlags) EvaluationMask |= RotorEvaluationMask.IgnoreUserSectionFlags;
       TRotorFitResult FitResult = new TRotorFitResult();
       TErrorInfo ErrorInfo = RotorMath.Rotorflaeche2013(Nominals, Nominals, EvaluationMask, _Points, FitResult, FlankDirection.ToRotorFlankDirection(), TInterval.NaN, TInterval.NaN, -1);
       if (ErrorInfo.IsNotOK()) return ResultsNode.SetErrorInfo(Workpiece.Logger, ErrorInfo.Message, ErrorInfo.GUID, ErrorInfo.WorkpieceResult);
@@ -56,7 +56,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
     protected override WorkpieceResult DoAdditionalEvaluations()
     {
       foreach (IXMLDOMNode CalcPitch in EvaluationNode.GetNodes("tasks/task[@type='calculate pitch']").WhereIsEnabled())
-        GalreriaPitch.DoCalculate_Pitch(Workpiece, this, Nominals, PitchFitResults, 0.5 * Nominals.Dm, Nominals.HelixAngle, CalcPitch, TDeviationDirection.BothFlanks);
+        GalreriaPitch.DoCalculate_Pitch(Workpiece, this, Nominals, PitchFitResults, 0.5 * Nominals.Dm, Nominals.HelixAngle, CalcPitch, TDeviationDirection.Transverse);
 
       return WorkpieceResult.NoError;
     }

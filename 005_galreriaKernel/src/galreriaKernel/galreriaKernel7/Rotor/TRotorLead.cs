@@ -7,6 +7,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 {
   public class TRotorLead : TRotorSurfacePointObject, IMeasuringPointsObjectNX
   {
+    protected TLeadRangeDefinitions RangeDefinitions;
+
     public TRotorLead(TCommonRootWorkpiece AWorkpiece,
                       TObjectManager<TCommonRootObject> AObjectManager,
                       TRotorNominals ARotorNominals,
@@ -46,7 +48,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
       ARadius = null;
       AMainHeight = null;
       
-      TLeadRangeDefinition DefinitionOfSpecificRange = RangeDefinitions.Find(item => item.Type == RangeSpecific.ASTMMainRange);
+      TLeadRangeDefinition DefinitionOfSpecificRange = RangeDefinitions.Find(item => item.Type == RangeSpecific.Base);
       if (DefinitionOfSpecificRange == null)
         return ResultsNode.SetErrorInfo(Workpiece?.Logger, "missing evaluation_main_range", "{DBD31C03-20D4-464A-90B7-F0D3B446BA25}", WorkpieceResult.EvaluationError);
 

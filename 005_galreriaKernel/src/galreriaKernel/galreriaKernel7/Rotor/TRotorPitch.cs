@@ -34,15 +34,15 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
     protected override WorkpieceResult DoBasicEvaluation(EvaluationStage AEvaluationStage)
     {
       TRotorFitResult FitResult = new TRotorFitResult();
-      RotorEvaluationMask EvaluationMask = RotorEvaluationMask.Rev0;
-      if (_IgnoreUserSectionFlags) EvaluationMask |= RotorEvaluationMask.Rev800;
+      RotorEvaluationMask EvaluationMask = RotorEvaluationMask.False;
+      if (_IgnoreUserSectionFlags) EvaluationMask |= RotorEvaluationMask.IgnoreUserSectionFlags;
 
       TErrorInfo ErrorInfo = null;
 
       if (FitResult.Offset.IsNaN())
       {
         FitResult.Offset = Nominals.Offset;
-        FitResult.Status = RotorEvaluationMask.Rev0;
+        FitResult.Status = RotorEvaluationMask.False;
 
         if (FitResult.Offset.IsNaN())
         {
@@ -78,7 +78,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
     protected override WorkpieceResult DoAdditionalEvaluations()
     {
       foreach (IXMLDOMNode CalcPitch in EvaluationNode.GetNodes("tasks/task[@type='calculate pitch']").WhereIsEnabled())
-        GalreriaPitch.DoCalculate_Pitch(Workpiece, this, Nominals, PitchFitResults, 0.5 * Nominals.Dm, Nominals.HelixAngle, CalcPitch, TDeviationDirection.LeftFlank);
+        GalreriaPitch.DoCalculate_Pitch(Workpiece, this, Nominals, PitchFitResults, 0.5 * Nominals.Dm, Nominals.HelixAngle, CalcPitch, TDeviationDirection.Transverse);
 
       return WorkpieceResult.NoError;
     }

@@ -67,7 +67,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
       ARadius = null;
       AMainHeight = null;
 
-      TProfileRangeDefinition DefinitionOfSpecificRange = RangeDefinitions.Find(item => item.Type == RangeSpecific.ASTMMainRange);
+      TProfileRangeDefinition DefinitionOfSpecificRange = RangeDefinitions.Find(item => item.Type == RangeSpecific.Base);
       if (DefinitionOfSpecificRange == null)
         return ResultsNode.SetErrorInfo(Workpiece?.Logger, "missing evaluation_main_range", "{885CE484-06B6-48AA-A62A-CD194041AD65}", WorkpieceResult.EvaluationError);
 

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Zenlelio.DortaRa.InvoluteNX.Common;
+using Zenlelio.DortaRa.InvoluteNX.Common.Kernel;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.Common;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer;
 
@@ -96,7 +97,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             RotorEvaluationMask LMask = RotorEvaluationMask.Offset;
             if (_IgnoreUserSectionFlags)
             {
-                LMask |= RotorEvaluationMask.IgnoreSectionUserFlags;
+                LMask |= RotorEvaluationMask.IgnoreUserSectionFlags;
             }
 
             // Defaults
@@ -136,13 +137,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                     if (LRC != null)
                     {
                         ResultsNode.SetErrorInfo(Workpiece?.Logger, LRC.Message, LRC.GUID, LRC.WorkpieceResult);
-                        if (LRC.WorkpieceResult != WorkpieceResult.wrWPResultsFilteredOut)
+                        if (LRC.WorkpieceResult != WorkpieceResult.GeneralError)
                             return LRC.WorkpieceResult;
                     }
 
                     if (_Points.Where(item => !item.Status.TestOneFlag(StatusMask.Outlier | StatusMask.Skip | StatusMask.Temp
                                 | StatusMask.Outside | StatusMask.Invalid)).Count() < 1)
-                        return WorkpieceResult.wrWPResultsFilteredOut;
+                        return WorkpieceResult.EvaluationError;
                 }
                 else
                 {
@@ -183,9 +184,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             int Counting = ResultsNode.GetAttributeValue("counting_no", -1);
             if (Counting != -1)
             {
-                Counting = Nominals.DoShiftIndex(index: Counting - 1,
-                                                 IncludeGaps: Nominals.TeethCountingGaps == TCountingType.Gaps - 1,
-                                                 ToInternalIndex: true) + 1;
+                Counting = Nominals.DoShiftIndex(AInternalIndex: Counting - 1,
+                                                 AIsGapIndex: Nominals.TeethCountingGaps == TCountingType.Gaps - 1,
+                                                 AShiftBackwards: true) + 1;
             }
 
             Nominals.DoCalculateRelativeAngle(FitResult, Counting);
@@ -194,8 +195,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             int ResultCountingNo = Nominals.CalculateCountingIndex(_Points[MidIndex].NominalXYZ.PolarAngle, _Points[MidIndex].NominalXYZ[2]);
 
             ResultsNode.SetValue("counting_no", Nominals.DoShiftIndex(ResultCountingNo,
-                                                                      IncludeGaps: Nominals.TeethCountingGaps == TCountingType.Gaps - 1,
-                                                                      ToInternalIndex: false) + 1);
+                                                                      AIsGapIndex: Nominals.TeethCountingGaps == TCountingType.Gaps - 1,
+                                                                      AShiftBackwards: false) + 1);
 
             // aktuellen Achsabstand speichern
             ResultsNode.SetValue("offset", FitResult.Offset);
@@ -222,7 +223,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
             if (_Points == null || _Points.Count() == 0)
             {
-                return CommonResult.crNotRequestetMeasurement;
+                return CommonResult.GeneralError;
             }
 
             // schwelle für die akzeptanz von messpunkten ist entweder der taster radius, der am profil erkannt wird, 
@@ -241,7 +242,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 ACollectPointsNX = valuesToConvert.GetPoints(ADiameterRange, AHeightRange);
             }
 
-            return CommonResult.crOK;
+            return CommonResult.NoError;
         }
     }
 }

@@ -44,7 +44,7 @@ public class TRotorTransverseSegment : TRotorTransverseSection, IMeasuringPoints
             foreach (var rslt in Points)
             {
                 if (!rslt.Status.TestFlags(
-                        StatusMask.Ignored | StatusMask.Estimated | StatusMask.OutOfMeasuringRange))
+                        StatusMask.Skip | StatusMask.Estimated | StatusMask.Outside))
                 {
                     counting[rslt.ToothIndex]++;
                 }
@@ -129,7 +129,7 @@ public class TRotorTransverseSegment : TRotorTransverseSection, IMeasuringPoints
         var lDiameter = ATaskNode.GetOption("boundary_diameter", double.NaN);
         var boundaryInterval = new TInterval(lDiameter / 2, 0);
 
-        if (Nominals.InternalExternal == TRotorFlankDirection.Internal)
+        if (Nominals.InternalExternal == TInternalExternal.Internal)
         {
             boundaryInterval.End = 2 * Nominals.RootRadius;
         }
@@ -162,11 +162,11 @@ public class TRotorTransverseSegment : TRotorTransverseSection, IMeasuringPoints
         }
 
         var lFitResults = new TRotorFitResult(ResultsNode.GetValue("offset", Nominals.Offset), 0);
-        var mask = RotorEvaluationMask.Basic;
+        var mask = RotorEvaluationMask.False;
 
         var errorInfo = RotorMath
             .Rotorflaeche2013(Nominals, Nominals, mask, lRotorPointResult, lFitResults,
-                TRotorFlankDirection.None, boundaryInterval, TInterval.NaN, SelectedCountingNumber);
+                TRotorFlankDirection.Default, boundaryInterval, TInterval.NaN, SelectedCountingNumber);
 
         if (errorInfo != null)
         {
@@ -175,7 +175,7 @@ public class TRotorTransverseSegment : TRotorTransverseSection, IMeasuringPoints
 
         if (fxNode != null)
         {
-            if ((lFitResults.Status & TRotorFitStatus.DRValid) == 0)
+            if ((lFitResults.Status & RotorEvaluationMask.RadialOffset) == 0)
             {
                 return fxNode.SetErrorInfo(APointObject, "Radial allowance for transverse segment can not be calculated",
                     "{344AC116-6EDF-47BF-96F5-0A3C20821B69}", ATaskNode);

@@ -54,7 +54,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 for (int i = 0; i < tooth_nr; i++)
                     teeth[i] = (i + 1).ToString();
             }
-            List<TRotorPointResult> points = APointObject.Points.Where(item => !((TPointStatus)item).Status.TestOneFlag(StatusMask.PointRejected | StatusMask.RotorPointCoordsNotCalculated)).OrderBy(item => item.CurveLengthPos).ToList();
+            List<TRotorPointResult> points = APointObject.Points.Where(item => !((TPointStatus)item).Status.TestOneFlag(StatusMask.Outlier | StatusMask.VectorIsNaN)).OrderBy(item => item.CurveLengthPos).ToList();
 
             TRotorPointResult duplicated_last_point = new TRotorPointResult(points.First());
             duplicated_last_point.CurveLengthPos += nomDat.Shape.SplineParameterEnd * nomDat.Zz;
@@ -90,12 +90,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                         if (measindex != -1 && measindex != points.Count())
                         {
                             int idxl = (measindex - 1);
-                            if (nomDat.Shape[nomindex].Status.TestOneFlag(NominalMask.PseudoPoint)) idxl = (-1); // no interpolation between an ordinary point and an pseudo point
+                            if (nomDat.Shape[nomindex].Status.TestOneFlag(NominalMask.Inserted)) idxl = (-1); // no interpolation between an ordinary point and an pseudo point
                             if (idxl >= 0 && nomCurveParam - points[idxl].CurveLengthPos > tolerance) idxl = (-1);
                             if (measindex >= 0 && points[measindex].CurveLengthPos - nomCurveParam > tolerance) measindex = (-1);
                             try
                             {
-                                if (idxl >= 0 && measindex >= 0 && points[idxl].Status.TestOneFlag(StatusMask.PointApparent) && points[measindex].Status.TestOneFlag(StatusMask.PointApparent))
+                                if (idxl >= 0 && measindex >= 0 && points[idxl].Status.TestOneFlag(StatusMask.Inside) && points[measindex].Status.TestOneFlag(StatusMask.Inside))
                                 {
                                     if(points[measindex].CurveLengthPos - nomCurveParam > nomCurveParam - points[idxl].CurveLengthPos)
                                         measindex = -1;
@@ -139,7 +139,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             return definitions;
         }
 
-        public static WorkpieceResult DoCalculateRotorFormdeviation(Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor.TRotorSection APointObject, MSXML2.IXMLDOMNode ATaskNode)
+        public static WorkpieceResult DoCalculateRotorFormdeviation(this Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor.TRotorSection APointObject, MSXML2.IXMLDOMNode ATaskNode)
         {
             MSXML2.IXMLDOMNode ff_node = ATaskNode.CreateResultFeatureNode(APointObject.ResultsNode, ATaskNode.GetFeatureNode("ff"));
             MSXML2.IXMLDOMNode Rff_node = ATaskNode.CreateResultFeatureNode(APointObject.ResultsNode, ATaskNode.GetFeatureNode("Rff"));
@@ -157,12 +157,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             TInterval material_interval = DoGetParameterDiameterIntervall(range, "material", evaltIntervall);
             TInterval nonmaterial_interval = DoGetParameterDiameterIntervall(range, "non_material", evaltIntervall);
             if (material_interval.IsNaN || nonmaterial_interval.IsNaN)
-                return ff_node.SetErrorInfo((TCommonRootObject)APointObject, "invalid evaluation_range", "{FAC8C52B-4A8A-49C9-A4A0-5EAE949391B1}", ATaskNode, WorkpieceResult.XsltAborted);
+                return ff_node.SetErrorInfo((TCommonRootObject)APointObject, "invalid evaluation_range", "{FAC8C52B-4A8A-49C9-A4A0-5EAE949391B1}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation);
 
-            IEnumerable<TRotorPointResult> handled_points = APointObject.Points.Where(item => !((TPointStatus)item).Status.TestOneFlag(StatusMask.PointRejected | StatusMask.RotorPointCoordsNotCalculated | StatusMask.FalseTooth));
+            IEnumerable<TRotorPointResult> handled_points = APointObject.Points.Where(item => !((TPointStatus)item).Status.TestOneFlag(StatusMask.Outlier | StatusMask.VectorIsNaN | StatusMask.Outside));
             TRotorTransverseSegment segment_object = APointObject as TRotorTransverseSegment;
             if (segment_object != null)
-                handled_points = segment_object.Points.Where(item => item.ToothIndex == segment_object.SelectedCountingNumber && !((TPointStatus)item).Status.TestOneFlag(StatusMask.PointRejected | StatusMask.RotorPointCoordsNotCalculated | StatusMask.FalseTooth));
+                handled_points = segment_object.Points.Where(item => item.ToothIndex == segment_object.SelectedCountingNumber && !((TPointStatus)item).Status.TestOneFlag(StatusMask.Outlier | StatusMask.VectorIsNaN | StatusMask.Outside));
 
             //all values within the material interval
             IEnumerable<TRotorPointResult> material = handled_points.Where(item => (2 * item.NominalXYZ.Radius).IsInInterval(material_interval));
@@ -200,7 +200,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             return 0;
         }
 
-        public static WorkpieceResult DoCalculateRotorToleranceOverrun(TRotorSection APointObject, MSXML2.IXMLDOMNode ATaskNode)
+        public static WorkpieceResult DoCalculateRotorToleranceOverrun(this TRotorSection APointObject, MSXML2.IXMLDOMNode ATaskNode)
         {
             MSXML2.IXMLDOMNode rot_node = ATaskNode.CreateResultFeatureNode(APointObject.ResultsNode, ATaskNode.GetFeatureNode("k"));
             MSXML2.IXMLDOMElement rot_max_node = ATaskNode.CreateResultFeatureNode(APointObject.ResultsNode, ATaskNode.GetFeatureNode("k_max"));
@@ -216,12 +216,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             TInterval material_interval = DoGetParameterDiameterIntervall(range, "material", evaltIntervall);
             TInterval nonmaterial_interval = DoGetParameterDiameterIntervall(range, "non_material", evaltIntervall);
             if (material_interval.IsNaN || nonmaterial_interval.IsNaN)
-                return rot_node.SetErrorInfo((TCommonRootObject)APointObject, "invalid evaluation_range", "{FAC8C52B-4A8A-49C9-A4A0-5EAE949391B1}", ATaskNode, WorkpieceResult.XsltAborted);
+                return rot_node.SetErrorInfo((TCommonRootObject)APointObject, "invalid evaluation_range", "{FAC8C52B-4A8A-49C9-A4A0-5EAE949391B1}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation);
 
-            IEnumerable<TRotorPointResult> handledPoints = APointObject.Points.Where(item => !((TPointStatus)item).Status.TestOneFlag(StatusMask.PointRejected | StatusMask.RotorPointCoordsNotCalculated | StatusMask.FalseTooth));
+            IEnumerable<TRotorPointResult> handledPoints = APointObject.Points.Where(item => !((TPointStatus)item).Status.TestOneFlag(StatusMask.Outlier | StatusMask.VectorIsNaN | StatusMask.Outside));
             TRotorTransverseSegment segment_object = APointObject as TRotorTransverseSegment;
             if (segment_object != null)
-                handledPoints = segment_object.Points.Where(item => item.ToothIndex == segment_object.SelectedCountingNumber && !((TPointStatus)item).Status.TestOneFlag(StatusMask.PointRejected | StatusMask.RotorPointCoordsNotCalculated | StatusMask.FalseTooth));
+                handledPoints = segment_object.Points.Where(item => item.ToothIndex == segment_object.SelectedCountingNumber && !((TPointStatus)item).Status.TestOneFlag(StatusMask.Outlier | StatusMask.VectorIsNaN | StatusMask.Outside));
 
             TRotorNominalShape nomShape = APointObject.Nominals.Shape;
 
@@ -230,7 +230,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             foreach (TRotorPointResult item in handledPoints)
             {
                 double tolerance = double.NaN;
-                nomShape.RotorBaseNominals.GetTolerance(item.T, out double dfN_T_up, out double dfN_T_low);
+                ((IOutlineNX)nomShape.RotorBaseNominals).GetTolerance(item.T, out double dfN_T_up, out double dfN_T_low);
                 if (item.FN < dfN_T_low)
                 {
                     if ((2 * item.NominalXYZ.Radius).IsInInterval(material_interval))
@@ -280,7 +280,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
             return 0;
         }
-        public static WorkpieceResult DoCalculateNominalDeviationsTask(TRotorSection APointObject, MSXML2.IXMLDOMNode ATaskNode)
+        public static WorkpieceResult DoCalculateNominalDeviationsTask(this TRotorSection APointObject, MSXML2.IXMLDOMNode ATaskNode)
         {
             MSXML2.IXMLDOMNode nomdev_node = ATaskNode.CreateResultFeatureNode(APointObject.ResultsNode, ATaskNode.GetFeatureNode("nominal_deviation"));
             if (nomdev_node == null)
@@ -309,7 +309,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             double boundary_d = DOMDatastore.GetOption(ATaskNode, "boundary_diameter", double.NaN);
 
             TInterval normInterval = new TInterval(boundary_d / 2, 0);
-            if (APointObject.Nominals.InternalExternal == TRotorType.Internal)
+            if (APointObject.Nominals.InternalExternal == TInternalExternal.Internal)
                 normInterval.End = 2 * APointObject.Nominals.RootRadius;
             normInterval.Normalize();
 
@@ -352,7 +352,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 TRotorFitResult offsetfit = new TRotorFitResult(APointObject.Fit_params.Offset, 0);
                 offsetfit.FitCenter = APointObject.Fit_params.FitCenter;
 
-                RotorEvaluationMask rem = RotorEvaluationMask.FitRadiusRRFreeRad | RotorEvaluationMask.CalcHideRollAngleFree;
+                RotorEvaluationMask rem = RotorEvaluationMask.RadialOffset | RotorEvaluationMask.RadialOffset;
                 TErrorInfo res = RotorMath.Rotorflaeche2013(APointObject.Nominals, APointObject.Nominals, rem, last_tooth, offsetfit, 0, normInterval, TInterval.NaN, -1);
 
                 if (res != null)
@@ -362,7 +362,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 }
                 if (delFx_node != null)
                 {
-                    delFx[loop] = offsetfit.Status.HasFlag(RotorEvaluationMask.CalcHideRollAngleFree) ? offsetfit.DR : double.NaN;
+                    delFx[loop] = offsetfit.Status.HasFlag(RotorEvaluationMask.RadialOffset) ? offsetfit.DR : double.NaN;
                 }
                 if (delRho_node != null)
                 {

@@ -52,12 +52,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 if (iNominalPointIndex.Length > 0)
                 {
                     var iPoint = RotorNominals.Shape.Points.Find(item => item.OriginalIndex == iNominalPointIndex || item.OriginalIndex2 == iNominalPointIndex);
-                    if (iPoint != null) CorrectionDiameter = 2*iPoint.XY.Norm;
+                    if (iPoint != null) CorrectionDiameter = 2*iPoint.XY.Length;
                 }
                 if (iNominalMark.Length > 0 && CorrectionDiameter == 0.0)
                 {
                     var iPoint = RotorNominals.Shape.Points.Find(item => item.Mark == iNominalMark);
-                    if (iPoint != null) CorrectionDiameter = 2 * iPoint.XY.Norm;
+                    if (iPoint != null) CorrectionDiameter = 2 * iPoint.XY.Length;
                 }
                 if (iDiameter > 0.0 && CorrectionDiameter == 0.0) CorrectionDiameter = iDiameter;
                 if (CorrectionDiameter == 0.0)
@@ -65,8 +65,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                     if (CirclePosition == TCircleLocation.Tip) CorrectionDiameter = Nominals.TipRadius * 2;
                     else if (CirclePosition == TCircleLocation.Root) CorrectionDiameter = Nominals.RootRadius * 2;
                 }
-                if (CorrectionDiameter == 0.0) return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_option", "Invalid correction diameter {D62A6C74-762F-4FDC-8F38-FBC6FF83ED67}");
-                DoResetEvaluation(ResetEvaluation.ResetOutdated);
+                if (CorrectionDiameter == 0.0) return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_option", "Invalid correction diameter {D62A6C74-762F-4FDC-8F38-FBC6FF83ED67}", WorkpieceResult.InvalidEvaluationInformation);
+                DoResetEvaluation(ResetEvaluation.PointResults);
             }
             return WorkpieceResult.NoError;
         }
@@ -115,13 +115,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 {
                     foreach (var item in _Points) item.XYZ = item.TransformedXYZ;
                     iFitResult.Offset /= iCount;
-                    iFitResult.Status = RotorEvaluationMask.Feasible;
-                    iEvaluationMode = RotorEvaluationMask.Step2_CenteringPositionFixed;
+                    iFitResult.Status = RotorEvaluationMask.OffsetAndPhiT_forced;
+                    iEvaluationMode = RotorEvaluationMask.Center;
 
                     var iPoints = _Points.Select(item => new TRotorPointResult(item)).ToArray();
 
 
-                    var iError = RotorMath.Rotorflaeche2013(RotorNominals, RotorNominals, iEvaluationMode, iPoints, iFitResult, TRotorFlankDirection.None, TInterval.Infinity, TInterval.Infinity);
+                    var iError = RotorMath.Rotorflaeche2013(RotorNominals, RotorNominals, iEvaluationMode, iPoints, iFitResult, TRotorFlankDirection.Default, TInterval.Infinity, TInterval.Infinity);
                     if (iError != null) return ResultsNode.SetErrorInfo(Workpiece?.Logger, iError.Message, iError.GUID, iError.WorkpieceResult);
 
                     for (int iIndex = 0; iIndex < _Points.Length; iIndex++)
@@ -129,7 +129,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                         var iDirection = new TVector3D(iPoints[iIndex].XYZ);
                         iDirection[2] = 0.0;
                         iDirection *= 1.0 / iDirection.Norm;
-                        var iResidual = iPoints[iIndex].FN * (iPoints[iIndex].NominalUVW * iDirection);
+                        var iResidual = iPoints[iIndex].FN * CommonMath.Dot(iPoints[iIndex].NominalUVW, iDirection);
                         var iROut = 0.5 * CorrectionDiameter + Nominals.InternalExternal.AsDouble() * iResidual;
                         _Points[iIndex].XYZ = (iROut + Nominals.InternalExternal.AsDouble() * _Points[iIndex].TasterRadius) * iDirection + new TVector3D(0.0, 0.0, iPoints[iIndex].NominalXYZ[2]);
                     }
@@ -140,7 +140,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                     }
                 }
 
-                else ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_option", "{7939C0A2-0B22-491F-8869-F4A8B89AD9BD}");
+                else ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_option", "{7939C0A2-0B22-491F-8869-F4A8B89AD9BD}", WorkpieceResult.InvalidEvaluationInformation);
             }
             return base.DoBasicEvaluation(AEvaluationStage);
         }

@@ -50,8 +50,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             {
                 if (HelixPosition == THelixLocation.Tip) NominalDiameter = Nominals.TipRadius * 2;
                 else if (HelixPosition == THelixLocation.Root) NominalDiameter = Nominals.RootRadius * 2;
-                if (NominalDiameter == 0.0) return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_option", "Invalid correction diameter {A76A9CBF-F3D7-4927-9F87-909C5239BF04}");
-                DoResetEvaluation(ResetEvaluation.ResetOutdated);
+                if (NominalDiameter == 0.0) return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_option", "Invalid correction diameter {A76A9CBF-F3D7-4927-9F87-909C5239BF04}", WorkpieceResult.InvalidEvaluationInformation);
+                DoResetEvaluation(ResetEvaluation.PointResults);
             }
             return WorkpieceResult.NoError;
         }
@@ -100,12 +100,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 {
                     foreach (var item in _Points) item.XYZ = item.TransformedXYZ;
                     iFitResult.Offset /= iCount;
-                    iFitResult.Status = RotorEvaluationMask.Feasible;
-                    iEvaluationMode = RotorEvaluationMask.Step2_CenteringPositionFixed;
+                    iFitResult.Status = RotorEvaluationMask.OffsetAndPhiT_forced;
+                    iEvaluationMode = RotorEvaluationMask.Center;
 
                     var iPoints = _Points.Select(item => new TRotorPointResult(item)).ToArray();
 
-                    var iError = RotorMath.Rotorflaeche2013(RotorNominals, RotorNominals, iEvaluationMode, iPoints, iFitResult, TRotorFlankDirection.None, TInterval.Infinity, TInterval.Infinity);
+                    var iError = RotorMath.Rotorflaeche2013(RotorNominals, RotorNominals, iEvaluationMode, iPoints, iFitResult, TRotorFlankDirection.Default, TInterval.Infinity, TInterval.Infinity);
                     if (iError != null) return ResultsNode.SetErrorInfo(Workpiece?.Logger, iError.Message, iError.GUID, iError.WorkpieceResult);
 
                     for (int iIndex=0; iIndex<_Points.Length; iIndex++)
@@ -113,14 +113,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                         var iDirection = new TVector3D(iPoints[iIndex].NominalXYZ);
                         iDirection[2] = 0.0;
                         iDirection *= 1.0 / iDirection.Norm;
-                        var iResidual = iPoints[iIndex].FN * (iPoints[iIndex].NominalUVW * iDirection);
+                        var iResidual = iPoints[iIndex].FN * CommonMath.Dot(iPoints[iIndex].NominalUVW, iDirection);
                         var iROut = 0.5 * NominalDiameter + Nominals.InternalExternal.AsDouble() * iResidual;
                         _Points[iIndex].XYZ = (iROut + Nominals.InternalExternal.AsDouble() * _Points[iIndex].TasterRadius) * iDirection + new TVector3D(0.0, 0.0, iPoints[iIndex].NominalXYZ[2]);
 
                     }
                     ResultsNode.SetValue("offset", iFitResult.Offset);
                 }
-                else ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_option", "{2C2CD647-C7B5-42BA-88A6-FEF3BAA884E3}");
+                else ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_option", "{2C2CD647-C7B5-42BA-88A6-FEF3BAA884E3}", WorkpieceResult.InvalidEvaluationInformation);
             }
             return base.DoBasicEvaluation(AEvaluationStage);
         }
@@ -130,7 +130,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
         //------------------------------------------
         {
             int iPointsCount = _Points.Length;
-            int iValidpointsCount = _Points.Where(item => !((TPointStatus)item).Status.TestOneFlag(StatusMask.NotProbed | StatusMask.Outlier | StatusMask.NotUsedInFit | StatusMask.NotRecalcSimu)).Count();
+            int iValidpointsCount = _Points.Where(item => !((TPointStatus)item).Status.TestOneFlag(StatusMask.Gap | StatusMask.Outlier | StatusMask.IgnoreFitMask | StatusMask.Temp)).Count();
 
             var iMeasuringPointsNode = ResultsNode.GetNodeExt("measuring_points", true, false)
                                                   .SetAttributeValue("pointscount", iPointsCount)

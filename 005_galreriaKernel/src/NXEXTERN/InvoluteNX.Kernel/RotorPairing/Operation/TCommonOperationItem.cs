@@ -20,6 +20,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
     public int ID { private set; get; }
 
     /// <summary>
+    /// The operation the item belongs to
+    /// </summary>
+    public CoOperationRotorPairingNX ParentOperation { private set; get; }
+
+    /// <summary>
     /// Evaluation to be done. Gets set in constructor to reflect the abilities of current descendant 
     /// </summary>
     public EvaluationSteps EvaluationStatus { protected set; get; }
@@ -97,7 +102,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
       // At first check if some rudimentary conditions are met and/or evaluation may go on for sure
       if (EvaluationStatus.HasFlag(EvaluationSteps.Additional))
       {
-        if (AEvaluationStage == EvaluationStage.Evaluated)
+        if (AEvaluationStage == EvaluationStage.Full)
         {
           return WorkpieceResult.NoError;
         }

@@ -115,7 +115,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
             {
                 return ResultsNode.SetErrorInfo(ParentOperation.Logger,
                                                 "invalid evaluation_option",
-                                                "{537CB3A2-84BE-4BB2-B010-6A04529A2C30}");
+                                                "{537CB3A2-84BE-4BB2-B010-6A04529A2C30}", WorkpieceResult.InvalidEvaluationInformation);
             }
 
 
@@ -124,7 +124,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
             {
                 return ResultsNode.SetErrorInfo(ParentOperation.Logger,
                                                 "invalid pair",
-                                                "{126092C8-EADF-4D17-B747-63E361E969A2}");
+                                                "{126092C8-EADF-4D17-B747-63E361E969A2}", WorkpieceResult.InvalidEvaluationInformation);
             }
 
             int rid = EvaluationNode.GetAttributeValue("rid", -1);
@@ -132,7 +132,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
             {
                 return ResultsNode.SetErrorInfo(ParentOperation.Logger,
                                                 "invalid pair",
-                                                "{42D69625-54AF-46B7-A33F-582AF9FA1677}");
+                                                "{42D69625-54AF-46B7-A33F-582AF9FA1677}", WorkpieceResult.InvalidEvaluationInformation);
             }
             ResultsNode.SetAttributeValue("rid", rid);
 
@@ -153,7 +153,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
             {
                 MainRotationDirection = syncNode
                   .GetParameter("main_rotor_rotation_direction", "clockwise")
-                  .TryConvertToRotationDirection();
+                  .TryConvertToRotationDirection(RotationDirection.Clockwise);
 
                 MaleCoast = MainRotationDirection == RotationDirection.Counterclockwise
                             ? TRotorFlankDirection.Right
@@ -176,7 +176,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
             {
                 return ResultsNode.SetErrorInfo(ParentOperation.Logger,
                                                 "invalid measuring data",
-                                                "{4DB5AEE5-A287-412D-A798-268A59648E20}");
+                                                "{4DB5AEE5-A287-412D-A798-268A59648E20}", WorkpieceResult.EvaluationError);
             }
 
 
@@ -236,7 +236,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
             if (!RotorMath.CalculateSurfacepoint(Male.Nominals, Male.Nominals, ref nominalKnot, male_fit1))
             {
                 op.Logger.Error("Keine gültigen Nominaldaten{7182004C-A342-450C-8D12-58EB58F15E43}");
-                return WorkpieceResult.UserError;
+                return WorkpieceResult.InvalidEvaluationInformation;
             }
 
             nominalKnot.FN = 0d;
@@ -262,7 +262,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                 if (!RotorMath.CalculateSurfacepoint(Male.Nominals, Male.Nominals, ref nominalKnot, male_fit1))
                 {
                     op.Logger.Error("Keine gültigen Nominaldaten{7182004C-A342-450C-8D12-58EB58F15E43}");
-                    return WorkpieceResult.UserError;
+                    return WorkpieceResult.InvalidEvaluationInformation;
                 }
 
                 fromP = RotorPairingMath.OppositeNominalPoint(Female.Nominals, nominalKnot, op.AxisDistance,
@@ -272,7 +272,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                 if (CommonMath.IsNaN(fromP.FN) || fromP.FN < 0d)
                 {
                     op.Logger.Error("Keine symmetrische Synchronisierung möglich{0A25BB75-8EE3-47C0-A691-75831D84479D}");
-                    return WorkpieceResult.UserError;
+                    return WorkpieceResult.InvalidEvaluationInformation;
                 }
 
 
@@ -282,7 +282,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                 if (fromP.Status.TestOneFlag(InvalidNominalResult))
                 {
                     op.Logger.Error("Keine symmetrische Synchronisierung möglich{0A25BB75-8EE3-47C0-A691-75831D84479D}");
-                    return WorkpieceResult.UserError;
+                    return WorkpieceResult.InvalidEvaluationInformation;
                 }
 
                 female_fit1.Offset = 0.5 * (sign1 + female_fit1.Offset);
@@ -308,7 +308,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
 
                 if (found.Status.TestOneFlag(InvalidNominalResult))
                 {
-                    return WorkpieceResult.UserError;
+                    return WorkpieceResult.InvalidEvaluationInformation;
                 }
 
                 if (SyncMode == RotorPairingSynchronisation.Symmetric
@@ -745,7 +745,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                         case TDeviationDirection.Axial:
                             clearanceValue = result.FN / result.NominalUVW.Z;
                             break;
-                        case TDeviationDirection.Radial:
+                        case TDeviationDirection.Transverse:
                             clearanceValue = result.FN / result.NominalUVW.Radius;
                             break;
                         default:
@@ -791,7 +791,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                                 case TDeviationDirection.Axial:
                                     clearanceValues[i] = result.FN / result.NominalUVW.Z;
                                     break;
-                                case TDeviationDirection.Radial:
+                                case TDeviationDirection.Transverse:
                                     clearanceValues[i] = result.FN / result.NominalUVW.Radius;
                                     break;
                                 default:

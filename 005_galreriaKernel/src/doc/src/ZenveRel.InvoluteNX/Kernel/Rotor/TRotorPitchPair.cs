@@ -12,6 +12,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
     public class TRotorPitchPair : TCommonPitchPair<TRotorPitch, TRotorNominals, TRotorPointResult>,
         ITransversePitchPair_BallPosition, IPitchPair_SingleBaseTangentLength
     {
+        public double Z00 { get; private set; } = Double.NaN;
+
+        public TRotorPitchPair(TCommonRootWorkpiece AWorkpiece, TObjectManager<TCommonRootObject> AObjectManager, TRotorNominals ANominals, int AGeneratedbyTaskID, TRotorPitch APitchObjectRight, TRotorPitch APitchObjectLeft)
+            : base(AWorkpiece, AObjectManager, ANominals, AGeneratedbyTaskID, APitchObjectRight, APitchObjectLeft)
+        {
+        }
+
         protected override WorkpieceResult DoBasicEvaluation(EvaluationStage AEvaluationStage)
         {
             var result = base.DoBasicEvaluation(AEvaluationStage);
@@ -80,7 +87,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                     WorkpieceResult.NoError);
 
             var CallingPitch = Pitch.Right;
-            if ((Nominals.TeethCountingGaps == TCountingType.Pair) &&
+            if ((Nominals.TeethCountingGaps == TCountingType.Gaps) &&
                 ((int)Nominals.TeethCountingDirection == -1) ^ (Nominals.InternalExternal == TInternalExternal.External))
             {
                 CallingPitch = Pitch.Left;

@@ -53,7 +53,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             : base(AWorkpiece, AObjectManager, ARotorNominals, AName)
         {
             SelectedCountingNumber = -1;
-            Options = RotorEvaluationMask.ABSOLUTE;
+            Options = RotorEvaluationMask.Offset;
             Z00 = double.NaN;
         }
 
@@ -80,19 +80,19 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             switch (lFitMode)
             {
                 case "gauss":
-                    Options = RotorEvaluationMask.ABSOLUTE;
+                    Options = RotorEvaluationMask.Offset;
                     break;
 
                 case "gauss_with_nominal_weight":
-                    Options = RotorEvaluationMask.NOMINAL_WEIGHT;
+                    Options = RotorEvaluationMask.NominalPointWeight;
                     break;
 
                 case "gauss_with_nominal_point_mask":
-                    Options = RotorEvaluationMask.NOMINAL_POINT_MASK;
+                    Options = RotorEvaluationMask.NominalPointMask;
                     break;
 
                 case "gauss_with_nominal_point_mask_synthetic":
-                    Options = RotorEvaluationMask.SYNTHETIC_NOMINAL;
+                    Options = RotorEvaluationMask.NominalPointSynthetic;
                     break;
 
                 case "":
@@ -111,7 +111,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             lFitMode = lOption.GetOption("fitting", "");
             if (lFitMode == "axis")
             {
-                Options |= RotorEvaluationMask.EVAL_AXIS;
+                Options |= RotorEvaluationMask.Center;
             }
             else if (lFitMode.Length > 0)
             {
@@ -124,16 +124,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_option", "{8BFA0572-A68F-4243-889E-7BBD5FD7D735}", WorkpieceResult.InvalidEvaluationInformation);
             }
 
-            return VirtualM.E0_NO_ERROR;
+            return WorkpieceResult.NoError;
         }
 
         protected override WorkpieceResult DoBasicEvaluation(EvaluationStage AEvaluationStage)
         {
-            if (IsPreEvaluated) return VirtualM.E0_NO_ERROR;
+            if (IsPreEvaluated) return WorkpieceResult.NoError;
 
             TErrorInfo lError;
             WorkpieceResult lResult;
-            if ((lResult = DoGetActiveTestRange(out var lRadiusRange, out var lMainHeightRange)) != VirtualM.E0_NO_ERROR) return lResult;
+            if ((lResult = DoGetActiveTestRange(out var lRadiusRange, out var lMainHeightRange)) != WorkpieceResult.NoError) return lResult;
 
             lRadiusRange.Normalize();
             lMainHeightRange.Normalize();
@@ -167,16 +167,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                     if (lRefTransformObj.DoEvaluation(AEvaluationStage, out lEvaluationSteps).IsNotOK())
                     {
                         Workpiece.Logger?.Warn($"source of bestfit is not evaluable {{CE3D1476-5D2B-4677-AFAF-104015935748}}");
-                        return WorkpieceResult.TE7_NotEvaluatedError;
+                        return WorkpieceResult.EvaluationError;
                     }
 
                     Fit_params.Offset = lRefTransformObj.ResultsNode.GetValue("offset", double.NaN);
 
                     if (!Fit_params.Offset.IsNaN())
                     {
-                        Options &= ~RotorEvaluationMask.AUTO_ROTATE;
-                        Options |= RotorEvaluationMask.ROTATE;
-                        Fit_params.Status = RotorEvaluationMask.ABSOLUTE;
+                        Options &= ~RotorEvaluationMask.Rotation;
+                        Options |= RotorEvaluationMask.Rotation;
+                        Fit_params.Status = RotorEvaluationMask.Offset;
 
                         var lOffsetNode = ResultsNode.GetNode("offset");
                         if (lOffsetNode == null) lOffsetNode = ResultsNode.AddElement("offset");
@@ -188,7 +188,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             if (Fit_params.Offset.IsNaN())
             {
                 Fit_params.Offset = Nominals.Offset;
-                Fit_params.Status = RotorEvaluationMask.ABSOLUTE;
+                Fit_params.Status = RotorEvaluationMask.Offset;
             }
 
             var lSortAndFilter = EvaluationNode.GetNode("options/option[@name='sort_and_filter']").WhereIsEnabled();
@@ -197,13 +197,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             if (lSortAndFilter != null)
             {
                 // Calculate fit in absolute mode to build partitially corrected heights.
-                var lEvalOptions = Options & (RotorEvaluationMask.ABSOLUTE | RotorEvaluationMask.ROTATE);
+                var lEvalOptions = Options & (RotorEvaluationMask.Offset | RotorEvaluationMask.Rotation);
                 lError = RotorMath.Rotorflaeche2013(Nominals, Nominals, lEvalOptions, _Points, Fit_params, TRotorFlankDirection.Left, lRadiusRange, lMainHeightRange, -1);
                 if (lError != null) return ResultsNode.SetErrorInfo(Workpiece?.Logger, lError.Message,lError.GUID, lError.WorkpieceResult);
 
                 // Set the ROTATE bit to calculate the fit with the previously
                 // calculated fit parameters in the following steps.
-                Options |= RotorEvaluationMask.ROTATE;
+                Options |= RotorEvaluationMask.Rotation;
 
                 DoSetBogen();
 
@@ -231,9 +231,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                         }
                     }
 
-                    if (_Points.Where(item => !item.Status.TestOneFlag(StatusMask.STATUS_MASK_MASK_FLAG | StatusMask.NOT_ON_SURFACE)).Count() < 1)
+                    if (_Points.Where(item => !item.Status.TestOneFlag(StatusMask.Gap | StatusMask.Outside)).Count() < 1)
                     {
-                        return WorkpieceResult.TE7_NotEvaluatedError;
+                        return WorkpieceResult.EvaluationError;
                     }
 
                 }
@@ -258,12 +258,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
 
             var lPointResultValid = from pt in _Points
-                                    where !pt.Status.TestOneFlag(StatusMask.STATUS_MASK_MASK_FLAG | StatusMask.NOT_ON_SURFACE | StatusMask.NOT_SORTED)
+                                    where !pt.Status.TestOneFlag(StatusMask.Gap | StatusMask.Outside | StatusMask.Skip)
                                     select pt;
             Z00 = (lPointResultValid.Count() > 0) ? lPointResultValid.Sum(pt => pt.NominalXYZ.Z) / lPointResultValid.Count() : double.NaN;
             ResultsNode.SetValue("z00", Z00);
 
-            if (((URotorEvaluationMask)Options & URotorEvaluationMask.NOMINAL_POINT_MASK_SYNTHETIC) > 0)
+            if ((Options & RotorEvaluationMask.NominalPointSynthetic) > 0)
             {
                 if (Nominals.Shape.DefinitionPlane != RotordefinitionPlane.Transverse)
                 {
@@ -298,23 +298,23 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                         lMeanPoints[i].FlankDirection = lNominalPoint.FlankDirection;
                         lMeanPoints[i].ResetStatus(lNominalPoint.Status);
                         NominalMask lStateMask = Nominals.Shape[lMeanPoints[i].ShapePointIndex].Status & Nominals.Shape[lMeanPoints[i].ShapePointIndex + 1].Status;
-                        if (lStateMask.TestOneFlag(NominalMask.Fix)) lMeanPoints[i].SetFlags(StatusMask.NOT_ON_SHAPE);
-                        if (lStateMask.TestOneFlag(NominalMask.NotDefined)) lMeanPoints[i].SetFlags(StatusMask.NOT_DEFINED);
-                        if (lStateMask.TestOneFlag(NominalMask.Protuberance)) lMeanPoints[i].SetFlags(StatusMask.PROCESSED_PROTUBERANCE);
+                        if (lStateMask.TestOneFlag(NominalMask.Fix)) lMeanPoints[i].SetFlags(StatusMask.Referencepoint);
+                        if (lStateMask.TestOneFlag(NominalMask.Ignored)) lMeanPoints[i].SetFlags(StatusMask.Invalid);
+                        if (lStateMask.TestOneFlag(NominalMask.Protuberance)) lMeanPoints[i].SetFlags(StatusMask.TempRoot);
 
                         // Filter
                         if (!lRadiusRange.IsNaN)
                         {
                             if (!lMeanPoints[i].NominalXYZ.Radius.IsInInterval(lRadiusRange))
                             {
-                                lMeanPoints[i].SetFlags(StatusMask.NOT_ON_SURFACE);
+                                lMeanPoints[i].SetFlags(StatusMask.Outside);
                             }
                         }
                         if (!lMainHeightRange.IsNaN)
                         {
                             if (!lMeanPoints[i].NominalXYZ[2].IsInInterval(lMainHeightRange))
                             {
-                                lMeanPoints[i].SetFlags(StatusMask.NOT_ON_SURFACE);
+                                lMeanPoints[i].SetFlags(StatusMask.Outside);
                             }
 
                         }
@@ -322,7 +322,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                         {
                             if (lMeanPoints[i].ToothIndex != SelectedCountingNumber)
                             {
-                                lMeanPoints[i].SetFlags(StatusMask.NOT_ON_SURFACE);
+                                lMeanPoints[i].SetFlags(StatusMask.Outside);
                             }
                         }
 
@@ -341,7 +341,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             if (lOffsetN == null) lOffsetN = ResultsNode.AddElement("offset");
             lOffsetN.SetValue(CommonMath.NormalizeAngle(Fit_params.Offset,true));
 
-            var lPtCount = _Points.Where(item => !item.Status.TestOneFlag(StatusMask.STATUS_MASK_MASK_FLAG | StatusMask.NOT_ON_SURFACE | StatusMask.NOT_DEFINED | StatusMask.NOT_SORTED)).Count();
+            var lPtCount = _Points.Where(item => !item.Status.TestOneFlag(StatusMask.Gap | StatusMask.Outside | StatusMask.Invalid | StatusMask.Skip)).Count();
             ValidPoints = lPtCount;
 
             if (Fit_params.FitCenter.Norm > 0)
@@ -352,7 +352,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
             PointResultExtension.Set_F_InDeviationDirection(_Points, DeviationDirection);
 
-            return VirtualM.E0_NO_ERROR;
+            return WorkpieceResult.NoError;
         }
 
         protected override WorkpieceResult DoAdditionalEvaluations()
@@ -381,7 +381,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 GalreriaRotorSection.DoCalculateRotorSegmentRadialOffsets(this, lDefNode);
             }
 
-            return VirtualM.E0_NO_ERROR;
+            return WorkpieceResult.NoError;
         }
 
         protected override void DoStorePoints(bool AStoreAllPoints)
@@ -390,12 +390,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
             var lMP = ResultsNode.AddElement("measuring_points").SetAttributeValue("pointscount", lAmountOfPoints);
 
-            if (((URotorEvaluationMask)Options & URotorEvaluationMask.NOMINAL_POINT_MASK_SYNTHETIC) > 0)
+            if ((Options & RotorEvaluationMask.NominalPointSynthetic) > 0)
             {
                 lMP.SetAttributeValue("mode", "synthetic");
             }
 
-            var lAmountOfPointsUsed = _Points.Where(pt => !pt.Status.TestOneFlag(StatusMask.STATUS_MASK_MASK_FLAG | StatusMask.NOT_ON_SURFACE | StatusMask.NOT_DEFINED | StatusMask.NOT_SORTED)).Count();
+            var lAmountOfPointsUsed = _Points.Where(pt => !pt.Status.TestOneFlag(StatusMask.Gap | StatusMask.Outside | StatusMask.Invalid | StatusMask.Skip)).Count();
             lMP.SetAttributeValue("pointscount_on_shape", lAmountOfPointsUsed);
 
             int lCutSplinesToothWise = CommonMath.RoundUp(Nominals.Zz);
@@ -454,7 +454,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
             AMainHeight = TInterval.NaN;
 
-            return VirtualM.E0_NO_ERROR;
+            return WorkpieceResult.NoError;
         }
 
         protected virtual void DoSetBogen()
@@ -473,7 +473,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
         protected WorkpieceResult DoSortPoints()
         {
             _Points.SortPoints(ElementMode.Spline, this.Charakteristic);
-            return VirtualM.E0_NO_ERROR;
+            return WorkpieceResult.NoError;
         }
 
         #region IGetFlankPoints Member
@@ -492,7 +492,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             var lPointSet = new TMeasuringPointSet();
             ACollectPointsNX = null;
 
-            if (_Points == null || _Points.Count() == 0) { return VirtualM.E13_POINTS_NOT_AVAILABLE_ERROR; }
+            if (_Points == null || _Points.Count() == 0) { return CommonResult.GeneralError; }
 
             double lTasterradiusThreshold = _Points.First().TasterRadius;
             if (lTasterradiusThreshold < 0.1)
@@ -510,7 +510,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 ACollectPointsNX = lPointResult.GetPoints(ADiameterRange, AHeightRange);
             }
 
-            return VirtualM.E0_NO_ERROR;
+            return CommonResult.NoError;
         }
 
         #endregion
@@ -528,15 +528,15 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             var lPointSet = new TMeasuringPointSet();
             double lAngularDirectionMidPitch = Nominals.AngularDirection * Nominals.Pitch * 0.5;
 
-            if (ACirclePosition == TCircleLocation.Disk ^ Nominals.TeethCountingGaps == TCountingType.Gaps) lAngularDirectionMidPitch = 0;
+            if (ACirclePosition == TCircleLocation.Tip ^ Nominals.TeethCountingGaps == TCountingType.Gaps) lAngularDirectionMidPitch = 0;
 
             // threshold distance between nomimal cylinder and z range of the section
             var lRadiusThreshold = new TInterval(Nominals.TipRadius, Nominals.RootRadius).Length / 2;
 
-            if (ACirclePosition == TCircleLocation.Other ^ (int)Nominals.InternalExternal == -1)
+            if (ACirclePosition == TCircleLocation.Tip ^ (int)Nominals.InternalExternal == -1)
             {
                 var lPointResult = from item in _Points
-                                   where !item.Status.TestOneFlag(StatusMask.STATUS_MASK_MASK_FLAG | StatusMask.NOT_ON_SURFACE) &&
+                                   where !item.Status.TestOneFlag(StatusMask.Gap | StatusMask.Outside) &&
                                          Nominals.CalculateCountingIndex(item.XYZ.PolarAngle - lAngularDirectionMidPitch, item.XYZ.Z) == ACounting
                                    select item;
 
@@ -559,16 +559,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                         }
                     }
 
-                    if (Math.Abs(lDistToFitSquared - ((ACirclePosition == TCircleLocation.Other) ? Nominals.TipRadius : Nominals.RootRadius) - Nominals.InternalExternal.AsDouble() * lFoundPoint.TasterRadius) < lRadiusThreshold)
+                    if (Math.Abs(lDistToFitSquared - ((ACirclePosition == TCircleLocation.Tip) ? Nominals.TipRadius : Nominals.RootRadius) - Nominals.InternalExternal.AsDouble() * lFoundPoint.TasterRadius) < lRadiusThreshold)
                     {
-                        lPointSet.AddPoint(new TMeasuringPoint(lFoundPoint.XYZ, lFoundPoint.TasterRadius));
+                        lPointSet.AddPoint(new TMeasuringPoint(lFoundPoint.XYZ, lFoundPoint.TasterRadius, StatusMask.None));
                     }
                 }
             }
             else
             {
                 var lPointResult = from item in _Points
-                                   where !item.Status.TestOneFlag(StatusMask.STATUS_MASK_MASK_FLAG | StatusMask.NOT_ON_SURFACE) &&
+                                   where !item.Status.TestOneFlag(StatusMask.Gap | StatusMask.Outside) &&
                                          Nominals.CalculateCountingIndex(item.XYZ.PolarAngle - lAngularDirectionMidPitch, item.XYZ.Z) == ACounting
                                    select item;
 
@@ -589,16 +589,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                         }
                     }
 
-                    if (Math.Abs(lDistToFitSquared - ((ACirclePosition == TCircleLocation.Other) ? Nominals.TipRadius : Nominals.RootRadius) - Nominals.InternalExternal.AsDouble() * lFoundPoint.TasterRadius) < lRadiusThreshold)
+                    if (Math.Abs(lDistToFitSquared - ((ACirclePosition == TCircleLocation.Tip) ? Nominals.TipRadius : Nominals.RootRadius) - Nominals.InternalExternal.AsDouble() * lFoundPoint.TasterRadius) < lRadiusThreshold)
                     {
-                        lPointSet.AddPoint(new TMeasuringPoint(lFoundPoint.XYZ, lFoundPoint.TasterRadius));
+                        lPointSet.AddPoint(new TMeasuringPoint(lFoundPoint.XYZ, lFoundPoint.TasterRadius, StatusMask.None));
                     }
                 }
             }
 
             AReadMeasuringPointsNX = lPointSet;
 
-            return VirtualM.E0_NO_ERROR;
+            return CommonResult.NoError;
         }
         #endregion
 
@@ -617,16 +617,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
             #region different offset and gap handling Rotor transverse
             double lAngularDirectionMidPitch = Nominals.AngularDirection * Nominals.Pitch * 0.5;
-            if (Nominals.TeethCountingIndexMode == TCountingIndexMode.EveryNToothIndex) lAngularDirectionMidPitch *= -1.0;
+            if (Nominals.TeethCountingIndexMode == TCountingIndexMode.VDI) lAngularDirectionMidPitch *= -1.0;
             // Ignore AngularDirection with gap
-            if (ACirclePosition == TCircleLocation.Disk ^ Nominals.TeethCountingGaps == TCountingType.Gaps) lAngularDirectionMidPitch = 0;
+            if (ACirclePosition == TCircleLocation.Tip ^ Nominals.TeethCountingGaps == TCountingType.Gaps) lAngularDirectionMidPitch = 0;
             #endregion
 
             if (AOutlinePointIndex < 0 || AOutlinePointIndex >= Nominals.Shape.Count)
             {
                 Workpiece.Logger?.Error($"Collect circle points - Cannot find outline point index: {AOutlinePointIndex} {{43053CF4-8E09-425F-B662-32C54BD7BFA0}}");
                 AReadMeasuringPointsNX = null;
-                return VirtualM.E3_CALC_ERROR;
+                return CommonResult.GeneralError;
             }
 
             // Get the point Parameter
@@ -654,7 +654,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 // Get the closest point respecting the spline parameter
 
                 var lPointResult = from item in _Points
-                                   where !item.Status.TestOneFlag(StatusMask.STATUS_MASK_MASK_FLAG | StatusMask.NOT_ON_SURFACE) &&
+                                   where !item.Status.TestOneFlag(StatusMask.Gap | StatusMask.Outside) &&
                                          Nominals.CalculateCountingIndex(item.XYZ.PolarAngle - lAngularDirectionMidPitch, item.XYZ.Z) == ACounting
                                    select item;
 
@@ -684,19 +684,19 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                     }
 
                     // create result point set
-                    lPointSet.AddPoint(new TMeasuringPoint(lFoundPoint.XYZ, lFoundPoint.TasterRadius));
+                    lPointSet.AddPoint(new TMeasuringPoint(lFoundPoint.XYZ, lFoundPoint.TasterRadius, StatusMask.None));
                 }
             }
             else
             {
                 Workpiece.Logger?.Error($"Collect circle points - Cannot find outline point index: {AOutlinePointIndex}  {{16B34EEC-77D0-4CA9-9DC0-9A35E4305B37}}");
                 AReadMeasuringPointsNX = null;
-                return VirtualM.E3_CALC_ERROR;
+                return CommonResult.GeneralError;
             }
 
             AReadMeasuringPointsNX = lPointSet;
 
-            return VirtualM.E0_NO_ERROR;
+            return CommonResult.NoError;
         }
         #endregion
 
