@@ -17,7 +17,8 @@ namespace InvoluteNX.Host
     /// </summary>
     public static class Program
     {
-        private const string Usage = "usage:\n  generate gear|worm <datastore.xml> <out.xml>\n  evaluate gear|worm|bevel <datastore.xml> <points.txt> <out.xml>";
+        private const string Usage = "usage:\n  generate gear|worm <datastore.xml> <out.xml>\n  evaluate gear|worm|bevel|rotor <datastore.xml> <points.txt> <out.xml>\n"
+            + "  outline rotor <datastore.xml> <out.txt>\n  pair rotor <main.xml> <main_points.txt> <second.xml> <second_points.txt> <pairing.xml> <out.xml>";
 
         // the modules and generators the host creates by name
         public static readonly Dictionary<string, Func<IWorkpieceNX>> Modules = new Dictionary<string, Func<IWorkpieceNX>>
@@ -25,6 +26,7 @@ namespace InvoluteNX.Host
             ["gear"] = () => new CoGearNX(),
             ["worm"] = () => new CoWormNX(),
             ["bevel"] = () => new CoBevelNX(),
+            ["rotor"] = () => new CoRotorNX(),
         };
 
         public static readonly Dictionary<string, Func<IGenerator>> Generators = new Dictionary<string, Func<IGenerator>>
@@ -39,6 +41,15 @@ namespace InvoluteNX.Host
                 return Report(Generate(AArgs[1], AArgs[2], AArgs[3]), AArgs[3]);
             if (AArgs.Length == 5 && AArgs[0] == "evaluate" && Modules.ContainsKey(AArgs[1]))
                 return Report(Evaluate(AArgs[1], AArgs[2], AArgs[3], AArgs[4]), AArgs[4]);
+            if (AArgs.Length == 4 && AArgs[0] == "outline" && AArgs[1] == "rotor")
+                return Report(Outline(AArgs[2], AArgs[3]), AArgs[3]);
+            if (AArgs.Length == 8 && AArgs[0] == "pair" && AArgs[1] == "rotor")
+            {
+                var result = PairRotors(AArgs[2], AArgs[3], AArgs[4], AArgs[5], AArgs[6], AArgs[7]);
+                FileLogger.Close();
+                Console.WriteLine($"operation: {result}, results written to {AArgs[7]}");
+                return result.IsOK() ? 0 : 1;
+            }
             Console.Error.WriteLine(Usage);
             return 2;
         }
@@ -77,6 +88,55 @@ namespace InvoluteNX.Host
             AddObjects(workpiece, File.ReadAllLines(APointsFile));
             var result = workpiece.Evaluate(null, null);
             File.WriteAllText(AOutFile, workpiece.DataStore.xml);
+            return result;
+        }
+
+        /// <summary>
+        /// The rotor evaluates (its nominals are read before its licence check), then hands out its nominal outline; one line a
+        /// point "x y z nx ny nz", the outline sampled at its nominal points' count along its parameter.
+        /// </summary>
+        public static WorkpieceResult Outline(string ADatastoreFile, string AOutFile)
+        {
+            IWorkpieceNX workpiece = new CoRotorNX();
+            workpiece.Logger = MakeLogger(AOutFile);
+            CopyDatastore(Load(ADatastoreFile), workpiece.DataStore);
+            var result = workpiece.Evaluate(null, null);
+            var outline = ((IOutlineWorkpieceNX)workpiece).GetShape();
+            var lines = new System.Text.StringBuilder($"# {outline.Type} outline, {outline.Teeth} teeth, {outline.Count} points\n");
+            for (int i = 0; i < outline.Count; i++)
+            {
+                double t = outline.Length * i / (outline.Count - 1);
+                outline.GetPoint(t, 0.0, 1, out double x, out double y, out double z);
+                outline.GetNormal(t, 0.0, 1, out double nx, out double ny, out double nz);
+                lines.AppendLine(string.Join(" ", new[] { x, y, z, nx, ny, nz }.Select(v => v.ToString("0.0000000", CultureInfo.InvariantCulture))));
+            }
+            File.WriteAllText(AOutFile, lines.ToString());
+            return result;
+        }
+
+        /// <summary>
+        /// Two rotors get their files and objects and are evaluated, the pairing operation gets its nominals and evaluation from
+        /// its file, the rotors as main and second, and is executed.
+        /// </summary>
+        public static OperationResult PairRotors(string AMainFile, string AMainPoints, string ASecondFile, string ASecondPoints, string APairingFile, string AOutFile)
+        {
+            var logger = MakeLogger(AOutFile);
+            var rotors = new[] { (AMainFile, AMainPoints), (ASecondFile, ASecondPoints) }.Select(files =>
+            {
+                IWorkpieceNX rotor = new CoRotorNX();
+                rotor.Logger = logger;
+                CopyDatastore(Load(files.Item1), rotor.DataStore);
+                AddObjects(rotor, File.ReadAllLines(files.Item2));
+                rotor.Evaluate(null, null);
+                return rotor;
+            }).ToArray();
+            var operation = new CoOperationRotorPairingNX { Logger = logger, MainRotor = rotors[0], SecondRotor = rotors[1] };
+            IXMLDOMNode source = Load(APairingFile).GetNode("operation_interface_format");
+            IXMLDOMNode root = operation.DataStore.GetNode("operation_interface_format");
+            foreach (var name in new[] { "nominals", "evaluation" })
+                root.replaceChild(operation.DataStore.importNode(source.GetNodeExt(name, true), true), root.GetNodeExt(name, true));
+            var result = operation.Execute(null);
+            File.WriteAllText(AOutFile, operation.DataStore.xml);
             return result;
         }
 

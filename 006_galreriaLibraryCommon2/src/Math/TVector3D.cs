@@ -24,7 +24,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         {
         }
 
-        public TVector3D(double AValue) : this(AValue, AValue, AValue)
+        public TVector3D(double AX) : this(AX, 0.0, 0.0)
         {
         }
 
@@ -32,9 +32,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         {
         }
 
-        public static TVector3D NaN => new TVector3D(double.NaN);
+        public static TVector3D NaN => new TVector3D(double.NaN, double.NaN, double.NaN);
 
-        public static TVector3D Zero => new TVector3D(0.0);
+        public static TVector3D Zero => new TVector3D(0.0, 0.0, 0.0);
 
         public double this[int AIndex]
         {

@@ -626,7 +626,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 				return WorkpieceResult.EvaluationError;
 			}
 
-			var resultNode = ResultsNode.GetNodeExt("additionals/measurement_parameter");
+			var resultNode = ResultsNode.GetNodeExt("additionals/measurement_parameter", true);
 			foreach (var featureNode in task_node.GetNodes("feature")) {
 				var measurementType = featureNode.GetAttributeValue("type", "");
 				switch (measurementType) {

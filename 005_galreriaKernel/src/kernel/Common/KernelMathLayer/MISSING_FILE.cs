@@ -72,11 +72,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 			}
 			if (!double.IsNaN(DOMDocumentExtension.GetAttributeValue(pointNodes[0], "r", double.NaN)))
 			{
-				this.DefinitionPlane = RotordefinitionPlane.Transverse;
+				this.DefinitionPlane = RotordefinitionPlane.Axial;
 			}
 			else if (!double.IsNaN(DOMDocumentExtension.GetAttributeValue(pointNodes[0], "x", double.NaN)))
 			{
-				this.DefinitionPlane = RotordefinitionPlane.Axial;
+				this.DefinitionPlane = RotordefinitionPlane.Transverse;
 			}
 			else
 			{

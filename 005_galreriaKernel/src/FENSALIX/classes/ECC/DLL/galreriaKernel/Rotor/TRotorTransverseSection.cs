@@ -198,7 +198,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             {
                 // Calculate fit in absolute mode to build partitially corrected heights.
                 var lEvalOptions = Options & (RotorEvaluationMask.Offset | RotorEvaluationMask.Rotation);
-                lError = RotorMath.Rotorflaeche2013(Nominals, Nominals, lEvalOptions, _Points, Fit_params, TRotorFlankDirection.Left, lRadiusRange, lMainHeightRange, -1);
+                lError = RotorMath.Rotorflaeche2013(Nominals, Nominals, lEvalOptions, _Points, Fit_params, TRotorFlankDirection.Default, lRadiusRange, lMainHeightRange, -1);
                 if (lError != null) return ResultsNode.SetErrorInfo(Workpiece?.Logger, lError.Message,lError.GUID, lError.WorkpieceResult);
 
                 // Set the ROTATE bit to calculate the fit with the previously
@@ -244,7 +244,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             }
 
             // delayed fit, after the has points beens sorted
-            lError = RotorMath.Rotorflaeche2013(Nominals, Nominals, Options, _Points, Fit_params, TRotorFlankDirection.Left, lRadiusRange, lMainHeightRange, SelectedCountingNumber);
+            lError = RotorMath.Rotorflaeche2013(Nominals, Nominals, Options, _Points, Fit_params, TRotorFlankDirection.Default, lRadiusRange, lMainHeightRange, SelectedCountingNumber);
             if (lError != null) return ResultsNode.SetErrorInfo(Workpiece?.Logger, lError.Message, lError.GUID, lError.WorkpieceResult);
 
             DoSetBogen();
