@@ -53,7 +53,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
         return result;
       if (result != WorkpieceResult.NoError)
         ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger,
-          EvaluationError.IsInvalidNominalData("axial_module"), "{1EED05CB-180E-4CC4-98D4-4552C39EA49E}", WorkpieceResult.ResultOKQualityNotOK);
+          EvaluationError.IsInvalidNominalData("axial_module"), "{1EED05CB-180E-4CC4-98D4-4552C39EA49E}", WorkpieceResult.InvalidNominalParameter);
 
       ReferenceRadius= .5 * ABasicdataNode.GetValue("reference_diameter", double.NaN);
 
@@ -67,7 +67,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
       {
         Beta = CommonMath.DegToRad(ABasicdataNode.GetValue("helix_angle", double.NaN)).AdjustBetaSign(HelixDirection);
         if (CommonMath.IsNaN(Beta) && CommonMath.IsNaN(ReferenceRadius))
-          return ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger, "invalid nominal_data(helix_angle)", "{D2189EDE-26FE-4C95-B08B-86ABFB8EE32A}", WorkpieceResult.ResultOKQualityNotOK);
+          return ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger, "invalid nominal_data(helix_angle)", "{D2189EDE-26FE-4C95-B08B-86ABFB8EE32A}", WorkpieceResult.InvalidNominalParameter);
 
         refmodule =2* ReferenceRadius / Zz * System.Math.Cos(Beta);
         Mx = refmodule / System.Math.Sin(System.Math.Abs(Beta));
@@ -78,36 +78,36 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
         ARootWorkpiece.Logger?.Error("normal_module != reference_diameter / Zz {411A85BF-4A36-4E82-B948-E8D155929621}");
       if (CommonMath.IsNaN(Mn) && !CommonMath.IsDoubleFinite(Mx))
         return ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger, 
-          "invalid nominal_data(normal_module)", "{FF4C63E5-70AA-4417-8B45-8E907AC8FB67}", WorkpieceResult.ResultOKQualityNotOK);
+          "invalid nominal_data(normal_module)", "{FF4C63E5-70AA-4417-8B45-8E907AC8FB67}", WorkpieceResult.InvalidNominalParameter);
 
 
       if (CommonMath.IsInfinityOrNaN(ReferenceRadius))
         ReferenceRadius = Zz * Mn / 2.0 / System.Math.Cos(Beta);
 
       string modelString = ABasicdataNode.GetValue("linear_model", "");
-      Model = modelString.TryConvertToSplineModel(TSplineModel.Serrated_spline, s => result = WorkpieceResult.ResultOKQualityNotOK);
+      Model = modelString.TryConvertToSplineModel(TSplineModel.Serrated_spline, s => result = WorkpieceResult.InvalidNominalParameter);
       if (result.IsNotOK())
         return ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger,
-          "Spline model not defined", "{38733A20-2B72-4EA7-8B40-EE9671EF205D}", WorkpieceResult.ResultOKQualityNotOK);
+          "Spline model not defined", "{38733A20-2B72-4EA7-8B40-EE9671EF205D}", WorkpieceResult.InvalidNominalParameter);
       if (Model == TSplineModel.Serrated_spline)
       {
         ToothAngle = CommonMath.DegToRad(ABasicdataNode.GetValue("tooth_angle", double.NaN));
         if (double.IsNaN(ToothAngle) || ToothAngle < 0)
           if (TeethCountingGaps == TCountingType.Gaps)
             return ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger,
-              "invalid nominal_data", "{6C4D9C87-F5D1-44E7-8A6D-26700E207E9C}", WorkpieceResult.ResultOKQualityNotOK);
+              "invalid nominal_data", "{6C4D9C87-F5D1-44E7-8A6D-26700E207E9C}", WorkpieceResult.InvalidNominalParameter);
         GapAngle = CommonMath.DegToRad(ABasicdataNode.GetValue("gap_angle", double.NaN));
         if (double.IsNaN(GapAngle) || GapAngle < 0)
           if (TeethCountingGaps == TCountingType.Teeth)
             return ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger,
-              "invalid nominal_data(pressure_angle)", "{F74CD7B9-24B3-4192-BF69-D01A4E8ECBCC}", WorkpieceResult.ResultOKQualityNotOK);
+              "invalid nominal_data(pressure_angle)", "{F74CD7B9-24B3-4192-BF69-D01A4E8ECBCC}", WorkpieceResult.InvalidNominalParameter);
 
         if (TeethCountingGaps == TCountingType.Gaps)
         {
           double gapAngleNew = ToothAngle + InternalExternal.AsDouble() * Pitch;
           if (!CommonMath.IsNaN(GapAngle) && !CommonMath.IsEqual(GapAngle, gapAngleNew))
             return ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger,
-              "Gap vs. Tooth angleinvalid nominal_data", "{4D80381D-4E56-49F2-AFAB-068301C007D1}", WorkpieceResult.ResultOKQualityNotOK);
+              "Gap vs. Tooth angleinvalid nominal_data", "{4D80381D-4E56-49F2-AFAB-068301C007D1}", WorkpieceResult.InvalidNominalParameter);
           if (CommonMath.IsNaN(GapAngle))
             GapAngle = gapAngleNew;
         } // Gap
@@ -116,7 +116,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
           double toothAngleNew = GapAngle - InternalExternal.AsDouble() * Pitch;
           if (!CommonMath.IsNaN(ToothAngle) && !CommonMath.IsEqual(ToothAngle, toothAngleNew))
             return ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger,
-              "Gap vs. Tooth angleinvalid nominal_data", "{B6F5C065-E286-4AC1-82F1-B13F1D65AEA8}", WorkpieceResult.ResultOKQualityNotOK);
+              "Gap vs. Tooth angleinvalid nominal_data", "{B6F5C065-E286-4AC1-82F1-B13F1D65AEA8}", WorkpieceResult.InvalidNominalParameter);
           if (CommonMath.IsNaN(ToothAngle))
             ToothAngle = toothAngleNew;
         } // Tooth
@@ -129,7 +129,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
           KeyWidth = gapWidth;
         if (CommonMath.IsNaN(KeyWidth) || KeyWidth >= 2 * ReferenceRadius || KeyWidth <= 0)
           return ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger,
-            "Key width errorinvalid nominal_data", "{0A4768AE-A7D7-4833-8105-2E27DB41CAC9}", WorkpieceResult.ResultOKQualityNotOK);
+            "Key width errorinvalid nominal_data", "{0A4768AE-A7D7-4833-8105-2E27DB41CAC9}", WorkpieceResult.InvalidNominalParameter);
       }
 
       if (Model == TSplineModel.Serrated_spline)
@@ -142,10 +142,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
           case TDeviationDirection.Transverse:
             if (HelixDirection == THelixDirection.Straight)
               return ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger,
-                "Tooththickness must be defined in transverse directioninvalid nominal_data", "{7D070BB4-1A98-42F2-B262-D5A1F2342C82}", WorkpieceResult.ResultOKQualityNotOK);
+                "Tooththickness must be defined in transverse directioninvalid nominal_data", "{7D070BB4-1A98-42F2-B262-D5A1F2342C82}", WorkpieceResult.InvalidNominalParameter);
             ToothThicknessR0 /= System.Math.Tan(Beta);
             break;
-          case TDeviationDirection.Radial:
+          case TDeviationDirection.Normal:
             ToothThicknessR0 *= System.Math.Cos(Beta);
             break;
           case TDeviationDirection.Axial:
@@ -155,7 +155,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
         }
         if (!CommonMath.IsEqual(ABasicdataNode.GetValue("tooththickness/@diameter", 2 * ReferenceRadius), 2 * ReferenceRadius))
           return ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger,
-            "Tooththickness must be defined on reference diameterinvalid nominal_data", "{758B3F4D-000D-46A5-8487-106B97D49BDC}", WorkpieceResult.ResultOKQualityNotOK);
+            "Tooththickness must be defined on reference diameterinvalid nominal_data", "{758B3F4D-000D-46A5-8487-106B97D49BDC}", WorkpieceResult.InvalidNominalParameter);
 
         double gapWidth = ABasicdataNode.GetValue("gap_width", double.NaN);
 
@@ -171,7 +171,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 
           if (ToothThicknessR0 >= Pitch * ReferenceRadius || ToothThicknessR0 < 0)
             return ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger,
-            "Nominal tooth thickness errorinvalid nominal_data", "{D5AFE9F3-92EE-4326-8960-65CFD81FF421}", WorkpieceResult.ResultOKQualityNotOK);
+            "Nominal tooth thickness errorinvalid nominal_data", "{D5AFE9F3-92EE-4326-8960-65CFD81FF421}", WorkpieceResult.InvalidNominalParameter);
         }
       }
       else
@@ -240,12 +240,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
       var points = APoints.Select(item => new TLinearSplinePointResult(item)).ToArray();
       foreach (var item in points)
         item.FlankDirection = AFlankDirection;
-      if (LinearSplineMath.LinearSplineflaeche2021(this, RotorEvaluationMask.Position, points, 
+      if (LinearSplineMath.LinearSplineflaeche2021(this, RotorEvaluationMask.Offset, points, 
           fitResult, TInterval.Infinity, TInterval.Infinity) != null)
         return double.NaN;
       else
       {
-        if (TeethCountingIndexMode == TCountingIndexMode.Gap && AFlankDirection == TFlankDirection.Right && TeethCountingGaps == TCountingType.Gaps)
+        if (TeethCountingIndexMode == TCountingIndexMode.VDI && AFlankDirection == TFlankDirection.Right && TeethCountingGaps == TCountingType.Gaps)
           fitResult.Offset += InternalExternal.AsDouble() * Pitch;
         return DoCalculateRelativeAngle(fitResult, APresetCountingNo);
       }
@@ -255,7 +255,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
     {
       TRotorFitResult fitResult = new TRotorFitResult(Offset, 0);
       var points = APoints.Select(item => new TLinearSplinePointResult(item)).ToArray();
-      if (LinearSplineMath.LinearSplineflaeche2021(this, RotorEvaluationMask.Position, points, fitResult, 
+      if (LinearSplineMath.LinearSplineflaeche2021(this, RotorEvaluationMask.Offset, points, fitResult, 
         TInterval.Infinity, TInterval.Infinity) != null)
         fitResult.Offset = double.NaN; // bei der Kalibrierung interessieren allenfalls Kugelwerte
       return fitResult.Offset;
@@ -268,6 +268,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
       TVector3D pos;
 
       return LinearSplineMath.SphereDistance(this, ASphereDiameter, 0, 0, 0, AZ00, out pressureAngle, out statusMask, out pos);
+    }
+
+    /// <summary>
+    /// ball distance and the axial steps of the ball centre when it touches only the left or only the right flank of a helical spline
+    /// </summary>
+    public override double DoCalculateNominalSphereSteps(double AZ00, double ASphereDiameter, out double ALeftStep, out double ARightStep)
+    {
+      ARightStep = -(InternalExternal.AsDouble() * TFlankDirection.Left.AsDouble() * Math.Sin(HelixAngle) * 0.5 * ASphereDiameter);
+      ALeftStep = -(InternalExternal.AsDouble() * TFlankDirection.Right.AsDouble() * Math.Sin(HelixAngle) * 0.5 * ASphereDiameter);
+      return DoCalculateNominalSphereDistance(AZ00, ASphereDiameter);
     }
 
     public override TVector3D DoCalculateNominalSpherePosition(double AOffsetRight, double AOffsetLeft, double AZ00, double ASphereDiameter)

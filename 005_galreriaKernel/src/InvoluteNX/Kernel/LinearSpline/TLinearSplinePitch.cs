@@ -173,7 +173,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
         {
             foreach (IXMLDOMNode taskNode in this.EvaluationNode.GetNodes("tasks/task[@type='calculate pitch']").WhereIsEnabled())
             {
-                KernelMathLayer.GalreriaPitch.DoCalculate_Pitch(this.Workpiece, this, this.Nominals, this.PitchFitResults, this.Nominals.ReferenceRadius, this.Nominals.HelixAngle, taskNode, TDeviationDirection.TotalZ);
+                KernelMathLayer.GalreriaPitch.DoCalculate_Pitch(this.Workpiece, this, this.Nominals, this.PitchFitResults, this.Nominals.ReferenceRadius, this.Nominals.HelixAngle, taskNode, TDeviationDirection.Transverse);
             }
 
             return WorkpieceResult.NoError;
@@ -200,6 +200,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
             }
 
             return PitchFitResults[AToothIndex].PhiBase - this.FlankDirection.AsDouble() * this.Nominals.NominalOrientation.AsDouble() * this.ToothThicknessDeviation / this.Nominals.ReferenceRadius / 2.0;
+        }
+
+        public double GetPitchHeight(int AToothIndex)
+        {
+            if (PitchFitResults == null || AToothIndex < 0 || AToothIndex >= PitchFitResults.Length || PitchFitResults[AToothIndex] == null)
+                return double.NaN;
+            return PitchFitResults[AToothIndex].Height;
         }
 
         public double GetPitchPlaneParameter()

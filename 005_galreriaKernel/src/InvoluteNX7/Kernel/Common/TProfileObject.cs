@@ -81,7 +81,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 			actboundsZ.Normalize();
 
 			TRotorFitResult  rotation  =new TRotorFitResult();
-			RotorEvaluationMask rotorFlags =RotorEvaluationMask.rfmUseNominalTooth; //  assert all nominal coordinates are correct, no calculations necessary
+			RotorEvaluationMask rotorFlags =RotorEvaluationMask.Offset; //  assert all nominal coordinates are correct, no calculations necessary
 
 			if (_Points !=null){
 				foreach (TLinearSplinePointResult pt in _Points){
@@ -94,7 +94,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 
 			if (CommonMath.IsNaN(rotation.Offset)){
 				rotation.Offset =Nominals.Offset;
-				rotation.Status =RotorEvaluationMask.rfmUseNominalTooth;
+				rotation.Status =RotorEvaluationMask.Offset;
 			}
 			if (_ToothPairOption.Length > 0){
 				TLinearSplinePointObject pObj=null;
@@ -113,7 +113,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 					objOthers =Workpiece.SelectObjects(ResultsNode.nodeName + "[@counting_no='" +
 						   (Nominals.DoShiftIndex(ToothIndex
 									, Nominals.TeethCountingGaps == TCountingType.Gaps
-									, directionForward:false) +1) + "']")
+									, AShiftBackwards:false) +1) + "']")
 						   .Select(obj => obj as TLinearSplinePointObject)
 						   .ToList();
 
@@ -131,7 +131,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 					foreach (TLinearSplinePointResult pt in pList)
 						pt.FlankDirection=pObj.FlankDirection;
 
-					rotorFlags|=RotorEvaluationMask.rfmGetToothDiff|RotorEvaluationMask.rfmSetPointGroupOffsets;
+					rotorFlags|=RotorEvaluationMask.Tooththickness|RotorEvaluationMask.Offset;
 					errorInfo
 						=LinearSplineMath.LinearSplineflaeche2021(Nominals,
 										   rotorFlags,
@@ -143,7 +143,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 					if (Math.Abs(rotation.DTooth) >0.1*Nominals.ToothThicknessR0)
 						Workpiece?.Logger.Warn("ID: " + ID
 												+ " - Deviation of actual tooththickness or gapwidth to nominal model {3C37DBDD-D3A4-43F8-B9CB-C98759610A58}");
-					rotorFlags&=~(RotorEvaluationMask.rfmGetToothDiff|RotorEvaluationMask.rfmSetPointGroupOffsets);
+					rotorFlags&=~(RotorEvaluationMask.Tooththickness|RotorEvaluationMask.Offset);
 				}
 				else{
 					errorInfo
@@ -188,9 +188,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 						if (errorInfo.WorkpieceResult !=WorkpieceResult.NotEnoughPoints)
 							return errorInfo.WorkpieceResult;
 					}
-					if (_Points.Where(item => !item.Status.TestOneFlag(StatusMask.k_ToothColission
-																		| StatusMask.k_FilteredOutlier
-																		| StatusMask.k_Filtered_US))
+					if (_Points.Where(item => !item.Status.TestOneFlag(StatusMask.Inaccessible
+																		| StatusMask.Outlier
+																		| StatusMask.Gap))
 							   .Count() < 1)
 						// at least one not automatically filtered point is necessary
 						return WorkpieceResult.NotEnoughPoints;
@@ -229,7 +229,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 			if (counting !=-1){
 				counting=Nominals.DoShiftIndex(counting - 1
 									  , Nominals.TeethCountingGaps == TCountingType.Gaps
-									  , directionForward:true) +1;
+									  , AShiftBackwards:true) +1;
 			}
 
 			Nominals.DoCalculateRelativeAngle(rotation, counting);
@@ -239,7 +239,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 			ResultsNode.SetValue("counting_no"
 							   , Nominals.DoShiftIndex(this.ToothIndex
 									 , Nominals.TeethCountingGaps == TCountingType.Gaps
-									 , directionForward:false) +1);
+									 , AShiftBackwards:false) +1);
 			ResultsNode.SetValue("offset", rotation.Offset);
 			Nominals.Offset=rotation.Offset;
 			if (rotation.DTooth!=0)
@@ -267,7 +267,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 			new TMeasuringPointSet();
 			ACollectPointsNX=null;
 			if (_Points==null || (_Points.Count()==0))
-				return CommonResult.ctErrorMagicNumber;
+				return CommonResult.GeneralError;
 			double dist=_Points.First()
 							   .TasterRadius;
 			if (dist<0.1)
@@ -277,7 +277,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 											&& Math.Abs(item.FN)<dist);
 			if (due.Count()>0)
 				ACollectPointsNX =due.GetPoints(ADiameterRange, AHeightRange);
-			return CommonResult.ctOk;
+			return CommonResult.NoError;
 		}
 	}
 }

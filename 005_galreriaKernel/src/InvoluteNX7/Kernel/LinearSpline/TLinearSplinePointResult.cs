@@ -49,7 +49,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 			F = Double.NaN;
 			CurveLengthPos = Double.NaN;
 			ToothIndex = -1;
-			Status     = StatusMask.k_UserSet;
+			Status     = StatusMask.None;
 		}
 
 		public TLinearSplinePointResult()
@@ -59,7 +59,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 			F = Double.NaN;
 			CurveLengthPos=Double.NaN;
 			ToothIndex = -1;
-			Status     = StatusMask.k_UserSet;
+			Status     = StatusMask.None;
 		}
 
 		public
@@ -118,8 +118,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 
 				case FilterMode.fmFilterProjectedLead:
 
-					TLinearSplinePointResult[] newarray=AResults.Where(item => !(item.Status.TestOneFlag(StatusMask.k_ToothColission
-																		| StatusMask.k_FilteredOutlier)))
+					TLinearSplinePointResult[] newarray=AResults.Where(item => !(item.Status.TestOneFlag(StatusMask.Inaccessible
+																		| StatusMask.Outlier)))
 															.ToArray();
 				double d=0;
 

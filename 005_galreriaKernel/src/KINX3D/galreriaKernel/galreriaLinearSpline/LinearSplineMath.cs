@@ -1,9 +1,7 @@
 using Zenlelio.DortaRa.InvoluteNX.Common;
 using Zenlelio.DortaRa.InvoluteNX.Common.Kernel;
 using Zenlelio.DortaRa.InvoluteNX.Common.Numerics;
-using Zenlelio.DortaRa.InvoluteNX.Common.Numerics.Minimize;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor;
-using Zenlelio.DortaRa.InvoluteNX.Common.LSLP;
 
 using System;
 using System.Collections.Generic;
@@ -27,7 +25,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 		{
 
 			TLinearSplinePointResult result;
-			if ((AFitParams.Status & RotorEvaluationMask.Evaluate3D) > 0)
+			if ((AFitParams.Status & RotorEvaluationMask.VariationXRotation) > 0)
 				result = Surfacepoint(ANominals, APoint.T, APoint.Z, APoint.FlankDirection, APoint.ToothIndex, AFitParams.Offset, AFitParams.DTooth, AFitParams.FitCenter, AFitParams.FitRotation);
 			else
 				result = Surfacepoint(ANominals, APoint.T, APoint.Z, APoint.FlankDirection, APoint.ToothIndex, AFitParams.Offset, AFitParams.DTooth, AFitParams.FitCenter);
@@ -146,7 +144,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 			TLinearSplinePointResult AFootpoint, TRotorFitResult AFitParams)
 		{
 			StatusMask OldStatus = AFootpoint.Status;
-			OldStatus &= ~(StatusMask.DidNotConverge | StatusMask.UndercutOrOutOfBounds);    //delete corresponding status bits
+			OldStatus &= ~(StatusMask.CalculationProblems | StatusMask.Outside);    //delete corresponding status bits
 
 			if (CommonMath.IsNaN(AFootpoint.T))
 				AFootpoint.T = AFootpoint.XYZ.Radius - ANominals.ReferenceRadius;
@@ -208,7 +206,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 
 			if (numIter > MaxIteration)
 			{
-				AFootpoint.SetFlags(StatusMask.DidNotConverge);
+				AFootpoint.SetFlags(StatusMask.CalculationProblems);
 				AFootpoint.F = double.NaN;
 				AFootpoint.FN = double.NaN;
 				AFootpoint.T = double.NaN;
@@ -248,14 +246,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 		{
 			ACenter = TVector3D.NaN;
 			AMin_contact_radius = double.NaN;
-			ASphereStatus = StatusMask.DidNotConverge | StatusMask.NoSolution; // initialize with errors
+			ASphereStatus = StatusMask.CalculationProblems | StatusMask.VectorIsNaN; // initialize with errors
 
 			//calculation seems to be not working for external gear
 			double my = ANominals.InternalExternal.AsDouble();
-			if (ANominals.Model == TProfileModelType.TrueInvolute && my < 0)
+			if (ANominals.Model == TSplineModel.TrueInvolute && my < 0)
 				return double.NaN;
 
-			ASphereStatus = StatusMask.DidNotConverge;
+			ASphereStatus = StatusMask.CalculationProblems;
 
 			double Ball_radius = ASphereDiameter / 2.0;
 			if (ASphereDiameter <= 0)
@@ -288,10 +286,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 			ACenter.Z = AZ00;
 
 			//3. edit new footpoints
-			TLinearSplinePointResult F_foot_r = new TLinearSplinePointResult(new TMeasuringPoint(ACenter, Ball_radius)) { FlankDirection = TFlankDirection.Right };
+			TLinearSplinePointResult F_foot_r = new TLinearSplinePointResult(new TMeasuringPoint(ACenter, Ball_radius, StatusMask.None)) { FlankDirection = TFlankDirection.Right };
 			F_foot_r = Footpoint(ANominals, F_foot_r, fitparams_r);
 
-			TLinearSplinePointResult F_foot_l = new TLinearSplinePointResult(new TMeasuringPoint(ACenter, Ball_radius)) { FlankDirection = TFlankDirection.Left };
+			TLinearSplinePointResult F_foot_l = new TLinearSplinePointResult(new TMeasuringPoint(ACenter, Ball_radius, StatusMask.None)) { FlankDirection = TFlankDirection.Left };
 			F_foot_l = Footpoint(ANominals, F_foot_l, fitparams_l);
 
 			TVector3D XYZ_2 = new TVector3D(ACenter);
@@ -348,7 +346,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 			AMin_contact_radius = my * Math.Min(my * F_foot_l.NominalXYZ.Radius, my * F_foot_r.NominalXYZ.Radius);
 
 			if (my * AMin_contact_radius < my * ANominals.RootRadius)
-				ASphereStatus |= StatusMask.UndercutOrOutOfBounds;
+				ASphereStatus |= StatusMask.Outside;
 
 			return ACenter.Radius;
 		}
@@ -364,7 +362,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 			TInterval ARadiusInterval, TInterval AHeightInterval)
 		{
 			if (AResults.Count() == 0)
-				return new TErrorInfo("No measurement points", "{09023447-DAFC-4593-B0C6-0878D48A5EB4}", WorkpieceResult.MeasuredPointsCouldNotProcessed);
+				return new TErrorInfo("No measurement points", "{09023447-DAFC-4593-B0C6-0878D48A5EB4}", WorkpieceResult.EvaluationError);
 
 			int countflank_plus = 0, countflank_minus = 0;
 			foreach (var item in AResults)
@@ -373,13 +371,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 				{
 					case TFlankDirection.Left: countflank_minus++; break;
 					case TFlankDirection.Right: countflank_plus++; break;
-					default: return new TErrorInfo("Einpassung ohne Flankenrichtungsinformation nicht möglich", "{64208837-5E66-457B-B585-5CB76D5FAF41}", WorkpieceResult.MeasuredPointsCouldNotProcessed); //should never happen
+					default: return new TErrorInfo("Einpassung ohne Flankenrichtungsinformation nicht möglich", "{64208837-5E66-457B-B585-5CB76D5FAF41}", WorkpieceResult.EvaluationError); //should never happen
 				}
 			}
 
 			{
 				double refangle = Math.Atan2(AResults[0].XYZ[1], AResults[0].XYZ[0]); ;
-				var AngularInterval = AResults.Select(item => item.XYZ.PolarAngle.NormalizeAngle(refangle)).GetMinMaxInterval();
+				var AngularInterval = AResults.Select(item => CommonMath.NormalizeAngle(item.XYZ.PolarAngle, refangle)).GetMinMaxInterval();
 
 				if ((AFitparams.Status == RotorEvaluationMask.False) || double.IsNaN(AFitparams.Offset))
 					AFitparams.Offset = AngularInterval.Mean;
@@ -387,28 +385,28 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 			AFitparams.Status = RotorEvaluationMask.False;
 			long VariableCount = 0;
 			{
-				if ((EvaluationMode & RotorEvaluationMask.EvaluateHelixAngle) > 0) VariableCount++; //Argument argument LinearSpline-position
-				EvaluationMode = EvaluationMode & ~RotorEvaluationMask.Evaluate2D; //do not use 2D evaluation in this function
-				EvaluationMode = EvaluationMode & ~RotorEvaluationMask.EvaluateAlignmentErrorZ; //do not use 2D evaluation in this function
-				if ((EvaluationMode & RotorEvaluationMask.EvaluateThicknessDeviation) > 0)  //Thickness deviation
+				if ((EvaluationMode & RotorEvaluationMask.FitLead) > 0) VariableCount++; //Argument argument LinearSpline-position
+				EvaluationMode = EvaluationMode & ~RotorEvaluationMask.False; //do not use 2D evaluation in this function
+				EvaluationMode = EvaluationMode & ~RotorEvaluationMask.VariationYRotation; //do not use 2D evaluation in this function
+				if ((EvaluationMode & RotorEvaluationMask.Tooththickness) > 0)  //Thickness deviation
 				{
 					if (countflank_plus <= 0 || countflank_minus <= 0)
-						return new TErrorInfo("Optimierung Zahndicke/Keywidth ohne Daten auf Rechts- und Linksflanken nicht möglich", "{07993BAF-F040-40DE-ADD3-23D16BE70EBC}", WorkpieceResult.MeasuredPointsCouldNotProcessed);
+						return new TErrorInfo("Optimierung Zahndicke/Keywidth ohne Daten auf Rechts- und Linksflanken nicht möglich", "{07993BAF-F040-40DE-ADD3-23D16BE70EBC}", WorkpieceResult.EvaluationError);
 					else
 						VariableCount++;
 				}
-				if ((EvaluationMode & RotorEvaluationMask.EvaluateEccentricity) > 0) //Eccentricity
+				if ((EvaluationMode & RotorEvaluationMask.Center) > 0) //Eccentricity
 				{
-					var PolarInterval = AResults.Select(item => item.XYZ.PolarAngle.NormalizeAngle(AResults[0].XYZ.PolarAngle)).GetMinMaxInterval();
+					var PolarInterval = AResults.Select(item => CommonMath.NormalizeAngle(item.XYZ.PolarAngle, AResults[0].XYZ.PolarAngle)).GetMinMaxInterval();
 					if (PolarInterval.Length <= 20.0 * Math.PI / 180.0)
-						return new TErrorInfo("Optimierung Exzenter ohne polar verteilte Daten nicht möglich", "{94FFE05F-7C93-4F10-A8D5-D3EE16DDA778}", WorkpieceResult.MeasuredPointsCouldNotProcessed);
+						return new TErrorInfo("Optimierung Exzenter ohne polar verteilte Daten nicht möglich", "{94FFE05F-7C93-4F10-A8D5-D3EE16DDA778}", WorkpieceResult.EvaluationError);
 					VariableCount += 2;
 				}
-				if ((EvaluationMode & RotorEvaluationMask.EvaluateAlignmentErrorZ) > 0) //Gearing tilting
+				if ((EvaluationMode & RotorEvaluationMask.VariationYRotation) > 0) //Gearing tilting
 				{
 					var HeightInterval = AResults.Select(item => item.XYZ.Z).GetMinMaxInterval();
 					if (HeightInterval.Length <= 0.5 * ANominals.FaceWidth)
-						return new TErrorInfo("Optimierung Achsverkippung ohne höhenverteilte Daten nicht möglich", "{E868A404-2DA7-4E04-96C7-51486A8E0535}", WorkpieceResult.MeasuredPointsCouldNotProcessed);
+						return new TErrorInfo("Optimierung Achsverkippung ohne höhenverteilte Daten nicht möglich", "{E868A404-2DA7-4E04-96C7-51486A8E0535}", WorkpieceResult.EvaluationError);
 					VariableCount += 2;
 				}
 			}
@@ -431,8 +429,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 				for (int i = 0; i < numPoints; i++)
 				{
 					StatusMask stat = AResults[i].Status;
-					AResults[i].ClearFlags(StatusMask.DirectionMismatch | StatusMask.UndercutOrOutOfBounds |
-						StatusMask.DivisionByZero | StatusMask.DidNotConverge | StatusMask.BothFlanksMismatch);
+					AResults[i].ClearFlags(StatusMask.VectorIsNaN | StatusMask.Outside |
+						StatusMask.CalculationProblems | StatusMask.CalculationProblems | StatusMask.Manipulated);
 					AResults[i] = Footpoint(ANominals, AResults[i], AFitparams);
 					AResults[i].F = AResults[i].FN;
 
@@ -440,25 +438,25 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 					if (ARadiusInterval.IsNaN == false)
 					{
 						if (!AResults[i].NominalXYZ.Radius.IsInInterval(ARadiusInterval))
-							AResults[i].SetFlags(StatusMask.UndercutOrOutOfBounds);
+							AResults[i].SetFlags(StatusMask.Outside);
 					}
 					if (AHeightInterval.IsNaN == false)
 					{
 						if (!AResults[i].NominalXYZ[2].IsInInterval(AHeightInterval))
-							AResults[i].SetFlags(StatusMask.UndercutOrOutOfBounds);
+							AResults[i].SetFlags(StatusMask.Outside);
 					}
 
-					if ((stat & StatusMask.UndercutOrOutOfBounds) != (AResults[i].Status & StatusMask.UndercutOrOutOfBounds))
+					if ((stat & StatusMask.Outside) != (AResults[i].Status & StatusMask.Outside))
 						status_alt[i]++;
-					if ((stat & StatusMask.DirectionMismatch) != (AResults[i].Status & StatusMask.DirectionMismatch))
+					if ((stat & StatusMask.VectorIsNaN) != (AResults[i].Status & StatusMask.VectorIsNaN))
 						status_alt[i]++;
 					if (status_alt[i] > 10)
-						AResults[i].SetFlags(StatusMask.BothFlanksMismatch);
+						AResults[i].SetFlags(StatusMask.Manipulated);
 				}
 				for (int i = 0; i < numPoints; i++)
 				{
 
-					if (!AResults[i].Status.TestOneFlag(StatusMask.UndercutOrOutOfBounds | StatusMask.DirectionMismatch | StatusMask.DivisionByZero | StatusMask.DidNotConverge | StatusMask.BothFlanksMismatch))
+					if (!AResults[i].Status.TestOneFlag(StatusMask.Outside | StatusMask.VectorIsNaN | StatusMask.CalculationProblems | StatusMask.CalculationProblems | StatusMask.Manipulated))
 					{
 						sigma += CommonMath.Sqr(AResults[i].FN);
 						numValidPoints++;
@@ -469,23 +467,23 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 
 							TVector3D TXYZ_lead = new TVector3D(-AResults[i].NominalXYZ[1], AResults[i].NominalXYZ[0], 0);
 
-							if ((EvaluationMode & RotorEvaluationMask.EvaluateHelixAngle) > 0)  //Lead direction error: first derivative of profil in lead direction	
+							if ((EvaluationMode & RotorEvaluationMask.FitLead) > 0)  //Lead direction error: first derivative of profil in lead direction	
 								bdiff[index++] = CommonMath.Dot(AResults[i].NominalUVW, TXYZ_lead);
-							if ((EvaluationMode & RotorEvaluationMask.EvaluateThicknessDeviation) > 0)  //Thickness deviation
+							if ((EvaluationMode & RotorEvaluationMask.Tooththickness) > 0)  //Thickness deviation
 								bdiff[index++] = -0.5 * ANominals.InternalExternal.AsDouble() * Math.Abs(CommonMath.Dot(AResults[i].NominalUVW, TXYZ_lead) / AResults[i].NominalXYZ.Radius);
-							if ((EvaluationMode & RotorEvaluationMask.EvaluateEccentricity) > 0)  //Eccentricity of about 2d-plane
+							if ((EvaluationMode & RotorEvaluationMask.Center) > 0)  //Eccentricity of about 2d-plane
 							{
 								bdiff[index++] = -ANominals.InternalExternal.AsDouble() * AResults[i].FlankDirection.AsDouble() * AResults[i].LinearSplineDirection[1];
 								bdiff[index++] = +ANominals.InternalExternal.AsDouble() * AResults[i].FlankDirection.AsDouble() * AResults[i].LinearSplineDirection[0];
 							}
-							if ((EvaluationMode & RotorEvaluationMask.EvaluateAlignmentErrorZ) > 0)  //Gearing tilting
+							if ((EvaluationMode & RotorEvaluationMask.VariationYRotation) > 0)  //Gearing tilting
 							{
 								//using the cross product of nominal normal vector with torsional error vector
 								bdiff[index++] = -AResults[i].NominalUVW[2] * (AResults[i].XYZ[1] - AFitparams.FitCenter[1]) + AResults[i].NominalUVW[1] * (AResults[i].XYZ[2] - AFitparams.FitCenter[2]);
 								bdiff[index++] = +AResults[i].NominalUVW[2] * (AResults[i].XYZ[0] - AFitparams.FitCenter[0]) - AResults[i].NominalUVW[0] * (AResults[i].XYZ[2] - AFitparams.FitCenter[2]);
 							}
 							double CorrectionMultiplyer = 1;
-							if ((EvaluationMode & RotorEvaluationMask.EvaluateDistribution) > 0)
+							if ((EvaluationMode & RotorEvaluationMask.Pitch) > 0)
 							{
 								switch (AResults[i].FlankDirection) //Wichtung der Flanken gleich groß
 								{
@@ -506,7 +504,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 
 				AFitparams.ValidPoints = numValidPoints;
 				if (numValidPoints < VariableCount)
-					return new TErrorInfo("Number of valid measuring points not sufficient", "{8AA3E1FF-204E-4101-ACE8-80BE9858DBCD}", WorkpieceResult.MeasuredPointsCouldNotProcessed);
+					return new TErrorInfo("Number of valid measuring points not sufficient", "{8AA3E1FF-204E-4101-ACE8-80BE9858DBCD}", WorkpieceResult.EvaluationError);
 				sigma = Math.Sqrt(sigma / ((numValidPoints > VariableCount) ? numValidPoints - VariableCount : numValidPoints));
 
 				if (VariableCount == 0)
@@ -518,43 +516,43 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 				{
 					if (LUSolver.Solve(alpha, adiff, out double[] esvar) > 0) //Linear equation system has no solution
 						return new TErrorInfo("No solution of optimisation", "{8AA3E1FF-204E-4101-ACE8-80BE9858DBCD}", WorkpieceResult.EvaluationError);
-					if ((EvaluationMode & RotorEvaluationMask.EvaluateHelixAngle) > 0)
+					if ((EvaluationMode & RotorEvaluationMask.FitLead) > 0)
 					{
-						if (Math.Abs(esvar[0]) > CommonMath.m2PI / ANominals.Zz) return new TErrorInfo("lead direction mismatch", "{72C8D9F9-658C-40F6-88BD-D465A35F3BDD}", WorkpieceResult.EvaluationError);
+						if (Math.Abs(esvar[0]) > CommonMath.TWO_PI / ANominals.Zz) return new TErrorInfo("lead direction mismatch", "{72C8D9F9-658C-40F6-88BD-D465A35F3BDD}", WorkpieceResult.EvaluationError);
 					}
 
 					DeltaPhi = kq * Math.Abs(esvar[0]) * 0.5 * ANominals.ReferenceRadius;
 					for (int i = 1; i < VariableCount; i++)
 					{
-						if ((EvaluationMode & RotorEvaluationMask.EvaluateAlignmentErrorZ) > 0 && i > VariableCount - 3)
+						if ((EvaluationMode & RotorEvaluationMask.VariationYRotation) > 0 && i > VariableCount - 3)
 							DeltaPhi += kq * Math.Abs(esvar[i]) * ANominals.FaceWidth;
 						else
 							DeltaPhi += kq * Math.Abs(esvar[i]);
 					}
 					index = 0;
-					if ((EvaluationMode & RotorEvaluationMask.EvaluateHelixAngle) > 0)
+					if ((EvaluationMode & RotorEvaluationMask.FitLead) > 0)
 						AFitparams.Offset += kq * esvar[index++];  //1. Helix angle !!!LinearParam = AngularParam
 					if (OuterIteration > 0)
 					{
-						if ((EvaluationMode & RotorEvaluationMask.EvaluateThicknessDeviation) > 0)
+						if ((EvaluationMode & RotorEvaluationMask.Tooththickness) > 0)
 							AFitparams.DTooth += kq * esvar[index++];  //2. Thickness difference
-						if ((EvaluationMode & RotorEvaluationMask.EvaluateEccentricity) > 0)
+						if ((EvaluationMode & RotorEvaluationMask.Center) > 0)
 						{
 							AFitparams.FitCenter[0] += esvar[index++];  //3. Excentricity absolut
 							AFitparams.FitCenter[1] += esvar[index++];  //4. Excentricity absolut
 						}
-						if ((EvaluationMode & RotorEvaluationMask.EvaluateAlignmentErrorZ) > 0)
+						if ((EvaluationMode & RotorEvaluationMask.VariationYRotation) > 0)
 						{
 							double x = esvar[index++];  //6. Gearing Tilting: Direction X
 							double y = esvar[index++];  //7. Gearing Tilting: Direction Y
-							AFitparams.FitRotation = TMatrix3x3.movR(TMatrix3x3.RotationMatrix(x, y)) * AFitparams.FitRotation; //2.Torsion-axis Direction: global Koordinaten
+							AFitparams.FitRotation = TMatrix3x3.Transpose(TMatrix3x3.RotationMatrix(x, y)) * AFitparams.FitRotation; //2.Torsion-axis Direction: global Koordinaten
 						}
 					}
 					if (OuterIteration++ > 150)
 						return new TErrorInfo("solution does not converge", "{A8FBAAE9-19ED-4790-9AD0-6EC2C3974C08}", WorkpieceResult.EvaluationError);
 				}
 			} while (DeltaPhi > 1.0E-07);
-			if (AFitparams.Status == RotorEvaluationMask.False) AFitparams.Status = EvaluationMode & ~RotorEvaluationMask.Evaluate3D; //if no status has been calculated -> set Absolute
+			if (AFitparams.Status == RotorEvaluationMask.False) AFitparams.Status = EvaluationMode & ~RotorEvaluationMask.VariationXRotation; //if no status has been calculated -> set Absolute
 			AFitparams.Sigma = sigma;
 			return null;
 		}
@@ -570,14 +568,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 			TRotorPitchResult[] fTeilung = Array.Empty<TRotorPitchResult>();
 			if (AResults.Count(item => item.FlankDirection == ANominalDirection) == 0)
 				return fTeilung;
-			TRotorFitResult fitparams = new TRotorFitResult(ABaseFit.Offset, 0.0) { Status = RotorEvaluationMask.EvaluateHelixAngle };
+			TRotorFitResult fitparams = new TRotorFitResult(ABaseFit.Offset, 0.0) { Status = RotorEvaluationMask.FitLead };
 
 			//for evaluation of profile, half lead and lead, it is assumed, that
 			//  the flanks in the measurement plane are the used flanks
 			// For all other pitch measures it should not matter, which flank is used.
-			RotorEvaluationMask EvaluationMode = RotorEvaluationMask.EvaluateHelixAngle;
+			RotorEvaluationMask EvaluationMode = RotorEvaluationMask.FitLead;
 			if (AOppositeResults.Count(item => item.FlankDirection.AsInteger() == -ANominalDirection.AsInteger()) > 0)
-				EvaluationMode |= RotorEvaluationMask.EvaluateThicknessDeviation;
+				EvaluationMode |= RotorEvaluationMask.Tooththickness;
 
 			//2.In originaler Drehlage
 			//2.1. Abrollung
@@ -586,7 +584,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 			if (err != null)   //should work!
 			{
 				fitparams.Offset = double.NaN;		//restart with inital estimation of angle
-				err = LinearSplineflaeche2021(ANominals, RotorEvaluationMask.EvaluateHelixAngle, AResults, fitparams, ARadiusInterval, TInterval.NaN);
+				err = LinearSplineflaeche2021(ANominals, RotorEvaluationMask.FitLead, AResults, fitparams, ARadiusInterval, TInterval.NaN);
 				if (err != null)
 					return fTeilung;
 				//Correct to global shift
@@ -607,7 +605,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 
 			//Use inner/outer gearing counting mode
 			int countingoffset = 0;
-			if (ANominals.TeethCountingGaps == TCountingType.One ^ ANominals.InternalExternal == TInternalExternal.External)
+			if (ANominals.TeethCountingGaps == TCountingType.Teeth ^ ANominals.InternalExternal == TInternalExternal.External)
 			{
 				countingoffset = (ANominalDirection == TFlankDirection.Left) ? ANominals.AngularDirection : 0;
 			}
@@ -617,7 +615,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 				TLinearSplinePointResult[] Teilungsresultat = TotalResult.Where(item => ((item.ToothIndex + countingoffset + nPitch) % nPitch) == i).ToArray();
 
 				if (Teilungsresultat.Count() > 0)
-					err = LinearSplineflaeche2021(ANominals, RotorEvaluationMask.EvaluateRelative | RotorEvaluationMask.EvaluateHelixAngle,
+					err = LinearSplineflaeche2021(ANominals, RotorEvaluationMask.Offset | RotorEvaluationMask.FitLead,
 						Teilungsresultat, fitparams, ARadiusInterval, AHeightInterval);
 				if (Teilungsresultat.Count() == 0 || err != null)
 				{

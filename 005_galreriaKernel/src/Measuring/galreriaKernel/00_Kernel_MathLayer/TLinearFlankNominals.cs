@@ -52,7 +52,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 				0);
 			ReferenceNormal *= BaseNominals.InternalExternal.AsDouble();
 
-			if (BaseNominals.HelixDirection != THelixDirection.eNone)
+			if (BaseNominals.HelixDirection != THelixDirection.Straight)
 			{
 				TVector3D xL = new TVector3D();
 				xL[0] = -2 * BaseNominals.HelixDirection.AsDouble() * ReferencePoint[1] / BaseNominals.Mx / BaseNominals.Zz;

@@ -88,11 +88,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 			AMainHeight = null;
 			var xMainRange = RangeDefinitions.Find(AItem => AItem.Type == RangeSpecific.Base);
 			if (xMainRange is null)
-				return DOMDatastore.SetErrorInfo<WorkpieceResult>(ResultsNode, Workpiece?.Logger, "missing evaluation_main_range", "{885CE484-06B6-48AA-A62A-CD194041AD65}");
+				return DOMDatastore.SetErrorInfo<WorkpieceResult>(ResultsNode, Workpiece?.Logger, "missing evaluation_main_range", "{885CE484-06B6-48AA-A62A-CD194041AD65}", WorkpieceResult.InvalidEvaluationInformation);
 
 			ARadius = new TInterval(xMainRange.D.Start / 2, xMainRange.D.End / 2);
 			if (ARadius.IsNaN || ARadius.Length <= 0.0001)
-				return DOMDatastore.SetErrorInfo<WorkpieceResult>(ResultsNode, Workpiece?.Logger, "invalid evaluation_main_range", "{D5832494-65AF-449C-8649-25D5E30E2792}");
+				return DOMDatastore.SetErrorInfo<WorkpieceResult>(ResultsNode, Workpiece?.Logger, "invalid evaluation_main_range", "{D5832494-65AF-449C-8649-25D5E30E2792}", WorkpieceResult.InvalidEvaluationInformation);
 
 			AMainHeight = TInterval.Infinity;
 

@@ -49,8 +49,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 case "circle_pair":
                     if ((AObjectA is TCommonCircle circleA) && (AObjectB is TCommonCircle circleB) && circleA.CirclePosition != circleB.CirclePosition && circleA.CirclePosition != TCircleLocation.None && circleB.CirclePosition != TCircleLocation.None)
                     {
-                        var circleTop = circleA.CirclePosition == TCircleLocation.ProfileSide ? circleA : circleB;
-                        var circleBottom = circleB.CirclePosition == TCircleLocation.LeadSide ? circleB : circleA;
+                        var circleTop = circleA.CirclePosition == TCircleLocation.Tip ? circleA : circleB;
+                        var circleBottom = circleB.CirclePosition == TCircleLocation.Root ? circleB : circleA;
                         return DoCreateCirclePair(circleTop, circleBottom, -1);
                     }
                     break;
@@ -112,16 +112,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
         /// <returns></returns>
         protected override WorkpieceResult EvaluateObjects()
         {
-            if (DoEvaluateObjectList(SelectObjects("profile|lead|cylinder"), EvaluationStage.ePostMeasuring, "evaluation.flank_points").IsCanceled())
+            if (DoEvaluateObjectList(SelectObjects("profile|lead|cylinder"), EvaluationStage.Full, "evaluation.flank_points").IsCanceled())
                 return WorkpieceResult.EvaluationCanceled;
 
-            if (DoEvaluateObjectList(SelectObjects("(pitch|circle)[not(@evaluation) or not(@evaluation='ignore')]"), EvaluationStage.ePostMeasuring, "evaluation.???").IsCanceled())
+            if (DoEvaluateObjectList(SelectObjects("(pitch|circle)[not(@evaluation) or not(@evaluation='ignore')]"), EvaluationStage.Full, "evaluation.???").IsCanceled())
                 return WorkpieceResult.EvaluationCanceled;
 
-            if (DoEvaluateObjectList(SelectObjects("(pitch_pair|circle_pair)[not(@evaluation) or not(@evaluation='ignore')]"), EvaluationStage.ePostMeasuring, "evaluation.???").IsCanceled())
+            if (DoEvaluateObjectList(SelectObjects("(pitch_pair|circle_pair)[not(@evaluation) or not(@evaluation='ignore')]"), EvaluationStage.Full, "evaluation.???").IsCanceled())
                 return WorkpieceResult.EvaluationCanceled;
 
-            return WorkpieceResult.eNone;
+            return WorkpieceResult.NoError;
         }
 
         /// <summary>

@@ -12,6 +12,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
     public class TLinearSplinePitchPair : TCommonPitchPair<TLinearSplinePitch, TLinearSplineNominals, TLinearSplinePointResult>,
         ITransversePitchPair_BallPosition
     {
+        public double Z00 { get; private set; } = Double.NaN;
+
+        public TLinearSplinePitchPair(TCommonRootWorkpiece AWorkpiece, TObjectManager<TCommonRootObject> AObjectManager, TLinearSplineNominals ANominals, int AGeneratedbyTaskID, TLinearSplinePitch APitchObjectRight, TLinearSplinePitch APitchObjectLeft)
+            : base(AWorkpiece, AObjectManager, ANominals, AGeneratedbyTaskID, APitchObjectRight, APitchObjectLeft)
+        {
+        }
+
         protected override WorkpieceResult DoBasicEvaluation(EvaluationStage AEvaluationStage)
         {
             var result = base.DoBasicEvaluation(AEvaluationStage);
@@ -80,7 +87,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
                     WorkpieceResult.NoError);
 
             var CallingPitch = Pitch.Right;
-            if ((Nominals.TeethCountingGaps == TCountingType.Pair) &&
+            if ((Nominals.TeethCountingGaps == TCountingType.Gaps) &&
                 ((int)Nominals.TeethCountingDirection == -1) ^ (Nominals.InternalExternal == TInternalExternal.External))
             {
                 CallingPitch = Pitch.Left;

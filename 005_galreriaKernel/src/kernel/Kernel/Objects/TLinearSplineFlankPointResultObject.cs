@@ -1,7 +1,6 @@
 using System;
 using Zenlelio.DortaRa.InvoluteNX;
 using Zenlelio.DortaRa.InvoluteNX.Common;
-using Zenlelio.DortaRa.InvoluteNX.Expert;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
@@ -22,6 +21,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 
         /// <summary>Initializes a new instance of the <see cref="TLinearSplineFlankPointResultObject" /> class.</summary>
         /// <param name="ASourceObject">The source object to copy from.</param>
+        protected TLinearSplineFlankPointResultObject(TCommonRootWorkpiece AWorkpiece, TObjectManager<TCommonRootObject> AObjectManager, TLinearSplineNominals ANominals, string AName)
+            : base(AWorkpiece, AObjectManager, AName)
+        {
+            Nominals = ANominals;
+        }
+
         protected TLinearSplineFlankPointResultObject(TLinearSplineFlankPointResultObject ASourceObject) : base(ASourceObject)
         {
             Nominals = ASourceObject.Nominals;
@@ -138,12 +143,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
                     NewPoint.SetAttributeValue("y", _Points[i].OriginalXYZ.Y);
                     NewPoint.SetAttributeValue("z", _Points[i].OriginalXYZ.Z);
                     NewPoint.SetAttributeValue("rT", _Points[i].TasterRadius);
-                    NewPoint.SetAttributeValue("d", _Points[i].NominalXYZ.Radius * 2, _galreriaCalc: true);
-                    NewPoint.SetAttributeValue("h", _Points[i].NominalXYZ.Z, _galreriaCalc: true);
+                    NewPoint.SetAttributeValue("d", _Points[i].NominalXYZ.Radius * 2, immutable: true);
+                    NewPoint.SetAttributeValue("h", _Points[i].NominalXYZ.Z, immutable: true);
                     NewPoint.SetAttributeValue("f", _Points[i].F);
-                    NewPoint.SetAttributeValue("u", _Points[i].NominalUVW[0], _galreriaCalc: true);
-                    NewPoint.SetAttributeValue("v", _Points[i].NominalUVW[1], _galreriaCalc: true);
-                    NewPoint.SetAttributeValue("w", _Points[i].NominalUVW[2], _galreriaCalc: true);
+                    NewPoint.SetAttributeValue("u", _Points[i].NominalUVW[0], immutable: true);
+                    NewPoint.SetAttributeValue("v", _Points[i].NominalUVW[1], immutable: true);
+                    NewPoint.SetAttributeValue("w", _Points[i].NominalUVW[2], immutable: true);
                     NewPoint.SetAttributeValue("tooth_no", _Points[i].ToothIndex + 1);
                     NewPoint.SetAttributeValue("status", _Points[i].Status.ToString());
                 }

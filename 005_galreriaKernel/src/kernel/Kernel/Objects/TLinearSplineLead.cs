@@ -1,9 +1,7 @@
 using System;
 using Zenlelio.DortaRa.InvoluteNX;
 using Zenlelio.DortaRa.InvoluteNX.Common;
-using Zenlelio.DortaRa.InvoluteNX.Common.D3Kernel;
 using Zenlelio.DortaRa.InvoluteNX.Common.Kernel;
-using Zenlelio.DortaRa.InvoluteNX.Expert;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
@@ -18,6 +16,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
         /// </summary>
         /// <value>The value of the R00 measure.</value>
         public double R00 { get; private set; } = Double.NaN;
+
+        protected TLeadRangeDefinitions RangeDefinitions;
 
         /// <summary>Initializes a new instance of the <see cref="T:Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline.TLinearSplineLead" /> class.</summary>
         /// <param name="AWorkpiece">parent workpiece object</param>
@@ -115,22 +115,22 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
             ARadius = null;
             AMainHeight = null;
 
-            var MainRange = RangeDefinitions.Find(item => item.Type == RangeSpecific.RangeMain);
+            var MainRange = RangeDefinitions.Find(item => item.Type == RangeSpecific.Base);
 
             if (MainRange is null)
-                return ResultsNode.SetErrorInfo(Workpiece?.Logger, "missing evaluation_main_range", "{2C5F89A3-9141-405C-AB61-A30F1AE688E0}");
+                return ResultsNode.SetErrorInfo(Workpiece?.Logger, "missing evaluation_main_range", "{2C5F89A3-9141-405C-AB61-A30F1AE688E0}", WorkpieceResult.InvalidEvaluationInformation);
 
             // the radius range have to be spread due to turned angle + projection effect along the lead trace
             ARadius = new TInterval(Nominals.RootRadius, Nominals.TipRadius);
             ARadius.Spread(ARadius.Length / 2);
 
             if (ARadius.Length <= 1E-13)
-                return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_main_range", "{6F069242-E922-4D15-91FA-7CB42EB2E1E2}");
+                return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_main_range", "{6F069242-E922-4D15-91FA-7CB42EB2E1E2}", WorkpieceResult.InvalidEvaluationInformation);
 
             AMainHeight = new TInterval(MainRange.Z.Start, MainRange.Z.End);
 
             if (AMainHeight.Length <= 1E-13)
-                return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_main_range", "{D737FCA6-9F4B-4147-878C-F8EAFA722094}");
+                return ResultsNode.SetErrorInfo(Workpiece?.Logger, "invalid evaluation_main_range", "{D737FCA6-9F4B-4147-878C-F8EAFA722094}", WorkpieceResult.InvalidEvaluationInformation);
 
             return WorkpieceResult.NoError;
         }
