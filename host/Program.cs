@@ -17,7 +17,7 @@ namespace InvoluteNX.Host
     /// </summary>
     public static class Program
     {
-        private const string Usage = "usage:\n  generate gear|worm <datastore.xml> <out.xml>\n  evaluate gear|worm|bevel|rotor <datastore.xml> <points.txt> <out.xml>\n"
+        private const string Usage = "usage:\n  generate gear|worm <datastore.xml> <out.xml>\n  evaluate gear|worm|bevel|rotor|linear_spline <datastore.xml> <points.txt> <out.xml>\n"
             + "  outline rotor <datastore.xml> <out.txt>\n  pair rotor <main.xml> <main_points.txt> <second.xml> <second_points.txt> <pairing.xml> <out.xml>";
 
         // the modules and generators the host creates by name
@@ -27,6 +27,7 @@ namespace InvoluteNX.Host
             ["worm"] = () => new CoWormNX(),
             ["bevel"] = () => new CoBevelNX(),
             ["rotor"] = () => new CoRotorNX(),
+            ["linear_spline"] = () => new CoLinearSplineNX(),
         };
 
         public static readonly Dictionary<string, Func<IGenerator>> Generators = new Dictionary<string, Func<IGenerator>>

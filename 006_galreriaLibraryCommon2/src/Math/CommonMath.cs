@@ -40,12 +40,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         public static int RoundUp(this double AValue) => (int)Math.Round(AValue, MidpointRounding.AwayFromZero);
 
         /// <summary>
-        /// The angle in [0, 2π) where AUnsigned, else in (-π, π].
+        /// The angle in (-π, π] where ASigned, else in [0, 2π).
         /// </summary>
-        public static double NormalizeAngle(this double AAngle, bool AUnsigned = false)
+        public static double NormalizeAngle(this double AAngle, bool ASigned = false)
         {
             double angle = AAngle - TWO_PI * Math.Floor(AAngle / TWO_PI);
-            return !AUnsigned && angle > Math.PI ? angle - TWO_PI : angle;
+            return ASigned && angle > Math.PI ? angle - TWO_PI : angle;
         }
 
         /// <summary>
@@ -53,7 +53,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         /// </summary>
         public static double NormalizeAngle(double AAngle, double AReference)
         {
-            return AReference + NormalizeAngle(AAngle - AReference);
+            return AReference + NormalizeAngle(AAngle - AReference, true);
         }
 
         /// <summary>

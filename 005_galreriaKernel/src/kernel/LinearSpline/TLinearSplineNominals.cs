@@ -240,7 +240,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
       var points = APoints.Select(item => new TLinearSplinePointResult(item)).ToArray();
       foreach (var item in points)
         item.FlankDirection = AFlankDirection;
-      if (LinearSplineMath.LinearSplineflaeche2021(this, RotorEvaluationMask.Offset, points, 
+      if (LinearSplineMath.LinearSplineflaeche2021(this, RotorEvaluationMask.FitLead, points, 
           fitResult, TInterval.Infinity, TInterval.Infinity) != null)
         return double.NaN;
       else
@@ -255,7 +255,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
     {
       TRotorFitResult fitResult = new TRotorFitResult(Offset, 0);
       var points = APoints.Select(item => new TLinearSplinePointResult(item)).ToArray();
-      if (LinearSplineMath.LinearSplineflaeche2021(this, RotorEvaluationMask.Offset, points, fitResult, 
+      if (LinearSplineMath.LinearSplineflaeche2021(this, RotorEvaluationMask.FitLead, points, fitResult, 
         TInterval.Infinity, TInterval.Infinity) != null)
         fitResult.Offset = double.NaN; // bei der Kalibrierung interessieren allenfalls Kugelwerte
       return fitResult.Offset;

@@ -81,7 +81,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 			actboundsZ.Normalize();
 
 			TRotorFitResult  rotation  =new TRotorFitResult();
-			RotorEvaluationMask rotorFlags =RotorEvaluationMask.Offset; //  assert all nominal coordinates are correct, no calculations necessary
+			RotorEvaluationMask rotorFlags =RotorEvaluationMask.FitLead; //  assert all nominal coordinates are correct, no calculations necessary
 
 			if (_Points !=null){
 				foreach (TLinearSplinePointResult pt in _Points){
@@ -94,7 +94,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 
 			if (CommonMath.IsNaN(rotation.Offset)){
 				rotation.Offset =Nominals.Offset;
-				rotation.Status =RotorEvaluationMask.Offset;
+				rotation.Status =RotorEvaluationMask.FitLead;
 			}
 			if (_ToothPairOption.Length > 0){
 				TLinearSplinePointObject pObj=null;

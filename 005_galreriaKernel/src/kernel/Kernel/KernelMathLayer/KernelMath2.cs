@@ -28,7 +28,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
         {
             double alpha = InvoluteMath.RadiusToAlpha(AXYZ.Radius, ARb);
             double theta = APhiB - ASigma * InvoluteMath.Evolvence(alpha) + AXYZ.Z * Math.Tan(ABetab) / ARb;
-            return (AXYZ.PolarAngle - theta).NormalizeAngle();
+            return (AXYZ.PolarAngle - theta).NormalizeAngle(true);
         }
 
         /// <summary>
@@ -204,7 +204,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             double offsetRight = ABallRadius / (ie * Sigma(TFlankDirection.Right, AOrientation) * ARight.RadiusBase * Math.Cos(ARight.BetaBase));
             double offsetLeft = ABallRadius / (ie * Sigma(TFlankDirection.Left, AOrientation) * ALeft.RadiusBase * Math.Cos(ALeft.BetaBase));
             Func<double, double> gap = r => CommonMath.NormalizeAngle(FlankAngle(ARight, r, AZ00, TFlankDirection.Right, AOrientation) + offsetRight
-                - FlankAngle(ALeft, r, AZ00, TFlankDirection.Left, AOrientation) - offsetLeft);
+                - FlankAngle(ALeft, r, AZ00, TFlankDirection.Left, AOrientation) - offsetLeft, true);
             double low = Math.Max(ARight.RadiusBase, ALeft.RadiusBase) * (1 + 1e-12);
             double high = 4.0 * low;
             int samples = 400;
@@ -245,7 +245,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             double second = ASecond.PhiBase + z * Math.Tan(ASecond.BetaBase) / ASecond.RadiusBase;
             double rb = 0.5 * (AFirst.RadiusBase + ASecond.RadiusBase);
             double betab = 0.5 * (AFirst.BetaBase + ASecond.BetaBase);
-            ALength = rb * Math.Abs(CommonMath.NormalizeAngle(first - second)) * Math.Cos(betab);
+            ALength = rb * Math.Abs(CommonMath.NormalizeAngle(first - second, true)) * Math.Cos(betab);
             return null;
         }
 
@@ -305,7 +305,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             double pitch = 2.0 * Math.PI / AFlankNominals.BaseNominals.Zz;
             double first = AFirst.PhiBase + z * Math.Tan(AFirst.BetaBase) / AFirst.RadiusBase;
             double second = ASecond.PhiBase + z * Math.Tan(ASecond.BetaBase) / ASecond.RadiusBase;
-            double deviation = rb * (Math.Abs(CommonMath.NormalizeAngle(first - second)) - pitch);
+            double deviation = rb * (Math.Abs(CommonMath.NormalizeAngle(first - second, true)) - pitch);
             ABasePitchDeviation = ADeviationDirection == TDeviationDirection.Normal ? deviation * Math.Cos(AFlankNominals.Betabn) : deviation;
             return null;
         }
@@ -340,7 +340,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 }
                 if (double.IsNaN(APhi00))
                     APhi00 = phiB;
-                int tooth = (int)CommonMath.Mod(Math.Round(nominals.AngularDirection * CommonMath.NormalizeAngle(phiB - APhi00) / nominals.Pitch), teeth);
+                int tooth = (int)CommonMath.Mod(Math.Round(nominals.AngularDirection * CommonMath.NormalizeAngle(phiB - APhi00, true) / nominals.Pitch), teeth);
                 (byTooth[tooth] = byTooth[tooth] ?? new List<double>()).Add(CommonMath.NormalizeAngle(phiB, APhi00 + nominals.AngularDirection * tooth * nominals.Pitch));
                 (heights[tooth] = heights[tooth] ?? new List<double>()).Add(point.XYZ.Z);
             }
@@ -352,7 +352,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 double radius = double.IsNaN(ARh) ? AFlankNominals.R0 : ARh;
                 results[tooth] = new TGearPitchFitResult
                 {
-                    PhiBase = CommonMath.NormalizeAngle(phiB),
+                    PhiBase = CommonMath.NormalizeAngle(phiB, true),
                     RadiusBase = AFlankNominals.Rb,
                     BetaBase = AFlankNominals.Betabn,
                     Height = heights[tooth].Average(),

@@ -57,7 +57,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         return DOMDatastore.SetErrorInfo<WorkpieceResult>(this.ResultsNode, this.Workpiece?.Logger, $"feed-in calculation failed, invalid phi0", "{25799969-F906-41AC-AA54-095502C2D05C}", WorkpieceResult.EvaluationError);
 
       ResultsNode.SetValue("counting_no", this._PresetNo);
-      ResultsNode.SetValue("phi0", CommonMath.NormalizeAngle(phi0, AUnsigned: false));
+      ResultsNode.SetValue("phi0", CommonMath.NormalizeAngle(phi0, ASigned: false));
 
       return WorkpieceResult.NoError;
     }

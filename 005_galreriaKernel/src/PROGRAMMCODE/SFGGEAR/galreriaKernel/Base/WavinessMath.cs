@@ -54,7 +54,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                     continue;
                 double position = ANominals.AngularDirection * ANominals.Pitch * tooth
                     + sigma * RollAngle(point) - point.Zeta * Math.Tan(flank.Betabn) / flank.Rb - AReferenceAngle;
-                position = position.NormalizeAngle(true);
+                position = position.NormalizeAngle();
                 double deviation = point.F - ASource.CalculateRegressionCorrection(point, AOptions.wavinessCompositeMode);
                 if (AOptions.slopeElimination == CorrectionType.Mean)
                     deviation -= ASource.CalculateRegressionCorrection(point, AOptions.meanSlopeRegression);
