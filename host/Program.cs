@@ -18,7 +18,8 @@ namespace InvoluteNX.Host
     public static class Program
     {
         private const string Usage = "usage:\n  generate gear|worm <datastore.xml> <out.xml>\n  evaluate gear|worm|bevel|rotor|linear_spline <datastore.xml> <points.txt> <out.xml>\n"
-            + "  outline rotor <datastore.xml> <out.txt>\n  pair rotor <main.xml> <main_points.txt> <second.xml> <second_points.txt> <pairing.xml> <out.xml>";
+            + "  outline rotor <datastore.xml> <out.txt>\n  pair rotor <main.xml> <main_points.txt> <second.xml> <second_points.txt> <pairing.xml> <out.xml>\n"
+            + "  master gear <points.txt> <operation.xml> <out.xml>\n  compare gear <datastore.xml> <points.txt> <out.xml>";
 
         // the modules and generators the host creates by name
         public static readonly Dictionary<string, Func<IWorkpieceNX>> Modules = new Dictionary<string, Func<IWorkpieceNX>>
@@ -45,12 +46,11 @@ namespace InvoluteNX.Host
             if (AArgs.Length == 4 && AArgs[0] == "outline" && AArgs[1] == "rotor")
                 return Report(Outline(AArgs[2], AArgs[3]), AArgs[3]);
             if (AArgs.Length == 8 && AArgs[0] == "pair" && AArgs[1] == "rotor")
-            {
-                var result = PairRotors(AArgs[2], AArgs[3], AArgs[4], AArgs[5], AArgs[6], AArgs[7]);
-                FileLogger.Close();
-                Console.WriteLine($"operation: {result}, results written to {AArgs[7]}");
-                return result.IsOK() ? 0 : 1;
-            }
+                return Report(PairRotors(AArgs[2], AArgs[3], AArgs[4], AArgs[5], AArgs[6], AArgs[7]), AArgs[7]);
+            if (AArgs.Length == 5 && AArgs[0] == "master" && AArgs[1] == "gear")
+                return Report(MasterGear(AArgs[2], AArgs[3], AArgs[4]), AArgs[4]);
+            if (AArgs.Length == 5 && AArgs[0] == "compare" && AArgs[1] == "gear")
+                return Report(CompareGears(AArgs[2], AArgs[3], AArgs[4]), AArgs[4]);
             Console.Error.WriteLine(Usage);
             return 2;
         }
@@ -61,6 +61,13 @@ namespace InvoluteNX.Host
             FileLogger.Close();
             Console.WriteLine($"evaluation: {AResult}, results written to {AOutFile}, log: {log}");
             return AResult.IsNotOK() ? 1 : 0;
+        }
+
+        private static int Report(OperationResult AResult, string AOutFile)
+        {
+            FileLogger.Close();
+            Console.WriteLine($"operation: {AResult}, results written to {AOutFile}");
+            return AResult.IsOK() ? 0 : 1;
         }
 
         /// <summary>
@@ -131,13 +138,52 @@ namespace InvoluteNX.Host
                 rotor.Evaluate(null, null);
                 return rotor;
             }).ToArray();
-            var operation = new CoOperationRotorPairingNX { Logger = logger, MainRotor = rotors[0], SecondRotor = rotors[1] };
-            IXMLDOMNode source = Load(APairingFile).GetNode("operation_interface_format");
-            IXMLDOMNode root = operation.DataStore.GetNode("operation_interface_format");
-            foreach (var name in new[] { "nominals", "evaluation" })
-                root.replaceChild(operation.DataStore.importNode(source.GetNodeExt(name, true), true), root.GetNodeExt(name, true));
-            var result = operation.Execute(null);
-            File.WriteAllText(AOutFile, operation.DataStore.xml);
+            return Execute(new CoOperationRotorPairingNX { Logger = logger, MainRotor = rotors[0], SecondRotor = rotors[1] }, APairingFile, AOutFile);
+        }
+
+        /// <summary>
+        /// A gear workpiece gets the points of a measured master gear; the master gear operation, its nominals and evaluation from
+        /// its file, determines the gear's nominals from them.
+        /// </summary>
+        public static OperationResult MasterGear(string APointsFile, string AOperationFile, string AOutFile)
+        {
+            var logger = MakeLogger(AOutFile);
+            IWorkpieceNX master = new CoGearNX { Logger = logger };
+            AddObjects(master, File.ReadAllLines(APointsFile));
+            return Execute(new CoOperationMasterGearNX { Logger = logger, Master = master }, AOperationFile, AOutFile);
+        }
+
+        /// <summary>
+        /// The gear generated from the file's measuring info and the gear measured with the points are evaluated and handed to
+        /// the actual-actual comparison, which writes how far their features lie apart.
+        /// </summary>
+        public static OperationResult CompareGears(string ADatastoreFile, string APointsFile, string AOutFile)
+        {
+            var logger = MakeLogger(AOutFile);
+            var datastore = Load(ADatastoreFile);
+            var generator = new CoGearGeneratorNX { Logger = logger };
+            IWorkpieceNX generated = generator.Generate(w => { w.Logger = logger; CopyDatastore(datastore, w.DataStore); }, datastore);
+            IWorkpieceNX measured = new CoGearNX { Logger = logger };
+            CopyDatastore(datastore, measured.DataStore);
+            AddObjects(measured, File.ReadAllLines(APointsFile));
+            var operation = new CoOperationActualActualComparisonNX { Logger = logger };
+            foreach (var workpiece in new[] { generated, measured })
+            {
+                workpiece.Evaluate(null, null);
+                operation.AddWorkpiece(workpiece);
+            }
+            return Execute(operation, null, AOutFile);
+        }
+
+        // the operation gets the nominals and evaluation of its file (where there is one), is executed and its datastore written
+        private static OperationResult Execute(TCommenRootOperation AOperation, string AOperationFile, string AOutFile)
+        {
+            IXMLDOMNode root = AOperation.DataStore.GetNode("operation_interface_format");
+            IXMLDOMNode source = AOperationFile == null ? null : Load(AOperationFile).GetNode("operation_interface_format");
+            foreach (var name in source == null ? new string[0] : new[] { "nominals", "evaluation" })
+                root.replaceChild(AOperation.DataStore.importNode(source.GetNodeExt(name, true), true), root.GetNodeExt(name, true));
+            var result = AOperation.Execute(null);
+            File.WriteAllText(AOutFile, AOperation.DataStore.xml);
             return result;
         }
 

@@ -86,6 +86,15 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
       SortSelective(AList, AKey, AStable, false);
     }
 
+    /// <summary>
+    /// The items that do not match; the matching ones, in their order, are handed out.
+    /// </summary>
+    public static IList<T> DeList<T>(this IList<T> AList, Func<T, bool> APredicate, out IList<T> AMatching)
+    {
+      AMatching = AList.Where(APredicate).ToList();
+      return AList.Where(item => !APredicate(item)).ToList();
+    }
+
     public static void SortDescending<T, TKey>(this IList<T> AList, Func<T, TKey> AKey, bool AStable = true)
     {
       SortSelective(AList, AKey, AStable, true);

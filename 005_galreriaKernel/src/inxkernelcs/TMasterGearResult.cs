@@ -60,7 +60,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 
   public WorkpieceResult DoEvaluation(MSXML2.IXMLDOMNode ADatastore, TMasterGearNominals ANominals, ILoggerNX ALogger)
   {
-    var fl_node = ADatastore.GetNodeExt($"operation_interface_format/results/flank[@id='{ID.ToString()}']");
+    var fl_node = ADatastore.GetNodeExt($"operation_interface_format/results/flank[@id='{ID.ToString()}']", true);
 
     fl_node.SetAttributeValue("direction", FlankDirection.ConvertToString());
 
@@ -78,7 +78,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
     TErrorInfo errorinfo = null;
 
 
-    if (Nominals.HelixDirection == THelixDirection.Straight && Nominals.HelixDir_State != TState.Valid) {
+    if (Nominals.HelixDirection == THelixDirection.Straight && Nominals.HelixDir_State != NominalState.Fixed) {
       beta = 0;
       errorinfo = KernelMath2.EvolventenFlaeche2002(Points, rangeradius_, rangez_, EvalMode.FitProfile, FlankDirection, Nominals.InternalExternal, Nominals.NominalOrientation, ref rb, ref beta, ref phi);
     } else {
@@ -99,7 +99,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
         str_error = "radius range of flank measuring data too small! {BFF07A05-CB8D-4E3A-9B97-206B060D4F03}";
       }
 
-      if (intv_z.Length < 0.1 * intv_r.Length && Nominals.HelixDir_State == TState.Valid) {
+      if (intv_z.Length < 0.1 * intv_r.Length && Nominals.HelixDir_State == NominalState.Fixed) {
         str_error = "height range of flank measuring data too small! {E323653A-632F-4482-BD30-E8B0D13ACE07}";
       }
 
@@ -132,18 +132,18 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
       BetaBase = beta;
       PhiBase = phi;
 
-      var validPts = Points.Where(item => !item.Status.TestOneFlag(Mask.PointInvalid)).ToArray();
+      var validPts = Points.Where(item => !item.Status.TestOneFlag(StatusMask.Invalid)).ToArray();
       RadiusRange = new TInterval(validPts.Min(pt => pt.NominalXYZ.Radius), validPts.Max(pt => pt.NominalXYZ.Radius));
       ZRange = new TInterval(validPts.Min(pt => pt.NominalXYZ.Z), validPts.Max(pt => pt.NominalXYZ.Z));
 
-      fl_node.GetNodeExt("diameter_interval").SetAttributeValue("da", 2 * RadiusRange.End, false).
+      fl_node.GetNodeExt("diameter_interval", true).SetAttributeValue("da", 2 * RadiusRange.End, false).
         SetAttributeValue("df", 2 * RadiusRange.Start, false);
 
-      fl_node.GetNodeExt("height_interval").SetAttributeValue("zo", ZRange.End, false).
+      fl_node.GetNodeExt("height_interval", true).SetAttributeValue("zo", ZRange.End, false).
         SetAttributeValue("zu", ZRange.Start, false);
 
-      ValidPoints = Points.Where(item => !item.Status.TestOneFlag(Mask.PointInvalid | (int)MeasuringPointItems.Reserved0)).Count();
-      fl_node.GetNodeExt("measuring_points").SetAttributeValue("pointscount", Points.Count()).SetAttributeValue("validPoints", ValidPoints);
+      ValidPoints = Points.Where(item => !item.Status.TestOneFlag(StatusMask.Invalid | MeasuringPathObject.Status_PointFromIPS)).Count();
+      fl_node.GetNodeExt("measuring_points", true).SetAttributeValue("pointscount", Points.Count()).SetAttributeValue("validPoints", ValidPoints);
     }
 
     return WorkpieceResult.NoError;

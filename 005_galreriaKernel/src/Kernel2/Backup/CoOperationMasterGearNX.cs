@@ -32,6 +32,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			}
 		}
 
+		public TMasterGearNominals Nominals { get; private set; }
+
+		protected List<TMasterGearFlank> FlankObjects;
+
+		// base angles of the right and left flanks of the first tooth, estimated from the flank objects
+		protected double RightPhiB0, LeftPhiB0;
+
 		#region constructor/destructor
 
 		public CoOperationMasterGearNX( ) : base( "master_gear" )
@@ -62,7 +69,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			// there must be at least one workpiece
 			if ( Master == null )
 			{
-				return OperationResult.EvaluationError;
+				return OperationResult.UndefinedError;
 			}
 
 			//general workpiece preparation
@@ -71,7 +78,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			{
 				return result;
 			}
-			return OperationResult.OK;
+			return OperationResult.NoError;
 		}
 
 		/// <summary>
@@ -85,10 +92,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 				return result;
 			}
 
-			WorkpieceResult result2 = WorkpieceResult.None;
+			WorkpieceResult result2 = WorkpieceResult.NoError;
 
 			MSXML2.IXMLDOMNode dataNode = DataStore.GetNodeExt( "operation_interface_format/results/master_gear" );
-			if ( Nominals.Zz_State == NominalState.Undetermined )
+			if ( Nominals.Zz_State == NominalState.Unknown )
 			{
 				IObjectListNX pitches = Master.SelectObjects( "pitch" );
 				List<double> angles = new List<double>( );
@@ -107,18 +114,18 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 					return DOMDatastore.SetErrorInfo( dataNode, Logger,
 						"initial teeth number evaluation failed, evaluation canceled",
 						"{9C2A2969-4CE8-4869-860A-C41060425A27}",
-						OperationResult.EvaluationError );
+						OperationResult.UndefinedError );
 				}
 			}
-			if ( Nominals.Zz_State == NominalState.Undetermined )
+			if ( Nominals.Zz_State == NominalState.Unknown )
 			{
 				return DOMDatastore.SetErrorInfo( dataNode, Logger,
 					"gear teeth number unknown, evaluation canceled",
 					"{17E47BE1-E2FB-4728-B3E1-92A44FDF0F09}",
-					OperationResult.EvaluationError );
+					OperationResult.UndefinedError );
 			}
 
-			if ( Nominals.Da_State == NominalState.Undetermined )
+			if ( Nominals.Da_State == NominalState.Unknown )
 			{//Evaluation circle points tip
 				IObjectListNX circle = Master.SelectObjects( "circle[@direction='tip']" );
 				if ( circle.Length > 0 )
@@ -133,7 +140,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 				}
 			}
 
-			if ( Nominals.Df_State == NominalState.Undetermined )
+			if ( Nominals.Df_State == NominalState.Unknown )
 			{//Evaluation circle points root
 				IObjectListNX circle = Master.SelectObjects( "circle[@direction='root']" );
 				if ( circle.Length > 0 )
@@ -181,18 +188,18 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			{
 				foreach ( TMasterGearFlank flank in FlankObjects )
 				{
-					if ( ( result2 = flank.DoEvaluation( DataStore, Nominals, Logger ) ) != WorkpieceResult.None )
+					if ( ( result2 = flank.DoEvaluation( DataStore, Nominals, Logger ) ) != WorkpieceResult.NoError )
 					{
 						break;
 					}
 				}
 				if ( result2.IsNotOK( ) )
 				{
-					return OperationResult.EvaluationError;
+					return OperationResult.UndefinedError;
 				}
 				if ( DoEstimateNominals( ).IsNotOK( ) )
 				{
-					return OperationResult.EvaluationError;
+					return OperationResult.UndefinedError;
 				}
 				Nominals.Flanks[ TFlankDirection.Left ].Copy( Nominals, TFlankDirection.Left );
 				Nominals.Flanks[ TFlankDirection.Right ].Copy( Nominals, TFlankDirection.Right );
@@ -200,18 +207,18 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 
 			foreach ( TMasterGearFlank flank in FlankObjects )
 			{
-				if ( ( result2 = flank.DoEvaluation( DataStore, Nominals, Logger ) ) != WorkpieceResult.None )
+				if ( ( result2 = flank.DoEvaluation( DataStore, Nominals, Logger ) ) != WorkpieceResult.NoError )
 				{
 					break;
 				}
 			}
 			if ( result2.IsNotOK( ) )
 			{
-				return OperationResult.EvaluationError;
+				return OperationResult.UndefinedError;
 			}
 			if ( DoEstimateNominals( true ).IsNotOK( ) )
 			{
-				return OperationResult.EvaluationError;
+				return OperationResult.UndefinedError;
 			}
 			//masteR082
 			int rounding = 3;
@@ -269,20 +276,20 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			TErrorInfo errorInfo = KernelMath2.DoCalculateNominals( Nominals, RightPhiB0, LeftPhiB0, rounding, rounding_nm, rounding_ap );
 			if ( errorInfo.IsNotOK( ) )
 			{
-				return DOMDatastore.SetErrorInfo( dataNode, Logger, errorInfo.Message, errorInfo.GUID, OperationResult.EvaluationError );
+				return DOMDatastore.SetErrorInfo( dataNode, Logger, errorInfo.Message, errorInfo.GUID, OperationResult.UndefinedError );
 			}
 			Nominals.StoreCalculatedNominals( dataNode ); // masteR077 '{11360A41-B92F-40F1-9D75-B0328D217506}
 			//masteR042 '{F664DD95-4E30-418F-8669-20A1E8AB1EF9} '{711D5BEB-20AE-45F7-8F0F-ADAA8C9E57A8}
 			Nominals.Flanks[ TFlankDirection.Left ].Copy( Nominals, TFlankDirection.Left );
 			Nominals.Flanks[ TFlankDirection.Right ].Copy( Nominals, TFlankDirection.Right );
 
-			Nominals.StoreAdditionals( dataNode.GetNodeExt( "additionals/data" ) );
-			return OperationResult.OK;
+			Nominals.StoreAdditionals( dataNode.GetNodeExt( "additionals/data", true ) );
+			return OperationResult.NoError;
 		}
 
 		protected WorkpieceResult DoEstimateNominals( bool APhiMod = false )
 		{
-			WorkpieceResult result = WorkpieceResult.None;
+			WorkpieceResult result = WorkpieceResult.NoError;
 			List<double> base_radii = new List<double>( );
 			List<double> base_angles = new List<double>( );
 			RightPhiB0 = double.NaN;
@@ -316,11 +323,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 					double angle = flank.PhiBase;
 					if ( !CommonMath.IsNaN( angle ) )
 					{
-						if ( flank.FlankDirection == TFlankDirection.Left )
+						if ( flank.FlankDirection == TFlankDirection.Right )
 						{
 							angles_right.Add( angle );
 						}
-						if ( flank.FlankDirection == TFlankDirection.Right )
+						if ( flank.FlankDirection == TFlankDirection.Left )
 						{
 							angles_left.Add( angle );
 						}
@@ -353,7 +360,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			// base tangent alpha and base angle beta
 			double R0_ = 0.5 * ( Nominals.TipRadius + Nominals.RootRadius );
 			//masteR082
-			if ( base_radii.Count( ) > 0 && Nominals.Mn_State != NominalState.Fixed && Nominals.Beta0_State != NominalState.Undetermined )
+			if ( base_radii.Count( ) > 0 && Nominals.Mn_State != NominalState.Fixed && Nominals.Beta0_State != NominalState.Unknown )
 			{
 				Nominals.Mn = 2 * R0_ * Math.Cos( Nominals.Beta0n ) / Nominals.Zz;
 				Nominals.Mn_State = NominalState.Estimated;
@@ -384,7 +391,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 				Nominals.Beta0_State = NominalState.Estimated;
 				if ( CommonMath.IsEqual( Nominals.Betabn, 0.0f, 0.0000001 ) )
 				{
-					Nominals.HelixDirection = THelixDirection.DIR_0;
+					Nominals.HelixDirection = THelixDirection.Straight;
 				}
 				else
 					if ( Nominals.Betabn < 0.0f )
@@ -401,7 +408,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 					Nominals.Mn = 2 * Nominals.R0 * Math.Cos( Nominals.Beta0n ) / Nominals.Zz;
 				}
 			}
-			else if ( Nominals.Beta0_State == NominalState.Undetermined )
+			else if ( Nominals.Beta0_State == NominalState.Unknown )
 			{
 				result = WorkpieceResult.EvaluationError;
 			}

@@ -12,6 +12,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
     [Guid("316364DB-DE2C-4D7E-AD5A-DE6C3C9CB222")]
     public partial class CoOperationActualActualComparisonNX : TCommenRootOperation, IOperationActualActualComparisonNX
     {
+        private readonly TObjectManager<TActualActualComparisonObject> _ObjectManager;
+
         protected TObjectManager<TActualActualComparisonObject> ObjectManager
         {
             get
@@ -46,7 +48,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
             DoCompareObjects();
 
             Logger.Info("Operation execution successful! ");
-            return OperationResult.opresOK;
+            return OperationResult.NoError;
         }
 
         private void DoCompareObjects()
@@ -62,7 +64,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 IObjectListNX l0 = cj.SelectObjects("*");
                 for (int i = 0; i < l0.Length; i++)
                 {
-                    if (l0.get_Item(i).ID == AID && l0.get_Item(i).Parent == AWorkpiece)
+                    if (l0[i].ID == AID && l0[i].Parent == AWorkpiece)
                         return cj;
                 }
             }
@@ -74,13 +76,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
             OperationResult result;
             if ((result = base.DoPrepareExecute()).IsNotOK())
                 return result;
-            return OperationResult.opresOK;
+            return OperationResult.NoError;
         }
 
         public OperationResult AddWorkpiece(IWorkpieceNX AWorkpiece)
         {
             _Workpieces.Add(AWorkpiece);
-            return OperationResult.opresOK;
+            return OperationResult.NoError;
         }
 
         public IObjectListNX SelectObjects(string AMask)

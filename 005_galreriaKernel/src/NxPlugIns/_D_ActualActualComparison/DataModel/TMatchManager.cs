@@ -33,7 +33,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
             public TMatchCriteria Add(string AName, string AValue)
             {
                 _criterias.Add(new MatchCriteriaItem() { Name = AName, Value = AValue });
-                _criterias.Gnomesort_Ascending(mci => mci.Name);
+                _criterias.SortAscending(mci => mci.Name);
                 return this;
             }
         }
@@ -269,18 +269,18 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
             switch (AKey)
             {
                 case "profile":
-                    AObjects.Gnomesort_Ascending(item => AAccessResultNode(item).GetValue("z00", Double.NaN));
-                    AObjects.Gnomesort_Ascending(item => AAccessResultNode(item).GetValue("counting_no", Double.NaN));
+                    AObjects.SortAscending(item => AAccessResultNode(item).GetValue("z00", Double.NaN));
+                    AObjects.SortAscending(item => AAccessResultNode(item).GetValue("counting_no", Double.NaN));
                     break;
                 case "lead":
-                    AObjects.Gnomesort_Ascending(item => AAccessResultNode(item).GetValue("r00", Double.NaN));
-                    AObjects.Gnomesort_Ascending(item => AAccessResultNode(item).GetValue("counting_no", Double.NaN));
+                    AObjects.SortAscending(item => AAccessResultNode(item).GetValue("r00", Double.NaN));
+                    AObjects.SortAscending(item => AAccessResultNode(item).GetValue("counting_no", Double.NaN));
                     break;
                 case "pitch":
-                    AObjects.Gnomesort_Ascending(item => AAccessResultNode(item).GetValue("z00", Double.NaN));
+                    AObjects.SortAscending(item => AAccessResultNode(item).GetValue("z00", Double.NaN));
                     break;
                 case "circle":
-                    AObjects.Gnomesort_Ascending(item => AAccessResultNode(item).GetValue("z00", Double.NaN));
+                    AObjects.SortAscending(item => AAccessResultNode(item).GetValue("z00", Double.NaN));
                     break;
                 case "feed_in":
                     break;

@@ -63,7 +63,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
         /// Deviations of the points from the involute helicoid. The parameters are fitted to the points inside the radius and height
         /// ranges (all points for <see cref="EvalMode.UnknownRange"/>): the base angle where APhiB is NaN or the mode fits, the base radius
         /// for <see cref="EvalMode.FitProfile"/>, the base helix angle for <see cref="EvalMode.FitLead"/>, both for <see cref="EvalMode.FitFlank"/>;
-        /// the rule modes (VDI, PTB) keep the nominal base radius and helix angle.
+        /// the rule modes (VDI, PTB) keep the nominal base radius and helix angle. A base radius or helix angle given as NaN is fitted too.
         /// </summary>
         public static TErrorInfo EvolventenFlaeche2002(IInvolutePointResult[] APoints, TInterval ARadiusRange, TInterval AHeightRange, EvalMode AEvalMode,
             TFlankDirection AFlankDirection, TInternalExternal AInternalExternal, TNominalOrientation AOrientation, ref double ARb, ref double ABetab, ref double APhiB)
@@ -71,9 +71,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             if (APoints == null || APoints.Length == 0)
                 return new TErrorInfo("no measuring points", "{8D2F1E0B-5C1B-4B5D-8C6F-2A4B9E7D1C30}", WorkpieceResult.NotEnoughPoints);
             double sigma = Sigma(AFlankDirection, AOrientation);
-            double rbStart = ARb, betabStart = ABetab;
-            bool fitRb = AEvalMode == EvalMode.FitFlank || AEvalMode == EvalMode.FitProfile;
-            bool fitBeta = AEvalMode == EvalMode.FitFlank || AEvalMode == EvalMode.FitLead;
+            double rbStart = ARb;
+            bool fitRb = AEvalMode == EvalMode.FitFlank || AEvalMode == EvalMode.FitProfile || double.IsNaN(ARb);
+            bool fitBeta = AEvalMode == EvalMode.FitFlank || AEvalMode == EvalMode.FitLead || double.IsNaN(ABetab);
             bool fitPhi = double.IsNaN(APhiB) || fitRb || fitBeta;
 
             var fitPoints = APoints.Where(p => !p.XYZ.IsNaN && !p.Status.TestOneFlag(NotFitted)
@@ -87,10 +87,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
             if (parameters > 0)
             {
-                double rb = ARb, tanBeta = Math.Tan(ABetab);
+                double tanBeta = double.IsNaN(ABetab) ? 0.0 : Math.Tan(ABetab);
+                double rb = double.IsNaN(ARb) ? StartBaseRadius(fitPoints, sigma, fitBeta, tanBeta) : ARb;
                 double phi = double.IsNaN(APhiB) ? 0.0 : APhiB;
                 if (double.IsNaN(APhiB))
-                    phi = Math.Atan2(fitPoints.Sum(p => Math.Sin(AngleFromFlank(p, 0.0, rb, betabStart, sigma))), fitPoints.Sum(p => Math.Cos(AngleFromFlank(p, 0.0, rb, betabStart, sigma))));
+                    phi = Math.Atan2(fitPoints.Sum(p => Math.Sin(AngleFromFlank(p, 0.0, rb, Math.Atan(tanBeta), sigma))), fitPoints.Sum(p => Math.Cos(AngleFromFlank(p, 0.0, rb, Math.Atan(tanBeta), sigma))));
                 for (int iteration = 0; iteration < 12; iteration++)
                 {
                     // residuals in the transverse plane, Jacobian by differences
@@ -127,6 +128,29 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 EvolventenFusspunkt(point.XYZ, point, AFlankDirection, AInternalExternal, AOrientation, ARb, ABetab, APhiB);
             }
             return null;
+        }
+
+        // base radius to start from where none is given: the best of a search below the smallest radius, the base angle (and the
+        // helix, where it is fitted) solved linearly for each candidate: polar angle + σ inv α = φb + z tan βb / rb
+        private static double StartBaseRadius(TVector3D[] APoints, double ASigma, bool AFitBeta, double ATanBeta)
+        {
+            double rMin = APoints.Min(p => p.Radius), best = double.NaN, bestSum = double.PositiveInfinity;
+            for (int i = 1; i < 200; i++)
+            {
+                double rb = rMin * i / 200.0;
+                double[] d = APoints.Select(p => (p.PolarAngle + ASigma * InvoluteMath.Evolvence(InvoluteMath.RadiusToAlpha(p.Radius, rb)) - APoints[0].PolarAngle).NormalizeAngle(true)).ToArray();
+                double[] h = APoints.Select(p => p.Z / rb).ToArray();
+                double mh = h.Average(), md = d.Average();
+                double shh = h.Sum(x => (x - mh) * (x - mh));
+                double t = AFitBeta && shh > 1e-12 ? h.Select((x, k) => (x - mh) * (d[k] - md)).Sum() / shh : ATanBeta;
+                double sum = d.Select((x, k) => Math.Pow(rb * (x - md - (h[k] - mh) * t), 2)).Sum();
+                if (sum < bestSum)
+                {
+                    bestSum = sum;
+                    best = rb;
+                }
+            }
+            return best;
         }
 
         private static double[] Difference(double[] AShifted, double[] ABase, double AStep)

@@ -61,7 +61,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
       if (nominal_data == null)
       {
         results_node.parentNode.SetErrorInfo<WorkpieceResult>(ALogger, "invalid nominal_data", "{4CE25E93-F996-459A-A8AB-56D6569EAD91}", WorkpieceResult.InvalidNominalParameter);
-        return OperationResult.InvalidNominals;
+        return OperationResult.UndefinedOptionValue;
       }
 
       Task_pitch_node = ADatastore.GetNode("operation_interface_format/evaluation/master_gear/tasks/task[@type='determine gear_pitches']");
@@ -126,14 +126,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
       InternalExternal = nominal_data.GetValue("design_type", "external").TryConvertToIntExt(TInternalExternal.External, (string str_direction) => { result = WorkpieceResult.InvalidNominalParameter; });
 
       if (result.IsNotOK())
-        return results_node.parentNode.SetErrorInfo<OperationResult>(ALogger, "invalid nominal_data(type)", "{D6F9C4B6-D689-4CBB-8E83-B8E3CCBE2833}", OperationResult.InvalidNominals);
+        return results_node.parentNode.SetErrorInfo<OperationResult>(ALogger, "invalid nominal_data(type)", "{D6F9C4B6-D689-4CBB-8E83-B8E3CCBE2833}", OperationResult.UndefinedOptionValue);
 
 
 
       HelixDirection = nominal_data.GetValue("helix_angle/@direction", "").TryConvertToHelixDirection(THelixDirection.Straight, (string str_direction) => { HelixDirection = THelixDirection.Straight; HelixDir_State = NominalState.Unknown; result = WorkpieceResult.NoError; });
 
       if (Beta0_State == NominalState.Fixed && HelixDir_State==NominalState.Unknown)
-        return results_node.parentNode.SetErrorInfo<OperationResult>(ALogger, "invalid nominal_data", "{BD1D09BE-06B6-43F3-981E-23000FEA9751}", OperationResult.InvalidNominals);
+        return results_node.parentNode.SetErrorInfo<OperationResult>(ALogger, "invalid nominal_data", "{BD1D09BE-06B6-43F3-981E-23000FEA9751}", OperationResult.UndefinedOptionValue);
 
 
       if (HelixDir_State == NominalState.Fixed)
@@ -151,10 +151,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 
 
       MSXML2.IXMLDOMNode node_counting = nominal_data.GetNode("counting");
-      TeethCountingDirection = node_counting.GetAttributeValue("direction", "clockwise", null).TryConvertToRotationDirection(RotationDirection.Undefined) ;
+      TeethCountingDirection = node_counting.GetAttributeValue("direction", "clockwise", null).TryConvertToRotationDirection(RotationDirection.Clockwise) ;
       TeethCountingGaps = node_counting.GetAttributeValue("type", "teeth", null).TryConvertToTeethCountingType(TCountingType.Teeth);
-      NominalOrientation = TNominalOrientation.Raster;
-      TeethCountingIndexMode = node_counting.GetAttributeValue("indexing", "", null).ConvertToIndexMode(TCountingIndexMode.Equal);
+      NominalOrientation = TNominalOrientation.Traditional;
+      TeethCountingIndexMode = node_counting.GetAttributeValue("indexing", "", null).ConvertToIndexMode(TCountingIndexMode.Angle);
       IgnoreMissingIndices = (node_counting.GetAttributeValue("missing_indices", "", null) == "ignore");
 
 
@@ -224,7 +224,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 
 
 
-      return OperationResult.OK;
+      return OperationResult.NoError;
     }
 
     public void StoreCalculatedNominals(MSXML2.IXMLDOMNode AResultsNode)

@@ -5,16 +5,19 @@ using Zenlelio.DortaRa.InvoluteNX.Common;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel;
 
 using MSXML2;
-using Zenlelio.DortaRa.InvoluteNX.Kernel.Misc;
 using static Zenlelio.DortaRa.InvoluteNX.Common.FluentInterface;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Kernel.ActualActualComparison
 {
     #region TActualActualComparisonObject
 
-    public partial class TActualActualComparisonObject : IObjectsNX
+    public partial class TActualActualComparisonObject : IObjectsNX, IObjectNX
     {
         protected string _Name;
+
+        private readonly List<IObjectNX> _SubObjects;
+
+        private readonly CoOperationActualActualComparisonNX _Operation;
 
         public IXMLDOMElement ResultsNode { get; protected set; }
 
@@ -32,9 +35,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.ActualActualComparison
             _Name = AObjectType;
             _SubObjects = new List<IObjectNX>();
             _Operation = AOperation;
-            this.ID = AOperation.IDManager.GenerateID();
+            this.ID = AOperation.IDManager.GenerateID(GenerateNumberID.ObjectID);
 
-            var results = AOperation.DataStore.GetNodeExt("operation_interface_format/results", writeMode: true);
+            var results = AOperation.DataStore.GetNodeExt("operation_interface_format/results", createIfMissing: true);
             this.ResultsNode = results.AddElement(_Name);
 
             this.ResultsNode.SetAttributeValue("id", ID);
