@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using MSXML2;
+using Zenlelio.DortaRa.InvoluteNX.ChannelNominalGDI;
 using Zenlelio.DortaRa.InvoluteNX.Common;
 using Zenlelio.DortaRa.InvoluteNX.Common.Logger;
 using Zenlelio.DortaRa.InvoluteNX.Kernel;
@@ -19,7 +20,8 @@ namespace InvoluteNX.Host
     {
         private const string Usage = "usage:\n  generate gear|worm <datastore.xml> <out.xml>\n  evaluate gear|worm|bevel|rotor|linear_spline <datastore.xml> <points.txt> <out.xml>\n"
             + "  outline rotor <datastore.xml> <out.txt>\n  pair rotor <main.xml> <main_points.txt> <second.xml> <second_points.txt> <pairing.xml> <out.xml>\n"
-            + "  master gear <points.txt> <operation.xml> <out.xml>\n  compare gear <datastore.xml> <points.txt> <out.xml>";
+            + "  master gear <points.txt> <operation.xml> <out.xml>\n  compare gear <datastore.xml> <points.txt> <out.xml>\n"
+            + "  channel nominal_gdi \"<command>\" <out.xml> [<datastore.xml>]";
 
         // the modules and generators the host creates by name
         public static readonly Dictionary<string, Func<IWorkpieceNX>> Modules = new Dictionary<string, Func<IWorkpieceNX>>
@@ -49,6 +51,13 @@ namespace InvoluteNX.Host
                 return Report(PairRotors(AArgs[2], AArgs[3], AArgs[4], AArgs[5], AArgs[6], AArgs[7]), AArgs[7]);
             if (AArgs.Length == 5 && AArgs[0] == "master" && AArgs[1] == "gear")
                 return Report(MasterGear(AArgs[2], AArgs[3], AArgs[4]), AArgs[4]);
+            if ((AArgs.Length == 4 || AArgs.Length == 5) && AArgs[0] == "channel" && AArgs[1] == "nominal_gdi")
+            {
+                var result = NominalDataChannel(AArgs[2], AArgs[3], AArgs.Length == 5 ? AArgs[4] : null);
+                FileLogger.Close();
+                Console.WriteLine($"channel: {result}, written to {AArgs[3]}");
+                return result.IsNotOK() ? 1 : 0;
+            }
             if (AArgs.Length == 5 && AArgs[0] == "compare" && AArgs[1] == "gear")
                 return Report(CompareGears(AArgs[2], AArgs[3], AArgs[4]), AArgs[4]);
             Console.Error.WriteLine(Usage);
@@ -173,6 +182,23 @@ namespace InvoluteNX.Host
                 operation.AddWorkpiece(workpiece);
             }
             return Execute(operation, null, AOutFile);
+        }
+
+        /// <summary>
+        /// The nominal data channel executes the command on a gear workpiece (filled from the datastore file where one is given);
+        /// the workpiece's datastore is written, for "get" commands the channel's info document.
+        /// </summary>
+        public static ChannelResult NominalDataChannel(string ACommand, string AOutFile, string ADatastoreFile = null)
+        {
+            var logger = MakeLogger(AOutFile);
+            IWorkpieceNX gear = new CoGearNX { Logger = logger };
+            if (ADatastoreFile != null)
+                CopyDatastore(Load(ADatastoreFile), gear.DataStore);
+            var info = new DOMDocument60();
+            info.AddElement("channelinfo", null);
+            var result = new CoChannelNominalGDINX { Logger = logger }.ExecuteCommand(ACommand, gear, null, info, null);
+            File.WriteAllText(AOutFile, ACommand.TrimStart().StartsWith("get") ? info.xml : gear.DataStore.xml);
+            return result;
         }
 
         // the operation gets the nominals and evaluation of its file (where there is one), is executed and its datastore written

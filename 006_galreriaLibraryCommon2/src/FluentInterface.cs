@@ -17,6 +17,21 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
       return ADictionary != null && ADictionary.TryGetValue(AKey, out TValue value) ? value : ADefault;
     }
 
+    /// <summary>
+    /// Stores the value under the key, replacing one stored before.
+    /// </summary>
+    public static IDictionary<TKey, TValue> AddValue<TKey, TValue>(this IDictionary<TKey, TValue> ADictionary, TKey AKey, TValue AValue)
+    {
+      ADictionary[AKey] = AValue;
+      return ADictionary;
+    }
+
+    public static void AddRange<TKey, TValue>(this IDictionary<TKey, TValue> ADictionary, IEnumerable<KeyValuePair<TKey, TValue>> AValues)
+    {
+      foreach (var value in AValues)
+        ADictionary.AddValue(value.Key, value.Value);
+    }
+
     public static bool IsNullOrEmpty(this string AString)
     {
       return string.IsNullOrEmpty(AString);

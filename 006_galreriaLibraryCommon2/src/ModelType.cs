@@ -2,6 +2,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 {
   public enum ModelType
   {
+    None = 0,
     Gear = 900,
     Worm = 901,
     Rotor = 902,

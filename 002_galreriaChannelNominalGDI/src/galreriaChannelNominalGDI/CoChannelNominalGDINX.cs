@@ -26,17 +26,17 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelNominalGDI
 			IXMLDOMDocument3 _datastore = DOMDocumentExtension.CreateDocument();
 
 			if (!File.Exists(AFileName))
-				{Logger?.Error($"file: '{AFileName}' does not exist. {{0BD0D648-DC40-4572-8CAC-3B051696CBDA}}"); return ChannelResult.CHANNEL_E_FILENOTFOUND;}
+				{Logger?.Error($"file: '{AFileName}' does not exist. {{0BD0D648-DC40-4572-8CAC-3B051696CBDA}}"); return ChannelResult.CommandFailed_FileNotFound;}
 
 			if (!_datastore.load(AFileName))
-				{Logger?.Error($"file: '{AFileName}' is invalid. {{5D407EF8-EED6-4B13-8901-0A929FD0EC9B}}"); return ChannelResult.CHANNEL_E_GENERIC;}
+				{Logger?.Error($"file: '{AFileName}' is invalid. {{5D407EF8-EED6-4B13-8901-0A929FD0EC9B}}"); return ChannelResult.CommandFailed;}
 
 			int _version = DOMDatastore.GetDatastoreVersion(_datastore);
 			IXMLDOMDocument3 _internal = DOMDocumentExtension.CreateDocument();
 			if (_version < 2)
 			{
 				if (!DatastoreConverter.Convert(_datastore, _internal, false, Logger, false))
-					return ChannelResult.CHANNEL_E_GENERIC;
+					return ChannelResult.CommandFailed;
 			}
 			else if (_version == 2)
 			{
@@ -53,17 +53,17 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelNominalGDI
 			IXMLDOMDocument3 _datastore = DOMDocumentExtension.CreateDocument();
 
 			if (!File.Exists(AFileName))
-				{Logger?.Error($"file: '{AFileName}' does not exist. {{79E58301-3D95-4859-BCF7-623810BBB606}}"); return ChannelResult.CHANNEL_E_FILENOTFOUND;}
+				{Logger?.Error($"file: '{AFileName}' does not exist. {{79E58301-3D95-4859-BCF7-623810BBB606}}"); return ChannelResult.CommandFailed_FileNotFound;}
 
 			if (!_datastore.load(AFileName))
-				{Logger?.Error($"file: '{AFileName}' is invalid. {{77CEF27D-EC0C-45E3-AAF1-ADEC243D5B26}}"); return ChannelResult.CHANNEL_E_GENERIC;}
+				{Logger?.Error($"file: '{AFileName}' is invalid. {{77CEF27D-EC0C-45E3-AAF1-ADEC243D5B26}}"); return ChannelResult.CommandFailed;}
 
 			int _version = DOMDatastore.GetDatastoreVersion(_datastore);
 			IXMLDOMDocument3 _internal = DOMDocumentExtension.CreateDocument();
 			if (_version < 2)
 			{
 				if (!DatastoreConverter.Convert(_datastore, _internal, false, Logger, false))
-					return ChannelResult.CHANNEL_E_GENERIC;
+					return ChannelResult.CommandFailed;
 			}
 			else if (_version == 2)
 			{
@@ -77,20 +77,21 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelNominalGDI
 
 		private ChannelResult DoSave(string AFileName, IWorkpieceNX AGear)
 		{
+			AGear.DataStore.WriteDatastoreVersion("save", AGear.DataStore.GetDatastoreVersion());
 			XmlDocument _datastore = AGear.DataStore.ConvertToXml();
 			if (_datastore == null)
-				return ChannelResult.CHANNEL_E_GENERIC;
+				return ChannelResult.CommandFailed;
 			if (_datastore.SaveEx(AFileName) != null)
-				return ChannelResult.CHANNEL_E_GENERIC;
+				return ChannelResult.CommandFailed;
 
-			return ChannelResult.CHANNEL_S_OK;
+			return ChannelResult.NoError;
 		}
 
 		private ChannelResult DoGetCommands(IXMLDOMDocument3 AInfo)
 		{
 			IXMLDOMNode _channelinfo = AInfo.GetNode("channelinfo");
 			if (_channelinfo == null)
-				return ChannelResult.CHANNEL_E_GENERIC;
+				return ChannelResult.CommandFailed;
 
 			IXMLDOMNode _get = _channelinfo.GetNodeExt($@"channel[@name='{Name}']/command[@name='get commands']", true, true);
 
@@ -101,31 +102,31 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelNominalGDI
 			_get.AddElement("command", null).SetValue(".", "copy");
 			#endregion issue Service Request 210025 "get commands" is the limit of versions! not "get commands version 3.8"
 			
-			return ChannelResult.CHANNEL_S_OK;
+			return ChannelResult.NoError;
 		}
 
 		private ChannelResult DoGetFiltername(IXMLDOMDocument3 AInfo)
 		{
 			IXMLDOMNode _channelinfo = AInfo.GetNode("channelinfo");
 			if (_channelinfo == null)
-				return ChannelResult.CHANNEL_E_GENERIC;
+				return ChannelResult.CommandFailed;
 
 			_channelinfo.GetNodeExt($@"channel[@name='{Name}']/command[@name='get filtername']", true, true)
 				.SetValue("filtername", Services.GetService<TLanguageContext>("UI-Language").GetString(210100, "InvoluteNX GDI - format(*.xml) | *.xml"));
 
-			return ChannelResult.CHANNEL_S_OK;
+			return ChannelResult.NoError;
 		}
 
 		private ChannelResult DoGetTitle(IXMLDOMDocument3 AInfo)
 		{
 			IXMLDOMNode _channelinfo = AInfo.GetNode("channelinfo");
 			if (_channelinfo == null)
-				return ChannelResult.CHANNEL_E_GENERIC;
+				return ChannelResult.CommandFailed;
 
 			_channelinfo.GetNodeExt($@"channel[@name='{Name}']/command[@name='get title']", true, true)
 				.SetValue("title", Services.GetService<TLanguageContext>("UI-Language").GetString(210101, "InvoluteNX - nominal data"));
 
-			return ChannelResult.CHANNEL_S_OK;
+			return ChannelResult.NoError;
 		}
 
 		#endregion operations
@@ -161,7 +162,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelNominalGDI
 					}
 					break;
 			}
-			return ChannelResult.CHANNEL_E_NOTIMPL;
+			return ChannelResult.UnknownCommand;
 		}
 		#endregion overrides
 	}
@@ -173,11 +174,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelNominalGDI
 		public static ChannelResult CopyDatastore(IXMLDOMDocument3 ASource, IXMLDOMDocument3 ADestination, bool AResults = true)
 		{
 			if ((ASource == null) || (ADestination == null))
-				return ChannelResult.CHANNEL_E_GENERIC;
+				return ChannelResult.CommandFailed;
 			IXMLDOMNode _sourceRoot = ASource.GetNode("gear_data_interface_format");
 			IXMLDOMNode _destinationRoot = ADestination.GetNodeExt("gear_data_interface_format", true);
 			if ((_sourceRoot == null) || (_destinationRoot == null))
-				return ChannelResult.CHANNEL_E_GENERIC;
+				return ChannelResult.CommandFailed;
 
 			_destinationRoot.replaceChild(ADestination.importNode(_sourceRoot.GetNodeExt("system", true), true), _destinationRoot.GetNodeExt("system", true));
 			_destinationRoot.replaceChild(ADestination.importNode(_sourceRoot.GetNodeExt("nominals", true), true), _destinationRoot.GetNodeExt("nominals", true));
@@ -187,7 +188,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelNominalGDI
 			if (AResults)
 				_destinationRoot.replaceChild(ADestination.importNode(_sourceRoot.GetNodeExt("results", true), true), _destinationRoot.GetNodeExt("results", true));
 
-			return ChannelResult.CHANNEL_S_OK;
+			return ChannelResult.NoError;
 		}
 	}
 
@@ -216,14 +217,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelNominalGDI
 			ADatastore.GetNodeExt("gear_data_interface_format/identification");
 			ADatastore.GetNodeExt("gear_data_interface_format/evaluation");
 
-			return ChannelResult.CHANNEL_S_OK;
+			return ChannelResult.NoError;
 		}
 
 		public static ChannelResult WriteDatastoreVersion(this IXMLDOMDocument3 ADatastore, string AFunction, int AVersion)
 		{
 			DatastoreConverter.SetDatastoreVersion(ADatastore, AVersion);
 
-			return ChannelResult.CHANNEL_S_OK;
+			return ChannelResult.NoError;
 		}
 	}
 	#endregion implementation

@@ -68,5 +68,15 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         {
             return Calculate_PitchDiameter(AMn, AZz, ABeta, AInternalExternal) + 2.0 * AInternalExternal.AsDouble() * AXn * AMn;
         }
+
+        /// <summary>
+        /// Diameter of the measuring ball whose centre lies on the reference circle when it touches both flanks of a gap
+        /// (inv αMt = inv αt + DM / (mn z cos αn) - π / 2z + 2 x tan αn / z with αMt = αt; tooth count and helix cancel):
+        /// DM = mn cos αn (π/2 - 2 x tan αn), the shift taken toward the material of the tooth.
+        /// </summary>
+        public static double Calculate_Dm(double AMn, double AZz, double ABeta, double AAlphaN, double AXn, TInternalExternal AInternalExternal)
+        {
+            return AMn * Math.Cos(AAlphaN) * (0.5 * Math.PI - 2.0 * AInternalExternal.AsDouble() * AXn * Math.Tan(AAlphaN));
+        }
     }
 }

@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using MSXML2;
 using Zenlelio.DortaRa.InvoluteNX.Common;
-using Zenlelio.DortaRa.InvoluteNX.Common.Evaluation;
 using static Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation.EvaluationNodeHandler;
 using static Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation.EvaluationUpdateHelper;
 using QUpdater = Zenlelio.DortaRa.InvoluteNX.Converter.QualityUpdater;
@@ -15,21 +14,21 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
     {
         internal static void UpdateTaskFbeta( IXMLDOMNode AObjectTasksNode, IXMLDOMNode AOldTask, IXMLDOMNode AToleranceNode, QUpdater AQualityUpdater = null )
         {
-            var lNewTask = CreateTaskNode( AObjectTasksNode, AOldTask, "calculate Fbeta" );
+            var lNewTask = EvaluationNodeHandler.CreateTaskNode( AObjectTasksNode, AOldTask, "calculate Fbeta" );
             if ( lNewTask == null ) return;
 
             var lFeatureName = "Fbeta";
             var lResultName = AOldTask.GetValue( "option/@rename", lFeatureName );
-            CreateFeatureNode( lNewTask, AToleranceNode, lFeatureName, lResultName, null, AQualityUpdater );
+            EvaluationNodeHandler.CreateFeatureNode( lNewTask, AToleranceNode, lFeatureName, lResultName, null, AQualityUpdater );
 
-            var lWithoutModification = HasOption( AOldTask, "without modification" );
-            var lWithoutSlopeModification = HasOption( AOldTask, "without slope modification" );
+            var lWithoutModification = EvaluationUpdateHelper.HasOption( AOldTask, "without modification" );
+            var lWithoutSlopeModification = EvaluationUpdateHelper.HasOption( AOldTask, "without slope modification" );
 
             var excludes = new List <TInterval>( );
             foreach ( var lExclude in AOldTask.GetNodes( "exclude" ) )
                 excludes.Add( new NamedInterval( "zu", lExclude.GetAttributeValue( "zu", double.NaN ), "zo", lExclude.GetAttributeValue( "zo", double.NaN ) ) );
 
-            var lRangeValues = ConvertRangesToMaterial( lNewTask, AOldTask, "" );
+            var lRangeValues = EvaluationUpdateHelper.ConvertRangesToMaterial( lNewTask, AOldTask, "" );
             if ( lWithoutModification ) lRangeValues.Add( "ignore_crowning", lWithoutModification );
             if ( lWithoutSlopeModification ) lRangeValues.Add( "ignore_slope", lWithoutSlopeModification );
             DOMDatastore.CreateOptionNode( lNewTask, "range", lRangeValues );
@@ -40,7 +39,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
 
         internal static void UpdateTaskffbeta( IXMLDOMNode AObjectTasksNode, IXMLDOMNode AOldTask, IXMLDOMNode AToleranceNode, QUpdater AQualityUpdater = null )
         {
-            var lNewTask = CreateTaskNode( AObjectTasksNode, AOldTask, "calculate ffbeta" );
+            var lNewTask = EvaluationNodeHandler.CreateTaskNode( AObjectTasksNode, AOldTask, "calculate ffbeta" );
             if ( lNewTask == null ) return;
 
             var lFeatureName = "ffbeta";
@@ -57,7 +56,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
             else
                 lTestRangeMigration.AddRange( AOldTask.GetStringValues( "ref[@range]/@range" ) );
             
-            CreateFeatureNode( lNewTask, AToleranceNode, lFeatureName, lResultName, null, AQualityUpdater );
+            EvaluationNodeHandler.CreateFeatureNode( lNewTask, AToleranceNode, lFeatureName, lResultName, null, AQualityUpdater );
 
             var excludes = new List <TInterval>( );
             foreach ( var lExclude in AOldTask.GetNodes( "exclude" ) )
@@ -65,7 +64,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
 
             foreach ( var lMainRef in lTestRangeMigration )
             {
-                var lRangeValues = ConvertRangesToMaterial( lNewTask, AOldTask, lMainRef );
+                var lRangeValues = EvaluationUpdateHelper.ConvertRangesToMaterial( lNewTask, AOldTask, lMainRef );
                 lRangeValues.Add( "regression", lMainRef);
                 DOMDatastore.CreateOptionNode( lNewTask, "range", lRangeValues, false, false );
             }
@@ -77,15 +76,15 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
 
         internal static void UpdateTaskfHbeta( IXMLDOMNode AObjectTasksNode, IXMLDOMNode AOldTask, IXMLDOMNode AToleranceNode, QUpdater AQualityUpdater = null )
         {
-            var lNewTask = CreateTaskNode( AObjectTasksNode, AOldTask, "calculate fHbeta" );
+            var lNewTask = EvaluationNodeHandler.CreateTaskNode( AObjectTasksNode, AOldTask, "calculate fHbeta" );
             if ( lNewTask == null ) return;
 
             var lFeatureName = "fHbeta";
             var lResultName = AOldTask.GetValue( "option/@rename", lFeatureName );
-            CreateFeatureNode( lNewTask, AToleranceNode, lFeatureName, lResultName, null, AQualityUpdater );
+            EvaluationNodeHandler.CreateFeatureNode( lNewTask, AToleranceNode, lFeatureName, lResultName, null, AQualityUpdater );
 
-            var lWithoutModification = HasOption( AOldTask, "without modification" );
-            var lWithoutSlopeModification = HasOption( AOldTask, "without slope modification" );
+            var lWithoutModification = EvaluationUpdateHelper.HasOption( AOldTask, "without modification" );
+            var lWithoutSlopeModification = EvaluationUpdateHelper.HasOption( AOldTask, "without slope modification" );
             var lFormat = AOldTask.GetValue("ref/@angle",string.Empty);
             var lAOI = AOldTask.GetValue("ref/@length",string.Empty);
             lAOI = (lAOI == "facewidth" ? "face_width" : lAOI);
@@ -99,7 +98,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
             var lSigns = "";
             foreach ( var lSign in AOldTask.GetStringValues( "option[not(@name='without slope modification')]/@name" ) )
             {
-                var lConvSign = UpdateSignOption( lSign );
+                var lConvSign = EvaluationUpdateHelper.UpdateSignOption( lSign );
                 if ( string.IsNullOrWhiteSpace( lConvSign ) ) continue;
                 lSigns = lConvSign;
                 break;
@@ -130,18 +129,18 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
 
         internal static void UpdateTaskCbeta( IXMLDOMNode AObjectTasksNode, IXMLDOMNode AOldTask, IXMLDOMNode AToleranceNode, QUpdater AQualityUpdater = null )
         {
-            if ( !CheckForCrowning( AObjectTasksNode, AOldTask ) ) return;
-            var lNewTask = CreateTaskNode( AObjectTasksNode, AOldTask, "calculate Cbeta" );
+            if ( !EvaluationUpdateHelper.CheckForCrowning( AObjectTasksNode, AOldTask ) ) return;
+            var lNewTask = EvaluationNodeHandler.CreateTaskNode( AObjectTasksNode, AOldTask, "calculate Cbeta" );
             if ( lNewTask == null ) return;
 
             var lFeatureName = "Cbeta";
             var lResultName = AOldTask.GetValue( "option/@rename", lFeatureName );
-            CreateFeatureNode( lNewTask, AToleranceNode, lFeatureName, lResultName, null, AQualityUpdater );
-            CreateFeatureNode( lNewTask, AToleranceNode, "f"+lFeatureName, "f"+lResultName, null, AQualityUpdater );
+            EvaluationNodeHandler.CreateFeatureNode( lNewTask, AToleranceNode, lFeatureName, lResultName, null, AQualityUpdater );
+            EvaluationNodeHandler.CreateFeatureNode( lNewTask, AToleranceNode, "f"+lFeatureName, "f"+lResultName, null, AQualityUpdater );
 
             var path = AOldTask.GetValue( "ref/@path", "" ).PathConvert();
-            var lSlopeDependent = HasOption(AOldTask.GetActiveNodes("../task[@type='calculate zC']").FirstOrDefault(n=>n.GetValue( "ref/@path", "" ).PathConvert() == path), "zC according to slope");
-            CreateFeatureNode( lNewTask, AToleranceNode, "zC", "zC", new SortedList<string, object>{{ "according_to_slope", lSlopeDependent } }, AQualityUpdater );
+            var lSlopeDependent = EvaluationUpdateHelper.HasOption(AOldTask.GetActiveNodes("../task[@type='calculate zC']").FirstOrDefault(n=>n.GetValue( "ref/@path", "" ).PathConvert() == path), "zC according to slope");
+            EvaluationNodeHandler.CreateFeatureNode( lNewTask, AToleranceNode, "zC", "zC", new SortedList<string, object>{{ "according_to_slope", lSlopeDependent } }, AQualityUpdater );
 
             var lReferenceWidth  = new NamedInterval( "zu", AOldTask.GetValue( "ref/@zu",double.NaN ), "zo", AOldTask.GetValue( "ref/@zo",double.NaN ));
             DOMDatastore.CreateOptionNode( lNewTask, "reference", lReferenceWidth );
@@ -160,16 +159,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
 
         internal static void UpdateTaskfpz( IXMLDOMNode AObjectTasksNode, IXMLDOMNode AOldTask, IXMLDOMNode AToleranceNode, QUpdater AQualityUpdater = null )
         {
-            var lNewTask = CreateTaskNode( AObjectTasksNode, AOldTask, "calculate fpz" );
+            var lNewTask = EvaluationNodeHandler.CreateTaskNode( AObjectTasksNode, AOldTask, "calculate fpz" );
             if ( lNewTask == null ) return;
 
             var lFeatureName = "fpz";
             var lResultName = AOldTask.GetValue( "option/@rename", lFeatureName );
-            CreateFeatureNode( lNewTask, AToleranceNode, lFeatureName, lResultName, null, AQualityUpdater );
+            EvaluationNodeHandler.CreateFeatureNode( lNewTask, AToleranceNode, lFeatureName, lResultName, null, AQualityUpdater );
 
             var lNominalPitchOption = AOldTask.GetValue("option/@pz",string.Empty);
             if ( !string.IsNullOrWhiteSpace( lNominalPitchOption ) )
-                CreateFeatureNode( lNewTask, AToleranceNode, "pz", lNominalPitchOption, null, AQualityUpdater );
+                EvaluationNodeHandler.CreateFeatureNode( lNewTask, AToleranceNode, "pz", lNominalPitchOption, null, AQualityUpdater );
 
             var lAOI = AOldTask.GetValue( "ref/@length",string.Empty);
             if ( !string.IsNullOrWhiteSpace( lAOI ) )
@@ -186,12 +185,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
 
         internal static void UpdateTaskFpzN( IXMLDOMNode AObjectTasksNode, IXMLDOMNode AOldTask, IXMLDOMNode AToleranceNode, QUpdater AQualityUpdater = null )
         {
-            var lNewTask = CreateTaskNode( AObjectTasksNode, AOldTask, "calculate FpzN" );
+            var lNewTask = EvaluationNodeHandler.CreateTaskNode( AObjectTasksNode, AOldTask, "calculate FpzN" );
             if ( lNewTask == null ) return;
 
             var lFeatureName = "FpzN";
             var lResultName = AOldTask.GetValue( "option/@rename", lFeatureName );
-            CreateFeatureNode( lNewTask, AToleranceNode, lFeatureName, lResultName, null, AQualityUpdater );
+            EvaluationNodeHandler.CreateFeatureNode( lNewTask, AToleranceNode, lFeatureName, lResultName, null, AQualityUpdater );
 
             var lAOI = AOldTask.GetValue( "ref/@length", string.Empty );
             if ( !string.IsNullOrWhiteSpace( lAOI ))

@@ -1,5 +1,4 @@
 using Zenlelio.DortaRa.InvoluteNX.Common;
-using Zenlelio.DortaRa.InvoluteNX.Common.Evaluation;
 using MSXML2;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation

@@ -93,7 +93,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter
             }
             catch
             {
-                return Report("Punktobjekt-Konvertierung fehlgeschlagen!", LoggerPriority.Failure);
+                return Report("Punktobjekt-Konvertierung fehlgeschlagen!", LoggerPriority.Error);
             }
         }
         // DoConvertPointObject

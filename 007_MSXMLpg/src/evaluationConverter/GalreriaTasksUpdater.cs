@@ -206,14 +206,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
             if (ntask.TaskUpdater == null)
                 return;
 
-            ntask.TaskUpdater(AObjectNode.GetNodeExt("tasks", updatechildren: false), AOldTask, AToleranceNode, AQualityUpdater);
+            ntask.TaskUpdater(AObjectNode.GetNodeExt("tasks", true), AOldTask, AToleranceNode, AQualityUpdater);
         }
         private static void AddTask(this MSXML2.IXMLDOMNode AObjectNode, TaskDefinition ATask, MSXML2.IXMLDOMNode AOldTasksNode, MSXML2.IXMLDOMNode AToleranceNode, QualityUpdater AQualityUpdater)
         { // single step for use in foreach
             if (ATask.TaskUpdater == null)
                 return;
 
-            ATask.TaskUpdater(AObjectNode.GetNodeExt("tasks", updatechildren: false), AOldTasksNode, AToleranceNode, AQualityUpdater);
+            ATask.TaskUpdater(AObjectNode.GetNodeExt("tasks", true), AOldTasksNode, AToleranceNode, AQualityUpdater);
         }
 
         internal static void AddImplicitTasks(this MSXML2.IXMLDOMNode ANewEvaluation, MSXML2.IXMLDOMNode AOldTasksNode, MSXML2.IXMLDOMNode AOldTolerances, QualityUpdater AQualityUpdater, IEnumerable<string> ASpecialTypes, bool AIncludeOnly = false)

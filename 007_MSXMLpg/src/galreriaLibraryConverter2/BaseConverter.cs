@@ -30,16 +30,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter
 
             switch (ALogLevel)
             {
-                case LoggerPriority.All:
-                break;
                 case LoggerPriority.Debug:
                     _Logger?.Debug(AMessage);
                     break;
                 case LoggerPriority.Info:
                     _Logger?.Info(AMessage);
                     break;
-                case LoggerPriority.Except:
-                break;
                 case LoggerPriority.Warn:
                     _Logger?.Warn(AMessage);
                     break;
@@ -50,10 +46,6 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter
                     _Logger?.Fatal(AMessage);
                     break;
                 case LoggerPriority.Off:
-                break;
-                case LoggerPriority.Custom:
-                break;
-                case LoggerPriority.None:
                 break;
             }
 

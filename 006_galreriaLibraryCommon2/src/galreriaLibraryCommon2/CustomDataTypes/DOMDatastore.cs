@@ -820,7 +820,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
     }
 
     public static IXMLDOMNode
-      GetTaskNodeByResultNode(IXMLDOMNode AResultNode)
+      GetTaskNodeByResultNode(this IXMLDOMNode AResultNode)
     {
       if (AResultNode == null)
       {
@@ -848,7 +848,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 
     public static IXMLDOMNode
       GetTaskNodeByID(
-        IXMLDOMNode ANode, int ATaskID)
+        this IXMLDOMNode ANode, int ATaskID)
     {
       if (ANode == null)
       {
@@ -1043,7 +1043,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 
     public static IXMLDOMNode
       GetEvaluationNode(
-        IXMLDOMNode AResultNode
+        this IXMLDOMNode AResultNode
         )
     {
       IXMLDOMNode evaluationsNode = AResultNode
@@ -1069,7 +1069,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
     }
     public static IXMLDOMNode
       GetFeatureNodeByResultNode(
-        IXMLDOMNode AResultNode
+        this IXMLDOMNode AResultNode
       )
     {
       if (AResultNode == null)
@@ -1112,7 +1112,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 
     public static IXMLDOMNode
       GetAdditionalDataNode(
-        IXMLDOMNode ANode
+        this IXMLDOMNode ANode
       )
     {
       if (ANode == null)
@@ -1130,7 +1130,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 
     public static IXMLDOMNode
       GetQualityStandardNode(
-        IXMLDOMNode AFeatureNode
+        this IXMLDOMNode AFeatureNode
       )
     {
       if (AFeatureNode == null)

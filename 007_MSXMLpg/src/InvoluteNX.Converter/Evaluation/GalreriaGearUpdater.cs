@@ -528,7 +528,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
             string sOldDirection = AOldTask.GetValue("ref/@direction", "");
             if ((double.IsNaN(dOldDiameter)) && (AOldTask.GetAttributeValue("type", "") == "collect circle"))
                 sOldDirection = AOldTask.GetValue("ref/@diameter", "");
-            double dPairValue = InternalExternalExtension.AsDouble(InternalExternalExtension.TryConvertToIntExt(AOldTask.ownerDocument.GetNode("/*/nominals/basic_data/*[.]").GetValue("geartype|type", "external")));
+            double dPairValue = InternalExternalExtension.AsDouble(InternalExternalExtension.TryConvertToIntExt(AOldTask.ownerDocument.GetNode("/*/nominals/basic_data/*[.]").GetValue("geartype|type", "external"), TInternalExternal.External));
 
             // apply values
             SortedList<string, object> slSource = new SortedList<string, object>();
@@ -601,7 +601,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
                 string xpath = "pair[@id]";
                 if (!string.IsNullOrWhiteSpace(ACondition))
                     xpath = xpath.AddCondition(ACondition);
-               IList<IXMLDOMNode> nodes = EvaluationNodeHandler.GetActiveNodes(AOldTask, xpath);
+               IList<IXMLDOMNode> nodes = EvaluationNodeHandler.GetActiveNodes(AOldTask, xpath).ToList();
                foreach (IXMLDOMNode node in nodes)
                 {
                     IXMLDOMElement newNode = ANewTask.AddElement("pair");

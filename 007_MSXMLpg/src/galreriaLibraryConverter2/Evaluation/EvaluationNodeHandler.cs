@@ -120,7 +120,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
 		/// <param name="AQualityUpdater">**[O151]** quality updater instance or null</param>
 		/// <param name="AToleranceTypeOverride">**[O151]** null or 'plain', 'symmetric', 'unilateral'</param>
 		/// <returns>node</returns>
-		internal static IXMLDOMNode CreateFeatureNode(this IXMLDOMNode ATaskNode, IXMLDOMNode AOldTolerance, string AFeatureType, string AFeatureName, SortedList<string, object> AOptions, QualityUpdater AQualityUpdater, string AToleranceTypeOverride = null)
+		internal static IXMLDOMNode CreateFeatureNode(this IXMLDOMNode ATaskNode, IXMLDOMNode AOldTolerance, string AFeatureType, string AFeatureName, SortedList<string, object> AOptions = null, QualityUpdater AQualityUpdater = null, string AToleranceTypeOverride = null)
 		{
 			if (FeatureExists(ATaskNode, AFeatureType, AFeatureName)) return null;
 
@@ -227,7 +227,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
 		/// <param name="AOldTolerance">**[B186]** the old feature node or null</param>
 		/// <param name="AToleranceTypeOverride">**[B186]** null or 'plain', 'symmetric', 'unilateral'</param>
 		/// <returns>node</returns>
-		internal static IXMLDOMNode CreateToleranceNode(this IXMLDOMNode AFeatureNode, IXMLDOMNode AOldTolerance, string AToleranceTypeOverride)
+		internal static IXMLDOMNode CreateToleranceNode(this IXMLDOMNode AFeatureNode, IXMLDOMNode AOldTolerance, string AToleranceTypeOverride = null)
 		{
 			if (AOldTolerance == null) return null;
 			var _Node = AFeatureNode.AddElement("tolerance");

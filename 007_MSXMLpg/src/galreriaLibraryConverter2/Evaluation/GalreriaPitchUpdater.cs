@@ -81,7 +81,7 @@ internal class GalreriaPitchUpdater
 				break;
 			}
 		}
-		DOMDatastore.CreateOptionNode(calcPitchTask, "deviation_direction", EvaluationUpdateHelper.ConvertDeviationDirection(evalTaskPitch, TDeviationDirection.Gear));
+		DOMDatastore.CreateOptionNode(calcPitchTask, "deviation_direction", EvaluationUpdateHelper.ConvertDeviationDirection(evalTaskPitch, TDeviationDirection.Transverse));
 		if (!axialPitch) //combine pitch of axial pitch has other harmonic value
 		{
 			DOMDatastore.CreateOptionNode(calcPitchTask.GetNodeExt("../../options", true),
@@ -118,7 +118,7 @@ internal class GalreriaPitchUpdater
 		var diameter = AOldTask.GetValue("ref/@diameter", "");
 		DOMDatastore.CreateOptionNode(basePitchVar, "diameter", diameter);
 		DOMDatastore.CreateOptionNode(basePitchVar, "deviation_direction", EvaluationUpdateHelper.ConvertDeviationDirection(
-			EvaluationNodeHandler.GetActiveNode(AOldTask, "../task[@type='calculate deviations']"), TDeviationDirection.Gear));
+			EvaluationNodeHandler.GetActiveNode(AOldTask, "../task[@type='calculate deviations']"), TDeviationDirection.Transverse));
 	}
 
 	private static string GetHarmonicDiameter(IXMLDOMNode AOldTask)

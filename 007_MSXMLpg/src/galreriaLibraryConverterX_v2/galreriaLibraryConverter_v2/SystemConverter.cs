@@ -64,7 +64,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter
 			var lOptions = new List<string>();
 			foreach (IXMLDOMNode lEntry in lOldTechs)
 			{
-				var old = lEntry.GetValue();
+				var old = lEntry.GetValue2();
 				switch (old)
 																												 {
 					case "no_measuring_points":
@@ -134,7 +134,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter
 			foreach (IXMLDOMNode lEntry in lOldTechs)
 			{
 				var lName = lEntry.GetAttributeValue("name", "");
-				var lValue = lEntry.GetValue();
+				var lValue = lEntry.GetValue2();
 				if (!string.IsNullOrWhiteSpace(lName) && !string.IsNullOrWhiteSpace(lValue))
 					lNew.AddElement("technology").SetAttributeValue("name", lName).SetValue(lValue);
 			}

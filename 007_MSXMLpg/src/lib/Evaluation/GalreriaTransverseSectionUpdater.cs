@@ -41,8 +41,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
             lHelperNodes.Add(EvaluationNodeHandler.CreateFeatureNode(vNewTaskNode, AToleranceNode, "ff_min", "ff_min", AQualityUpdater: AQualityUpdater));
 
             lHelperNodes.Add(EvaluationNodeHandler.CreateMeanFeatureNode(vNewTaskNode, AToleranceNode,
-                       pNewFeatureName: "ff_mean", pOldFeatureName: "ff"
-                       , pNewMeanName: "ff_mean", pNewMergeName: "average"));
+                       AFeatureType: "ff_mean", AFeatureName: "ff"
+                       , AMeanName: "ff_mean", AOptions: null, AQualityUpdater: null, AMode: "average"));
 
             foreach (IXMLDOMNode lHelperNode in lHelperNodes)
             {

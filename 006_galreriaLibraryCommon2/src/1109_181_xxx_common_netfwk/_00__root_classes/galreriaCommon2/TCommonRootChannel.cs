@@ -63,6 +63,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
                     this.Logger.Debug(AMessage); break;
                 case ChannelResult.CommandFailed:
                 case ChannelResult.CommandFailed_InvalidInformationDoc:
+                case ChannelResult.CommandFailed_FileNotFound:
                     this.Logger.Error(AMessage); break;
                 case ChannelResult.CommandCanceled:
                     this.Logger.Info(AMessage); break;

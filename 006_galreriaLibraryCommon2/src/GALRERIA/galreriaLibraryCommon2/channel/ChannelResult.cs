@@ -75,6 +75,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         UndefinedError = 1024,
         CommandFailed = 0x30,
         CommandFailed_InvalidInformationDoc = 0x31,
+        /// <summary>
+        /// The file the command names does not exist
+        /// </summary>
+        CommandFailed_FileNotFound = 0x32,
         CommandCanceled = 0x1000,
         UnknownCommand = 0xF000,
     }

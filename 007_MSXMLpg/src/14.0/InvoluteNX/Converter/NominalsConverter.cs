@@ -28,14 +28,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter
             var lModelType = lOldNominals.GetAttributeValue("type", "gear");
 
             lNewNominals.SetAttributeValue("type", lModelType);
-            _Type = lModelType.ConvertToModelType();
+            _Type = lModelType.ConvertToModelType(ModelType.None);
 
-            if (_Type == ModelType.teeth)
+            if (_Type == ModelType.LinearSpline)
             {
                 lNewNominals.SetAttributeValue("type", _Type.ConvertToString());
             }
 
-            if ((_Type == ModelType.rack) || (_Type == ModelType.teeth))
+            if ((_Type == ModelType.Rack) || (_Type == ModelType.LinearSpline))
             {
                 _RotorType = lModelType;
             }
@@ -59,7 +59,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter
 
             foreach (var lOldData in lOldBasicData)
             {
-                if ((!string.IsNullOrEmpty(lOldData.GetValue("")))
+                if ((!string.IsNullOrEmpty(lOldData.GetValue2()))
                 || (lOldData.attributes.length > 0))
                 {
                     var lNewData = lNewBasics.AddElement("data");
@@ -70,7 +70,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter
 
                     switch (_Type)
                     {
-                        case ModelType.worm:
+                        case ModelType.Worm:
 
                             if (string.IsNullOrWhiteSpace(lModel))
                             {
@@ -85,13 +85,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter
                             lModel = lModel.ToUpper();
                             lNewData.SetValue("worm_model", lModel);
                         break;
-                        case ModelType.rack:
+                        case ModelType.Rack:
                             lInfo = AOldNominals.GetAttributeValue("info", "");
                             lInfo = lInfo.ToLower().Trim();
                             if ((lInfo != "female") && 
                                 (lInfo != "male")) { lInfo = ""; };
                             break;
-                        case ModelType.teeth:
+                        case ModelType.LinearSpline:
                             lInfo = AOldNominals.GetAttributeValue("type", "serrated_spline" );
                             lInfo = lInfo.ToLower().Trim();
                             lNewData.SetValue("linear_model", lInfo);
@@ -108,7 +108,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter
                     var lOldDataItems = lOldData.GetNodes("*");
                     foreach (var lOldDataItem in lOldDataItems)
                     {
-                        if ((!string.IsNullOrEmpty(lOldDataItem.GetValue("")))
+                        if ((!string.IsNullOrEmpty(lOldDataItem.GetValue2()))
                         || (lOldDataItem.attributes.length > 0))
                         {
                             var lNodeName = lOldDataItem.GetNodeName();
@@ -171,7 +171,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter
 
                                     if (ldir == "spur") { ldir = "straight"; };
 
-                                    var llnoHelix = (_Type == ModelType.none);
+                                    var llnoHelix = (_Type == ModelType.None);
 
                                     if (llnoHelix)
                                     {
@@ -184,14 +184,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter
                                         break;
                                     }
 
-                                    var lValue = lOldDataItem.GetValue("");
+                                    var lValue = lOldDataItem.GetValue2();
                                     if (string.IsNullOrWhiteSpace(lValue))
                                     {
                                         lValue = llnoHelix ? "0" : null;
                                     }
                                     else if (Utilities.TryParseDouble(lValue, double.NaN) < 0)
                                     {
-                                        ldir = ldir.TryConvertToHelixDirection().Swap().ConvertToString();
+                                        ldir = ldir.TryConvertToHelixDirection(THelixDirection.Straight).Swap().ConvertToString();
                                         lValue = lValue.Replace("-", "");
                                     }
 
@@ -211,13 +211,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter
                                         lNewData.TransferValue(lOldData, lNodeName, "key_width");
                                     }
                                     else
-                                    if ((lModel == "ZI") || (_Type == ModelType.worm))
+                                    if ((lModel == "ZI") || (_Type == ModelType.Worm))
                                     {
                                         lNewData.TransferValue(lOldData, lNodeName, "tooththickness[@direction='normal']");
                                     }
                                     break;
                                 case "tooththickness_on_pitchdiameter":
-                                    if ((_Type == ModelType.worm) && (lModel != "ZI"))
+                                    if ((_Type == ModelType.Worm) && (lModel != "ZI"))
                                     {
                                         lNewData.TransferValue(lOldData, lNodeName, "tooththickness[@direction='axial']");
                                     }
@@ -304,7 +304,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter
                 }
             }
 
-            return (lOldTeethCounting != null) || Report("'teeth_counting'-Knoten nicht gefunden!", LoggerPriority.Warning);
+            return (lOldTeethCounting != null) || Report("'teeth_counting'-Knoten nicht gefunden!", LoggerPriority.Warn);
         }
 
         private bool UpdateShapes(IXMLDOMNode AOldNominals, IXMLDOMNode ANewNominals)

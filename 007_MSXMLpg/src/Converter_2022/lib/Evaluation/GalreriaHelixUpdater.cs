@@ -130,12 +130,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
             {
                 SortedList<string, object> lRange = EvaluationUpdateHelper.ConvertRangesToMaterial(vNewTaskNode, AOldTask, vRange);
                 lRange.Add("regression", vRange);
-                vNewTaskNode.CreateOptionNode("range", lRange, AXMLInstruction: false);
+                vNewTaskNode.CreateOptionNode("range", lRange);
             }
 
             foreach (TInterval lExclude in lExcludeRanges)
             {
-                vNewTaskNode.CreateOptionNode("exclude", lExclude, AXMLInstruction: false);
+                vNewTaskNode.CreateOptionNode("exclude", lExclude);
             }
         }
         #endregion
@@ -236,7 +236,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
                 );
             EvaluationNodeHandler.CreateFeatureNode(vNewTaskNode, AToleranceNode,
                                                     "zC", "zC", AQualityUpdater: AQualityUpdater,
-                                                    AOptionalParameterSortList: new SortedList<string, object> { { "according_to_slope", vZcAccordingToSlope } });
+                                                    AOptions: new SortedList<string, object> { { "according_to_slope", vZcAccordingToSlope } });
 
             NamedInterval vRange = new NamedInterval("zu", AOldTask.GetValue("ref/@zu", double.NaN)
                                    , "zo", AOldTask.GetValue("ref/@zo", double.NaN));

@@ -47,13 +47,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter
 
             if (AProResults == null || ANXResults == null)
             {
-                return Report("'results'-Knoten nicht gefunden!", LoggerPriority.HIGH);
+                return Report("'results'-Knoten nicht gefunden!", LoggerPriority.Warn);
             }
 
             _EvaluationNode = ANXDatastore?.GetNode("/*/evaluation");
             if (_EvaluationNode == null)
             {
-                return Report("'evaluation'-Knoten nicht gefunden!", LoggerPriority.ERROR);
+                return Report("'evaluation'-Knoten nicht gefunden!", LoggerPriority.Error);
             }
 
             var lResult = true;
@@ -71,18 +71,18 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter
 
             if (ANXResults == null)
             {
-                return Report("'results'-Knoten nicht gefunden!", LoggerPriority.HIGH);
+                return Report("'results'-Knoten nicht gefunden!", LoggerPriority.Warn);
             }
 
             _EvaluationNode = ANXDatastore?.GetNode("/*/evaluation");
             if (_EvaluationNode == null)
             {
-                return Report("'evaluation'-Knoten nicht gefunden!", LoggerPriority.ERROR);
+                return Report("'evaluation'-Knoten nicht gefunden!", LoggerPriority.Error);
             }
 
             if (APointObject == null)
             {
-                return Report("Punktobjekt für Konvertierung nicht gefunden!", LoggerPriority.ERROR);
+                return Report("Punktobjekt für Konvertierung nicht gefunden!", LoggerPriority.Error);
             }
             try
             {
@@ -90,7 +90,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter
             }
             catch
             {
-                return Report("Punktobjekt-Konvertierung fehlgeschlagen!", LoggerPriority.DEBUG);
+                return Report("Punktobjekt-Konvertierung fehlgeschlagen!", LoggerPriority.Debug);
             }
 
         }

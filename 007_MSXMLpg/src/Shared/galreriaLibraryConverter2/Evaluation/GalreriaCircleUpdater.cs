@@ -68,7 +68,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
             for (int i = 0; i < fitmodeNames.Count; i++)
             {
                 string newValue = UpdateFitmode(fitmodeNames[i]);
-                optionsNode.CreateOptionNode("fitmode", newValue, ALog: true);
+                optionsNode.CreateOptionNode("fitmode", newValue);
                 switch (newValue)
                 {
                     case "inscribed_circle":
@@ -82,7 +82,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
                     case "ISO-1101":
                         taskNode.removeChild(meanFeatureNode);
                         taskNode.removeChild(prherFeatureNode);
-                        featureNode.CreateOptionNode("grade_only_characteristic_values", true, ALog: true);
+                        featureNode.CreateOptionNode("grade_only_characteristic_values", true);
                         break;
                 }
             }
@@ -113,7 +113,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
 
             if (!string.IsNullOrWhiteSpace(nominalValue))
             {
-                optionsNode.CreateOptionNode("nominal_diameter", nominalValue, ALog: true);
+                optionsNode.CreateOptionNode("nominal_diameter", nominalValue);
             }
             if (correctionNode != null)
             {
@@ -138,7 +138,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
                 {
                     corrections.Add("diameter", nominalValue);
                 }
-                optionsNode.CreateOptionNode("correction", corrections, ALog: true);
+                optionsNode.CreateOptionNode("correction", corrections);
             }
         }
     };

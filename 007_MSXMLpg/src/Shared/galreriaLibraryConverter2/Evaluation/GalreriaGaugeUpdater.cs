@@ -33,12 +33,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
             //  <feature name="Sv">
             EvaluationNodeHandler.CreateFeatureNode(taskNode, AToleranceNode, "Sv", "Sv", null, AQualityUpdater);
 
-            string deviation_direction = EvaluationUpdateHelper.ConvertDeviationDirection(AOldTask, TDeviationDirection.inner);
+            string deviation_direction = EvaluationUpdateHelper.ConvertDeviationDirection(AOldTask, TDeviationDirection.Transverse);
             string dia = AOldTask.GetValue("ref[@diameter]/@diameter", "");
-            taskNode.CreateOptionNode("deviation_direction", deviation_direction, ALog: true);
+            taskNode.CreateOptionNode("deviation_direction", deviation_direction);
             if (!string.IsNullOrWhiteSpace(dia))
             {
-                taskNode.CreateOptionNode("diameter", dia, ALog: true);
+                taskNode.CreateOptionNode("diameter", dia);
             }
         }
 
@@ -54,12 +54,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
             //  <feature name="Ev">
             EvaluationNodeHandler.CreateFeatureNode(taskNode, AToleranceNode, "Ev", "Ev", null, AQualityUpdater);
 
-            string deviation_direction = EvaluationUpdateHelper.ConvertDeviationDirection(AOldTask, TDeviationDirection.inner);
-            taskNode.CreateOptionNode("deviation_direction", deviation_direction, ALog: true);
+            string deviation_direction = EvaluationUpdateHelper.ConvertDeviationDirection(AOldTask, TDeviationDirection.Transverse);
+            taskNode.CreateOptionNode("deviation_direction", deviation_direction);
             string dia = AOldTask.GetValue("ref[@diameter]/@diameter", "");
             if (!string.IsNullOrWhiteSpace(dia))
             {
-                taskNode.CreateOptionNode("diameter", dia, ALog: true);
+                taskNode.CreateOptionNode("diameter", dia);
             }
         }
 
@@ -91,8 +91,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
             if (taskNode == null)
                 return;
 
-            string deviation_direction = EvaluationUpdateHelper.ConvertDeviationDirection(AOldTask, TDeviationDirection.inner);
-            taskNode.CreateOptionNode("deviation_direction", deviation_direction, ALog: true);
+            string deviation_direction = EvaluationUpdateHelper.ConvertDeviationDirection(AOldTask, TDeviationDirection.Transverse);
+            taskNode.CreateOptionNode("deviation_direction", deviation_direction);
         }
 
         internal static void UpdateGaugeOptions(
@@ -131,8 +131,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
                 fitting = "no_position_axis";
 
             IXMLDOMNode optionsNode = AObjectTasksNode.GetParentNode().GetNodeExt("options");
-            optionsNode.CreateOptionNode("condition", condition, ALog: true);
-            optionsNode.CreateOptionNode("fitting", fitting, ALog: true);
+            optionsNode.CreateOptionNode("condition", condition);
+            optionsNode.CreateOptionNode("fitting", fitting);
 
             //  <range name="main" specific="base">
             IXMLDOMElement rangeNode = optionsNode.GetParentNode().GetNodeExt("ranges").AddElement("range");

@@ -11,7 +11,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
         {
             List<MSXML2.IXMLDOMNode> result = new List<MSXML2.IXMLDOMNode>();
 
-            string type = AOldEvaluation.GetParentNode().GetValue("nominals/@type").ConvertToModelType(ModelType.Overlay).ConvertToString();
+            string type = AOldEvaluation.GetParentNode().GetValue("nominals/@type").ConvertToModelType(ModelType.None).ConvertToString();
             ANewEvaluation.GetObjectNode(type, "", "");
             
             ANewEvaluation.CollectObjectNodesFromTasks(AOldEvaluation);
@@ -69,8 +69,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
 
             foreach (MSXML2.IXMLDOMNode oldSectionFlanks in EvaluationNodeHandler.GetActiveNodes(AOldEvaluation, "tasks/task[@type='collect section_composite_flanks']"))
             {
-                string direction = oldSectionFlanks.GetOptionNode("source").GetParameter("direction");
-                string link = oldSectionFlanks.GetOptionNode("attribution").GetParameter("link");
+                string direction = oldSectionFlanks.GetOptionNode("source").GetParameter("direction", "");
+                string link = oldSectionFlanks.GetOptionNode("attribution").GetParameter("link", "");
                 ANewEvaluation.GetObjectNode("section_composite_flank", direction, link);
             }
 
@@ -83,7 +83,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
             oldTask = EvaluationNodeHandler.GetActiveNode(AOldEvaluation, "tasks/task[@type='calculate gauge']");
             if (oldTask != null)
             {
-                ANewEvaluation.GetObjectNode("gauge", "", oldTask.GetLinkFromTask());
+                ANewEvaluation.GetObjectNode("gauge", "", oldTask.GetLinkFromTask(""));
             }
 
             oldTask = EvaluationNodeHandler.GetActiveNode(AOldEvaluation, "tasks/task[@type='determine gear nominals']");

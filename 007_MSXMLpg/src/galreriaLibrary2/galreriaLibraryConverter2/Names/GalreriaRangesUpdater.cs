@@ -40,12 +40,12 @@ internal static class GalreriaRangesUpdater
     {
         var lSelectText = "range";
         var lName = AOldRange.GetAttributeValue("name");
-        if (lName.NotNullOrWhiteSpace())
+        if (!string.IsNullOrWhiteSpace(lName))
             lSelectText = lSelectText.AddCondition($"@name='{lName}'", "and");
         var lSpecific = AOldRange.GetAttributeValue("specific");
         if (lSpecific == "involute")
             lSpecific = "base";
-        if (lSpecific.NotNullOrWhiteSpace())
+        if (!string.IsNullOrWhiteSpace(lSpecific))
             lSelectText = lSelectText.AddCondition($"@specific='{lSpecific}'", "and");
         var lNewRange = ANewRanges.GetNode(lSelectText);
         if (lNewRange == null)
@@ -61,7 +61,7 @@ internal static class GalreriaRangesUpdater
 
     private static void UpdateFitting(this IXMLDOMNode ANewRange, IXMLDOMNode AOldRange)
     {
-        var lRegNode = ANewRange.GetNodeExt("regression");
+        var lRegNode = ANewRange.GetNodeExt("regression", true);
         lRegNode.TransferValue(AOldRange, "dnf", "@df");
         lRegNode.TransferValue(AOldRange, "dna", "@da");
         lRegNode.TransferValue(AOldRange, "znu", "@zu");
@@ -70,7 +70,7 @@ internal static class GalreriaRangesUpdater
 
     private static void UpdateRegression(this IXMLDOMNode ANewRange, IXMLDOMNode AOldRange, string AType)
     {
-        var lRegNode = ANewRange.GetNodeExt("regression");
+        var lRegNode = ANewRange.GetNodeExt("regression", true);
         lRegNode.TransferValue(AOldRange, "@regression", "@mode");
         lRegNode.TransferValue(AOldRange, "dnf", "@df");
         lRegNode.TransferValue(AOldRange, "dna", "@da");
@@ -79,7 +79,7 @@ internal static class GalreriaRangesUpdater
         if (lRegNode.GetAttributeValue("mode") == "tangential_parabolic")
         {
             var lReference = AOldRange.GetAttributeValue("tangential_reference");
-            if (lReference.NotNullOrWhiteSpace())
+            if (!string.IsNullOrWhiteSpace(lReference))
             {
                 switch (AType)
                 {
@@ -104,7 +104,7 @@ internal static class GalreriaRangesUpdater
                 if (AOldRange.GetValue("da") != AOldRange.GetValue("dna") ||
                     AOldRange.GetValue("df") != AOldRange.GetValue("dnf"))
                 {
-                    var lExtNode = ANewRange.GetNodeExt("extension");
+                    var lExtNode = ANewRange.GetNodeExt("extension", true);
                     lExtNode.TransferValue(AOldRange, "df", "@df");
                     lExtNode.TransferValue(AOldRange, "da", "@da");
                 }
@@ -114,7 +114,7 @@ internal static class GalreriaRangesUpdater
                 if (AOldRange.GetValue("zu") != AOldRange.GetValue("znu") ||
                     AOldRange.GetValue("zo") != AOldRange.GetValue("zno"))
                 {
-                    var lExtNode = ANewRange.GetNodeExt("extension");
+                    var lExtNode = ANewRange.GetNodeExt("extension", true);
                     lExtNode.TransferValue(AOldRange, "zu", "@zu");
                     lExtNode.TransferValue(AOldRange, "zo", "@zo");
                 }
@@ -126,7 +126,7 @@ internal static class GalreriaRangesUpdater
                     AOldRange.GetValue("da") != AOldRange.GetValue("dna") ||
                     AOldRange.GetValue("df") != AOldRange.GetValue("dnf"))
                 {
-                    var lExtNode = ANewRange.GetNodeExt("extension");
+                    var lExtNode = ANewRange.GetNodeExt("extension", true);
                     lExtNode.TransferValue(AOldRange, "zu", "@zu");
                     lExtNode.TransferValue(AOldRange, "zo", "@zo");
                     lExtNode.TransferValue(AOldRange, "df", "@df");
@@ -144,17 +144,17 @@ internal static class GalreriaRangesUpdater
             lMods.Add("crowning");
         foreach (var lMod in lMods)
         {
-            var lValue = AOldRange.GetValue(lMod);
+            var lValue = AOldRange.GetValue(lMod, double.NaN);
             if (double.IsNaN(lValue))
                 continue;
-            var lModNode = ANewRange.GetNodeExt(lMod);
+            var lModNode = ANewRange.GetNodeExt(lMod, true);
             lModNode.SetAttributeValue("value", lValue, false);
             lModNode.TransferValue(AOldRange, $"{lMod}/@df", "@df");
             lModNode.TransferValue(AOldRange, $"{lMod}/@da", "@da");
             lModNode.TransferValue(AOldRange, $"{lMod}/@zu", "@zu");
             lModNode.TransferValue(AOldRange, $"{lMod}/@zo", "@zo");
             var lSign = EvaluationUpdateHelper.UpdateSignOption(AOldRange.GetValue($"{lMod}/@sign", ""));
-            if (lSign.NotNullOrWhiteSpace())
+            if (!string.IsNullOrWhiteSpace(lSign))
                 lModNode.SetAttributeValue("sign", lSign);
         }
     }

@@ -18,9 +18,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
 			EvaluationNodeHandler.CreateFeatureNode(taskNode, AToleranceNode, "Rs", "Rs", null, AQualityUpdater);
 			EvaluationNodeHandler.CreateFeatureNode(taskNode, AToleranceNode, "As", "As", null, AQualityUpdater);
 
-			TDeviationDirection directionDefault = TDeviationDirection.Both;
+			TDeviationDirection directionDefault = TDeviationDirection.Transverse;
 			if (AObjectTasksNode.GetParentNode().GetNodeName() == "axial_pitch_pair")
-			{ directionDefault = TDeviationDirection.Met; }
+			{ directionDefault = TDeviationDirection.Axial; }
 			AddToothThicknessOptions(taskNode, AOldTask, directionDefault);
 		}
 
@@ -34,9 +34,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
 			EvaluationNodeHandler.CreateFeatureNode(taskNode, AToleranceNode, "Re", "Re", null, AQualityUpdater);
 			EvaluationNodeHandler.CreateFeatureNode(taskNode, AToleranceNode, "AEs", "AEs", null, AQualityUpdater);
 
-			TDeviationDirection directionDefault = TDeviationDirection.Both;
+			TDeviationDirection directionDefault = TDeviationDirection.Transverse;
 			if (AObjectTasksNode.GetParentNode().GetNodeName() == "axial_pitch_pair")
-			{ directionDefault = TDeviationDirection.Met; }
+			{ directionDefault = TDeviationDirection.Axial; }
 			AddToothThicknessOptions(taskNode, AOldTask, directionDefault);
 		}
 

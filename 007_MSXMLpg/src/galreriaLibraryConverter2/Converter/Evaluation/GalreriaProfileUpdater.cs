@@ -4,7 +4,6 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
 	using System.Collections.Generic;
 	using System.Linq;
 	using Common;
-	using Zenlelio.DortaRa.InvoluteNX.Common.MetaData;
 
 	#region class GalreriaProfileUpdater
 

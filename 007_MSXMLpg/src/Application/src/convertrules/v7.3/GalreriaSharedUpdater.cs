@@ -95,10 +95,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
       EvaluationNodeHandler.CreateFeatureNode(lTask, AToleranceNode, lIDRelief, lXPathTolerance, null, AQualityUpdater);
       EvaluationNodeHandler.CreateFeatureNode(lTask, AToleranceNode, "L" + lIDRelief, "L" + lXPathTolerance, null, AQualityUpdater);
       //Write Relief Parameters
-      lTask.CreateOptionNode("relief_definition", EvaluationUpdateHelper.GetReliefParameters(AObjectTasksNode, AOldTask, lSide), throwExceptionIfExist: false);
+      lTask.CreateOptionNode("relief_definition", EvaluationUpdateHelper.GetReliefParameters(AObjectTasksNode, AOldTask, lSide));
       if (lNegativeMaterial)
       {
-        lTask.CreateOptionNode("materialside", "negative", throwExceptionIfExist: false);
+        lTask.CreateOptionNode("materialside", "negative");
       }
 
       switch (lSpecific)
@@ -126,7 +126,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
     internal static void UpdateTaskCalculateRotorAxis(IXMLDOMNode AObjectTasksNode, IXMLDOMNode AOldTask, IXMLDOMNode AToleranceNode, QualityUpdater AQualityUpdater)
     {
       IXMLDOMNode lOptions = AObjectTasksNode.GetParentNode().GetNodeExt("options", true);
-      lOptions.CreateOptionNode("fitting", "axis", throwExceptionIfExist: false);
+      lOptions.CreateOptionNode("fitting", "axis");
     }
 
     /// <summary>
@@ -173,11 +173,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
 
       if (!double.IsNaN(lWindow))
       {
-        lTask.CreateOptionNode("window_size", lWindow, throwExceptionIfExist: false);
+        lTask.CreateOptionNode("window_size", lWindow);
       }
       if (!lReference.IsNaN)
       {
-        lTask.CreateOptionNode("reference", lReference, throwExceptionIfExist: false);
+        lTask.CreateOptionNode("reference", lReference);
       }
     }
 
@@ -225,11 +225,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
 
       if (!double.IsNaN(lWindow))
       {
-        lTask.CreateOptionNode("window_size", lWindow, throwExceptionIfExist: false);
+        lTask.CreateOptionNode("window_size", lWindow);
       }
       if (!lReference.IsNaN)
       {
-        lTask.CreateOptionNode("reference", lReference, throwExceptionIfExist: false);
+        lTask.CreateOptionNode("reference", lReference);
       }
     }
 
@@ -257,7 +257,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
             //nop
           break;
       } //end of switch
-      lOptions.CreateOptionNode("transformation", lReferencePath, throwExceptionIfExist: false);
+      lOptions.CreateOptionNode("transformation", lReferencePath);
     }
 
     /// <summary>
@@ -296,10 +296,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
     internal static void UpdateCalculateDeviations(IXMLDOMNode AObjectTasksNode, IXMLDOMNode AOldTask, IXMLDOMNode AToleranceNode, QualityUpdater AQualityUpdater = null)
     {
       IXMLDOMNode lOptions = AObjectTasksNode.GetParentNode().GetNodeExt("options", true);
-      lOptions.CreateOptionNode("deviation_direction", EvaluationUpdateHelper.ConvertDeviationDirection(AOldTask, TDeviationDirection.Radial), throwExceptionIfExist: false);
+      lOptions.CreateOptionNode("deviation_direction", EvaluationUpdateHelper.ConvertDeviationDirection(AOldTask, TDeviationDirection.Normal));
       if (EvaluationUpdateHelper.HasOption(AOldTask, "correction to equidistant points"))
       {
-        lOptions.CreateOptionNode("correction", "to equidistant points", throwExceptionIfExist: false);
+        lOptions.CreateOptionNode("correction", "to equidistant points");
       }
     }
 
@@ -315,7 +315,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
       IXMLDOMNode lOptions = AObjectTasksNode.GetParentNode().GetNodeExt("options", true);
       if (EvaluationUpdateHelper.HasOption(AOldTask, "best_fit"))
       {
-        lOptions.CreateOptionNode("fit_compatibility", "best_fit", throwExceptionIfExist: false);
+        lOptions.CreateOptionNode("fit_compatibility", "best_fit");
       }
     }
 
@@ -372,14 +372,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
           }
           if (lObjectPath.GetAttributeValue("link", "").IsNullOrEmpty())
           {
-            lSortAndFilter.CreateParameterNode("individual_filter", true, throwExceptionIfExist: true);
+            lSortAndFilter.CreateParameterNode("individual_filter", true);
             return;
           }
         }
         // no collecting of flanks existing in old taskobject
         if (EvaluationUpdateHelper.HasOption(AOldTask, "individual_filter"))
         {
-          lSortAndFilter.CreateParameterNode("individual_filter", true, throwExceptionIfExist: true);
+          lSortAndFilter.CreateParameterNode("individual_filter", true);
           return;
         }
 
@@ -397,10 +397,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
       }
       else //lpFilter
       {
-        lOption = lSortAndFilter.CreateOptionNode("filter", lNewFilterOptions, throwExceptionIfExist: true);
+        lOption = lSortAndFilter.CreateOptionNode("filter", lNewFilterOptions);
         if (lFilterSpike && AOldTask.GetAttributeValue("enabled", true))
         {
-          lSortAndFilter.CreateOptionNode("sort_mode", "reference", throwExceptionIfExist: true);
+          lSortAndFilter.CreateOptionNode("sort_mode", "reference");
         }
         lOption.TransferValue(AOldTask, "@enabled");
 
@@ -411,7 +411,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
 
         if (lSharpBend)
         {
-          AObjectTasksNode.GetParentNode().GetNode("options").CreateOptionNode("condition", "gauss_with_nominal_point_mask_synthetic", throwExceptionIfExist: false);
+          AObjectTasksNode.GetParentNode().GetNode("options").CreateOptionNode("condition", "gauss_with_nominal_point_mask_synthetic");
         }
       }
     }
@@ -434,7 +434,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
       {
         return;
       }
-      lOptions.CreateOptionNode("condition", "gauss_with_nominal_weight", throwExceptionIfExist: false);
+      lOptions.CreateOptionNode("condition", "gauss_with_nominal_weight");
     }
 
     /// <summary>
@@ -509,12 +509,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
         string lXMLPath = AOldTask.GetValue("ref/@path", "");
         string lSection = lXMLPath.Contains("profile") ? "profile_section" : (lXMLPath.Contains("lead") ? "lead_section" : "");
         lSortAndFilter = lSortAndFilter.GetNodeExt("parameter", true).SetAttributeValue("name", lSection);
-        lOption = lSortAndFilter.CreateParameterNode("eliminate_outliers", lNewFilterOptions, throwExceptionIfExist: true);
+        lOption = lSortAndFilter.CreateParameterNode("eliminate_outliers", lNewFilterOptions);
 
       }
       else //lpFilter
       {
-        lOption = lSortAndFilter.CreateOptionNode("eliminate_outliers", lNewFilterOptions, throwExceptionIfExist: true);
+        lOption = lSortAndFilter.CreateOptionNode("eliminate_outliers", lNewFilterOptions);
       }
 
       lOption.TransferValue(AOldTask, "@enabled");
