@@ -5,6 +5,8 @@ using System.IO;
 using System.Linq;
 using MSXML2;
 using Zenlelio.DortaRa.InvoluteNX.ChannelNominalGDI;
+using Zenlelio.DortaRa.InvoluteNX.ChannelQuality;
+using Zenlelio.DortaRa.InvoluteNX.ChannelTolerance;
 using Zenlelio.DortaRa.InvoluteNX.Common;
 using Zenlelio.DortaRa.InvoluteNX.Common.Logger;
 using Zenlelio.DortaRa.InvoluteNX.Kernel;
@@ -21,7 +23,7 @@ namespace InvoluteNX.Host
         private const string Usage = "usage:\n  generate gear|worm <datastore.xml> <out.xml>\n  evaluate gear|worm|bevel|rotor|linear_spline <datastore.xml> <points.txt> <out.xml>\n"
             + "  outline rotor <datastore.xml> <out.txt>\n  pair rotor <main.xml> <main_points.txt> <second.xml> <second_points.txt> <pairing.xml> <out.xml>\n"
             + "  master gear <points.txt> <operation.xml> <out.xml>\n  compare gear <datastore.xml> <points.txt> <out.xml>\n"
-            + "  channel nominal_gdi \"<command>\" <out.xml> [<datastore.xml>]";
+            + "  channel nominal_gdi|quality|tolerance \"<command>\" <out.xml> [<datastore.xml> [<points.txt>]]";
 
         // the modules and generators the host creates by name
         public static readonly Dictionary<string, Func<IWorkpieceNX>> Modules = new Dictionary<string, Func<IWorkpieceNX>>
@@ -51,9 +53,9 @@ namespace InvoluteNX.Host
                 return Report(PairRotors(AArgs[2], AArgs[3], AArgs[4], AArgs[5], AArgs[6], AArgs[7]), AArgs[7]);
             if (AArgs.Length == 5 && AArgs[0] == "master" && AArgs[1] == "gear")
                 return Report(MasterGear(AArgs[2], AArgs[3], AArgs[4]), AArgs[4]);
-            if ((AArgs.Length == 4 || AArgs.Length == 5) && AArgs[0] == "channel" && AArgs[1] == "nominal_gdi")
+            if (AArgs.Length >= 4 && AArgs.Length <= 6 && AArgs[0] == "channel" && Channels.ContainsKey(AArgs[1]))
             {
-                var result = NominalDataChannel(AArgs[2], AArgs[3], AArgs.Length == 5 ? AArgs[4] : null);
+                var result = Channel(AArgs[1], AArgs[2], AArgs[3], AArgs.Length > 4 ? AArgs[4] : null, AArgs.Length > 5 ? AArgs[5] : null);
                 FileLogger.Close();
                 Console.WriteLine($"channel: {result}, written to {AArgs[3]}");
                 return result.IsNotOK() ? 1 : 0;
@@ -184,20 +186,36 @@ namespace InvoluteNX.Host
             return Execute(operation, null, AOutFile);
         }
 
+        public static readonly Dictionary<string, Func<TCommonRootChannel>> Channels = new Dictionary<string, Func<TCommonRootChannel>>
+        {
+            ["nominal_gdi"] = () => new CoChannelNominalGDINX(),
+            ["quality"] = () => new CoChannelQualityNX(),
+            ["tolerance"] = () => new CoChannelToleranceNX(),
+        };
+
         /// <summary>
-        /// The nominal data channel executes the command on a gear workpiece (filled from the datastore file where one is given);
-        /// the workpiece's datastore is written, for "get" commands the channel's info document.
+        /// The channel executes the command on a gear workpiece, filled from the datastore file where one is given and evaluated
+        /// with the points where they are given; the workpiece's datastore is written, for "get" and "info" commands the info
+        /// document (its root "channelinformation" for "info", "channelinfo" else).
         /// </summary>
-        public static ChannelResult NominalDataChannel(string ACommand, string AOutFile, string ADatastoreFile = null)
+        public static ChannelResult Channel(string AChannel, string ACommand, string AOutFile, string ADatastoreFile = null, string APointsFile = null)
         {
             var logger = MakeLogger(AOutFile);
             IWorkpieceNX gear = new CoGearNX { Logger = logger };
             if (ADatastoreFile != null)
                 CopyDatastore(Load(ADatastoreFile), gear.DataStore);
+            if (APointsFile != null)
+            {
+                AddObjects(gear, File.ReadAllLines(APointsFile));
+                gear.Evaluate(null, null);
+            }
+            bool toInfo = ACommand.TrimStart().StartsWith("get") || ACommand.TrimStart().StartsWith("info");
             var info = new DOMDocument60();
-            info.AddElement("channelinfo", null);
-            var result = new CoChannelNominalGDINX { Logger = logger }.ExecuteCommand(ACommand, gear, null, info, null);
-            File.WriteAllText(AOutFile, ACommand.TrimStart().StartsWith("get") ? info.xml : gear.DataStore.xml);
+            info.AddElement(ACommand.TrimStart().StartsWith("info") ? "channelinformation" : "channelinfo", null);
+            var channel = Channels[AChannel]();
+            channel.Logger = logger;
+            var result = channel.ExecuteCommand(ACommand, gear, null, info, null);
+            File.WriteAllText(AOutFile, toInfo ? info.xml : gear.DataStore.xml);
             return result;
         }
 

@@ -8,8 +8,9 @@ using Zenlelio.DortaRa.InvoluteNX.Common;
 namespace InvoluteNX.Tests
 {
     /// <summary>
-    /// The nominal data channel's commands through ExecuteCommand, as the host example calls it. The channel lower-cases file
-    /// names (as Windows paths may be), so the files are handed over from the temporary folder.
+    /// The channels' commands through ExecuteCommand, as the host example calls them: the nominal data channel (it lower-cases
+    /// file names, as Windows paths may be, so the files are handed over from the temporary folder), and the quality and
+    /// tolerance channels on the evaluated demo gear.
     /// </summary>
     public class ChannelTests
     {
@@ -25,7 +26,7 @@ namespace InvoluteNX.Tests
         private static XmlDocument Run(string ACommand, string ADatastoreFile = null, ChannelResult AExpected = ChannelResult.NoError)
         {
             string output = Temporary();
-            Assert.Equal(AExpected, Program.NominalDataChannel(ACommand, output, ADatastoreFile));
+            Assert.Equal(AExpected, Program.Channel("nominal_gdi", ACommand, output, ADatastoreFile));
             var document = new XmlDocument();
             document.Load(output);
             return document;
@@ -66,6 +67,49 @@ namespace InvoluteNX.Tests
             var falpha = (XmlElement)workpiece.SelectSingleNode("//evaluation/profile[@direction='left']/tasks/task[@type='calculate Falpha']/feature/tolerance");
             Assert.Equal("0.011", falpha.GetAttribute("plain"));
             Assert.Equal("35.8", ((XmlElement)workpiece.SelectSingleNode("//evaluation/profile[@direction='left']/ranges/range[@name='main']/regression")).GetAttribute("df"));
+        }
+
+        private static XmlDocument Evaluated(string AChannel, string ACommand, ChannelResult AExpected = ChannelResult.NoError)
+        {
+            string output = Temporary();
+            Assert.Equal(AExpected, Program.Channel(AChannel, ACommand, output, Path.Combine(GearModuleTests.Samples, "gear18.xml"), Path.Combine(GearModuleTests.Samples, "gear18_points.txt")));
+            var document = new XmlDocument();
+            document.Load(output);
+            return document;
+        }
+
+        private static string Attribute(XmlDocument ADocument, string APath, string AName) => ((XmlElement)ADocument.SelectSingleNode(APath)).GetAttribute(AName);
+
+        [Fact]
+        public void QualityGradesByIso1328AndTheLargerErrorGetsTheWorseGrade()
+        {
+            // ISO 1328-1:2013, mn 2, d 37.27: fHalpha of 10 µm is class 8 (class 7 allows 9.7 µm), a form of 0 class 1;
+            // class 6 is asked for, so fHalpha is out of quality
+            var results = Evaluated("quality", "grade");
+            Assert.Equal("8", Attribute(results, "//results/profile/feature[@type='fHalpha']", "quality"));
+            Assert.Equal("yes", Attribute(results, "//results/profile/feature[@type='fHalpha']", "ooQ"));
+            Assert.Equal("1", Attribute(results, "//results/profile/feature[@type='ffalpha']", "quality"));
+            Assert.Equal("8", results.SelectSingleNode("//results/gear/quality/profile/quality[@type='fHalpha']").InnerText);
+            Assert.Equal("yes", Attribute(results, "//results/gear/global_result", "ooQ"));
+        }
+
+        [Fact]
+        public void QualityInfoListsTheGroupAndItsClasses()
+        {
+            Assert.Equal("ISO 1328-1:2013", Attribute(Evaluated("quality", "info tolerancegroups gear"), "//tolerancegroup", "quality_standard"));
+            var classes = Evaluated("quality", "info classes ISO 1328-1:2013").SelectNodes("//feature[@name='fHalpha']/class");
+            Assert.Equal(11, classes.Count);
+            Assert.Equal("0.0048", ((XmlElement)classes[4]).GetAttribute("max"));
+        }
+
+        [Fact]
+        public void ToleranceMarksFeaturesOutOfTheirTaskTolerance()
+        {
+            // Falpha 9.7 µm against the task's 8 µm
+            var results = Evaluated("tolerance", "grade");
+            Assert.Equal("yes", Attribute(results, "//results/profile/feature[@type='Falpha']", "ooT"));
+            Assert.Equal("yes", Attribute(results, "//results/gear/global_result", "ooT"));
+            Evaluated("tolerance", "sort", ChannelResult.UnknownCommand);
         }
 
         [Fact]

@@ -183,19 +183,19 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelTolerance
     private ChannelResult TolerateWorkpiece(IStructureNX AStructure)
     {
       if ((AStructure == null) || (AStructure.DataStore == null))
-        return ChannelResult.eArgumentErrorDataStore;
+        return ChannelResult.CommandFailed_InvalidInformationDoc;
       IList<IXMLDOMNode> nlistObjects = AStructure.DataStore.GetNodes("//results/*");
       for (int i = 0; i < nlistObjects.Count; ++i)
         TolerateObject(nlistObjects[i]);
       //  write/update global_result/@ooT
-      IXMLDOMNode globalNode = AStructure.DataStore.GetNode("//results/" + AStructure.ModuleName).GetNodeExt("global_result");
+      IXMLDOMNode globalNode = AStructure.DataStore.GetNode("//results/" + AStructure.ModuleName).GetNodeExt("global_result", true);
       if (_GlobalLevel < int.MaxValue)
         SetResultFailed(globalNode, _GlobalLevel);
       else
         globalNode.SetAttributeValue("ooT", false);
       if (_WithError)
         globalNode.SetAttributeValue("ooT_error", "incomplete");
-      return ChannelResult.eNoError;
+      return ChannelResult.NoError;
     }
 
     private bool CheckTolerance(TInterval ATolerance, bool AConversed, double AValue)
@@ -223,9 +223,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelTolerance
           return TolerateWorkpiece(AStructure);
         case "get title":
           AInfo.SetValue("channelinfo/title", Services.GetService<TLanguageContext>("UI-Language").GetString(260101, "InvoluteNX tolerance"));
-          return ChannelResult.eNoError;
+          return ChannelResult.NoError;
         default:
-          return ChannelResult.eCmdErrorUnknownCommandType;
+          return ChannelResult.UnknownCommand;
       }
     }
 

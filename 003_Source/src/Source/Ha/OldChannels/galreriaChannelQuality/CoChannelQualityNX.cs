@@ -87,13 +87,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
       if (AWorkpiece == null)
       {
         Logger?.Error("Workpiece not found! {A48F65AB-005E-4C2D-97E7-D49D8850BD40}");
-        return ChannelResult.FAILED;
+        return ChannelResult.CommandFailed;
       } // if
 
       if (AWorkpiece.DataStore == null)
       {
         Logger?.Error("Workpiece datastore not found! {2E03E97C-30F5-46EA-89B8-A49ECD872C56}");
-        return ChannelResult.FAILED;
+        return ChannelResult.CommandFailed;
       } // if
 
       ANominalsNode = AWorkpiece.DataStore.GetNodeExt("//nominals");
@@ -103,30 +103,30 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
       if (!ToleranceType.TryConvertToToleranceType(LToleranceType, out LType))
       {
         Logger?.Error($"Unknown tolerance type '{LToleranceType}'!");
-        return ChannelResult.FAILED;
+        return ChannelResult.CommandFailed;
       } // if
 
       AAdditionalsNode = AWorkpiece.DataStore.GetNode($"//results/{LToleranceType}/additionals");
 
       // Sicherstellung dass sowohl innere oder äußere Verzahnung initialisiert wird
-      if (LType.HasFlag(GalreriaToleranceType.GearExternal))
+      if (LType.HasFlag(GalreriaToleranceType.Gear))
       {
-        LType |= GalreriaToleranceType.GearInternal;
+        LType |= GalreriaToleranceType.Gear;
       } // if
-      else if (LType.HasFlag(GalreriaToleranceType.GearInternal))
+      else if (LType.HasFlag(GalreriaToleranceType.Gear))
       {
-        LType |= GalreriaToleranceType.GearExternal;
+        LType |= GalreriaToleranceType.Gear;
       } // else if
 
-      if (LType.HasFlag(GalreriaToleranceType.Spline))
+      if (LType.HasFlag(GalreriaToleranceType.Rotor))
       {
         // Bei Zahnwelle muss eine Toleranz Verzahnung angenommen werden
-        LType |= GalreriaToleranceType.GearInternal | GalreriaToleranceType.GearExternal;
+        LType |= GalreriaToleranceType.Gear | GalreriaToleranceType.Gear;
       } // if
 
       _Tolerance = new GalreriaTolerance(LType, Logger?.MakeContext("galreriaLibraryTolerance"));
 
-      return ChannelResult.OK;
+      return ChannelResult.NoError;
     } // InitializeBasicTolerance
 
 
@@ -145,10 +145,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
       if (_Tolerance == null)
       {
         Logger?.Error("Tolerance initialization failed!");
-        return ChannelResult.FAILED;
+        return ChannelResult.CommandFailed;
       } // if
 
-      ChannelResult LResult = ChannelResult.OK;
+      ChannelResult LResult = ChannelResult.NoError;
 
       IXMLDOMNode LNominalsDataNode = ANominalsNode.GetNode(LDataPath.AddCondition("not(@direction)", "and"));
       IXMLDOMNode LAdditionalsDataNode = AAdditionalsNode.GetNode(LDataPath.AddCondition("not(@direction)", "and"));
@@ -195,7 +195,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
       if (ADataNode == null)
       {
         Logger?.Error("Nominal data invalid or missing. {6CDC8D1A-73F8-4C34-AB1C-DAE3494A27E8}");
-        return ChannelResult.FAILED;
+        return ChannelResult.CommandFailed;
       } // if
 
       ///* Transverse pressure angle at ref. point = α */
@@ -240,7 +240,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
       // Wert, bspw. bei Innenverzahnung.
       _Tolerance.ReferenceDiameter = ADataNode.GetValue("reference_diameter", double.NaN);
 
-      return ChannelResult.OK;
+      return ChannelResult.NoError;
     } // InitializeNominalData
 
 
@@ -288,7 +288,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
         _Tolerance.PitchDiameter = _Tolerance.NormalModule * _Tolerance.Teeth / Math.Cos(_Tolerance.Beta);
       } // if
 
-      return ChannelResult.OK;
+      return ChannelResult.NoError;
     } // CalulateImplicitNominalData
 
 
@@ -322,7 +322,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
     {
       if (ADataNode == null)
       {
-        return ChannelResult.OK;
+        return ChannelResult.NoError;
       } // if
 
       double LValue = ADataNode.GetValue("pressure_angle", double.NaN).DegToRad();
@@ -341,7 +341,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
 
       _Tolerance.NormalModule = ADataNode.GetValue("normal_module", _Tolerance.NormalModule);
 
-      return ChannelResult.OK;
+      return ChannelResult.NoError;
     } // ReadSpecificNominalData
 
 
@@ -368,7 +368,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
 
       _Tolerance.PitchDiameter = ADataNode.GetValue("pitch_diameter", _Tolerance.PitchDiameter);
 
-      return ChannelResult.OK;
+      return ChannelResult.NoError;
     } // ReadAdditionalData
 
 
@@ -384,13 +384,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
       if (ATaskNode == null)
       {
         Logger?.Error("Task node not found!");
-        return ChannelResult.FAILED;
+        return ChannelResult.CommandFailed;
       } // if
 
       if (_Tolerance == null)
       {
         Logger?.Error("Tolerance initialization failed!");
-        return ChannelResult.FAILED;
+        return ChannelResult.CommandFailed;
       } // if
 
       _Tolerance.ProbeDiameter = ATaskNode.GetValue("option[@name='diameter_of_pin']/@value", double.NaN);
@@ -404,7 +404,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
       // Für Fpz:
       _Tolerance.DesignFis = ATaskNode.GetFeatureNode("fis").GetValue("nominal/@value", double.NaN);
 
-      return ChannelResult.OK;
+      return ChannelResult.NoError;
     } // ReadTaskTolerance
 
 
@@ -419,7 +419,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
       if (_Tolerance == null)
       {
         Logger?.Error("Tolerance initialization failed!");
-        return ChannelResult.FAILED;
+        return ChannelResult.CommandFailed;
       } // if
 
       // Toleranznummer "Toleranzgruppe im Norm-String bestimmen"
@@ -445,10 +445,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
 
       if (_ToleranceGroup == null)
       {
-        return ChannelResult.NOTEXECUTED;
+        return ChannelResult.CommandFailed;
       } // if
 
-      return ChannelResult.OK;
+      return ChannelResult.NoError;
     } // LoadToleranceGroup
 
 
@@ -461,7 +461,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
     /// <returns>Kanalstatus</returns>
     private ChannelResult Grade(IWorkpieceNX AWorkpiece)
     {
-      ChannelResult LIntermediateResult = ChannelResult.OK;
+      ChannelResult LIntermediateResult = ChannelResult.NoError;
 
       ChannelResult LResult = InitializeBasicTolerance(AWorkpiece, out IXMLDOMNode LNominalsNode, out IXMLDOMNode LAdditionalsNode);
       if (LResult.IsNotOK())
@@ -477,7 +477,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
         for (int ii = 0; ii < LAllDefResultActualsNodes.Count; ii++)
         {
           LResult |= LIntermediateResult;
-          LIntermediateResult = ChannelResult.OK;
+          LIntermediateResult = ChannelResult.NoError;
           IXMLDOMNode LFeatureNode = LAllDefResultActualsNodes[ii].GetFeatureNodeByResultNode();
 
           if (LFeatureNode != null && LFeatureNode.GetAttributeValue("enabled", true))
@@ -496,7 +496,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
                 if (LQualityNode == null)
                 {
                   Logger?.Warn($"Quality group node not found for feature '{LFeatureName}'!");
-                  LIntermediateResult = ChannelResult.FAILED;
+                  LIntermediateResult = ChannelResult.CommandFailed;
                 } // if
                 else if ((LIntermediateResult = LoadToleranceGroup(LQualityNode)).IsNotOK())
                 {
@@ -522,7 +522,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
       if (AResultNode == null || _ToleranceGroup == null || ATaskNode == null)
       {
         Logger?.Warn("Quality data invalid!");
-        return ChannelResult.NOTEXECUTED;
+        return ChannelResult.CommandFailed;
       } // if
 
       bool LGradeOnlyCharacteristicValues = AResultNode.GetFeatureNodeByResultNode().GetOption("grade_only_characteristic_values", false);
@@ -532,7 +532,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
       IEnumerable<GalreriaToleranceFeature> LToleranceFeatures = _ToleranceGroup.GetFeatures().Where(f => f.Name == LFeatureName);
       if (LToleranceFeatures == null || LToleranceFeatures.Count() == 0)
       {
-        return ChannelResult.OK;
+        return ChannelResult.NoError;
       } // if
 
       string LAngleValue = AResultNode.GetAttributeValue("angle", string.Empty);
@@ -542,7 +542,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
         // '  <value/>
         // '</result>
         Logger?.Debug($"Feature '{LFeatureName}' has format '{LAngleValue}' which is not yet quality supported.");
-        return ChannelResult.OK;
+        return ChannelResult.NoError;
       } // if
 
       string LNominalClassName = ATaskNode.GetValue("quality/@class", "");
@@ -561,7 +561,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
         double LValueX = AResultNode.GetAttributeValue("value", double.NaN) - LNominalValue;
         if (double.IsNaN(LValueX))
         {
-          return ChannelResult.OK;
+          return ChannelResult.NoError;
         } // if
 
         GalreriaToleranceError LGradeError = LToleranceFeatures.
@@ -570,17 +570,17 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
 
         switch (LGradeError)
         {
-          case GalreriaToleranceError.None:
-          case GalreriaToleranceError.ERROR_GALRERIA_FEATURE_NOT_COVERED_BY_GROUP:
+          case GalreriaToleranceError.Success:
+          case GalreriaToleranceError.ToleranceFeatureNotFound:
             // Ergebnis übernehmen, Errorcoding im Attribut
             break;
-          case GalreriaToleranceError.ERROR_GALRERIA_NO_CLASS_FOUND:
-            return ChannelResult.OK;
+          case GalreriaToleranceError.ToleranceClassNotFound:
+            return ChannelResult.NoError;
           // Fehler anzeigen  und Ergebnis nicht übernehmen
           default:
             AResultNode.SetAttributeValue("ooQ_errror", LGradeError.ToString());
             Logger?.Error($"Error on grade: {LGradeError}");
-            return ChannelResult.FAILED;
+            return ChannelResult.CommandFailed;
         }
       } // if value
       else
@@ -589,7 +589,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
         if (LAllValuesNodes.Count <= 0)
         {
           // Erstmal keine Warnung
-          return ChannelResult.OK;
+          return ChannelResult.NoError;
         } // if
 
         // Liste von Werten ('<values> <value/>... <value/> <value/></values>')
@@ -637,7 +637,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
         } // foreach
         if (LWorstClass == null)
         {
-          return ChannelResult.OK;
+          return ChannelResult.NoError;
         } // if
       } // else
 
@@ -657,11 +657,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
       // If is not quality grade given or out of quality category
       if (LConsolidatedIsOutOfQuality && (LNominalClassName == LWorstClass.Name))
       {
-        return ChannelResult.OK;
+        return ChannelResult.NoError;
       } // if
 
       AResultNode.SetAttributeValue("quality", LWorstClass.Name);
-      return ChannelResult.OK;
+      return ChannelResult.NoError;
     } // GradeAttribNX
 
 
@@ -679,15 +679,15 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
       LValueX = AResultSubNode.GetValue2(double.NaN) - ANominalValue;
       if (double.IsNaN(LValueX))
       {
-        return ChannelResult.OK;
+        return ChannelResult.NoError;
       } // if
 
       GalreriaToleranceError LError = AFeature.Grade(LValueX, ANominalClassName, out AActualClass, out AIsOutOfQuality);
 
       switch (LError)
       {
-        case GalreriaToleranceError.None:
-        case GalreriaToleranceError.ERROR_GALRERIA_FEATURE_NOT_COVERED_BY_GROUP:
+        case GalreriaToleranceError.Success:
+        case GalreriaToleranceError.ToleranceFeatureNotFound:
           if (!string.IsNullOrWhiteSpace(ANominalClassName))
           {
             AResultSubNode.SetAttributeValue("ooQ", AIsOutOfQuality);
@@ -699,13 +699,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
             AResultSubNode.SetAttributeValue("quality", AActualClass.Name);
           } // if
           // Ergebnis übernehmen, Errorcoding im Attribut
-          return ChannelResult.OK;
-        case GalreriaToleranceError.ERROR_GALRERIA_NO_CLASS_FOUND:
-          return ChannelResult.OK;
+          return ChannelResult.NoError;
+        case GalreriaToleranceError.ToleranceClassNotFound:
+          return ChannelResult.NoError;
         // Fehler anzeigen  und Ergebnis nicht übernehmen
         default:
           Logger?.Error($"Error on grade: {LError}");
-          return ChannelResult.FAILED;
+          return ChannelResult.CommandFailed;
       }
     } // GradeSubNode
 
@@ -757,7 +757,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
 
       _OverallQualities.Add(LOQ);
 
-      return ChannelResult.OK;
+      return ChannelResult.NoError;
     } // CollectQuality
 
 
@@ -783,7 +783,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
       } // if
       LGlobalResultNode.SetAttributeValue("ooQ", LGlobalOoQ);
 
-      return ChannelResult.OK;
+      return ChannelResult.NoError;
     } // WriteCollectedQualities
 
 
@@ -792,14 +792,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
       if (!AParameter.SplitCommand(out string LAttribute, out string LValue, out string LToleranceNumber))
       {
         Logger?.Error($"Invalid format for channel info parameter '{AParameter}', execution cancelled. {{87AA4CFE-9586-463D-ABA3-8FE7AF4BFB12}}");
-        return ChannelResult.NOTIMPLEMENTED;
+        return ChannelResult.UnknownCommand;
       } // if
 
       //http://support.microsoft.com/kb/214623/en-us
       IXMLDOMNode LHelpNode = AInfo.GetNode("channelinformation");
       if (LHelpNode == null)
       {
-        return ChannelResult.COLLECTIONERROR;
+        return ChannelResult.CommandFailed_InvalidInformationDoc;
       } // if
 
       // export-Knoten erzeugen falls nicht vorhanden und füllen
@@ -832,7 +832,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
           break;
       }
 
-      return ChannelResult.NOTIMPLEMENTED;
+      return ChannelResult.UnknownCommand;
     } // Info
 
 
@@ -847,7 +847,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
       if (!ToleranceType.TryConvertToToleranceType(AModel, out GalreriaToleranceType LType))
       {
         Logger?.Error($"Unknown tolerance type '{AModel}'!");
-        return ChannelResult.FAILED;
+        return ChannelResult.CommandFailed;
       } // if
 
       _Tolerance = new GalreriaTolerance(LType, Logger?.MakeContext("galreriaLibraryTolerance"));
@@ -863,7 +863,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
         LGroupNode.SetAttributeValue("quality_standard", LToleranceGroup.Name);
       } // foreach
 
-      return ChannelResult.OK;
+      return ChannelResult.NoError;
     } // GetInfoGroups
 
 
@@ -912,11 +912,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
           } // if
 
           GalreriaToleranceError LError = LToleranceFeature.TryGetClasses(out IList<GalreriaToleranceClass> LClasses);
-          if (LError != GalreriaToleranceError.None)
+          if (LError != GalreriaToleranceError.Success)
           {
             //error
             LFeatureNode.AddElement("error").SetAttributeValue("type", LError.ToString());
-            return ChannelResult.FAILED;
+            return ChannelResult.CommandFailed;
           } // if
 
           foreach (GalreriaToleranceClass LClass in LClasses)
@@ -930,7 +930,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
         } // foreach
       } // foreach
 
-      return ChannelResult.OK;
+      return ChannelResult.NoError;
     } // GetInfoClasses
 
 
@@ -957,7 +957,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
         IXMLDOMElement LFitNode = LNode.AddElement("fit");
         LFitNode.SetAttributeValue("name", FitTypes.ConvertToString(LFit));
       } // foreach
-      return ChannelResult.OK;
+      return ChannelResult.NoError;
     } // GetInfoFits
 
 
@@ -986,7 +986,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
         LProcessingNode.SetAttributeValue("name", ProductionProcessType.ConvertToString(LProcessing));
       } // foreach
 
-      return ChannelResult.OK;
+      return ChannelResult.NoError;
     } // GetInfoProcessings
 
 
@@ -1015,7 +1015,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
         LProcessingNode.SetAttributeValue("name", PostProcessType.ConvertToString(LProcessing));
       } // foreach
 
-      return ChannelResult.OK;
+      return ChannelResult.NoError;
     } // GetInfoPostProcessings
 
 
@@ -1047,7 +1047,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
         IXMLDOMElement LAllowanceNode = LAllowancesNode.AddElement("allowance");
         LAllowanceNode.SetAttributeValue("id", LAllowance);
       } // foreach
-      return ChannelResult.OK;
+      return ChannelResult.NoError;
     } // GetInfoAllowances
 
 
@@ -1162,7 +1162,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
           break;
       } // switch
 
-      return ChannelResult.NOTIMPLEMENTED;
+      return ChannelResult.UnknownCommand;
     } // DoExecuteCommand
 
     #region Dispose

@@ -63,7 +63,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Tolerance
     Hob = 0x0002,
     Worm = 0x0004,
     Bevel = 0x0008,
-    Rotor = 0x0010
+    Rotor = 0x0010,
+    All = Gear | Hob | Worm | Bevel | Rotor
   }
 
   [Flags]
