@@ -23,7 +23,8 @@ namespace InvoluteNX.Host
         private const string Usage = "usage:\n  generate gear|worm <datastore.xml> <out.xml>\n  evaluate gear|worm|bevel|rotor|linear_spline <datastore.xml> <points.txt> <out.xml>\n"
             + "  outline rotor <datastore.xml> <out.txt>\n  pair rotor <main.xml> <main_points.txt> <second.xml> <second_points.txt> <pairing.xml> <out.xml>\n"
             + "  master gear <points.txt> <operation.xml> <out.xml>\n  compare gear <datastore.xml> <points.txt> <out.xml>\n"
-            + "  channel nominal_gdi|quality|tolerance \"<command>\" <out.xml> [<datastore.xml> [<points.txt>]]";
+            + "  channel nominal_gdi|quality|tolerance \"<command>\" <out.xml> [<datastore.xml> [<points.txt>]]\n  channels <channel_list.xml>\n"
+            + "  cancel gear|worm|bevel|rotor|linear_spline <datastore.xml> <points.txt> <out.xml>\n  pipe <name> <message>";
 
         // the modules and generators the host creates by name
         public static readonly Dictionary<string, Func<IWorkpieceNX>> Modules = new Dictionary<string, Func<IWorkpieceNX>>
@@ -59,6 +60,20 @@ namespace InvoluteNX.Host
                 FileLogger.Close();
                 Console.WriteLine($"channel: {result}, written to {AArgs[3]}");
                 return result.IsNotOK() ? 1 : 0;
+            }
+            if (AArgs.Length == 5 && AArgs[0] == "cancel" && Modules.ContainsKey(AArgs[1]))
+                return Report(Evaluate(AArgs[1], AArgs[2], AArgs[3], AArgs[4], CancelAtFirstReport()), AArgs[4]);
+            if (AArgs.Length == 3 && AArgs[0] == "pipe")
+            {
+                Console.WriteLine($"received: '{SendThroughPipe(AArgs[1], AArgs[2])}'");
+                return 0;
+            }
+            if (AArgs.Length == 2 && AArgs[0] == "channels")
+            {
+                foreach (var item in LoadChannels(AArgs[1]))
+                    Console.WriteLine($"{item.Name}: '{item.Title}', filter '{item.Filter}', commands: {string.Join(", ", item.SupportedCommands)}");
+                FileLogger.Close();
+                return 0;
             }
             if (AArgs.Length == 5 && AArgs[0] == "compare" && AArgs[1] == "gear")
                 return Report(CompareGears(AArgs[2], AArgs[3], AArgs[4]), AArgs[4]);
@@ -99,15 +114,39 @@ namespace InvoluteNX.Host
         /// <summary>
         /// The workpiece is filled from the file, gets one object for each block of the points file and evaluates.
         /// </summary>
-        public static WorkpieceResult Evaluate(string AModule, string ADatastoreFile, string APointsFile, string AOutFile)
+        public static WorkpieceResult Evaluate(string AModule, string ADatastoreFile, string APointsFile, string AOutFile, ICallbackNX ACallback = null)
         {
             IWorkpieceNX workpiece = Modules[AModule]();
             workpiece.Logger = MakeLogger(AOutFile);
             CopyDatastore(Load(ADatastoreFile), workpiece.DataStore);
             AddObjects(workpiece, File.ReadAllLines(APointsFile));
-            var result = workpiece.Evaluate(null, null);
+            var result = workpiece.Evaluate(ACallback, null);
             File.WriteAllText(AOutFile, workpiece.DataStore.xml);
             return result;
+        }
+
+        /// <summary>
+        /// The callback helper of a host whose user cancels the evaluation at its first progress report.
+        /// </summary>
+        public static ICallbackNX CancelAtFirstReport()
+        {
+            var cancel = new System.Threading.CancellationTokenSource();
+            return new WorkpieceNXCallbackHelper(cancel, (ASender, AArgs) => cancel.Cancel(), new EvaluationCallbackEventArgs());
+        }
+
+        /// <summary>
+        /// A pipe server listens under the name; the message is written to the pipe and what the server received is returned.
+        /// </summary>
+        public static string SendThroughPipe(string AName, string AMessage)
+        {
+            var server = new GalreriaPipeServer(AName);
+            var received = new System.Threading.ManualResetEvent(false);
+            string message = null;
+            server.OnMessageRecieved += AText => { message = AText; received.Set(); };
+            server.StartListening();
+            GalreriaPipeServer.WriteToPipe(AName, AMessage);
+            received.WaitOne(20000);
+            return message;
         }
 
         /// <summary>
@@ -217,6 +256,19 @@ namespace InvoluteNX.Host
             var result = channel.ExecuteCommand(ACommand, gear, null, info, null);
             File.WriteAllText(AOutFile, toInfo ? info.xml : gear.DataStore.xml);
             return result;
+        }
+
+        /// <summary>
+        /// One channel item a node of the list file (`channels/channel/@clsid`): the loader creates each channel by its CLSID and
+        /// asks it for its filter name, title and commands.
+        /// </summary>
+        public static List<TChannelItem> LoadChannels(string AChannelListFile)
+        {
+            var logger = MakeLogger(Path.Combine(Path.GetTempPath(), "channels.xml"));
+            var list = new System.Xml.XmlDocument();
+            list.Load(AChannelListFile);
+            return list.SelectNodes("channels/channel").Cast<System.Xml.XmlNode>()
+                .Select(node => new TChannelItem(node, TChannelType.NominalData, null, logger, new TLanguageContext(CultureInfo.InvariantCulture, logger))).ToList();
         }
 
         // the operation gets the nominals and evaluation of its file (where there is one), is executed and its datastore written

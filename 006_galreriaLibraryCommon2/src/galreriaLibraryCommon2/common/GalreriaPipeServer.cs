@@ -74,6 +74,27 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
             }
         }
 
+        // the message goes to the WPF dispatcher where there is one; without WPF (none under Mono) it is handed on here
+        private static void Dispatch(Action AAction)
+        {
+            try
+            {
+                DispatchToApplication(AAction);
+            }
+            catch (FileNotFoundException)
+            {
+                AAction();
+            }
+        }
+
+        private static void DispatchToApplication(Action AAction)
+        {
+            if (Application.Current != null)
+                Application.Current.Dispatcher.Invoke(AAction);
+            else
+                AAction();
+        }
+
         /// <summary>
         /// Anfangen das man sich mit Clients verbinden kann und rumlauschen kann was reinkommt.
         /// </summary>
@@ -113,7 +134,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
                             _Decoder.Reset();
                             if (msg.Length > 0)
                             {
-                                Application.Current.Dispatcher.Invoke(new Action(() =>
+                                Dispatch(new Action(() =>
                             {
                                 NotifyMessage(msg.ToString());
                             }));
