@@ -248,13 +248,13 @@ namespace InvoluteNX.Host
                 AddObjects(gear, File.ReadAllLines(APointsFile));
                 gear.Evaluate(null, null);
             }
-            bool toInfo = ACommand.TrimStart().StartsWith("get") || ACommand.TrimStart().StartsWith("info");
+            string command = ACommand.TrimStart();
             var info = new DOMDocument60();
-            info.AddElement(ACommand.TrimStart().StartsWith("info") ? "channelinformation" : "channelinfo", null);
+            info.AddElement(command.StartsWith("info") ? "channelinformation" : "channelinfo", null);
             var channel = Channels[AChannel]();
             channel.Logger = logger;
             var result = channel.ExecuteCommand(ACommand, gear, null, info, null);
-            File.WriteAllText(AOutFile, toInfo ? info.xml : gear.DataStore.xml);
+            File.WriteAllText(AOutFile, command.StartsWith("get") || command.StartsWith("info") ? info.xml : gear.DataStore.xml);
             return result;
         }
 
@@ -272,7 +272,7 @@ namespace InvoluteNX.Host
         }
 
         // the operation gets the nominals and evaluation of its file (where there is one), is executed and its datastore written
-        private static OperationResult Execute(TCommenRootOperation AOperation, string AOperationFile, string AOutFile)
+        public static OperationResult Execute(TCommenRootOperation AOperation, string AOperationFile, string AOutFile)
         {
             IXMLDOMNode root = AOperation.DataStore.GetNode("operation_interface_format");
             IXMLDOMNode source = AOperationFile == null ? null : Load(AOperationFile).GetNode("operation_interface_format");

@@ -77,7 +77,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelNominalGDI
 
 		private ChannelResult DoSave(string AFileName, IWorkpieceNX AGear)
 		{
-			AGear.DataStore.WriteDatastoreVersion("save", AGear.DataStore.GetDatastoreVersion());
+			AGear.DataStore.WriteDatastoreVersion("save", DatastoreConverter.CurrentVersion);
 			XmlDocument _datastore = AGear.DataStore.ConvertToXml();
 			if (_datastore == null)
 				return ChannelResult.CommandFailed;

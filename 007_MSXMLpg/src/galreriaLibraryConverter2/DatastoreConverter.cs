@@ -10,6 +10,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter
     /// </summary>
     public static class DatastoreConverter
     {
+        // the version of the current format, as the workpieces write it
+        public const int CurrentVersion = 4;
+
         /// <summary>
         /// Fills ADestination from the old ASource; ATestMode is handed to the results converter, AStampVersion writes the
         /// current version into the destination. False where one of the converters failed.
@@ -32,7 +35,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter
             result &= new ResultsConverter(ALogger, ADestination.GetValue("/*/nominals/@type", "gear"), ATestMode).Convert(ASource, ADestination);
 
             if (AStampVersion)
-                SetDatastoreVersion(ADestination, 4); // the current version, as the workpieces write it
+                SetDatastoreVersion(ADestination, CurrentVersion);
             return result;
         }
 
