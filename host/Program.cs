@@ -44,6 +44,19 @@ namespace InvoluteNX.Host
 
         public static int Main(string[] AArgs)
         {
+            try
+            {
+                return Run(AArgs);
+            }
+            catch (FileNotFoundException e)
+            {
+                Console.Error.WriteLine($"file not found: {e.FileName}");
+                return 1;
+            }
+        }
+
+        private static int Run(string[] AArgs)
+        {
             if (AArgs.Length == 4 && AArgs[0] == "generate" && Generators.ContainsKey(AArgs[1]))
                 return Report(Generate(AArgs[1], AArgs[2], AArgs[3]), AArgs[3]);
             if (AArgs.Length == 5 && AArgs[0] == "evaluate" && Modules.ContainsKey(AArgs[1]))
@@ -285,11 +298,12 @@ namespace InvoluteNX.Host
 
         /// <summary>
         /// Blocks separated by blank lines: a header "type key=value ..." (the object type, attributes of its results node), then one
-        /// point a line "x y z [probe radius]". Lines starting with '#' are comments.
+        /// point a line "x y z [probe radius]". Lines starting with '#' are comments. A block of a type the module does not know is skipped.
         /// </summary>
         public static void AddObjects(IWorkpieceNX AWorkpiece, string[] ALines)
         {
             IMeasuringPointsNX points = null;
+            bool skip = false;
             foreach (var raw in ALines)
             {
                 var line = raw.Trim();
@@ -298,12 +312,21 @@ namespace InvoluteNX.Host
                 if (line.Length == 0)
                 {
                     points = null;
+                    skip = false;
                     continue;
                 }
+                if (skip)
+                    continue;
                 var parts = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                 if (points == null)
                 {
                     var obj = AWorkpiece.AddObject(parts[0]);
+                    if (obj == null)
+                    {
+                        Console.Error.WriteLine($"unknown object type '{parts[0]}': its points are skipped");
+                        skip = true;
+                        continue;
+                    }
                     foreach (var pair in parts.Skip(1).Select(p => p.Split('=')))
                         obj.ResultsNode.SetAttributeValue(pair[0], pair[1]);
                     points = (IMeasuringPointsNX)obj;

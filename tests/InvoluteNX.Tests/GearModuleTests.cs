@@ -5,17 +5,19 @@ using System.Xml;
 using InvoluteNX.Host;
 using Xunit;
 using Zenlelio.DortaRa.InvoluteNX.Common;
+using Zenlelio.DortaRa.InvoluteNX.Kernel;
 
 namespace InvoluteNX.Tests
 {
     /// <summary>
     /// The gear jobs as the host example starts them, on the sample demo gear (18 teeth, mn 2, helix 15° right).
     /// The sample points carry known errors: a profile slope of 10 µm, a lead slope of 10 µm over 16 mm, tooth 5 of the right
-    /// pitch 20 µm out of the flank, the tip circle 10 µm off the axis.
+    /// pitch 20 µm out of the flank, the tip circle 10 µm off the axis. Other demo gears' data lie in tests/InvoluteNX.Tests/data.
     /// </summary>
     public class GearModuleTests
     {
         internal static readonly string Samples = Path.Combine(FindRoot(), "host", "samples");
+        internal static readonly string Data = Path.Combine(FindRoot(), "tests", "InvoluteNX.Tests", "data");
 
         private static string FindRoot()
         {
@@ -53,20 +55,17 @@ namespace InvoluteNX.Tests
         }
 
         [Fact]
-        public void ProfileAndLeadSlopesComeBack()
+        public void MeasuredErrorsComeBack()
         {
             var results = Evaluate();
             Assert.Equal(0.010, Feature(results, "profile", "fHalpha"), 6);
             Assert.InRange(Feature(results, "profile", "ffalpha"), 0, 1e-6);
-            // the lead slope turns the fitted base helix angle: tan(βb) grows by 10 µm / 16 mm
+            // the lead slope: fHbeta, and the fitted base helix angle turned by 10 µm / 16 mm
+            Assert.Equal(0.010, Feature(results, "lead", "fHbeta"), 6);
+            Assert.InRange(Feature(results, "lead", "ffbeta"), 0, 1e-6);
             double betab = double.Parse(results.SelectSingleNode("//results/lead/beta_base").InnerText, System.Globalization.CultureInfo.InvariantCulture);
             Assert.Equal(Math.Atan(Math.Tan(0.24567421093291) + 0.010 / 16), betab, 6);
-        }
 
-        [Fact]
-        public void PitchErrorOfOneToothComesBackOnItsPitches()
-        {
-            var results = Evaluate();
             var values = results.SelectNodes("//results/pitch[@direction='right']/feature[@type='fp']/values/value[@index]").Cast<XmlElement>()
                 .Select(v => double.Parse(v.InnerText, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
             // 20 µm along the normal is 20 µm / cos βb on the base circle and R0 / rb more at the reference circle
@@ -75,15 +74,56 @@ namespace InvoluteNX.Tests
             Assert.Equal(-expected, values[5], 4);
             Assert.All(values.Where((v, i) => i != 4 && i != 5), v => Assert.InRange(v, -1e-6, 1e-6));
             Assert.Equal(expected, Feature(results, "pitch[@direction='right']", "Fp"), 4);
-            Assert.InRange(Feature(results, "pitch_pair", "Fr"), 0.001, expected);
+            // the balls in the gaps of tooth 5 move with both its flanks
+            Assert.InRange(Feature(results, "pitch_pair", "Fr"), 0.0235, 0.0240);
+
+            Assert.Equal(0.020, Feature(results, "circle", "FrD"), 6);
+            Assert.Equal(0.010, Feature(results, "circle", "fxD"), 6);
+        }
+
+        /// <summary>
+        /// gear24 (24 teeth, mn 2.5, αn 25°, β 20° left, x 0.2): leads with a slope and a crowning, pitches with an eccentricity of
+        /// 12 µm and one tooth 15 µm out; the values expected were computed apart from the kernel (balls of 4.5 mm in the gaps).
+        /// </summary>
+        [Fact]
+        public void LeadFeaturesAndRunoutOverBallsInTheGaps()
+        {
+            var results = Run(o => Program.Evaluate("gear", Path.Combine(Data, "gear24.xml"), Path.Combine(Data, "gear24_points.txt"), o), WorkpieceResult.NoError);
+            Assert.Equal(0.00976, Feature(results, "lead[@direction='left']", "Fbeta"), 4);
+            Assert.Equal(0.00900, Feature(results, "lead[@direction='left']", "fHbeta"), 4);
+            Assert.Equal(0.00400, Feature(results, "lead[@direction='left']", "ffbeta"), 4);
+            Assert.Equal(0.00500, Feature(results, "lead[@direction='right']", "Fbeta"), 4);
+            Assert.Equal(-0.00500, Feature(results, "lead[@direction='right']", "fHbeta"), 4);
+            Assert.Equal(0.0, Feature(results, "lead[@direction='right']", "ffbeta"), 4);
+
+            Assert.Equal(0.022860, Feature(results, "pitch_pair", "Fr"), 5);
+            Assert.Equal(0.016579, Feature(results, "pitch_pair", "fr"), 5);
+            Assert.Equal(0.010780, Feature(results, "pitch_pair", "fe"), 5);
+            // dimension over two balls by DIN 3960
+            var mdk = results.SelectSingleNode("//results/pitch_pair/feature[@type='MdK']/values/value[@characteristic='minimum']");
+            Assert.Equal(71.3229, double.Parse(mdk.InnerText, System.Globalization.CultureInfo.InvariantCulture), 3);
+        }
+
+        /// <summary>A scan along the tip of tooth 1 of gear22, conical: 20 µm over the tip radius at its middle, ±5 µm at its ends.</summary>
+        [Fact]
+        public void HelixObjectRunsItsTasks()
+        {
+            var results = Run(o => Program.Evaluate("gear", Path.Combine(Data, "gear22.xml"), Path.Combine(Data, "helix.txt"), o), WorkpieceResult.NoError);
+            var diameters = results.SelectNodes("//results/helix/feature[@type='D']/values/value").Cast<XmlElement>()
+                .Select(v => double.Parse(v.InnerText, System.Globalization.CultureInfo.InvariantCulture)).OrderBy(v => v).ToArray();
+            Assert.Equal(new[] { 76.2657, 76.2857 }, diameters.Select(v => Math.Round(v, 4)));
+            Assert.Equal(76.2757, Feature(results, "helix", "D_mean"), 4);
+            Assert.Equal(0.020, Feature(results, "helix", "RD"), 5);
+            Assert.Equal(0.010, Feature(results, "helix", "Frx"), 5);
         }
 
         [Fact]
-        public void CircleEccentricityComesBackAsRunout()
+        public void PointsFileMistakesEndWithAMessage()
         {
-            var results = Evaluate();
-            Assert.Equal(0.020, Feature(results, "circle", "FrD"), 6);
-            Assert.Equal(0.010, Feature(results, "circle", "fxD"), 6);
+            IWorkpieceNX gear = new CoGearNX();
+            Program.AddObjects(gear, new[] { "involute_plane", "1 2 3", "", "helix direction=tip", "37.8 4.7 -12" });
+            Assert.Contains("<helix", gear.DataStore.xml);
+            Assert.Equal(1, Program.Main(new[] { "evaluate", "gear", Path.Combine(Data, "missing.xml"), Path.Combine(Data, "helix.txt"), Path.GetTempFileName() }));
         }
 
         [Fact]

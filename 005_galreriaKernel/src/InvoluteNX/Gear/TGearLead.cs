@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Zenlelio.DortaRa.InvoluteNX.Common;
 using Zenlelio.DortaRa.InvoluteNX.Common.Kernel;
+using Zenlelio.DortaRa.InvoluteNX.Kernel.Common;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer;
 
 namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
@@ -74,6 +75,40 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             ReferenceRollAngle = R00.ConvertDiameterToProfileScale(FlankNominals.Rb, TProfileBase.WorkingLength);
             return WorkpieceResult.NoError;
         } //DoPrepareEvaluation
+
+        /// <summary>
+        /// Regressions of the ranges over the deviations along the height, and the lead tasks on them.
+        /// </summary>
+        protected override WorkpieceResult DoAdditionalEvaluations()
+        {
+            WorkpieceResult result;
+            if ((result = base.DoAdditionalEvaluations()).IsNotOK() || _Points == null)
+                return result;
+            var regressions = new TLeadRangeRegressions(RangeDefinitions);
+            var points = _Points.Where(p => !double.IsNaN(p.F) && !p.Status.TestOneFlag(StatusMask.Invalid | StatusMask.Skip | StatusMask.Outlier))
+                .Select(p => new TVector2D(p.NominalXYZ.Z, p.F)).OrderBy(p => p.X).ToArray();
+            var error = regressions.CalculateRegressions(points, _RegressionWithWeight);
+            if (error != null)
+                return ResultsNode.SetErrorInfo(Workpiece?.Logger, error.Message, error.GUID, error.WorkpieceResult);
+            regressions.Store(ResultsNode);
+
+            foreach (var task in EvaluationNode.GetNodes("tasks/task").WhereIsEnabled())
+            {
+                switch (task.GetAttributeValue("type", ""))
+                {
+                    case "calculate Fbeta":
+                        GalreriaHelix.DoCalculate_Fhelix(this, regressions, task, "Fbeta");
+                        break;
+                    case "calculate fHbeta":
+                        GalreriaHelix.DoCalculate_fHhelix(this, Nominals.FaceWidth, regressions, task, "fHbeta");
+                        break;
+                    case "calculate ffbeta":
+                        GalreriaHelix.DoCalculate_ffhelix(this, regressions, task, "ffbeta");
+                        break;
+                }
+            }
+            return WorkpieceResult.NoError;
+        }
 
         void DoStoreAveragePosition()
         {

@@ -274,6 +274,47 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       return WorkpieceResult.NoError;
     }
 
+    /// <summary>
+    /// Regressions of the ranges over the deviations along the height, and the helix tasks on them.
+    /// </summary>
+    protected override WorkpieceResult DoAdditionalEvaluations()
+    {
+      WorkpieceResult result;
+      if ((result = base.DoAdditionalEvaluations()).IsNotOK() || _Points == null)
+        return result;
+      var regressions = new TLeadRangeRegressions(RangeDefinitions);
+      var points = _Points.Where(p => !double.IsNaN(p.F) && !p.Status.TestOneFlag(StatusMask.Invalid | StatusMask.Skip | StatusMask.Outlier | StatusMask.Gap))
+        .Select(p => new TVector2D(p.NominalXYZ.Z, p.F)).OrderBy(p => p.X).ToArray();
+      var error = regressions.CalculateRegressions(points, false);
+      if (error != null)
+        return ResultsNode.SetErrorInfo(Workpiece?.Logger, error.Message, error.GUID, error.WorkpieceResult);
+      regressions.Store(ResultsNode);
+
+      foreach (IXMLDOMNode task in EvaluationNode.GetNodes("tasks/task").WhereIsEnabled())
+      {
+        switch (task.GetAttributeValue("type", ""))
+        {
+          case "calculate diameter":
+            GalreriaHelix.DoCalculate_Diameter(this, Nominals.RootRadius, Nominals.TipRadius, regressions, task);
+            GalreriaHelix.DoCalculate_MeanDiameter(this, regressions, task);
+            break;
+          case "calculate Fhelix":
+            GalreriaHelix.DoCalculate_Fhelix(this, regressions, task);
+            break;
+          case "calculate fHhelix":
+            GalreriaHelix.DoCalculate_fHhelix(this, Nominals.FaceWidth, regressions, task);
+            break;
+          case "calculate ffhelix":
+            GalreriaHelix.DoCalculate_ffhelix(this, regressions, task);
+            break;
+          case "calculate axial_runout":
+            DoCalculateAxialRunout(task, regressions);
+            break;
+        }
+      }
+      return WorkpieceResult.NoError;
+    }
+
     internal WorkpieceResult DoCalculateAxialRunout(IXMLDOMNode ATaskNode, TRangeRegressions<TLeadRangeDefinition> ARangeRegressions)
     {
       const double PositiveInfinity = Double.PositiveInfinity;

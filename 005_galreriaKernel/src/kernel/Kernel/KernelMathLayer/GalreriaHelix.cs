@@ -211,9 +211,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
     /// <summary>Calc Fhelix from the selected range regression.</summary>
     /// <param name="APointObject">TCommonRootObject with measure points.</param>
     /// <param name="ATaskNode">Task node with options.</param>
-    public static WorkpieceResult DoCalculate_Fhelix(TCommonRootObject APointObject, TRangeRegressions<TLeadRangeDefinition> ARangeRegressions, MSXML2.IXMLDOMNode ATaskNode)
+    public static WorkpieceResult DoCalculate_Fhelix(TCommonRootObject APointObject, TRangeRegressions<TLeadRangeDefinition> ARangeRegressions, MSXML2.IXMLDOMNode ATaskNode, string AFeatureType = "Fhelix")
     {
-      var node = DOMDatastore.CreateResultFeatureNode(ATaskNode, APointObject.ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "Fhelix"));
+      var node = DOMDatastore.CreateResultFeatureNode(ATaskNode, APointObject.ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, AFeatureType));
 
       if (node == null)
       {
@@ -262,9 +262,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       return WorkpieceResult.NoError;
     }
 
-    internal static WorkpieceResult DoCalculate_fHhelix(TCommonRootObject APointObject, double AFaceWidth, TRangeRegressions<TLeadRangeDefinition> ARangeRegressions, MSXML2.IXMLDOMNode ATaskNode)
+    internal static WorkpieceResult DoCalculate_fHhelix(TCommonRootObject APointObject, double AFaceWidth, TRangeRegressions<TLeadRangeDefinition> ARangeRegressions, MSXML2.IXMLDOMNode ATaskNode, string AFeatureType = "fHhelix")
     {
-      var node = DOMDatastore.CreateResultFeatureNode(ATaskNode, APointObject.ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "fHhelix"));
+      var node = DOMDatastore.CreateResultFeatureNode(ATaskNode, APointObject.ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, AFeatureType));
 
       if (node == null)
       {
@@ -318,7 +318,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
         return DOMDatastore.SetErrorInfo(node, APointObject, "invalid evaluation_range", "{75C06959-A5C4-44B6-953E-93161EF153DB}", ATaskNode, WorkpieceResult.InvalidEvaluationInformation);
       }
 
-      var sign = GearLeadSlopeSign.invalid_sign;
+      var sign = ATaskNode.GetOption("sign", "").TryConvertToGearLeadSlopeSign(GearLeadSlopeSign.material_oriented);
       var format = ATaskNode.GetOption("format", "");
 
       // Determine regression ...
@@ -385,9 +385,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       return WorkpieceResult.NoError;
     }
 
-    public static WorkpieceResult DoCalculate_ffhelix(TCommonRootObject APointObject, TRangeRegressions<TLeadRangeDefinition> ARangeRegressions, MSXML2.IXMLDOMNode ATaskNode)
+    public static WorkpieceResult DoCalculate_ffhelix(TCommonRootObject APointObject, TRangeRegressions<TLeadRangeDefinition> ARangeRegressions, MSXML2.IXMLDOMNode ATaskNode, string AFeatureType = "ffhelix")
     {
-      var node = DOMDatastore.CreateResultFeatureNode(ATaskNode, APointObject.ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "ffhelix"));
+      var node = DOMDatastore.CreateResultFeatureNode(ATaskNode, APointObject.ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, AFeatureType));
 
       if (node == null)
       {

@@ -63,7 +63,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
       for (int _teethNoRight = 0; _teethNoRight < teeth; _teethNoRight++)
       {
         var _teethNoLeft = _teethNoRight;
-        if (Nominals.TeethCountingGaps != TCountingType.Teeth)
+        if (Nominals.TeethCountingGaps != TCountingType.Gaps)
           _teethNoLeft = (_teethNoRight - Nominals.TeethCountingDirection.AsInteger() * Nominals.InternalExternal.AsInteger() + teeth) % teeth;
 
         var pitchRight = Pitch.Right.PitchFitResults[_teethNoRight];
@@ -82,7 +82,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
           if (error != null)
             return error;
 
-          if (Nominals.TeethCountingGaps == TCountingType.Teeth ||
+          if (Nominals.TeethCountingGaps == TCountingType.Gaps ||
              !(Nominals.TeethCountingDirection == RotationDirection.Clockwise ^ Nominals.InternalExternal == TInternalExternal.External))
             _teethNoLeft = _teethNoRight;
 
