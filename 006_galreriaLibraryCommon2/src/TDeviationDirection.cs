@@ -6,7 +6,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
     Normal = 1,
     Transverse = 2,
     /// <summary>
-    /// angle in the transverse plane
+    /// arc along the circle in the transverse plane
     /// </summary>
     AngularTransverse = 3,
     /// <summary>

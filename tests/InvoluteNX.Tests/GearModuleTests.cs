@@ -117,6 +117,60 @@ namespace InvoluteNX.Tests
             Assert.Equal(0.010, Feature(results, "helix", "Frx"), 5);
         }
 
+        // gear22 (22 teeth, mn 3, β 20° left, da 76.2357, df 62.7357) with the points of the file, the datastore's text replaced where asked
+        private static XmlDocument Evaluate22(string APoints, string ADatastore = "gear22.xml", params (string, string)[] AReplace)
+        {
+            string datastore = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
+            File.WriteAllText(datastore, AReplace.Aggregate(File.ReadAllText(Path.Combine(Data, ADatastore)), (text, pair) => text.Replace(pair.Item1, pair.Item2)));
+            return Run(o => Program.Evaluate("gear", datastore, Path.Combine(Data, APoints), o), WorkpieceResult.NoError);
+        }
+
+        [Fact]
+        public void CirclesOfSomeTeethAndOfProbeCentres()
+        {
+            // the tip circle measured on teeth 1-6 only, 13 µm off the axis
+            var partial = Evaluate22("circle_partial.txt");
+            Assert.Equal(76.287147, Feature(partial, "circle", "D_mean"), 5);
+            Assert.Equal(0.006907, Feature(partial, "circle", "FrD"), 5);
+            Assert.Equal(0.013815, Feature(partial, "circle", "RD"), 4);
+            Assert.Equal(0.013, Feature(partial, "circle", "fxD"), 5);
+            // probe centres with a probe radius of 1 on the diameter 76.2657: the surface lies 1 mm further in, also for the fitted circle
+            var probe = Evaluate22("circle_probe.txt", "gear22.xml", ("<circle direction=\"tip\">", "<circle direction=\"tip\"><options><option name=\"fitmode\" value=\"condition_gauss\"/></options>"),
+                ("<feature type=\"D_mean\"/>", "<feature type=\"D_mean\"/><feature type=\"D_x\"/>"));
+            Assert.Equal(74.2657, Feature(probe, "circle[@direction='tip']", "D_mean"), 4);
+            Assert.Equal(74.2657, Feature(probe, "circle[@direction='tip']", "D_x"), 4);
+        }
+
+        [Fact]
+        public void CylinderFitLeavesTheNominalsOnTheFittedCylinder()
+        {
+            // a cylinder of diameter 60.01 whose axis stands 22.4 µm off the machine's
+            var results = Evaluate22("cylinder_offset.txt", "gear22_gauss.xml");
+            var expected = new[] { ("D_mean", 60.010008), ("FrD", 0.044641), ("RD", 0.089282), ("D_x", 60.010000), ("fxD", 0.022361), ("fcD", 0.044721) };
+            foreach (var (type, value) in expected)
+                Assert.Equal(value, Feature(results, "cylinder", type), 5);
+        }
+
+        [Fact]
+        public void TransverseSectionLabelsTheFlanksOfTheCollectedProfiles()
+        {
+            // the nominal transverse section of gear22 with a feed-in on the left flank of tooth 1: profiles collected from it are the nominal's
+            var results = Evaluate22("transverse_feedin.txt", "gear22_ts.xml");
+            Assert.Equal(0.0892, double.Parse(results.SelectSingleNode("//results/transverse_section/tooth_angle").InnerText, System.Globalization.CultureInfo.InvariantCulture), 4);
+            foreach (var flank in new[] { "left", "right" })
+                Assert.InRange(Feature(results, $"profile[@direction='{flank}']", "Falpha"), 0, 1e-6);
+            Assert.Equal(76.2357, Feature(results, "circle[@direction='tip']", "D_mean"), 4);
+        }
+
+        [Fact]
+        public void AxialPitchPairToothThicknessIsAnArcLength()
+        {
+            // an axial line on the reference circle over one lead, the right flank of one tooth 10 µm along the axis: 3.64 µm thinner across
+            var results = Evaluate22("axial_line.txt");
+            Assert.Equal(5.01482, double.Parse(((XmlElement)results.SelectSingleNode("//results/axial_pitch_pair/feature[@type='Ss']/values")).GetAttribute("reference_value"), System.Globalization.CultureInfo.InvariantCulture), 5);
+            Assert.Equal(0.010 * Math.Tan(20 * Math.PI / 180), Feature(results, "axial_pitch_pair", "Rs"), 6);
+        }
+
         [Fact]
         public void PointsFileMistakesEndWithAMessage()
         {

@@ -49,7 +49,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             foreach (TGaugePointResult point in _Points)
             {
                 point.ToothIndex = Nominals.CalculateCountingIndex(point.XYZ.PolarAngle, point.XYZ[2]);
-                if ((CountingAngle(point.XYZ) - (Nominals.Phi0 + point.ToothIndex * Nominals.AngularDirection * Nominals.Pitch)).NormalizeAngle(true) * Nominals.InternalExternal.AsDouble() * Nominals.TeethCountingGaps.AsDouble() < 0)
+                if ((CountingAngle(point.XYZ) - (Nominals.Phi0 + point.ToothIndex * Nominals.AngularDirection * Nominals.Pitch)).NormalizeAngle(true) * Nominals.InternalExternal.AsDouble() * Nominals.TeethCountingGaps.AsDouble() > 0)
                 {
                     point.FlankDirection = TFlankDirection.Left;
                 }

@@ -27,7 +27,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
         /// <summary>
         /// Least squares cylinder (circle where the axis stays parallel to z) through the points. With AVertical set the axis may tilt
         /// (if the points span enough height); AVertical tells on return whether it was tilted. The radius is that of the surface
-        /// (probe centres, with negative probe radius, are taken back by the probe radius).
+        /// (the points are probe centres, taken back by the probe radius).
         /// </summary>
         public static TMathLayerResult CalculateBestFitCylinder<T>(this IEnumerable<T> APoints, double AInternalExternal, ref bool AVertical,
             out double ARadius, out TVector3D ACenter, out TMatrix3x3 ARotation) where T : IFitPoint
@@ -35,7 +35,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             ARadius = double.NaN;
             ACenter = TVector3D.NaN;
             ARotation = TMatrix3x3.Identity;
-            var points = APoints.Where(p => !p.XYZ.IsNaN && !p.Status.TestOneFlag(StatusMask.Invalid)).ToList();
+            var points = APoints.Where(p => p != null && !p.XYZ.IsNaN && !p.Status.TestOneFlag(StatusMask.Invalid)).ToList();
             if (points.Count < 3)
                 return new TMathLayerResult("not enough points for the cylinder", "{5D7F9B1C-3E5A-4C7E-9A1B-4D6F8B0C2E53}");
             double zMean = points.Average(p => p.XYZ.Z);
@@ -77,6 +77,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             ACenter = new TVector3D(x[0], x[1], zMean);
             if (tilt)
                 ARotation = AxisMatrix(new TVector3D(x[3], x[4], 1.0));
+            SetNominalsOnCylinder(points, ACenter, ARotation, x[2]);
             return null;
         }
 
@@ -86,7 +87,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
         public static TMathLayerResult CalculateInscribedCircumscribedCylinder<T>(this IEnumerable<T> APoints, double AInternalExternal, CylinderMode AMode,
             ref bool AVertical, out double ARadius, out TVector3D ACenter, out TMatrix3x3 ARotation) where T : IFitPoint
         {
-            var points = APoints.ToList();
+            var points = APoints.Where(p => p != null).ToList();
             var result = points.CalculateBestFitCylinder(AInternalExternal, ref AVertical, out ARadius, out ACenter, out ARotation);
             if (result != null)
                 return result;
@@ -99,7 +100,20 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             var best = NelderMead(objective, 0.0, 0.0, 0.01 * Math.Max(ARadius, 1.0));
             ACenter = center + TMatrix3x3.Transpose(rotation) * new TVector3D(best.X, best.Y, 0.0);
             ARadius = Math.Abs(objective(best.X, best.Y)) - AInternalExternal * points.Average(p => ProbeOffset(p.TasterRadius));
+            SetNominalsOnCylinder(points.Where(p => !p.XYZ.IsNaN && !p.Status.TestOneFlag(StatusMask.Invalid)), ACenter, rotation, Math.Abs(objective(best.X, best.Y)));
             return null;
+        }
+
+        // each point's nominal position on the cylinder (of the probe centres) about the axis through ACenter, whose direction is the last row of ARotation
+        private static void SetNominalsOnCylinder<T>(IEnumerable<T> APoints, TVector3D ACenter, TMatrix3x3 ARotation, double ARadius) where T : IFitPoint
+        {
+            var axis = TMatrix3x3.Transpose(ARotation) * new TVector3D(0.0, 0.0, 1.0);
+            foreach (var point in APoints.OfType<TPointResult>())
+            {
+                var onAxis = ACenter + ((point.XYZ.Z - ACenter.Z) / axis.Z) * axis;
+                var radial = new TVector3D(point.XYZ.X - onAxis.X, point.XYZ.Y - onAxis.Y, 0.0);
+                point.NominalXYZ = onAxis + (ARadius / radial.Norm) * radial;
+            }
         }
 
         // minimum of a function of two variables (Nelder-Mead simplex)

@@ -20,8 +20,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
         private static double Sigma(TFlankDirection AFlankDirection, TNominalOrientation AOrientation) => AOrientation.AsDouble() * AFlankDirection.AsDouble();
 
-        // probe radius to take off a point: points with a negative probe radius are probe centres, the others surface points
-        private static double ProbeOffset(double ATasterRadius) => ATasterRadius < 0.0 ? -ATasterRadius : 0.0;
+        // probe radius to take off a point: the points are probe centres (as GalreriaCircle takes them)
+        private static double ProbeOffset(double ATasterRadius) => ATasterRadius;
 
         // angle of the point from the flank of the given parameters, in (-π, π]
         private static double AngleFromFlank(TVector3D AXYZ, double APhiB, double ARb, double ABetab, double ASigma)

@@ -94,6 +94,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
     public TPointResult(TMeasuringPoint ASource)
       : base(ASource)
     {
+      if (CommonMath.IsNaN(TasterRadius))
+        TasterRadius = 0.0;
       OriginalXYZ = new TVector3D(ASource.XYZ);
       TransformedXYZ = new TVector3D(double.NaN);
 		  NominalXYZ = new TVector3D(double.NaN);

@@ -351,8 +351,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         case TDeviationDirection.Transverse:
           return 1.0;
         case TDeviationDirection.AngularTransverse:
-          // arc length of the angle at the radius
-          return ARadius;
+          // arc length along the circle in the transverse plane (as the nominal thickness functions return it)
+          return 1.0;
         default:
           return double.NaN;
       }
