@@ -67,10 +67,34 @@ namespace InvoluteNX.Tests
             var worm = Load(Path.Combine(Samples, "worm.xml"));
             Program.AddObjects(worm, File.ReadAllLines(Path.Combine(Samples, "worm_points.txt")));
             var results = worm.EvaluatePastLicence(WorkpieceResult.NoError);
-            // 20 µm along the flank normal is 20 µm / sin(βb) axially (sin βb = sin 84° cos 20°), shared by the 3 windings of that thread
-            double expected = 0.020 / (Math.Sin(84.0 * Math.PI / 180.0) * Math.Cos(20.0 * Math.PI / 180.0)) / 3.0;
+            // 20 µm along the flank normal is 20 µm / sin(βb) axially (sin βb = sin 84° cos 20°), on its own winding
+            double expected = 0.020 / (Math.Sin(84.0 * Math.PI / 180.0) * Math.Cos(20.0 * Math.PI / 180.0));
             Assert.Equal(expected, Feature(results, "axial_pitch[@direction='left']", "Fp"), 4);
             Assert.InRange(Feature(results, "axial_pitch[@direction='right']", "Fp"), 0, 1e-6);
+        }
+
+        [Fact]
+        public void AxialPitchOfAOneThreadWormComparesItsWindings()
+        {
+            // worm1: 1 thread, mn 3, lead angle 4° left; the third of four windings of the left flank 20 µm out along the normal
+            var worm = Load(Path.Combine(GearModuleTests.Data, "worm1.xml"));
+            Program.AddObjects(worm, File.ReadAllLines(Path.Combine(GearModuleTests.Data, "worm1_axial_points.txt")));
+            var results = worm.EvaluatePastLicence(WorkpieceResult.NoError);
+            Assert.Equal(0.02134, Feature(results, "axial_pitch[@direction='left']", "Fp"), 5);
+            Assert.InRange(Feature(results, "axial_pitch[@direction='right']", "Fp"), 0, 1e-6);
+        }
+
+        [Fact]
+        public void PitchPairGivesTheAxialToothThickness()
+        {
+            // the sample's pitches lie on the nominal flanks: each tooth π mx / 2 thick axially
+            var worm = Load(Path.Combine(Samples, "worm.xml"));
+            Program.AddObjects(worm, File.ReadAllLines(Path.Combine(Samples, "worm_points.txt")));
+            var results = worm.EvaluatePastLicence(WorkpieceResult.NoError);
+            var thickness = results.SelectNodes("//results/pitch_pair/feature[@type='Ss']/values/value[@index]");
+            Assert.Equal(2, thickness.Count);
+            foreach (XmlNode value in thickness)
+                Assert.Equal(Math.PI * 2.01102 / 2, double.Parse(value.InnerText, System.Globalization.CultureInfo.InvariantCulture), 4);
         }
 
         [Fact]

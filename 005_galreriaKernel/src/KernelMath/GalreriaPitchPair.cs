@@ -40,12 +40,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 height = 0.5 * (APitchRight.GetPitchPlaneParameter() + APitchLeft.GetPitchPlaneParameter());
             }
 
-            var deviation_direction = ((string)DOMDatastore.GetOption(ATaskNode, "deviation_direction", "transverse")).TryConvertToDeviationDirection(TDeviationDirection.Normal, dev_string =>
+            var deviation_direction = ((string)DOMDatastore.GetOption(ATaskNode, "deviation_direction", "transverse")).TryConvertToDeviationDirection(TDeviationDirection.Transverse, dev_string =>
             {
                 APointObject.Parent.Logger?.Warn($"invalid value: '{dev_string}' for deviation_direction {DOMDatastore.OnTaskMessage(ATaskNode)} / {{4E5589A7-5ABF-4FA2-8525-238DA4D98CD2}}");
             });
 
-            double conversionFactor = ANominals.GetConversionFactor(diameter, TDeviationDirection.Normal, deviation_direction);
+            double conversionFactor = ANominals.GetConversionFactor(diameter, TDeviationDirection.Transverse, deviation_direction);
             double nominalToothThickness = ANominals.DoCalculateNominalToothThickness(height, diameter);
             if (nominalToothThickness < 0)
             {
@@ -69,7 +69,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             for (int i = 0; i < count; i++)
             {
                 int i1 = i;
-                if (ANominals.TeethCountingGaps == TCountingType.Teeth)
+                if (ANominals.TeethCountingGaps == TCountingType.Gaps)
                 {
                     i1 = ((i + count +
                            ANominals.TeethCountingDirection.AsInteger() * ANominals.InternalExternal.AsInteger()) %
@@ -85,7 +85,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                     if (Double.IsNaN(rightAngle) && ANominals.TeethCountingDirection == RotationDirection.Counterclockwise)
                     {
                         int i0 = i1;
-                        if (ANominals.TeethCountingGaps != TCountingType.Teeth)
+                        if (ANominals.TeethCountingGaps != TCountingType.Gaps)
                         {
                             i0 = ((i1 + count - ANominals.InternalExternal.AsInteger()) % count);
                         }
@@ -97,7 +97,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                     if (Double.IsNaN(leftAngle) && ANominals.TeethCountingDirection != RotationDirection.Counterclockwise)
                     {
                         int i0 = i;
-                        if (ANominals.TeethCountingGaps != TCountingType.Teeth)
+                        if (ANominals.TeethCountingGaps != TCountingType.Gaps)
                         {
                             i0 = ((i + count - ANominals.InternalExternal.AsInteger()) % count);
                         }
@@ -244,12 +244,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 height = 0.5 * (APitchRight.GetPitchPlaneParameter() + APitchLeft.GetPitchPlaneParameter());
             }
 
-            var deviation_direction = ((string)DOMDatastore.GetOption(ATaskNode, "deviation_direction", "transverse")).TryConvertToDeviationDirection(TDeviationDirection.Normal, dev_string =>
+            var deviation_direction = ((string)DOMDatastore.GetOption(ATaskNode, "deviation_direction", "transverse")).TryConvertToDeviationDirection(TDeviationDirection.Transverse, dev_string =>
             {
                 APointObject.Parent.Logger?.Warn($"invalid value: '{dev_string}' for deviation_direction {DOMDatastore.OnTaskMessage(ATaskNode)} / {{843BC318-9242-4DC1-B019-73BA2AF8E57A}}");
             });
 
-            double conversionFactor = ANominals.GetConversionFactor(diameter, TDeviationDirection.Normal, deviation_direction);
+            double conversionFactor = ANominals.GetConversionFactor(diameter, TDeviationDirection.Transverse, deviation_direction);
             double nominalGapThickness = ANominals.DoCalculateNominalToothThickness(height, diameter);
             double nominalToothThickness = ANominals.Pitch * diameter - nominalGapThickness;
             if (nominalToothThickness < 0)
@@ -273,7 +273,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             for (int i = 0; i < count; i++)
             {
                 int i1 = i;
-                if (ANominals.TeethCountingGaps != TCountingType.Teeth)
+                if (ANominals.TeethCountingGaps != TCountingType.Gaps)
                 {
                     i1 = ((i + count -
                            ANominals.TeethCountingDirection.AsInteger() * ANominals.InternalExternal.AsInteger()) %
@@ -285,7 +285,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
                 int index = i1;
 
-                if ((ANominals.TeethCountingGaps == TCountingType.Teeth ||
+                if ((ANominals.TeethCountingGaps == TCountingType.Gaps ||
                      !((ANominals.TeethCountingDirection == RotationDirection.Counterclockwise) ^
                        ANominals.InternalExternal == TInternalExternal.External)))
                 {

@@ -108,7 +108,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
 			{ 
 				TGearHarmonicCache lInvCache = null;
 				bool UseFittingOffset = false;
-				PitchFitResults = KernelMath2.AxialTeilungsBerechnung(FlankNominals.GearFlankNominals, _InvolutePoints, lRadius, FlankDirection, lInvCache, UseFittingOffset, 0.0, out double lPhi00, out double lzRef);
+				PitchFitResults = KernelMath2.AxialTeilungsBerechnung(FlankNominals.GearFlankNominals, _InvolutePoints, lRadius, FlankDirection, lInvCache, UseFittingOffset, 0.0, out double lPhi00, out double lzRef, true);
 				ZRef = lzRef;
 				Phi00 = lPhi00;
 			}

@@ -36,12 +36,15 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
             }
 
             EvaluationSteps steps = new EvaluationSteps();
+            // objects evaluated here only for their distances are evaluated again after the index evaluation
+            var evaluatedForDistance = new List<TCommonRootObject>();
 
             foreach (var o in APointobjectList1)
             {
                 if (!o.EvaluationStatus.HasFlag(EvaluationSteps.Basic))
                 {
                     _ = o.DoEvaluation(EvaluationStage.Basic, out steps);
+                    evaluatedForDistance.Add(o);
                 }
             }
 
@@ -50,6 +53,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
                 if (!o.EvaluationStatus.HasFlag(EvaluationSteps.Basic))
                 {
                     _ = o.DoEvaluation(EvaluationStage.Basic, out steps);
+                    evaluatedForDistance.Add(o);
                 }
             }
 
@@ -72,6 +76,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
                     }
                 }
             }
+
+            foreach (var o in evaluatedForDistance)
+                o.DoResetEvaluation(ResetEvaluation.PointResults);
 
             // in each iteration: find smallest value and match, afterwards set the matched rows and column to NaN
             double aLastBestDistance = double.NegativeInfinity;

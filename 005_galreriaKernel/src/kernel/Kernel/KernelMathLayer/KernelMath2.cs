@@ -336,16 +336,19 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
         /// <summary>
         /// Flank parameters of each tooth of an axial pitch scan: the base angle of each point at the given parameters, the points
-        /// gathered by tooth; AZRef is their mean height, APhi00 the base angle of the first tooth.
+        /// gathered by tooth; AZRef is their mean height, APhi00 the base angle of the first tooth. With AByWinding (a worm, whose
+        /// threads cross the scan more than once) the points are gathered by winding instead, numbered by their axial position.
         /// </summary>
         public static TGearPitchFitResult[] AxialTeilungsBerechnung(TGearFlankNominals AFlankNominals, TInvolutePointResult[] APoints, TInterval ARadius,
-            TFlankDirection AFlankDirection, TGearHarmonicCache AHarmonics, bool AHarmonicCorrection, double ARh, out double APhi00, out double AZRef)
+            TFlankDirection AFlankDirection, TGearHarmonicCache AHarmonics, bool AHarmonicCorrection, double ARh, out double APhi00, out double AZRef, bool AByWinding = false)
         {
             var nominals = AFlankNominals.BaseNominals;
-            int teeth = nominals.Zz.RoundUp();
+            var heightsOfPoints = APoints?.Where(p => !p.XYZ.IsNaN).Select(p => p.XYZ.Z).ToList() ?? new List<double>();
+            double zFirst = heightsOfPoints.DefaultIfEmpty(0.0).Min();
+            int teeth = AByWinding ? (int)Math.Round((heightsOfPoints.DefaultIfEmpty(0.0).Max() - zFirst) / nominals.Axialpitch) + 1 : nominals.Zz.RoundUp();
             var results = new TGearPitchFitResult[teeth];
             APhi00 = double.NaN;
-            AZRef = APoints?.Where(p => !p.XYZ.IsNaN).Select(p => p.XYZ.Z).DefaultIfEmpty(double.NaN).Average() ?? double.NaN;
+            AZRef = heightsOfPoints.DefaultIfEmpty(double.NaN).Average();
             if (APoints == null)
                 return results;
             var byTooth = new List<double>[teeth];
@@ -364,7 +367,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 }
                 if (double.IsNaN(APhi00))
                     APhi00 = phiB;
-                int tooth = (int)CommonMath.Mod(Math.Round(nominals.AngularDirection * CommonMath.NormalizeAngle(phiB - APhi00, true) / nominals.Pitch), teeth);
+                int tooth = AByWinding ? (int)Math.Round((point.XYZ.Z - zFirst) / nominals.Axialpitch)
+                    : (int)CommonMath.Mod(Math.Round(nominals.AngularDirection * CommonMath.NormalizeAngle(phiB - APhi00, true) / nominals.Pitch), teeth);
                 (byTooth[tooth] = byTooth[tooth] ?? new List<double>()).Add(CommonMath.NormalizeAngle(phiB, APhi00 + nominals.AngularDirection * tooth * nominals.Pitch));
                 (heights[tooth] = heights[tooth] ?? new List<double>()).Add(point.XYZ.Z);
             }
