@@ -83,10 +83,10 @@ namespace InvoluteNX.Tests
 
         /// <summary>
         /// gear24 (24 teeth, mn 2.5, αn 25°, β 20° left, x 0.2): leads with a slope and a crowning, pitches with an eccentricity of
-        /// 12 µm and one tooth 15 µm out; the values expected were computed apart from the kernel (balls of 4.5 mm in the gaps).
+        /// 12 µm and one tooth 15 µm out; the lead and runout values expected were computed apart from the kernel (balls of 4.5 mm in the gaps).
         /// </summary>
         [Fact]
-        public void LeadFeaturesAndRunoutOverBallsInTheGaps()
+        public void LeadFeaturesAndPitchPairOfGear24()
         {
             var results = Run(o => Program.Evaluate("gear", Path.Combine(Data, "gear24.xml"), Path.Combine(Data, "gear24_points.txt"), o), WorkpieceResult.NoError);
             Assert.Equal(0.00976, Feature(results, "lead[@direction='left']", "Fbeta"), 4);
@@ -102,6 +102,11 @@ namespace InvoluteNX.Tests
             // dimension over two balls by DIN 3960
             var mdk = results.SelectSingleNode("//results/pitch_pair/feature[@type='MdK']/values/value[@characteristic='minimum']");
             Assert.Equal(71.3229, double.Parse(mdk.InnerText, System.Globalization.CultureInfo.InvariantCulture), 3);
+            // tooth and gap of each pitch at the pitch position (d 63.8507): transverse arcs that make up the pitch, each within the pitch errors
+            double Reference(string AType) => double.Parse(((XmlElement)results.SelectSingleNode($"//results/pitch_pair/feature[@type='{AType}']/values")).GetAttribute("reference_value"), System.Globalization.CultureInfo.InvariantCulture);
+            Assert.Equal(Math.PI * 63.8507 / 24, Reference("Ss") + Reference("Es"), 4);
+            Assert.All(results.SelectNodes("//results/pitch_pair/feature[@type='As']/values/value[@index]").Cast<XmlElement>(),
+                v => Assert.InRange(double.Parse(v.InnerText, System.Globalization.CultureInfo.InvariantCulture), -0.015, 0.015));
         }
 
         /// <summary>A scan along the tip of tooth 1 of gear22, conical: 20 µm over the tip radius at its middle, ±5 µm at its ends.</summary>
