@@ -187,20 +187,27 @@ namespace InvoluteNX.Host
 
         /// <summary>
         /// Two rotors get their files and objects and are evaluated, the pairing operation gets its nominals and evaluation from
-        /// its file, the rotors as main and second, and is executed.
+        /// its file, the rotors as main and second, and is executed. A rotor whose evaluation does not end NoError (a refused
+        /// licence among others) stops the host before the pairing; its datastore is written.
         /// </summary>
         public static OperationResult PairRotors(string AMainFile, string AMainPoints, string ASecondFile, string ASecondPoints, string APairingFile, string AOutFile)
         {
             var logger = MakeLogger(AOutFile);
-            var rotors = new[] { (AMainFile, AMainPoints), (ASecondFile, ASecondPoints) }.Select(files =>
+            var rotors = new List<IWorkpieceNX>();
+            foreach (var (file, points) in new[] { (AMainFile, AMainPoints), (ASecondFile, ASecondPoints) })
             {
-                IWorkpieceNX rotor = new CoRotorNX();
-                rotor.Logger = logger;
-                CopyDatastore(Load(files.Item1), rotor.DataStore);
-                AddObjects(rotor, File.ReadAllLines(files.Item2));
-                rotor.Evaluate(null, null);
-                return rotor;
-            }).ToArray();
+                IWorkpieceNX rotor = new CoRotorNX { Logger = logger };
+                CopyDatastore(Load(file), rotor.DataStore);
+                AddObjects(rotor, File.ReadAllLines(points));
+                var result = rotor.Evaluate(null, null);
+                if (result != WorkpieceResult.NoError)
+                {
+                    Console.Error.WriteLine($"rotor {file}: evaluation {result}, the pairing is not run");
+                    File.WriteAllText(AOutFile, rotor.DataStore.xml);
+                    return result == WorkpieceResult.NoLicence ? OperationResult.NoLicence : OperationResult.UndefinedError;
+                }
+                rotors.Add(rotor);
+            }
             return Execute(new CoOperationRotorPairingNX { Logger = logger, MainRotor = rotors[0], SecondRotor = rotors[1] }, APairingFile, AOutFile);
         }
 

@@ -24,7 +24,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 
         public static bool IsDoubleFinite(this double AValue) => !AValue.IsInfinityOrNaN();
 
-        public static bool IsEqual(this double A, double B, double AEpsilon = 1e-12) => Math.Abs(A - B) <= AEpsilon;
+        public static bool IsEqual(this double A, double B, double AEpsilon = 1e-9) => Math.Abs(A - B) <= AEpsilon;
 
         public static double NaNTo(double AValue, double AReplacement) => double.IsNaN(AValue) ? AReplacement : AValue;
 

@@ -354,7 +354,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             }
 
             var Status = AFootpoint.Status;
-            Status &= ~(StatusMask.Invalid | StatusMask.FootPointHelixModDirection | StatusMask.SingularNormalDirection |
+            Status &= ~(StatusMask.Estimated | StatusMask.FootPointHelixModDirection | StatusMask.SingularNormalDirection |
                         StatusMask.CalculationProblems | StatusMask.CalculationProblems | StatusMask.VectorIsNaN);
 
             do
@@ -692,7 +692,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             }
 
             var Status = AFootpoint.Status;
-            Status &= ~(StatusMask.Invalid | StatusMask.FootPointHelixModDirection | StatusMask.SingularNormalDirection |
+            Status &= ~(StatusMask.Estimated | StatusMask.FootPointHelixModDirection | StatusMask.SingularNormalDirection |
                         StatusMask.CalculationProblems | StatusMask.CalculationProblems | StatusMask.VectorIsNaN);
 
             // only keep minima with suitable direction
@@ -721,7 +721,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             if (Maxima.Count == 1)
             {
                 AFootpoint = Maxima[0];
-                AFootpoint.ResetStatus(Status | StatusMask.Invalid);
+                AFootpoint.ResetStatus(Status | StatusMask.Estimated);
                 return AFootpoint;
             }
 
@@ -732,7 +732,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             {
                 // if this failes start with second local minimum
                 AFootpoint = Maxima[1];
-                AFootpoint.ResetStatus(Status | StatusMask.Invalid);
+                AFootpoint.ResetStatus(Status | StatusMask.Estimated);
                 return AFootpoint;
             }
 
@@ -1605,7 +1605,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 return AMinContactRadius;
 
             // Compensate rotation about one tooth pitch length
-            if (ABaseNominals.TeethCountingGaps == TCountingType.Teeth)
+            if (ABaseNominals.TeethCountingGaps == TCountingType.Gaps)
             {
                 var shift = ANominalsLeft.Shape.DefinitionPlane == RotordefinitionPlane.Axial
                     ? -ABaseNominals.AngularDirection * ABaseNominals.HelixDirection.AsDouble() * ANominalsLeft.Mx *

@@ -95,7 +95,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             V = Double.NaN;
             F = Double.NaN;
             CurveLengthPos = Double.NaN;
-            Status = StatusMask.Invalid;
+            Status = StatusMask.Estimated;
         }
 
         /// <summary>
@@ -107,7 +107,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             V = Double.NaN;
             F = Double.NaN;
             CurveLengthPos = Double.NaN;
-            Status = StatusMask.Invalid;
+            Status = StatusMask.Estimated;
         }
 
         public void Merge(TRotorPointResult AOriginal)
