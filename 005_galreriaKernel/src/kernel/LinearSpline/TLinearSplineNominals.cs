@@ -226,7 +226,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
       if (!double.IsNaN(AFitResult.Offset))
       {
         double newPhi0 = BaseAngleFromPresetTooth(AFitResult.Offset, APresetToothNo); // relative winkel 
-        if ((TeethCountingGaps == TCountingType.Teeth) ^ (InternalExternal == TInternalExternal.Internal))
+        if ((TeethCountingGaps == TCountingType.Gaps) ^ (InternalExternal == TInternalExternal.Internal))
           newPhi0 += .5 * AngularDirection * Pitch; // bezugswinkel im Zahnlückentyp
         Phi0 = CommonMath.NormalizeAngle(newPhi0, false); // alle Phi0 normalisieren sich auf den gleichen Wert
       }

@@ -77,13 +77,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
             if (profRes.Offset.IsNaN())
             {
                 profRes.Offset = this.Nominals.Offset;
-                profRes.Status = RotorEvaluationMask.False;
 
                 if (profRes.Offset.IsNaN())
                 {
                     TLinearSplinePointResult[] points = { _Points[0] };
                     errInfo = LinearSplineMath.LinearSplineflaeche2021(Nominals, mask, points, profRes, TInterval.NaN, TInterval.NaN);
                 }
+                profRes.Status = RotorEvaluationMask.FitLead;
             }
 
 
