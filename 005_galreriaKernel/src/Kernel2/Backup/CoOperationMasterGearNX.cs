@@ -323,11 +323,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 					double angle = flank.PhiBase;
 					if ( !CommonMath.IsNaN( angle ) )
 					{
-						if ( flank.FlankDirection == TFlankDirection.Right )
+						if ( flank.FlankDirection == TFlankDirection.Left )
 						{
 							angles_right.Add( angle );
 						}
-						if ( flank.FlankDirection == TFlankDirection.Left )
+						if ( flank.FlankDirection == TFlankDirection.Right )
 						{
 							angles_left.Add( angle );
 						}

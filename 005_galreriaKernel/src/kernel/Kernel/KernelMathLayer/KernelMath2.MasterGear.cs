@@ -67,11 +67,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             n.Betabn = Math.Atan(n.Rb / n.R0 * Math.Tan(n.Beta0n));
             if (n.Mod_State != NominalState.Fixed && !double.IsNaN(ARightPhiB0) && !double.IsNaN(ALeftPhiB0))
             {
-                // angular tooth thickness at the pitch circle: base angle difference less the involutes, within one pitch
-                double thickness = (ALeftPhiB0 - ARightPhiB0 - 2.0 * InvoluteMath.Evolvence(n.Alpha0t)).Mod(n.Pitch);
+                // angular tooth thickness at the pitch circle: base angle difference less the involutes, within one pitch (the operation
+                // collects the left flanks' base angles as ARightPhiB0, the right flanks' as ALeftPhiB0)
+                double thickness = (ARightPhiB0 - ALeftPhiB0 - 2.0 * InvoluteMath.Evolvence(n.Alpha0t)).Mod(n.Pitch);
                 n.Xn = round(n.InternalExternal.AsDouble() * (thickness - 0.5 * n.Pitch) * n.R0 / 2.0 / n.Mn / Math.Tan(n.Alpha0t), Math.Pow(10, -ARounding));
                 n.Mod_State = NominalState.Final;
             }
+            n.TransverseToothThicknessR0 = n.R0 * ((Math.PI + 4 * n.Xn * Math.Tan(n.Alpha0n)) / n.Zz);
             if (n.Da_State == NominalState.Estimated)
                 n.Da_State = NominalState.Final;
             if (n.Df_State == NominalState.Estimated)
