@@ -49,6 +49,20 @@ namespace InvoluteNX.Tests
             Assert.All(fp.Where((v, i) => i != 4), v => Assert.InRange(v, -1e-6, 1e-6));
         }
 
+        /// <summary>bevel16 (16 teeth, left hand 30°, pitch cone 30°): both pitches of the whole gear shifted by 10 µm.</summary>
+        [Fact]
+        public void RunoutOfAShiftedGearIsTheBallsRadialDisplacement()
+        {
+            string output = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
+            Assert.Equal(WorkpieceResult.NoError, Program.Evaluate("bevel", Path.Combine(GearModuleTests.Data, "bevel16.xml"), Path.Combine(GearModuleTests.Data, "bevel16_ecc_points.txt"), output));
+            var results = new XmlDocument();
+            results.Load(output);
+            double Feature(string AType) => double.Parse(((XmlElement)results.SelectSingleNode($"//results/pitch_pair/feature[@type='{AType}']")).GetAttribute("value"), System.Globalization.CultureInfo.InvariantCulture);
+            // a ball in the gaps moves radially by at most twice the shift
+            Assert.InRange(Feature("Fr"), 0.015, 0.020);
+            Assert.Equal(Feature("Fr") / 2, Feature("fe"), 3);
+        }
+
         [Fact]
         public void BevelWithoutGridOrNotDemoDataIsRefused()
         {

@@ -183,7 +183,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                 {
                     var delta_pitch_R = CommonMath.NormalizeAngle(resultR.PhiBase - (i - index) * this.Nominals.AngularDirection * Nominals.Pitch - Pitch.Right.PitchFitResults[index].PhiBase, true) * (-Nominals.NominalOrientation.AsDouble() * this.Nominals.InternalExternal.AsInteger() * Nominals.ReferenceRadius);
                     var delta_pitch_L = CommonMath.NormalizeAngle(resultL.PhiBase - ((j - index) * this.Nominals.AngularDirection * Nominals.Pitch) - phidlr, true) * (Nominals.NominalOrientation.AsDouble() * this.Nominals.InternalExternal.AsInteger() * this.Nominals.ReferenceRadius) * fac_h_right;
-                    var delta_pitch = fac_t_right * delta_pitch_L + fac_t_left * (delta_pitch_R * fac_h_left);
+                    // each flank term is the ball's whole radial displacement: their mean
+                    var delta_pitch = 0.5 * (fac_t_right * delta_pitch_L + fac_t_left * (delta_pitch_R * fac_h_left));
                     if (this.Nominals.TeethCountingGaps == TCountingType.Teeth || !((int)Nominals.TeethCountingDirection == -1 ^ this.Nominals.InternalExternal == TInternalExternal.Internal))
                         j = i;
 
