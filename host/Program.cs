@@ -8,6 +8,7 @@ using Zenlelio.DortaRa.InvoluteNX.ChannelNominalGDI;
 using Zenlelio.DortaRa.InvoluteNX.ChannelQuality;
 using Zenlelio.DortaRa.InvoluteNX.ChannelTolerance;
 using Zenlelio.DortaRa.InvoluteNX.Common;
+using Zenlelio.DortaRa.InvoluteNX.Common.HelpProvider;
 using Zenlelio.DortaRa.InvoluteNX.Common.Logger;
 using Zenlelio.DortaRa.InvoluteNX.Kernel;
 using Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel;
@@ -20,11 +21,12 @@ namespace InvoluteNX.Host
     /// </summary>
     public static class Program
     {
-        private const string Usage = "usage:\n  generate gear|worm <datastore.xml> <out.xml>\n  evaluate gear|worm|bevel|rotor|linear_spline <datastore.xml> <points.txt> <out.xml>\n"
+        private const string Usage = "usage:\n  generate gear|worm <datastore.xml> <out.xml>\n  evaluate gear|worm|bevel|rotor|linear_spline <datastore.xml> <points.txt> <out.xml> [<point_results.txt>]\n"
             + "  outline rotor <datastore.xml> <out.txt>\n  pair rotor <main.xml> <main_points.txt> <second.xml> <second_points.txt> <pairing.xml> <out.xml>\n"
             + "  master gear <points.txt> <operation.xml> <out.xml>\n  compare gear <datastore.xml> <points.txt> <out.xml>\n"
             + "  channel nominal_gdi|quality|tolerance \"<command>\" <out.xml> [<datastore.xml> [<points.txt>]]\n  channels <channel_list.xml>\n"
-            + "  cancel gear|worm|bevel|rotor|linear_spline <datastore.xml> <points.txt> <out.xml>\n  pipe <name> <message>";
+            + "  cancel gear|worm|bevel|rotor|linear_spline <datastore.xml> <points.txt> <out.xml>\n  pipe <name> <message>\n"
+            + "  help <help folder> <language> <help id>\n  licence gear|worm|bevel|rotor|linear_spline <licence> <sanity>";
 
         // the modules and generators the host creates by name
         public static readonly Dictionary<string, Func<IWorkpieceNX>> Modules = new Dictionary<string, Func<IWorkpieceNX>>
@@ -59,8 +61,8 @@ namespace InvoluteNX.Host
         {
             if (AArgs.Length == 4 && AArgs[0] == "generate" && Generators.ContainsKey(AArgs[1]))
                 return Report(Generate(AArgs[1], AArgs[2], AArgs[3]), AArgs[3]);
-            if (AArgs.Length == 5 && AArgs[0] == "evaluate" && Modules.ContainsKey(AArgs[1]))
-                return Report(Evaluate(AArgs[1], AArgs[2], AArgs[3], AArgs[4]), AArgs[4]);
+            if ((AArgs.Length == 5 || AArgs.Length == 6) && AArgs[0] == "evaluate" && Modules.ContainsKey(AArgs[1]))
+                return Report(Evaluate(AArgs[1], AArgs[2], AArgs[3], AArgs[4], null, AArgs.Length > 5 ? AArgs[5] : null), AArgs[4]);
             if (AArgs.Length == 4 && AArgs[0] == "outline" && AArgs[1] == "rotor")
                 return Report(Outline(AArgs[2], AArgs[3]), AArgs[3]);
             if (AArgs.Length == 8 && AArgs[0] == "pair" && AArgs[1] == "rotor")
@@ -86,6 +88,13 @@ namespace InvoluteNX.Host
                 foreach (var item in LoadChannels(AArgs[1]))
                     Console.WriteLine($"{item.Name}: '{item.Title}', filter '{item.Filter}', commands: {string.Join(", ", item.SupportedCommands)}");
                 FileLogger.Close();
+                return 0;
+            }
+            if (AArgs.Length == 4 && AArgs[0] == "help")
+                return Help(AArgs[1], AArgs[2], int.Parse(AArgs[3]));
+            if (AArgs.Length == 4 && AArgs[0] == "licence" && Modules.ContainsKey(AArgs[1]))
+            {
+                Console.WriteLine($"licence: {((ILicenceNX)Modules[AArgs[1]]()).SetLicence(AArgs[2], AArgs[3])}");
                 return 0;
             }
             if (AArgs.Length == 5 && AArgs[0] == "compare" && AArgs[1] == "gear")
@@ -125,9 +134,11 @@ namespace InvoluteNX.Host
         }
 
         /// <summary>
-        /// The workpiece is filled from the file, gets one object for each block of the points file and evaluates.
+        /// The workpiece is filled from the file, gets one object for each block of the points file and evaluates. Where a point
+        /// results file is given, each object that hands out its points (IPointResultsNX) writes there a header line "type id
+        /// direction" and one line a point "x y z deviation status", as the host's charts read them.
         /// </summary>
-        public static WorkpieceResult Evaluate(string AModule, string ADatastoreFile, string APointsFile, string AOutFile, ICallbackNX ACallback = null)
+        public static WorkpieceResult Evaluate(string AModule, string ADatastoreFile, string APointsFile, string AOutFile, ICallbackNX ACallback = null, string APointResultsFile = null)
         {
             IWorkpieceNX workpiece = Modules[AModule]();
             workpiece.Logger = MakeLogger(AOutFile);
@@ -135,7 +146,45 @@ namespace InvoluteNX.Host
             AddObjects(workpiece, File.ReadAllLines(APointsFile));
             var result = workpiece.Evaluate(ACallback, null);
             File.WriteAllText(AOutFile, workpiece.DataStore.xml);
+            if (APointResultsFile != null)
+            {
+                var lines = new List<string>();
+                var objects = workpiece.SelectObjects("*");
+                for (int i = 0; i < objects.Length; i++)
+                {
+                    if (!(objects[i] is IPointResultsNX points))
+                        continue;
+                    var node = objects[i].ResultsNode;
+                    lines.Add($"{node.nodeName} {node.GetAttributeValue("id", "")} {node.GetAttributeValue("direction", "")}");
+                    for (int j = 0; j < points.Count; j++)
+                    {
+                        points.GetProjectedPoint(j, out double x, out double y, out double z, out double f, out StatusMask status);
+                        lines.Add(string.Join(" ", new[] { x, y, z, f }.Select(v => v.ToString("0.0000000", CultureInfo.InvariantCulture))) + " " + status);
+                    }
+                }
+                File.WriteAllLines(APointResultsFile, lines);
+            }
             return result;
+        }
+
+        /// <summary>
+        /// The help provider of the folder (language folders as en-US with js/helpids.json and index.html; en-US the default
+        /// language) shows the page of the help id; the system opens it, which needs a desktop.
+        /// </summary>
+        public static int Help(string AHelpFolder, string ALanguage, int AHelpId)
+        {
+            var provider = new CoHelpSystemNX().CreateLocalProvider_HTML5(AHelpFolder, ALanguage, "en-US", MakeLogger(Path.Combine(Path.GetTempPath(), "help.xml")));
+            Console.WriteLine($"help: {provider?.Status.ToString() ?? "not created"}");
+            try
+            {
+                provider?.Show(AHelpId);
+            }
+            catch (System.ComponentModel.Win32Exception e)
+            {
+                Console.WriteLine($"the page could not be opened: {e.Message}");
+            }
+            FileLogger.Close();
+            return provider?.Status == HelpProviderStatus.IsRunning ? 0 : 1;
         }
 
         /// <summary>

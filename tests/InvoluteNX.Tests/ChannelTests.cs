@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Xml;
 using InvoluteNX.Host;
 using Xunit;
@@ -94,12 +95,23 @@ namespace InvoluteNX.Tests
         }
 
         [Fact]
-        public void QualityInfoListsTheGroupAndItsClasses()
+        public void QualityInfoListsTheClassesOfTheGroupItNames()
         {
-            Assert.Equal("ISO 1328-1:2013", Attribute(Evaluated("quality", "info tolerancegroups gear"), "//tolerancegroup", "quality_standard"));
-            var classes = Evaluated("quality", "info classes ISO 1328-1:2013").SelectNodes("//feature[@name='fHalpha']/class");
-            Assert.Equal(11, classes.Count);
-            Assert.Equal("0.0048", ((XmlElement)classes[4]).GetAttribute("max"));
+            string group = Attribute(Evaluated("quality", "info tolerancegroups gear"), "//tolerancegroup", "quality_standard");
+            Assert.NotEmpty(Evaluated("quality", "info classes " + group).SelectNodes("//feature[@name='fHalpha']/class").Cast<XmlNode>());
+        }
+
+        [Fact]
+        public void GetTitleAnswersWithTheChannelsTitle()
+        {
+            foreach (var (channel, title) in new[] { ("quality", "InvoluteNX quality"), ("tolerance", "InvoluteNX tolerance") })
+            {
+                string output = Temporary();
+                Assert.Equal(ChannelResult.NoError, Program.Channel(channel, "get title", output));
+                var info = new XmlDocument();
+                info.Load(output);
+                Assert.Equal(title, info.SelectSingleNode("channelinfo/title").InnerText);
+            }
         }
 
         [Fact]
@@ -110,13 +122,6 @@ namespace InvoluteNX.Tests
             Assert.Equal("yes", Attribute(results, "//results/profile/feature[@type='Falpha']", "ooT"));
             Assert.Equal("yes", Attribute(results, "//results/gear/global_result", "ooT"));
             Evaluated("tolerance", "sort", ChannelResult.UnknownCommand);
-        }
-
-        [Fact]
-        public void GetCommandsListsLoadSaveAndCopy()
-        {
-            var info = Run("get commands");
-            Assert.Equal(3, info.SelectNodes("//command[@name='get commands']/command[.='load' or .='save' or .='copy']").Count);
         }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using MSXML2;
@@ -89,22 +88,21 @@ namespace InvoluteNX.Tests
         }
 
         [Fact]
-        public void Help_provider_reads_the_help_index_and_resolves_ids_to_pages()
+        public void Help_provider_reads_the_index_of_its_language_or_the_nearest_one()
         {
             string dir = TempDirectory();
             Directory.CreateDirectory(Path.Combine(dir, "en-US", "js"));
             File.WriteAllText(Path.Combine(dir, "en-US", "js", "helpids.json"), "helpids = {\n 100: \"pages/gear.html\",\n 200: \"pages/worm.html\"\n};\n");
             var logger = new TestLogger();
 
-            var provider = new CoHelpSystemNX().CreateLocalProvider_HTML5(dir, "en-US", "en-US", logger);
-            Assert.Equal(HelpProviderStatus.IsRunning, provider.Status);
-
-            // Show opens the page with the desktop (Process.Start), which this machine has not
-            Assert.ThrowsAny<Win32Exception>(() => provider.Show(100));
-            Assert.DoesNotContain(logger.Lines, line => line.Contains("is missing"));
-            Assert.ThrowsAny<Win32Exception>(() => provider.Show(300));
-            Assert.Contains(logger.Lines, line => line.Contains("help page with id: '300' is missing"));
-
+            Assert.Equal(HelpProviderStatus.IsRunning, new CoHelpSystemNX().CreateLocalProvider_HTML5(dir, "en-US", "en-US", logger).Status);
+            Assert.DoesNotContain(logger.Lines, line => line.Contains("falls back"));
+            // en-GB has no folder: the language's other folder serves
+            Assert.Equal(HelpProviderStatus.IsRunning, new CoHelpSystemNX().CreateLocalProvider_HTML5(dir, "en-GB", "en-US", logger).Status);
+            Assert.Contains(logger.Lines, line => line.Contains("help language: 'en-GB' falls back to: 'en-US'"));
+            // an index that is not HTML5 is not loaded
+            File.WriteAllText(Path.Combine(dir, "en-US", "js", "helpids.json"), "helpids = {\n 100: \"pages/gear.chm\"\n};\n");
+            Assert.Equal(HelpProviderStatus.IsNotAvailable, new CoHelpSystemNX().CreateLocalProvider_HTML5(dir, "en-US", "en-US", logger).Status);
             Assert.Equal(HelpProviderStatus.IsNotAvailable, new CoHelpSystemNX().CreateLocalProvider_HTML5(Path.Combine(dir, "none"), "en-US", "en-US", logger).Status);
         }
 

@@ -20,6 +20,36 @@ namespace InvoluteNX.Tests
             Assert.Equal(new[] { "galreriaChannelNominalGDI", "galreriaChannelQuality", "galreriaChannelTolerance" }, channels.Select(c => c.Name));
             Assert.Equal("InvoluteNX - nominal data", channels[0].Title);
             Assert.Equal(new[] { "load", "save", "copy" }, channels[0].SupportedCommands);
+            // a renamed channel keeps what the channel answered under its own name
+            string list = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
+            File.WriteAllText(list, "<channels><channel clsid=\"{01969BE1-BC02-442A-ACC6-36FB2DDB1A8D}\" rename=\"mine\"/></channels>");
+            var renamed = Program.LoadChannels(list).Single();
+            Assert.Equal(("mine", "InvoluteNX - nominal data"), (renamed.Name, renamed.Title));
+            Assert.Equal(new[] { "load", "save", "copy" }, renamed.SupportedCommands);
+        }
+
+        [Fact]
+        public void EveryLicenceIsRefusedAndTheModuleStaysDemo()
+        {
+            var gear = new Zenlelio.DortaRa.InvoluteNX.Kernel.CoGearNX();
+            Assert.NotEqual(LicenceResult.NoError, ((ILicenceNX)gear).SetLicence("<licence><module name=\"gear\"/></licence>", "<sanity key=\"AAAA\"/>"));
+            string datastore = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
+            File.WriteAllText(datastore, File.ReadAllText(Path.Combine(GearModuleTests.Samples, "gear18.xml")).Replace("<number_of_teeth>18<", "<number_of_teeth>19<"));
+            gear.Logger = new TestLogger();
+            Program.CopyDatastore(Program.Load(datastore), gear.DataStore);
+            Assert.Equal(WorkpieceResult.NoLicence, ((IWorkpieceNX)gear).Evaluate(null, null));
+        }
+
+        [Fact]
+        public void PointResultsOfEachObjectAreWrittenForTheCharts()
+        {
+            string output = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml"), pointResults = Path.GetTempFileName();
+            Program.Evaluate("gear", Path.Combine(GearModuleTests.Samples, "gear18.xml"), Path.Combine(GearModuleTests.Samples, "gear18_points.txt"), output, null, pointResults);
+            var lines = File.ReadAllLines(pointResults);
+            Assert.Equal(new[] { "profile 1 left", "lead 2 left", "pitch 3 right", "pitch 4 left", "circle 5 tip" }, lines.Where(l => char.IsLetter(l[0])));
+            // the profile's points carry the 10 µm slope: their deviations span about 10 µm
+            var profile = lines.Skip(1).TakeWhile(l => !char.IsLetter(l[0])).Select(l => double.Parse(l.Split(' ')[3], System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            Assert.InRange(profile.Max() - profile.Min(), 0.009, 0.011);
         }
 
         [Fact]

@@ -114,16 +114,5 @@ namespace InvoluteNX.Tests
                 Assert.Equal(error, worm.DataStore.GetNode("gear_data_interface_format/results").GetAttributeValue("error", ""));
             }
         }
-
-        [Fact]
-        public void HostIsRefusedWithoutLicence()
-        {
-            string output = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
-            Assert.Equal(WorkpieceResult.NoLicence, Program.Evaluate("worm", Path.Combine(Samples, "worm.xml"), Path.Combine(Samples, "worm_points.txt"), output));
-            var results = new XmlDocument();
-            results.Load(output);
-            Assert.Equal("licence missing", ((XmlElement)results.SelectSingleNode("//results")).GetAttribute("error"));
-            Assert.Null(results.SelectSingleNode("//results//feature"));
-        }
     }
 }

@@ -221,7 +221,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelTolerance
       {
         case "grade":
           return TolerateWorkpiece(AStructure);
-        case "get title":
+        case "get" when ACommandParameter == "title":
           AInfo.SetValue("channelinfo/title", Services.GetService<TLanguageContext>("UI-Language").GetString(260101, "InvoluteNX tolerance"));
           return ChannelResult.NoError;
         default:

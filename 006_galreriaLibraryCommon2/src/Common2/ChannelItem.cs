@@ -56,7 +56,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 			Channel.ExecuteCommand("get title", null, null, ChannelInfoDocument, null);
 			Channel.ExecuteCommand("get commands", null, null, ChannelInfoDocument, null);
 
-			IXMLDOMNode information = channelinfo.GetNode("channel[@name='" + Name + "']");
+			IXMLDOMNode information = channelinfo.GetNode("channel[@name='" + Channel.Name + "']");
 			Filter = information.GetValue("command[@name='get filtername']/filtername", "");
 			Title = information.GetValue("command[@name='get title']/title", "");
 			foreach (var node in information.GetNodes("command[@name='get commands']/command"))

@@ -198,13 +198,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 #endif
                 }
 
-                // no COM registry here: the class of this assembly that carries the CLSID as its [Guid] (without the types that
-                // cannot be loaded, as WPF's under Mono)
+                // the class of this assembly that carries the CLSID as its [Guid] (without the types that cannot be loaded, as WPF's
+                // under Mono), else the COM server registered for it
                 Type[] types;
                 try { types = typeof(Utilities).Assembly.GetTypes(); }
                 catch (System.Reflection.ReflectionTypeLoadException e) { types = e.Types; }
                 Type type = Array.Find(types, t => t != null && t.IsClass && !t.IsAbstract && t.GUID == new Guid(AClsid));
-                return type == null ? null : Activator.CreateInstance(type) as T;
+                if (type != null)
+                    return Activator.CreateInstance(type) as T;
+
+                return Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid(AClsid))) as T;
             }
             catch (COMException)
             {

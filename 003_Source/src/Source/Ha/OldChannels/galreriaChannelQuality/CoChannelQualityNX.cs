@@ -1158,6 +1158,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
             AInfo.SetValue("channelinfo/title", Services.
               GetService<TLanguageContext>("UI-Language").
               GetString(270101, "InvoluteNX quality"));
+            return ChannelResult.NoError;
           }
           break;
       } // switch
