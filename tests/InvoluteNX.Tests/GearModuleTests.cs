@@ -174,6 +174,11 @@ namespace InvoluteNX.Tests
             var results = Evaluate22("axial_line.txt");
             Assert.Equal(5.01482, double.Parse(((XmlElement)results.SelectSingleNode("//results/axial_pitch_pair/feature[@type='Ss']/values")).GetAttribute("reference_value"), System.Globalization.CultureInfo.InvariantCulture), 5);
             Assert.Equal(0.010 * Math.Tan(20 * Math.PI / 180), Feature(results, "axial_pitch_pair", "Rs"), 6);
+            // each right crossing is paired with the left crossing of its own tooth: the thinner tooth alone deviates
+            var deviations = results.SelectNodes("//results/axial_pitch_pair/feature[@type='As']/values/value[@index]").Cast<XmlElement>()
+                .Select(v => double.Parse(v.InnerText, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            Assert.InRange(deviations[8], -0.0037, -0.0035);
+            Assert.All(deviations.Where((v, i) => i != 8), v => Assert.InRange(v, -1e-4, 1e-4));
         }
 
         [Fact]

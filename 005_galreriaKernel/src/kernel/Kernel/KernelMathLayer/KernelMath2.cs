@@ -336,7 +336,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
         /// <summary>
         /// Flank parameters of each tooth of an axial pitch scan: the base angle of each point at the given parameters, the points
-        /// gathered by tooth; AZRef is their mean height, APhi00 the base angle of the first tooth. With AByWinding (a worm, whose
+        /// gathered by tooth; AZRef is their mean height, APhi00 the plane of the scan (the mean polar angle of its points). With AByWinding (a worm, whose
         /// threads cross the scan more than once) the points are gathered by winding instead, numbered by their axial position.
         /// </summary>
         public static TGearPitchFitResult[] AxialTeilungsBerechnung(TGearFlankNominals AFlankNominals, TInvolutePointResult[] APoints, TInterval ARadius,
@@ -347,7 +347,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             double zFirst = heightsOfPoints.DefaultIfEmpty(0.0).Min();
             int teeth = AByWinding ? (int)Math.Round((heightsOfPoints.DefaultIfEmpty(0.0).Max() - zFirst) / nominals.Axialpitch) + 1 : nominals.Zz.RoundUp();
             var results = new TGearPitchFitResult[teeth];
-            APhi00 = double.NaN;
+            double phi00 = double.NaN;
+            // the plane of the scan: the mean polar angle of its points
+            var polar = APoints?.Where(p => !p.XYZ.IsNaN).Select(p => p.XYZ.PolarAngle).ToList() ?? new List<double>();
+            APhi00 = polar.Select(a => CommonMath.NormalizeAngle(a, polar[0])).DefaultIfEmpty(double.NaN).Average();
             AZRef = heightsOfPoints.DefaultIfEmpty(double.NaN).Average();
             if (APoints == null)
                 return results;
@@ -365,11 +368,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                     phiB = double.NaN;
                     EvolventenFlaeche2002(new IInvolutePointResult[] { point }, null, null, EvalMode.Deviations, AFlankDirection, nominals.InternalExternal, nominals.NominalOrientation, ref rb, ref betab, ref phiB);
                 }
-                if (double.IsNaN(APhi00))
-                    APhi00 = phiB;
+                if (double.IsNaN(phi00))
+                    phi00 = phiB;
                 int tooth = AByWinding ? (int)Math.Round((point.XYZ.Z - zFirst) / nominals.Axialpitch)
-                    : (int)CommonMath.Mod(Math.Round(nominals.AngularDirection * CommonMath.NormalizeAngle(phiB - APhi00, true) / nominals.Pitch), teeth);
-                (byTooth[tooth] = byTooth[tooth] ?? new List<double>()).Add(CommonMath.NormalizeAngle(phiB, APhi00 + nominals.AngularDirection * tooth * nominals.Pitch));
+                    : (int)CommonMath.Mod(Math.Round(nominals.AngularDirection * CommonMath.NormalizeAngle(phiB - phi00, true) / nominals.Pitch), teeth);
+                (byTooth[tooth] = byTooth[tooth] ?? new List<double>()).Add(CommonMath.NormalizeAngle(phiB, phi00 + nominals.AngularDirection * tooth * nominals.Pitch));
                 (heights[tooth] = heights[tooth] ?? new List<double>()).Add(point.XYZ.Z);
             }
             for (int tooth = 0; tooth < teeth; tooth++)
