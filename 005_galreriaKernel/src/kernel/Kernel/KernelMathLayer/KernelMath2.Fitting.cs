@@ -73,7 +73,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                     break;
             }
             AVertical = tilt;
-            ARadius = x[2] - AInternalExternal * points.Average(p => ProbeOffset(p.TasterRadius));
+            ARadius = x[2] - AInternalExternal * points.Average(p => p.TasterRadius);
             ACenter = new TVector3D(x[0], x[1], zMean);
             if (tilt)
                 ARotation = AxisMatrix(new TVector3D(x[3], x[4], 1.0));
@@ -99,7 +99,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 : -plane.Min(p => CommonMath.Hypot(p.X - AX, p.Y - AY));
             var best = NelderMead(objective, 0.0, 0.0, 0.01 * Math.Max(ARadius, 1.0));
             ACenter = center + TMatrix3x3.Transpose(rotation) * new TVector3D(best.X, best.Y, 0.0);
-            ARadius = Math.Abs(objective(best.X, best.Y)) - AInternalExternal * points.Average(p => ProbeOffset(p.TasterRadius));
+            ARadius = Math.Abs(objective(best.X, best.Y)) - AInternalExternal * points.Average(p => p.TasterRadius);
             SetNominalsOnCylinder(points.Where(p => !p.XYZ.IsNaN && !p.Status.TestOneFlag(StatusMask.Invalid)), ACenter, rotation, Math.Abs(objective(best.X, best.Y)));
             return null;
         }

@@ -20,9 +20,6 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
         private static double Sigma(TFlankDirection AFlankDirection, TNominalOrientation AOrientation) => AOrientation.AsDouble() * AFlankDirection.AsDouble();
 
-        // probe radius to take off a point: the points are probe centres (as GalreriaCircle takes them)
-        private static double ProbeOffset(double ATasterRadius) => ATasterRadius;
-
         // angle of the point from the flank of the given parameters, in (-π, π]
         private static double AngleFromFlank(TVector3D AXYZ, double APhiB, double ARb, double ABetab, double ASigma)
         {
@@ -54,7 +51,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             APoint.NominalXYZ = AXYZ - distance * APoint.NominalUVW;
             APoint.Alpha = InvoluteMath.RadiusToAlpha(APoint.NominalXYZ.Radius, ARb);
             APoint.Zeta = APoint.NominalXYZ.Z;
-            APoint.FN = distance - ProbeOffset(APoint.TasterRadius);
+            APoint.FN = distance - APoint.TasterRadius; // the points are probe centres
             APoint.F = APoint.FN / Math.Cos(ABetab);
             return null;
         }
