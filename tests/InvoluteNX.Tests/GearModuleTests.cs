@@ -156,11 +156,18 @@ namespace InvoluteNX.Tests
                 Assert.Equal(value, Feature(results, "cylinder", type), 5);
         }
 
-        [Fact]
-        public void TransverseSectionLabelsTheFlanksOfTheCollectedProfiles()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void TransverseSectionLabelsTheFlanksOfTheCollectedProfiles(bool AFeedIn)
         {
-            // the nominal transverse section of gear22 with a feed-in on the left flank of tooth 1: profiles collected from it are the nominal's
-            var results = Evaluate22("transverse_feedin.txt", "gear22_ts.xml");
+            // the nominal transverse section of gear22 with a feed-in on the left flank of tooth 1: profiles collected from it are the nominal's;
+            // without the feed-in, phi0 (tooth 1 centred at 0) comes from the tip and root points of the section
+            string points = Path.Combine(Data, "transverse_feedin.txt");
+            if (!AFeedIn)
+                File.WriteAllLines(points = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt"), File.ReadLines(Path.Combine(Data, "transverse_feedin.txt")).TakeWhile(line => !line.StartsWith("feed_in")));
+            var results = Evaluate22(points, "gear22_ts.xml");
+            Assert.Equal(0, double.Parse(results.SelectSingleNode("//results/transverse_section/phi0").InnerText, System.Globalization.CultureInfo.InvariantCulture), 6);
             Assert.Equal(0.0892, double.Parse(results.SelectSingleNode("//results/transverse_section/tooth_angle").InnerText, System.Globalization.CultureInfo.InvariantCulture), 4);
             foreach (var flank in new[] { "left", "right" })
                 Assert.InRange(Feature(results, $"profile[@direction='{flank}']", "Falpha"), 0, 1e-6);

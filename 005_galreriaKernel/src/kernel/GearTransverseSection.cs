@@ -216,8 +216,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
         // and the tip of the left and right flank.
         protected WorkpieceResult DeterminePhi0()
         {
-            int LLastLeftFlankIndex = _Points.IndexOf(item => item.Status.TestOneFlag(StatusMask.OnLeftFlank));
-            int LLastRightFlankIndex = _Points.IndexOf(item => item.Status.TestOneFlag(StatusMask.OnRightFlank));
+            int LLastLeftFlankIndex = _Points.IndexOf(item => item.Status.TestOneFlag(StatusMask.TempTip));
+            int LLastRightFlankIndex = _Points.IndexOf(item => item.Status.TestOneFlag(StatusMask.TempRoot));
             if (LLastLeftFlankIndex == LLastRightFlankIndex
                 || LLastLeftFlankIndex == -1 || LLastRightFlankIndex == -1) return WorkpieceResult.EvaluationError;
 
@@ -225,7 +225,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             {
                 for (int i = LLastLeftFlankIndex; i < _Points.Length; i++)
                 {
-                    if (!_Points[i].Status.TestOneFlag(StatusMask.OnLeftFlank)) break;
+                    if (!_Points[i].Status.TestOneFlag(StatusMask.TempTip)) break;
                     LLastLeftFlankIndex = i;
                 }
             }
@@ -233,7 +233,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             {
                 for (int i = LLastRightFlankIndex; i < _Points.Length; i++)
                 {
-                    if (!_Points[i].Status.TestOneFlag(StatusMask.OnRightFlank)) break;
+                    if (!_Points[i].Status.TestOneFlag(StatusMask.TempRoot)) break;
                     LLastRightFlankIndex = i;
                 }
             }
@@ -267,7 +267,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             for (int LIndex = 0; LIndex < LDiameterArraySize; LIndex++)
             {
                 double limit = offsetangle + LIndex * Nominals.Pitch;
-                var itemsLeft = _Points.Where(item => item.Status.TestOneFlag(StatusMask.OnLeftFlank) &&
+                var itemsLeft = _Points.Where(item => item.Status.TestOneFlag(StatusMask.TempTip) &&
                                        NormalizeAngle(CountingAngle(item.XYZ), limit) >= limit
                                     && NormalizeAngle(CountingAngle(item.XYZ), limit) < limit + Nominals.Pitch);
                 if (itemsLeft.Count() == 0)
@@ -280,7 +280,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                     delta_left = Abs(NormalizeAngle(itemsLeft.Max(item => CountingAngle(item.XYZ)), limit) - NormalizeAngle(itemsLeft.Min(item => CountingAngle(item.XYZ)), limit));
                 }
 
-                var itemsRight = _Points.Where(item => item.Status.TestOneFlag(StatusMask.OnRightFlank) &&
+                var itemsRight = _Points.Where(item => item.Status.TestOneFlag(StatusMask.TempRoot) &&
                                        NormalizeAngle(CountingAngle(item.XYZ), limit) >= limit
                                     && NormalizeAngle(CountingAngle(item.XYZ), limit) < limit + Nominals.Pitch);
                 if (itemsRight.Count() == 0)
