@@ -182,10 +182,17 @@ namespace InvoluteNX.Tests
             Assert.Equal(5.01482, double.Parse(((XmlElement)results.SelectSingleNode("//results/axial_pitch_pair/feature[@type='Ss']/values")).GetAttribute("reference_value"), System.Globalization.CultureInfo.InvariantCulture), 5);
             Assert.Equal(0.010 * Math.Tan(20 * Math.PI / 180), Feature(results, "axial_pitch_pair", "Rs"), 6);
             // each right crossing is paired with the left crossing of its own tooth: the thinner tooth alone deviates
-            var deviations = results.SelectNodes("//results/axial_pitch_pair/feature[@type='As']/values/value[@index]").Cast<XmlElement>()
+            double[] Deviations(XmlDocument ADocument) => ADocument.SelectNodes("//results/axial_pitch_pair/feature[@type='As']/values/value[@index]").Cast<XmlElement>()
                 .Select(v => double.Parse(v.InnerText, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            var deviations = Deviations(results);
             Assert.InRange(deviations[8], -0.0037, -0.0035);
             Assert.All(deviations.Where((v, i) => i != 8), v => Assert.InRange(v, -1e-4, 1e-4));
+            // each tooth probed once at another angle and height (left flank of tooth 5 20 µm, right flank of tooth 9 -15 µm along the
+            // axis, both thicker): the teeth are paired by the heights where their flanks cross the plane of the scan
+            deviations = Deviations(Evaluate22("axial_pitch.txt"));
+            Assert.Equal(0.020 * Math.Tan(20 * Math.PI / 180), deviations[4], 5);
+            Assert.Equal(0.015 * Math.Tan(20 * Math.PI / 180), deviations[8], 5);
+            Assert.Equal(22, deviations.Length);
         }
 
         [Fact]

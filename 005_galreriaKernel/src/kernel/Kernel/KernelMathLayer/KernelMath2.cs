@@ -333,7 +333,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
         /// <summary>
         /// Flank parameters of each tooth of an axial pitch scan: the base angle of each point at the given parameters, the points
-        /// gathered by tooth; AZRef is their mean height, APhi00 the plane of the scan (the mean polar angle of its points). With AByWinding (a worm, whose
+        /// gathered by tooth, each tooth's height where its flank crosses the plane of the scan; AZRef is the points' mean height, APhi00 the plane of the scan (the mean polar angle of its points). With AByWinding (a worm, whose
         /// threads cross the scan more than once) the points are gathered by winding instead, numbered by their axial position.
         /// </summary>
         public static TGearPitchFitResult[] AxialTeilungsBerechnung(TGearFlankNominals AFlankNominals, TInvolutePointResult[] APoints, TInterval ARadius,
@@ -370,7 +370,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 int tooth = AByWinding ? (int)Math.Round((point.XYZ.Z - zFirst) / nominals.Axialpitch)
                     : (int)CommonMath.Mod(Math.Round(nominals.AngularDirection * CommonMath.NormalizeAngle(phiB - phi00, true) / nominals.Pitch), teeth);
                 (byTooth[tooth] = byTooth[tooth] ?? new List<double>()).Add(CommonMath.NormalizeAngle(phiB, phi00 + nominals.AngularDirection * tooth * nominals.Pitch));
-                (heights[tooth] = heights[tooth] ?? new List<double>()).Add(point.XYZ.Z);
+                (heights[tooth] = heights[tooth] ?? new List<double>()).Add(point.XYZ.Z + nominals.HelixDirection.AsDouble() * CommonMath.NormalizeAngle(APhi00 - point.XYZ.PolarAngle, true) * nominals.Lead / CommonMath.TWO_PI);
             }
             for (int tooth = 0; tooth < teeth; tooth++)
             {
