@@ -306,11 +306,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             {
                 if (_Nominals.TeethCountingDirection.AsDouble() > 0)
                 {
-                    FirstFlank = TRotorFlankDirection.Left;
+                    FirstFlank = TRotorFlankDirection.Right;
                 }
                 else
                 {
-                    FirstFlank = TRotorFlankDirection.Right;
+                    FirstFlank = TRotorFlankDirection.Left;
                 }
 
                 if (RMinIdx < RMaxIdx)
@@ -323,11 +323,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             {
                 if (_Nominals.TeethCountingDirection.AsDouble() > 0)
                 {
-                    FirstFlank = TRotorFlankDirection.Right;
+                    FirstFlank = TRotorFlankDirection.Left;
                 }
                 else
                 {
-                    FirstFlank = TRotorFlankDirection.Left;
+                    FirstFlank = TRotorFlankDirection.Right;
                 }
 
                 if (RMinIdx > RMaxIdx)
