@@ -917,7 +917,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
             var SolverSize = (long) 0;
 
-            if ((EvaluationMode & RotorEvaluationMask.FitLead) > 0)
+            if ((EvaluationMode & RotorEvaluationMask.Offset) > 0)
                 SolverSize += 1;
 
             if (ANominals.HelixDirection != THelixDirection.Straight)
@@ -1167,7 +1167,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
                             if (axialRotor)
                             {
-                                if ((EvaluationMode & RotorEvaluationMask.FitLead) > 0)
+                                if ((EvaluationMode & RotorEvaluationMask.Offset) > 0)
                                     Diff[ipos++] = AResults[i].NominalUVW[2];
 
                                 if ((EvaluationMode & RotorEvaluationMask.AxialModul) > 0)
@@ -1188,7 +1188,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                             {
                                 var helix = new TVector3D(-AResults[i].NominalXYZ[1], AResults[i].NominalXYZ[0], 0.0);
 
-                                if ((EvaluationMode & RotorEvaluationMask.FitLead) > 0)
+                                if ((EvaluationMode & RotorEvaluationMask.Offset) > 0)
                                     Diff[ipos++] = CommonMath.Dot(AResults[i].NominalUVW, helix);
 
                                 if ((EvaluationMode & RotorEvaluationMask.AxialModul) > 0)
@@ -1269,7 +1269,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                     return new TErrorInfo("No solution of optimisation",
                         "{8AA3E1FF-204E-4101-ACE8-80BE9858DBCD}", WorkpieceResult.EvaluationError);
 
-                if (!axialRotor && ((EvaluationMode & RotorEvaluationMask.FitLead) > 0) &&
+                if (!axialRotor && ((EvaluationMode & RotorEvaluationMask.Offset) > 0) &&
                     Math.Abs(hj[0]) > 2 * Math.PI / ABaseNominals.Zz)
                     return new TErrorInfo("lead direction mismatch", "{72C8D9F9-658C-40F6-88BD-D465A35F3BDD}",
                         WorkpieceResult.EvaluationError);
@@ -1300,7 +1300,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
                 //Iterierte Groessen berücksichtigen
                 ipos = 0;
-                if ((EvaluationMode & RotorEvaluationMask.FitLead) > 0)
+                if ((EvaluationMode & RotorEvaluationMask.Offset) > 0)
                     AFitparams.Offset += hj[ipos++] * Relax;
 
                 if (nIter > 0)
@@ -1431,7 +1431,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                     // Calculate Height Offset
                     AFit[nIter].Offset = AFeedInPoint.XYZ[2] - pttouching[2];
 
-                AFit[nIter].Status |= RotorEvaluationMask.FitLead;
+                AFit[nIter].Status |= RotorEvaluationMask.Offset;
 
                 //Set start result if no fitted results
                 if (APointResults.Count() == 0)
@@ -2105,7 +2105,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             var Direction = -ANominals.HelixDirection.AsDouble() * ABaseNominals.AngularDirection;
 
             var FitParams = new TRotorFitResult(ABaseFit.Offset, 0.0);
-            FitParams.Status = RotorEvaluationMask.FitLead;
+            FitParams.Status = RotorEvaluationMask.Offset;
 
             // Adjacency alignment with offset only
             var evrf = Rotorflaeche2013(ABaseNominals, ANominals, ABaseFit.Status | RotorEvaluationMask.FilterNearNeighbours,
@@ -2273,7 +2273,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 return ret;
 
             var FitParams = new TRotorFitResult(ABaseFit.Offset, 0.0);
-            FitParams.Status = RotorEvaluationMask.FitLead;
+            FitParams.Status = RotorEvaluationMask.Offset;
 
             // Adjacency alignment with offset only
             var evrf = Rotorflaeche2013(ABaseNominals, ANominals, ABaseFit.Status | RotorEvaluationMask.FilterNearNeighbours,
