@@ -147,13 +147,15 @@ namespace InvoluteNX.Tests
         }
 
         [Fact]
-        public void CylinderFitLeavesTheNominalsOnTheFittedCylinder()
+        public void CylinderFitModesTakeTheFormAboutTheFittedAxis()
         {
-            // a cylinder of diameter 60.01 whose axis stands 22.4 µm off the machine's
-            var results = Evaluate22("cylinder_offset.txt", "gear22_gauss.xml");
-            var expected = new[] { ("D_mean", 60.010008), ("FrD", 0.044641), ("RD", 0.089282), ("D_x", 60.010000), ("fxD", 0.022361), ("fcD", 0.044721) };
+            // a cylinder of diameter 60.01 with a 3-lobe form of ±4 µm, its axis 22.4 µm off the machine's: condition_gauss takes the
+            // diameters about the fitted axis (the form alone), distance_to_axis about the workpiece axis (form and offset)
+            var results = Evaluate22("cylinder_lobed.txt", "gear22_gauss.xml");
+            var expected = new[] { ("D_mean", 60.010000), ("FrD", 0.008000), ("RD", 0.016000), ("D_x", 60.010000), ("fxD", 0.022361), ("fcD", 0.044721) };
             foreach (var (type, value) in expected)
                 Assert.Equal(value, Feature(results, "cylinder", type), 5);
+            Assert.Equal(0.040, Feature(Evaluate22("cylinder_lobed.txt"), "cylinder", "FrD"), 5);
         }
 
         [Theory]
@@ -193,6 +195,20 @@ namespace InvoluteNX.Tests
             Assert.Equal(0.020 * Math.Tan(20 * Math.PI / 180), deviations[4], 5);
             Assert.Equal(0.015 * Math.Tan(20 * Math.PI / 180), deviations[8], 5);
             Assert.Equal(22, deviations.Length);
+        }
+
+        [Fact]
+        public void AxialPitchOfSomeTeethGivesTheMeasuredTeeth()
+        {
+            // the scan of axial_pitch.txt on teeth 1-10 only: the pair pairs the measured teeth, the others have no value
+            var results = Evaluate22("axial_pitch_partial.txt");
+            var pitch = results.SelectNodes("//results/axial_pitch[@direction='left']/feature[@type='Fp']/values/value[@index]").Cast<XmlElement>()
+                .Select(v => double.Parse(v.InnerText, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            Assert.Equal(-0.020, pitch[4], 5);
+            var deviations = results.SelectNodes("//results/axial_pitch_pair/feature[@type='As']/values/value[@index]").Cast<XmlElement>()
+                .Select(v => double.Parse(v.InnerText, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            Assert.Equal(10, deviations.Length);
+            Assert.Equal(0.020 * Math.Tan(20 * Math.PI / 180), deviations[4], 5);
         }
 
         [Fact]

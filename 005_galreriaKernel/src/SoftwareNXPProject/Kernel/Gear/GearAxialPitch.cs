@@ -153,7 +153,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
     {
       if (AToothIndex >= this.PitchParamCount() || AToothIndex < 0)
         return double.NaN;
-      return this.PitchFitResults[AToothIndex].Height;
+      return this.PitchFitResults[AToothIndex]?.Height ?? double.NaN;
     }
 
     public int PitchParamCount() => this.PitchFitResults != null ? this.PitchFitResults.Length : 0;

@@ -77,7 +77,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             ACenter = new TVector3D(x[0], x[1], zMean);
             if (tilt)
                 ARotation = AxisMatrix(new TVector3D(x[3], x[4], 1.0));
-            SetNominalsOnCylinder(points, ACenter, ARotation, x[2]);
+            SetNominalsAboutAxis(points, ACenter, ARotation);
             return null;
         }
 
@@ -100,20 +100,18 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             var best = NelderMead(objective, 0.0, 0.0, 0.01 * Math.Max(ARadius, 1.0));
             ACenter = center + TMatrix3x3.Transpose(rotation) * new TVector3D(best.X, best.Y, 0.0);
             ARadius = Math.Abs(objective(best.X, best.Y)) - AInternalExternal * points.Average(p => p.TasterRadius);
-            SetNominalsOnCylinder(points.Where(p => !p.XYZ.IsNaN && !p.Status.TestOneFlag(StatusMask.Invalid)), ACenter, rotation, Math.Abs(objective(best.X, best.Y)));
+            SetNominalsAboutAxis(points.Where(p => !p.XYZ.IsNaN && !p.Status.TestOneFlag(StatusMask.Invalid)), ACenter, rotation);
             return null;
         }
 
-        // each point's nominal position on the cylinder (of the probe centres) about the axis through ACenter, whose direction is the last row of ARotation
-        private static void SetNominalsOnCylinder<T>(IEnumerable<T> APoints, TVector3D ACenter, TMatrix3x3 ARotation, double ARadius) where T : IFitPoint
+        // each point's nominal is the measured point in the frame of the fitted axis (through ACenter, its direction the last row of ARotation,
+        // its origin at height 0), so that its radius is its distance from that axis
+        private static void SetNominalsAboutAxis<T>(IEnumerable<T> APoints, TVector3D ACenter, TMatrix3x3 ARotation) where T : IFitPoint
         {
             var axis = TMatrix3x3.Transpose(ARotation) * new TVector3D(0.0, 0.0, 1.0);
+            var origin = ACenter - (ACenter.Z / axis.Z) * axis;
             foreach (var point in APoints.OfType<TPointResult>())
-            {
-                var onAxis = ACenter + ((point.XYZ.Z - ACenter.Z) / axis.Z) * axis;
-                var radial = new TVector3D(point.XYZ.X - onAxis.X, point.XYZ.Y - onAxis.Y, 0.0);
-                point.NominalXYZ = onAxis + (ARadius / radial.Norm) * radial;
-            }
+                point.NominalXYZ = ARotation * (point.XYZ - origin);
         }
 
         // minimum of a function of two variables (Nelder-Mead simplex)
