@@ -50,16 +50,21 @@ namespace InvoluteNX.Tests
         }
 
         /// <summary>bevel16 (16 teeth, left hand 30°, pitch cone 30°): both pitches of the whole gear shifted by 10 µm.</summary>
-        [Fact]
-        public void RunoutOfAShiftedGearIsTheBallsRadialDisplacement()
+        [Theory]
+        [InlineData("teeth")]
+        [InlineData("gaps")]
+        public void RunoutOfAShiftedGearIsTheBallsRadialDisplacement(string ACounting)
         {
+            string datastore = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
+            File.WriteAllText(datastore, File.ReadAllText(Path.Combine(GearModuleTests.Data, "bevel16.xml")).Replace("type=\"teeth\"", $"type=\"{ACounting}\""));
             string output = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
-            Assert.Equal(WorkpieceResult.NoError, Program.Evaluate("bevel", Path.Combine(GearModuleTests.Data, "bevel16.xml"), Path.Combine(GearModuleTests.Data, "bevel16_ecc_points.txt"), output));
+            Assert.Equal(WorkpieceResult.NoError, Program.Evaluate("bevel", datastore, Path.Combine(GearModuleTests.Data, "bevel16_ecc_points.txt"), output));
             var results = new XmlDocument();
             results.Load(output);
             double Feature(string AType) => double.Parse(((XmlElement)results.SelectSingleNode($"//results/pitch_pair/feature[@type='{AType}']")).GetAttribute("value"), System.Globalization.CultureInfo.InvariantCulture);
-            // a ball in the gaps moves radially by at most twice the shift
-            Assert.InRange(Feature("Fr"), 0.015, 0.020);
+            // the ball sits in the gaps whatever is counted: it moves radially by twice the shift, 20 µm, taken at the reference radius de/2
+            // (21.3 µm; a ball over a tooth gives 18.0 µm, flanks two pitches apart 138 µm)
+            Assert.InRange(Feature("Fr"), 0.0210, 0.0216);
             Assert.Equal(Feature("Fr") / 2, Feature("fe"), 3);
         }
 

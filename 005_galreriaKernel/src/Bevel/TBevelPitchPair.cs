@@ -55,7 +55,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             for(int k = 0; k < zz; k++)
             {
                 int j = k;
-                if (Nominals.TeethCountingGaps != TCountingType.Teeth)
+                if (Nominals.TeethCountingGaps != TCountingType.Gaps)
                 {
                     j = (k - (int)Nominals.TeethCountingDirection.AsInteger() * Nominals.InternalExternal.AsInteger() + zz) % zz;
                 }
@@ -63,10 +63,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                 var resultL = Pitch.Left.PitchFitResults?[j];
                 if (resultR != null && resultL != null && (!resultR.IsNaN()) && (!resultL.IsNaN()))
                 {
-                    var error = BevelMath.SphereDistance(Nominals, ABallDiameter / 2, resultR.PhiBase, resultL.PhiBase, AZ00, ARadius, out var st, out var position);
+                    var error = BevelMath.SphereDistance(Nominals, ABallDiameter / 2, resultL.PhiBase, resultR.PhiBase, AZ00, ARadius, out var st, out var position);
                     if (error != null)
                         return error;
-                    if(Nominals.TeethCountingGaps == TCountingType.Teeth || !((int)Nominals.TeethCountingDirection== -1 ^ Nominals.InternalExternal==TInternalExternal.Internal))
+                    if(Nominals.TeethCountingGaps == TCountingType.Gaps || !((int)Nominals.TeethCountingDirection== -1 ^ Nominals.InternalExternal==TInternalExternal.Internal))
                         j = k;
                     APositions[j] = position;
                 }
@@ -156,12 +156,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             TVector3D rmp_left_nrm = flank_left.ReferenceMeshpoint.UVW;
             TVector3D baseline_left = new TVector3D(0,-1,0);
             TVector3D baseline_right = new TVector3D(0, 1, 0);
-            if (Nominals.TeethCountingGaps == TCountingType.Gaps)
-            {
-                TMatrix3x3 rot_m = TMatrix3x3.RotMatZ(-Nominals.Pitch);
-                rmp_left = rot_m * rmp_left;
-                rmp_left_nrm = rot_m * rmp_left_nrm;
-            }
+            // the marks bound a tooth: the left one turned by a pitch onto the next tooth bounds one gap with the right one, as the paired flanks do
+            TMatrix3x3 rot_m = TMatrix3x3.RotMatZ(Nominals.Pitch);
+            rmp_left = rot_m * rmp_left;
+            rmp_left_nrm = rot_m * rmp_left_nrm;
             baseline_left = TMatrix3x3.RotMatZ(-rmp_left.PolarAngle) * baseline_left;
             baseline_right = TMatrix3x3.RotMatZ(-rmp_right.PolarAngle) * baseline_right;
             var phi_left = rmp_left.PolarAngle - CommonMath.Normalize2FirstValue(rmp_right.PolarAngle, 2 * Math.PI, rmp_left.PolarAngle);
@@ -173,7 +171,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             for (var i = 0; i < zz; i++)
             {
                 int j = i;
-                if (this.Nominals.TeethCountingGaps != TCountingType.Teeth)
+                if (this.Nominals.TeethCountingGaps != TCountingType.Gaps)
                 {
                     j = (i - Nominals.AngularDirection * this.Nominals.InternalExternal.AsInteger() + zz) % zz;
                 }
@@ -185,7 +183,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                     var delta_pitch_L = CommonMath.NormalizeAngle(resultL.PhiBase - ((j - index) * this.Nominals.AngularDirection * Nominals.Pitch) - phidlr, true) * (Nominals.NominalOrientation.AsDouble() * this.Nominals.InternalExternal.AsInteger() * this.Nominals.ReferenceRadius) * fac_h_right;
                     // each flank term is the ball's whole radial displacement: their mean
                     var delta_pitch = 0.5 * (fac_t_right * delta_pitch_L + fac_t_left * (delta_pitch_R * fac_h_left));
-                    if (this.Nominals.TeethCountingGaps == TCountingType.Teeth || !((int)Nominals.TeethCountingDirection == -1 ^ this.Nominals.InternalExternal == TInternalExternal.Internal))
+                    if (this.Nominals.TeethCountingGaps == TCountingType.Gaps || !((int)Nominals.TeethCountingDirection == -1 ^ this.Nominals.InternalExternal == TInternalExternal.Internal))
                         j = i;
 
                     var pp = new TVector2D(0.5 * (resultR.PhiBase + CommonMath.Normalize2FirstValue(resultL.PhiBase, 2 * Math.PI, resultR.PhiBase)), delta_pitch);
