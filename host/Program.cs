@@ -179,7 +179,7 @@ namespace InvoluteNX.Host
             {
                 provider?.Show(AHelpId);
             }
-            catch (System.ComponentModel.Win32Exception e)
+            catch (Exception e) when (e is System.ComponentModel.Win32Exception || e is InvalidOperationException)
             {
                 Console.WriteLine($"the page could not be opened: {e.Message}");
             }

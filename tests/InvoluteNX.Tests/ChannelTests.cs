@@ -104,13 +104,14 @@ namespace InvoluteNX.Tests
         [Fact]
         public void GetTitleAnswersWithTheChannelsTitle()
         {
-            foreach (var (channel, title) in new[] { ("quality", "InvoluteNX quality"), ("tolerance", "InvoluteNX tolerance") })
+            // where the channel loader reads it
+            foreach (var (channel, name, title) in new[] { ("quality", "galreriaChannelQuality", "InvoluteNX quality"), ("tolerance", "galreriaChannelTolerance", "InvoluteNX tolerance") })
             {
                 string output = Temporary();
                 Assert.Equal(ChannelResult.NoError, Program.Channel(channel, "get title", output));
                 var info = new XmlDocument();
                 info.Load(output);
-                Assert.Equal(title, info.SelectSingleNode("channelinfo/title").InnerText);
+                Assert.Equal(title, info.SelectSingleNode($"channelinfo/channel[@name='{name}']/command[@name='get title']/title").InnerText);
             }
         }
 

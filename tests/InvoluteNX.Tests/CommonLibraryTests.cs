@@ -104,6 +104,8 @@ namespace InvoluteNX.Tests
             File.WriteAllText(Path.Combine(dir, "en-US", "js", "helpids.json"), "helpids = {\n 100: \"pages/gear.chm\"\n};\n");
             Assert.Equal(HelpProviderStatus.IsNotAvailable, new CoHelpSystemNX().CreateLocalProvider_HTML5(dir, "en-US", "en-US", logger).Status);
             Assert.Equal(HelpProviderStatus.IsNotAvailable, new CoHelpSystemNX().CreateLocalProvider_HTML5(Path.Combine(dir, "none"), "en-US", "en-US", logger).Status);
+            // the host reports a help folder that does not exist
+            Assert.Equal(1, InvoluteNX.Host.Program.Help(Path.Combine(dir, "none"), "en-US", 100));
         }
 
         [Fact]

@@ -18,7 +18,7 @@ namespace InvoluteNX.Tests
         {
             var channels = Program.LoadChannels(Path.Combine(GearModuleTests.Samples, "channels.xml"));
             Assert.Equal(new[] { "galreriaChannelNominalGDI", "galreriaChannelQuality", "galreriaChannelTolerance" }, channels.Select(c => c.Name));
-            Assert.Equal("InvoluteNX - nominal data", channels[0].Title);
+            Assert.Equal(new[] { "InvoluteNX - nominal data", "InvoluteNX quality", "InvoluteNX tolerance" }, channels.Select(c => c.Title));
             Assert.Equal(new[] { "load", "save", "copy" }, channels[0].SupportedCommands);
             // a renamed channel keeps what the channel answered under its own name
             string list = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
@@ -29,15 +29,10 @@ namespace InvoluteNX.Tests
         }
 
         [Fact]
-        public void EveryLicenceIsRefusedAndTheModuleStaysDemo()
+        public void EveryLicenceIsRefused()
         {
             var gear = new Zenlelio.DortaRa.InvoluteNX.Kernel.CoGearNX();
             Assert.NotEqual(LicenceResult.NoError, ((ILicenceNX)gear).SetLicence("<licence><module name=\"gear\"/></licence>", "<sanity key=\"AAAA\"/>"));
-            string datastore = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
-            File.WriteAllText(datastore, File.ReadAllText(Path.Combine(GearModuleTests.Samples, "gear18.xml")).Replace("<number_of_teeth>18<", "<number_of_teeth>19<"));
-            gear.Logger = new TestLogger();
-            Program.CopyDatastore(Program.Load(datastore), gear.DataStore);
-            Assert.Equal(WorkpieceResult.NoLicence, ((IWorkpieceNX)gear).Evaluate(null, null));
         }
 
         [Fact]

@@ -62,7 +62,7 @@ namespace InvoluteNX.Tests
         }
 
         [Fact]
-        public void AxialPitchDeviationComesBack()
+        public void AxialPitchDeviationAndToothThicknessComeBack()
         {
             var worm = Load(Path.Combine(Samples, "worm.xml"));
             Program.AddObjects(worm, File.ReadAllLines(Path.Combine(Samples, "worm_points.txt")));
@@ -71,6 +71,11 @@ namespace InvoluteNX.Tests
             double expected = 0.020 / (Math.Sin(84.0 * Math.PI / 180.0) * Math.Cos(20.0 * Math.PI / 180.0));
             Assert.Equal(expected, Feature(results, "axial_pitch[@direction='left']", "Fp"), 4);
             Assert.InRange(Feature(results, "axial_pitch[@direction='right']", "Fp"), 0, 1e-6);
+            // the pitch pair: the sample's pitches lie on the nominal flanks, each tooth π mx / 2 thick axially
+            var thickness = results.SelectNodes("//results/pitch_pair/feature[@type='Ss']/values/value[@index]");
+            Assert.Equal(2, thickness.Count);
+            foreach (XmlNode value in thickness)
+                Assert.Equal(Math.PI * 2.01102 / 2, double.Parse(value.InnerText, System.Globalization.CultureInfo.InvariantCulture), 4);
         }
 
         [Fact]
@@ -82,19 +87,6 @@ namespace InvoluteNX.Tests
             var results = worm.EvaluatePastLicence(WorkpieceResult.NoError);
             Assert.Equal(0.02134, Feature(results, "axial_pitch[@direction='left']", "Fp"), 5);
             Assert.InRange(Feature(results, "axial_pitch[@direction='right']", "Fp"), 0, 1e-6);
-        }
-
-        [Fact]
-        public void PitchPairGivesTheAxialToothThickness()
-        {
-            // the sample's pitches lie on the nominal flanks: each tooth π mx / 2 thick axially
-            var worm = Load(Path.Combine(Samples, "worm.xml"));
-            Program.AddObjects(worm, File.ReadAllLines(Path.Combine(Samples, "worm_points.txt")));
-            var results = worm.EvaluatePastLicence(WorkpieceResult.NoError);
-            var thickness = results.SelectNodes("//results/pitch_pair/feature[@type='Ss']/values/value[@index]");
-            Assert.Equal(2, thickness.Count);
-            foreach (XmlNode value in thickness)
-                Assert.Equal(Math.PI * 2.01102 / 2, double.Parse(value.InnerText, System.Globalization.CultureInfo.InvariantCulture), 4);
         }
 
         [Fact]

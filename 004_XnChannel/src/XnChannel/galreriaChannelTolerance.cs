@@ -222,7 +222,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelTolerance
         case "grade":
           return TolerateWorkpiece(AStructure);
         case "get" when ACommandParameter == "title":
-          AInfo.SetValue("channelinfo/title", Services.GetService<TLanguageContext>("UI-Language").GetString(260101, "InvoluteNX tolerance"));
+          AInfo.SetValue($"channelinfo/channel[@name='{Name}']/command[@name='get title']/title", Services.GetService<TLanguageContext>("UI-Language").GetString(260101, "InvoluteNX tolerance"));
           return ChannelResult.NoError;
         default:
           return ChannelResult.UnknownCommand;

@@ -1155,7 +1155,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
         case "get":
           if (ACommandParameter.Equals("title"))
           {
-            AInfo.SetValue("channelinfo/title", Services.
+            AInfo.SetValue($"channelinfo/channel[@name='{Name}']/command[@name='get title']/title", Services.
               GetService<TLanguageContext>("UI-Language").
               GetString(270101, "InvoluteNX quality"));
             return ChannelResult.NoError;
