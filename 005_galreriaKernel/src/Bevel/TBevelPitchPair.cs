@@ -156,7 +156,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             TVector3D rmp_left_nrm = flank_left.ReferenceMeshpoint.UVW;
             TVector3D baseline_left = new TVector3D(0,-1,0);
             TVector3D baseline_right = new TVector3D(0, 1, 0);
-            // the marks bound a tooth: the left one turned by a pitch onto the next tooth bounds one gap with the right one, as the paired flanks do
+            // the marks bound a tooth: the left one turned clockwise by a pitch, onto the neighbouring tooth, bounds one gap with the right one, as the paired flanks do
             TMatrix3x3 rot_m = TMatrix3x3.RotMatZ(Nominals.Pitch);
             rmp_left = rot_m * rmp_left;
             rmp_left_nrm = rot_m * rmp_left_nrm;
