@@ -44,6 +44,11 @@ namespace InvoluteNX.Tests
             return double.Parse(node.GetAttribute("value"), System.Globalization.CultureInfo.InvariantCulture);
         }
 
+        // the values of a feature, one an index
+        private static double[] Values(XmlDocument ADocument, string AObject, string AType) =>
+            ADocument.SelectNodes($"//results/{AObject}/feature[@type='{AType}']/values/value[@index]").Cast<XmlElement>()
+                .Select(v => double.Parse(v.InnerText, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+
         [Fact]
         public void GeneratedNominalPointsEvaluateToNoDeviation()
         {
@@ -66,8 +71,7 @@ namespace InvoluteNX.Tests
             double betab = double.Parse(results.SelectSingleNode("//results/lead/beta_base").InnerText, System.Globalization.CultureInfo.InvariantCulture);
             Assert.Equal(Math.Atan(Math.Tan(0.24567421093291) + 0.010 / 16), betab, 6);
 
-            var values = results.SelectNodes("//results/pitch[@direction='right']/feature[@type='fp']/values/value[@index]").Cast<XmlElement>()
-                .Select(v => double.Parse(v.InnerText, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            var values = Values(results, "pitch[@direction='right']", "fp");
             // 20 µm along the normal is 20 µm / cos βb on the base circle and R0 / rb more at the reference circle
             double expected = 0.020 / Math.Cos(0.24567421093291) * 18.635 / 17.4380701607815;
             Assert.Equal(expected, values[4], 4);
@@ -181,14 +185,12 @@ namespace InvoluteNX.Tests
             Assert.Equal(5.01482, double.Parse(((XmlElement)results.SelectSingleNode("//results/axial_pitch_pair/feature[@type='Ss']/values")).GetAttribute("reference_value"), System.Globalization.CultureInfo.InvariantCulture), 5);
             Assert.Equal(0.010 * Math.Tan(20 * Math.PI / 180), Feature(results, "axial_pitch_pair", "Rs"), 6);
             // each right crossing is paired with the left crossing of its own tooth: the thinner tooth alone deviates
-            double[] Deviations(XmlDocument ADocument) => ADocument.SelectNodes("//results/axial_pitch_pair/feature[@type='As']/values/value[@index]").Cast<XmlElement>()
-                .Select(v => double.Parse(v.InnerText, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-            var deviations = Deviations(results);
+            var deviations = Values(results, "axial_pitch_pair", "As");
             Assert.InRange(deviations[8], -0.0037, -0.0035);
             Assert.All(deviations.Where((v, i) => i != 8), v => Assert.InRange(v, -1e-4, 1e-4));
             // each tooth probed once at another angle and height (left flank of tooth 5 20 µm, right flank of tooth 9 -15 µm along the
             // axis, both thicker): the teeth are paired by the heights where their flanks cross the plane of the scan
-            deviations = Deviations(Evaluate22("axial_pitch.txt"));
+            deviations = Values(Evaluate22("axial_pitch.txt"), "axial_pitch_pair", "As");
             Assert.Equal(0.020 * Math.Tan(20 * Math.PI / 180), deviations[4], 5);
             Assert.Equal(0.015 * Math.Tan(20 * Math.PI / 180), deviations[8], 5);
             Assert.Equal(22, deviations.Length);
@@ -199,11 +201,8 @@ namespace InvoluteNX.Tests
         {
             // the scan of axial_pitch.txt on teeth 1-10 only: the pair pairs the measured teeth, the others have no value
             var results = Evaluate22("axial_pitch_partial.txt");
-            var pitch = results.SelectNodes("//results/axial_pitch[@direction='left']/feature[@type='Fp']/values/value[@index]").Cast<XmlElement>()
-                .Select(v => double.Parse(v.InnerText, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-            Assert.Equal(-0.020, pitch[4], 5);
-            var deviations = results.SelectNodes("//results/axial_pitch_pair/feature[@type='As']/values/value[@index]").Cast<XmlElement>()
-                .Select(v => double.Parse(v.InnerText, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            Assert.Equal(-0.020, Values(results, "axial_pitch[@direction='left']", "Fp")[4], 5);
+            var deviations = Values(results, "axial_pitch_pair", "As");
             Assert.Equal(10, deviations.Length);
             Assert.Equal(0.020 * Math.Tan(20 * Math.PI / 180), deviations[4], 5);
         }
