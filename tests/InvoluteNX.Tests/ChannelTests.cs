@@ -92,6 +92,14 @@ namespace InvoluteNX.Tests
             Assert.Equal("1", Attribute(results, "//results/profile/feature[@type='ffalpha']", "quality"));
             Assert.Equal("8", results.SelectSingleNode("//results/gear/quality/profile/quality[@type='fHalpha']").InnerText);
             Assert.Equal("yes", Attribute(results, "//results/gear/global_result", "ooQ"));
+            // a feature that names a group the standards lack is not graded by the group of the feature before it
+            string datastore = Temporary(), output = Temporary();
+            File.WriteAllText(datastore, File.ReadAllText(Path.Combine(GearModuleTests.Samples, "gear18.xml"))
+                .Replace("</quality_standards>", "<standard id=\"none\" name=\"no such group\"/></quality_standards>")
+                .Replace("tid=\"4\"><feature type=\"ffalpha\" name=\"ffalpha\"><quality standard_id=\"iso\"", "tid=\"4\"><feature type=\"ffalpha\" name=\"ffalpha\"><quality standard_id=\"none\""));
+            Assert.Equal(ChannelResult.CommandFailed, Program.Channel("quality", "grade", output, datastore, Path.Combine(GearModuleTests.Samples, "gear18_points.txt")));
+            results.Load(output);
+            Assert.Equal("", Attribute(results, "//results/profile[@direction='left']/feature[@type='ffalpha']", "quality"));
         }
 
         [Fact]

@@ -331,7 +331,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
         _Tolerance.AlphaN = LValue;
       } // if
 
-      LValue = ADataNode.GetValue("helix_angle", double.NaN).DegToRad();
+      LValue = Math.Abs(ADataNode.GetValue("helix_angle", double.NaN)).DegToRad();
       if (!double.IsNaN(LValue))
       {
         _Tolerance.Beta = LValue;
@@ -437,6 +437,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
       _Tolerance.ToleranceDiameter = AToleranceNode.GetAttributeValue("tolerance_diameter", double.NaN);
       string LGroupName = AToleranceNode.GetAttributeValue("name", string.Empty);
 
+      _ToleranceGroup = null;
       var LFoundGroup = _Tolerance.GetGroups()?.Where(group => group.Name == LGroupName);
       if (LFoundGroup != null && LFoundGroup.Count() > 0)
       {
@@ -511,6 +512,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelQuality
           }
         } // for
       } // foreach
+      LResult |= LIntermediateResult;
       LResult |= WriteCollectedQualities(AWorkpiece);
 
       return LResult;
