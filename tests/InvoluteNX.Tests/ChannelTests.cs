@@ -4,7 +4,9 @@ using System.Linq;
 using System.Xml;
 using InvoluteNX.Host;
 using Xunit;
+using Zenlelio.DortaRa.InvoluteNX.ChannelTolerance;
 using Zenlelio.DortaRa.InvoluteNX.Common;
+using Zenlelio.DortaRa.InvoluteNX.Kernel;
 
 namespace InvoluteNX.Tests
 {
@@ -131,6 +133,18 @@ namespace InvoluteNX.Tests
             Assert.Equal("yes", Attribute(results, "//results/profile/feature[@type='Falpha']", "ooT"));
             Assert.Equal("yes", Attribute(results, "//results/gear/global_result", "ooT"));
             Evaluated("tolerance", "sort", ChannelResult.UnknownCommand);
+            // one channel grades a workpiece out of tolerance, then one within: the second's global result is its own
+            var channel = new CoChannelToleranceNX();
+            foreach (var (falpha, ooT) in new[] { ("0.008", "yes"), ("0.1", "no") })
+            {
+                IWorkpieceNX gear = new CoGearNX();
+                Program.CopyDatastore(Program.Load(Path.Combine(GearModuleTests.Samples, "gear18.xml")), gear.DataStore);
+                gear.DataStore.GetNode("//evaluation/profile[@direction='left']//feature[@type='Falpha']/tolerance").SetAttributeValue("plain", falpha);
+                Program.AddObjects(gear, File.ReadAllLines(Path.Combine(GearModuleTests.Samples, "gear18_points.txt")));
+                gear.Evaluate(null, null);
+                Assert.Equal(ChannelResult.NoError, channel.ExecuteCommand("grade", gear, null, null, null));
+                Assert.Equal(ooT, gear.DataStore.GetNode("//results/gear/global_result").GetAttributeValue("ooT", ""));
+            }
         }
     }
 }

@@ -184,6 +184,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.ChannelTolerance
     {
       if ((AStructure == null) || (AStructure.DataStore == null))
         return ChannelResult.CommandFailed_InvalidInformationDoc;
+      _GlobalLevel = int.MaxValue;
+      _WithError = false;
       IList<IXMLDOMNode> nlistObjects = AStructure.DataStore.GetNodes("//results/*");
       for (int i = 0; i < nlistObjects.Count; ++i)
         TolerateObject(nlistObjects[i]);
