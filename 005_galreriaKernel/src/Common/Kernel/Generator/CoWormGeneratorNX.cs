@@ -96,6 +96,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                     IEnumerable<double> degs = range.GetAttributeValue("angle", "", null).GetAllMarkedNumbers(359).Select(item => item.DegToRad());
                     TInterval heightRange = range.Get_HeightInterval();
                     heightRange.Normalize();
+                    TInterval baseHeightRange = new TInterval(heightRange.Start, heightRange.End);
                     TInterval diameterRange = range.Get_DiameterInterval();
                     int numpoints = feature.GetValue("points", 0);
                     if (numpoints == 0) continue;
@@ -113,7 +114,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                             {
                                 locDeg.NormalizeValue(-2 * Math.PI, 0, 0);
                             }
-                            heightRange.Shift(workpiece.Nominals.HelixDirection.AsDouble() * locDeg * workpiece.Nominals.Lead * 0.5 / Math.PI);
+                            heightRange = baseHeightRange.Shift(workpiece.Nominals.HelixDirection.AsDouble() * locDeg * workpiece.Nominals.Lead * 0.5 / Math.PI);
                         }
 
                         foreach (int w in CalculateWindings(heightRange, dirHeight))
@@ -295,6 +296,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                     TInterval heightRange = range.Get_HeightInterval();
                     heightRange.Normalize();
                     double D = range.GetAttributeValue("d", Double.NaN);
+                    TInterval baseHeightRange = new TInterval(heightRange.Start, heightRange.End);
 
                     int angularCount = 0;
                     int dirHeight = -workpiece.Nominals.HelixDirection.AsInteger() * workpiece.Nominals.AngularDirection;
@@ -312,7 +314,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                             {
                                 locDeg.NormalizeValue(-2 * Math.PI, 0, 0);
                             }
-                            heightRange.Shift(workpiece.Nominals.HelixDirection.AsDouble() * locDeg * workpiece.Nominals.Lead * 0.5 / Math.PI);
+                            heightRange = baseHeightRange.Shift(workpiece.Nominals.HelixDirection.AsDouble() * locDeg * workpiece.Nominals.Lead * 0.5 / Math.PI);
                         }
 
                         var indices = CalculateWindings(heightRange, dirHeight);
