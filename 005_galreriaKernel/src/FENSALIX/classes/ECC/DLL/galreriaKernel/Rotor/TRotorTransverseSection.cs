@@ -174,7 +174,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
 
                     if (!Fit_params.Offset.IsNaN())
                     {
-                        Options &= ~RotorEvaluationMask.Rotation;
+                        Options &= ~RotorEvaluationMask.Offset;
                         Options |= RotorEvaluationMask.Rotation;
                         Fit_params.Status = RotorEvaluationMask.Offset;
 
