@@ -9,6 +9,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel {
 
 		public TBevelPitchFitResult(TBevelPitchFitResult ASource)
 			: base(ASource) {
+			Originalpoint = ASource.Originalpoint;
 		}
 	}
 }
