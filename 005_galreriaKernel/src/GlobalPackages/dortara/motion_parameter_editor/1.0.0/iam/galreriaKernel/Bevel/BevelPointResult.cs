@@ -41,6 +41,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel {
 			R = ASource.R;
 			F = ASource.F;
 			FC = ASource.FC;
+			FR = ASource.FR;
 			ToothIndex = ASource.ToothIndex;
 			CurveLengthPos = ASource.CurveLengthPos;
 			FlankDirection = ASource.FlankDirection;
