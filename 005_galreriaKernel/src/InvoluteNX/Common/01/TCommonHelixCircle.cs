@@ -438,10 +438,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
         tH = AxisTransformationInfo.Transform(new TVector3D(0, 0, Z00));
 
         if (tH.IsNaN)
-          return node_fe.SetErrorInfo(this, "failed calculation", "{67AB6CEE-6AD1-44A1-845E-680AA29DAAD5}", ATaskNode, WorkpieceResult.EvaluationError);
+          return (node_fe ?? node_fc).SetErrorInfo(this, "failed calculation", "{67AB6CEE-6AD1-44A1-845E-680AA29DAAD5}", ATaskNode, WorkpieceResult.EvaluationError);
 
-        node_fe.SetAttributeValue("value", tH.Radius).SetAttributeValue("x", tH.X).SetAttributeValue("y", tH.Y).SetAttributeValue("z", Z00);
-        node_fc.SetAttributeValue("value", 2.0 * tH.Radius);
+        node_fe?.SetAttributeValue("value", tH.Radius).SetAttributeValue("x", tH.X).SetAttributeValue("y", tH.Y).SetAttributeValue("z", Z00);
+        node_fc?.SetAttributeValue("value", 2.0 * tH.Radius);
       }
 
       return WorkpieceResult.NoError;
