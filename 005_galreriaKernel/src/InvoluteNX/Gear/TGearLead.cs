@@ -71,7 +71,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 return result;
 
             DoStoreAveragePosition();
-            ReferenceHeight = RangeDefinitions.Find(item => item.Type == RangeSpecific.Base).Z.Mean;
+            var main_rangeDefinition = RangeDefinitions.Find(item => item.Type == RangeSpecific.Base);
+            if (main_rangeDefinition is null)
+                return DOMDatastore.SetErrorInfo(ResultsNode, Workpiece?.Logger, "missing evaluation_main_range", "{A6720B47-4564-47AB-97FF-6FB284062A97}", WorkpieceResult.InvalidEvaluationInformation);
+            ReferenceHeight = main_rangeDefinition.Z.Mean;
             ReferenceRollAngle = R00.ConvertDiameterToProfileScale(FlankNominals.Rb, TProfileBase.WorkingLength);
             return WorkpieceResult.NoError;
         } //DoPrepareEvaluation
