@@ -56,6 +56,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             }
             List<TRotorPointResult> points = APointObject.Points.Where(item => !((TPointStatus)item).Status.TestOneFlag(StatusMask.Outlier | StatusMask.VectorIsNaN)).OrderBy(item => item.CurveLengthPos).ToList();
 
+            if (points.Count == 0)
+                return definitions;
             TRotorPointResult duplicated_last_point = new TRotorPointResult(points.First());
             duplicated_last_point.CurveLengthPos += nomDat.Shape.SplineParameterEnd * nomDat.Zz;
             points.Add(duplicated_last_point);
@@ -166,13 +168,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
             //all values within the material interval
             IEnumerable<TRotorPointResult> material = handled_points.Where(item => (2 * item.NominalXYZ.Radius).IsInInterval(material_interval));
-            double ff_min = material.Min(item => item.F);
+            double ff_min = material.Select(item => item.F).DefaultIfEmpty(double.NaN).Min();
             int min_index = material.IndexOf(item => item.F == ff_min);
             double mean_ff_mat = material.Sum(item => item.F) / material.Count();
 
             //all values within the non-material interval
             IEnumerable<TRotorPointResult> non_material = handled_points.Where(item => (2 * item.NominalXYZ.Radius).IsInInterval(nonmaterial_interval));
-            double ff_max = non_material.Max(item => item.F);
+            double ff_max = non_material.Select(item => item.F).DefaultIfEmpty(double.NaN).Max();
             int max_index = non_material.IndexOf(item => item.F == ff_max);
 
             //write maximums to document
@@ -186,9 +188,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 ff.AddElement("value").SetAttributeValue("characteristic", "maximum").SetAttributeValue("index_max", max_index).SetValue(ff_max);
                 ff.AddElement("value").SetAttributeValue("characteristic", "mean").SetValue(mean_ff_mat);
             }
-            ffMax_node.SetAttributeValue("value", ff_max);
-            ffMin_node.SetAttributeValue("value", ff_min);
-            ffMean_node.SetAttributeValue("value", mean_ff_mat);
+            ffMax_node?.SetAttributeValue("value", ff_max);
+            ffMin_node?.SetAttributeValue("value", ff_min);
+            ffMean_node?.SetAttributeValue("value", mean_ff_mat);
 
             if (Rff_node != null)
             {
