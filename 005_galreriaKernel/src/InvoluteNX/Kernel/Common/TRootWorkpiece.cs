@@ -743,7 +743,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
           break;
         case THelixDirection.Straight:
           tinterval.Start = Math.Max(ALeftPointsRange.Start + rightStep, ARightPointsRange.Start + leftStep);
-          tinterval.End = Math.Max(ALeftPointsRange.End + rightStep, ARightPointsRange.End + leftStep);
+          tinterval.End = Math.Min(ALeftPointsRange.End + rightStep, ARightPointsRange.End + leftStep);
           break;
         case THelixDirection.Left:
           tinterval.Start = ARightPointsRange.Start + leftStep;
