@@ -544,7 +544,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             {
                 int lResult = 0;
                 for (int lGroup = 0; lGroup < _CheckedPitches; lGroup++)
-                    lResult += ToothedPoints[lGroup]?.Count ?? 0;
+                    lResult += ToothedPoints?[lGroup]?.Count ?? 0;
 
                 return lResult;
             }
