@@ -144,7 +144,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer {
             break;
         }
         var countingNo = obj.ResultsNode.GetValue("counting_no", Int32.MinValue);
-        if (countingNo <= 0) {
+        if (countingNo <= 0 || countingNo > AIndexCount) {
           AWorkpiece?.Logger?.Warn("ignoring value - invalid counting_no " + DOMDatastore.OnObjectMessage(obj) + DOMDatastore.OnTaskMessage(ATaskNode) + " {6A061FC6-4370-49B9-AD10-1771BFEEBFF1}");
           continue;
         }
