@@ -226,6 +226,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
 
         double IDistancedObject.Dist(IDistancedObject AOtherObject)
         {
+            if (AOtherObject is TLinearSplinePitch otherLinear)
+            {
+                return Math.Abs(this.Z00 - otherLinear.Z00);
+            }
+
             if (AOtherObject is TRotorPitch other)
             {
                 return Math.Abs(this.Z00 - other.Z00);
