@@ -251,7 +251,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
             {
                 throw new Exception("Flankenliniendurchmesser unterhalb Grundkreis");
             }
-            var height_step = working_interval.Span / (APointsCount - 1);
+            var height_step = (APointsCount > 1) ? working_interval.Span / (APointsCount - 1) : 0.0;
             var zeta = InvoluteMath.RadiusToAlpha(ADiameter * 0.5, ANominals.Flanks[AFlankdir].Rb);
             for (int iPnt = 0; iPnt < APointsCount; iPnt++)
             {
@@ -285,7 +285,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 working_interval.Start = working_interval.Start.ConvertDiameterToProfileScale(2 * ANominals.Flanks[AFlankdir].Rb, AScale);
                 working_interval.End = working_interval.End.ConvertDiameterToProfileScale(2 * ANominals.Flanks[AFlankdir].Rb, AScale);
             }
-            var height_step = working_interval.Span / (APointsCount - 1);
+            var height_step = (APointsCount > 1) ? working_interval.Span / (APointsCount - 1) : 0.0;
             for (int iPnt = 0; iPnt < APointsCount; iPnt++)
             {
                 var Alpha_Radius = (working_interval.Start + iPnt * height_step).ConvertProfileScaleToDiameter(2 * ANominals.Flanks[AFlankdir].Rb, AScale) * 0.5;
