@@ -587,7 +587,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 			}
 			else
 			{
-				if (actualArcLength_at_ARadius < CommonMath.TWO_PI)
+				if (actualArcLength_at_ARadius < -CommonMath.TWO_PI)
 				{
 					actualArcLength_at_ARadius += CommonMath.TWO_PI;
 				}
