@@ -478,9 +478,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
 
             TRotorPointResult errorPoint;
             int cnt = 0;
+            bool retry;
 
             do
             {
+                retry = false;
                 errorPoint = CalculateToothPairSynchronisation(RotorPairingSynchronisation.Symmetric, AMale, AFemale, AxisDistance,
                     pointFemTooth, AFemaleToothIndex, AMaleToothIndex, ref sectionParamsMale, ref sectionParamsFem, ACheckLocal);
 
@@ -489,6 +491,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                 {
                     diff *= 0.5;
                     AxisDistance += diff;
+                    retry = ++cnt <= 20;
                     continue;
                 }
 
@@ -525,7 +528,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                     valList.Add(pointResult2.FN / Math.Abs(pointResult2.NominalUVW.X));
                 }
 
-                diff = Math.Min(diff, valList.Min());
+                diff = valList.Count == 0 ? double.NaN : Math.Min(diff, valList.Min());
 
                 AxisDistance -= diff;
                 cnt++;
@@ -536,7 +539,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                     errorPoint.ResetStatus(StatusMask.Invalid);
                 }
             }
-            while (Math.Abs(diff) > 1E-05 && !errorPoint.Status.TestOneFlag(StatusMask.Invalid | StatusMask.Outside | StatusMask.CalculationProblems));
+            while (retry || (Math.Abs(diff) > 1E-05 && !errorPoint.Status.TestOneFlag(StatusMask.Invalid | StatusMask.Outside | StatusMask.CalculationProblems)));
 
             if (errorPoint.Status.TestOneFlag(StatusMask.Invalid | StatusMask.Outside | StatusMask.CalculationProblems))
                 AxisDistance = double.NaN;
