@@ -807,6 +807,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                 if (!ARadiusInterval.IsNaN)
                 {
                     ARadiusInterval.Normalize();
+                    RadiusInterval.Normalize();
 
                     // Trim Radius Interval with parameter range of ANominals.Shape
                     if (RadiusInterval.Start < ANominals.Shape.RMin)
@@ -2159,7 +2160,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             if (ANominals.Shape.DefinitionPlane == RotordefinitionPlane.Transverse)
             {
                 point = TransverseSurfacepoint(ABaseNominals, ANominals, param, 0.0, 0, FitParams);
-                point.V += ANominals.HelixDirection.AsDouble() * ANominals.Mx * 0.5 *
+                point.V += ANominals.HelixDirection.AsDouble() * ANominals.Mx * 0.5 * ABaseNominals.Zz *
                            (APlaneAngle - Math.Atan2(point.NominalXYZ[1], point.NominalXYZ[0]));
                 CalculateSurfacepoint(ABaseNominals, ANominals, ref point, FitParams);
             }
