@@ -71,6 +71,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
             {
                 Z00 = 0;
             }
+            Z00 = 0;
             var lSum = 0;
             ToothedPoints = new List<TInvolutePointResult>[CommonMath.RoundUp(Nominals.Zz)];
             _InvolutePoints.ResetStatus();
