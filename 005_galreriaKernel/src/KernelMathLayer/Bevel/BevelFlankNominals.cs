@@ -100,7 +100,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             ReferenceColumnIndex = ColumnInterval.MeanIndex;
 
           Gridpoints = meshPoints.ToArray();
-          ReferenceMeshpoint = Gridpoints.Where(x => x.LineIndex == ReferenceLineIndex && x.ColumnIndex == ReferenceColumnIndex).First();
+          ReferenceMeshpoint = Gridpoints.Where(x => x.LineIndex == ReferenceLineIndex && x.ColumnIndex == ReferenceColumnIndex).FirstOrDefault();
+          if (ReferenceMeshpoint == null)
+          {
+            ARootWorkpiece.Logger.Error("Bevel grid definition " + Direction.ConvertToString() + " flank direction contains no reference point!");
+            return WorkpieceResult.EvaluationError;
+          }
         }
         else
         {
