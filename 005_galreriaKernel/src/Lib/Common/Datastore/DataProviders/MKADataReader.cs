@@ -233,7 +233,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                         lValue = lValue + lValue1 / 60.0;
                     }
 
-                    double lValue2 = Convert.ToDouble(lDegree[2].Trim(), CultureInfo.InvariantCulture);
+                    double lValue2 = ConvertMKADouble(lDegree[2].Trim());
                     if (lValue2.IsDoubleFinite())
                     {
                         lValue = lValue + lValue2 / 3600.0;
@@ -499,8 +499,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
                 if (lZLeadEnd.Item1 > 0 || lZLeadEnd.Item2 > 0) ZShift = Math.Max(lZLeadEnd.Item1, lZLeadEnd.Item2);
 
-                LeadRangesTolsSymmetric = lDiameterProfileStart.IsEqualOrNull() && lDiameterRegressionStart.IsEqualOrNull() && lDiameterRegressionEnd.IsEqualOrNull() && lDiameterProfileEnd.IsEqualOrNull()
-                                            && lSlopeRegressionLeft.IsEqualOrNull() && lSlopeRegressionRight.IsEqualOrNull() && lSlopeProfileLeft.IsEqualOrNull() && lSlopeProfileRight.IsEqualOrNull();
+                LeadRangesTolsSymmetric = lZLeadStart.IsEqualOrNull() && lZRegressionStart.IsEqualOrNull() && lZRegressionEnd.IsEqualOrNull() && lZLeadEnd.IsEqualOrNull();
 
                 double[] lLDb = ReadAllDoubleFromKey(89);
                 double[] lLD1b = ReadAllDoubleFromKey(90);
@@ -1016,9 +1015,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                         {
                             if (Convert.ToInt32(splits[0]) == jj + 1)
                             {
-                                lValues[jj].fp = 0.001 * Convert.ToDouble(splits[1].Trim(), CultureInfo.InvariantCulture);
-                                lValues[jj].Fp = 0.001 * Convert.ToDouble(splits[2].Trim(), CultureInfo.InvariantCulture);
-                                lValues[jj].Fr = 0.001 * Convert.ToDouble(splits[3].Trim(), CultureInfo.InvariantCulture);
+                                lValues[jj].fp = 0.001 * ConvertMKADouble(splits[1].Trim());
+                                lValues[jj].Fp = 0.001 * ConvertMKADouble(splits[2].Trim());
+                                lValues[jj].Fr = 0.001 * ConvertMKADouble(splits[3].Trim());
                             }
                         }
                         if (AReader.Peek() == -1)
