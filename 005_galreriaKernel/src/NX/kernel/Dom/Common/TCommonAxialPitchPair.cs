@@ -100,12 +100,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
 				{
 					if (BackPair is ICalculateAxialPitchPair_BallPositions ABackPair)
 					{
-						BackBallPositions = ABackPair.CalculateBallposition(Double.NaN, ref ADiameter, APitchDouble, out BackPlaneAngle);
-						var RadDelta = Math.Abs(CommonMath.NormalizeAngle(BackPlaneAngle - CurPlaneAngle, false) - Math.PI);
+						double BackPairDiameter = ADiameter;
+						var BackPairBallPositions = ABackPair.CalculateBallposition(Double.NaN, ref BackPairDiameter, APitchDouble, out double BackPairPlaneAngle);
+						var RadDelta = Math.Abs(CommonMath.NormalizeAngle(BackPairPlaneAngle - CurPlaneAngle, false) - Math.PI);
 						if (BackPairDelta > RadDelta)
 						{
 							BackPairDelta = RadDelta;
 							BackPairId = BackPair.ID;
+							BackBallPositions = BackPairBallPositions;
+							BackPlaneAngle = BackPairPlaneAngle;
+							ADiameter = BackPairDiameter;
 						}
 					}
 					else
