@@ -47,7 +47,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             }
             protected set
             {
-                Dm = 0.5 * value;
+                Dm = 2.0 * value;
             }
         }
         #endregion TWorkpieceDataBase
