@@ -503,6 +503,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                                                 && (AResults[first].ScanID != AResults[last].ScanID));                                  //Abbruch bei Scanid gleich aktuellem Runout
 
                                         if ((first == AStop) || (last <= AStop)) break;
+                                        if (AResults[first].Position - AResults[last].Position > AMaxStep) last = first - 1;
 
                                         if (last != first - 1)
                                         {
