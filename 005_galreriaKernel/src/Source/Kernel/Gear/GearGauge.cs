@@ -33,7 +33,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                     double Counting0 = 0.0;
 
                     double TempAngle = Nominals.DoCalculateTeethCountingAngle(FlanckDirection, Counting0, -1);
-                    if (double.IsNaN(TempAngle))
+                    if (!double.IsNaN(TempAngle))
                     {
                         int TempIndex = Nominals.CalculateCountingIndex(TempAngle);
 
