@@ -112,7 +112,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
       var sign = Nominals.NominalOrientation.AsDouble();
       
       while (sign * APhiB_right > sign * APhiB_left)
-        APhiB_left += Math.PI*2;
+        APhiB_left += sign * Math.PI*2;
       
       var APhi_mid = 0.5*(APhiB_left + APhiB_right);
 
