@@ -321,6 +321,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
           return Math.Sin(helixAngle);
         case TDeviationDirection.Transverse:
           return 1.0;
+        case TDeviationDirection.AngularTransverse:
+          return 1.0;
         default:
           return double.NaN;
       }
