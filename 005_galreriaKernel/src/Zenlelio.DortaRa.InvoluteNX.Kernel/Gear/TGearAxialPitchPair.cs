@@ -53,8 +53,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 SameProbePosition = false;
             }
 
-            ABallDiameter = this.Pitch.Right.Points[ARightIndex].TasterRadius;
-            if (ABallDiameter != this.Pitch.Left.Points[ALeftIndex].TasterRadius)
+            ABallDiameter = 2.0 * this.Pitch.Right.Points[ARightIndex].TasterRadius;
+            if (ABallDiameter != 2.0 * this.Pitch.Left.Points[ALeftIndex].TasterRadius)
             {
                 SameProbePosition = false;
             }
