@@ -78,7 +78,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
                 ResultsNode.SetAttributeValue("female", AFemaleTransverseSection.ID);
             }
 
-            Z00 = (AMaleTransverseSection.Z00 + AFemaleTransverseSection.Z00) / 2;
+            Z00 = AMaleTransverseSection != null && AFemaleTransverseSection != null
+                  ? (AMaleTransverseSection.Z00 + AFemaleTransverseSection.Z00) / 2
+                  : double.NaN;
             NominalSyncDifference = double.NaN;
 
             MaleSyncOffset = new double[AOperationRotorSpMNX.TeethPositionsLimit];
@@ -413,8 +415,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.RotorPairing
             IXMLDOMNode trueNode = ATask.CreateResultFeatureNode(ResultsNode, ATask.GetFeatureNode("TS"));
             IXMLDOMNode falseNode = ATask.CreateResultFeatureNode(ResultsNode, ATask.GetFeatureNode("TN"));
 
-            double[] trueValues = new double[op.TeethPositionsLimit];
-            double[] falseValues = new double[op.TeethPositionsLimit];
+            double[] trueValues = Enumerable.Repeat(double.NaN, op.TeethPositionsLimit).ToArray();
+            double[] falseValues = Enumerable.Repeat(double.NaN, op.TeethPositionsLimit).ToArray();
 
             double trueRef = double.NaN;
             double falseRef = double.NaN;
