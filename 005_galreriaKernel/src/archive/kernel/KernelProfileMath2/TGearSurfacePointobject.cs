@@ -622,7 +622,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
 
                 // Calculate Alpha from Rb and L according to formular L = Rb * tan(Alpha). Solve for Alpha.
                 //    Alpha = Atan(L/Rb)
-                _Points[idx].Alpha = Math.Atan((p1[idx].Position[0] + refpol)/ARb);
+                _Points[idx].Alpha = Math.Atan(p1[idx].Position[0]/ARb);
 
                 // store position value as zeta.
                 _Points[idx].Zeta = p1[idx].Position[1];
