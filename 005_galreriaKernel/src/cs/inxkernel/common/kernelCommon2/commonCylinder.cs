@@ -123,10 +123,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Common
       center_node.SetAttributeValue("x", center.X);
       center_node.SetAttributeValue("y", center.Y);
 
-      if (MathLayerResult.IsWarning())
+      if (MathLayerResult != null && MathLayerResult.IsWarning())
         ((TCommonRootStructure)this.Workpiece).Logger?.Warn($"base evaluation of cylinder id: '{this.ID}' ({MathLayerResult.Message} / {MathLayerResult.GUID}) {{0491C849-3CF2-4C0F-B737-89EFDE1E969A}}");
 
-      if (MathLayerResult.IsError())
+      if (MathLayerResult != null && MathLayerResult.IsError())
       {
         ((TCommonRootStructure)this.Workpiece).Logger?.Error($"base evaluation of cylinder id: '{this.ID}' failed ({MathLayerResult.Message} / {MathLayerResult.GUID}) {{FE757AC0-35AF-4D4C-BD27-0BCADE66B3BB}}");
         return WorkpieceResult.EvaluationError;
