@@ -139,7 +139,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                     WorkpieceResult.NoError);
             }
 
-            if ((Pitch.Right.RotorPitchResults == null) || (Pitch.Left.RotorPitchResults == null))
+            if ((Pitch.Right?.RotorPitchResults == null) || (Pitch.Left?.RotorPitchResults == null))
             {
                 return new TErrorInfo("no pitch results found, no calculation of base tangent length possible",
                     "{3DBAA4F7-B478-4295-88EC-411D59818319}", WorkpieceResult.EvaluationError);
