@@ -217,9 +217,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 
             double _Eps = 0;
            
-            foreach (TBevelPointResult fp in AMesh)
+            foreach (TVector3D pDist in lDists)
             {
-                _Eps = _Eps+CommonMath.Sqr(this.Value(fp.Alpha, fp.R) - fp.FN);
+                _Eps = _Eps+CommonMath.Sqr(this.Value(pDist[0], pDist[1]) - pDist[2] * pDist[1] / ARRef);
             }
             _Eps = Math.Sqrt(_Eps / lDists.Count());
 
