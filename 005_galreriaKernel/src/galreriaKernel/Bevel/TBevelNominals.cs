@@ -156,6 +156,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
         FirstDirection = TFlankDirection.Right;
       }
       res = CalculateReferenceLength();
+      if (res.IsNotOK())
+      {
+        return res;
+      }
       res = CalculateHeightCorrectionPoly();
 
       return res;
@@ -420,7 +424,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
         foreach (var pt in Flank.Gridpoints)
         {
           double testDist = BevelMath.ConicalPositionDistance(pt, measPoint);
-          if (testDist < deadrad)
+          if (testDist < gridDist)
           {
             refPoint = pt;
             gridDist = testDist;
