@@ -198,7 +198,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                 ACollectPointsNX = null;
                 return CommonResult.NoError;
             }
-            if (ACounting <= 0 || ToothedPoints.Count<List<TBevelPointResult>>() < ACounting)
+            if (ACounting <= 0 || ToothedPoints == null || ToothedPoints.Count<List<TBevelPointResult>>() < ACounting || ToothedPoints[ACounting - 1] == null)
             {
                 ACollectPointsNX = null;
                 return CommonResult.GeneralError;
