@@ -362,6 +362,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             // x = R, y = cone angle, z = polar angle
 
             IList<TVector3D> LSphiPoints = new List<TVector3D>();
+            List<int> LSphiGridIndex = new List<int>();
 
             double LPhiOffset = Double.NaN;
             TInterval LPhiInterval = new TInterval();
@@ -388,6 +389,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                         LSphiPoint[2] = CommonMath.Normalize2FirstValue(LSphiPoint[2] - LPhiOffset, 2.0 * Math.PI, 0.0);
 
                     LSphiPoints.Add(LSphiPoint);
+                    LSphiGridIndex.Add(i);
                 }
             }
             // Minimum number of points -- if too few, this is invalid
@@ -399,6 +401,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                 // Gefahr von Oszillationen, daher mit dem Gnomen-Sort
                 IList<int> LGnomeIndex = BevelSorter.GnomeSort(LSphiPoints, delegate(TVector3D point) { return point[0]; });
                 LSphiPoints = BevelSorter.SortByIndex(LSphiPoints, LGnomeIndex);
+                LSphiGridIndex = LGnomeIndex.Select(LPos => LSphiGridIndex[LPos]).ToList();
 
                 // Median of the set, not the mean of the interval
                 double LRMean = LSphiPoints[LSphiPoints.Count / 2][0];
@@ -417,7 +420,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                     {
                         if (LRInt.IsIncluding(LSphiPoints[i][0], true))
                         {
-                            LRCoordinatedPoints.Add(LGnomeIndex[i]);
+                            LRCoordinatedPoints.Add(LSphiGridIndex[i]);
                             LPhiRange.Expand(LSphiPoints[i][1]);
                         }
                     }
@@ -436,6 +439,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                 // Gefahr von Oszillationen, daher mit dem Gnomen-Sort
                 IList<int> LGnomeIndex = BevelSorter.GnomeSort(LSphiPoints, delegate(TVector3D point) { return point[1]; });
                 LSphiPoints = BevelSorter.SortByIndex(LSphiPoints, LGnomeIndex);
+                LSphiGridIndex = LGnomeIndex.Select(LPos => LSphiGridIndex[LPos]).ToList();
 
                 double LPhiMean = LSphiPoints[LSphiPoints.Count / 2][1];
                 double LDPhi = LPhiInterval.Length / 50.0 + 0.25 * Math.PI / 180.0;				// mindesintervall 0.25 Grad
@@ -453,7 +457,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                     {
                         if (LPhiInt.IsIncluding(LSphiPoints[i][1], true))
                         {
-                            ALeadPoints.Add(LGridPoints[LGnomeIndex[i]]);
+                            ALeadPoints.Add(LGridPoints[LSphiGridIndex[i]]);
                             LRRange.Expand(LSphiPoints[i][0]);
                         }
                     }
@@ -572,6 +576,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                     AFitResult.FlankForm = TBevelFlankForm.bevHelixContinous;
                     AFitResult.ToolCircle = LMeanXY.Length * Math.Sin(LAlpha);
                     AFitResult.ToolEcc = Double.NaN;
+                    LRes = WorkpieceResult.NoError;
 
                     if (LPCX2[0] * LPCX2[1] > 0.0 && AHxDirection != THelixDirection.Left)
                         return WorkpieceResult.InvalidNominalParameter;
@@ -579,7 +584,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
                         return WorkpieceResult.InvalidNominalParameter;
                 }
             }
-            return WorkpieceResult.NoError;
+            return LRes;
         }
         #endregion
 
