@@ -125,7 +125,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
             double LAcosB = 1.0 / LCOBeta0 / LR1;
 
             Result[0] = Math.Cos(Math.Acos(LAcosB) / LSIBeta0) * LCOBeta0 / LSIBeta0 * CommonMath.Sqr(Math.Sin(LBAlpha * LSIBeta0))
-                        - Math.Sin(Math.Acos(LAcosB) / LSIBeta0) * Math.Sqrt(Math.Pow(Math.Sin(LBAlpha * LSIBeta0), 2.0)) / Math.Sqrt(Math.Pow(LCOBeta0, -2.0) * Math.Pow(Math.Cos(LBAlpha * LSIBeta0), 2.0));
+                        - Math.Sin(Math.Acos(LAcosB) / LSIBeta0) * Math.Sqrt(Math.Pow(Math.Sin(LBAlpha * LSIBeta0), 2.0)) / Math.Sqrt(Math.Pow(LCOBeta0, -2.0) * Math.Pow(Math.Cos(LBAlpha * LSIBeta0), -2.0));
 
             Result[1] = LMuex0 * (LCOBeta0 / LSIBeta0 * Math.Sin(Math.Acos(LAcosB) / LSIBeta0)
                                   * Math.Pow(Math.Sin(LBAlpha * LSIBeta0), 2.0) + Math.Cos(Math.Acos(LAcosB) / LSIBeta0)
