@@ -676,7 +676,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
         double LMean = CommonMath.MeanIgnoreNaN (LValues);
         CommonMath.MinMaxIndex ( LValues, out int LMinIndex, out int LMaxIndex );
 
-        if ( LReferenceIndex >= 0 )
+        if ( ( LReferenceIndex >= 0 ) && ( LReferenceIndex >= LInterval.Start ) && ( LReferenceIndex - LInterval.Start < LValues.Length ) )
         {
           LNode_fH.SetAttributeValue ( "value", LValues[LReferenceIndex - LInterval.Start], false );
         }
@@ -750,7 +750,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 
         double LMean = CommonMath.MeanIgnoreNaN ( LValues );
         CommonMath.MinMaxIndex ( LValues, out int LMinIndex, out int LMaxIndex );
-        if ( LCenterAlphaIndex >= 0 )
+        if ( ( LCenterAlphaIndex >= 0 ) && ( LCenterAlphaIndex >= LInterval.Start ) && ( LCenterAlphaIndex - LInterval.Start < LValues.Length ) )
         {
           LNode_C.SetAttributeValue ( "value", LValues[LCenterAlphaIndex - LInterval.Start], false );
         }
