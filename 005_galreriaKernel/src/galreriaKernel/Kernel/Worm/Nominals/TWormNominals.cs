@@ -93,7 +93,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                     ToolData.ToolDiameter =
                         sharedDataNode.GetValue("tool/@reference_diameter", double.NaN);
                     ToolData.ToolDistance = sharedDataNode.GetValue("tool_distance",
-                        0.5 * (ToolData.ToolDiameter + Dm));
+                        0.5 * (ToolData.ToolDiameter + sharedDataNode.GetValue("reference_diameter", double.NaN)));
                 
 
                 if (Model == TWormModel.ZI)
