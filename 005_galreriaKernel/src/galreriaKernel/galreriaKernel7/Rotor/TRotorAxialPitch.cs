@@ -70,6 +70,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
     {
       if (AToothIndex >= PitchParamCount() || AToothIndex < 0)
         return double.NaN;
+      if (PitchFitResults[AToothIndex] == null)
+        return double.NaN;
       return PitchFitResults[AToothIndex].Height;
     }
 
