@@ -126,7 +126,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			if (DoEvaluateObjectList<TCommonRootObject>(SelectObjects("(pitch|axial_pitch|circle)[not(@evaluation) or not(@evaluation='ignore')]"), EvaluationStage.Full, "evaluation.???").IsCanceled()) {
 				return WorkpieceResult.EvaluationCanceled;
 			}
-			if (DoEvaluateObjectList<TCommonRootObject>(SelectObjects("(pitch_pair|circle_pair)[not(@evaluation) or not(@evaluation='ignore')]"), EvaluationStage.Full, "evaluation.???").IsCanceled()) {
+			if (DoEvaluateObjectList<TCommonRootObject>(SelectObjects("(pitch_pair|axial_pitch_pair|circle_pair)[not(@evaluation) or not(@evaluation='ignore')]"), EvaluationStage.Full, "evaluation.???").IsCanceled()) {
 				return WorkpieceResult.EvaluationCanceled;
 			}
 			if (DoEvaluateObjectList<TCommonRootObject>(SelectObjects("helix"), EvaluationStage.Full, "evaluation.helix").IsCanceled()) {
@@ -278,7 +278,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			var source = DOMDatastore.GetOptionNode(ATask, "source");
 			var height = DOMDatastore.GetParameterNode(source, "height");
 			var z = DOMDatastore.GetParameter(height, "z", double.NaN);
-			var interval = DOMDatastore.Get_HeightInterval(DOMDatastore.GetParameterNode(height, "scope").GetNode("interval"), TInterval.Infinity);
+			var interval = DOMDatastore.Get_HeightInterval(DOMDatastore.GetParameterNode(height, "scope").GetNode("interval"), new TInterval(double.NaN, double.NaN));
 
 			if (CommonMath.IsNaN(z) && !interval.IsNaN) {
 				z = interval.Mean;
@@ -608,9 +608,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 						gap_thickness *= Math.Tan(lead_angle);
 						break;
 					case TDeviationDirection.Transverse:
-						gap_thickness *= Math.Sin(lead_angle);
 						break;
 					case TDeviationDirection.Normal:
+						gap_thickness *= Math.Sin(lead_angle);
 						break;
 					default:
 						break;
