@@ -99,6 +99,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             FitCenter = Other.FitCenter;
             FitRotation = Other.FitRotation;
             Status = Other.Status;
+            Sigma = Other.Sigma;
             ValidPoints = Other.ValidPoints;
         }
         #endregion
