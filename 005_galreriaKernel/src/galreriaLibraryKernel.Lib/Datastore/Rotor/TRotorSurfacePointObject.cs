@@ -185,7 +185,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             if (Counting != -1)
             {
                 Counting = Nominals.DoShiftIndex(AInternalIndex: Counting - 1,
-                                                 AIsGapIndex: Nominals.TeethCountingGaps == TCountingType.Gaps - 1,
+                                                 AIsGapIndex: Nominals.TeethCountingGaps == TCountingType.Gaps,
                                                  AShiftBackwards: true) + 1;
             }
 
@@ -195,7 +195,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
             int ResultCountingNo = Nominals.CalculateCountingIndex(_Points[MidIndex].NominalXYZ.PolarAngle, _Points[MidIndex].NominalXYZ[2]);
 
             ResultsNode.SetValue("counting_no", Nominals.DoShiftIndex(ResultCountingNo,
-                                                                      AIsGapIndex: Nominals.TeethCountingGaps == TCountingType.Gaps - 1,
+                                                                      AIsGapIndex: Nominals.TeethCountingGaps == TCountingType.Gaps,
                                                                       AShiftBackwards: false) + 1);
 
             // aktuellen Achsabstand speichern
