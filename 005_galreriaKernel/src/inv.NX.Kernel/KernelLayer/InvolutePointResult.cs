@@ -27,7 +27,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                     return AList[i];
                 }
             }
-            return lResult;
+            return AList.Count() > 0 ? AList[AList.Count() - 1] : lResult;
         }
     }
 }
