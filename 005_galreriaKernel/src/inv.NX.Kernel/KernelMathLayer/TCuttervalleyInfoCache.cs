@@ -314,7 +314,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
         internal void Store(MSXML2.IXMLDOMNode ATaskNode, double main_feed, double gradient)
         {
             this.Feed = main_feed;
-            this.CommonObject.ResultsNode.DeleteNodes("feature[type='cuttervalleys']");
+            this.CommonObject.ResultsNode.DeleteNodes("feature[@type='cuttervalleys']");
             MSXML2.IXMLDOMElement lFeatureNode = DOMDatastore.CreateResultFeatureNode(ATaskNode, this.CommonObject.ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "cuttervalleys"));
             lFeatureNode.SetAttributeValue("feed", main_feed);
             lFeatureNode.SetAttributeValue("gradient", gradient);
