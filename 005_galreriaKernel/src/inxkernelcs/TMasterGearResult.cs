@@ -118,6 +118,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
         rb = Double.NaN;
         beta = Double.NaN;
         phi = Double.NaN;
+        ALogger.Error($"Mastergear flank evaluation: {errorinfo.Message}  {errorinfo.GUID}");
+        fl_node.SetValue("error").SetAttributeValue("message", errorinfo.Message).SetAttributeValue("GUID", errorinfo.GUID);
+        return errorinfo.WorkpieceResult;
       }
 
       if (FlankNominals.Rb.IsNaN()) { fl_node.SetValue("radius_base", rb).SetAttributeValue("immutable", true); }
