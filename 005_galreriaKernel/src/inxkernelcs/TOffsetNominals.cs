@@ -8,7 +8,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 {
   public abstract class TOffsetNominals : TCylindricNominals
   {
-    protected Double _Offset;
+    protected Double _Offset = Double.NaN;
     /// <summary>
     /// for Rotors: Reference diameter
     /// for Worm: pitch diameter
