@@ -562,6 +562,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			}
 			else
 			{
+				PlanarFit_2D = null;
 				((TCommonRootStructure)base.Workpiece).Logger.Warn("Section_Composite_Flank: Planar fit over 2D parameter area failed! {69B4D3EA-74CB-4B4F-9249-E5CABCB46145}");
 			}
 			if (CommonMath.RegressionFunc3D(elimination_2D_points.ToArray(), out CoeffsParam, true, list.ToArray(), false))
@@ -577,6 +578,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			}
 			else
 			{
+				ParabolicFit_2D = null;
 				((TCommonRootStructure)base.Workpiece).Logger.Warn("Section_Composite_Flank: Fit over 2D parameter area failed! {69B4D3EA-74CB-4B4F-9249-E5CABCB46145}");
 			}
 			foreach (IXMLDOMNode item7 in EvaluationNode.GetNodes("tasks/task[@type='calculate intersections']").WhereIsEnabled())
@@ -681,6 +683,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			}
 			if (twavinessOptions.wavinessEliminationOptions.parabolicElimination == CorrectionType.Actual)
 			{
+				if (ParabolicFit_2D == null)
+				{
+					return new TErrorInfo("Topography - fit over 2D parameter area failed", "{69B4D3EA-74CB-4B4F-9249-E5CABCB46145}", WorkpieceResult.EvaluationError);
+				}
 				foreach (TFlankDeviationInfo wavinessLine in WavinessLines)
 				{
 					foreach (TFlankPointDeviation flankPointDeviation in wavinessLine.FlankPointDeviations)
@@ -691,6 +697,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			}
 			else if (twavinessOptions.wavinessEliminationOptions.planarElimination == CorrectionType.Actual)
 			{
+				if (PlanarFit_2D == null)
+				{
+					return new TErrorInfo("Topography - planar fit over 2D parameter area failed", "{69B4D3EA-74CB-4B4F-9249-E5CABCB46145}", WorkpieceResult.EvaluationError);
+				}
 				foreach (TFlankDeviationInfo wavinessLine2 in WavinessLines)
 				{
 					foreach (TFlankPointDeviation flankPointDeviation2 in wavinessLine2.FlankPointDeviations)
