@@ -159,7 +159,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 			}
 			if (this.DefinitionPlane == RotordefinitionPlane.Transverse)
 			{
-				this.Points = this.Convert2Axial(APoints, ADm, AMx);
+				this.Points = this.Convert2Axial(APoints, ADm, AMx) ?? APoints;
 			}
 			else
 			{
@@ -262,7 +262,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 			}
 			TVector2D firstDerivative = this.SplineDerivatives(1, APosition);
 			TVector2D secondDerivative = this.SplineDerivatives(2, APosition);
-			double denominator = Math.Pow(firstDerivative[0] * firstDerivative[0] + firstDerivative[1] * firstDerivative[1], 1.0);
+			double denominator = Math.Pow(firstDerivative[0] * firstDerivative[0] + firstDerivative[1] * firstDerivative[1], 1.5);
 			return (firstDerivative[0] * secondDerivative[1] - firstDerivative[1] * secondDerivative[0]) / denominator;
 		}
 		public int SegmentNumber(int AIndex)
