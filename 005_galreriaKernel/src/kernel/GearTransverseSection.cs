@@ -49,7 +49,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
             foreach (TGaugePointResult point in _Points)
             {
                 point.ToothIndex = Nominals.CalculateCountingIndex(point.XYZ.PolarAngle, point.XYZ[2]);
-                if ((CountingAngle(point.XYZ) - (Nominals.Phi0 + point.ToothIndex * Nominals.AngularDirection * Nominals.Pitch)).NormalizeAngle(true) * Nominals.InternalExternal.AsDouble() * Nominals.TeethCountingGaps.AsDouble() > 0)
+                if ((CountingAngle(point.XYZ) - (LPhi0 + point.ToothIndex * Nominals.AngularDirection * Nominals.Pitch)).NormalizeAngle(true) * Nominals.InternalExternal.AsDouble() * Nominals.TeethCountingGaps.AsDouble() > 0)
                 {
                     point.FlankDirection = TFlankDirection.Left;
                 }
@@ -276,8 +276,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 }
                 else
                 {
-                    LMax[LIndex] = (NormalizeAngle(itemsLeft.Max(item => CountingAngle(item.XYZ)), limit) + NormalizeAngle(itemsLeft.Min(item => CountingAngle(item.XYZ)), limit)) * 0.5;
-                    delta_left = Abs(NormalizeAngle(itemsLeft.Max(item => CountingAngle(item.XYZ)), limit) - NormalizeAngle(itemsLeft.Min(item => CountingAngle(item.XYZ)), limit));
+                    LMax[LIndex] = (itemsLeft.Max(item => NormalizeAngle(CountingAngle(item.XYZ), limit)) + itemsLeft.Min(item => NormalizeAngle(CountingAngle(item.XYZ), limit))) * 0.5;
+                    delta_left = Abs(itemsLeft.Max(item => NormalizeAngle(CountingAngle(item.XYZ), limit)) - itemsLeft.Min(item => NormalizeAngle(CountingAngle(item.XYZ), limit)));
                 }
 
                 var itemsRight = _Points.Where(item => item.Status.TestOneFlag(StatusMask.TempRoot) &&
@@ -289,9 +289,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Gear
                 }
                 else
                 {
-                    LMin[LIndex] = (NormalizeAngle(itemsRight.Max(item => CountingAngle(item.XYZ)), limit)
-                        + NormalizeAngle(itemsRight.Min(item => CountingAngle(item.XYZ)), limit)) * 0.5;
-                    delta_right = Abs(NormalizeAngle(itemsRight.Max(item => CountingAngle(item.XYZ)), limit) - NormalizeAngle(itemsRight.Min(item => CountingAngle(item.XYZ)), limit));
+                    LMin[LIndex] = (itemsRight.Max(item => NormalizeAngle(CountingAngle(item.XYZ), limit))
+                        + itemsRight.Min(item => NormalizeAngle(CountingAngle(item.XYZ), limit))) * 0.5;
+                    delta_right = Abs(itemsRight.Max(item => NormalizeAngle(CountingAngle(item.XYZ), limit)) - itemsRight.Min(item => NormalizeAngle(CountingAngle(item.XYZ), limit)));
                 }
             }
 
