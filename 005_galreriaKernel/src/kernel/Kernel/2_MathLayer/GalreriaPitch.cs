@@ -31,7 +31,7 @@ public static class GalreriaPitch
     var lZ00 = APointObject.Z00;
     var lRhoFa = AFlankNominals.BaseNominals.RootRadius;
     var lRhoFf = AFlankNominals.BaseNominals.TipRadius;
-    if (AFlankNominals.BaseNominals.InternalExternal == TInternalExternal.External)
+    if (AFlankNominals.BaseNominals.InternalExternal != TInternalExternal.External)
     {
       lRhoFa.Swap(ref lRhoFf);
     }
@@ -457,7 +457,7 @@ public static class GalreriaPitch
     if (lNode22 != null || lNode24 != null)
     {
       var ltmp = loc.Extract(item => item == null ? double.NaN : item.fu);
-      var lFiavg = ltmp.Select(x => Math.Abs(x)).Average();
+      var lFiavg = ltmp.Where(x => !double.IsNaN(x)).Select(x => Math.Abs(x)).DefaultIfEmpty(double.NaN).Average();
       lNode27.SetAttributeValue("value", lFiavg);
       if (!lIncludeSign_fu)
       {
