@@ -64,7 +64,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 			}
 			int num = _points.GetLength(0);
 			SetLength(num);
-			for (int i = 0; i < dim; i++)
+			for (int i = 0; i < _points.GetLength(1); i++)
 			{
 				for (int j = 0; j < num; j++)
 				{
@@ -350,13 +350,15 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 				if (i >= 0 && i <= N)
 				{
 					double num = 0.0;
+					int k = i;
 					if (i == N)
 					{
 						num = T[N] - T[N - 1];
+						k = N - 1;
 					}
 					for (int j = 0; j < dim; j++)
 					{
-						tVector3D[j] = a[j][i] + num * (b[j][i] + num * (c[j][i] + num * d[j][i]));
+						tVector3D[j] = a[j][k] + num * (b[j][k] + num * (c[j][k] + num * d[j][k]));
 					}
 					return tVector3D;
 				}
@@ -492,9 +494,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 			}
 			if (dim == 1)
 			{
-				return c[0][i] / Math.Pow(1.0 + b[0][i] * b[0][i], 1.5);
+				return 2.0 * c[0][i] / Math.Pow(1.0 + b[0][i] * b[0][i], 1.5);
 			}
-			return (b[0][i] * c[1][i] - b[1][i] * c[0][i]) / Math.Pow(b[0][i] * b[0][i] + b[1][i] * b[1][i], 1.5);
+			return 2.0 * (b[0][i] * c[1][i] - b[1][i] * c[0][i]) / Math.Pow(b[0][i] * b[0][i] + b[1][i] * b[1][i], 1.5);
 		}
 
 		public TVector3D this[int k, int derive]
@@ -642,7 +644,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 				num6 = num5;
 			}
 			num5 = (ff[N - 1] - ff[N - 2]) * h1[N - 2];
-			a[N - 2] = 3.0 * (num5 - num6) - num4 * 6.0 / Weight[N - 1] * h1[N - 2] * h1[N - 1];
+			a[N - 2] = ((N > 4) ? (3.0 * (num5 - num6)) : a[N - 2]) - num4 * 6.0 / Weight[N - 1] * h1[N - 2] * h1[N - 1];
 			a[N - 1] = 3.0 * ((ff[N] - ff[N - 1]) * h1[N - 1] - num5) - num4 * (h0[N - 1] - 6.0 / Weight[N - 1] * h1[N - 1] * h2[N - 2] - 6.0 / Weight[N] * num4);
 			return null;
 		}
