@@ -339,7 +339,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       if (format == "degree")
       {
-        result = CommonMath.RadToDeg(CommonMath.NormalizeAngle(Math.Atan2(result, rangeRegression.Definition.Z.Length), true));
+        result = CommonMath.RadToDeg(CommonMath.NormalizeAngle(Math.Atan2(result, referenceInterval.Length), true));
       }
       else if (interval != null)
       {
