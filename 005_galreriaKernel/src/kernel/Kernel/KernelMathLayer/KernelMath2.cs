@@ -186,7 +186,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 return ElementMode.Unknown;
             double radialSpan = points.Max(p => p.Radius) - points.Min(p => p.Radius);
             double heightSpan = points.Max(p => p.Z) - points.Min(p => p.Z);
-            double reference = points.Average(p => p.PolarAngle);
+            double reference = points.Average(p => CommonMath.NormalizeAngle(p.PolarAngle, points[0].PolarAngle));
             double angularSpan = points.Max(p => p.Radius * CommonMath.NormalizeAngle(p.PolarAngle, reference)) - points.Min(p => p.Radius * CommonMath.NormalizeAngle(p.PolarAngle, reference));
             if (radialSpan < 0.1 * heightSpan)
                 return ElementMode.Lead;
@@ -306,8 +306,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             double ie = AInternalExternal.AsDouble();
             double centre = ABallDistance - ie * ABallRadius;
             // half gap angle at the ball centre, less the ball: the involutes through the contact points
-            double halfGap = ABallRadius / (rb * Math.Cos(betab)) + InvoluteMath.Evolvence(InvoluteMath.RadiusToAlpha(centre, rb))
-                - InvoluteMath.Evolvence(InvoluteMath.RadiusToAlpha(AR0, rb));
+            double halfGap = ABallRadius / (rb * Math.Cos(betab)) - InvoluteMath.Evolvence(InvoluteMath.RadiusToAlpha(centre, rb))
+                + InvoluteMath.Evolvence(InvoluteMath.RadiusToAlpha(AR0, rb));
             return AR0 * (2.0 * Math.PI / AZz - 2.0 * halfGap);
         }
 
