@@ -75,7 +75,7 @@ public class TRotorTransverseSegment : TRotorTransverseSection, IMeasuringPoints
     {
         _Points.SetBogen(FilterMode.fmFilterProjectedShape, Nominals, Nominals);
         var bogenOffset = (SelectedCountingNumber - 0.5) * Nominals.Shape.SplineParameterEnd;
-        for (var i = 1; i < _Points.Count(); i++)
+        for (var i = 0; i < _Points.Count(); i++)
         {
             if (_Points[i].CurveLengthPos < bogenOffset)
             {
