@@ -113,7 +113,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
             Mx = lNode.GetValue("axial_module", ABaseNominals.Mx);
             if (Mx.IsNaN() && ABaseNominals.Model == TWormModel.ZI)
             {
-                Mx = GearFlankNominals.Mn / Math.Tan(Math.Abs(ABaseNominals.GearBaseNominals.Beta0n));
+                Mx = GearFlankNominals.Mn / Math.Sin(Math.Abs(ABaseNominals.GearBaseNominals.Beta0n));
             }
 
             Gamma = HelixDirection.AsDouble() * Math.Atan(Mx * BaseNominals.Zz / ABaseNominals.Dm);
@@ -164,7 +164,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
             for (int lPoint = 0; lPoint < POINTS_PER_SHAPE; lPoint++)
             {
                 lT = ToolDistance - (lShapeStartEnd.Start + lPoint * lIncrement);
-                ZKPoint(lT, out double lXi, out _, out _, out double lZeta);
+                TErrorInfo lZKError = ZKPoint(lT, out double lXi, out _, out _, out double lZeta);
+                if (lZKError != null)
+                {
+                    return null;
+                }
                 lZeta *= -BaseNominals.HelixDirection.AsDouble() * Direction.AsDouble();
                 if (BaseNominals.TeethCountingGaps == TCountingType.Teeth)
                 {
@@ -312,6 +316,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
                     break;
                 case TWormModel.ZK:
                     lPoints = CalculateZKShape();
+                    if (lPoints == null)
+                    {
+                        return ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger, "No solution for cone-helix contact", "{1E9A02FC-DAEE-4DFC-8367-190391C18D2C}", WorkpieceResult.InvalidEvaluationInformation);
+                    }
                     break;
             }
             lPoints.First().Status |= NominalMask.CoordinatesCalculatedBySeries;
@@ -319,7 +327,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
 
             if (BaseNominals.TeethCountingDirection.AsDouble() * Direction.AsDouble() > 0)
             {
-                lPoints.Reverse();
+                Array.Reverse(lPoints);
             }
 
             Shape = new TNominalShape();
