@@ -273,14 +273,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       {
         DOMDatastore.SetErrorInfo( node_ffalpha, APointObject, "failed calculation", "{079D852B-C025-45DE-9462-20565F794376}", ATaskNode, WorkpieceResult.EvaluationError );
       }
-      else
+      else if ( node_ffalpha != null )
       {
         // Speichern des ffalpha Ergebnisses im Ergebnisobjekt
         node_ffalpha.SetAttributeValue( "value", ffalpha );
       }
       // Speichern von 1Falpha2 und 2Falpha2 im Ergebnisobjekt
-      node_ffalpha_max.SetAttributeValue( "value", ffalpha_max );
-      node_ffalpha_min_max.SetAttributeValue( "value", ffalpha_min_max_signed ? ffalpha_min_max : Math.Abs( ffalpha_min_max ) );
+      if ( node_ffalpha_max != null )
+        node_ffalpha_max.SetAttributeValue( "value", ffalpha_max );
+      if ( node_ffalpha_min_max != null )
+        node_ffalpha_min_max.SetAttributeValue( "value", ffalpha_min_max_signed ? ffalpha_min_max : Math.Abs( ffalpha_min_max ) );
 
       return WorkpieceResult.NoError;
     }
