@@ -416,8 +416,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
         foreach ( KeyValuePair<string, double> item in l )
           nominal_hump_helper_values.AddElement( "value" ).SetAttributeValue( "characteristic", item.Key ).SetValue( item.Value );
+        node_plot.GetNode( "values/value[@characteristic='peak']" ).SetAttributeValue( "fmax", hump_point[1] );
       }
-      node_plot.GetNode( "values/value[@characteristic='peak']" ).SetAttributeValue( "fmax", hump_point[1] );
 
       return WorkpieceResult.NoError;
     }
@@ -508,7 +508,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
       if ( regression_points.IsNullOrEmpty() )
       {
-        return DOMDatastore.SetErrorInfo( nominal_dynamic_zone_overrun, APointObject, "not enough points in search range to determine zone A", "{{9B953ADF-39EA-4CF6-8A69-B48DCDD7FF51}", ATaskNode, WorkpieceResult.EvaluationError );
+        return DOMDatastore.SetErrorInfo( new[] { nominal_dynamic_zone_overrun, nominal_Falpha_dyn, nominal_ffalpha_dyn, nominal_fHalpha_dyn }, APointObject, "not enough points in search range to determine zone A", "{{9B953ADF-39EA-4CF6-8A69-B48DCDD7FF51}", ATaskNode, WorkpieceResult.EvaluationError );
       }
 
       double max_dev = regression_points.Max( p => p.Y );
@@ -520,14 +520,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       if ( !( d.IsNaN() || AufoA.IsIncluding( d, true ) ) )
       {
         // diameter tolerance not in zone A
-        return DOMDatastore.SetErrorInfo( nominal_dynamic_zone_overrun, APointObject, "optional tolerance diameter not in zone A", "{65BEF8DC-C5BF-4850-9CF9-99C2CD79428D}", ATaskNode, WorkpieceResult.EvaluationError );
+        return DOMDatastore.SetErrorInfo( new[] { nominal_dynamic_zone_overrun, nominal_Falpha_dyn, nominal_ffalpha_dyn, nominal_fHalpha_dyn }, APointObject, "optional tolerance diameter not in zone A", "{65BEF8DC-C5BF-4850-9CF9-99C2CD79428D}", ATaskNode, WorkpieceResult.EvaluationError );
       }
       if ( AufoA.IsNaN || AufzA.IsNaN || Abg_CF.IsNaN )
       {
-        return DOMDatastore.SetErrorInfo( nominal_dynamic_zone_overrun, APointObject, "invalid evaluation_range", "{DA701D7A-48DD-4DD7-991F-345DAA23AEBF}", ATaskNode, WorkpieceResult.EvaluationError );
+        return DOMDatastore.SetErrorInfo( new[] { nominal_dynamic_zone_overrun, nominal_Falpha_dyn, nominal_ffalpha_dyn, nominal_fHalpha_dyn }, APointObject, "invalid evaluation_range", "{DA701D7A-48DD-4DD7-991F-345DAA23AEBF}", ATaskNode, WorkpieceResult.EvaluationError );
       }
 
-      IXMLDOMElement kchart_node = nominal_dynamic_zone_overrun.AddElement( "kchart" );
+      IXMLDOMElement kchart_node = nominal_dynamic_zone_overrun != null ? nominal_dynamic_zone_overrun.AddElement( "kchart" ) : ATaskNode.ownerDocument.createNode( DOMNodeType.NODE_ELEMENT, "kchart", null ) as IXMLDOMElement;
       kchart_node.SetAttributeValue( "alignment", "deviation_zero_point" ).SetAttributeValue( "offset", "auto" ).SetAttributeValue( "reference", "roll_angle" );
 
       kchart_node.AddElement( "zero_point" ).SetAttributeValue( "d", AConvertModelBaseToDiameter( max_deviation_point.X ) ).SetAttributeValue( "value", 0 );
@@ -573,7 +573,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       }
 
       // Speichern des kchart_overrun_dyn Ergebnisses im Ergebnisobjekt
-      nominal_dynamic_zone_overrun.SetAttributeValue( "shift", AKChartShift );
+      if ( nominal_dynamic_zone_overrun != null )
+        nominal_dynamic_zone_overrun.SetAttributeValue( "shift", AKChartShift );
 
       AKChartRange = new TInterval( AufoA.Start, AufzA.End );
       if ( with_zone_c )
