@@ -66,7 +66,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
       else
       {
         Beta = CommonMath.DegToRad(ABasicdataNode.GetValue("helix_angle", double.NaN)).AdjustBetaSign(HelixDirection);
-        if (CommonMath.IsNaN(Beta) && CommonMath.IsNaN(ReferenceRadius))
+        if (CommonMath.IsNaN(Beta))
           return ARootWorkpiece.ResultsNode.parentNode.SetErrorInfo(ARootWorkpiece?.Logger, "invalid nominal_data(helix_angle)", "{D2189EDE-26FE-4C95-B08B-86ABFB8EE32A}", WorkpieceResult.InvalidNominalParameter);
 
         refmodule =2* ReferenceRadius / Zz * System.Math.Cos(Beta);
@@ -177,9 +177,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
       else
         ToothThicknessR0 = 2.0 * System.Math.Asin(.5 * KeyWidth / ReferenceRadius) * ReferenceRadius;
 
-      if (Flanks[TFlankDirection.Left].Load(this, TFlankDirection.Left).IsNotOK())
-        return result;
-      Flanks[TFlankDirection.Right].Load(this, TFlankDirection.Right).IsNotOK();
+      var leftResult = Flanks[TFlankDirection.Left].Load(this, TFlankDirection.Left);
+      if (leftResult.IsNotOK())
+        return leftResult.WorkpieceResult;
+      var rightResult = Flanks[TFlankDirection.Right].Load(this, TFlankDirection.Right);
+      if (rightResult.IsNotOK())
+        return rightResult.WorkpieceResult;
 
       return result;
     }
