@@ -35,8 +35,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
             {
                 IsValid = false;
             }
-            ABallDiameter = Pitch.Right.Points[ARightIndex].TasterRadius;
-            if (ABallDiameter != Pitch.Left.Points[ALeftIndex].TasterRadius)
+            ABallDiameter = 2.0 * Pitch.Right.Points[ARightIndex].TasterRadius;
+            if (ABallDiameter != 2.0 * Pitch.Left.Points[ALeftIndex].TasterRadius)
             {
                 IsValid = false;
             }
@@ -148,11 +148,15 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
         public TErrorInfo CalculateSingleBaseTangentLength(int i, int j, int ATeeth, double AAngleOffset, double AZ00, bool AAllowVirtualContactPoints, out double ASingleBaseTangentLength)
         {
             ASingleBaseTangentLength = double.NaN;
-            if (Pitch.Right.PitchFitResults == null || Pitch.Left.PitchFitResults == null)
+            bool lIsZI = Nominals.Model == TWormModel.ZI;
+            if (lIsZI ? (Pitch.Right.PitchFitResults == null || Pitch.Left.PitchFitResults == null)
+                      : (Pitch.Right.RotorPitchResults == null || Pitch.Left.RotorPitchResults == null))
             {
                 return new TErrorInfo("no pitch results found, no calculation of base tangent length possible", "{9D4B7BE2-A614-4E1D-9DAD-5B681336B373}", WorkpieceResult.EvaluationError);
             }
-            if (i < 0 || i >= Pitch.Right.PitchFitResults.Count() || j < 0 || j >= Pitch.Left.PitchFitResults.Count())
+            int lCountRight = lIsZI ? Pitch.Right.PitchFitResults.Count() : Pitch.Right.RotorPitchResults.Count();
+            int lCountLeft = lIsZI ? Pitch.Left.PitchFitResults.Count() : Pitch.Left.RotorPitchResults.Count();
+            if (i < 0 || i >= lCountRight || j < 0 || j >= lCountLeft)
             {
                 return new TErrorInfo("index out of range for base tangent length", "{58A52988-591E-4173-8635-9312E1590590}", WorkpieceResult.EvaluationError);
             }
