@@ -712,7 +712,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Rotor
                     TNominalShapePoint p = Points[i];
                     double r = Points[i].Radius;
                     double phi = Math.Atan2(p.XY[1], p.XY[0]);
-                    CommonMath.NormalizeAngle(phi, false);
+                    phi = CommonMath.NormalizeAngle(phi, false);
                     TNominalShapePoint ptmp = new TNominalShapePoint();
                     ptmp.XY[0] = r;
                     ptmp.XY[1] = dDivisor * phi;
