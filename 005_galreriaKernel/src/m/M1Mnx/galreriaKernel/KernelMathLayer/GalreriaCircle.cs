@@ -31,7 +31,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                     TVector3D offset = point.XYZ - AFitCenter;
                     sumAngle += CommonMath.NormalizeAngle(offset.PolarAngle, referenceAngle);
                     sumZ += offset[2];
-                    sumRadius += CommonMath.Hypot(point.XYZ[0], point.XYZ[1]);
+                    sumRadius += CommonMath.Hypot(offset[0], offset[1]);
                     sumTasterRadius += point.TasterRadius;
                     ++validCount;
                 }
@@ -282,7 +282,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                     if (AIntExt == TInternalExternal.External)
                         maxDiameter = ((IEnumerable<double>)fitDiameters).Max();
                     if (AIntExt == TInternalExternal.Internal)
-                        maxDiameter = ((IEnumerable<double>)fitDiameters).Min();
+                        minDiameter = ((IEnumerable<double>)fitDiameters).Min();
                     if (meanNode != null)
                         DOMDatastore.SetErrorInfo((IXMLDOMNode)meanNode, (TCommonRootObject)ACommonCircle, "feature 'D_mean' is not available for 'ASME_Y14.5M'", "{17C77EC4-23C6-43C5-BE6F-3B28B96E1BDC}", ATaskNode, WorkpieceResult.EvaluationError);
                     if (xNode != null)
