@@ -279,6 +279,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
 			var n = gapOffsets.Length;
 			var balls = new List<TVector3D>();
+			bool use_mean_height = z00.IsNaN();
 
 			for(int i = 0; i < n; i++)
 			{
@@ -288,7 +289,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 						ball = DoCalculateBallPositionByProbe(gapOffsets[i].RightIndex, gapOffsets[i].LeftIndex, out ball_diameter);
 					}
 					else {
-						if(z00.IsNaN()) z00 = gapOffsets[i].MeanHeight;
+						if(use_mean_height) z00 = gapOffsets[i].MeanHeight;
 						ball = DoCalculateBallPosition(
 							gapOffsets[i].RightIndex, gapOffsets[i].LeftIndex, ball_diameter, z00);
 					}
