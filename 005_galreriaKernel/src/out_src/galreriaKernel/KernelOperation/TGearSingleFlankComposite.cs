@@ -378,7 +378,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
             IXMLDOMNode flmnodes = DOMDatastore.CreateResultFeatureNode(ATaskNode, ResultsNode, flfmnode);
             IXMLDOMNode fkfmnode = DOMDatastore.CreateResultFeatureNode(ATaskNode, ResultsNode, DOMDatastore.GetFeatureNode(ATaskNode, "fk"));
 
-            if (fifianode == null && fianode == null && flmnodes == null && fkfmnode == null)
+            if (fifianode == null && fianode == null && fismnodes == null && flmnodes == null && fkfmnode == null)
                 return WorkpieceResult.NoError;
 
             bool filter = false;
@@ -545,7 +545,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 
         private WorkpieceResult DoCalculate_Waviness(IXMLDOMNode ATaskNode,out TInterval refrange)
         {
-            refrange = null;
+            refrange = new TInterval();
             //create required result nodes
             IXMLDOMNode sfcmnodes = null;
             IXMLDOMNode featureseval = null;
