@@ -316,7 +316,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
                 AText = AText.Insert(lStartPos, lConvertedText);
 
                 // get next string
-                lStartPos = AText.IndexOf("{");
+                lStartPos = AText.IndexOf("{", lStartPos + lConvertedText.Length);
                 lEndPos = Utilities.FindMatchingClamp(AText, lStartPos, '{', '}', 0);
             }
 
