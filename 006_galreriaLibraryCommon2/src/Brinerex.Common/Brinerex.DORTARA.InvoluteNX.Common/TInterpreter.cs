@@ -41,7 +41,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 
 				var lVariableAnonymous = new TVariable("_", null, VariableSource.Page);
 				VariableCache.Push(lVariableAnonymous);
-
+				try
+				{
 				foreach (dynamic lItem in ASourceList)
 				{
 					lVariableAnonymous.Value = lItem;
@@ -52,8 +53,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 					if (lAccessorValue != lValue)
 						lNewList.Add(lItem);
 				}
-
+				}
+				finally
+				{
 				VariableCache.Pop();
+				}
 			}
 
 
