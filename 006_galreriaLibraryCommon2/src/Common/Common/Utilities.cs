@@ -52,31 +52,31 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
                         }
                         if (AVariant is int)
                         {
-                            return (T)AVariant;
+                            return (T)Convert.ChangeType(AVariant, typeof(T), CultureInfo.InvariantCulture);
                         }
                         if (AVariant is long)
                         {
-                            return (T)AVariant;
+                            return (T)Convert.ChangeType(AVariant, typeof(T), CultureInfo.InvariantCulture);
                         }
                         if (AVariant is ushort)
                         {
-                            return (T)AVariant;
+                            return (T)Convert.ChangeType(AVariant, typeof(T), CultureInfo.InvariantCulture);
                         }
                         if (AVariant is uint)
                         {
-                            return (T)AVariant;
+                            return (T)Convert.ChangeType(AVariant, typeof(T), CultureInfo.InvariantCulture);
                         }
                         if (AVariant is ulong)
                         {
-                            return (T)AVariant;
+                            return (T)Convert.ChangeType(AVariant, typeof(T), CultureInfo.InvariantCulture);
                         }
                         if (AVariant is double)
                         {
-                            return (T)Convert.ToInt32(AVariant, CultureInfo.InvariantCulture);
+                            return (T)Convert.ChangeType(AVariant, typeof(T), CultureInfo.InvariantCulture);
                         }
                         if (AVariant is string)
                         {
-                            return (T)Convert.ToInt32(AVariant, CultureInfo.InvariantCulture);
+                            return (T)Convert.ChangeType(AVariant, typeof(T), CultureInfo.InvariantCulture);
                         }
 
                         break;
