@@ -865,7 +865,7 @@ public static class ExtendedScrollViewer
         var dZoom = (double)gcContentControl.GetValue(ZoomProperty);
 
         gcContentControl.SetCurrentValue(ZoomProperty, dZoom * (1 + (e.Delta / 960.0)));
-        e.Handled = false;
+        e.Handled = true;
     }
 
     #endregion Zoom mit dem MouseWheel
