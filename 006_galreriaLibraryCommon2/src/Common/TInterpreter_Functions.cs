@@ -35,6 +35,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
             if (valueT == null)
                 return value;
 
+            else if (valueT is int)
+                return (Double)(int)valueT;
+
             else if (valueT is XmlNode)
                 return ((XmlNode)valueT).GetValue(".", value);
 
