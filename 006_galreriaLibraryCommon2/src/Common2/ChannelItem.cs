@@ -329,13 +329,13 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 		public Object Convert(Object value, Type targetType, Object parameter, System.Globalization.CultureInfo culture)
 		{
 			var mode = parameter as String;
-			var color = (System.Windows.Media.Color)value;
+			var color = (value != null) ? (System.Windows.Media.Color)value : default(System.Windows.Media.Color);
 
 			if (value != null)
 				switch (mode)
 				{
 					case "negative": return System.Windows.Media.Color.FromRgb((Byte)(255 - color.R), (Byte)(255 - color.G), (Byte)(255 - color.B));
-					case "grayscale": return System.Windows.Media.Color.FromRgb((Byte)(0.299 * color.R), (Byte)(0.587 * color.G), (Byte)(0.114 * color.B));
+					case "grayscale": { var gray = (Byte)((0.299 * color.R) + (0.587 * color.G) + (0.114 * color.B)); return System.Windows.Media.Color.FromRgb(gray, gray, gray); }
 					case "contrast":
 						if (((0.299 * color.R) + (0.587 * color.G) + (0.114 * color.B)) > 127)
 							return System.Windows.Media.Colors.Black;
