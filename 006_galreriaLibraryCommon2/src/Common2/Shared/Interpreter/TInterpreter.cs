@@ -41,7 +41,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
             }
 
             // handle easy case
-            if (string.IsNullOrEmpty(accessor))
+            if (string.IsNullOrEmpty(accessor) && operation == "remove")
             {
                 var otherList = new List<object>();
 
@@ -60,19 +60,25 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
             var variableScope = new TVariable(variable, null, VariableSource.Page);
             VariableCache.Push(variableScope);
 
-            var providerParser = new Parser(accessor, _DelimitersChars, _TrimChars, _LineComment, _LineEnd);
-            foreach (var item in list)
+            try
             {
-                variableScope.Value = item;
-                providerParser.Reset();
+                var providerParser = new Parser(accessor, _DelimitersChars, _TrimChars, _LineComment, _LineEnd);
+                foreach (var item in list)
+                {
+                    variableScope.Value = item;
+                    providerParser.Reset();
 
-                if (EvalExpression<object>(providerParser, out var key) == false)
-                    throw new Exception("list provider, evaluation of accessor failed, no sorting {E423DE1B-1EF9-49FA-B80D-093C17FB40B4}");
+                    object key = item;
+                    if (!string.IsNullOrEmpty(accessor) && EvalExpression<object>(providerParser, out key) == false)
+                        throw new Exception("list provider, evaluation of accessor failed, no sorting {E423DE1B-1EF9-49FA-B80D-093C17FB40B4}");
 
-                keyValuePairList.Add((key, item));
+                    keyValuePairList.Add((key, item));
+                }
             }
-
-            VariableCache.Pop();
+            finally
+            {
+                VariableCache.Pop();
+            }
 
             if (operation == "remove" || operation == "remove_all")
             {
