@@ -351,6 +351,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
             while (!_LoggingPipe.IsCompleted)
             {
                 _LoggingPipe.WaitForContent();
+                try
+                {
                 using (var streamOut = File.AppendText(FileName))
                 {
                     while (true)
@@ -364,6 +366,15 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
                         streamOut.WriteLine(currentLine);
                         _CurrentLinesInFile++;
                     }
+                }
+                }
+                catch (IOException)
+                {
+                    // file temporarily unavailable; remaining lines are written on the next pass
+                }
+                catch (UnauthorizedAccessException)
+                {
+                    // access temporarily denied; remaining lines are written on the next pass
                 }
                 // SPLIT ONLY GIVEN LINES -> NO TIME SPLIT. THIS INCLUDES AN IMPLICIT COMPRESSION.
                 if (_CurrentLinesInFile > _MaxLines)
