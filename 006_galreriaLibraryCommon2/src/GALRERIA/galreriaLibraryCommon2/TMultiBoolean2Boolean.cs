@@ -35,18 +35,18 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         {
             if (values.Length == 0)
             {
-                return Visibility.Visible;
+                return true;
             }
             if (!(values[0] is bool))
             {
-                return Visibility.Visible; // Unbound
+                return true; // Unbound
             }
             bool result = (bool)values[0];
             for (int i = 1; i < values.Length; i++)
             {
                 if (!(values[i] is bool))
                 {
-                    return Visibility.Visible; // Unbound
+                    return true; // Unbound
                 }
                 var value = (bool)values[i];
                 switch (parameter as string)
