@@ -100,7 +100,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 
             var xmlStringsND = ChannelNode == null ? ADefaultLanguagefile : ChannelNode.GetNode(AType).GetAttributeValue("file", ADefaultLanguagefile);
             var rv = ALangCxt.LoadFile(xmlStringsND, AType, false);
-            ALangCxt.Modify(ChannelNode.GetNode(AType).GetNode("text"));
+            if (ChannelNode != null) ALangCxt.Modify(ChannelNode.GetNode(AType).GetNode("text"));
             return rv;
         }
 
