@@ -60,7 +60,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common.HelpProvider
 
                     subDirsFiltered = aSubDirs.Where (dirName => dirName.StartsWith (aLanguageCode, true, CultureInfo.InvariantCulture));
                     }
-                return subDirsFiltered.FirstOrDefaultIfEmpty (null);
+                return subDirsFiltered.FirstOrDefaultIfEmpty (null) ?? String.Empty;
                 }
 
             var languageDir = getSubLanguageDirectory (languageDirs, ALanguageCode);
