@@ -74,7 +74,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
       }
       Title = Convert.ToString(AStdParameters.GetValue("title", Title));
       Factor = Convert.ToDouble(AStdParameters.GetValue("factor", Factor));
-      Rounding = (AStdParameters.GetValue("rounding", "") as string).TryConvertToRounding(Rounding.Standard, value => _Logger?.Error("invalid string: '" + value + "' for 'rounding' in format definition {B37BD6C6-437C-4DE3-950F-510AC50F26B5}"));
+      Rounding = (AStdParameters.GetValue("rounding", "") as string).TryConvertToRounding(Rounding, value => _Logger?.Error("invalid string: '" + value + "' for 'rounding' in format definition {B37BD6C6-437C-4DE3-950F-510AC50F26B5}"));
       Comment = Convert.ToString(AStdParameters.GetValue("comment", Comment));
     }
     public string FormatValue(object AValue, String ADefault)
