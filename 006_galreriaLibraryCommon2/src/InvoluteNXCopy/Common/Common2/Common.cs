@@ -280,7 +280,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
     /// <returns>Gedrehter Vektor</returns>
     public static Vector Ortho(this Vector v1) // um 90 Grad gedrehter Vektor
     {
-      return new Vector(-v1.Y, -v1.X);
+      return new Vector(-v1.Y, v1.X);
     }
     /// <summary>
     /// Liefert den Absolutwert bzw. den Betrag
