@@ -34,7 +34,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.XXXCommon
             double result;
             if (double.TryParse(AValue, NumberStyles.Float, CultureInfo.InvariantCulture, out result))
             {
-                SetValue(AngleFormats.Deg, result);
+                SetValue(AngleFormats.Rad, result);
                 return true;
             }
             return false;
