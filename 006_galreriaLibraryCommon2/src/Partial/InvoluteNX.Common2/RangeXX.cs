@@ -153,6 +153,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         public double Normalize(double AValue)
         {
             double ret = AValue;
+            if (Size == 0)
+                return Lower;
             while (ret < Lower)
                 ret += Size;
             while (ret > Upper)
