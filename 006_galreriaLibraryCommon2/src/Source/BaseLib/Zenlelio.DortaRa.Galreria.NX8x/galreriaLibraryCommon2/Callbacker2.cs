@@ -68,9 +68,14 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
           _CurrentInfoNode.DeleteNode( "codes" );
         }
         else if( _TitleCodes.Count() == 1 )
+        {
+          _CurrentInfoNode.DeleteNode( "codes" );
           _CurrentInfoNode.SetAttributeValue( "code", _TitleCodes.FirstOrDefault(), null );
+        }
         else
         {
+          _CurrentInfoNode.DeleteAttribute( "code" );
+          _CurrentInfoNode.DeleteNode( "codes" );
           var multiCodes = (MSXML2.IXMLDOMElement) _CurrentInfoNode.AddElement( "codes", null );
           foreach( var titleCode in _TitleCodes )
             ( multiCodes.AddElement( "code", null ) ).SetAttributeValue( "value", titleCode, null );
