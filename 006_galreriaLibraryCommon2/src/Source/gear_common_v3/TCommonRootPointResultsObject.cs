@@ -315,7 +315,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
                 );
             if (ARangeDefinitions.InvalidRanges != null)
             {
-                DOMDatastore.SetErrorInfo<WorkpieceResult>(
+                return DOMDatastore.SetErrorInfo<WorkpieceResult>(
                     Parent?.ResultsNode
                     , Parent?.Logger
                     , "invalid evaluation_range"
