@@ -253,8 +253,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
                     _Callbacker = new Callbacker(ACallback, Logger);
                 Callbacker?.PushPass();
                 Logger?.Info("starting IWorkpieceNX.Evaluate" + (AObject != null ? " with pointobject ID: '" + AObject.ID.ToString() + "' type: '" + AObject.ResultsNode.nodeName + "'" : ""));
-                DoPrepareEvaluate(AObject);
-                WorkpieceResult lResult = DoEvaluate(AObject);
+                WorkpieceResult lResult = DoPrepareEvaluate(AObject);
+                if (lResult == WorkpieceResult.NoError)
+                    lResult = DoEvaluate(AObject);
                 Logger?.Info("completing IWorkpieceNX.Evaluate with: '" + lResult.ToString() + "'");
                 _Callbacker = null;
                 return lResult;
