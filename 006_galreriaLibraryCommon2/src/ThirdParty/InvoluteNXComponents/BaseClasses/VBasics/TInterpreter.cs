@@ -121,7 +121,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
                     break;
             }
 
-            return value / add_counter;
+            return (double)value / add_counter;
         }
         private object EvalFunction_Abs()
         {
