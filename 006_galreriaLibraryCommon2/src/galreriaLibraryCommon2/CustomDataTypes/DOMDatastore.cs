@@ -1314,7 +1314,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         return false;
       }
 
-      foreach (IXMLDOMAttribute attribute in ANodeA.attributes)
+      foreach (IXMLDOMAttribute attribute in (System.Collections.IEnumerable)ANodeA.attributes ?? new IXMLDOMAttribute[0])
       {
         if (!ANodeA.GetAttributeValue(attribute.name, double.NaN).IsEqual(ANodeB.GetAttributeValue(attribute.name, double.NaN))
           && !string.Equals(ANodeA.GetAttributeValue(attribute.name, ""), ANodeB.GetAttributeValue(attribute.name, ""), StringComparison.Ordinal)
