@@ -102,9 +102,9 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         {
             Task _Listener = new Task(() =>
             {
-                System.Text.Decoder _Decoder = Encoding.Default.GetDecoder();
+                System.Text.Decoder _Decoder = Encoding.UTF8.GetDecoder();
                 byte[] _ByteBuffer = new byte[BufferSize];
-                char[] _CharBuffer = new char[BufferSize];
+                char[] _CharBuffer = new char[Encoding.UTF8.GetMaxCharCount(BufferSize)];
                 int _ReadDataLength = 0;
                 StringBuilder msg = new StringBuilder();
                 try
