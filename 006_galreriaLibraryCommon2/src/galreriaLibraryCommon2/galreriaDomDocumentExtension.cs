@@ -626,6 +626,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 				return true;
 			}
 
+			if (toDel.nodeType == DOMNodeType.NODE_ATTRIBUTE)
+				return (toDel.selectSingleNode("..") as IXMLDOMElement)?.removeAttributeNode((IXMLDOMAttribute)toDel) != null;
 			if (toDel.parentNode == null)
 				return false;
 			toDel.parentNode.removeChild(toDel);
@@ -649,7 +651,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 			for (int i = 0; i < nodeList.length; i++)
 			{
 				var node = nodeList[i];
-				if (node.parentNode is IXMLDOMElement elem)
+				if ((node.nodeType == DOMNodeType.NODE_ATTRIBUTE ? node.selectSingleNode("..") : node.parentNode) is IXMLDOMElement elem)
 				{
 					if (node.nodeType == DOMNodeType.NODE_ATTRIBUTE)
 					{
