@@ -17,6 +17,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
             XmlNode nodeOrn = null;
             IXMLDOMNode nodeO = null;
             XmlNodeList nodeL = null;
+            List<object> listL = null;
             IReadOnlyDictionary<string, dynamic> funcArgs = ListOfSubContent(() => "function: 'Node(...)' failed, can not evaluate content", false);
             dynamic source = FluentInterface.GetValue(funcArgs, "source", "");
 
@@ -45,7 +46,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 
             if (source is List<object>)
             {
-                nodeL = source;
+                listL = source as List<object>;
             }
             childNodeName = FluentInterface.GetValue(funcArgs, "select", "");
 
@@ -82,6 +83,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
             if (nodeL != null && index > -1 && index < nodeL.Count)
             {
                 return nodeL[index];
+            }
+            if (listL != null && index > -1 && index < listL.Count)
+            {
+                return listL[index];
             }
             return FluentInterface.GetValue(funcArgs, "default", null);
         }
