@@ -33,7 +33,23 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
         /// </summary>
         protected override TInterval GetOrdinateInterval()
         {
-            return new TInterval(CommonMath.PolynomValue(this.AbscissaInterval.Start, Parameter), CommonMath.PolynomValue(this.AbscissaInterval.End, Parameter));
+            double start = this.AbscissaInterval.Start;
+            double end = this.AbscissaInterval.End;
+            double valueStart = CommonMath.PolynomValue(start, Parameter);
+            double valueEnd = CommonMath.PolynomValue(end, Parameter);
+            TInterval result = new TInterval(valueStart, valueEnd);
+            double middle = 0.5 * (start + end);
+            double valueMiddle = CommonMath.PolynomValue(middle, Parameter);
+            double curvature = valueStart - 2.0 * valueMiddle + valueEnd;
+            if (curvature != 0.0)
+            {
+                double vertex = middle - 0.25 * (end - start) * (valueEnd - valueStart) / curvature;
+                if ((vertex - start) * (vertex - end) < 0.0)
+                {
+                    result.Expand(CommonMath.PolynomValue(vertex, Parameter));
+                }
+            }
+            return result;
         }
         #endregion
 
