@@ -490,7 +490,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
       {
         lNewFilterOptions.Add("range", lOutlierRangeDiameter);
       }
-      if (!lOutlierRangeZ.IsNaN)
+      else if (!lOutlierRangeZ.IsNaN)
       {
         lNewFilterOptions.Add("range", lOutlierRangeZ);
       }
@@ -508,7 +508,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
 
         string lXMLPath = AOldTask.GetValue("ref/@path", "");
         string lSection = lXMLPath.Contains("profile") ? "profile_section" : (lXMLPath.Contains("lead") ? "lead_section" : "");
-        lSortAndFilter = lSortAndFilter.GetNodeExt("parameter", true).SetAttributeValue("name", lSection);
+        lSortAndFilter = lSortAndFilter.GetNodeExt("parameter[@name='" + lSection + "']", true).SetAttributeValue("name", lSection);
         lOption = lSortAndFilter.CreateParameterNode("eliminate_outliers", lNewFilterOptions);
 
       }
