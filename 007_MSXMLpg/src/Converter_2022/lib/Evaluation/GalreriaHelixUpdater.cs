@@ -180,10 +180,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
             }
 
 
+            string vSign = "material-oriented";
             foreach (string vAttr in AOldTask.GetStringValues("option[not(@name='without slope modification')]/@name"))
             {
                 string vNewSign = EvaluationUpdateHelper.UpdateSignOption(vAttr);
-                if (!string.IsNullOrWhiteSpace(vNewSign)) break;
+                if (!string.IsNullOrWhiteSpace(vNewSign)) { vSign = vNewSign; break; }
             }
 
 
@@ -191,7 +192,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
             if (!string.IsNullOrWhiteSpace(vLength)) { vNewTaskNode.CreateOptionNode("projection", vLength); }
             if (lIgnoreCrowning) { vNewTaskNode.CreateOptionNode("ignore_crowning", lIgnoreCrowning); }
             if (lIgnoreSlope) { vNewTaskNode.CreateOptionNode("ignore_slope", lIgnoreSlope); }
-            vNewTaskNode.CreateOptionNode("sign", "material-oriented");
+            vNewTaskNode.CreateOptionNode("sign", vSign);
             if (!string.IsNullOrWhiteSpace(vAngle)) { vNewTaskNode.CreateOptionNode("format", vAngle); }
             foreach (NamedInterval vExcludeRange in lExcludeRanges)
             {
