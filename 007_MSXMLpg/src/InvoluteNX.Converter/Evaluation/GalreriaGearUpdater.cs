@@ -25,7 +25,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
             if (string.IsNullOrWhiteSpace(sCountingNo))
             {
                 int no = 1;
-                IList<IXMLDOMNode> lnodes = AObjectTasksNode.GetNodes("task[@type='generate helix']/option[@name='gap']");
+                IList<IXMLDOMNode> lnodes = AObjectTasksNode.GetNodes("task[@type='generate helix']/option[@name='counting_no']");
                 if (lnodes.Count > 0)
                 {
                     IEnumerable<int> ints = from item in lnodes select item.GetAttributeValue("value", -1);
@@ -315,7 +315,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
             foreach (string sObject in sObjects)
             {
                 if ((string.IsNullOrWhiteSpace(sOldPath)) || (sOldPath.Contains(sObject)))
-                    UpdateCalculateTwist(AObjectTasksNode, AOldTask, AToleranceNode, string.IsNullOrWhiteSpace(sOldPath) ? sObject : sOldPath, AQualityUpdater);
+                    UpdateCalculateTwist(AObjectTasksNode, AOldTask, AToleranceNode, sObject, AQualityUpdater);
             }
         }
 
@@ -488,7 +488,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
             foreach (string sDir in sDirection)
             {
                 //  old tolerance is only for one profile direction
-                if (AToleranceNode != null && AToleranceNode.GetAttributeValue("direction", "all") != sDir)
+                if (AToleranceNode != null && AToleranceNode.GetAttributeValue("direction", sDir) != sDir)
                     continue;
 
                 IXMLDOMNode newTask = EvaluationNodeHandler.CreateTaskNode(AObjectTasksNode, AOldTask, "calculate mean_plus_mean");
