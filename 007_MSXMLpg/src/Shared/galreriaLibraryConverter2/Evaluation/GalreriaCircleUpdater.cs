@@ -73,15 +73,19 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
                 {
                     case "inscribed_circle":
                     case "circumscribed_circle":
-                        taskNode.removeChild(meanFeatureNode);
+                        if (meanFeatureNode.parentNode != null)
+                            taskNode.removeChild(meanFeatureNode);
                         break;
                     case "distance_to_axis":
-                        taskNode.removeChild(prherFeatureNode);
+                        if (prherFeatureNode.parentNode != null)
+                            taskNode.removeChild(prherFeatureNode);
                         break;
                     case "ASME_Y14.5M":
                     case "ISO-1101":
-                        taskNode.removeChild(meanFeatureNode);
-                        taskNode.removeChild(prherFeatureNode);
+                        if (meanFeatureNode.parentNode != null)
+                            taskNode.removeChild(meanFeatureNode);
+                        if (prherFeatureNode.parentNode != null)
+                            taskNode.removeChild(prherFeatureNode);
                         featureNode.CreateOptionNode("grade_only_characteristic_values", true);
                         break;
                 }
