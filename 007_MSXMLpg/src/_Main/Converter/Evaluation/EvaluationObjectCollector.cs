@@ -139,6 +139,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
 
             List<string> foundLinks = AOldEvaluation.GetStringValues("tasks/task[@type='collect pitch' and (@enabled='yes' or not(@enabled))]/ref/@link");
             foundLinks.AddRange(AOldEvaluation.GetStringValues("tasks/task[@type='collect axialpitch' and (@enabled='yes' or not(@enabled))]/ref/@link"));
+            foundLinks = foundLinks.Distinct().ToList();
             foreach (string link in links)
             {
                 if (foundLinks.Contains(link))
