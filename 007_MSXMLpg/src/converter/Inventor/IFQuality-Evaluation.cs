@@ -119,6 +119,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation {
 		#region waviness
 		internal static void UpdateWaviness(IXMLDOMNode AObjectTasksNode, IXMLDOMNode AOldTask, IXMLDOMNode AToleranceNode, QualityUpdater AQualityUpdater) {
 			var taskNode = EvaluationNodeHandler.CreateTaskNode(AObjectTasksNode, AOldTask, "calculate waviness");
+			if (taskNode == null) return;
 			//filter for previos measurements ( not from current workflow )
 			if ((AOldTask == null)||(AOldTask.GetNodeName() == "tasks")) {
 				IXMLDOMNode oldTaskNode = AObjectTasksNode.GetParentNode().GetParentNode().GetNode("profile/tasks/task[@type='calculate waviness']");
@@ -183,7 +184,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation {
 				if (types.Contains(type)) {
 					var node = EvaluationNodeHandler.CreateFeatureNode(taskNode, AToleranceNode, type, type, null, AQualityUpdater);
 					if (type  == "normal_module") {
-						rounding = AOldTask.GetValue("option/@modul_rounding", rounding);
+						rounding = AOldTask.GetValue("option/@modul_rounding", AOldTask.GetValue("option/@rounding", ""));
 						if (rounding == "DIN 780") rounding = "DIN 780-1:1977-05";
 					}
 					if((type == "pressure_angle") && (types.Contains("addendum_modification"))) rounding = @"2.5°";
