@@ -346,7 +346,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter
 
             //both (phi0 and offset) are positive in NX and must be transferred with inverted sign
             AProResultObject.SetValue("offset", -ANXResultObject.GetValue("offset", double.NaN).NormalizeAngle(true));
-            AProResultObject.SetValue("phi0", -ANXResultObject.GetValue("offset", double.NaN).NormalizeAngle(true));
+            AProResultObject.SetValue("phi0", -ANXResultObject.GetValue("phi0", double.NaN).NormalizeAngle(true));
 
             AProResultObject.TransferValue(ANXResultObject, "@datasource", "data_source_id");
             AProResultObject.TransferValue(ANXResultObject, "@datasource", "data_source/@id");
