@@ -207,8 +207,8 @@ public static class NameConverter
                 return "hump_h";
             case "dh":
                 return "hump_dh";
-            case "Frx":
-                return "F_rx";
+            case "F_rx":
+                return "Frx";
             case "clearance-normal":
                 return "TN";
             case "clearance-axial-distance":
