@@ -196,7 +196,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Converter.Evaluation
 
 			var cRunoutCenterNode = optionNode.GetNode("*");
 			var cNewRunoutCenterNode = optionNode.AddElement("runout_center_points");
-			foreach (IXMLDOMNode childNode in cRunoutCenterNode.childNodes)
+			foreach (IXMLDOMNode childNode in cRunoutCenterNode.childNodes.Cast<IXMLDOMNode>().ToList())
 			{
 				cNewRunoutCenterNode.appendChild(childNode);
 			}
