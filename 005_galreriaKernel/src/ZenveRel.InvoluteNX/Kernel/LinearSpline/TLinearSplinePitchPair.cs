@@ -69,11 +69,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.LinearSpline
                 // ugly!!! take the first value
                 if (double.IsNaN(ABallDiameter))
                 {
-                    ABallDiameter = Pitch.Right.Points[I].TasterRadius;
+                    ABallDiameter = 2.0 * Pitch.Right.Points[I].TasterRadius;
                 }
 
-                if ((ABallDiameter != Pitch.Left.Points[I].TasterRadius) ||
-                    (ABallDiameter != Pitch.Right.Points[I].TasterRadius))
+                if ((ABallDiameter != 2.0 * Pitch.Left.Points[I].TasterRadius) ||
+                    (ABallDiameter != 2.0 * Pitch.Right.Points[I].TasterRadius))
                 {
                     NeedsPointPair = false;
                 }
