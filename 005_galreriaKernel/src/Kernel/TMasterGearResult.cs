@@ -115,9 +115,6 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 
       errorinfo = KernelMath2.EvolventenFlaeche2002(Points, rangeradius_, rangez_, flankevalmode_, FlankDirection, Nominals.InternalExternal, Nominals.NominalOrientation, ref rb, ref beta, ref phi);
       if (errorinfo != null) {
-        rb = Double.NaN;
-        beta = Double.NaN;
-        phi = Double.NaN;
         ALogger.Error($"Mastergear flank evaluation: {errorinfo.Message}  {errorinfo.GUID}");
         fl_node.SetValue("error").SetAttributeValue("message", errorinfo.Message).SetAttributeValue("GUID", errorinfo.GUID);
         return errorinfo.WorkpieceResult;

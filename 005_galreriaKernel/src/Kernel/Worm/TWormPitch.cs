@@ -67,10 +67,6 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Worm
         {
             var tResult = WorkpieceResult.NoError;
             //Z00-Berechnung
-            if (Z00.IsNaN())
-            {
-                Z00 = 0;
-            }
             Z00 = 0;
             var lSum = 0;
             ToothedPoints = new List<TInvolutePointResult>[CommonMath.RoundUp(Nominals.Zz)];
