@@ -278,7 +278,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
 			var source = DOMDatastore.GetOptionNode(ATask, "source");
 			var height = DOMDatastore.GetParameterNode(source, "height");
 			var z = DOMDatastore.GetParameter(height, "z", double.NaN);
-			var interval = DOMDatastore.Get_HeightInterval(DOMDatastore.GetParameterNode(height, "scope").GetNode("interval"), new TInterval(double.NaN, double.NaN));
+			var interval = DOMDatastore.Get_HeightInterval(DOMDatastore.GetParameterNode(height, "scope").GetNode("interval"), TInterval.NaN);
 
 			if (CommonMath.IsNaN(z) && !interval.IsNaN) {
 				z = interval.Mean;
