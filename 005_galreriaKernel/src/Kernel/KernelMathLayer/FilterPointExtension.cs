@@ -277,12 +277,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
           {
             fit_spline.Weight[kay] = 1e-8;
             // Anderen Stützstellen nicht mehr zu volles Gewicht geben...
-
-            if (kay > 0 && ValidPoints[kay - 1].Position - ValidPoints.First().Position < WTL)  // Danach kam noch eine stark vernachlässigbare Stütze
-              left_index = kay;
-            if (right_index == iNumber && ValidPoints.Last().Position - ValidPoints[kay].Position < WTL)  // Danach kam noch eine stark vernachlässigbare Stütze
-              right_index = kay;
           }
+
+          if (kay > 0 && ValidPoints[kay - 1].Position - ValidPoints.First().Position < WTL)  // Danach kam noch eine stark vernachlässigbare Stütze
+            left_index = kay;
+          if (right_index == iNumber && ValidPoints.Last().Position - ValidPoints[kay].Position < WTL)  // Danach kam noch eine stark vernachlässigbare Stütze
+            right_index = kay;
           if (kay < iNumber / 2)
           {
             MaxKruemmunglinks = Math.Max(MaxKruemmunglinks, curvature[kay]); 	// searched first edge

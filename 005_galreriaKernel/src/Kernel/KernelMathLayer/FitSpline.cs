@@ -295,6 +295,10 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 					tErrorInfo = new TErrorInfo("Spline parameters wrong!", "{0700D9C2-58A1-44E3-9519-483F4CC5C773}", WorkpieceResult.InvalidEvaluationInformation);
 				}
 			}
+			else
+			{
+				tErrorInfo = new TErrorInfo("Not enough points for a spline", "{6E31F919-2321-415D-B611-FA0BCF859F14}", WorkpieceResult.NotEnoughPoints);
+			}
 			return tErrorInfo;
 		}
 
