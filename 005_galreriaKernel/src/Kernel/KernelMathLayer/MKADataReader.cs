@@ -515,8 +515,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 
                 Z00 = 0.5 * (lZ0.Item1 + lZ0.Item2) - ZShift;
 
-                D_ProfileLeft = new TInterval(lDiameterProfileStart.Item1, lDiameterProfileEnd.Item1);
-                D_ProfileRight = new TInterval(lDiameterProfileStart.Item2, lDiameterProfileEnd.Item2);
+                D_ProfileLeft = new TInterval(lDiameterProfileStart?.Item1 ?? double.NaN, lDiameterProfileEnd?.Item1 ?? double.NaN);
+                D_ProfileRight = new TInterval(lDiameterProfileStart?.Item2 ?? double.NaN, lDiameterProfileEnd?.Item2 ?? double.NaN);
 
                 L_ProfileLeft = DOMDatastore.DiameterToRho(D_ProfileLeft, 2.0 * Rb);
                 L_ProfileRight = DOMDatastore.DiameterToRho(D_ProfileRight, 2.0 * Rb);
@@ -526,8 +526,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
                 Z_LeadRight = new TInterval(lZLeadStart.Item2, lZLeadEnd.Item2);
                 Z_LeadRight = Z_LeadRight.Shift(-ZShift);
 
-                D_RegressionLeft = new TInterval(lDiameterRegressionStart.Item1, lDiameterRegressionEnd.Item1);
-                D_RegressionRight = new TInterval(lDiameterRegressionStart.Item2, lDiameterRegressionEnd.Item2);
+                D_RegressionLeft = new TInterval(lDiameterRegressionStart?.Item1 ?? double.NaN, lDiameterRegressionEnd?.Item1 ?? double.NaN);
+                D_RegressionRight = new TInterval(lDiameterRegressionStart?.Item2 ?? double.NaN, lDiameterRegressionEnd?.Item2 ?? double.NaN);
                 L_RegressionLeft = DOMDatastore.DiameterToRho(D_RegressionLeft, 2.0 * Rb);
                 L_RegressionRight = DOMDatastore.DiameterToRho(D_RegressionRight, 2.0 * Rb);
 
