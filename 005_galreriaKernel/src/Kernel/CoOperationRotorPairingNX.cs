@@ -52,7 +52,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 {
                     // _MainRotor in _Workpieces sortieren (ganz nach hinten) !!!
                     _Workpieces.Remove(_MainRotor); //{9D59514A-2F0F-4fd0-876B-709D8AF134D5}
-                    _Workpieces.Add(_MainRotor);  //{9D59514A-2F0F-4fd0-876B-709D8AF134D5}
+                    _Workpieces.Add(value);  //{9D59514A-2F0F-4fd0-876B-709D8AF134D5}
                     _MainRotor = value;
                 }
             }
@@ -70,7 +70,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel
                 {
                     // _SecondRotor in _Workpieces sortieren (ganz nach hinten) !!!
                     _Workpieces.Remove(_SecondRotor); //{9D59514A-2F0F-4fd0-876B-709D8AF134D5}
-                    _Workpieces.Add(_SecondRotor);   //{9D59514A-2F0F-4fd0-876B-709D8AF134D5}
+                    _Workpieces.Add(value);   //{9D59514A-2F0F-4fd0-876B-709D8AF134D5}
                     _SecondRotor = value;
                 }
             }
