@@ -208,6 +208,38 @@ namespace InvoluteNX.Tests
         }
 
         [Fact]
+        public void KinkFilterMarksTheEdgeOfATipRelief()
+        {
+            // the left profile filtered with consider_outside_sharp_bend: the kink before the tip relief is marked as an edge point
+            string datastore = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
+            File.WriteAllText(datastore, File.ReadAllText(Path.Combine(Samples, "gear18.xml")).Replace("<profile direction=\"left\">",
+                "<profile direction=\"left\"><options><option name=\"sort_and_filter\"><parameter name=\"filter\"><parameter name=\"wtl\" value=\"0.8\"/>" +
+                "<parameter name=\"consider_outside_sharp_bend\" value=\"yes\"/></parameter></option></options>"));
+            string points = Path.Combine(Data, "profile_tip_relief.txt");
+            var results = Run(o => Program.Evaluate("gear", datastore, points, o), WorkpieceResult.NoError);
+            Assert.InRange(double.Parse(results.SelectSingleNode("//results/profile/filter/edge_index").InnerText), 120, 145);
+            // four points are too few for the filter's spline: the profile says so and is evaluated unfiltered
+            string four = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
+            File.WriteAllLines(four, File.ReadLines(points).Skip(1).Take(1).Concat(File.ReadLines(points).Skip(2).Where((line, i) => i % 45 == 0)));
+            results = Run(o => Program.Evaluate("gear", datastore, four, o), WorkpieceResult.NoError);
+            Assert.Equal("Not enough points for a spline", ((XmlElement)results.SelectSingleNode("//results/profile")).GetAttribute("error"));
+        }
+
+        [Fact]
+        public void MkaFileWithoutProfileRangesIsRead()
+        {
+            // the gear names an MKA file (description item 21) that has the lead ranges but not the profile ranges (keys 41-44)
+            string mka = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
+            File.WriteAllLines(mka, new[] { "HEADER KS.MK.FILE", "! SEPARATOR :", "! UNITS mm", "! PROFILE diameter", "! UNDEFINED -2147483.648",
+                "! FILTER LEAD : I80%", "! FILTER PROFILE : I80%", " 21:mn: 2", " 22:z: 18", " 23:beta: 15", " 24:alpha: 20", " 46:d: 37.27 37.27",
+                " 47:d: 37.27", " 61:z: -8 -8", " 62:z: -7 -7", " 63:z: 7 7", " 64:z: 8 8", " 65:z: 0 0" });
+            string datastore = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
+            File.WriteAllText(datastore, File.ReadAllText(Path.Combine(Samples, "gear18.xml")).Replace("</drawing>",
+                $"</drawing><description><item index=\"21\" title=\"MKA file\">{mka}</item></description>"));
+            Run(o => Program.Evaluate("gear", datastore, Path.Combine(Samples, "gear18_points.txt"), o), WorkpieceResult.NoError);
+        }
+
+        [Fact]
         public void PointsFileMistakesEndWithAMessage()
         {
             IWorkpieceNX gear = new CoGearNX();
