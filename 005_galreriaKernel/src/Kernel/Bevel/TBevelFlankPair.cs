@@ -84,6 +84,12 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 			if ((workpieceResult = base.DoBasicEvaluation(AEvaluationStage)).IsNotOK())
 				return workpieceResult;
 
+			EvaluationSteps evaluationSteps = default(EvaluationSteps);
+
+			this.FlankLeft?.DoEvaluation(AEvaluationStage, out evaluationSteps);
+
+			this.FlankRight?.DoEvaluation(AEvaluationStage, out evaluationSteps);
+
 			if (this.FlankLeft == null)
 				this.CountingNo = FlankRight.CountingNo;
 
@@ -99,12 +105,6 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.Bevel
 			}
 
 			ResultsNode.SetValue("counting_no", CountingNo);
-
-			EvaluationSteps evaluationSteps = default(EvaluationSteps);
-
-			this.FlankLeft?.DoEvaluation(AEvaluationStage, out evaluationSteps);
-
-			this.FlankRight?.DoEvaluation(AEvaluationStage, out evaluationSteps);
 
 			return WorkpieceResult.NoError;
 		}
