@@ -337,7 +337,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
 				coordinates[k, 0] = extendedPoints[k].XY[0];
 				coordinates[k, 1] = extendedPoints[k].XY[1];
 			}
-			this._Spline = new FitSpline(2, extendedPoints.Count<TNominalShapePoint>(), 1E-06, ((this._Nominals.Zz == 1.0 && this.DefinitionPlane == RotordefinitionPlane.Transverse) ? SplineMode.Periodic : SplineMode.Periodic));
+			this._Spline = new FitSpline(2, extendedPoints.Count<TNominalShapePoint>(), 1E-06, ((this._Nominals.Zz == 1.0 && this.DefinitionPlane == RotordefinitionPlane.Transverse) ? SplineMode.Periodic : SplineMode.Standard));
 			this._Spline.AssignPoints(coordinates);
 			for (int l = 0; l < extendedPoints.Count<TNominalShapePoint>(); l++)
 			{
