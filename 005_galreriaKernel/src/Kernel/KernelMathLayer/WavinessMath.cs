@@ -66,8 +66,11 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
             }
             if (positions.Count == 0)
                 return -1;
+            // the largest step round the circle is the turn outside the scan, wherever the angles wrap
             positions.Sort();
-            AMaxAngleStep = positions.Count > 1 ? positions.Zip(positions.Skip(1), (a, b) => b - a).Max() : 0.0;
+            positions.Add(positions[0] + 2 * Math.PI);
+            var steps = positions.Zip(positions.Skip(1), (a, b) => b - a).OrderByDescending(step => step).ToList();
+            AMaxAngleStep = steps.Count > 1 ? steps[1] : 0.0;
             return id;
         }
 
