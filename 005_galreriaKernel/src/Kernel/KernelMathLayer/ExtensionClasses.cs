@@ -337,7 +337,6 @@ namespace Zenlelio.DortaRa.InvoluteNX.Kernel.KernelMathLayer
       if (AMeasuringPoints1.Count() != AMeasuringPoints2.Count()) return false;
 
       IEnumerator<TMeasuringPoint> Meas2 = AMeasuringPoints2.GetEnumerator();
-      Meas2.Reset();
       foreach (TMeasuringPoint item in AMeasuringPoints1)
       {
         if (!Meas2.MoveNext()) return false;
