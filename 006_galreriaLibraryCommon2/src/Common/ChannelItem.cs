@@ -623,16 +623,16 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 
 		public Object ConvertBack(Object value, Type targetType, Object parameter, System.Globalization.CultureInfo culture)
 		{
-			if ((value == null) || (value is Boolean))
+			if ((value == null) || (!(value is Boolean)))
 				return false;
 
 			if ((parameter == null) || (parameter == DependencyProperty.UnsetValue) || ((!(parameter is Int32)) && (!(parameter is Enum))))
 				return false;
 
-			if (((Int32)value & (Int32)parameter) != 0)
-				return true;
+			if ((Boolean)value)
+				return (Int32)parameter;
 			else
-				return false;
+				return 0;
 		}
 	}
 }
