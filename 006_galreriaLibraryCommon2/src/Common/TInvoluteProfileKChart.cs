@@ -31,7 +31,8 @@ namespace Zenlelio.DortaRa.InvoluteNX.Common
 
             RegressionMode = DOMDocumentExtension.GetAttributeValue(AKChartNode, "base", "working_length").ConvertToProfileBase();
 
-            _AlignmentRange = DOMDatastore.Get_DiameterInterval(AKChartNode.GetNode("range")).DiameterToRho(ABaseDiameter);
+            var range = DOMDatastore.Get_DiameterInterval(AKChartNode.GetNode("range"), TInterval.NaN);
+            _AlignmentRange = new TInterval(range.Start.ConvertDiameterToProfileScale(ABaseDiameter, AAccessMode), range.End.ConvertDiameterToProfileScale(ABaseDiameter, AAccessMode));
 
             InitializeTolerances(AKChartNode);
         }
