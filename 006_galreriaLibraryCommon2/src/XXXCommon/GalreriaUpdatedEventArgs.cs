@@ -8,7 +8,7 @@ namespace Zenlelio.DortaRa.InvoluteNX.XXXCommon
         public NumericProperty Source
         {
             get;
-            private set;
+            set;
         }
     }
 }
